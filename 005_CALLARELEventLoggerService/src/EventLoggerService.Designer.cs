@@ -1,0 +1,21 @@
+namespace CALLAREL.EventLogger.Service
+{
+    partial class EventLoggerService
+    {
+        private System.ComponentModel.IContainer components = null;
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.ServiceName = "CALLAREL Event Logger";
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace CALLAREL.FileRepository
+{
+    /// <summary>
+    /// Values are 0, 1 and 3; there is no 2.
+    /// </summary>
+    public enum AddOrGetResult
+    {
+        FileIsNew = 0,
+        ExstgFileFound = 1,
+        ERROR = 3
+    }
+}

@@ -1,0 +1,11 @@
+using CALLAREL.ConfigZip;
+
+namespace CALLAREL.FsdbSyncServer
+{
+    public class FsdbServerCallResult : IFsdbServerCallResult
+    {
+        public bool Success { get; set; }
+        public string FatalExceptionType { get; set; }
+        public string FatalExceptionMessage { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace CALLAREL.DataDisseminator.NCEI.Transmitter
+{
+    public partial class AzureNetmanViaRoboCopy : INceiTransmitter
+    {
+    }
+}

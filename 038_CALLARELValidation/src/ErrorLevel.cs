@@ -1,0 +1,23 @@
+namespace CALLAREL.Validation
+{
+  #region ErrorLevel enum
+  /// <summary>
+  /// Error Level
+  /// </summary>
+  public enum ErrorLevel
+  {
+    /// <summary>
+    /// Critical Errors should set IsValid = false when compiling the ValidationErrors
+    /// </summary>
+    Critical = 0,
+    /// <summary>
+    /// Validation errors that will just warn the user they need to confirm
+    /// </summary>
+    Error = 1,
+    /// <summary>
+    /// Preventative errors that will just prevent users from leaving empty values
+    /// </summary>
+    Warning = 2
+  }
+  #endregion
+}

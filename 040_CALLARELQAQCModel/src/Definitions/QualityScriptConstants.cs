@@ -1,0 +1,30 @@
+using System;
+
+using CALLAREL.CFEModel.DAL;
+
+namespace CALLAREL.QAQCModel.Definitions
+{
+    public enum QualitySeverities
+    {
+        Initialized = 0,
+        Normal = 1,
+        Warning = 2,
+        Error = 3,
+    }
+
+    /// <summary>
+    /// Values after Message are implicit, so inserting a member shifts every later number.
+    /// </summary>
+    public enum QualityInputCategories
+    {
+        NotDefined = 0,
+        Message = 1,
+        DataField,
+        Number,
+        String,
+        QualityDataField,
+        Custom,
+        TimeoutDuration,
+        TimeServer,
+    }
+}

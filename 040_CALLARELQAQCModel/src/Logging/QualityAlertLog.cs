@@ -1,0 +1,6 @@
+namespace CALLAREL.QAQCModel.Logging
+{
+    class QualityAlertLog
+    {
+    }
+}

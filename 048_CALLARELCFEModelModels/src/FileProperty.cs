@@ -1,0 +1,13 @@
+namespace CALLAREL.CFEModel.Models
+{
+	public enum FileProperty
+	{
+		/// <summary>
+		/// No explicit values; adding or reordering members changes their numbers.
+		/// </summary>
+		DeviceImageFile,
+		DeviceCalibrationFile,
+		TemplateFile,
+		VesselFile
+	}
+}

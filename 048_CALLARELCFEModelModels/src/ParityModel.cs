@@ -1,0 +1,27 @@
+using CALLAREL.CFEModel.Interfaces;
+
+namespace CALLAREL.CFEModel.Models
+{
+    /// <summary>
+    /// Reference list entry for serial parity, with an ordering priority.
+    /// </summary>
+    public class ParityModel : RefModel, IPrioritized
+    {
+        #region Properties
+
+        public short Priority { get; private set; }
+
+        #endregion
+
+        #region Methods
+
+        public void Load(int id, string name, string description, short priority)
+        {
+            this.Load(id, name, description);
+
+            this.Priority = priority;
+        }
+
+        #endregion
+    }
+}
