@@ -12,12 +12,13 @@ namespace CALLAREL.Installer
         private const uint ERROR_SUCCESS = 0;
 
         /// <summary>
-        /// Only a COM object is accepted; anything else raises ContextMarshalException, which every
-        /// caller turns into ERROR_INSTALL_FAILURE.
+        /// Only a COM object (or, where there is no COM, a managed ISuiteExtension) is accepted;
+        /// anything else raises ContextMarshalException, which every caller turns into
+        /// ERROR_INSTALL_FAILURE.
         /// </summary>
         private static ISuiteExtension GetExtensionFromDispatch(Object pDispatch)
         {
-            if (System.Runtime.InteropServices.Marshal.IsComObject(pDispatch) == false)
+            if (System.Runtime.InteropServices.Marshal.IsComObject(pDispatch) == false && !(pDispatch is ISuiteExtension))
             {
                 throw new ContextMarshalException("Invalid dispatch object passed to CLR method");
             }
