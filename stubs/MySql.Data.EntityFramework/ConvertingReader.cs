@@ -44,6 +44,14 @@ namespace MySql.Data.EntityFramework
             return value is Guid g ? g : value is byte[] b ? new Guid(b) : new Guid(Convert.ToString(value, Invariant));
         }
 
+        // EF's async reads go through GetFieldValueAsync, which ends here.
+        public override T GetFieldValue<T>(int i)
+        {
+            var value = reader.GetValue(i);
+            return value is T t ? t : typeof(T) == typeof(Guid) ? (T)(object)GetGuid(i)
+                : typeof(T) == typeof(string) ? (T)(object)GetString(i) : (T)Convert.ChangeType(value, typeof(T), Invariant);
+        }
+
         public override object GetValue(int i) => reader.GetValue(i);
         public override int GetValues(object[] values) => reader.GetValues(values);
         public override bool IsDBNull(int i) => reader.IsDBNull(i);
