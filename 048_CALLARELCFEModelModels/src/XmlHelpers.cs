@@ -11,14 +11,14 @@ namespace CALLAREL.CFEModel.Models
 {
   public static class XmlHelpers
   {
-    public static string GetXmlDateTimeString(DateTime dateTimeValue)
+    public static string GetXmlDateTimeString(this DateTime dateTimeValue)
     {
       // A literal Z is appended without converting to UTC, so callers must pass UTC values.
       // Formatting uses the current culture.
       return dateTimeValue.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.CurrentCulture);
     }
 
-    public static DateTime ParseXmlDateTimeString(string dateTimeString)
+    public static DateTime ParseXmlDateTimeString(this string dateTimeString)
     {
       // AdjustToUniversal turns zoned input into UTC. Input with no zone is marked as UTC as it
       // is, with no shift.
@@ -30,7 +30,7 @@ namespace CALLAREL.CFEModel.Models
       return result;
     }
 
-    public static void AddNullableElement(XElement parentElement, string newChildElementName, string value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, string value, bool includeChildIfNullOrEmpty)
     {
       if (includeChildIfNullOrEmpty)
       {
@@ -44,7 +44,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddNullableElement(XElement parentElement, string newChildElementName, int? value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, int? value, bool includeChildIfNullOrEmpty)
     {
       if (includeChildIfNullOrEmpty || value.HasValue)
       {
@@ -52,7 +52,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddNullableElement(XElement parentElement, string newChildElementName, byte? value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, byte? value, bool includeChildIfNullOrEmpty)
     {
       if (includeChildIfNullOrEmpty || value.HasValue)
       {
@@ -60,7 +60,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddNullableElement(XElement parentElement, string newChildElementName, double? value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, double? value, bool includeChildIfNullOrEmpty)
     {
       if (includeChildIfNullOrEmpty || value.HasValue)
       {
@@ -68,7 +68,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddNullableElement(XElement parentElement, string newChildElementName, Guid? value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, Guid? value, bool includeChildIfNullOrEmpty)
     {
       if (includeChildIfNullOrEmpty || value.HasValue)
       {
@@ -76,7 +76,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddNullableElement(XElement parentElement, string newChildElementName, DateTime? value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, DateTime? value, bool includeChildIfNullOrEmpty)
     {
       if (includeChildIfNullOrEmpty || value.HasValue)
       {
@@ -84,7 +84,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddNullableElement(XElement parentElement, string newChildElementName, RefModel value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, RefModel value, bool includeChildIfNullOrEmpty)
     {
       if (includeChildIfNullOrEmpty || value != null)
       {
@@ -92,7 +92,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddBooleanElement(XElement parentElement, string newChildElementName, bool value)
+    public static void AddBooleanElement(this XElement parentElement, string newChildElementName, bool value)
     {
       // Booleans are written as 1 or 0; GetBooleanValue treats only "1" as true.
       parentElement.Add(new XElement(newChildElementName, value ? 1 : 0));
@@ -118,13 +118,13 @@ namespace CALLAREL.CFEModel.Models
       return referenceDictionary[ueRefModel.ID];
     }
 
-    public static string GetNullableString(XElement parentElement, string childElementName)
+    public static string GetNullableString(this XElement parentElement, string childElementName)
     {
       XElement child = parentElement.Element(childElementName);
       return child == null ? null : child.Value;
     }
 
-    public static int? GetNullableInt32(XElement parentElement, string childElementName)
+    public static int? GetNullableInt32(this XElement parentElement, string childElementName)
     {
       XElement child = parentElement.Element(childElementName);
       // A missing element gives null, but an empty or non-numeric one throws FormatException.
@@ -137,7 +137,7 @@ namespace CALLAREL.CFEModel.Models
       return child == null ? (short?)null : short.Parse(child.Value);
     }
 
-    public static byte? GetNullableByte(XElement parentElement, string childElementName)
+    public static byte? GetNullableByte(this XElement parentElement, string childElementName)
     {
       XElement child = parentElement.Element(childElementName);
       return child == null ? (byte?)null : byte.Parse(child.Value);
@@ -162,7 +162,7 @@ namespace CALLAREL.CFEModel.Models
       return child == null ? (DateTime?)null : ParseXmlDateTimeString(child.Value);
     }
 
-    public static RefModel GetNullableRefModel(XElement parentElement, string childElementName, ImmutableDictionary<int, RefModel> referenceValues)
+    public static RefModel GetNullableRefModel(this XElement parentElement, string childElementName, ImmutableDictionary<int, RefModel> referenceValues)
     {
       XElement child = parentElement.Element(childElementName);
       if (child == null)
@@ -173,20 +173,20 @@ namespace CALLAREL.CFEModel.Models
       return referenceValues.First(r => r.Value.Name == child.Value).Value;
     }
 
-    public static int GetInt32Value(XElement parentElement, string childElementName)
+    public static int GetInt32Value(this XElement parentElement, string childElementName)
     {
       XElement child = parentElement.Element(childElementName);
       // A missing element reads as 0, so it cannot be told apart from a stored 0.
       return child == null ? 0 : int.Parse(child.Value);
     }
 
-    public static short GetInt16Value(XElement parentElement, string childElementName)
+    public static short GetInt16Value(this XElement parentElement, string childElementName)
     {
       XElement child = parentElement.Element(childElementName);
       return child == null ? (short)0 : short.Parse(child.Value);
     }
 
-    public static bool GetBooleanValue(XElement parentElement, string childElementName)
+    public static bool GetBooleanValue(this XElement parentElement, string childElementName)
     {
       XElement child = parentElement.Element(childElementName);
       return child != null && child.Value == "1";
@@ -198,12 +198,12 @@ namespace CALLAREL.CFEModel.Models
       return ParseXmlDateTimeString(parentElement.Element(childElementName).Value);
     }
 
-    public static Guid GetGuidValueFromAttribute(XElement parentElement, string attributeName)
+    public static Guid GetGuidValueFromAttribute(this XElement parentElement, string attributeName)
     {
       return Guid.Parse(parentElement.Attribute(attributeName).Value);
     }
 
-    public static string XmlEncode(string stringToIncludeInXml)
+    public static string XmlEncode(this string stringToIncludeInXml)
     {
       try
       {
