@@ -60,7 +60,7 @@ namespace RENVARIA.Common.Encryption
             }
         }
 
-        public static SecureString ConvertToSecureString(string input)
+        public static SecureString ConvertToSecureString(this string input)
         {
             try
             {

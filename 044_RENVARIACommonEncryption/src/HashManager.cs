@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using System.Security;
 using System.Security.Cryptography;
@@ -58,6 +59,26 @@ namespace RENVARIA.Common.Encryption
             var data = Encoding.ASCII.GetBytes(sensitiveString.ConvertToInsecureString());
             data = new SHA256Managed().ComputeHash(data);
             return Convert.ToBase64String(data);
+        }
+
+        /// <summary>
+        /// SHA-1 of the stream's remaining bytes as 40 lower-case hex digits (the form
+        /// ReferenceModel.GetSha1Hash gives for a byte array).
+        /// </summary>
+        public static string GetSha1Hash(Stream stream)
+        {
+            using (var sha = SHA1.Create())
+            {
+                return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLower();
+            }
+        }
+
+        public static string GetSha1Hash(string filePath)
+        {
+            using (var stream = File.OpenRead(filePath))
+            {
+                return GetSha1Hash(stream);
+            }
         }
 
         #endregion

@@ -6,7 +6,7 @@ using NLog;
 using System.IO;
 using CALLAREL.DataDisseminator.NCEI.IO;
 using CALLAREL.NetCdf.Models.Extraction;
-using RENVARIA.Common.Security.Hashing;
+using RENVARIA.Common.Encryption;
 using System.Xml.Linq;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.CFEModel.Models;
@@ -174,7 +174,7 @@ namespace CALLAREL.DataDisseminator.NCEI
                 using (var s = archiveWriter.Archive.GetEntry(f.EntryName).Open())
                 {
                     files.Add(new XElement("File",
-                        new XAttribute("SHA1", SHA1.GetSha1Hash(s)),
+                        new XAttribute("SHA1", HashManager.GetSha1Hash(s)),
                         new XElement("SourcePath", f.FilePath),
                         new XElement("ZipPath", f.EntryName)
                     ));
@@ -239,7 +239,7 @@ namespace CALLAREL.DataDisseminator.NCEI
             {
                 _logger.Trace("Generating SHA hash for NCEI submission package - " + zipFileToSubmit);
 
-                var hash = SHA1.GetSha1Hash(zipFileToSubmit);
+                var hash = HashManager.GetSha1Hash(zipFileToSubmit);
                 // A null hash is treated as a failure, so no hash file is written. Any exceptions
                 // are only logged, which means the package can still be returned without its hash
                 // file.

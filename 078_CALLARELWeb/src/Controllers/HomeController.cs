@@ -24,7 +24,7 @@ using Microsoft.VisualStudio.Services.WebApi.Patch.Json;
 using Newtonsoft.Json;
 using NLog;
 using RENVARIA.Common.Extensions;
-using RENVARIA.Common.Security;
+using RENVARIA.Common.Encryption;
 
 using System.IO;
 
@@ -122,7 +122,7 @@ namespace CALLAREL.Web.Controllers
             }
             else
             {
-                pat = EncryptionHelper.DecryptString(pat).ToInsecureString();
+                pat = EncryptionManager.DecryptString(pat).ConvertToInsecureString();
             }
 
             var creds = new VssBasicCredential(string.Empty, pat);

@@ -21,7 +21,7 @@ using CALLAREL.DataManagerModel;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.DataDisseminationModel;
 using CALLAREL.ElroDor.Interfaces;
-using RENVARIA.Common.Security;
+using RENVARIA.Common.Encryption;
 using RENVARIA.Common.Extensions;
 
 namespace CALLAREL.Web.Areas.Config.Controllers
@@ -94,7 +94,7 @@ namespace CALLAREL.Web.Areas.Config.Controllers
                 model.Port = Convert.ToInt32(_appSettings.GetApplicationSetting("SMTP.Port"));
                 // The stored username is encrypted, so it is decrypted for display; the password
                 // and app token are never sent back to the form.
-                model.Username = EncryptionHelper.DecryptString(_appSettings.GetApplicationSetting("SMTP.Username")).ToInsecureString();
+                model.Username = EncryptionManager.DecryptString(_appSettings.GetApplicationSetting("SMTP.Username")).ConvertToInsecureString();
                 model.Password = null;
                 model.AppToken = null;
             }
@@ -128,19 +128,19 @@ namespace CALLAREL.Web.Areas.Config.Controllers
 
                 if (!String.IsNullOrEmpty(model.Username))
                 {
-                    _appSettings.SetApplicationSetting("SMTP.Username", EncryptionHelper.EncryptString(model.Username.ToSecureString()));
+                    _appSettings.SetApplicationSetting("SMTP.Username", EncryptionManager.EncryptString(model.Username.ConvertToSecureString()));
                 }
 
                 // Secret values are stored only when non-blank, so submitting the form with an
                 // empty password keeps the existing one.
-                if (model.SecurePassword != null && !String.IsNullOrWhiteSpace(model.SecurePassword.ToInsecureString()))
+                if (model.SecurePassword != null && !String.IsNullOrWhiteSpace(model.SecurePassword.ConvertToInsecureString()))
                 {
-                    _appSettings.SetApplicationSetting("SMTP.Password", EncryptionHelper.EncryptString(model.SecurePassword));
+                    _appSettings.SetApplicationSetting("SMTP.Password", EncryptionManager.EncryptString(model.SecurePassword));
                 }
 
-                if (model.SecureAppToken != null && !String.IsNullOrWhiteSpace(model.SecureAppToken.ToInsecureString()))
+                if (model.SecureAppToken != null && !String.IsNullOrWhiteSpace(model.SecureAppToken.ConvertToInsecureString()))
                 {
-                    _appSettings.SetApplicationSetting("SMTP.AppToken", EncryptionHelper.EncryptString(model.SecureAppToken));
+                    _appSettings.SetApplicationSetting("SMTP.AppToken", EncryptionManager.EncryptString(model.SecureAppToken));
                 }
 
                 ViewBag.UpdateSuccessful = true;

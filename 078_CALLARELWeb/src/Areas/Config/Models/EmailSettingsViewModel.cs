@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Security;
-using RENVARIA.Common.Extensions;
+using RENVARIA.Common.Encryption;
 using CALLAREL.CFEModel.Models;
 
 namespace CALLAREL.Web.Areas.Config.Models
@@ -29,7 +29,7 @@ namespace CALLAREL.Web.Areas.Config.Models
             get { return null; }
             set
             {
-                SecureAppToken = value == null ? null : value.ToSecureString();
+                SecureAppToken = value == null ? null : value.ConvertToSecureString();
             }
         }
 
@@ -46,7 +46,7 @@ namespace CALLAREL.Web.Areas.Config.Models
             get { return null; }
             set
             {
-                SecurePassword = value == null ? null : value.ToSecureString();
+                SecurePassword = value == null ? null : value.ConvertToSecureString();
             }
         }
 
