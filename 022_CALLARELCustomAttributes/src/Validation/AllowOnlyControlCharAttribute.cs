@@ -72,7 +72,7 @@ namespace CALLAREL.CustomAttributes.Validation
 
             var stringValidator = new StringValidator();
             var illegalCharStartingPos = 0;
-            var finalResult = stringValidator.IsValidString(value, ref illegalCharStartingPos);
+            var finalResult = stringValidator.IsValidString(value, out illegalCharStartingPos);
 
             if (finalResult) return true;
 
