@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using NLog;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.CFEModel.DAL;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.Exceptions;

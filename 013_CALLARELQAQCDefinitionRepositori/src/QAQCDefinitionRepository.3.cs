@@ -26,7 +26,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
             List<Quality.QualityDefinition> defsToDelete = new List<Quality.QualityDefinition>();
             List<Quality.QualityDefinition> rangeChecksWithValidArguments = new List<Quality.QualityDefinition>();
             List<Quality.QualityDefinition> defsToCreate = new List<Quality.QualityDefinition>();
-            using (var context = new CFE.DAL.callarelEntities())
+            using (var context = new CALLAREL.LORRAZO.DAL.callarelEntities())
             {
                 var deviceConfigurationModel = _deviceRepository.CurrentDeviceConfiguration;
                 if (deviceConfigurationModel == null) return; //Can't generate RangeChecks without CurrentShip.DeviceConfig

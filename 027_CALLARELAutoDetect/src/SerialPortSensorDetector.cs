@@ -2,7 +2,6 @@ using CALLAREL.ACQModel.DataSinks;
 using CALLAREL.AutoDetectModel;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel;
-using CALLAREL.CFEModel.DAL;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor;
 using CALLAREL.ElroDor.Interfaces;

@@ -1,5 +1,5 @@
 using System;
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Infrastructure;
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CustomAttributes.Validation;

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Web.Mvc;
 using CALLAREL.CFEModel.Infrastructure;
 using CALLAREL.CFEModel.Interfaces;
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 
 namespace CALLAREL.CFEModel.Models
 {

@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using System.Collections.Immutable;
 using CALLAREL.CFEModel.Infrastructure;
 using CALLAREL.CustomAttributes.Validation;
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using System.Web.Mvc;
 
 namespace CALLAREL.CFEModel.Models

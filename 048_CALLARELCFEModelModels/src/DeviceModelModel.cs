@@ -2,7 +2,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Web.Mvc;
 using CALLAREL.CFEModel.Infrastructure;
 using CALLAREL.CFEModel.Interfaces;
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CustomAttributes.Validation;
 
 namespace CALLAREL.CFEModel.Models

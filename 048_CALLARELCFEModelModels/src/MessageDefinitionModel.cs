@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Web.Mvc;
 using System.Xml.Linq;
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CustomAttributes.Validation;
 using CALLAREL.CFEModel.Infrastructure;
 using CALLAREL.CFEModel.Interfaces;

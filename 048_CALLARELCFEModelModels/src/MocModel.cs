@@ -1,4 +1,4 @@
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 
 namespace CALLAREL.CFEModel.Models
 {

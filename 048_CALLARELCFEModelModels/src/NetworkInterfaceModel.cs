@@ -5,7 +5,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Web.Mvc;
 using System.Net;
 
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CustomAttributes.Validation;
 using CALLAREL.CFEModel.Infrastructure;
 using CALLAREL.CFEModel.Interfaces;

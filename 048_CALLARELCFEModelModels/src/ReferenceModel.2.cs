@@ -13,7 +13,6 @@ using Newtonsoft.Json;
 using NLog;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Validation;
-using CALLAREL.CFEModel.DAL;
 using CALLAREL.Extensions;
 using CALLAREL.Spatial;
 using CALLAREL.Units;

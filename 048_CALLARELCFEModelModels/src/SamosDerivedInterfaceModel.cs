@@ -12,7 +12,7 @@ using CALLAREL.CFEModel.Infrastructure;
 using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json;
 using XmlElementName = System.Xml.Linq.XName;
-using CFE.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CFEModel.Resources;
 using ValidationAttributes = CALLAREL.CustomAttributes.Validation;

@@ -17,12 +17,10 @@ using System.Xml.Linq;
 using CALLAREL.TemplateRespositories;
 using CALLAREL.TemplateManager.Model;
 using CALLAREL.TemplateRepositories;
-using CALLAREL.LORRAZO.DAL.EventEntityExtensions;
 using RENVARIA.Common.Extensions;
 using System.IO.Compression;
 using System.Text;
 using System.Data.Entity.Validation;
-using CALLAREL.LORRAZO.DAL.TemplateEntityExtensions;
 
 namespace CALLAREL.EventLoggerRepositories
 {

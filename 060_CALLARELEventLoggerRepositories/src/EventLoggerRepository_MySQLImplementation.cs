@@ -300,7 +300,7 @@ namespace CALLAREL.EventLoggerRepositories
             {
                 using (callarelEntities ent = new callarelEntities())
                 {
-                    CFE.DAL.template template = ent.template.Find(templateID);
+                    CALLAREL.LORRAZO.DAL.template template = ent.template.Find(templateID);
                     // Reload forces the latest template row from the database, so the event
                     // snapshots the current template XML rather than a cached copy.
                     ent.Entry(template).Reload();

@@ -10,7 +10,7 @@ namespace CALLAREL.Parsing
 
 		IDataFieldParser[] DataFieldParsers { get; }
 		/// <summary>
-		/// Lower-case message is the CALLAREL.CFE.DAL type, which is distinct from
+		/// Lower-case message is the CALLAREL.LORRAZO.DAL type, which is distinct from
 		/// MessageObservation.
 		/// </summary>
 		Observation[] Parse(message message);

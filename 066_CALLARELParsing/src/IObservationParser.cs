@@ -6,10 +6,7 @@ namespace CALLAREL.Parsing
 	{
 		Observation[] Parse(StringObservation message);
 		Observation[] Parse(MessageObservation message);
-		/// <summary>
-		/// CFE.DAL resolves to CALLAREL.CFE.DAL because this file's namespace sits inside CALLAREL.
-		/// </summary>
-		Observation[] Parse(CFE.DAL.message message);
+		Observation[] Parse(CALLAREL.LORRAZO.DAL.message message);
 		
 		/// <summary>
 		/// Notification that the relevant configuration has changed and any cached

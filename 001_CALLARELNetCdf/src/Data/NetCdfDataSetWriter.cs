@@ -431,7 +431,7 @@ namespace CALLAREL.NetCdf.Data
         /// <summary>
         /// Queues the <see cref="message"/> for writing to the <see cref="_dataSet"/>.
         /// </summary>
-        /// <param name="message">The <see cref="CALLAREL.CFE.DAL.message"/> of data.</param>
+        /// <param name="message">The <see cref="CALLAREL.LORRAZO.DAL.message"/> of data.</param>
         public void WriteMessageData(message message)
         {
             // Messages are buffered. When MESSAGE_THRESHOLD of them have been collected, the queue
@@ -440,9 +440,9 @@ namespace CALLAREL.NetCdf.Data
         }
 
         /// <summary>
-        /// Writes all data of the <see cref="CALLAREL.CFE.DAL.message"/>s.
+        /// Writes all data of the <see cref="CALLAREL.LORRAZO.DAL.message"/>s.
         /// </summary>
-        /// <param name="messages">The list of <see cref="CALLAREL.CFE.DAL.message"/>s.</param>
+        /// <param name="messages">The list of <see cref="CALLAREL.LORRAZO.DAL.message"/>s.</param>
         public void WriteMessageData(IEnumerable<message> messages)
         {
             // The parser yields one observation array per parsed message, in the order of the

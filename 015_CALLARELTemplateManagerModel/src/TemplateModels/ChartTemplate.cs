@@ -21,7 +21,7 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
     {
         #region rar
 
-        public ChartTemplate(CFE.DAL.template model, ReferenceModel reference, IDeviceConfigurationRepository configuration, ITemplateFileRepository files) : base(model, reference, configuration, files)
+        public ChartTemplate(CALLAREL.LORRAZO.DAL.template model, ReferenceModel reference, IDeviceConfigurationRepository configuration, ITemplateFileRepository files) : base(model, reference, configuration, files)
         {
         }
 

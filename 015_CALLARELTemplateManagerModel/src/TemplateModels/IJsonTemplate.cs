@@ -2,7 +2,7 @@ using CALLAREL.CustomAttributes;
 
 namespace CALLAREL.TemplateManagerModel.TemplateModels
 {
-	using CFE.DAL;
+	using CALLAREL.LORRAZO.DAL;
 
 	using CALLAREL.TemplateManagerModel.TemplateModels;
 	using CALLAREL.TemplateManagerModel.ViewModels;

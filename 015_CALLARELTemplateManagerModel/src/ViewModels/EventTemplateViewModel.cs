@@ -1,4 +1,4 @@
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.TemplateManagerModel.ViewModels.Events;
 using System;

@@ -1,4 +1,4 @@
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Enums;
 using CALLAREL.CFEViewModels;
 using CALLAREL.CustomAttributes;

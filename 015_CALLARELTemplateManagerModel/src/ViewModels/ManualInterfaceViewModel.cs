@@ -1,4 +1,4 @@
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,6 @@
 using System;
 using System.ComponentModel;
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Enums;
 using CALLAREL.CFEViewModels;
 

@@ -2,7 +2,7 @@ namespace CALLAREL.QAQCModel.Definitions
 {
     using System;
 
-    using CFEDAL = CFE.DAL;
+    using CFEDAL = CALLAREL.LORRAZO.DAL;
 
     public class QualityAlert
     {

@@ -1,6 +1,6 @@
 namespace CALLAREL.QAQCModel.Definitions
 {
-    using CFEDAL = CFE.DAL;
+    using CFEDAL = CALLAREL.LORRAZO.DAL;
     using System;
     using System.Linq;
 

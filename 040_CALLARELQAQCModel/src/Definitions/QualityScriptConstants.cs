@@ -1,6 +1,6 @@
 using System;
 
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 
 namespace CALLAREL.QAQCModel.Definitions
 {

@@ -1,6 +1,6 @@
 namespace CALLAREL.QAQCModel.Logging
 {
-    using CFEDAL = CFE.DAL;
+    using CFEDAL = CALLAREL.LORRAZO.DAL;
     using System;
 
     using CALLAREL.CFEModel.Models;

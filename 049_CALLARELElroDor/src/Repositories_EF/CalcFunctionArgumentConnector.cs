@@ -1,6 +1,6 @@
 using NLog.Fluent;
 using CALLAREL.AutoDetectModel.Models;
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using System;
 using System.Diagnostics.Eventing.Reader;
 using System.Runtime.InteropServices.ComTypes;

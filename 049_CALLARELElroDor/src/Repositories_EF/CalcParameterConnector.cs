@@ -1,6 +1,6 @@
 using NLog.Fluent;
 using CALLAREL.AutoDetectModel.Models;
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Entities;
 using CALLAREL.CFEModel.Models;
 using System;

@@ -390,7 +390,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             const int maxTries = 5;
             for (int i = 0; i < maxTries; i++)
             {
-                using (var context = new CFE.DAL.callarelEntities())
+                using (var context = new CALLAREL.LORRAZO.DAL.callarelEntities())
                 {
                     try
                     {
@@ -422,7 +422,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
         /// link tables. Models must be registered before any relationship is built, because the
         /// links resolve IDs through _localConfigModels.
         /// </summary>
-        private void populateConfigurationFromDatabase(int shipID, CFE.DAL.callarelEntities context)
+        private void populateConfigurationFromDatabase(int shipID, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             _logger.Trace("Populating a WorkingConfigurationModel from the database for ship {0}", shipID);
             _configuration.Ship = _reference.Ships[shipID];
@@ -637,22 +637,22 @@ namespace CALLAREL.ElroDor.Repositories_EF
             _logger.Info("WorkingConfigurationModel populated from the database for ship {0}", shipID);
         }
 
-        private Guid getOwnerID(MessageDefinitionModel mdm, CFE.DAL.callarelEntities context)
+        private Guid getOwnerID(MessageDefinitionModel mdm, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             return context.message_definition.Find(mdm.ID).sensor_interface_id;
         }
 
-        private Guid getOwnerID(DataFieldDefinitionModel ddm, CFE.DAL.callarelEntities context)
+        private Guid getOwnerID(DataFieldDefinitionModel ddm, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             return context.data_field_definition.Find(ddm.ID).message_definition_id;
         }
 
-        private Guid getOwnerID(DeviceImageModel dim, CFE.DAL.callarelEntities context)
+        private Guid getOwnerID(DeviceImageModel dim, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             return context.device_image.Find(dim.ID).physical_device_id;
         }
 
-        private Guid? getOwnerID(PhysicalDeviceModel pdm, CFE.DAL.callarelEntities context)
+        private Guid? getOwnerID(PhysicalDeviceModel pdm, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             return context.physical_device.Find(pdm.ID).parent_physical_device_id;
         }
@@ -969,7 +969,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             }
         }
 
-        private void populateImagesAndChildrenFromDatabase(PhysicalDeviceModel parentPhysicalDevice, CFE.DAL.callarelEntities context)
+        private void populateImagesAndChildrenFromDatabase(PhysicalDeviceModel parentPhysicalDevice, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             foreach (var img in _localConfigModels.Values.Where(m => (m is DeviceImageModel) && getOwnerID(m as DeviceImageModel, context) == parentPhysicalDevice.ID))
             {

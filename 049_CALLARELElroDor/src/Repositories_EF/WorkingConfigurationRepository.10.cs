@@ -1,5 +1,5 @@
-using CALLAREL.LORRAZOModel;
-using CALLAREL.LORRAZOModel.Models;
+using CALLAREL.LORRAZO.DAL;
+using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using System;
 using System.Collections.Generic;

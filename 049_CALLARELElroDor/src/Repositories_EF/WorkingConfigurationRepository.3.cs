@@ -9,7 +9,6 @@ using CALLAREL.Validation;
 using System.Configuration;
 using System.Web;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.CFEModel.DAL;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.Exceptions;

@@ -1,7 +1,6 @@
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.AppSettingsRepositories.Interfaces;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.LORRAZO.DAL.Models;
 using CALLAREL.CFEModel;
 using CALLAREL.CFEModel.Enumerations;
 using CALLAREL.CFEModel.Extensions;

@@ -1,10 +1,8 @@
 using NLog;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.AutoDetectModel;
-using CALLAREL.LORRAZO.DAL.CFEModel;
 using CALLAREL.CFEModel.Constants;
 using CALLAREL.CFEModel.CustomData;
-using CALLAREL.CFEModel.DAL.CFEModel;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.CFEModel.Models.CustomConfig;
 using CALLAREL.ElroDor.Interfaces;

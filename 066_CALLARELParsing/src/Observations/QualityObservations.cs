@@ -15,7 +15,7 @@ namespace CALLAREL.Parsing.Observations
             base(source, timestamp, value, messageId)
         { }
 
-        public QualityMessageObservation(SourceId source, CFE.DAL.message message) :
+        public QualityMessageObservation(SourceId source, CALLAREL.LORRAZO.DAL.message message) :
             this(source, message.timestamp, message.message_value, message.message_id)
         {
         }

@@ -1,5 +1,5 @@
 using System.Web;
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.Spatial;
 using System.ComponentModel;
 

@@ -33,12 +33,12 @@ namespace CALLAREL.Web.Models.Identity
     /// <summary>
     /// Exposes the table without includes, so related collections are not loaded by queries on it.
     /// </summary>
-    public IQueryable<CFE.DAL.user> Users => (IQueryable<CALLAREL.LORRAZO.DAL.user>) this._db.users;
+    public IQueryable<CALLAREL.LORRAZO.DAL.user> Users => (IQueryable<CALLAREL.LORRAZO.DAL.user>) this._db.users;
 
     /// <summary>
     /// Saves synchronously, so the returned task is already complete.
     /// </summary>
-    public Task CreateAsync(CFE.DAL.user user)
+    public Task CreateAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       this._db.users.Add(user);
       this._db.SaveChanges();
@@ -51,7 +51,7 @@ namespace CALLAREL.Web.Models.Identity
     /// <summary>
     /// Always throws, so callers must name a user to take over the templates.
     /// </summary>
-    public Task DeleteAsync(CFE.DAL.user user)
+    public Task DeleteAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       throw new NotImplementedException("Must use the DeleteAsync overload that accepts a user to transfer ownership to.");
     }
@@ -61,7 +61,7 @@ namespace CALLAREL.Web.Models.Identity
     /// transferOwnershipToUserID before removing the user. The templates are reassigned rather than
     /// deleted, so they outlive the user.
     /// </summary>
-    public Task DeleteAsync(CFE.DAL.user user, Guid transferOwnershipToUserID)
+    public Task DeleteAsync(CALLAREL.LORRAZO.DAL.user user, Guid transferOwnershipToUserID)
     {
       // Each child collection is copied to an array first, so the loop never enumerates a
       // collection that the removals can change.
@@ -106,19 +106,19 @@ namespace CALLAREL.Web.Models.Identity
       this._db.SaveChanges();
     }
 
-    public Task<CFE.DAL.user> FindByIdAsync(Guid userId)
+    public Task<CALLAREL.LORRAZO.DAL.user> FindByIdAsync(Guid userId)
     {
       // Logins, roles and claims are loaded eagerly because the getters below read those
       // collections from the entity. Returns null when no user matches.
       return this._db.users.Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_login>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_login>>>) (u => u.user_login)).Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_role>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_role>>>) (u => u.user_role)).Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_claim>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_claim>>>) (u => u.user_claim)).FirstOrDefaultAsync<CALLAREL.LORRAZO.DAL.user>((Expression<Func<CALLAREL.LORRAZO.DAL.user, bool>>) (u => u.Id.Equals(userId)));
     }
 
-    public Task<CFE.DAL.user> FindByNameAsync(string userName)
+    public Task<CALLAREL.LORRAZO.DAL.user> FindByNameAsync(string userName)
     {
       return this._db.users.Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_login>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_login>>>) (u => u.user_login)).Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_role>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_role>>>) (u => u.user_role)).Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_claim>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_claim>>>) (u => u.user_claim)).FirstOrDefaultAsync<CALLAREL.LORRAZO.DAL.user>((Expression<Func<CALLAREL.LORRAZO.DAL.user, bool>>) (u => u.user_name == userName));
     }
 
-    public Task UpdateAsync(CFE.DAL.user user)
+    public Task UpdateAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       // Marking the entity Modified writes every scalar column. This also works for an entity the
       // context was not tracking, and it persists everything the setters above changed in memory.
@@ -126,16 +126,16 @@ namespace CALLAREL.Web.Models.Identity
       return this._db.SaveChangesAsync();
     }
 
-    public Task<string> GetPasswordHashAsync(CFE.DAL.user user)
+    public Task<string> GetPasswordHashAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
       return Task.FromResult<string>(user.password_hash);
     }
 
-    public Task<bool> HasPasswordAsync(CFE.DAL.user user) => Task.FromResult<bool>(user.password_hash != null);
+    public Task<bool> HasPasswordAsync(CALLAREL.LORRAZO.DAL.user user) => Task.FromResult<bool>(user.password_hash != null);
 
-    public Task SetPasswordHashAsync(CFE.DAL.user user, string passwordHash)
+    public Task SetPasswordHashAsync(CALLAREL.LORRAZO.DAL.user user, string passwordHash)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -143,7 +143,7 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<int>(0);
     }
 
-    public Task AddLoginAsync(CFE.DAL.user user, UserLoginInfo login)
+    public Task AddLoginAsync(CALLAREL.LORRAZO.DAL.user user, UserLoginInfo login)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -159,7 +159,7 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<int>(0);
     }
 
-    public async Task<CFE.DAL.user> FindAsync(UserLoginInfo login)
+    public async Task<CALLAREL.LORRAZO.DAL.user> FindAsync(UserLoginInfo login)
     {
       if (login == null)
         throw new ArgumentNullException(nameof (login));
@@ -169,10 +169,10 @@ namespace CALLAREL.Web.Models.Identity
       // null and the user query is skipped.
       CALLAREL.LORRAZO.DAL.user_login foundLogin = await this._db.user_login.FirstOrDefaultAsync<CALLAREL.LORRAZO.DAL.user_login>((Expression<Func<CALLAREL.LORRAZO.DAL.user_login, bool>>) (l => l.login_provider == provider && l.provider_key == key));
       CALLAREL.LORRAZO.DAL.user_login userLogin = foundLogin;
-      return userLogin == null ? (CFE.DAL.user) null : await this._db.users.Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_login>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_login>>>) (u => u.user_login)).Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_role>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_role>>>) (u => u.user_role)).Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_claim>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_claim>>>) (u => u.user_claim)).FirstOrDefaultAsync<CALLAREL.LORRAZO.DAL.user>((Expression<Func<CALLAREL.LORRAZO.DAL.user, bool>>) (u => u.Id.Equals(userLogin.user_id)));
+      return userLogin == null ? (CALLAREL.LORRAZO.DAL.user) null : await this._db.users.Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_login>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_login>>>) (u => u.user_login)).Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_role>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_role>>>) (u => u.user_role)).Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_claim>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_claim>>>) (u => u.user_claim)).FirstOrDefaultAsync<CALLAREL.LORRAZO.DAL.user>((Expression<Func<CALLAREL.LORRAZO.DAL.user, bool>>) (u => u.Id.Equals(userLogin.user_id)));
     }
 
-    public Task<IList<UserLoginInfo>> GetLoginsAsync(CFE.DAL.user user)
+    public Task<IList<UserLoginInfo>> GetLoginsAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -187,7 +187,7 @@ namespace CALLAREL.Web.Models.Identity
       return (IList<UserLoginInfo>) source.AsEnumerable<CALLAREL.LORRAZO.DAL.user_login>().Select<CALLAREL.LORRAZO.DAL.user_login, UserLoginInfo>((Func<CALLAREL.LORRAZO.DAL.user_login, UserLoginInfo>) (l => new UserLoginInfo(l.login_provider, l.provider_key))).ToList<UserLoginInfo>();
     }
 
-    public Task RemoveLoginAsync(CFE.DAL.user user, UserLoginInfo login)
+    public Task RemoveLoginAsync(CALLAREL.LORRAZO.DAL.user user, UserLoginInfo login)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -203,7 +203,7 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<int>(0);
     }
 
-    public Task AddClaimAsync(CFE.DAL.user user, Claim claim)
+    public Task AddClaimAsync(CALLAREL.LORRAZO.DAL.user user, Claim claim)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -219,14 +219,14 @@ namespace CALLAREL.Web.Models.Identity
       return this._db.SaveChangesAsync();
     }
 
-    public Task<IList<Claim>> GetClaimsAsync(CFE.DAL.user user)
+    public Task<IList<Claim>> GetClaimsAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
       return Task.FromResult<IList<Claim>>((IList<Claim>) ((IEnumerable<CALLAREL.LORRAZO.DAL.user_claim>) user.user_claim).Select<CALLAREL.LORRAZO.DAL.user_claim, Claim>((Func<CALLAREL.LORRAZO.DAL.user_claim, Claim>) (c => new Claim(c.claim_type, c.claim_value))).ToList<Claim>());
     }
 
-    public Task RemoveClaimAsync(CFE.DAL.user user, Claim claim)
+    public Task RemoveClaimAsync(CALLAREL.LORRAZO.DAL.user user, Claim claim)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -243,7 +243,7 @@ namespace CALLAREL.Web.Models.Identity
       return task;
     }
 
-    public Task AddToRoleAsync(CFE.DAL.user user, string roleName)
+    public Task AddToRoleAsync(CALLAREL.LORRAZO.DAL.user user, string roleName)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -270,14 +270,14 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<int>(0);
     }
 
-    public Task<IList<string>> GetRolesAsync(CFE.DAL.user user)
+    public Task<IList<string>> GetRolesAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
       return Task.FromResult<IList<string>>((IList<string>) ((IEnumerable<CALLAREL.LORRAZO.DAL.user_role>) user.user_role).Join((IEnumerable<CALLAREL.LORRAZO.DAL.user_role>) this._db.user_role, (Func<CALLAREL.LORRAZO.DAL.user_role, Guid>) (ur => ur.role_id), (Func<CALLAREL.LORRAZO.DAL.user_role, Guid>) (r => r.role_id), (Func<CALLAREL.LORRAZO.DAL.user_role, CALLAREL.LORRAZO.DAL.user_role, string>) ((ur, r) => r.role.role_name)).ToList<string>());
     }
 
-    public Task<bool> IsInRoleAsync(CFE.DAL.user user, string roleName)
+    public Task<bool> IsInRoleAsync(CALLAREL.LORRAZO.DAL.user user, string roleName)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -288,7 +288,7 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<bool>(this._db.users.Any<CALLAREL.LORRAZO.DAL.user>((Expression<Func<CALLAREL.LORRAZO.DAL.user, bool>>) (u => u.Id == user.Id && u.user_role.Any<CALLAREL.LORRAZO.DAL.user_role>((Func<CALLAREL.LORRAZO.DAL.user_role, bool>) (r => r.role.Name == roleName)))));
     }
 
-    public Task RemoveFromRoleAsync(CFE.DAL.user user, string roleName)
+    public Task RemoveFromRoleAsync(CALLAREL.LORRAZO.DAL.user user, string roleName)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -302,14 +302,14 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<int>(0);
     }
 
-    public Task<string> GetSecurityStampAsync(CFE.DAL.user user)
+    public Task<string> GetSecurityStampAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
       return Task.FromResult<string>(user.security_stamp);
     }
 
-    public Task SetSecurityStampAsync(CFE.DAL.user user, string stamp)
+    public Task SetSecurityStampAsync(CALLAREL.LORRAZO.DAL.user user, string stamp)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -317,26 +317,26 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<int>(0);
     }
 
-    public Task<CFE.DAL.user> FindByEmailAsync(string email)
+    public Task<CALLAREL.LORRAZO.DAL.user> FindByEmailAsync(string email)
     {
       return this._db.users.Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_login>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_login>>>) (u => u.user_login)).Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_role>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_role>>>) (u => u.user_role)).Include<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_claim>>((Expression<Func<CALLAREL.LORRAZO.DAL.user, ICollection<CALLAREL.LORRAZO.DAL.user_claim>>>) (u => u.user_claim)).FirstOrDefaultAsync<CALLAREL.LORRAZO.DAL.user>((Expression<Func<CALLAREL.LORRAZO.DAL.user, bool>>) (u => u.email == email));
     }
 
-    public Task<string> GetEmailAsync(CFE.DAL.user user)
+    public Task<string> GetEmailAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
       return Task.FromResult<string>(user.email);
     }
 
-    public Task<bool> GetEmailConfirmedAsync(CFE.DAL.user user)
+    public Task<bool> GetEmailConfirmedAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
       return Task.FromResult<bool>(user.email_confirmed);
     }
 
-    public Task SetEmailAsync(CFE.DAL.user user, string email)
+    public Task SetEmailAsync(CALLAREL.LORRAZO.DAL.user user, string email)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -344,7 +344,7 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<int>(0);
     }
 
-    public Task SetEmailConfirmedAsync(CFE.DAL.user user, bool confirmed)
+    public Task SetEmailConfirmedAsync(CALLAREL.LORRAZO.DAL.user user, bool confirmed)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -355,25 +355,25 @@ namespace CALLAREL.Web.Models.Identity
     /// <summary>
     /// Two-factor is always reported as off, and the setter below stores nothing.
     /// </summary>
-    public Task<bool> GetTwoFactorEnabledAsync(CFE.DAL.user user) => Task.FromResult<bool>(false);
+    public Task<bool> GetTwoFactorEnabledAsync(CALLAREL.LORRAZO.DAL.user user) => Task.FromResult<bool>(false);
 
-    public Task SetTwoFactorEnabledAsync(CFE.DAL.user user, bool enabled) => Task.FromResult<int>(0);
+    public Task SetTwoFactorEnabledAsync(CALLAREL.LORRAZO.DAL.user user, bool enabled) => Task.FromResult<int>(0);
 
-    public Task<int> GetAccessFailedCountAsync(CFE.DAL.user user)
+    public Task<int> GetAccessFailedCountAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
       return Task.FromResult<int>(user.access_failed_count);
     }
 
-    public Task<bool> GetLockoutEnabledAsync(CFE.DAL.user user)
+    public Task<bool> GetLockoutEnabledAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
       return Task.FromResult<bool>(user.lockout_enabled);
     }
 
-    public Task<DateTimeOffset> GetLockoutEndDateAsync(CFE.DAL.user user)
+    public Task<DateTimeOffset> GetLockoutEndDateAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -382,7 +382,7 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<DateTimeOffset>(!user.lockout_end_date.HasValue ? new DateTimeOffset() : new DateTimeOffset(DateTime.SpecifyKind(user.lockout_end_date.Value, DateTimeKind.Utc)));
     }
 
-    public Task<int> IncrementAccessFailedCountAsync(CFE.DAL.user user)
+    public Task<int> IncrementAccessFailedCountAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -391,7 +391,7 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<int>(user.access_failed_count);
     }
 
-    public Task ResetAccessFailedCountAsync(CFE.DAL.user user)
+    public Task ResetAccessFailedCountAsync(CALLAREL.LORRAZO.DAL.user user)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -399,7 +399,7 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<int>(0);
     }
 
-    public Task SetLockoutEnabledAsync(CFE.DAL.user user, bool enabled)
+    public Task SetLockoutEnabledAsync(CALLAREL.LORRAZO.DAL.user user, bool enabled)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
@@ -407,7 +407,7 @@ namespace CALLAREL.Web.Models.Identity
       return Task.FromResult<int>(0);
     }
 
-    public Task SetLockoutEndDateAsync(CFE.DAL.user user, DateTimeOffset lockoutEnd)
+    public Task SetLockoutEndDateAsync(CALLAREL.LORRAZO.DAL.user user, DateTimeOffset lockoutEnd)
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));

@@ -627,7 +627,7 @@ namespace CALLAREL.Web.Areas.Template.Controllers
         {
             _logger.Info("Submitting added or edited template {0} {1} of type {2}", updated.TemplateId, updated.TemplateName, updated.GetType());
 
-            using (var c = new CFE.DAL.callarelEntities())
+            using (var c = new CALLAREL.LORRAZO.DAL.callarelEntities())
             {
                 var results = _editableTemplates.FindBy(x => x.template_name == updated.TemplateName, c);
                 if (results.Any() && results.All(x => x.template_id != updated.TemplateId))
