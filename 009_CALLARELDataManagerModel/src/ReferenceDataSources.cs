@@ -186,7 +186,7 @@ namespace CALLAREL.DataManagerModel
                     {
                         // Throws if a data field has no OwnedByRelationship, which aborts the
                         // whole refresh.
-                        MessageDefinitionModel parentMessage = (MessageDefinitionModel)df.Relationships.Where(r => r.Type == RelationshipType.OwnedByRelationship).First().RelatedConfigModel;
+                        MessageDefinitionModel parentMessage = (MessageDefinitionModel)df.Relationships.Where(r => r.Type == RelationshipType.OwnedBy).First().RelatedConfigModel;
 
                         // Several data fields of one message collapse to a single entry holding
                         // the rank of its first field. For example fields A(msg X), B(msg X),

@@ -12,7 +12,7 @@ namespace CALLAREL.CFEViewModels
         public CalibrationFileViewModel()
         {
             this.OwnerIsConfigModel = true;
-            this.OwnerFileProperty = FileProperty.File;
+            this.OwnerFileProperty = FileProperty.DeviceCalibrationFile;
         }
     }
 }

@@ -7,6 +7,13 @@ namespace CALLAREL.FileRepository
     {
         FileIsNew = 0,
         ExstgFileFound = 1,
-        ERROR = 3
+        ERROR = 3,
+
+        // Other names callers use for the same results.
+        Created = FileIsNew,
+        AddedNew = FileIsNew,
+        AlreadyExists = ExstgFileFound,
+        ExistingFileFound = ExstgFileFound,
+        Error = ERROR
     }
 }

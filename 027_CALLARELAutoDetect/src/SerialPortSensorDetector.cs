@@ -519,7 +519,7 @@ namespace CALLAREL.AutoDetect
 
                         if (model is ComInterfaceModel)
                             collections["Interfaces"].Add(model);
-                        else if (model is MessageDefinitionModel && model.Relationships.First(rm => rm.Type == RelationshipType.IsParentOf).RelatedConfigModel is ComInterfaceModel)
+                        else if (model is MessageDefinitionModel && model.Relationships.First(rm => rm.Type == RelationshipType.OwnedBy).RelatedConfigModel is ComInterfaceModel)
                             collections["Messages"].Add(model);
                         else if (!(model is DataFieldDefinitionModel) && !(model is SensorInterfaceModel) && !(model is MessageDefinitionModel))
                             throw new ConfigurationImportException("Unable to determine type of modified/breaking config model!");
@@ -551,7 +551,7 @@ namespace CALLAREL.AutoDetect
                     {
                         _logger.Trace("Handling breaking change to message: " + model.Name);
 
-                        var existingSerialPort = model.Relationships.First(rm => rm.Type == RelationshipType.IsParentOf).RelatedConfigModel as ComInterfaceModel;
+                        var existingSerialPort = model.Relationships.First(rm => rm.Type == RelationshipType.OwnedBy).RelatedConfigModel as ComInterfaceModel;
                         ConfigModel existing;
 
                         if (ConfigModels.TryGetValue(existingSerialPort.ID, out existing))
@@ -571,7 +571,7 @@ namespace CALLAREL.AutoDetect
 
                         if (model is ComInterfaceModel)
                             collections["Interfaces"].Add(model);
-                        else if (model is MessageDefinitionModel && model.Relationships.First(rm => rm.Type == RelationshipType.IsParentOf).RelatedConfigModel is ComInterfaceModel)
+                        else if (model is MessageDefinitionModel && model.Relationships.First(rm => rm.Type == RelationshipType.OwnedBy).RelatedConfigModel is ComInterfaceModel)
                             collections["Messages"].Add(model);
                         else if (!(model is DataFieldDefinitionModel) && !(model is SensorInterfaceModel) && !(model is MessageDefinitionModel) && !(model is PhysicalDeviceModel))
                             throw new ConfigurationImportException("Unable to determine type of added config model!");
@@ -593,7 +593,7 @@ namespace CALLAREL.AutoDetect
                     {
                         _logger.Trace("Handling new message: " + model.Name);
 
-                        var existingSerialPort = model.Relationships.First(rm => rm.Type == RelationshipType.IsParentOf).RelatedConfigModel as SensorInterfaceModel;
+                        var existingSerialPort = model.Relationships.First(rm => rm.Type == RelationshipType.OwnedBy).RelatedConfigModel as SensorInterfaceModel;
                         ConfigModel existing;
 
                         if (ConfigModels.TryGetValue(existingSerialPort.ID, out existing))
@@ -617,7 +617,7 @@ namespace CALLAREL.AutoDetect
                         {
                             if (model is ComInterfaceModel)
                                 collections["Interfaces"].Add(model);
-                            else if (model is MessageDefinitionModel && model.Relationships.First(rm => rm.Type == RelationshipType.IsParentOf).RelatedConfigModel is ComInterfaceModel)
+                            else if (model is MessageDefinitionModel && model.Relationships.First(rm => rm.Type == RelationshipType.OwnedBy).RelatedConfigModel is ComInterfaceModel)
                                 collections["Messages"].Add(model);
                             else if (!(model is DataFieldDefinitionModel) && !(model is SensorInterfaceModel) && !(model is MessageDefinitionModel) && !(model is PhysicalDeviceModel))
                                 throw new ConfigurationImportException("Unable to determine type of deleted config model!");
@@ -645,10 +645,10 @@ namespace CALLAREL.AutoDetect
                          */
                         deleteChildMD(delMsg as MessageDefinitionModel);
 
-                        var delParent = delMsg.Relationships.First(rm => rm.Type == RelationshipType.IsParentOf).RelatedConfigModel as SensorInterfaceModel;
+                        var delParent = delMsg.Relationships.First(rm => rm.Type == RelationshipType.OwnedBy).RelatedConfigModel as SensorInterfaceModel;
                         // If the parent has no matching IsChildOf relationship, First throws and
                         // the remaining deletions in this batch are skipped.
-                        var delParentChildRelationship = delParent.Relationships.Where(r => r.Type == RelationshipType.IsChildOf).Where(r => r.RelatedConfigModel.ID == delMsg.ID).First();
+                        var delParentChildRelationship = delParent.Relationships.Where(r => r.Type == RelationshipType.Owner).Where(r => r.RelatedConfigModel.ID == delMsg.ID).First();
                         //remove relationship from owner
                         delParent.Relationships.Remove(delParentChildRelationship);
                     }

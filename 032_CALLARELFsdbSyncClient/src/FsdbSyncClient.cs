@@ -132,8 +132,8 @@ namespace CALLAREL.FsdbSyncClient
             }
 
             // instantiate the sync managers
-            _pushManager = new SyncManager(FsdbSyncType.PushFromSystem, _appSettingsRepo, _fileRepo, configRepo, templateRepo, _configProvider, _dataProvider, _parser);
-            _pullManager = new SyncManager(FsdbSyncType.PullToSystem, _appSettingsRepo, _fileRepo, configRepo, templateRepo, _configProvider, _dataProvider, _parser);
+            _pushManager = new SyncManager(FsdbSyncType.Push, _appSettingsRepo, _fileRepo, configRepo, templateRepo, _configProvider, _dataProvider, _parser);
+            _pullManager = new SyncManager(FsdbSyncType.Pull, _appSettingsRepo, _fileRepo, configRepo, templateRepo, _configProvider, _dataProvider, _parser);
 
             // setup the hub notifications of sync processes
             _pushManager.SyncCountUpdated += handleSyncCountUpdatedEvent;
@@ -397,7 +397,7 @@ namespace CALLAREL.FsdbSyncClient
             }
 
             // Check the response for any fatal errors with the sync process
-            SyncManager.handleFatalSyncError(fullState, FsdbSyncType.PushFromSystem);
+            SyncManager.handleFatalSyncError(fullState, FsdbSyncType.Push);
 
             if (string.IsNullOrEmpty(fullState.ServerErrorMessage) == false)
             {

@@ -3,7 +3,6 @@ using System.Xml;
 using System.Xml.Linq;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.XMLProcessing;
 using NLog;
 
 namespace CALLAREL.ConfigZip

@@ -4,8 +4,6 @@ using System.Linq;
 
 using CALLAREL.CFEModel;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.Collections;
-using CALLAREL.CFEModel.XMLRepresentation;
 
 
 namespace CALLAREL.ConfigZip

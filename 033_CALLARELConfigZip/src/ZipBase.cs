@@ -10,8 +10,6 @@ using System.Web;
 
 using CALLAREL.FileRepository;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.Collections;
-using CALLAREL.CFEModel.XMLRepresentation;
 using CALLAREL.Exceptions;
 
 using NLog;
@@ -330,7 +328,7 @@ namespace CALLAREL.ConfigZip
                     Sha1Hash = ReferenceModel.GetSha1Hash(fileData),
                     ThumbnailData = thumbnailData,
                     ThumbnailSize = (thumbnailData == null || thumbnailData.Length == 0) ? new int?() : thumbnailData.Length,
-                    FileStore = loadToArchiveStore ? CallarelFileStore.Archive : CallarelFileStore.Release
+                    FileStore = loadToArchiveStore ? CallarelFileStore.Archive : CallarelFileStore.None
                 };
                 _logger.Trace("CallarelFileModel created for zipped file {0}.", fileInfo.Name);
                 return callarelFile;

@@ -4,7 +4,6 @@ using System.Xml.Linq;
 
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.XMLProcessing;
 using CALLAREL.ConfigZip;
 using CALLAREL.Exceptions;
 using CALLAREL.FileRepository;

@@ -360,13 +360,13 @@ namespace CALLAREL.ConfigZip
                     var originalFileID = callarelFile.CallarelFileID;
                     config_release_file_archive fileArchive;
                     var addResult = _fileRepository.AddOrGet(callarelFile, out fileArchive, context);
-                    if (addResult == AddOrGetResult.Added)
+                    if (addResult == AddOrGetResult.FileIsNew)
                     {
                         // Only newly added files are recorded, so cleanup never removes files that
                         // other releases already used.
                         addedFileIDs.Add(callarelFile.CallarelFileID);
                     }
-                    if (addResult == AddOrGetResult.Matched)
+                    if (addResult == AddOrGetResult.ExstgFileFound)
                     {
                         _logger.Trace($"Matching file found for CallarelFileID {originalFileID} in the {ZipType} Zip.  Matching file's CallarelFileID is {callarelFile.CallarelFileID}");
                         // References are rewritten to the matching stored file so the saved

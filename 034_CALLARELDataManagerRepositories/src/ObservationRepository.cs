@@ -192,7 +192,7 @@ namespace CALLAREL.DataManagerRepositories
             // first get the parent Model.
             var parentModel = _configuration.CurrentDeviceConfiguration
                 .ConfigModels?[childID]?.Relationships
-                .Where(x => x.Type == RelationshipType.Composite)
+                .Where(x => x.Type == RelationshipType.OwnedBy)
                 .Select(x => x.RelatedConfigModel)
                 .First();
 

@@ -110,7 +110,7 @@ namespace CALLAREL.DataManagerRepositories
             // configuration throws rather than returning null.
             var parentModels = _configurationRepository.CurrentDeviceConfiguration
                 ?.ConfigModels[datafieldId.Id]?.Relationships
-                .Where(x => x.Type == RelationshipType.Composite)
+                .Where(x => x.Type == RelationshipType.OwnedBy)
                 .Select(y => y.RelatedConfigModel);
 
             // Cast throws if any Composite parent is not a MessageDefinitionModel; a null
@@ -249,7 +249,7 @@ namespace CALLAREL.DataManagerRepositories
                     var dfConfModel = CurrentDevCfg.ConfigModels[newOriginatingDataFieldSourceId.Value];
                     var msgDefModel =
                         dfConfModel.Relationships
-                                   .Where(x => x.Type == RelationshipType.Composite)
+                                   .Where(x => x.Type == RelationshipType.OwnedBy)
                                    .Select(y => y.RelatedConfigModel)
                                    .First();
 

@@ -17,7 +17,13 @@ namespace CALLAREL.Validation
     /// <summary>
     /// Preventative errors that will just prevent users from leaving empty values
     /// </summary>
-    Warning = 2
+    Warning = 2,
+
+    // Other names the template validation uses for the same levels.
+    ERROR = Error,
+    ImpairsFunctionality = Error,
+    WARNING = Warning,
+    Warn = Warning
   }
   #endregion
 }

@@ -220,7 +220,7 @@ namespace CALLAREL.ACQ
 				IConfigurable config = _inputManager.FindByID(msgID, false);
 				// The message must have a ParentOf relationship; First throws when there is none,
 				// and the catch below turns that into a false result.
-				ManualInterfaceModel manualInterfaceModel = config.DetailedConfiguration.Relationships.First((RelationshipModel r) => r.Type == RelationshipType.ParentOf).RelatedConfigModel as ManualInterfaceModel;
+				ManualInterfaceModel manualInterfaceModel = config.DetailedConfiguration.Relationships.First((RelationshipModel r) => r.Type == RelationshipType.OwnedBy).RelatedConfigModel as ManualInterfaceModel;
 				if (manualInterfaceModel != null)
 				{
 					// Manual data is accepted only while the owning manual interface is Open;

@@ -229,7 +229,7 @@ namespace CALLAREL.ACQ {
 
             if (foundItem == null && returnMessageIfNotFound && (_configMonitor.DevCfgModel != null) && _configMonitor.DevCfgModel.ConfigModels.ContainsKey(id)) {
                 Guid? msgID = _configMonitor.DevCfgModel.ConfigModels[id] is DataFieldDefinitionModel model
-                    ? model.Relationships.First(m => m.Type == RelationshipType.TO).RelatedConfigModel.ID
+                    ? model.Relationships.First(m => m.Type == RelationshipType.OwnedBy).RelatedConfigModel.ID
                     : (Guid?)null;
 
                 if (msgID.HasValue) {
@@ -424,7 +424,7 @@ namespace CALLAREL.ACQ {
                         _logger.Trace("Handing breaking change to message: " + dataFieldDefinition.Name);
 
                         //  discover parent sensor interface of message def
-                        var parentSInt = (SensorInterfaceModel)(dataFieldDefinition).Relationships.First(rm => rm.Type == RelationshipType.TO).RelatedConfigModel;
+                        var parentSInt = (SensorInterfaceModel)(dataFieldDefinition).Relationships.First(rm => rm.Type == RelationshipType.OwnedBy).RelatedConfigModel;
 
                         //quickfind the parent interface and update its model
                         var updatedConfigurable = FindByID(parentSInt.ID, false);
@@ -492,7 +492,7 @@ namespace CALLAREL.ACQ {
                         // added twice.
                         if (!_quickFinder.ContainsKey(messageDef.ID)) {
                             //  discover parent sensor interface of message def
-                            var parentSInt = (SensorInterfaceModel)messageDef.Relationships.First(rm => rm.Type == RelationshipType.TO).RelatedConfigModel;
+                            var parentSInt = (SensorInterfaceModel)messageDef.Relationships.First(rm => rm.Type == RelationshipType.OwnedBy).RelatedConfigModel;
                             FindByID(parentSInt.ID, false).DetailedConfiguration = parentSInt;
 
                             //  update the message in the parent interface
@@ -586,7 +586,7 @@ namespace CALLAREL.ACQ {
                             //  find the deleted messsage in the quick finder remove it...
                             if (_quickFinder.TryRemove(deletedMsg.ID, out var oldValue)) {
                                 //  discover parent sensor interface of message def
-                                var parentSInt = (SensorInterfaceModel)(deletedMsg).Relationships.First(m => m.Type == RelationshipType.TO).RelatedConfigModel;
+                                var parentSInt = (SensorInterfaceModel)(deletedMsg).Relationships.First(m => m.Type == RelationshipType.OwnedBy).RelatedConfigModel;
 
                                 //  ...and find the parent sInterface to remove it from
                                 Devices.TryGetValue(parentSInt.ID, out var sInterface);
@@ -929,7 +929,7 @@ namespace CALLAREL.ACQ {
 
             if (_configMonitor.DevCfgModel.ConfigModels.ContainsKey(dataField.ID)) {
                 ownerMessage = (_configMonitor.DevCfgModel.ConfigModels[dataField.ID] as DataFieldDefinitionModel)?
-                    .Relationships.First(m => m.Type == RelationshipType.TO).RelatedConfigModel;
+                    .Relationships.First(m => m.Type == RelationshipType.OwnedBy).RelatedConfigModel;
             }
 
             return ownerMessage as MessageDefinitionModel;

@@ -13,6 +13,20 @@ namespace CALLAREL.CFEModel.Models
 		/// <summary>
 		/// A file archive store
 		/// </summary>
-		Archive = 1
+		Archive = 1,
+
+		/// <summary>
+		/// The file is held in memory only (from a zip, the state folder or a release being
+		/// inflated), not read from either store
+		/// </summary>
+		None = 2,
+
+		// Other names used for the same stores: the repositories' own, the web's working (saved
+		// in the configuration store) and template files (also kept in the configuration store).
+		ConfigurationStore = Configuration,
+		ArchiveStore = Archive,
+		WorkingConfiguration = Configuration,
+		Local = Configuration,
+		CFE_Template = Configuration
 	}
 }

@@ -12,7 +12,15 @@ namespace CALLAREL.CFEModel.Models
         /// </summary>
         Added = 1,
         Modified = 2,
-        Deleted = 3
+        Deleted = 3,
+
+        // Other names the repositories use for the same states.
+        None = Unchanged,
+        Active = Unchanged,
+        New = Added,
+        Import = Added,
+        Edit = Modified,
+        MODIFIED = Modified
     }
 
 }

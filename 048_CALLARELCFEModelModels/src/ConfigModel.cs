@@ -368,7 +368,7 @@ namespace CALLAREL.CFEModel.Models
         /// </summary>
         public void AddError(string propertyName, string errorMessage, ref ModelStateDictionary modelState, string propertyFriendlyName, bool isCriticalError)
         {
-            addItem(propertyName, propertyFriendlyName, errorMessage, isCriticalError ? ErrorLevel.Critical : ErrorLevel.NonCritical);
+            addItem(propertyName, propertyFriendlyName, errorMessage, isCriticalError ? ErrorLevel.Critical : ErrorLevel.Error);
 
             //add to modelState if not null
             if (modelState != null)

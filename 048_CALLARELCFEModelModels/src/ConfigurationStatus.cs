@@ -7,6 +7,13 @@ namespace CALLAREL.CFEModel.Models
         /// </summary>
         UnsavedChanges,
         SavedNotPublished,
-        CurrentlyInUse
+        CurrentlyInUse,
+
+        // Other names the repositories and the web use for the same statuses.
+        Edit = UnsavedChanges,
+        Unsaved = UnsavedChanges,
+        Saved = SavedNotPublished,
+        Published = CurrentlyInUse,
+        Unchanged = CurrentlyInUse
     }
 }

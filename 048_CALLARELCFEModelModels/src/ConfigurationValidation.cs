@@ -89,7 +89,7 @@ namespace CALLAREL.CFEModel.Models
                                 bool isCriticalError = configModel.IsCriticalValidationError(memberName, validationResult.ErrorMessage);
                                 if (isCriticalError) // if this is an error that we always want to throw on validation
                                 {
-                                    errorLevel = ErrorLevel.CriticalError;
+                                    errorLevel = ErrorLevel.Critical;
                                 }
                                 else
                                 {

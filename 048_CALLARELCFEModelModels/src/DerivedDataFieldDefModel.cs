@@ -6,7 +6,6 @@ using System.Xml.Linq;
 using CALLAREL.CFEModel.Infrastructure;
 using System.Linq;
 using System.Text.RegularExpressions;
-using CALLAREL.CFEModel.Enumerations;
 using CALLAREL.CustomAttributes;
 using CALLAREL.CustomAttributes.Validation;
 

@@ -8,6 +8,12 @@ namespace CALLAREL.CFEModel.Models
 		DeviceImageFile,
 		DeviceCalibrationFile,
 		TemplateFile,
-		VesselFile
+		VesselFile,
+
+		// Other names the web uses for the same properties.
+		DeviceImage = DeviceImageFile,
+		DeviceCalibration = DeviceCalibrationFile,
+		CalibrationFile = DeviceCalibrationFile,
+		VesselProfileFile = VesselFile
 	}
 }

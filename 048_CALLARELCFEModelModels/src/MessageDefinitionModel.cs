@@ -89,7 +89,7 @@ namespace CALLAREL.CFEModel.Models
             {
                 // Relationships that are not data field definitions become null in the cast and
                 // are dropped by the filter on the next line.
-                var ddfs = Relationships.Where(r => r.Type == RelationshipType.OwnedBy || r.Type == RelationshipType.CalculationDependency)
+                var ddfs = Relationships.Where(r => r.Type == RelationshipType.Owner || r.Type == RelationshipType.CalculationDependency)
                                         .Select(r => r.RelatedConfigModel as DataFieldDefinitionModel);
                 return ddfs.Where(m => m != null);  //exclude DataFieldDefinitionBoundaryValueModels
             }

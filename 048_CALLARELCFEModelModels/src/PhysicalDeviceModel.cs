@@ -1,9 +1,6 @@
 #region Using Directives
 
-using CALLAREL.CFEModel.Controllers;
 using CALLAREL.CFEModel.Interfaces;
-using CALLAREL.CFEModel.Resources;
-using CALLAREL.CFEModel.Views.Shared;
 using CALLAREL.CustomAttributes.Validation;
 using System;
 using System.Collections.Generic;

@@ -12,7 +12,6 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using NLog;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.CFEModel.Validation;
 using CALLAREL.CFEModel.DAL;
 using CALLAREL.Extensions;
 using CALLAREL.Spatial;

@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.CFEModel.Infrastructure;
-using CALLAREL.CFEModel.Resources;
 
 
 namespace CALLAREL.CFEModel.Models

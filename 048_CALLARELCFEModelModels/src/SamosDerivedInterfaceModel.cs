@@ -5,16 +5,12 @@ using System.Web.Mvc;
 using System.Xml.Linq;
 using System.Collections.Immutable;
 using CALLAREL.CustomAttributes;
-using CALLAREL.CFEModel.Navigation;
-using CALLAREL.CFEModel.Constants;
-using CALLAREL.CustomAttributes.Extensions;
 using CALLAREL.CFEModel.Infrastructure;
 using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json;
 using XmlElementName = System.Xml.Linq.XName;
 using CFE.DAL;
 using CALLAREL.CFEModel.Interfaces;
-using CALLAREL.CFEModel.Resources;
 using ValidationAttributes = CALLAREL.CustomAttributes.Validation;
 using CALLAREL.Validation;
 

@@ -1,7 +1,6 @@
 using System.Web;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.CFEModel.Infrastructure;
-using CALLAREL.CFEModel.Resources;
 
 
 namespace CALLAREL.CFEModel.Models

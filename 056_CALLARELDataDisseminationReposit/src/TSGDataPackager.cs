@@ -254,7 +254,7 @@ namespace CALLAREL.DataDisseminationRepositories
                         prevMsg = msg;
                     }
                     //last message is the result of the config. get the attached DCL.
-                    PhysicalDeviceModel com = (mdModel.Relationships.FirstOrDefault(r => r.Type == RelationshipType.ConfigToAssigned)?.RelatedConfigModel as IInstallableConfigModel)?.CurrentlyInstalledModel as PhysicalDeviceModel;
+                    PhysicalDeviceModel com = (mdModel.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy)?.RelatedConfigModel as IInstallableConfigModel)?.CurrentlyInstalledModel as PhysicalDeviceModel;
                     instrumentData.Append(string.Format(",{0}:{1}", "TSGMOD", com.ModelNo.SelectedRefModel.Name));
                     instrumentData.Append(string.Format(",{0}:{1}", "TSGSN", com.SerialNo));
                     if(com.IsNoCalibration)
@@ -297,7 +297,7 @@ namespace CALLAREL.DataDisseminationRepositories
                 // or before its own time.
                 data = context.get_messages(mdModel.ID.ToString(), startDate, endDate).ToList();
                 //last message is the result of the config. get the attached DCL.
-                PhysicalDeviceModel dcl = (mdModel.Relationships.FirstOrDefault(r => r.Type == RelationshipType.ConfigToAssigned)?.RelatedConfigModel as IInstallableConfigModel)?.CurrentlyInstalledModel as PhysicalDeviceModel;
+                PhysicalDeviceModel dcl = (mdModel.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy)?.RelatedConfigModel as IInstallableConfigModel)?.CurrentlyInstalledModel as PhysicalDeviceModel;
                 instrumentData.Append(string.Format(",{0}:{1}", "EXTMOD", "SBE 38"));
                 instrumentData.Append(string.Format(",{0}:{1}", "EXTSN", dcl.SerialNo));
                 // DCAL fields are appended only when IsNoCalibration is true.
@@ -330,9 +330,9 @@ namespace CALLAREL.DataDisseminationRepositories
             }
             // First throws if the SST field has no assigned message definition; the caller's catch
             // then fails the whole day.
-            var mdModel = sstDF.Relationships.Where(m => m.Type == RelationshipType.ConfigToAssigned)
+            var mdModel = sstDF.Relationships.Where(m => m.Type == RelationshipType.OwnedBy)
             .Select(md => md.RelatedConfigModel as MessageDefinitionModel).First();
-            PhysicalDeviceModel sstPd = (mdModel.Relationships.Find(x => x.Type == RelationshipType.ConfigToAssigned).RelatedConfigModel as ComInterfaceModel).CurrentlyInstalledModel as PhysicalDeviceModel;
+            PhysicalDeviceModel sstPd = (mdModel.Relationships.Find(x => x.Type == RelationshipType.OwnedBy).RelatedConfigModel as ComInterfaceModel).CurrentlyInstalledModel as PhysicalDeviceModel;
             if (sstPd == null)
             {
                 _logger.Warn($"Warning: No physical device found for Sea Surface Data Field.  DataField ID: {sstDF.ID}");

@@ -29,7 +29,7 @@ namespace CALLAREL.Parsing
             _isNmea = messageDefinition is NmeaMessageDefModel;
             // For derived messages, parent-to-child relationship fields come first, so calculation
             // parameter positions are shifted by their count.
-            _offset = _isDerived ? _messageDefinition.Relationships.Where(x => x.Type == RelationshipType.ParentToChild).Count() : 0;
+            _offset = _isDerived ? _messageDefinition.Relationships.Where(x => x.Type == RelationshipType.Owner).Count() : 0;
         }
 
         public IDataFieldParser CreateParser(DataFieldDefinitionModel dataFieldDefinition)

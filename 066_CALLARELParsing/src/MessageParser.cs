@@ -99,7 +99,7 @@ namespace CALLAREL.Parsing
             DataFieldParserFactory factory = new DataFieldParserFactory(messageDefinition);
 
             //in order of display order (ParsedMessageDataCollection is dependent on this)
-            DataFieldDefinitionModel[] dataFields = messageDefinition.Relationships.Where(x => x.Type == RelationshipType.Parent)
+            DataFieldDefinitionModel[] dataFields = messageDefinition.Relationships.Where(x => x.Type == RelationshipType.Owner)
                                                         .Where(x => x.RelatedConfigModel is DataFieldDefinitionModel)
                                                         .Select(x => x.RelatedConfigModel as DataFieldDefinitionModel)
                                                         .OrderBy(d => (short?)d?.DisplayOrder)

@@ -55,7 +55,7 @@ namespace CALLAREL.QAQCManagerModel
 				if (def == null)
 					return new ObservationSet[0];
 				List<DataFieldDefinitionModel> datafields =
-					def.Relationships.Where(x => x.Type == RelationshipType.INPUT)
+					def.Relationships.Where(x => x.Type == RelationshipType.CalculationDependency)
 						.Select(y => y.RelatedConfigModel as DataFieldDefinitionModel)
 						.ToList();
 				if (datafields != null && datafields.Count > 0)

@@ -262,7 +262,7 @@ namespace CALLAREL.QAQCDataRepositories
                     // result, and that list is ordered newest release first. This throws when no
                     // Definition relationship exists, because FirstOrDefault returns null before
                     // .ID is read.
-                    return mdef.Relationships.FirstOrDefault(msg => msg.Type == RelationshipType.Definition).RelatedConfigModel.ID;
+                    return mdef.Relationships.FirstOrDefault(msg => msg.Type == RelationshipType.OwnedBy).RelatedConfigModel.ID;
                 }
             }
             // Guid.Empty is returned when no setup for the day knows the field. The caller then

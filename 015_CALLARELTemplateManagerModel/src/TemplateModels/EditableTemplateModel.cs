@@ -188,7 +188,7 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                 FileName = fileName,
                 FileSize = data.Length,
                 Sha1Hash = ReferenceModel.GetSha1Hash(data),
-                FileStore = CallarelFileStore.Template
+                FileStore = CallarelFileStore.Configuration
             };
             return result;
         }

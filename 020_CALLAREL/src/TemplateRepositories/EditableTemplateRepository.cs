@@ -1058,7 +1058,7 @@ namespace CALLAREL.TemplateRepositories
                 FileName = fileName,
                 FileSize = data.Length,
                 Sha1Hash = ReferenceModel.GetSha1Hash(data),
-                FileStore = CallarelFileStore.TemplateFile    //Create a traditional template file
+                FileStore = CallarelFileStore.Configuration    //Create a traditional template file
             };
 
             return fileModel;

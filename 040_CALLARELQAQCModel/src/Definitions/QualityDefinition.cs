@@ -241,7 +241,7 @@ namespace CALLAREL.QAQCModel.Definitions
         {
             get
             {
-                var qualityDatafield =Relationships.Where(r => r.Type.Equals(RelationshipType.WarningError))
+                var qualityDatafield =Relationships.Where(r => r.Type.Equals(RelationshipType.Owner))
                     .Select(r => r.RelatedConfigModel as QualityDatafield);
                 return qualityDatafield;
             }
@@ -262,15 +262,15 @@ namespace CALLAREL.QAQCModel.Definitions
             var calcResultName = qualityResultDataFieldDef.CalcResultName == "" ? "Calculated Field" : qualityResultDataFieldDef.CalcResultName;
             // The field points back to this definition and the definition points to the field.
             // Each side checks first, so repeated calls add no duplicates.
-            if (!qualityResultDataFieldDef.Relationships.Exists(r => r.RelatedConfigModel.ID == ID && r.Type == RelationshipType.DataFieldGroup))
+            if (!qualityResultDataFieldDef.Relationships.Exists(r => r.RelatedConfigModel.ID == ID && r.Type == RelationshipType.OwnedBy))
             {
-                qualityResultDataFieldDef.Relationships.Add(new RelationshipModel(this, RelationshipType.DataFieldGroup,
+                qualityResultDataFieldDef.Relationships.Add(new RelationshipModel(this, RelationshipType.OwnedBy,
                     qualityResultDataFieldDef.DisplayOrder, calcResultName));
             }
 
-            if (!Relationships.Exists(r => r.RelatedConfigModel.ID == qualityResultDataFieldDef.ID && r.Type == RelationshipType.WarningError))
+            if (!Relationships.Exists(r => r.RelatedConfigModel.ID == qualityResultDataFieldDef.ID && r.Type == RelationshipType.Owner))
             {
-                Relationships.Add(new RelationshipModel(qualityResultDataFieldDef, RelationshipType.WarningError,
+                Relationships.Add(new RelationshipModel(qualityResultDataFieldDef, RelationshipType.Owner,
                     qualityResultDataFieldDef.DisplayOrder, calcResultName));
             }
         }

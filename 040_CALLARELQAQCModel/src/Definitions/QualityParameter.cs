@@ -76,7 +76,7 @@ namespace CALLAREL.QAQCModel.Definitions
                             //GET MESSAGE RELATIONSHIP FROM DATA FIELD
                             var message = (field.Value as DataFieldDefinitionModel)
                                             .Relationships
-                                            .Where(r => r.Type.Equals(RelationshipType.MessageDefinition))
+                                            .Where(r => r.Type.Equals(RelationshipType.OwnedBy))
                                             .Select(y => y.RelatedConfigModel)
                                             .FirstOrDefault();
 

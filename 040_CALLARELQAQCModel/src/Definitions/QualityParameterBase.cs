@@ -62,7 +62,7 @@ namespace CALLAREL.QAQCModel.Definitions
                     if (field_input.Value is DataFieldDefinitionModel)
                     {
                         var field = field_input.Value as DataFieldDefinitionModel;
-                        var message = field.Relationships.Where(r => r.Type == RelationshipType.HasDataField).Select(y => y.RelatedConfigModel).FirstOrDefault();
+                        var message = field.Relationships.Where(r => r.Type == RelationshipType.OwnedBy).Select(y => y.RelatedConfigModel).FirstOrDefault();
                         messageId = message?.ID ?? Guid.Empty;
                         ParameterMessageBaseName = message?.Name ?? string.Empty;
                     }
@@ -76,7 +76,7 @@ namespace CALLAREL.QAQCModel.Definitions
                     if (field_output.Value != null && field_output.Value is QualityDatafield)
                     {
                         var field = field_output.Value as QualityDatafield;
-                        var message = field.Relationships.Where(r => r.Type == RelationshipType.HasDataField).Select(y => y.RelatedConfigModel).FirstOrDefault();
+                        var message = field.Relationships.Where(r => r.Type == RelationshipType.OwnedBy).Select(y => y.RelatedConfigModel).FirstOrDefault();
                         messageId1 = message?.ID ?? Guid.Empty;
                         ParameterMessageBaseName = message?.Name ?? string.Empty;
                     }

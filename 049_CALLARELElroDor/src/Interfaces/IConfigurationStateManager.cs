@@ -1,5 +1,4 @@
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.Models.Message;
 
 namespace CALLAREL.ElroDor.Interfaces
 {

@@ -5,7 +5,6 @@ using System.IO;
 using System.Security.Principal;
 using System.Xml.Linq;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.Models.Message;
 
 namespace CALLAREL.ElroDor.Interfaces
 {

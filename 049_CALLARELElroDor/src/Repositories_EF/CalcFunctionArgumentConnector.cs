@@ -1,5 +1,4 @@
 using NLog.Fluent;
-using CALLAREL.AutoDetectModel.Models;
 using CALLAREL.CFEModel.DAL;
 using System;
 using System.Diagnostics.Eventing.Reader;

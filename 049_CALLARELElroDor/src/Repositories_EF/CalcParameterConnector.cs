@@ -1,7 +1,5 @@
 using NLog.Fluent;
-using CALLAREL.AutoDetectModel.Models;
 using CALLAREL.CFEModel.DAL;
-using CALLAREL.CFEModel.Entities;
 using CALLAREL.CFEModel.Models;
 using System;
 using System.Diagnostics.Eventing.Reader;

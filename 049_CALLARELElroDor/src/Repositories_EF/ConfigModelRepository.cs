@@ -320,7 +320,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
             // Only a ChildlessGeneral relationship to a sensor interface sets the link. Without
             // one, sensor_interface_id keeps whatever value the entity already had.
-            var sensorIntRelationship = mdm.Relationships.FirstOrDefault(r => r.Type == RelationshipType.ChildlessGeneral && r.RelatedConfigModel is SensorInterfaceModel);
+            var sensorIntRelationship = mdm.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy && r.RelatedConfigModel is SensorInterfaceModel);
             if (sensorIntRelationship != null)
             {
                 md.sensor_interface_id = sensorIntRelationship.RelatedConfigModel.ID;
@@ -404,7 +404,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
             // Unlike the message definition link, the parent device id is cleared when no matching
             // relationship exists.
-            var parentDefRelationship = pdm.Relationships.FirstOrDefault(r => r.Type == RelationshipType.ChildlessGeneral && r.RelatedConfigModel is PhysicalDeviceModel);
+            var parentDefRelationship = pdm.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy && r.RelatedConfigModel is PhysicalDeviceModel);
             if (parentDefRelationship != null)
             {
                 pd.parent_physical_device_id = parentDefRelationship.RelatedConfigModel.ID;

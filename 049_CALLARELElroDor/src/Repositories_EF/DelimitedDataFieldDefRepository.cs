@@ -167,7 +167,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
 			// Only the first relationship that is a reported-in message definition is used;
 			// without one, message_definition_id keeps its current value.
-			RelationshipModel msgDefRelationship = item.Relationships.FirstOrDefault(r => r.Type == RelationshipType.ReportedInMessageDefinition && r.RelatedConfigModel is MessageDefinitionModel);
+			RelationshipModel msgDefRelationship = item.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy && r.RelatedConfigModel is MessageDefinitionModel);
 			if (msgDefRelationship != null)
 				delimitedDataFieldDefEntity.data_field_definition.message_definition_id = msgDefRelationship.RelatedConfigModel.ID;
 

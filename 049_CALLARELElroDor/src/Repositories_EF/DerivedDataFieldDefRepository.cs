@@ -169,7 +169,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
       derivedDataFieldDefEntity.calc_result_name = item.CalcResultName;
 
       // Get parent DerivedMessageDefID from item
-      RelationshipModel parentRelationship = item.Relationships.FirstOrDefault(r => r.Type == RelationshipType.ContainedBy
+      RelationshipModel parentRelationship = item.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy
                                                                                     && r.RelatedConfigModel is DerivedMessageDefModel);
       // With no ContainedBy link to a derived message, the existing message_definition_id is kept
       // as it is.

@@ -3,7 +3,6 @@ using CALLAREL.AppSettingsRepositories;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Helpers;
-using CALLAREL.GenericRepository;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;

@@ -531,7 +531,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     var currLink = ((IInstallableConfigModel)si).InstallationHistory.FirstOrDefault(i => !i.RemovalDate.HasValue);
                     if (currLink != null)
                     {
-                        si.Relationships.Add(new RelationshipModel(currLink.PhysicalDevice, RelationshipType.Linked));
+                        si.Relationships.Add(new RelationshipModel(currLink.PhysicalDevice, RelationshipType.CurrentInstallation));
                     }
                 }
 
@@ -759,7 +759,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
                 // The link is added only if populateInstallationHistory and the interface's own
                 // loading did not already add one. That avoids two Linked relationships.
-                if (!sim.Relationships.Any(r => r.Type == RelationshipType.Linked))
+                if (!sim.Relationships.Any(r => r.Type == RelationshipType.CurrentInstallation))
                 {
                     Guid? linkedGuid = null;
                     if (sie.Element("device_installation") != null)
@@ -778,7 +778,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     if (linkedGuid != null)
                     {
                         sim.Relationships.Add(new RelationshipModel(_localConfigModels[(Guid)linkedGuid],
-                            RelationshipType.Linked));
+                            RelationshipType.CurrentInstallation));
                     }
                 }
 
@@ -964,7 +964,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 var currLink = ((IInstallableConfigModel)physicalDevice).InstallationHistory.FirstOrDefault(i => !i.RemovalDate.HasValue);
                 if (currLink != null)
                 {
-                    physicalDevice.Relationships.Add(new RelationshipModel(currLink.SensorInterface, RelationshipType.Linked));
+                    physicalDevice.Relationships.Add(new RelationshipModel(currLink.SensorInterface, RelationshipType.CurrentInstallation));
                 }
             }
         }
@@ -987,7 +987,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
         private void populatePhysicalDeviceInstFromXml(PhysicalDeviceModel physicalDevice)
         {
             populateInstallationHistory(physicalDevice, true);
-            if (!physicalDevice.Relationships.Any(r => r.Type == RelationshipType.Linked))
+            if (!physicalDevice.Relationships.Any(r => r.Type == RelationshipType.CurrentInstallation))
             {
                 Guid? linkedGuid = null;
                 if (_deviceConfigurationXml.Descendants("device_installation").Count() != 0)
@@ -1003,7 +1003,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 }
                 if (linkedGuid != null)
                 {
-                    physicalDevice.Relationships.Add(new RelationshipModel(_localConfigModels[(Guid)linkedGuid], RelationshipType.Linked));
+                    physicalDevice.Relationships.Add(new RelationshipModel(_localConfigModels[(Guid)linkedGuid], RelationshipType.CurrentInstallation));
                 }
             }
         }
@@ -1083,11 +1083,11 @@ namespace CALLAREL.ElroDor.Repositories_EF
         /// </summary>
         private void populateOwnerRelationship(ConfigModel m, ConfigModel relatedm, string relationshipName = "")
         {
-            relatedm.Relationships.Add(new RelationshipModel(m, RelationshipType.Owned));
+            relatedm.Relationships.Add(new RelationshipModel(m, RelationshipType.OwnedBy));
             var relatedDisplayOrder = relatedm is IDisplayOrderedObject
                 ? ((IDisplayOrderedObject) relatedm).DisplayOrder
                 : (short) 0;
-            m.Relationships.Add(new RelationshipModel(relatedm, RelationshipType.Reference, relatedDisplayOrder,
+            m.Relationships.Add(new RelationshipModel(relatedm, RelationshipType.Owner, relatedDisplayOrder,
                 relationshipName));
             SetPolledQueueOrderForNew(relatedm, m);
         }

@@ -280,8 +280,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
                         dataFieldDefinitionModel.Ship = nmeaMessageDefModel.Ship;
                         // Both directions of the link are recorded: the new field is a member of
                         // the message, and the message is its parent at the next order slot.
-                        dataFieldDefinitionModel.Relationships.Add(new RelationshipModel(nmeaMessageDefModel, RelationshipType.Member, 0, ""));
-                        nmeaMessageDefModel.Relationships.Add(new RelationshipModel(dataFieldDefinitionModel, RelationshipType.Parent, currRelationshipOrderInParent++, ""));
+                        dataFieldDefinitionModel.Relationships.Add(new RelationshipModel(nmeaMessageDefModel, RelationshipType.OwnedBy, 0, ""));
+                        nmeaMessageDefModel.Relationships.Add(new RelationshipModel(dataFieldDefinitionModel, RelationshipType.Owner, currRelationshipOrderInParent++, ""));
                     }
                 }
             }

@@ -290,7 +290,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
          // Only the first AssociatedWith link to a physical device is used. With no such link the
          // existing physical_device_id is left unchanged rather than cleared.
-         RelationshipModel physDevRelationship = item.Relationships.FirstOrDefault( r => r.Type == RelationshipType.AssociatedWith &&
+         RelationshipModel physDevRelationship = item.Relationships.FirstOrDefault( r => r.Type == RelationshipType.OwnedBy &&
                                                                                          r.RelatedConfigModel is PhysicalDeviceModel );
          if( physDevRelationship != null )
          {

@@ -150,7 +150,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     updatedModel.ThumbnailData = thumbnailData;
                     // An empty thumbnail is stored as null rather than as size zero.
                     updatedModel.ThumbnailSize = (thumbnailData != null && thumbnailData.Length != 0) ? thumbnailData.Length : (int?)null;
-                    updatedModel.FileStore = CallarelFileStore.Deployment;
+                    updatedModel.FileStore = CallarelFileStore.None;
                 }
 
                 // Root elements read below are required; a missing one gives a null reference and

@@ -205,7 +205,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
          }
          transferDataFieldDefModelToDataFieldDefEntity( item, fixedDataFieldDefEntity.data_field_definition, context );
 
-         RelationshipModel relWithMsgDef = item.Relationships.FirstOrDefault( r => r.Type == RelationshipType.AssociatedWith &&
+         RelationshipModel relWithMsgDef = item.Relationships.FirstOrDefault( r => r.Type == RelationshipType.OwnedBy &&
                                                                                          r.RelatedConfigModel is MessageDefinitionModel );
          // Only the first AssociatedWith link to a message definition is used. With no such link
          // the existing message_definition_id is left unchanged.

@@ -1,5 +1,4 @@
-using CALLAREL.LORRAZOModel;
-using CALLAREL.LORRAZOModel.Models;
+using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using System;
 using System.Collections.Generic;
@@ -25,7 +24,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     Keywords = "SAMOS Derived Average Device",
                     ShipID = item.ShipID,
                     IsEquation = false,
-                    DisplayOrder = (short)(WorkingDeviceConfiguration.TopLevelModels.Count(t => t is InterfaceModel) + 1)
+                    DisplayOrder = (short)(WorkingDeviceConfiguration.TopLevelModels.Count(t => t is SensorInterfaceModel) + 1)
                 };
                 // The device is added to the working configuration before its message is created
                 // from it.

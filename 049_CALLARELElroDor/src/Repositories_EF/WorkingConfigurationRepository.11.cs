@@ -10,16 +10,11 @@ using System.Web;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.ElroDor.Adapters;
-using CALLAREL.ElroDor.Factories;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.ElroDor.Utils;
 using CALLAREL.ConfigZip;
 using CALLAREL.Exceptions;
 using CALLAREL.FileRepository;
-using CALLAREL.GenericRepository.DAL;
 
-using CALLAREL.AutoDetectModel.Models;
 
 namespace CALLAREL.ElroDor.Repositories_EF
 {
@@ -47,7 +42,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             if (includeBaseDF)
                 return foundDF;
             else
-                return foundDF.Where(df => df is DerivedDataFieldDefModel && ((ConfigModel)(df.Relationships.First(r => r.Type == RelationshipType.ParentChild).RelatedConfigModel as MessageDefinitionModel)).Relationships.First(r => r.Type == RelationshipType.ParentChild).RelatedConfigModel is SamosDerivedInterfaceModel).ToList();
+                return foundDF.Where(df => df is DerivedDataFieldDefModel && ((ConfigModel)(df.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel as MessageDefinitionModel)).Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel is SamosDerivedInterfaceModel).ToList();
         }
         
         /// <summary>

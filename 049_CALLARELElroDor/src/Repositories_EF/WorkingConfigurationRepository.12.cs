@@ -1,19 +1,8 @@
 using System;
 using System.Runtime.Caching;
-using CALLAREL.AppSettingsRepositories.Interfaces;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.ElroDor.RelationalAssemblers;
-using CALLAREL.ElroDor.DevUtilities;
-using CALLAREL.ElroDor.DevUtilities.Interfaces;
-using CALLAREL.ElroDor.QueryDelegates;
-using CALLAREL.ElroDor.Services;
-using CALLAREL.ElroDor.Services.Interfaces;
-using CALLAREL.FileRepository.FileDump;
-using CALLAREL.FileRepository.Interfaces;
-using CALLAREL.GenericRepository;
-using CALLAREL.ElroDor.Utilities;
 #nullable enable
 namespace CALLAREL.ElroDor.Repositories_EF
 {

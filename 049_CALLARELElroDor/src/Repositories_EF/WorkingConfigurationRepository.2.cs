@@ -7,7 +7,6 @@ using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.ConfigZip;
 using CALLAREL.Exceptions;
 using CALLAREL.FileRepository;
-using CALLAREL.GenericRepository;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity.Infrastructure;
@@ -43,10 +42,10 @@ namespace CALLAREL.ElroDor.Repositories_EF
          {
             // Removes the first Installed relationship found; if there is none, null is passed to
             // Remove.
-            var rmTemp = model.SensorInterface.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Installed);
+            var rmTemp = model.SensorInterface.Relationships.FirstOrDefault(r => r.Type == RelationshipType.CurrentInstallation);
             model.SensorInterface.Relationships.Remove(rmTemp);
 
-            rmTemp = model.PhysicalDevice.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Installed);
+            rmTemp = model.PhysicalDevice.Relationships.FirstOrDefault(r => r.Type == RelationshipType.CurrentInstallation);
             model.PhysicalDevice.Relationships.Remove(rmTemp);
          }
          
@@ -440,7 +439,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
                   // set the file store on all files to database & set all configs & installs to import
                   foreach (var fileModel in zipShipImportModel.CallarelFileModels.Values)
-                     fileModel.FileStore = CallarelFileStore.Database;
+                     fileModel.FileStore = CallarelFileStore.Configuration;
 
                   // Every config and installation model is marked Import so it is persisted as new
                   // when the working configuration is saved.

@@ -72,7 +72,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 {
                     _fileRepository.LoadCallarelFileData(file, true, true);
                 }
-                file.FileStore = CallarelFileStore.Incomplete;
+                file.FileStore = CallarelFileStore.None;
             }
         }
 

@@ -1,29 +1,12 @@
 using CALLAREL.AppSettingsRepositories;
-using CALLAREL.AppSettingsRepositories.Interfaces;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.LORRAZO.DAL.Models;
 using CALLAREL.CFEModel;
-using CALLAREL.CFEModel.Enumerations;
-using CALLAREL.CFEModel.Extensions;
 using CALLAREL.CFEModel.Interfaces;
-using CALLAREL.CFEModel.Interfaces.Visitors;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.Visitors;
-using CALLAREL.ElroDor.Exceptions;
-using CALLAREL.ElroDor.Factories;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.GenericRepository;
-using CALLAREL.GenericRepository.Exceptions;
-using CALLAREL.GenericRepository.Interfaces;
 using CALLAREL.ConfigZip;
-using CALLAREL.ConfigZip.Interfaces;
-using CALLAREL.ConfigZip.Models;
-using CALLAREL.ConfigZip.Models.Providers;
-using CALLAREL.ConfigZip.Utilities;
-using CALLAREL.ConfigZip.Visitors;
 using CALLAREL.FileRepository;
-using CALLAREL.FileRepository.Enumerations;
-using CALLAREL.FileRepository.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity.Infrastructure;
@@ -154,7 +137,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
             // -- sensor interface to physical device
             // datasets should contain an instalation push via the sensorinterface.CurrentInstallation so lets confirm
-            var sensorToPhysicalRelationship = newOrModifiedInst.SensorInterface.Relationships.FirstOrDefault(r => r.Type == RelationshipType.DeviceInstallation);
+            var sensorToPhysicalRelationship = newOrModifiedInst.SensorInterface.Relationships.FirstOrDefault(r => r.Type == RelationshipType.CurrentInstallation);
 
             if (sensorToPhysicalRelationship == null)
             {
@@ -162,7 +145,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 // installation adds one.
                 if(addOrReplaceFlag)
                     newOrModifiedInst.SensorInterface.Relationships.Add(
-                        new RelationshipModel(newOrModifiedInst.PhysicalDevice, RelationshipType.DeviceInstallation, 0, String.Empty));
+                        new RelationshipModel(newOrModifiedInst.PhysicalDevice, RelationshipType.CurrentInstallation, 0, String.Empty));
             }
             else
             {
@@ -176,7 +159,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             }
             // -- physical device to sensor interface (vice-versa of above, however if installation dataset doesn't
             // have physical side processed it wouldnt see installation via the sensorinterface - so do anyway).
-            var physicalToSensorRelationship = newOrModifiedInst.PhysicalDevice.Relationships.FirstOrDefault(r => r.Type == RelationshipType.DeviceInstallation);
+            var physicalToSensorRelationship = newOrModifiedInst.PhysicalDevice.Relationships.FirstOrDefault(r => r.Type == RelationshipType.CurrentInstallation);
 
             // The physical side gets the same treatment on its own, because a dataset may carry
             // the installation only through the sensor interface and the two ends must not be left
@@ -185,7 +168,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             {
                 if (addOrReplaceFlag)
                     newOrModifiedInst.PhysicalDevice.Relationships.Add(
-                        new RelationshipModel(newOrModifiedInst.SensorInterface, RelationshipType.DeviceInstallation, 0, String.Empty));
+                        new RelationshipModel(newOrModifiedInst.SensorInterface, RelationshipType.CurrentInstallation, 0, String.Empty));
             }
             else
             {
@@ -223,9 +206,9 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 // through Method relationships, down two levels only. For example, 1 interface
                 // with 2 methods and 3 grandchildren each gives 1 + 2 + 6 = 9 deletions.
                 var childrenOfInterface = samosInterface.Relationships
-                    .Where(r => r.Type == RelationshipType.Method).Select(r => r.RelatedConfigModel).ToList();
+                    .Where(r => r.Type == RelationshipType.Owner).Select(r => r.RelatedConfigModel).ToList();
                 var childrenChildren = childrenOfInterface.Select(mDef => mDef.Relationships
-                        .Where(r => r.Type == RelationshipType.Method).Select(r => r.RelatedConfigModel).ToList())
+                        .Where(r => r.Type == RelationshipType.Owner).Select(r => r.RelatedConfigModel).ToList())
                     .SelectMany(c => c).ToList();
                 // remove all the children - they'll also be deleted anyway
                 foreach (var orphanDef in childrenOfInterface.Concat(childrenChildren))

@@ -2,19 +2,14 @@ using NLog;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.AutoDetectModel;
 using CALLAREL.LORRAZO.DAL.CFEModel;
-using CALLAREL.CFEModel.Constants;
-using CALLAREL.CFEModel.CustomData;
 using CALLAREL.CFEModel.DAL.CFEModel;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.Models.CustomConfig;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.Exceptions;
-using CALLAREL.GenericRepository;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using CALLAREL.CFEModel.Helpers;
 
 namespace CALLAREL.ElroDor.Repositories_EF
 {
@@ -303,7 +298,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     // MODIFIED ones edited; any other state is left untouched.
                     switch (cM.State)
                     {
-                        case CallarelModelState.ADDED:
+                        case CallarelModelState.Added:
                             _masterConfigModelRepository.AddConfigModel(cM, _cfeContext);
                             break;
                         case CallarelModelState.MODIFIED:

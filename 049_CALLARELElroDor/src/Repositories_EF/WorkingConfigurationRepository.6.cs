@@ -1,14 +1,8 @@
 using NLog;
-using CALLAREL.AutoDetermine;
-using CALLAREL.CFEModel.Diagnostics;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.Persistence;
-using CALLAREL.CFEModel.Validation;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.ElroDor.Repositories_EF;
 using CALLAREL.Exceptions;
-using CALLAREL.GenericRepository;
-using CALLAREL.Validation.CFE;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -49,16 +43,16 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     // shifted items are renamed and marked as updated.
                     if (dado.SamosDesignatorIndex != i)
                     {
-                        if (dado.Relationships.Any(r => r.Type == RelationshipType.IsMsgFunctionOf))
+                        if (dado.Relationships.Any(r => r.Type == RelationshipType.OwnedBy))
                         {
-                            var childMsg = dado.Relationships.First(r => r.Type == RelationshipType.IsMsgFunctionOf).RelatedConfigModel;
+                            var childMsg = dado.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel;
 
                             // Renaming takes place only when the field's message is a derived
                             // message, and that message's first calculation relationship points to
                             // an averaging device. Any other chain is skipped without error, and
                             // its index stays unchanged.
                             if (childMsg is DerivedMessageDefModel dmdm && dmdm.Relationships.Any()
-                                && dmdm.Relationships.First(r => r.Type == RelationshipType.IsMsgFunctionOf).RelatedConfigModel is SamosDerivedInterfaceModel sdim)
+                                && dmdm.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel is SamosDerivedInterfaceModel sdim)
                             {
                                 var omsg = childMsg as DerivedMessageDefModel;
                                 var device = sdim as SamosDerivedInterfaceModel;
@@ -140,7 +134,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
             var samosCalcs = dfs.Where(s => WorkingDeviceConfiguration.ConfigModels.ContainsKey(s.MessageDefId)).Select(df => WorkingDeviceConfiguration.ConfigModels[df.MessageDefId]).ToList().Distinct();
             // Each calculation message must have a calculation relationship, or First throws.
-            foreach (var cs in samosCalcs.Select(msg => msg.Relationships.First(r => r.Type == RelationshipType.IsMsgFunctionOf).RelatedConfigModel as SamosDerivedInterfaceModel).Distinct())
+            foreach (var cs in samosCalcs.Select(msg => msg.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel as SamosDerivedInterfaceModel).Distinct())
             {
                 if (!deletedSamos.Contains(cs))
                 {
@@ -191,7 +185,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // The indexer throws if a result field's message is absent from the working
             // configuration.
             var samosCalcs = dfs.Select(df => WorkingDeviceConfiguration.ConfigModels[df.MessageDefId]).ToList().Distinct();
-            foreach (var cs in samosCalcs.Select(msg => msg.Relationships.First(r => r.Type == RelationshipType.IsMsgFunctionOf).RelatedConfigModel as SamosDerivedInterfaceModel).Distinct())
+            foreach (var cs in samosCalcs.Select(msg => msg.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel as SamosDerivedInterfaceModel).Distinct())
             {
                 if (!deletedSamos.Contains(cs))
                 {

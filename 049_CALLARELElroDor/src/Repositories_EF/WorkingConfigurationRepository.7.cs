@@ -2,22 +2,15 @@ using NLog;
 using CALLAREL.CFEModel;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.Exceptions;
-using CALLAREL.GenericRepository;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Data.Entity.Core.Objects;
 using System.Linq;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.ElroDor.Exceptions;
 using System.Collections;
-using CALLAREL.CFEModel.Models.AutoDetect;
-using CALLAREL.FileRepository.Interfaces;
-using CALLAREL.CFEModel.Services.Interfaces;
 using CALLAREL.Common;
 using System.Collections.Concurrent;
-using CALLAREL.AppSettingsRepositories.Model;
-using CALLAREL.AppSettingsRepositories.Interfaces;
 
 namespace CALLAREL.ElroDor.Repositories_EF
 {
@@ -46,10 +39,10 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 var dm = samosAndDerived.FirstOrDefault(m => m.CalculationFunctionCategoryId != (int)CALLARELConstants.CalculationFunctionCategory.Assignment && m.DataFieldDefinitions.Any(d => d.ID == curDF.ID));
                 var df = dm?.CalcResultDataFieldDefs.First();
 
-                if (df != null && df.State != CallarelModelState.DELETED)
+                if (df != null && df.State != CallarelModelState.Deleted)
                 {
-                    var relatedMessage = curDF.Relationships.First(r => r.Type == RelationshipType.PARENT).RelatedConfigModel as MessageDefinitionModel;
-                    var relatedInterface = relatedMessage?.Relationships.First(r => r.Type == RelationshipType.PARENT)
+                    var relatedMessage = curDF.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel as MessageDefinitionModel;
+                    var relatedInterface = relatedMessage?.Relationships.First(r => r.Type == RelationshipType.OwnedBy)
                         .RelatedConfigModel as SensorInterfaceModel;
 
 
@@ -119,7 +112,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                             derivedMessage.CalculationFunctionId = (int) CALLARELConstants.CalculationFunction.Average;
                         }
 
-                        var sensorInterface = (SamosDerivedInterfaceModel)derivedMessage.Relationships.First(r => r.Type == RelationshipType.PARENT).RelatedConfigModel;
+                        var sensorInterface = (SamosDerivedInterfaceModel)derivedMessage.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel;
                         sensorInterface.Description =
                             $"SAMOS Interface - Auto Generated to compute 60 second average of '{curDF.DisplayName}' (Datafield ID: {curDF.ID})";
 

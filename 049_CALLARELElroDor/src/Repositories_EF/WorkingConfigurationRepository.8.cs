@@ -27,14 +27,14 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // null-conditional only covers a null model.
             var sensorInterface = (magnitudeModel
                                        ?.Relationships.First(r =>
-                                           r.Type == RelationshipType.IsOwnedBy).RelatedConfigModel as
+                                           r.Type == RelationshipType.OwnedBy).RelatedConfigModel as
                                        MessageDefinitionModel)?.Relationships
-                .First(r => r.Type == RelationshipType.IsOwnedBy).RelatedConfigModel as SensorInterfaceModel;
+                .First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel as SensorInterfaceModel;
             var sensorInterface2 = (directionModel
                                         ?.Relationships.First(r =>
-                                            r.Type == RelationshipType.IsOwnedBy).RelatedConfigModel as
+                                            r.Type == RelationshipType.OwnedBy).RelatedConfigModel as
                                         MessageDefinitionModel)?.Relationships
-                .First(r => r.Type == RelationshipType.IsOwnedBy).RelatedConfigModel as SensorInterfaceModel;
+                .First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel as SensorInterfaceModel;
 
             // Returns early when neither field, its message or its sensor interface is Modified,
             // so unchanged pairs leave the derived models untouched. Both owner chains must
@@ -46,10 +46,10 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 magnitudeModel.State != CallarelModelState.Modified &&
                 directionModel.State != CallarelModelState.Modified &&
                 (magnitudeModel.Relationships
-                     .FirstOrDefault(r => r.Type == RelationshipType.IsOwnedBy)?.RelatedConfigModel as
+                     .FirstOrDefault(r => r.Type == RelationshipType.OwnedBy)?.RelatedConfigModel as
                      MessageDefinitionModel)?.State != CallarelModelState.Modified &&
                 (directionModel.Relationships
-                     .FirstOrDefault(r => r.Type == RelationshipType.IsOwnedBy)?.RelatedConfigModel as
+                     .FirstOrDefault(r => r.Type == RelationshipType.OwnedBy)?.RelatedConfigModel as
                      MessageDefinitionModel)?.State != CallarelModelState.Modified)
                 return;
 
@@ -134,7 +134,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // This lookup relies on the checks above: the direction field's message exists in the
             // configuration and is the same message as the magnitude field's.
             var message = WorkingDeviceConfiguration.ConfigModels[directionDataField.MessageDefId] as DerivedMessageDefModel;
-            var samosDerivedInterface = (message as ConfigModel)?.Relationships.First(r => r.Type == RelationshipType.IsOwnedBy)
+            var samosDerivedInterface = (message as ConfigModel)?.Relationships.First(r => r.Type == RelationshipType.OwnedBy)
                     .RelatedConfigModel as SamosDerivedInterfaceModel;
             if (samosDerivedInterface == null)
             {

@@ -15,8 +15,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // field (magnitude or direction) as a calculation parameter. So a pair that shares
             // only one field with an earlier vector average still counts as covered. ToDictionary
             // on ID throws if the same ID turns up twice in the returned set.
-            if ((from s in getDerivedDatafieldsUsedInSamos(samosInterfaces, true, true).ToDictionary((x => x.ID)).Values.Where(df => df is DerivedDataFieldDefModel && (((DerivedDataFieldDefModel)df).Relationships.First(r => (r.Type == RelationshipType.Child)).RelatedConfigModel as MessageDefinitionModel).Relationships.First(r => (r.Type == RelationshipType.Child)).RelatedConfigModel is SamosDerivedInterfaceModel).ToList()
-                where s is DerivedDataFieldDefModel && ((((DerivedDataFieldDefModel)s).Relationships.First(r => (r.Type == RelationshipType.Child)).RelatedConfigModel as DerivedMessageDefModel).CalculationParameters.Where(p => (p.ParameterBaseDataFieldDefId.Equals(directionModel.ID) || p.ParameterBaseDataFieldDefId.Equals(magnitudeModel.ID))).Any())
+            if ((from s in getDerivedDatafieldsUsedInSamos(samosInterfaces, true, true).ToDictionary((x => x.ID)).Values.Where(df => df is DerivedDataFieldDefModel && (((DerivedDataFieldDefModel)df).Relationships.First(r => (r.Type == RelationshipType.OwnedBy)).RelatedConfigModel as MessageDefinitionModel).Relationships.First(r => (r.Type == RelationshipType.OwnedBy)).RelatedConfigModel is SamosDerivedInterfaceModel).ToList()
+                where s is DerivedDataFieldDefModel && ((((DerivedDataFieldDefModel)s).Relationships.First(r => (r.Type == RelationshipType.OwnedBy)).RelatedConfigModel as DerivedMessageDefModel).CalculationParameters.Where(p => (p.ParameterBaseDataFieldDefId.Equals(directionModel.ID) || p.ParameterBaseDataFieldDefId.Equals(magnitudeModel.ID))).Any())
                 select s).Any())
             {
                 return;

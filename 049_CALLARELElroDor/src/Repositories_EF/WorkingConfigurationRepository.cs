@@ -10,7 +10,6 @@ using System.Data.Entity;
 using System.Data.Entity.Validation;
 using CALLAREL.CFEModel.Interfaces;
 using System.Linq;
-using CALLAREL.CFEModel.Attributes;
 using CALLAREL.ElroDor.Interfaces;
 using System.IO;
 using System.Security.Principal;
@@ -419,9 +418,9 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
             if (model is DerivedMessageDefModel)
             {
-                if (model.Relationships.Any(r => r.Type == RelationshipType.Parent))
+                if (model.Relationships.Any(r => r.Type == RelationshipType.OwnedBy))
                 {
-                    if (model.Relationships.First(r => r.Type == RelationshipType.Parent).RelatedConfigModel is SamosDerivedInterfaceModel)
+                    if (model.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel is SamosDerivedInterfaceModel)
                     {
                         return true;
                     }
@@ -431,13 +430,13 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
             if (model is DerivedDataFieldDefModel)
             {
-                if (model.Relationships.Any(r => r.Type == RelationshipType.Parent))
+                if (model.Relationships.Any(r => r.Type == RelationshipType.OwnedBy))
                 {
-                    ConfigModel parent = model.Relationships.First(r => r.Type == RelationshipType.Parent).RelatedConfigModel;
+                    ConfigModel parent = model.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel;
                     // This tests whether the parent has any relationship, then takes the first
                     // Parent one. If the parent has relationships but none of type Parent, First
                     // throws.
-                    if (parent.Relationships.Any() && (parent.Relationships.First(r => r.Type == RelationshipType.Parent).RelatedConfigModel is SamosDerivedInterfaceModel))
+                    if (parent.Relationships.Any() && (parent.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel is SamosDerivedInterfaceModel))
                         return true;
                     return false;
                 }

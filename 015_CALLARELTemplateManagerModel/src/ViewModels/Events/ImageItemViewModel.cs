@@ -86,7 +86,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
             {
                 FileName = jsonToLoad["ImageFileVM"]["FileName"].Value<string>(),
                 FileSize = jsonToLoad["ImageFileVM"]["FileSize"].Value<int>(),
-                FileStore = CallarelFileStore.CachedTemplateFile,
+                FileStore = CallarelFileStore.Configuration,
                 IsImageOnly = jsonToLoad["ImageFileVM"]["IsImageOnly"].Value<bool>(),
                 CallarelFileID = string.IsNullOrWhiteSpace(jsonToLoad["ImageFileVM"]["CallarelFileID"].Value<string>())
                     ? Guid.Empty : Guid.Parse(jsonToLoad["ImageFileVM"]["CallarelFileID"].Value<string>()),

@@ -705,8 +705,8 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
                 DataFieldDefinitionModel dfDef = devCfg.ConfigModels[dfID] as DataFieldDefinitionModel;
                 if (dfDef != null)
                 {
-                    RelationshipModel curRel = dfDef.Relationships.First(r => r.Type == RelationshipType.ConfigChild);
-                    RelationshipModel parentDevChannelRel = curRel.RelatedConfigModel.Relationships.First(r => r.Type == RelationshipType.ConfigChild);
+                    RelationshipModel curRel = dfDef.Relationships.First(r => r.Type == RelationshipType.OwnedBy);
+                    RelationshipModel parentDevChannelRel = curRel.RelatedConfigModel.Relationships.First(r => r.Type == RelationshipType.OwnedBy);
                     Guid parentDevID = parentDevChannelRel.RelatedConfigModel.ID;
                     return parentDevID;
                 }

@@ -217,7 +217,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                     if (loadedImage is DeviceImageModel)
                     {
                         // Get the DeviceImages of the PhysicalDeviceModel the loaded image belongs to.
-                        var physicalDevice          = (PhysicalDeviceModel) loadedImage.Relationships.Where(r => r.Type == RelationshipType.ConfigToChild).Select(r => r.RelatedConfigModel).First();
+                        var physicalDevice          = (PhysicalDeviceModel) loadedImage.Relationships.Where(r => r.Type == RelationshipType.OwnedBy).Select(r => r.RelatedConfigModel).First();
                         var alreadyLoadedDevImages  = physicalDevice.DeviceImages;
 
                         foreach (var devImageModel in alreadyLoadedDevImages)
@@ -335,7 +335,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                     model = ((DeviceConfigurationModel)_configRepository.WorkingDeviceConfiguration).CallarelFileModels.ContainsKey(callarelFileID) ?
                                 ((DeviceConfigurationModel)_configRepository.WorkingDeviceConfiguration).CallarelFileModels[callarelFileID] : null;
                     break;
-                case CallarelFileStore.CurrentConfiguration:
+                case CallarelFileStore.Archive:
                     if (((IDeviceConfigurationRepository)_configRepository).CurrentDeviceConfiguration == null) return null;
                     model = ((IDeviceConfigurationRepository)_configRepository).CurrentDeviceConfiguration.CallarelFileModels.ContainsKey(callarelFileID) ?
                                 ((IDeviceConfigurationRepository)_configRepository).CurrentDeviceConfiguration.CallarelFileModels[callarelFileID] : null;
@@ -420,10 +420,10 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                     return ((DeviceConfigurationModel)_configRepository.WorkingDeviceConfiguration).ConfigModels.Values
                                 .Where(m => m is DeviceImageModel).Cast<DeviceImageModel>()                  // All DeviceImageModels
                                 .Any(di => di.File != null && di.File.CallarelFileID == callarelFileID);              // Checks to see if the image file is the image referenced in the devImage.
-                case FileProperty.EquationImage:
-                case FileProperty.TableImage:
-                    // Equation and table images are never counted as references, so files used
-                    // only there can be deleted.
+                case FileProperty.TemplateFile:
+                case FileProperty.VesselFile:
+                    // Template and vessel files are never counted as references of the working
+                    // configuration, so files used only there can be deleted.
                     return false;               // Not implemented
                 default:
                     throw new NotImplementedException("File property check not implemented for " + prop.ToString());

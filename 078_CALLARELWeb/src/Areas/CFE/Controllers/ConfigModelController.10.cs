@@ -183,7 +183,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                     if (dataFieldCategoryID == 6)
                     {
                         //need to set the order on the paired data fields as well
-                        DataFieldDefinitionModel dataFieldToOrder = (dataField.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Containership).RelatedConfigModel as MessageDefinitionModel).DataFieldDefinitions.First(d => ((RefModel)d.Category.SelectedRefModel).ID == 7);
+                        DataFieldDefinitionModel dataFieldToOrder = (dataField.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel as MessageDefinitionModel).DataFieldDefinitions.First(d => ((RefModel)d.Category.SelectedRefModel).ID == 7);
                         if (dataFieldToOrder.ReferenceOrderInCat != catRefOrder) //wrapping in a check to see if it's different before edit
                         {
                             dataFieldToOrder.ReferenceOrderInCat = catRefOrder;
@@ -194,7 +194,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                     else if (dataFieldCategoryID == 7)
                     {
                         //need to set the order on the paired data fields as well
-                        DataFieldDefinitionModel dataFieldToOrder = (dataField.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Containership).RelatedConfigModel as MessageDefinitionModel).DataFieldDefinitions.First(d => ((RefModel)d.Category.SelectedRefModel).ID == 6);
+                        DataFieldDefinitionModel dataFieldToOrder = (dataField.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel as MessageDefinitionModel).DataFieldDefinitions.First(d => ((RefModel)d.Category.SelectedRefModel).ID == 6);
                         if (dataFieldToOrder.ReferenceOrderInCat != catRefOrder)//wrapping in a check to see if it's different before edit happens
                         {
                             dataFieldToOrder.ReferenceOrderInCat = catRefOrder;

@@ -53,8 +53,8 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             // Only parent and input relationships are followed, depth-first, with the owner node
             // added before its related nodes. A model reached by more than one path is validated
             // and listed once for each path.
-            foreach (RelationshipModel rel in ownerModel.Relationships.Where(r => r.Type == RelationshipType.Parent ||
-                                                                                  r.Type == RelationshipType.Input))
+            foreach (RelationshipModel rel in ownerModel.Relationships.Where(r => r.Type == RelationshipType.Owner ||
+                                                                                  r.Type == RelationshipType.CalculationDependency))
             {
                 ConfigModel rcm = rel.RelatedConfigModel;
                 setBranchNodeState(rcm, ref branchNodeState);

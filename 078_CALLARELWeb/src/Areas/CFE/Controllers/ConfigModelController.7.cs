@@ -34,7 +34,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
         {
             // We can only be installed in one place at a time, so look for the first installation
             // relationship and use the related config model.
-            var firstInstall = parentModel.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Installation);
+            var firstInstall = parentModel.Relationships.FirstOrDefault(r => r.Type == RelationshipType.CurrentInstallation);
             return firstInstall != null ? getViewName(firstInstall.RelatedConfigModel) : "Not Installed";
         }
 

@@ -235,7 +235,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
         private void deleteConfigModelAndChildren(ConfigModel configModel, ref HashSet<Guid> modified)
         {
             // Start by deleting all children and add all ID's of modified parents to the set
-            List<RelationshipModel> children = configModel.Relationships.Where(r => r.Type == RelationshipType.Contains).ToList();
+            List<RelationshipModel> children = configModel.Relationships.Where(r => r.Type == RelationshipType.Owner).ToList();
             // Children are deleted before their parent, in reverse order. This way each child's
             // removal still finds its parent's relationship in place.
             for (int i = children.Count - 1; i >= 0; i--)
@@ -257,7 +257,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             HashSet<Guid> modified = null;
 
             // Handle top level items
-            if (!configModel.Relationships.Select(r => r.Type).Contains(RelationshipType.ContainedIn))
+            if (!configModel.Relationships.Select(r => r.Type).Contains(RelationshipType.OwnedBy))
             {
                 CollectionUtilities configModelCollection = new CollectionUtilities(_configRepository); // Used to delete
                 modified = configModelCollection.DeleteTopLevelConfigModel(configModel);
@@ -283,7 +283,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             else
             {
                 CollectionUtilities configModelCollection = new CollectionUtilities(_configRepository);
-                RelationshipModel parentRelationship = configModel.Relationships.First(r => r.Type == RelationshipType.ContainedIn);
+                RelationshipModel parentRelationship = configModel.Relationships.First(r => r.Type == RelationshipType.OwnedBy);
                 modified = configModelCollection.DeleteChildConfigModel(configModel, parentRelationship.RelatedConfigModel);
 
                 // Handle Data Field Definition Model references - Any Derived Message Definitions Referencing this Config model as a base need the reference cleared
@@ -344,7 +344,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 
             // Children are pasted after their parent, because each child needs the parent's new ID
             // as its target. Each child also goes through the name-conflict renaming.
-            foreach (RelationshipModel relationship in configModel.Relationships.Where(r => r.Type == RelationshipType.Contains))
+            foreach (RelationshipModel relationship in configModel.Relationships.Where(r => r.Type == RelationshipType.Owner))
                 addPastedConfigModel(relationship.RelatedConfigModel, addedConfigModelID);
 
             return addedConfigModelID;

@@ -257,7 +257,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                     // still open. An ended installation no longer represents a live link.
                     if (!modInst.RemovalDate.HasValue)
                     {
-                        var oldModeledInstall = modInst.SensorInterface.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Modeled);
+                        var oldModeledInstall = modInst.SensorInterface.Relationships.FirstOrDefault(r => r.Type == RelationshipType.CurrentInstallation);
                         modInst.SensorInterface.Relationships.Remove(oldModeledInstall);
                     }
                 }
@@ -265,7 +265,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 {
                     if (!modInst.RemovalDate.HasValue)
                     {
-                        var oldModeledInstall = modInst.PhysicalDevice.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Modeled);
+                        var oldModeledInstall = modInst.PhysicalDevice.Relationships.FirstOrDefault(r => r.Type == RelationshipType.CurrentInstallation);
                         modInst.PhysicalDevice.Relationships.Remove(oldModeledInstall);
                     }
                 }
@@ -335,7 +335,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 // A Modeled relationship means the model is currently installed, so the help text
                 // offers to end that installation first. Both related-type branches produce the
                 // same text.
-                RelationshipModel relationship = model.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Modeled);
+                RelationshipModel relationship = model.Relationships.FirstOrDefault(r => r.Type == RelationshipType.CurrentInstallation);
                 string selfName = "";
                 string parentName = "";
                 string helpMessage = "";
@@ -442,7 +442,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
         {
             // Only the first Modeled relationship is used to describe where the model is currently
             // installed.
-            RelationshipModel rel = model.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Modeled);
+            RelationshipModel rel = model.Relationships.FirstOrDefault(r => r.Type == RelationshipType.CurrentInstallation);
 
             string helpText = rel == null ? "Not currently installed.   " : "Currently installed to " + getViewName(rel.RelatedConfigModel) + ".    ";
             if (!string.IsNullOrEmpty(model.Description))

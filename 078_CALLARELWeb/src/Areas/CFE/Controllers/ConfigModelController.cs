@@ -416,9 +416,9 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 //as well, if any.
                 //Order matters, this must happen before the model(s) are removed from the collections because their descendants
                 //need to be accessible in the collection to delete relationships 
-                if (configModel.Relationships.Select(r => r.Type).Contains(RelationshipType.DerivationBase))
+                if (configModel.Relationships.Select(r => r.Type).Contains(RelationshipType.CalculationDependency))
                 {
-                    relatedModelIDs.Add(configModel.Relationships.First(r => r.Type == RelationshipType.DerivationBase).RelatedConfigModel.ID);
+                    relatedModelIDs.Add(configModel.Relationships.First(r => r.Type == RelationshipType.CalculationDependency).RelatedConfigModel.ID);
                 }
 
                 // The set is passed by ref so the recursive delete can add IDs from descendants

@@ -710,7 +710,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             {
                 return Json(new { errorMessage = "An error was encountered:  " + ex.Message, success = false }, JsonRequestBehavior.AllowGet);
             }
-            return Json(new { success = true, objectCount = deviceConfigurationCount, configurationStatus = ConfigurationStatus.NotConfigured }, JsonRequestBehavior.AllowGet);
+            return Json(new { success = true, objectCount = deviceConfigurationCount, configurationStatus = ConfigurationStatus.SavedNotPublished }, JsonRequestBehavior.AllowGet);
         }
 
         /// <summary>
@@ -1337,7 +1337,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 
                     switch (relationship.Type)
                     {
-                        case RelationshipType.Child:
+                        case RelationshipType.Owner:
                             //Build the child/display relationship
                             viewModel.ChildNodes.Add(new NodeChildRelationship(
                                 childNavNodeViewModel.NodeId,
@@ -1396,7 +1396,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 
             // A child with no InstalledBy relationship is a top-level model. In that case
             // oldParentModel stays null and the top-level move is used.
-            RelationshipModel oldInstalledBy = childBeingMovedModel.Relationships.FirstOrDefault(r => r.Type == RelationshipType.InstalledBy);
+            RelationshipModel oldInstalledBy = childBeingMovedModel.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy);
             ConfigModel oldParentModel = null;
 
             if (oldInstalledBy != null)
@@ -1471,7 +1471,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 
                     var viewModelChild = _configRepository.WorkingDeviceConfiguration.ConfigModels[childNavNodeViewModel.NodeId];
                     //Get the relationship to the parent
-                    var oldInstalledBy = viewModelChild.Relationships.FirstOrDefault(r => r.Type == RelationshipType.InstalledBy);
+                    var oldInstalledBy = viewModelChild.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy);
                     ConfigModel oldParentModel = null;
 
                     if (oldInstalledBy != null)

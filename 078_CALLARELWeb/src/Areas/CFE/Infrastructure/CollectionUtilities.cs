@@ -237,7 +237,7 @@ namespace CALLAREL.Web.Areas.CFE.Infrastructure
 			returnIDs = reorderForRemoval(orderedOwnerChildRelationships, ownerChildRelationship);
 
 			// get the owner relationship that the "child" descendent key has
-			var childOwnerRelationship = childBeingDeleted.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Owned);
+			var childOwnerRelationship = childBeingDeleted.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy);
 
 			// remove it from the child table
 			childBeingDeleted.Relationships.Remove(childOwnerRelationship);
@@ -275,7 +275,7 @@ namespace CALLAREL.Web.Areas.CFE.Infrastructure
 
 			// The back-link on the child always gets order 0. Only the owner-side relationship
 			// carries the child's position.
-			var childOwnershipRelationship = new RelationshipModel(owner, RelationshipType.Owned, 0);
+			var childOwnershipRelationship = new RelationshipModel(owner, RelationshipType.OwnedBy, 0);
 			childBeingAdded.Relationships.Add(childOwnershipRelationship);
 
             // This call is made after both sides of the relationship exist, so the polled queue

@@ -32,7 +32,7 @@ namespace CALLAREL.Web.Areas.CFE.Models
             var dfCat = model.Category.SelectedRefModel as DataFieldCatModel;
             // Only the first data-field-to-message relationship is used. Without one,
             // BaseMessageDefId stays Guid.Empty and the display name stays null.
-            var df2MsgRel = model.Relationships.FirstOrDefault(r => r.Type == RelationshipType.DataFieldToMessageDefinition);
+            var df2MsgRel = model.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy);
             var relatedMessageDef = df2MsgRel?.RelatedConfigModel as MessageDefinitionModel;
             Id = model.ID;
             UnitsSymbol = unitsSymbol;

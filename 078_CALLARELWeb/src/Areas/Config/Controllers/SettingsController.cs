@@ -415,7 +415,7 @@ namespace CALLAREL.Web.Areas.Config.Controllers
                         // Each data field is expected to have a composite relationship to its
                         // parent message definition; without one, this line throws and the grid
                         // gets only the rows built so far.
-                        ConfigModel selMsgDef = selRefDataField.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Composite).RelatedConfigModel;
+                        ConfigModel selMsgDef = selRefDataField.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel;
                         sources.Add(new CatRefDataSourceViewModel()
                         {
                             UID = selRefDataField.ID,

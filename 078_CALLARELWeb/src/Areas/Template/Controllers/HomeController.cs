@@ -1152,7 +1152,7 @@ namespace CALLAREL.Web.Areas.Template.Controllers
 
             var results = _configuration.CurrentDeviceConfiguration
                 ?.TopLevelModels
-                .Where(curInterface => curInterface.ConfigModelType == ConcreteType.SensorInterface).SelectMany(curInterface => curInterface.Relationships, (curInterface, curRelationShip) => new { curInterface, curRelationShip }).Where(a => a.curRelationShip.Type == RelationshipType.Uses).Select(a => a.curRelationShip.RelatedConfigModel as MessageDefinitionModel).Select(curMsg => new { ID = curMsg.ID, Name = curMsg.Name }).ToList();
+                .Where(curInterface => curInterface.ConfigModelType == ConcreteType.SensorInterface).SelectMany(curInterface => curInterface.Relationships, (curInterface, curRelationShip) => new { curInterface, curRelationShip }).Where(a => a.curRelationShip.Type == RelationshipType.Owner).Select(a => a.curRelationShip.RelatedConfigModel as MessageDefinitionModel).Select(curMsg => new { ID = curMsg.ID, Name = curMsg.Name }).ToList();
 
             return Json(results, JsonRequestBehavior.AllowGet);
         }
@@ -1388,7 +1388,7 @@ namespace CALLAREL.Web.Areas.Template.Controllers
         }
 
         public ActionResult FileEditor(Guid callarelFileID, bool isImageOnly, Guid ownerId, CallarelFileStore fileStore = CallarelFileStore.CFE_Template,
-                                        bool ownerIsConfigModel = false, FileProperty fileProperty = FileProperty.Image)
+                                        bool ownerIsConfigModel = false, FileProperty fileProperty = FileProperty.TemplateFile)
         {
             if (callarelFileID == Guid.Empty)
                 return PartialView("_CallarelFileEditor", new CallarelFileViewModel
