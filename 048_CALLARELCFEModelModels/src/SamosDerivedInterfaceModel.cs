@@ -9,7 +9,7 @@ using CALLAREL.CFEModel.Infrastructure;
 using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json;
 using XmlElementName = System.Xml.Linq.XName;
-using CFE.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Interfaces;
 using ValidationAttributes = CALLAREL.CustomAttributes.Validation;
 using CALLAREL.Validation;

@@ -1,5 +1,5 @@
 using NLog.Fluent;
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Models;
 using System;
 using System.Diagnostics.Eventing.Reader;

@@ -1,3 +1,4 @@
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using System;

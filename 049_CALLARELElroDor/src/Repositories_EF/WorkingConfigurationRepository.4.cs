@@ -1,6 +1,5 @@
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.LORRAZO.DAL.Models;
 using CALLAREL.CFEModel;
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CFEModel.Models;

@@ -1,8 +1,6 @@
 using NLog;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.AutoDetectModel;
-using CALLAREL.LORRAZO.DAL.CFEModel;
-using CALLAREL.CFEModel.DAL.CFEModel;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.Exceptions;
