@@ -1,5 +1,4 @@
 using NLog.Fluent;
-using CALLAREL.AutoDetectModel.Models;
 using CALLAREL.LORRAZO.DAL;
 using System;
 using System.Diagnostics.Eventing.Reader;
