@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Threading;
 using SimpleLogging = NLog;
 using System.Collections.Concurrent;
-using CALLAREL.DataManager.DataManagerModel;
 using CALLAREL.Parsing;
 
 namespace CALLAREL.DataManager.Client
@@ -21,6 +20,7 @@ namespace CALLAREL.DataManager.Client
         private DataClient _dataClient;
         private CancellationTokenSource _cts;
         private string _invokeQueueName;
+        public event Action<FailedQueuedCallEventArgs> FailedQueuedCall;
         public InvokeQueue(DataClient dataClient, CancellationTokenSource cts, string invokeQueueName, int queueMaxLength = 500)
         {
             _dataClient = dataClient;
@@ -38,7 +38,7 @@ namespace CALLAREL.DataManager.Client
         /// <param name="method">The hub method to call</param>
         /// <param name="dataObjects">Array of data objects</param>
         /// <param name="callback">The callback to call when the invoke returns</param>
-        public void SendInvokeToQueue(string method, object[] dataObjects, Action<T> callback)
+        public void SendInvokeToQueue(string method, object[] dataObjects, Action<T> callback = null)
         {
             //only queue the send if there is more room in the queue.
             if (_invokeQueue.Count <= _queueMaxLength)
@@ -48,7 +48,9 @@ namespace CALLAREL.DataManager.Client
                 QueueItem<T> qItem = new QueueItem<T>
                 {
                     InvokeTask = _dataClient.Hub.Invoke<T>(method, dataObjects),
-                    Callback = callback
+                    Callback = callback,
+                    Method = method,
+                    Arguments = dataObjects
                 };
                 // Add throws InvalidOperationException once CompleteAdding has been called, which
                 // happens after the connection closes.
@@ -114,9 +116,16 @@ namespace CALLAREL.DataManager.Client
 			// until this queue is marked as having no more content.
 			foreach (var item in _invokeQueue.GetConsumingEnumerable())
 			{
-				// Wait throws AggregateException if the invoke fails, which ends the consumer
-				// loop, and the error is logged as Fatal in Start.
-				item.InvokeTask.Wait();
+				// A failed invoke is handed to FailedQueuedCall and the loop goes on with the next.
+				try
+				{
+					item.InvokeTask.Wait();
+				}
+				catch (AggregateException ex)
+				{
+					FailedQueuedCall?.Invoke(new FailedQueuedCallEventArgs { Exception = ex.GetBaseException(), Method = item.Method, Arguments = item.Arguments, Message = ex.GetBaseException().Message });
+					continue;
+				}
 				item.Callback?.Invoke(item.InvokeTask.Result);
 			}
 		}
@@ -156,6 +165,8 @@ namespace CALLAREL.DataManager.Client
 			/// The callback to call with the result of the invocation.
 			/// </summary>
 			public Action<T2> Callback { get; set; }
+			public string Method { get; set; }
+			public object[] Arguments { get; set; }
 		}
 
         #region IDispose

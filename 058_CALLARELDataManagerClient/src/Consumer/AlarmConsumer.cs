@@ -25,7 +25,7 @@ namespace CALLAREL.DataManager.Client.Consumer
 		}
 
 
-		public override async Task<IHubProxy> Connect()
+		public new async Task<IHubProxy> Connect()
 		{
 			await base.Connect();
 

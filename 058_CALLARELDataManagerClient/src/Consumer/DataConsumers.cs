@@ -75,7 +75,7 @@ namespace CALLAREL.DataManager.Client.Consumer
                 // The hub method name and the argument types (string, string,
                 // NotificationDisplayStyle) must match what the server sends, or the handler is
                 // not invoked.
-                _onNotificationHandler = Hub.On<string, string, NotificationDisplayStyle>("NewAlert", (title, message, displayStyle) => OnNotificationReceived(new NotificationEventArgs() { Title = title, TxtMessage = message, DisplayStyle = displayStyle }));
+                _onNotificationHandler = Hub.On<string, string, NotificationDisplayStyle>("NewNotification", (title, message, displayStyle) => OnNotificationReceived(new NotificationEventArgs() { Title = title, TxtMessage = message, DisplayStyle = displayStyle }));
             }
         }
     }
@@ -131,16 +131,16 @@ namespace CALLAREL.DataManager.Client.Consumer
         /// </summary>
         public void DisplayNotification()
         {
-            // Ephemeral takes no action here, NoPopUp returns at once, and only Persistent plays
+            // POPUPBOX takes no action here, NOTIFY returns at once, and only AUDIO plays
             // the system Question sound. Any other style falls through with no effect.
-            if (DisplayStyle == NotificationDisplayStyle.Ephemeral)
+            if (DisplayStyle == NotificationDisplayStyle.POPUPBOX)
             {
             }
-            else if (DisplayStyle == NotificationDisplayStyle.NoPopUp)
+            else if (DisplayStyle == NotificationDisplayStyle.NOTIFY)
             {
                 return;
             }
-            else if (DisplayStyle == NotificationDisplayStyle.Persistent)
+            else if (DisplayStyle == NotificationDisplayStyle.AUDIO)
             {
                 System.Media.SystemSounds.Question.Play();
             }

@@ -20,7 +20,7 @@ namespace CALLAREL.DataManager.Client.Provider
 		{
 		}
 
-		public override async Task<IHubProxy> Connect()
+		public new async Task<IHubProxy> Connect()
 		{
 			await base.Connect();
 			return Hub;

@@ -2,7 +2,6 @@ using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json;
 using CALLAREL.AutoDetectModel;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.DataDisseminationModel.Data;
 using CALLAREL.DataManagerModel;
 using CALLAREL.NotificationModel;
 using CALLAREL.Parsing;
@@ -67,7 +66,7 @@ namespace CALLAREL.DataManager.Client.Provider
                 {
                     // Readings are taken one at a time in arrival order, so parsing and queueing
                     // keep the same order in which callers added them.
-                    foreach (Observation observation in _invokesPendingParsing.GetConsumingEnumerable(CancellationToken))
+                    foreach (Observation observation in _invokesPendingParsing.GetConsumingEnumerable(CancellationToken.Token))
                     {
                         InvokeObservation(observation);
                     }
@@ -436,7 +435,7 @@ namespace CALLAREL.DataManager.Client.Provider
                             string message = $"{_instanceIdentifier} DataProvider invoke pending queue has reached its max capacity of {_maxInvokesPendingSize} items and had to clear them!";
                             await provider.SendNewNotificationAsync(title,
                                 message,
-                                NotificationDisplayStyle.Ongoing);
+                                NotificationDisplayStyle.POPUPBOX);
                         }).Unwrap();
                     }
                 }

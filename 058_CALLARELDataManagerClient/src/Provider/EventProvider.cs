@@ -8,7 +8,6 @@ using CALLAREL.DataManagerModel;
 using Microsoft.AspNet.SignalR.Client.Hubs;
 using Microsoft.AspNet.SignalR.Client;
 using System.Net.Http;
-using CALLAREL.Spatial.Attributes;
 using CALLAREL.Units;
 using CALLAREL.DataDisseminationModel;
 using System.Runtime.Serialization;
@@ -159,7 +158,7 @@ namespace CALLAREL.DataManager.Client.Provider
         [DataMember]
         public Guid AlarmInstanceID { get; set; }
 
-        public EventAlarm() : base()
+        public EventAlarm() : base(null, null, default)
         {
 
         }
