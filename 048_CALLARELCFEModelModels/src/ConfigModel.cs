@@ -366,7 +366,7 @@ namespace CALLAREL.CFEModel.Models
         /// Records the error on this model and, when a model state is given, in MVC model state as
         /// well.
         /// </summary>
-        public void AddError(string propertyName, string errorMessage, ref ModelStateDictionary modelState, string propertyFriendlyName, bool isCriticalError)
+        public void AddError(string propertyName, string errorMessage, ref ModelStateDictionary modelState, string propertyFriendlyName = null, bool isCriticalError = false)
         {
             addItem(propertyName, propertyFriendlyName, errorMessage, isCriticalError ? ErrorLevel.Critical : ErrorLevel.Error);
 
@@ -386,7 +386,7 @@ namespace CALLAREL.CFEModel.Models
             AddError(propertyName, errorMessage, ref nullModelState, propertyFriendlyName, isCriticalError);
         }
 
-        public void AddWarning(string propertyName, string warningMessage, string propertyFriendlyName)
+        public void AddWarning(string propertyName, string warningMessage, string propertyFriendlyName = null)
         {
             addItem(propertyName, propertyFriendlyName, warningMessage, ErrorLevel.Warning);
         }

@@ -20,7 +20,7 @@ namespace CALLAREL.CFEModel.Models
         {
             // The element name is looked up once per instance from the name registered for
             // PhysicalDevice.PhysicalDeviceTests, so GetXml and LoadXml always use the same name.
-            _pdPropPhysicalDeviceTestsXmlElementName = ReferenceModel.Instance.PropertyNameToXmlElementName[nameof(PhysicalDevice.PhysicalDeviceTests)].Name;
+            _pdPropPhysicalDeviceTestsXmlElementName = ReferenceModel.Instance.PropertyNameToXmlElementName[nameof(PhysicalDeviceModel.PhysicalDeviceTests)].Name;
         }
 
         #endregion Constructors

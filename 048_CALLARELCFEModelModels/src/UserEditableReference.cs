@@ -97,7 +97,7 @@ namespace CALLAREL.CFEModel.Models
     /// </summary>
     public class RelationshipModel : CALLAREL.CFEModel.Interfaces.IDisplayOrderedObject
     {
-        public RelationshipModel(ConfigModel relatedConfigModel, RelationshipType type, short displayOrder, string relationshipName = "")
+        public RelationshipModel(ConfigModel relatedConfigModel, RelationshipType type, short displayOrder = 0, string relationshipName = "")
         {            
             RelatedConfigModel = relatedConfigModel;            
             Type               = type;            

@@ -30,21 +30,21 @@ namespace CALLAREL.CFEModel.Models
       return result;
     }
 
-    public static void AddNullableElement(this XElement parentElement, string newChildElementName, string value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, string value, bool includeChildIfNullOrEmpty = false, bool wrapInCDATA = false)
     {
       if (includeChildIfNullOrEmpty)
       {
         // With includeChildIfNullOrEmpty, null or empty gives an empty element <name/>; otherwise
         // no element is written.
-        parentElement.Add(new XElement(newChildElementName, string.IsNullOrEmpty(value) ? null : value));
+        parentElement.Add(new XElement(newChildElementName, string.IsNullOrEmpty(value) ? null : wrapInCDATA ? new XCData(value) : (object)value));
       }
       else if (!string.IsNullOrEmpty(value))
       {
-        parentElement.Add(new XElement(newChildElementName, value));
+        parentElement.Add(new XElement(newChildElementName, wrapInCDATA ? new XCData(value) : (object)value));
       }
     }
 
-    public static void AddNullableElement(this XElement parentElement, string newChildElementName, int? value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, int? value, bool includeChildIfNullOrEmpty = false)
     {
       if (includeChildIfNullOrEmpty || value.HasValue)
       {
@@ -52,7 +52,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddNullableElement(this XElement parentElement, string newChildElementName, byte? value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, byte? value, bool includeChildIfNullOrEmpty = false)
     {
       if (includeChildIfNullOrEmpty || value.HasValue)
       {
@@ -60,7 +60,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddNullableElement(this XElement parentElement, string newChildElementName, double? value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, double? value, bool includeChildIfNullOrEmpty = false)
     {
       if (includeChildIfNullOrEmpty || value.HasValue)
       {
@@ -68,7 +68,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddNullableElement(this XElement parentElement, string newChildElementName, Guid? value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, Guid? value, bool includeChildIfNullOrEmpty = false)
     {
       if (includeChildIfNullOrEmpty || value.HasValue)
       {
@@ -76,7 +76,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddNullableElement(this XElement parentElement, string newChildElementName, DateTime? value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, DateTime? value, bool includeChildIfNullOrEmpty = false)
     {
       if (includeChildIfNullOrEmpty || value.HasValue)
       {
@@ -84,7 +84,7 @@ namespace CALLAREL.CFEModel.Models
       }
     }
 
-    public static void AddNullableElement(this XElement parentElement, string newChildElementName, RefModel value, bool includeChildIfNullOrEmpty)
+    public static void AddNullableElement(this XElement parentElement, string newChildElementName, RefModel value, bool includeChildIfNullOrEmpty = false)
     {
       if (includeChildIfNullOrEmpty || value != null)
       {
@@ -109,7 +109,7 @@ namespace CALLAREL.CFEModel.Models
       return referenceDictionary[refModel.ID];
     }
 
-    public static UERefModel GetFullRefModelFromStub(UERefModel ueRefModel, ImmutableDictionary<int, UERefModel> referenceDictionary)
+    public static T GetFullRefModelFromStub<T>(T ueRefModel, ImmutableDictionary<int, T> referenceDictionary) where T : RefModel
     {
       if (ueRefModel == null || ueRefModel.ID < 1 || !string.IsNullOrEmpty(ueRefModel.Name))
       {

@@ -8,7 +8,6 @@ using NLog;
 
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.CFEModel.DAL.DtoExtensions;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.FileRepository;
