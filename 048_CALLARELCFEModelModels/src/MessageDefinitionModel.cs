@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Web.Mvc;
 using System.Xml.Linq;
-using CALLAREL.CFEModel.DAL;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CustomAttributes.Validation;
 using CALLAREL.CFEModel.Infrastructure;
 using CALLAREL.CFEModel.Interfaces;
@@ -89,7 +89,7 @@ namespace CALLAREL.CFEModel.Models
             {
                 // Relationships that are not data field definitions become null in the cast and
                 // are dropped by the filter on the next line.
-                var ddfs = Relationships.Where(r => r.Type == RelationshipType.OwnedBy || r.Type == RelationshipType.CalculationDependency)
+                var ddfs = Relationships.Where(r => r.Type == RelationshipType.Owner || r.Type == RelationshipType.CalculationDependency)
                                         .Select(r => r.RelatedConfigModel as DataFieldDefinitionModel);
                 return ddfs.Where(m => m != null);  //exclude DataFieldDefinitionBoundaryValueModels
             }

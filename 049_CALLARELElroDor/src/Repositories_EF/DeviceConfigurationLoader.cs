@@ -390,7 +390,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             const int maxTries = 5;
             for (int i = 0; i < maxTries; i++)
             {
-                using (var context = new CFE.DAL.callarelEntities())
+                using (var context = new CALLAREL.LORRAZO.DAL.callarelEntities())
                 {
                     try
                     {
@@ -422,7 +422,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
         /// link tables. Models must be registered before any relationship is built, because the
         /// links resolve IDs through _localConfigModels.
         /// </summary>
-        private void populateConfigurationFromDatabase(int shipID, CFE.DAL.callarelEntities context)
+        private void populateConfigurationFromDatabase(int shipID, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             _logger.Trace("Populating a WorkingConfigurationModel from the database for ship {0}", shipID);
             _configuration.Ship = _reference.Ships[shipID];
@@ -531,7 +531,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     var currLink = ((IInstallableConfigModel)si).InstallationHistory.FirstOrDefault(i => !i.RemovalDate.HasValue);
                     if (currLink != null)
                     {
-                        si.Relationships.Add(new RelationshipModel(currLink.PhysicalDevice, RelationshipType.Linked));
+                        si.Relationships.Add(new RelationshipModel(currLink.PhysicalDevice, RelationshipType.CurrentInstallation));
                     }
                 }
 
@@ -637,22 +637,22 @@ namespace CALLAREL.ElroDor.Repositories_EF
             _logger.Info("WorkingConfigurationModel populated from the database for ship {0}", shipID);
         }
 
-        private Guid getOwnerID(MessageDefinitionModel mdm, CFE.DAL.callarelEntities context)
+        private Guid getOwnerID(MessageDefinitionModel mdm, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             return context.message_definition.Find(mdm.ID).sensor_interface_id;
         }
 
-        private Guid getOwnerID(DataFieldDefinitionModel ddm, CFE.DAL.callarelEntities context)
+        private Guid getOwnerID(DataFieldDefinitionModel ddm, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             return context.data_field_definition.Find(ddm.ID).message_definition_id;
         }
 
-        private Guid getOwnerID(DeviceImageModel dim, CFE.DAL.callarelEntities context)
+        private Guid getOwnerID(DeviceImageModel dim, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             return context.device_image.Find(dim.ID).physical_device_id;
         }
 
-        private Guid? getOwnerID(PhysicalDeviceModel pdm, CFE.DAL.callarelEntities context)
+        private Guid? getOwnerID(PhysicalDeviceModel pdm, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             return context.physical_device.Find(pdm.ID).parent_physical_device_id;
         }
@@ -759,7 +759,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
                 // The link is added only if populateInstallationHistory and the interface's own
                 // loading did not already add one. That avoids two Linked relationships.
-                if (!sim.Relationships.Any(r => r.Type == RelationshipType.Linked))
+                if (!sim.Relationships.Any(r => r.Type == RelationshipType.CurrentInstallation))
                 {
                     Guid? linkedGuid = null;
                     if (sie.Element("device_installation") != null)
@@ -778,7 +778,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     if (linkedGuid != null)
                     {
                         sim.Relationships.Add(new RelationshipModel(_localConfigModels[(Guid)linkedGuid],
-                            RelationshipType.Linked));
+                            RelationshipType.CurrentInstallation));
                     }
                 }
 
@@ -964,12 +964,12 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 var currLink = ((IInstallableConfigModel)physicalDevice).InstallationHistory.FirstOrDefault(i => !i.RemovalDate.HasValue);
                 if (currLink != null)
                 {
-                    physicalDevice.Relationships.Add(new RelationshipModel(currLink.SensorInterface, RelationshipType.Linked));
+                    physicalDevice.Relationships.Add(new RelationshipModel(currLink.SensorInterface, RelationshipType.CurrentInstallation));
                 }
             }
         }
 
-        private void populateImagesAndChildrenFromDatabase(PhysicalDeviceModel parentPhysicalDevice, CFE.DAL.callarelEntities context)
+        private void populateImagesAndChildrenFromDatabase(PhysicalDeviceModel parentPhysicalDevice, CALLAREL.LORRAZO.DAL.callarelEntities context)
         {
             foreach (var img in _localConfigModels.Values.Where(m => (m is DeviceImageModel) && getOwnerID(m as DeviceImageModel, context) == parentPhysicalDevice.ID))
             {
@@ -987,7 +987,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
         private void populatePhysicalDeviceInstFromXml(PhysicalDeviceModel physicalDevice)
         {
             populateInstallationHistory(physicalDevice, true);
-            if (!physicalDevice.Relationships.Any(r => r.Type == RelationshipType.Linked))
+            if (!physicalDevice.Relationships.Any(r => r.Type == RelationshipType.CurrentInstallation))
             {
                 Guid? linkedGuid = null;
                 if (_deviceConfigurationXml.Descendants("device_installation").Count() != 0)
@@ -1003,7 +1003,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 }
                 if (linkedGuid != null)
                 {
-                    physicalDevice.Relationships.Add(new RelationshipModel(_localConfigModels[(Guid)linkedGuid], RelationshipType.Linked));
+                    physicalDevice.Relationships.Add(new RelationshipModel(_localConfigModels[(Guid)linkedGuid], RelationshipType.CurrentInstallation));
                 }
             }
         }
@@ -1083,11 +1083,11 @@ namespace CALLAREL.ElroDor.Repositories_EF
         /// </summary>
         private void populateOwnerRelationship(ConfigModel m, ConfigModel relatedm, string relationshipName = "")
         {
-            relatedm.Relationships.Add(new RelationshipModel(m, RelationshipType.Owned));
+            relatedm.Relationships.Add(new RelationshipModel(m, RelationshipType.OwnedBy));
             var relatedDisplayOrder = relatedm is IDisplayOrderedObject
                 ? ((IDisplayOrderedObject) relatedm).DisplayOrder
                 : (short) 0;
-            m.Relationships.Add(new RelationshipModel(relatedm, RelationshipType.Reference, relatedDisplayOrder,
+            m.Relationships.Add(new RelationshipModel(relatedm, RelationshipType.Owner, relatedDisplayOrder,
                 relationshipName));
             SetPolledQueueOrderForNew(relatedm, m);
         }

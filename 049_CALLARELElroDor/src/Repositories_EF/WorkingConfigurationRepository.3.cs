@@ -9,7 +9,6 @@ using CALLAREL.Validation;
 using System.Configuration;
 using System.Web;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.CFEModel.DAL;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.Exceptions;
@@ -72,7 +71,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 {
                     _fileRepository.LoadCallarelFileData(file, true, true);
                 }
-                file.FileStore = CallarelFileStore.Incomplete;
+                file.FileStore = CallarelFileStore.None;
             }
         }
 
