@@ -8,7 +8,6 @@ using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.QAQCDefinitionRepositories.Interfaces;
 using CALLAREL.QAQCModel.Definitions;
 using QualityDefinition = CALLAREL.QAQCModel.Definitions.QualityDefinition;
-using CALLAREL.AppSettingsRepositories.Interface;
 using System.Data.Entity;
 
 namespace CALLAREL.QAQCDefinitionRepositories

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Caching;
-using CALLAREL.AppSettingsRepositories.Interfaces;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;

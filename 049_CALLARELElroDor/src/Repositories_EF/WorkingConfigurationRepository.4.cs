@@ -1,5 +1,4 @@
 using CALLAREL.AppSettingsRepositories;
-using CALLAREL.AppSettingsRepositories.Interfaces;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel;
 using CALLAREL.CFEModel.Enumerations;

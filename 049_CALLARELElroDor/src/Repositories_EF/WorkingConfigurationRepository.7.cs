@@ -16,8 +16,6 @@ using CALLAREL.FileRepository.Interfaces;
 using CALLAREL.CFEModel.Services.Interfaces;
 using CALLAREL.Common;
 using System.Collections.Concurrent;
-using CALLAREL.AppSettingsRepositories.Model;
-using CALLAREL.AppSettingsRepositories.Interfaces;
 
 namespace CALLAREL.ElroDor.Repositories_EF
 {

@@ -11,7 +11,6 @@ using NLog;
 using CALLAREL.DataDisseminationModel;
 using CALLAREL.DataManagerModel;
 using CALLAREL.NotificationModel;
-using CALLAREL.Spatial.Attributes;
 using CALLAREL.Units;
 
 namespace CALLAREL.DataManager.Client.Provider

@@ -8,7 +8,6 @@ using CALLAREL.DataManagerModel;
 using Microsoft.AspNet.SignalR.Client.Hubs;
 using Microsoft.AspNet.SignalR.Client;
 using System.Net.Http;
-using CALLAREL.Spatial.Attributes;
 using CALLAREL.Units;
 using CALLAREL.DataDisseminationModel;
 using System.Runtime.Serialization;

@@ -17,7 +17,6 @@ using CALLAREL.Web.ControllerHelpers;
 using Microsoft.AspNet.Identity;
 using System.Data.Entity.Validation;
 using Microsoft.AspNet.Identity.Owin;
-using CALLAREL.AppSettingsRespositories.Common;
 using System.ServiceProcess;
 using static CALLAREL.Web.Controllers.ManageController;
 using System.IdentityModel;
