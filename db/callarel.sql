@@ -1964,3 +1964,166 @@ BEGIN
 END$$
 
 DELIMITER ;
+
+-- Reference rows: the lookup rows the code reads whole, by name or by fixed id, one ship, and the
+-- administrator (user admin, password Callarel-admin1, stored as an ASP.NET Identity 2 hash).
+-- Ids 0 are real ids in some lookup tables.
+SET SESSION sql_mode = CONCAT(@@sql_mode, ',NO_AUTO_VALUE_ON_ZERO');
+
+INSERT INTO app_configuration (app_configuration_id, configuration_timestamp, database_version, configuration_comments) VALUES
+  (161, UTC_TIMESTAMP(6), '20231016-1', 'Database created by db/callarel.sql.');
+
+INSERT INTO config_xml_schema_def (config_xml_schema_def_id, xml_schema_definition, xml_schema_version, xml_schema_description, is_current_schema_version) VALUES
+  (1, '<xs:schema xmlns:xs="http://www.w3.org/2001/XMLSchema"><xs:element name="device_configuration"><xs:complexType><xs:sequence><xs:any minOccurs="0" maxOccurs="unbounded" processContents="skip"/></xs:sequence><xs:anyAttribute processContents="skip"/></xs:complexType></xs:element></xs:schema>',
+   '1.0', 'Device configuration XML', 1);
+
+INSERT INTO ship (ship_id, ship_code, ship_name, working_configuration_status_id) VALUES (1, 'SHIP1', 'Ship One', 0);
+
+INSERT INTO app_settings (setting_key, setting_value) VALUES
+  ('CurrentShipID', '1'),
+  ('DefaultCALLARELFolder', '/var/lib/callarel'),
+  ('DatabaseServerName', '127.0.0.1'),
+  ('ShoreWebBaseUrl', 'http://127.0.0.1/'),
+  ('NCEI.FTP.Host', '127.0.0.1'),
+  ('SMTP.Host', '127.0.0.1'),
+  ('SMTP.Port', '25'),
+  ('SubsystemEnabled_FSDB', 'False'),
+  ('SubsystemEnabled_NCEI', 'False'),
+  ('SubsystemEnabled_SAMOS', 'False'),
+  ('SubsystemEnabled_TSG', 'False');
+
+INSERT INTO permission (permission_id, permission_name) VALUES (1, 'None'), (2, 'Read'), (3, 'ReadWrite');
+
+INSERT INTO role (role_id, role_name, is_user_assignable) VALUES
+  ('6f1c2a3e-0001-4000-8000-000000000001', 'Scientist', 1),
+  ('6f1c2a3e-0002-4000-8000-000000000002', 'Technician', 1),
+  ('6f1c2a3e-0003-4000-8000-000000000003', 'Operator', 1),
+  ('6f1c2a3e-0004-4000-8000-000000000004', 'Developer', 1),
+  ('6f1c2a3e-0005-4000-8000-000000000005', 'System', 0);
+
+INSERT INTO `user` (user_id, user_name, password_hash, email, security_stamp, email_confirmed, lockout_enabled, access_failed_count) VALUES
+  ('0a9b8c7d-0001-4000-8000-000000000001', 'admin', 'AFwvDpp7MdTIahng87LXRY6Vjno1tw3YazC4gIcdZH7/PF1F9NfnD0MvpHYuY/rSNA==',
+   'admin@localhost', '3c5e7a91-2b4d-4f60-8e1a-9d0c2b4f6a81', 1, 0, 0);
+INSERT INTO user_role (user_id, role_id) VALUES
+  ('0a9b8c7d-0001-4000-8000-000000000001', '6f1c2a3e-0005-4000-8000-000000000005'),
+  ('0a9b8c7d-0001-4000-8000-000000000001', '6f1c2a3e-0004-4000-8000-000000000004');
+
+INSERT INTO sensor_interface_type (sensor_interface_type_id, sensor_interface_type_name, sensor_interface_type_desc) VALUES
+  (1, 'COM', 'A sensor on a serial (COM) port that sends data on its own.'),
+  (2, 'Polled COM', 'A sensor on a serial (COM) port that sends data when prompted.'),
+  (3, 'Network', 'A sensor that sends data over the network.'),
+  (4, 'Manual', 'Data entered by hand.'),
+  (5, 'Derived', 'Data calculated from other data.'),
+  (6, 'SAMOS Derived', 'Averages calculated for SAMOS.');
+INSERT INTO message_type (message_type_id, message_type_name, message_type_desc) VALUES
+  (1, 'NMEA 0183', 'An NMEA 0183 sentence.'), (2, 'Delimited', 'Fields separated by delimiters.'),
+  (3, 'Fixed', 'Fields at fixed character positions.'), (4, 'Derived', 'A calculated message.');
+INSERT INTO data_field_type (data_field_type_id, data_field_type_name, data_field_type_desc) VALUES
+  (1, 'Fixed', 'A field at fixed character positions.'), (2, 'Delimited', 'A field by its position between delimiters.'),
+  (3, 'Derived', 'A calculated field.');
+
+INSERT INTO units_type (units_type_id, units_type_name) VALUES
+  (0, 'None'), (1, 'Other'), (2, 'Angle'), (3, 'Speed'), (4, 'Temperature'), (5, 'Pressure'), (6, 'Conductivity'),
+  (7, 'Precipitation Rate'), (27, 'Time Duration');
+-- Ids as CALLAREL.Units.UnitsConverterCollection (043) and the SAMOS averages (049) use them.
+INSERT INTO units (units_id, units_name, units_symbol, units_type_id) VALUES
+  (1, 'Other', 'Other', 1), (2, 'None', 'None', 0), (4, 'degree', 'deg', 2),
+  (5, 'kilometer per hour', 'km/h', 3), (6, 'knot', 'kn', 3), (7, 'meter per second', 'm/s', 3),
+  (8, 'centimeter per second', 'cm/s', 3), (9, 'meter per minute', 'm/min', 3), (10, 'foot per second', 'ft/s', 3),
+  (11, 'foot per minute', 'ft/min', 3), (14, 'degree Celsius', 'degC', 4), (15, 'degree Fahrenheit', 'degF', 4),
+  (16, 'degree Rankine', 'degR', 4), (17, 'bar', 'bar', 5), (18, 'millibar', 'mbar', 5), (19, 'decibar', 'dbar', 5),
+  (20, 'hectopascal', 'hPa', 5), (21, 'kilopascal', 'kPa', 5), (22, 'pound (force) per square inch', 'psi', 5),
+  (23, 'millisiemens per centimeter', 'mS/cm', 6), (24, 'siemens per meter', 'S/m', 6),
+  (25, 'microsiemens per centimeter', 'uS/cm', 6), (26, 'millimeter per hour', 'mm/h', 7), (27, 'inch per hour', 'in/h', 7),
+  (34, 'kelvin', 'K', 4), (73, 'second', 's', 27);
+
+INSERT INTO data_field_category (data_field_cat_id, data_field_cat_name) VALUES
+  (1, 'Latitude'), (2, 'Longitude'), (3, 'Time'), (4, 'Datetime'), (5, 'Relative Wind Direction'),
+  (6, 'Atmospheric Pressure'), (7, 'Shortwave Radiation'), (8, 'Longwave Radiation'),
+  (19, 'Other'), (20, 'Unspecified'), (21, 'None');
+INSERT INTO latitude_format (latitude_format_id, latitude_format_name, priority) VALUES
+  (1, 'Decimal Degrees', 1), (2, 'Degrees Decimal Minutes', 2), (3, 'Degrees Decimal Minutes Seconds', 3);
+INSERT INTO longitude_format (longitude_format_id, longitude_format_name, priority) VALUES
+  (1, 'Decimal Degrees', 1), (2, 'Degrees Decimal Minutes', 2), (3, 'Degrees Decimal Minutes Seconds', 3);
+INSERT INTO datetime_value_format (datetime_value_format_id, datetime_value_format_name, dotnet_format_string) VALUES
+  (1, 'ddMMyy', 'ddMMyy'), (2, 'MMddyy', 'MMddyy'), (3, 'yyyyddd', 'yyyyddd');
+INSERT INTO time_value_format (time_value_format_id, time_value_format_name, dotnet_format_string) VALUES (1, 'HHmmss.f', 'HHmmss.f');
+INSERT INTO precision_ref (numeric_precision) VALUES (0), (1), (2), (3), (4), (5), (6), (7), (8), (9), (10);
+INSERT INTO press_adjusted_to_sea_level (press_adjusted_to_sea_level_id, press_adjusted_to_sea_level_name) VALUES (1, 'Unknown'), (2, 'Yes'), (3, 'No');
+INSERT INTO radiometer_direction (radiometer_direction_id, radiometer_direction_name) VALUES (1, 'Unknown'), (2, 'Upward'), (3, 'Downward');
+INSERT INTO network_protocol (network_protocol_id, network_protocol_name) VALUES (1, 'UDP Broadcast'), (2, 'TCP');
+INSERT INTO time_server_protocol (time_server_protocol_id, time_server_protocol_name) VALUES (1, 'NTP');
+INSERT INTO ascii_character (ascii_character_id, character_name, char_ascii_code) VALUES
+  (1, 'CR LF', 10), (2, 'Comma', 44), (3, 'Space', 32), (4, 'Tab', 9), (5, 'Semicolon', 59);
+
+-- Serial settings: the ids 027 maps System.IO.Ports values to.
+INSERT INTO parity (parity_id, parity_name, priority) VALUES (1, 'Odd', 2), (2, 'Even', 3), (3, 'None', 1), (4, 'Mark', 4), (5, 'Space', 5);
+INSERT INTO stop_bits (stop_bits_id, stop_bits_name, priority) VALUES (1, '1', 1), (2, '2', 2), (3, '1.5', 3);
+INSERT INTO flow_control (flow_control_id, flow_control_name, priority) VALUES
+  (1, 'None', 1), (2, 'Request-to-Send (RTS)', 2), (3, 'XON/XOFF', 3), (4, 'RTS and XON/XOFF', 4);
+INSERT INTO baud_rate_ref (baud_rate, priority) VALUES
+  (4800, 1), (9600, 2), (19200, 3), (38400, 4), (57600, 5), (115200, 6), (2400, 7), (1200, 8);
+INSERT INTO data_bits_ref (data_bits, priority) VALUES (8, 1), (7, 2), (6, 3), (5, 4);
+INSERT INTO ignore_port_reason (ignore_port_reason_id, ignore_reason) VALUES
+  (1, 'Ignored by user'), (2, 'In use'), (3, 'Locked by template');
+
+INSERT INTO sentence_label (sentence_label_id, sentence_label_value, sentence_label_desc) VALUES (1, 'Other', 'Other');
+INSERT INTO physical_device_type (physical_device_type_id, physical_device_type_name, physical_device_cat_node_id, sensor_interface_cat_node_id, has_subtype_table) VALUES
+  (1, 'Other', '2d6b1f30-0001-4000-8000-000000000001', '2d6b1f30-0002-4000-8000-000000000001', 0),
+  (2, 'Time Server', '2d6b1f30-0001-4000-8000-000000000002', '2d6b1f30-0002-4000-8000-000000000002', 1);
+INSERT INTO manufacturer (manufacturer_id, manufacturer_name) VALUES (1, 'Other');
+INSERT INTO model (model_id, manufacturer_id, physical_device_type_id, model_name) VALUES (1, 1, 1, 'Other');
+UPDATE manufacturer SET other_model_id = 1 WHERE manufacturer_id = 1;
+INSERT INTO user_editable_ref_table (ref_table_name, table_pk_column_name, table_value_column_name) VALUES
+  ('data_field_category', 'data_field_cat_id', 'data_field_cat_name'), ('units', 'units_id', 'units_name'),
+  ('sentence_label', 'sentence_label_id', 'sentence_label_value'), ('physical_device_type', 'physical_device_type_id', 'physical_device_type_name'),
+  ('manufacturer', 'manufacturer_id', 'manufacturer_name'), ('model', 'model_id', 'model_name');
+
+-- Derived calculations the SAMOS averages (049) use by id.
+INSERT INTO calculation_function_category (function_category_id, function_category_name) VALUES (1, 'scalar'), (2, 'vector');
+INSERT INTO calculation_function (function_id, function_category_id, function_name, display_name) VALUES
+  (1, 1, 'Average', 'Average'), (3, 1, 'PolarAverage', 'Polar Average'), (6, 2, 'VectorAverage', 'Vector Average');
+INSERT INTO calculation_function_parameter (function_parameter_id, function_id, parameter_name, parameter_position, units_type_id, is_series, is_datafield, display_name) VALUES
+  (1, 1, 'series', 1, 1, 1, 1, 'Series'), (2, 1, 'timeSpan', 2, 27, 0, 0, 'Time Span'), (3, 1, 'timeSpanUnits', 3, 0, 0, 0, 'Time Span Units'),
+  (16, 6, 'magnitude', 1, 1, 1, 1, 'Series magnitude'), (17, 6, 'direction', 2, 2, 1, 1, 'Series direction name');
+INSERT INTO ref_data_source_setting_reason (ref_data_source_setting_reason_id, setting_reason_name) VALUES
+  (1, 'Configuration Publish'), (2, 'Message Failover'), (3, 'Failed Message Restoration');
+
+-- Quality control: ids as the enums of 040 (QualityFunctions, QualitySeverities, QualityInputCategories, QualityAlertTypes).
+INSERT INTO quality_function (quality_function_id, quality_function_name) VALUES
+  (1, 'Sync'), (2, 'Range'), (3, 'Delta'), (4, 'Timeout'), (5, 'Custom'), (6, 'NMEACheck'), (7, 'Timesource');
+INSERT INTO quality_severity (quality_severity_id, quality_severity_name) VALUES (0, 'Initialized'), (1, 'Normal'), (2, 'Warning'), (3, 'Error');
+INSERT INTO quality_input_category (quality_input_category_id, quality_input_category_name) VALUES
+  (0, 'NotDefined'), (1, 'Message'), (2, 'DataField'), (3, 'Number'), (4, 'String'), (5, 'QualityDataField'), (6, 'Custom'),
+  (7, 'TimeoutDuration'), (8, 'TimeServer');
+INSERT INTO quality_alert_type (quality_alert_type_id, quality_alert_type_name) VALUES
+  (1, 'SMS'), (2, 'Email'), (3, 'PopUp'), (4, 'Audible'), (5, 'Visual'), (6, 'TCP');
+
+-- NetCDF export: ids as the enums of 064.
+INSERT INTO netcdf_export_status (netcdf_export_status_id, status) VALUES
+  (1, 'Ready'), (2, 'Processing'), (3, 'CompletedSuccessfully'), (4, 'CompletedWithException'), (5, 'WaitingOnChildren'), (6, 'Cancelled');
+INSERT INTO netcdf_export_type (netcdf_export_type_id, type) VALUES (1, 'User'), (2, 'Stream'), (3, 'System'), (4, 'Child');
+INSERT INTO netcdf_export_format (netcdf_export_format_id, name) VALUES (1, 'NetCDF'), (2, 'RawFile');
+
+-- Display templates: the model and view model classes of 015 (id 5 events, 9 screen layouts; widgets from 24).
+INSERT INTO template_type (template_type_id, template_type_name, template_model_type, template_model_assembly, template_viewmodel_type, template_viewmodel_assembly, is_widget_layoutable) VALUES
+  (1, 'Real Time Display', 'CALLAREL.TemplateManagerModel.TemplateModels.RealTimeDisplayTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.RealTimeDisplayTemplateViewModel', 'CALLAREL.TemplateManagerModel', 1),
+  (2, 'Data Display', 'CALLAREL.TemplateManagerModel.TemplateModels.DataDisplayTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.DataDisplayTemplateViewModel', 'CALLAREL.TemplateManagerModel', 1),
+  (3, 'Chart', 'CALLAREL.TemplateManagerModel.TemplateModels.ChartTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.Charts.ChartControl', 'CALLAREL.TemplateManagerModel', 1),
+  (4, 'Radial Gauge', 'CALLAREL.TemplateManagerModel.TemplateModels.RadialGaugeTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.Gauges.RadialGaugeControl', 'CALLAREL.TemplateManagerModel', 1),
+  (5, 'Event', 'CALLAREL.TemplateManagerModel.TemplateModels.EventTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.EventTemplateViewModel', 'CALLAREL.TemplateManagerModel', 0),
+  (6, 'Manual Interface', 'CALLAREL.TemplateManagerModel.TemplateModels.ManualInterfaceTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.ManualInterfaceViewModel', 'CALLAREL.TemplateManagerModel', 0),
+  (7, 'Linear Gauge', 'CALLAREL.TemplateManagerModel.TemplateModels.LinearGaugeTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.Gauges.LinearGaugeControl', 'CALLAREL.TemplateManagerModel', 1),
+  (8, 'Numeric Gauge', 'CALLAREL.TemplateManagerModel.TemplateModels.NumericGaugeTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.Gauges.NumericGaugeControl', 'CALLAREL.TemplateManagerModel', 1),
+  (9, 'Screen Layout', 'CALLAREL.TemplateManagerModel.TemplateModels.ScreenLayout', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.ScreenLayoutViewModel', 'CALLAREL.TemplateManagerModel', 0),
+  (10, 'Geo Tracker', 'CALLAREL.TemplateManagerModel.TemplateModels.GeoTrackerTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.GeoTrackerViewModel', 'CALLAREL.TemplateManagerModel', 1),
+  (11, 'Widget Group', 'CALLAREL.TemplateManagerModel.TemplateModels.WidgetGroup', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.WidgetGroupViewModel', 'CALLAREL.TemplateManagerModel', 0),
+  (24, 'Radial Gauge Widget', 'CALLAREL.TemplateManagerModel.TemplateModels.RadialGaugeWidgetTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.RadialGaugeWidget', 'CALLAREL.TemplateManagerModel', 1),
+  (25, 'Linear Gauge Widget', 'CALLAREL.TemplateManagerModel.TemplateModels.LinearGaugeWidgetTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.LinearGaugeWidget', 'CALLAREL.TemplateManagerModel', 1),
+  (26, 'Numeric Gauge Widget', 'CALLAREL.TemplateManagerModel.TemplateModels.NumericGaugeWidgetTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.NumericGaugeWidget', 'CALLAREL.TemplateManagerModel', 1);
+
+INSERT INTO trigger_action_type (trigger_action_type_id, trigger_action_type_name) VALUES
+  (1, 'Event'), (2, 'Email'), (3, 'Custom Message'), (4, 'Service'), (5, 'Logging Control'), (6, 'REST API'), (7, 'Mark Cruise Leg');
+INSERT INTO gis_trigger_type (gis_trigger_type_id, gis_trigger_type_name) VALUES (1, 'Port'), (2, 'Point');
+INSERT INTO gis_trigger_direction (gis_trigger_direction_id, trigger_direction_name) VALUES (1, 'Enter'), (2, 'Exit');
+INSERT INTO event_global_metadata_datatype (event_global_metadata_datatype_id, datatype_name) VALUES (1, 'String'), (2, 'Int32'), (3, 'Double');
