@@ -12,6 +12,7 @@ namespace CALLAREL.LORRAZO.DAL
     /// provider part is used to open the MySQL connection. The mapping is in
     /// callarelEntities.Mapping.cs and the stored procedure imports in callarelEntities.Functions.cs.
     /// </summary>
+    [DbConfigurationType(typeof(MySql.Data.EntityFramework.MySqlEFConfiguration))]
     public partial class callarelEntities : DbContext
     {
         static callarelEntities()

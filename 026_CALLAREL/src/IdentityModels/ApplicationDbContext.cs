@@ -5,6 +5,10 @@ namespace CALLAREL.IdentityModels
 {
     public class ApplicationDbContext : callarelEntities
     {
+        static ApplicationDbContext()
+        {
+            Database.SetInitializer<ApplicationDbContext>(null);
+        }
 
         public ApplicationDbContext() : base()
         {
