@@ -82,19 +82,19 @@ namespace CALLAREL.Tracing
       // process-wide ship ID.
       le.Properties[CurrentShipLayoutRenderer.CallingShipIdPropertyName] = callingShipID;
 
-      //The other calls like logger.Fatal() always put the message into the event handler.  Who knows why this was designed this way.
+      // Log(le) keeps the event's properties and exception; logger.Fatal(le) and the like would log le.ToString() instead.
       if (level == LogLevel.Fatal)
-        logger.Fatal(le);
+        logger.Log(le);
       else if(level == LogLevel.Error)
-        logger.Error(le);
+        logger.Log(le);
       else if(level == LogLevel.Warn)
-        logger.Warn(le);
+        logger.Log(le);
       else if(level == LogLevel.Info)
-        logger.Info(le);
+        logger.Log(le);
       else if(level == LogLevel.Debug)
-        logger.Debug(le);
+        logger.Log(le);
       else if(level == LogLevel.Trace)
-        logger.Trace(le);
+        logger.Log(le);
       else
         logger.Error($"LogLevel sent to {nameof(ShipSpecificLogger)} ({level}) not recognized.  Sent message:  {message}");
     }
