@@ -777,19 +777,19 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     // The enum name is still stored in detection_complete_reason.
                     switch (reason)
                     {
-                        case DetectionCompleteReason.Success:
+                        case DetectionCompleteReason.MessagesFound:
                             status += "  Valid messages found.  Results displayed.";
                             break;
-                        case DetectionCompleteReason.StoppedByUser:
+                        case DetectionCompleteReason.DetectionStopped:
                             status += "  Process was stopped.";
                             break;
-                        case DetectionCompleteReason.NoDataFoundOnQuickTest:
+                        case DetectionCompleteReason.TestFoundNoData:
                             status += "  Initial testing found no data on the port.";
                             break;
-                        case DetectionCompleteReason.NoDataFoundOnCommonSettings:
+                        case DetectionCompleteReason.CommonSettingsExhausted:
                             status += "  No data found after listening on common settings.";
                             break;
-                        case DetectionCompleteReason.NoDataFoundOnAllCommonSettings:
+                        case DetectionCompleteReason.AllSettingsExhausted:
                             status += "  No data found after listening on all possible settings.";
                             break;
                     }

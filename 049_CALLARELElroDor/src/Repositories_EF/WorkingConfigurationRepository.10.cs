@@ -149,7 +149,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 calcResult.TimeFormat = item.TimeFormat;
                 // Precision is capped at 5 and a missing value becomes 5: a source precision of 7
                 // gives 5, 3 stays 3, null gives 5.
-                calcResult.NumericPrecision = (byte)Math.Min(item.NumericPrecision.GetValueOrDefault(5), 5);
+                calcResult.NumericPrecision = (byte)Math.Min(item.NumericPrecision.GetValueOrDefault(MAX_SAMOS_PRECISION), MAX_SAMOS_PRECISION);
                 calcResult.Units = item.Units;
                 calcResult.WindDirConvention = item.WindDirConvention;
                 calcResult.PressAdjustedToSeaLevel = item.PressAdjustedToSeaLevel;
@@ -187,7 +187,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 return retVal;
             }
 
-            return retVal.Where(x => !x.IsBaseDataField).ToList();
+            return retVal.Where(x => IsSamos(x)).ToList();
         }
         /// <summary>
         /// Only the first message of each interface is considered, and only when it references a
@@ -212,7 +212,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 return retVal;
             }
 
-            return retVal.Where(x => !x.IsBaseDataField).ToList();
+            return retVal.Where(x => IsSamos(x)).ToList();
         }
     }
 }

@@ -31,11 +31,11 @@ namespace CALLAREL.ElroDor.Repositories_EF
             List<DataFieldDefinitionModel> foundDF;
             if (isVector)
             {
-                foundDF = samosDefs.Where(m => m.CalculationFunctionCategoryId == (int)SamosConstants.CalcFunctionCategory.IndividualVector).SelectMany(md => md.DataFieldDefinitions).Select(x => x).GroupBy(g => g.ID).Select(f => f.First()).ToList();
+                foundDF = samosDefs.Where(m => m.CalculationFunctionCategoryId == (int)CalculationFunctionCategories.Vector).SelectMany(md => md.DataFieldDefinitions).Select(x => x).GroupBy(g => g.ID).Select(f => f.First()).ToList();
             }
             else
             {
-                foundDF = samosDefs.Where(m => m.CalculationFunctionCategoryId != (int)SamosConstants.CalcFunctionCategory.IndividualVector).SelectMany(md => md.DataFieldDefinitions).Select(x => x).ToList();
+                foundDF = samosDefs.Where(m => m.CalculationFunctionCategoryId != (int)CalculationFunctionCategories.Vector).SelectMany(md => md.DataFieldDefinitions).Select(x => x).ToList();
             }
             // Without includeBaseDF, only derived fields whose parent message definition sits
             // directly under a SAMOS derived interface are kept.

@@ -26,7 +26,28 @@ namespace CALLAREL.ElroDor.Repositories_EF
             /// </summary>
             PolarStatistical = 4,
             PolarStatisticalSample = 5,
-            Array = 6
+            Array = 6,
+            /// <summary>
+            /// Latest and live values: assigned, not averaged, so SAMOS leaves them out.
+            /// </summary>
+            Assignment = 7
+        }
+
+        /// <summary>
+        /// Calculation functions the SAMOS averages use, by function id.
+        /// </summary>
+        private enum CalculationFunctions
+        {
+            Average = 1,
+            PolarAverage = 3
+        }
+
+        /// <summary>
+        /// Units types the SAMOS averages tell apart, by units_type_id.
+        /// </summary>
+        private enum UnitsTypes
+        {
+            Angle = 2
         }
     }
 }

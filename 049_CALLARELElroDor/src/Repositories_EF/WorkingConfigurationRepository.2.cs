@@ -33,8 +33,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
          if (!WorkingDeviceConfiguration.DeletedDeviceInstallationModels.ContainsKey(model.DeviceInstallationID))
             WorkingDeviceConfiguration.DeletedDeviceInstallationModels.Add(model.DeviceInstallationID, model);
 
-         ((List<DeviceInstallationModel>)((Interfaces.IInstallableConfigModel)model.SensorInterface).InstallationHistory).Remove(model);
-         ((List<DeviceInstallationModel>)((Interfaces.IInstallableConfigModel)model.PhysicalDevice).InstallationHistory).Remove(model);
+         ((List<DeviceInstallationModel>)((Interfaces::IInstallableConfigModel)model.SensorInterface).InstallationHistory).Remove(model);
+         ((List<DeviceInstallationModel>)((Interfaces::IInstallableConfigModel)model.PhysicalDevice).InstallationHistory).Remove(model);
 
          // Only an installation with no removal date is current, so only then are the Installed
          // relationships dropped; a past installation leaves the current ones alone.
@@ -174,7 +174,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
       public IEnumerable<string> GetInstalledPhysicalDeviceTypes()
       {
          return WorkingDeviceConfiguration.ConfigModels.Values
-            .Where(m => m is PhysicalDeviceModel && m is Interfaces.IInstallableConfigModel && ((Interfaces.IInstallableConfigModel)m).IsInstalled)
+            .Where(m => m is PhysicalDeviceModel && m is Interfaces::IInstallableConfigModel && ((Interfaces::IInstallableConfigModel)m).IsInstalled)
             .Cast<PhysicalDeviceModel>()
             .Where(d => d.Type != null)
             .Select(d => d.Type.SelectedRefModel.Name)
@@ -196,8 +196,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
          return WorkingDeviceConfiguration.TopLevelModels
             .Where(m => m is SensorInterfaceModel && !(m is DerivedInterfaceModel))
             .Cast<SensorInterfaceModel>()
-            .Where(m => m is Interfaces.IInstallableConfigModel && !((Interfaces.IInstallableConfigModel)m).IsInstalled
-                        || !(m is Interfaces.IInstallableConfigModel))
+            .Where(m => m is Interfaces::IInstallableConfigModel && !((Interfaces::IInstallableConfigModel)m).IsInstalled
+                        || !(m is Interfaces::IInstallableConfigModel))
             .OrderBy(m => m.DisplayOrder);
       }
 
@@ -206,10 +206,10 @@ namespace CALLAREL.ElroDor.Repositories_EF
          return WorkingDeviceConfiguration.TopLevelModels
                             .Where(m => m is SensorInterfaceModel && !(m is DerivedInterfaceModel))
                             .Cast<SensorInterfaceModel>()
-                            .Where(si => si is Interfaces.IInstallableConfigModel
-                                       && ((Interfaces.IInstallableConfigModel)si).IsInstalled
-                                       && ((PhysicalDeviceModel)((Interfaces.IInstallableConfigModel)si).CurrentlyInstalledModel).Type != null
-                                       && ((PhysicalDeviceModel)((Interfaces.IInstallableConfigModel)si).CurrentlyInstalledModel).Type.SelectedRefModel.Name == physDeviceType)
+                            .Where(si => si is Interfaces::IInstallableConfigModel
+                                       && ((Interfaces::IInstallableConfigModel)si).IsInstalled
+                                       && ((PhysicalDeviceModel)((Interfaces::IInstallableConfigModel)si).CurrentlyInstalledModel).Type != null
+                                       && ((PhysicalDeviceModel)((Interfaces::IInstallableConfigModel)si).CurrentlyInstalledModel).Type.SelectedRefModel.Name == physDeviceType)
                             .OrderBy(m => m.DisplayOrder);
       }
 

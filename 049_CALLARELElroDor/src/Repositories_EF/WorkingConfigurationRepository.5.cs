@@ -16,6 +16,14 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
         #region SAMOS
         /// <summary>
+        /// The SAMOS designator of a field's data field category (null when the category has none).
+        /// </summary>
+        private static string samosCategoryDesignator(DataFieldDefinitionModel dataField)
+        {
+            return (dataField.Category.SelectedRefModel as DataFieldCatModel)?.SamosDesignator;
+        }
+
+        /// <summary>
         /// Causes certain SAMOS compound data field definitions to be (re-)defined according to the data field definitions.
         /// </summary>
         private void rebuildSAMOSDerivedDefinitions()
@@ -36,7 +44,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // vector-average passes below pair them. TM and DT are left out as well.
             string[] scalarExcludes = new string[] { "TM", "DT", "WS", "WD", "TW", "TI" };
             List<DataFieldCatModel> scalarDataFieldCategories = Reference.DataFieldCategories
-                .Where(dfc => Constants.SCALAR_SERIES.Contains(dfc.Value.DataTypeDesignator)
+                .Where(dfc => !string.IsNullOrEmpty(dfc.Value.SamosDesignator)
                     && !scalarExcludes.Contains(dfc.Value.SamosDesignator))
                 .Select(dfc => dfc.Value).ToList();
 
@@ -45,8 +53,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
             List<DataFieldDefinitionModel> scalarDataFields = WorkingDeviceConfiguration.ConfigModels
                 .Values.OfType<DataFieldDefinitionModel>()
                 .Where(curCM =>
-                    scalarDataFieldCategories.Select(cat => cat.Designator).Contains(curCM.CategoryDes)
-                    && !scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(curCM.Designator)
+                    scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(samosCategoryDesignator(curCM))
+                    && !scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains((curCM as DerivedDataFieldDefModel)?.SamosDesignator)
                 )
                 .Select(curCM => curCM)
                 .ToList();
@@ -55,7 +63,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // scalarDataFields, so one field cannot be both created from and updated.
             List<DataFieldDefinitionModel> samosDataFields = WorkingDeviceConfiguration.ConfigModels
                 .Values.OfType<DataFieldDefinitionModel>()
-                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(curCM.Designator))
+                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains((curCM as DerivedDataFieldDefModel)?.SamosDesignator))
                 .Select(curCM => curCM)
                 .ToList();
 
@@ -75,8 +83,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // data fields that do not have Samos in their designator - VAVE
             scalarDataFields = WorkingDeviceConfiguration.ConfigModels
                 .Values.OfType<DataFieldDefinitionModel>()
-                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.Designator).Contains(curCM.CategoryDes)
-                    && !scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(curCM.Designator))
+                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(samosCategoryDesignator(curCM))
+                    && !scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains((curCM as DerivedDataFieldDefModel)?.SamosDesignator))
                 .Select(curCM => curCM)
                 .ToList();
 
@@ -89,7 +97,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // unlike the speeds above.
             samosDataFields = WorkingDeviceConfiguration.ConfigModels
                 .Values.OfType<DataFieldDefinitionModel>()
-                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.Designator).Contains(curCM.CategoryDes)
+                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(samosCategoryDesignator(curCM))
                 )
                 .Select(curCM => curCM)
                 .ToList();
@@ -108,7 +116,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 .Select(dfc => dfc.Value).ToList();
             var sds = WorkingDeviceConfiguration.ConfigModels
                 .Values.OfType<DataFieldDefinitionModel>()
-                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.Designator).Contains(curCM.CategoryDes)
+                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(samosCategoryDesignator(curCM))
                 )
                 .Select(curCM => curCM)
                 .ToList();
@@ -117,7 +125,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 .Select(dfc => dfc.Value).ToList();
             var sdd = WorkingDeviceConfiguration.ConfigModels
                 .Values.OfType<DataFieldDefinitionModel>()
-                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.Designator).Contains(curCM.CategoryDes)
+                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(samosCategoryDesignator(curCM))
                 )
                 .Select(curCM => curCM)
                 .ToList();
@@ -148,7 +156,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
             var speeds = WorkingDeviceConfiguration.ConfigModels
                 .Values.OfType<DataFieldDefinitionModel>()
-                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.Designator).Contains(curCM.CategoryDes)
+                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(samosCategoryDesignator(curCM))
                 )
                 .Select(curCM => curCM)
                 .ToList();
@@ -159,7 +167,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
             samosDataFields = WorkingDeviceConfiguration.ConfigModels
                 .Values.OfType<DataFieldDefinitionModel>()
-                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.Designator).Contains(curCM.CategoryDes)
+                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(samosCategoryDesignator(curCM))
                 )
                 .Select(curCM => curCM)
                 .ToList();
@@ -185,7 +193,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // deterministic by DisplayOrder.
             var speedsForReindex = WorkingDeviceConfiguration.ConfigModels
                 .Values.OfType<DataFieldDefinitionModel>()
-                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.Designator).Contains(curCM.CategoryDes)
+                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(samosCategoryDesignator(curCM))
                 )
                 .Select(curCM => curCM)
                 .OrderBy(s => s.DisplayOrder)
@@ -201,7 +209,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
             var directionsForReindex = WorkingDeviceConfiguration.ConfigModels
                 .Values.OfType<DataFieldDefinitionModel>()
-                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.Designator).Contains(curCM.CategoryDes)
+                .Where(curCM => scalarDataFieldCategories.Select(cat => cat.SamosDesignator).Contains(samosCategoryDesignator(curCM))
                 )
                 .Select(curCM => curCM)
                 .OrderBy(s => s.DisplayOrder)

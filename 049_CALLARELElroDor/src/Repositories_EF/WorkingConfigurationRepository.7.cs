@@ -29,14 +29,14 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 .ToDictionary(x => x.ID).Where(df => this.WorkingDeviceConfiguration.ConfigModels.ContainsKey(df.Value.MessageDefId)).Select(df => this.WorkingDeviceConfiguration.ConfigModels[df.Value.MessageDefId]).Cast<DerivedMessageDefModel>().ToList();
 
             // Filter out Derived Latest and Live values...SAMOS doesnt want to average those. They want to average the base data field
-            samosAndDerived = samosAndDerived.Cast<DerivedMessageDefModel>().Where(dm => dm.CalculationFunctionCategoryId != (int)CALLARELConstants.CalculationFunctionCategory.Assignment).ToList();
+            samosAndDerived = samosAndDerived.Cast<DerivedMessageDefModel>().Where(dm => dm.CalculationFunctionCategoryId != (int)CalculationFunctionCategories.Assignment).ToList();
 
             foreach (var curDF in datafieldsOfInterest)
             {
                 // The first averaging message with a non-assignment function whose inputs include
                 // this source field is the one that belongs to it; a source field with no such
                 // message is skipped.
-                var dm = samosAndDerived.FirstOrDefault(m => m.CalculationFunctionCategoryId != (int)CALLARELConstants.CalculationFunctionCategory.Assignment && m.DataFieldDefinitions.Any(d => d.ID == curDF.ID));
+                var dm = samosAndDerived.FirstOrDefault(m => m.CalculationFunctionCategoryId != (int)CalculationFunctionCategories.Assignment && m.DataFieldDefinitions.Any(d => d.ID == curDF.ID));
                 var df = dm?.CalcResultDataFieldDefs.First();
 
                 if (df != null && df.State != CallarelModelState.Deleted)
@@ -71,7 +71,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                         df.TimeFormat = curDF.TimeFormat;
                         // A missing precision becomes 5 and anything higher is capped at 5, so 8
                         // gives 5 and 3 stays 3.
-                        df.NumericPrecision = Math.Min(curDF.NumericPrecision ?? 5, 5);  // SAMOS expects a little data precision
+                        df.NumericPrecision = Math.Min(curDF.NumericPrecision ?? MAX_SAMOS_PRECISION, MAX_SAMOS_PRECISION);  // SAMOS expects a little data precision
                         df.Units = curDF.Units;
                         df.WindDirConvention = curDF.WindDirConvention;
                         df.PressAdjustedToSeaLevel = curDF.PressAdjustedToSeaLevel;
@@ -92,24 +92,24 @@ namespace CALLAREL.ElroDor.Repositories_EF
                         derivedMessage.State = CallarelModelState.MODIFIED;
 
                         // Polar Angle Average calc function for polar angular values, else simple average (60 Second Average).
-                        if (((UnitsModel)curDF.Units.SelectedRefModel).UnitsType.ID == (int) CALLARELConstants.UnitType.Angle)
+                        if (((UnitsModel)curDF.Units.SelectedRefModel).UnitsType.ID == (int) UnitsTypes.Angle)
                         {
                             // Angle units use a polar 60-second average so values that wrap near 0
                             // and 360 degrees average correctly; everything else uses a plain
                             // 60-second average.
                             derivedMessage.CalculationExpression = $"PolarAverage(base1, 60, s)";
-                            derivedMessage.CalculationFunctionCategoryName = Reference.CalculationFunctionCategories[(int) CALLARELConstants.CalculationFunctionCategory.PolarStatistical].Name;
-                            derivedMessage.CalculationFunctionCategoryId = (int) CALLARELConstants.CalculationFunctionCategory.PolarStatistical;
-                            derivedMessage.CalculationFunction = Reference.CalculationFunctions[(int) CALLARELConstants.CalculationFunction.PolarAverage];
-                            derivedMessage.CalculationFunctionId = (int) CALLARELConstants.CalculationFunction.PolarAverage;
+                            derivedMessage.CalculationFunctionCategoryName = Reference.CalculationFunctionCategories[(int) CalculationFunctionCategories.PolarStatistical].Name;
+                            derivedMessage.CalculationFunctionCategoryId = (int) CalculationFunctionCategories.PolarStatistical;
+                            derivedMessage.CalculationFunction = Reference.CalculationFunctions[(int) CalculationFunctions.PolarAverage];
+                            derivedMessage.CalculationFunctionId = (int) CalculationFunctions.PolarAverage;
                         }
                         else
                         {
                             derivedMessage.CalculationExpression = $"Average(base1, 60, s)";
-                            derivedMessage.CalculationFunctionCategoryName = Reference.CalculationFunctionCategories[(int) CALLARELConstants.CalculationFunctionCategory.Statistical].Name;
-                            derivedMessage.CalculationFunctionCategoryId = (int) CALLARELConstants.CalculationFunctionCategory.Statistical;
-                            derivedMessage.CalculationFunction = Reference.CalculationFunctions[(int) CALLARELConstants.CalculationFunction.Average];
-                            derivedMessage.CalculationFunctionId = (int) CALLARELConstants.CalculationFunction.Average;
+                            derivedMessage.CalculationFunctionCategoryName = Reference.CalculationFunctionCategories[(int) CalculationFunctionCategories.Statistical].Name;
+                            derivedMessage.CalculationFunctionCategoryId = (int) CalculationFunctionCategories.Statistical;
+                            derivedMessage.CalculationFunction = Reference.CalculationFunctions[(int) CalculationFunctions.Average];
+                            derivedMessage.CalculationFunctionId = (int) CalculationFunctions.Average;
                         }
 
                         var sensorInterface = (SamosDerivedInterfaceModel)derivedMessage.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel;

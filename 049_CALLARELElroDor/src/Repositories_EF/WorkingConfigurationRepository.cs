@@ -434,7 +434,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 {
                     ConfigModel parent = model.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel;
                     // This tests whether the parent has any relationship, then takes the first
-                    // Parent one. If the parent has relationships but none of type Parent, First
+                    // OwnedBy one. If the parent has relationships but none of type OwnedBy, First
                     // throws.
                     if (parent.Relationships.Any() && (parent.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel is SamosDerivedInterfaceModel))
                         return true;
