@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CALLAREL.LORRAZO.DAL;
 using System.Linq;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.QAQCModel.Validation;
 
 namespace CALLAREL.QAQCModel.Definitions
 {
@@ -343,6 +342,24 @@ namespace CALLAREL.QAQCModel.Definitions
                 hash = hash ^ item.GetHashCode();
 
             return hash;
+        }
+
+        /// <summary>
+        /// A new definition (new id) with this one's settings; the argument, parameter and alert
+        /// lists are new lists holding the same items.
+        /// </summary>
+        public override ConfigModel GetCopy()
+        {
+            var copy = new QualityDefinition(Guid.NewGuid(), ShipID, QualityFunctionId);
+            setConfigModelCopyProperties(this, copy);
+            setMessageDefCopyProperties(this, copy);
+            copy.QualityFunction = QualityFunction;
+            copy.QualityExpression = QualityExpression;
+            copy.QualityFunctionArguments = QualityFunctionArguments.ToList();
+            copy.QualityParameters = QualityParameters.ToList();
+            copy.QualityAlerts = QualityAlerts.ToList();
+            copy.IsSystem = IsSystem;
+            return copy;
         }
 
         /// <summary>
