@@ -23,11 +23,11 @@ namespace CALLAREL.EventModel {
         }
 
         /// <summary>
-        /// Members carry implicit values 0 to 3 in the order listed; reordering them changes stored
-        /// or compared numbers.
+        /// Members carry implicit values 0 to 4 in the order listed; reordering them changes stored
+        /// or compared numbers. A client is sent the entries at or above the template's level.
         /// </summary>
         public enum EventNotificationLevel {
-            Verbose, Informative, Minimal, Warnings
+            Verbose, Informative, Minimal, Warnings, Critical
         }
     }
 

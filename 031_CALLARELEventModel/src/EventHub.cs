@@ -15,15 +15,12 @@ using NLog;
 using CALLAREL.Data;
 using CALLAREL.EventLogger.WCF;
 using CALLAREL.SignalR;
-using CALLAREL.WCF;
-using CALLAREL.CustomAttributes.Enums;
 using CALLAREL.DataManager.Client;
-using CALLAREL.DataManagerModel.ComparableData;
+using CALLAREL.DataManager.Client.Provider;
+using CALLAREL.EventModel.WCF;
 using CALLAREL.Exceptions;
 using CALLAREL.Extensions;
 using CALLAREL.Parsing;
-using CALLAREL.TemplateManagerModel.Enumerations;
-using CALLAREL.TemplateManagerModel.Logging;
 
 namespace CALLAREL.EventModel
 {
@@ -419,19 +416,19 @@ namespace CALLAREL.EventModel
         {
             var userName = _userIdProvider.GetUserId(Context.Request);
             var ipAddress = this.GetIpAddress();
-            _logger.Info("GetOutputsInfo requested from client {0} ({1}) from {2} for eventID {3}", Context.ConnectionId, userName, ipAddress, eventID);
+            _logger.Info("GetDiagnosticsLogInfo requested from client {0} ({1}) from {2} for eventID {3}", Context.ConnectionId, userName, ipAddress, eventID);
 
             try
             {
                 var callerParticipantEntry = _eventServer.ListParticipants(eventID).FirstOrDefault(p => p.Details.UserID == Context.ConnectionId);
                 if (callerParticipantEntry != null && callerParticipantEntry.CanRead == true)
                 {
-                    return _eventServer.GetOutputStates(eventID);
+                    return _eventServer.GetDiagnosticsLogs(eventID, null);
                 }
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "Error getting participants listing for event {0}", eventID);
+                _logger.Error(ex, "Error getting diagnostics log for event {0}", eventID);
             }
 
             return new { Enabled = false, User = " - ", Computer = " -1 " };

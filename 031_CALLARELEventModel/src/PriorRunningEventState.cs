@@ -3,7 +3,6 @@ using CALLAREL.TemplateManagerModel;
 using CALLAREL.TemplateManagerModel.ViewModels;
 using CALLAREL.EventModel.WCF;
 using System.Xml.Linq;
-using CALLAREL.Parsing.DataTypes;
 
 namespace CALLAREL.EventModel {
     /// <summary>

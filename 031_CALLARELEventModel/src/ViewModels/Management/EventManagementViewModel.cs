@@ -1,7 +1,7 @@
 using CALLAREL.TemplateManagerModel.ViewModels;
 using System;
 using System.ComponentModel.DataAnnotations;
-using CALLAREL.EventLogger.WCF.Participant;
+using static CALLAREL.EventModel.WCF.Participant;
 
 namespace CALLAREL.EventModel.ViewModels.Management
 {

@@ -1,3 +1,6 @@
+using CALLAREL.DataManager.Client.Provider;
+using CALLAREL.EventModel.WCF;
+
 namespace CALLAREL.EventLogger.WCF {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     [System.ServiceModel.ServiceContractAttribute(Namespace="http://services.example/EventLoggerService/2017/06", ConfigurationName="CALLAREL.EventLogger.WCF.IEventLoggerCommand")]
@@ -43,11 +46,11 @@ namespace CALLAREL.EventLogger.WCF {
         
         [System.ServiceModel.OperationContractAttribute(Action="http://services.example/EventLoggerService/2017/06/IEventLoggerCommand/ListParticipants", ReplyAction="http://services.example/EventLoggerService/2017/06/IEventLoggerCommand/ListParticip" +
             "antsResponse")]
-        CALLAREL.EventLogger.WCF.Participant[] ListParticipants(System.Guid eventID);
+        Participant[] ListParticipants(System.Guid eventID);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://services.example/EventLoggerService/2017/06/IEventLoggerCommand/ListParticipants", ReplyAction="http://services.example/EventLoggerService/2017/06/IEventLoggerCommand/ListParticip" +
             "antsResponse")]
-        System.Threading.Tasks.Task<CALLAREL.EventLogger.WCF.Participant[]> ListParticipantsAsync(System.Guid eventID);
+        System.Threading.Tasks.Task<Participant[]> ListParticipantsAsync(System.Guid eventID);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://services.example/EventLoggerService/2017/06/IEventLoggerCommand/GetActiveAlarms", ReplyAction="http://services.example/EventLoggerService/2017/06/IEventLoggerCommand/GetActiveAlar" +
             "msResponse")]
