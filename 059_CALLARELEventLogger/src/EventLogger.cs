@@ -1,13 +1,12 @@
 using NLog;
 using CALLAREL.ConfigMonitoring.Client;
-using CALLAREL.EventLogger.Managers.MetaItemManager;
-using CALLAREL.EventLogger.Managers.TriggerManager;
+using static CALLAREL.EventLogger.Managers.MetaItemManager;
+using static CALLAREL.EventLogger.Managers.TriggerManager;
 using CALLAREL.EventLoggerRepositories;
 using CALLAREL.DataManager.Client;
 using CALLAREL.DataManager.Client.Provider;
 using CALLAREL.EventModel;
-using CALLAREL.EventModel.EventCommon;
-using CALLAREL.EventModel.Repositories;
+using static CALLAREL.EventModel.EventCommon;
 using CALLAREL.EventModel.WCF;
 using CALLAREL.Parsing;
 using CALLAREL.TemplateRepositories;
@@ -21,8 +20,6 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.DataManagerModel;
-using CALLAREL.EventLogger.Managers.MetaItemManagement;
-using CALLAREL.EventModel.WCF.Rules;
 
 namespace CALLAREL.EventLogger
 {
@@ -536,7 +533,7 @@ namespace CALLAREL.EventLogger
             {
                 var runningEvent = FindRunningEvent(eventID);
                 if (runningEvent is null)
-                    return _eventRepository.GetDiagnosticsMessages(eventID, EventNotificationLevel.Info);
+                    return _eventRepository.GetDiagnosticsMessages(eventID, EventNotificationLevel.Informative);
 
                 return runningEvent.GetDiagnosticsLogs(startDate);
             }
@@ -598,8 +595,9 @@ namespace CALLAREL.EventLogger
                 var runningEvent = FindRunningEvent(eventID);
                 if (runningEvent != null)
                 {
+                    // EndEvent disposes the event. Its data is deleted here, so it is not compiled.
+                    runningEvent.EventStopped -= OnRunningEventEnded;
                     runningEvent.EndEvent();
-                    runningEvent.Dispose();
                     if (!RunningEvents.Remove(eventID))
                         _logger.Error($"Unable to delete an event from EventLogger memory (EventID: '{eventID}')");
                 }
@@ -670,7 +668,7 @@ namespace CALLAREL.EventLogger
                     EndDate = XmlHelpers.ParseXmlDateTimeString(eventDoc.Root.Attribute("event-end-time").Value),
                     EventID = eventID,
                     EventName = evtTemplateNode.Attribute("name").Value,
-                    CALLARELVersion = eventDoc.Root.Attribute("collection-system").Value.Remove(0, 5),
+                    CALLARELVersion = eventDoc.Root.Attribute("collection-system").Value.Remove(0, "CALLAREL v".Length),
                     StartDate = XmlHelpers.ParseXmlDateTimeString(eventDoc.Root.Attribute("event-start-time").Value),
                     TemplateID = Guid.Parse(evtTemplateNode.Attribute("id").Value),
                 };

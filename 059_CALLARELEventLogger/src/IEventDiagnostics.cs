@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CALLAREL.EventModel.WCF;
-using CALLAREL.EventModel.EventCommon;
+using static CALLAREL.EventModel.EventCommon;
 
 namespace CALLAREL.EventLogger
 {

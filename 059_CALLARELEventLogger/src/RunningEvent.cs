@@ -9,11 +9,10 @@ using NLog;
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.DataManager.Client.Provider;
-using CALLAREL.Environment;
 using CALLAREL.EventLogger.Managers;
 using CALLAREL.EventLoggerRepositories;
 using CALLAREL.EventModel;
-using CALLAREL.EventModel.EventCommon;
+using static CALLAREL.EventModel.EventCommon;
 using CALLAREL.EventModel.WCF;
 using CALLAREL.TemplateManagerModel.ViewModels;
 using CALLAREL.TemplateManagerModel.ViewModels.Events;
@@ -138,7 +137,7 @@ namespace CALLAREL.EventLogger
                     //Add to diagnostics log
                     AddToDiagnosticsLog(new DiagnosticsLogEntry()
                     {
-                        EventNotificationLevel = EventNotificationLevel.Normal.ToString(),
+                        EventNotificationLevel = EventNotificationLevel.Minimal.ToString(),
                         Message = $"Running event '{EventVM.TemplateName}' with ID: {EventID} has been successfully started",
                         Source = DiagnosticsLogEntry.EventNotificationSource.EventLogger,
                         TimeStamp = DateTime.UtcNow,
@@ -179,7 +178,7 @@ namespace CALLAREL.EventLogger
 
             AddToDiagnosticsLog(new DiagnosticsLogEntry()
             {
-                EventNotificationLevel = EventNotificationLevel.Normal.ToString(),
+                EventNotificationLevel = EventNotificationLevel.Minimal.ToString(),
                 Message = $"Running event with ID: {EventID} has been successfully stopped",
                 Source = DiagnosticsLogEntry.EventNotificationSource.EventRunner,
                 TimeStamp = endTime,
@@ -314,6 +313,14 @@ namespace CALLAREL.EventLogger
         internal IEnumerable<T> getItemsForCategory<T>(ElementCategoryViewModel.ElementCategory category)
         {
             return EventVM.Categories.First(cat => cat.Category == category).Items.Cast<T>();
+        }
+
+        /// <summary>
+        /// Returns null when the category holds no item with this ID.
+        /// </summary>
+        internal T getItemFromCategory<T>(ElementCategoryViewModel.ElementCategory category, Guid id) where T : class, IElementItemViewModel
+        {
+            return getItemsForCategory<T>(category).FirstOrDefault(item => item.ID == id);
         }
 
         #region State Management

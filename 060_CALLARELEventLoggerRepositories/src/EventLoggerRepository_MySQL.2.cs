@@ -6,7 +6,6 @@ namespace CALLAREL.EventLoggerRepositories
     using CALLAREL.ElroDor.Interfaces;
     using CALLAREL.CFEModel.Models;
     using CALLAREL.Common.Interfaces;
-    using CALLAREL.EventModel.Interfaces.EventLogger;
     using CALLAREL.TemplateManagerModel.ViewModels.Events;
     using System;
     using System.Linq;

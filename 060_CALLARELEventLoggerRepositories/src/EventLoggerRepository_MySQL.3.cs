@@ -18,7 +18,7 @@ namespace CALLAREL.EventLoggerRepositories
         /// <summary>
         /// Returns the summary as text and never throws; any failure is logged and returned as "-
         /// ERROR: message -", so callers must look for that text. The index arguments are used only
-        /// for OutputValue sources and must be passed for them.
+        /// for Output sources and must be passed for them.
         /// </summary>
         public string CalculateSummaryMI(Guid eventID, SummaryMetaItemViewModel vm, bool isSourceLatLon, int indexInOutput = Int32.MinValue, int index2InOutput = Int32.MinValue)
         {
@@ -32,10 +32,10 @@ namespace CALLAREL.EventLoggerRepositories
                 {
                     switch (vm.CalcType)
                     {
-                        case SummaryMetaItemViewModel.SummaryMetaItemType.Min:
-                        case SummaryMetaItemViewModel.SummaryMetaItemType.Max:
-                        case SummaryMetaItemViewModel.SummaryMetaItemType.Avg:
-                        case SummaryMetaItemViewModel.SummaryMetaItemType.WeightedAverageInDegrees:
+                        case SummaryMetaItemViewModel.SummaryMetaItemType.MinimumValue:
+                        case SummaryMetaItemViewModel.SummaryMetaItemType.MaximumValue:
+                        case SummaryMetaItemViewModel.SummaryMetaItemType.AverageValue:
+                        case SummaryMetaItemViewModel.SummaryMetaItemType.PolarAverage:
                             //First get source values and convert to double values list
                             IEnumerable<double> sourceValues = null;
                             switch (vm.SourceType)
@@ -46,14 +46,14 @@ namespace CALLAREL.EventLoggerRepositories
                                     // Nothing runs until the aggregate below reads the sequence.
                                     sourceValues = callarelEntities.event_metaitem_value.Where(curMIV => curMIV.event_id == eventID && curMIV.event_metaitem_id == vm.Source1.ID).Select(curMIV => curMIV.value).AsEnumerable().Select(curStrValue => CALLAREL.Parsing.Observations.CoordinateHelper.ConvertToDecimalDegrees(curStrValue));
                                     break;
-                                case SummaryMetaItemViewModel.SummaryMetaItemSource.OutputValue:
+                                case SummaryMetaItemViewModel.SummaryMetaItemSource.Output:
                                     // With the default Int32.MinValue the token lookup throws, so
                                     // the caller's error is reported as error text rather than as
                                     // an exception.
                                     IEnumerable<string> outputTokenStrValues = callarelEntities.event_output_value.Where(curOutputValue => curOutputValue.event_id == eventID && curOutputValue.event_output_id == vm.OutputID).Select(curOutputValue => curOutputValue.value).AsEnumerable().Select(curStrValue => CALLAREL.Parsing.Observations.DataParser.ParseOutputValue(curStrValue)[indexInOutput]);
                                     sourceValues = outputTokenStrValues.Select(curStrValue => CALLAREL.Parsing.Observations.CoordinateHelper.ConvertToDecimalDegrees(curStrValue));
                                     break;
-                                case SummaryMetaItemViewModel.SummaryMetaItemSource.SummaryMetaItemValue:
+                                case SummaryMetaItemViewModel.SummaryMetaItemSource.Sensor:
                                     // If no summary value row exists, sumMI is null and building
                                     // the next query throws, which is reported as error text.
                                     event_metaitem_value sumMI = callarelEntities.event_metaitem_value.Where( curSMI => curSMI.event_id == eventID && curSMI.event_metaitem_id == vm.ID).FirstOrDefault();
@@ -63,13 +63,13 @@ namespace CALLAREL.EventLoggerRepositories
                             // If SourceType matched no case, sourceValues is still null and the
                             // aggregate throws. On an empty sequence, Average, Max and Min throw
                             // InvalidOperationException, which ends up as error text.
-                            if (vm.CalcType == SummaryMetaItemViewModel.SummaryMetaItemType.Avg)
+                            if (vm.CalcType == SummaryMetaItemViewModel.SummaryMetaItemType.AverageValue)
                                 retVal = sourceValues.Average().ToString();
-                            else if (vm.CalcType == SummaryMetaItemViewModel.SummaryMetaItemType.Max)
+                            else if (vm.CalcType == SummaryMetaItemViewModel.SummaryMetaItemType.MaximumValue)
                                 retVal = sourceValues.Max().ToString();
-                            else if (vm.CalcType == SummaryMetaItemViewModel.SummaryMetaItemType.Min)
+                            else if (vm.CalcType == SummaryMetaItemViewModel.SummaryMetaItemType.MinimumValue)
                                 retVal = sourceValues.Min().ToString();
-                            else if (vm.CalcType == SummaryMetaItemViewModel.SummaryMetaItemType.WeightedAverageInDegrees)
+                            else if (vm.CalcType == SummaryMetaItemViewModel.SummaryMetaItemType.PolarAverage)
                             {
                                 // This is a circular mean that averages unit vectors instead of
                                 // raw angles. For 350 and 10, the cosine mean is about 0.985 and
@@ -83,7 +83,7 @@ namespace CALLAREL.EventLoggerRepositories
                                 retVal = (Math.Atan2(radiansSum2, radiansSum) * 180 / Math.PI).ToString();
                             }
                             break;
-                        case SummaryMetaItemViewModel.SummaryMetaItemType.Duration:
+                        case SummaryMetaItemViewModel.SummaryMetaItemType.TimeDuration:
                             //Get the record range of date of the source
                             //First get source values and convert to date values list
                             DateTime earliestDate = DateTime.MinValue;
@@ -109,7 +109,7 @@ namespace CALLAREL.EventLoggerRepositories
                                         latestDate = callarelEntities.event_metaitem_value.Where(curMIV => curMIV.event_id == eventID && curMIV.event_metaitem_id == vm.Source2.ID).Select(curMIV => curMIV.timestamp).Max();
                                     }
                                     break;
-                                case SummaryMetaItemViewModel.SummaryMetaItemSource.OutputValue:
+                                case SummaryMetaItemViewModel.SummaryMetaItemSource.Output:
                                     earliestDate = callarelEntities.event_output_value.Where(curOutputValue => curOutputValue.event_id == eventID && curOutputValue.event_output_id == vm.OutputID).Select(curOutputValue => curOutputValue.timestamp).Min();
                                     latestDate = callarelEntities.event_output_value.Where(curOutputValue => curOutputValue.event_id == eventID && curOutputValue.event_output_id == vm.OutputID).Select(curOutputValue => curOutputValue.timestamp).Max();
                                     break;
@@ -119,7 +119,7 @@ namespace CALLAREL.EventLoggerRepositories
                             retVal = (latestDate - earliestDate).ToString();
                             break;
 
-                        case SummaryMetaItemViewModel.SummaryMetaItemType.LatestLatitudeDMMM:
+                        case SummaryMetaItemViewModel.SummaryMetaItemType.Rhumbline:
 
                             // The Source1 and Source2 queries sort ascending and take the first
                             // value. The Source3 and Source4 queries sort descending and take the
@@ -139,7 +139,7 @@ namespace CALLAREL.EventLoggerRepositories
                             //First get source values and convert to date values list
                             switch (vm.SourceType)
                             {
-                                case SummaryMetaItemViewModel.SummaryMetaItemSource.OutputValue:
+                                case SummaryMetaItemViewModel.SummaryMetaItemSource.Output:
                                     // Sorting by timestamp passes the positions to the track
                                     // length calculation in recorded order.
                                     IEnumerable<string[]> outputTokenValues = callarelEntities.event_output_value.Where(curOutputValue => curOutputValue.event_id == eventID && curOutputValue.event_output_id == vm.OutputID).OrderBy(curOutputValue => curOutputValue.timestamp).Select(curOutputValue => curOutputValue.value).AsEnumerable().Select(curStrValue => CALLAREL.Parsing.Observations.DataParser.ParseOutputValue(curStrValue));
@@ -148,7 +148,7 @@ namespace CALLAREL.EventLoggerRepositories
                                     // the whole calculation fails.
                                     allCurLatLonItems.AddRange(outputTokenValues.ToList().Select(curOutputValues => new Tuple<string, string>(curOutputValues[indexInOutput], curOutputValues[index2InOutput])).ToList());
                                     break;
-                                case SummaryMetaItemViewModel.SummaryMetaItemSource.SummaryMetaItemValue:
+                                case SummaryMetaItemViewModel.SummaryMetaItemSource.Sensor:
 
                                     event_metaitem_value sumMI = callarelEntities.event_metaitem_value.Where(curSMI => curSMI.event_id == eventID && curSMI.event_metaitem_id == vm.ID).FirstOrDefault();
                                     // Timestamps are truncated to whole seconds so that a latitude

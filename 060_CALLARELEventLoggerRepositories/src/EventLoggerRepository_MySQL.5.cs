@@ -6,11 +6,8 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using RENVARIA.Common.Extensions;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.CFEModel.Json;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.Common.Interfaces;
-using CALLAREL.Configuration.AppSettings;
-using CALLAREL.Configuration.Template.Managers;
 using CALLAREL.EventModel;
 using CALLAREL.EventModel.WCF;
 using CALLAREL.Exceptions;
@@ -18,10 +15,7 @@ using CALLAREL.Parsing.Observations;
 using CALLAREL.TemplateManagerModel.ViewModels;
 using CALLAREL.TemplateManagerModel.ViewModels.Common;
 using CALLAREL.TemplateManagerModel.ViewModels.Events;
-using CALLAREL.TemplateManagerModel.XmlDotNetSerializationModels;
 using CALLAREL.TemplateManagerModel.TemplateModels;
-using CALLAREL.Configuration.AppSettings.Models;
-using CALLAREL.Configuration.AppSettings.Models.DataFieldBasedRules;
 using NLog;
 
 namespace CALLAREL.EventLoggerRepositories
@@ -198,15 +192,15 @@ namespace CALLAREL.EventLoggerRepositories
                 if (sensorSource1 == Guid.Empty.ToString()) sensorSource1 = "";
                 else
                 {
-                    if (sensorSourceType == SummaryMetaItemSourceType.MetaItem.ToString()) sensorSource1 = templateXML.Element("MetaItems").Elements("MetaItem").Where(node => node.Attribute("id").Value == sensorSource1).Select(node => node.Attribute("name").Value).First();
-                    else if (sensorSourceType == SummaryMetaItemSourceType.Sensor.ToString() || sensorSourceType == SummaryMetaItemSourceType.Output.ToString()) sensorSource1 = getSensorOrRDSName(sensorSource1);
+                    if (sensorSourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.MetaItem.ToString()) sensorSource1 = templateXML.Element("MetaItems").Elements("MetaItem").Where(node => node.Attribute("id").Value == sensorSource1).Select(node => node.Attribute("name").Value).First();
+                    else if (sensorSourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.Sensor.ToString() || sensorSourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.Output.ToString()) sensorSource1 = getSensorOrRDSName(sensorSource1);
                 }
 
                 if (sensorSource2 == Guid.Empty.ToString()) sensorSource2 = "";
                 else
                 {
-                    if (sensorSourceType == SummaryMetaItemSourceType.MetaItem.ToString()) sensorSource2 = templateXML.Element("MetaItems").Elements("MetaItem").Where(node => node.Attribute("id").Value == sensorSource2).Select(node => node.Attribute("name").Value).First();
-                    else if (sensorSourceType == SummaryMetaItemSourceType.Sensor.ToString() || sensorSourceType == SummaryMetaItemSourceType.Output.ToString()) sensorSource2 = getSensorOrRDSName(sensorSource2);
+                    if (sensorSourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.MetaItem.ToString()) sensorSource2 = templateXML.Element("MetaItems").Elements("MetaItem").Where(node => node.Attribute("id").Value == sensorSource2).Select(node => node.Attribute("name").Value).First();
+                    else if (sensorSourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.Sensor.ToString() || sensorSourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.Output.ToString()) sensorSource2 = getSensorOrRDSName(sensorSource2);
                 }
 
                 // Both source names are written twice, for example "Avg,Depth,Speed,Depth,Speed".

@@ -1,8 +1,7 @@
 using NLog;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.Models.TemplateCache;
-using CALLAREL.EventModel.EventCommon;
+using static CALLAREL.EventModel.EventCommon;
 using CALLAREL.EventModel.WCF;
 using CFE = CALLAREL.LORRAZO.DAL;
 using System;
@@ -15,7 +14,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using CALLAREL.TemplateRespositories;
-using CALLAREL.TemplateManager.Model;
 using CALLAREL.TemplateRepositories;
 using RENVARIA.Common.Extensions;
 using System.IO.Compression;
@@ -115,7 +113,7 @@ namespace CALLAREL.EventLoggerRepositories
     #endregion Helpers
 
     #region Diagnostics Log Messages
-    public IEnumerable<DiagnosticsLogEntry> GetDiagnosticsMessages(Guid eventID, EventNotificationLevel lvl = EventNotificationLevel.All_Notifications)
+    public IEnumerable<DiagnosticsLogEntry> GetDiagnosticsMessages(Guid eventID, EventNotificationLevel lvl = EventNotificationLevel.Verbose)
     {
       IEnumerable<DiagnosticsLogEntry> retValue = Enumerable.Empty<DiagnosticsLogEntry>();
       try
@@ -146,25 +144,25 @@ namespace CALLAREL.EventLoggerRepositories
                   })
                   .ToList();
               // Filtering is by the level string, and each setting drops the levels below it.
-              // All_Notifications applies no filter.
-              if (lvl == EventNotificationLevel.Info_Only)
-              { retValue = retValue.Where(curDLE => curDLE.EventNotificationLevel != EventNotificationLevel.All_Notifications.ToString()); }
-              else if (lvl == EventNotificationLevel.Warnings_Only)
-              { retValue = retValue.Where(curDLE => curDLE.EventNotificationLevel != EventNotificationLevel.All_Notifications.ToString() && curDLE.EventNotificationLevel != EventNotificationLevel.Info_Only.ToString()); }
-              else if (lvl == EventNotificationLevel.Critical_Only)
-              { retValue = retValue.Where(curDLE => curDLE.EventNotificationLevel == EventNotificationLevel.Critical_Only.ToString()); }
+              // Verbose applies no filter.
+              if (lvl == EventNotificationLevel.Informative)
+              { retValue = retValue.Where(curDLE => curDLE.EventNotificationLevel != EventNotificationLevel.Verbose.ToString()); }
+              else if (lvl == EventNotificationLevel.Warnings)
+              { retValue = retValue.Where(curDLE => curDLE.EventNotificationLevel != EventNotificationLevel.Verbose.ToString() && curDLE.EventNotificationLevel != EventNotificationLevel.Informative.ToString()); }
+              else if (lvl == EventNotificationLevel.Critical)
+              { retValue = retValue.Where(curDLE => curDLE.EventNotificationLevel == EventNotificationLevel.Critical.ToString()); }
             }
             else
             {
               // Filters are added to the query before ToList, so the database does the filtering.
               // Enum.Parse and SpecifyKind run in memory after it.
               IQueryable<CFE.event_diagnostics_log> logs = context.event_diagnostics_log.Where(e => e.event_id == eventID).AsQueryable();
-              if (lvl == EventNotificationLevel.Info_Only)
-              { logs = logs.Where(curDLE => curDLE.level != EventNotificationLevel.All_Notifications.ToString()); }
-              else if (lvl == EventNotificationLevel.Warnings_Only)
-              { logs = logs.Where(curDLE => curDLE.level != EventNotificationLevel.All_Notifications.ToString() && curDLE.level != EventNotificationLevel.Info_Only.ToString()); }
-              else if (lvl == EventNotificationLevel.Critical_Only)
-              { logs = logs.Where(curDLE => curDLE.level == EventNotificationLevel.Critical_Only.ToString()); }
+              if (lvl == EventNotificationLevel.Informative)
+              { logs = logs.Where(curDLE => curDLE.level != EventNotificationLevel.Verbose.ToString()); }
+              else if (lvl == EventNotificationLevel.Warnings)
+              { logs = logs.Where(curDLE => curDLE.level != EventNotificationLevel.Verbose.ToString() && curDLE.level != EventNotificationLevel.Informative.ToString()); }
+              else if (lvl == EventNotificationLevel.Critical)
+              { logs = logs.Where(curDLE => curDLE.level == EventNotificationLevel.Critical.ToString()); }
               retValue =
                 logs.ToList()
                   .Select(curDLE => new DiagnosticsLogEntry()

@@ -246,7 +246,7 @@ namespace CALLAREL.EventLoggerRepositories
             return 0;
         }
 
-        public IEnumerable<CALLARELEvent> GetCompletedEvents(Guid? templateID, DateTime? start, DateTime? end)
+        public IEnumerable<CALLARELEvent> GetCompletedEvents(Guid? templateID, DateTime? start = null, DateTime? end = null)
         {
             _logger.Trace("Call to GetCompletedEvents made for templateID {0} - starting {1} - ending {2}", templateID, start, end);
 
@@ -466,10 +466,9 @@ namespace CALLAREL.EventLoggerRepositories
                             writer.WriteStartElement("MetaItem");
                             writer.WriteAttributeString("timestamp", XmlHelpers.GetXmlDateTimeString(curEventData.timestamp));
                             writer.WriteAttributeString("metaitem-id", curEventData.event_metaitem_id.ToString());
-                            // The value is encoded before WriteString, which escapes again, so the
-                            // text in the file is encoded twice; readers must decode twice to get
-                            // the stored value.
-                            writer.WriteString(XmlHelpers.XmlEncode(curEventData.value));
+                            // XmlEncode drops characters XML cannot hold and escapes the rest; it is
+                            // written raw so the text is escaped once and reads back as stored.
+                            writer.WriteRaw(XmlHelpers.XmlEncode(curEventData.value));
                             writer.WriteEndElement();
                         }
                         writer.WriteEndElement();
@@ -480,10 +479,9 @@ namespace CALLAREL.EventLoggerRepositories
                         writer.WriteStartElement("Outputs");
 
 
-                        // Grouping by event_output_id and taking each group's key yields the
-                        // distinct output IDs for this event, so each Output element is written
+                        // The distinct output IDs for this event, so each Output element is written
                         // exactly once even though the table holds many rows per output.
-                        var outputIDs = ent.event_output_value.AsNoTracking().Where(curEventData => curEventData.event_id == eventID).GroupBy(o => o.event_output_id).Select((g) => g.FirstOrDefault()).Select(o => o.event_output_id).ToList();//distinct
+                        var outputIDs = ent.event_output_value.AsNoTracking().Where(curEventData => curEventData.event_id == eventID).Select(o => o.event_output_id).Distinct().ToList();
                         foreach(var outputID in outputIDs)
                         {
                             _logger.Info(string.Format("For Event ID: {0} processing output {1}", eventID, outputID));

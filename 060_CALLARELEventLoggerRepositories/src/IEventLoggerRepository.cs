@@ -37,11 +37,11 @@ namespace CALLAREL.EventLoggerRepositories
         bool AddTriggerRecord(Guid eventID, Guid triggerID, DateTime timestamp, string username);
         bool AddOutputRecord(Guid eventID, Guid outputID, DateTime timestamp, string row);
 
-        IEnumerable<CALLARELEvent> GetCompletedEvents(Guid? templateID, DateTime? start, DateTime? end);
+        IEnumerable<CALLARELEvent> GetCompletedEvents(Guid? templateID, DateTime? start = null, DateTime? end = null);
         CALLARELEvent StartNewEvent(Guid templateID, out EventTemplateViewModel vmUsed);
         bool EndRunningEvent(Guid eventID, out DateTime endTime);
 
-        IEnumerable<DiagnosticsLogEntry> GetDiagnosticsMessages(Guid eventID, EventModel.EventCommon.EventNotificationLevel lvl = EventModel.EventCommon.EventNotificationLevel.Info);
+        IEnumerable<DiagnosticsLogEntry> GetDiagnosticsMessages(Guid eventID, EventModel.EventCommon.EventNotificationLevel lvl = EventModel.EventCommon.EventNotificationLevel.Informative);
         DateTime GetTimeOfLastDiagnosticsMessage(Guid eventID);
         bool AddDiagnosticsMessages(DiagnosticsLogEntry entry);
         /// <summary>

@@ -6,7 +6,11 @@ namespace CALLAREL.NotificationModel
     {
         NOTIFY = 1,
         POPUPBOX,
-        AUDIO
+        AUDIO,
+        Ephemeral,
+        NoPopUp,
+        Persistent,
+        Ongoing
     }
 
     [DataContractAttribute]
@@ -20,6 +24,10 @@ namespace CALLAREL.NotificationModel
 
         [DataMemberAttribute]
         public NotificationDisplayStyle DisplayStyle { get; set; }
+
+        public NotificationMessage()
+        {
+        }
 
         public NotificationMessage(string title, string text, NotificationDisplayStyle style)
         {

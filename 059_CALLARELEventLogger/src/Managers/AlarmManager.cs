@@ -7,7 +7,6 @@ using CALLAREL.DataManager.Client.Provider;
 using CALLAREL.EventLoggerRepositories;
 using CALLAREL.EventModel;
 using CALLAREL.EventModel.WCF;
-using CALLAREL.EventModel.WCF.Alarm;
 using CALLAREL.TemplateManagerModel.ViewModels.Events;
 
 namespace CALLAREL.EventLogger.Managers

@@ -106,7 +106,7 @@ namespace CALLAREL.EventLogger.Managers
                 else if (curMI.ItemType == MetaItemViewModel.MetaItemType.Summary)
                 {
                     SummaryMetaItemViewModel summMI = curMI as SummaryMetaItemViewModel;
-                    if ((curMI as SummaryMetaItemViewModel).SourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.SensorSource)
+                    if ((curMI as SummaryMetaItemViewModel).SourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.Sensor)
                     {
                         sensorSrcList.Add(SourceIdFactory.Unknown(summMI.Source1.ID, ""));
                         sensorSrcList.Add(SourceIdFactory.Unknown(summMI.Source2.ID, ""));
@@ -141,7 +141,7 @@ namespace CALLAREL.EventLogger.Managers
         private void onSensorFeed_SensorObservationMade(object sender, Observation e)
         {
             //Get a list of SummaryMetaItems from the _activeMetaItems list...
-            List<ActiveMetaItem> summaryMIList = _activeMetaItems.Values.Where(curActiveMI => (curActiveMI.TypeOfMI == MetaItemViewModel.MetaItemType.Summary && (curActiveMI.VmRef as SummaryMetaItemViewModel).SourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.SensorSource)).ToList();
+            List<ActiveMetaItem> summaryMIList = _activeMetaItems.Values.Where(curActiveMI => (curActiveMI.TypeOfMI == MetaItemViewModel.MetaItemType.Summary && (curActiveMI.VmRef as SummaryMetaItemViewModel).SourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.Sensor)).ToList();
             // The summary list is rebuilt on every observation, so it always matches the current
             // items.
             SummaryMetaItemViewModel curMIVm;
@@ -262,7 +262,7 @@ namespace CALLAREL.EventLogger.Managers
                     _eventRepository.UpdateMetaItem(msg.EventID, msg.MetaItemID, msg.Timestamp, aMI.CurrentValue);
 
                 _logger.Trace("Event: {0} - Meta Item ({1}) updated.  IS: {2}   WAS: {3}", _runningEvent.EventRef.EventID, aMI.VmRef.Name, aMI.CurrentValue, prevValue);
-                _runningEvent.AddToDiagnosticsLog(new DiagnosticsLogEntry(msg, $"Meta Item ({aMI.VmRef.Name}) updated to: {aMI.CurrentValue}", EventModel.EventCommon.EventNotificationLevel.Status.ToString(), Participant.EventPriviledgeLevel.PersonnelApprover));
+                _runningEvent.AddToDiagnosticsLog(new DiagnosticsLogEntry(msg, $"Meta Item ({aMI.VmRef.Name}) updated to: {aMI.CurrentValue}", EventModel.EventCommon.EventNotificationLevel.Informative.ToString(), Participant.EventPriviledgeLevel.PersonnelApprover));
 
                 //Need to add this data to the triggers initial state if the meta item was updated with this confirmation...
                 Observation metaItemObservation = ObservationFactory.Create(SourceIdFactory.Create(SourceType.Unknown, msg.MetaItemID, aMI.VmRef.Name), msg.Timestamp, aMI.CurrentValue);
@@ -278,7 +278,7 @@ namespace CALLAREL.EventLogger.Managers
             {
                 string errMsg = $"Error updating meta item value!";
                 _logger.Error(ex, errMsg);
-                _runningEvent.AddToDiagnosticsLog(new DiagnosticsLogEntry(msg, errMsg, EventModel.EventCommon.EventNotificationLevel.Error.ToString(), Participant.EventPriviledgeLevel.Viewer));
+                _runningEvent.AddToDiagnosticsLog(new DiagnosticsLogEntry(msg, errMsg, EventModel.EventCommon.EventNotificationLevel.Critical.ToString(), Participant.EventPriviledgeLevel.Viewer));
                 // Every failure inside the method is reported as false, including repository and
                 // notification errors.
                 return false;
@@ -306,7 +306,7 @@ namespace CALLAREL.EventLogger.Managers
                     bool isNavSecMI = _runningEvent.MetaItemManagement.NavsecMetaItems.Contains(summVM.ID);
                     // Output-sourced summaries need the element positions within the output, not
                     // the source IDs.
-                    if (summVM.SourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.OutputSource)
+                    if (summVM.SourceType == SummaryMetaItemViewModel.SummaryMetaItemSource.Output)
                     {
                         //Pass the index of the elements instead of their ID...
                         summMIValue = _eventRepository.CalculateSummaryMI(_runningEvent.EventID, summVM, isNavSecMI,

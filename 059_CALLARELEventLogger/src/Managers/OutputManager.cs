@@ -1,6 +1,6 @@
 using NLog;
 using CALLAREL.EventModel;
-using CALLAREL.EventModel.EventCommon;
+using static CALLAREL.EventModel.EventCommon;
 using CALLAREL.EventModel.WCF;
 using CALLAREL.EventLoggerRepositories;
 using System;
@@ -9,7 +9,6 @@ using System.Xml.Linq;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using CALLAREL.TemplateManagerModel.ViewModels.Events;
-using CALLAREL.TemplateManagerModel.Repositories;
 using CALLAREL.Parsing.Observations;
 using System.Timers;
 using CALLAREL.Parsing;
@@ -42,7 +41,7 @@ namespace CALLAREL.EventLogger.Managers
         public OutputManager(RunningEvent rEvt, IEventLoggerRepository elRepo, IEventClientNotifier eventClientComms) : base(rEvt, elRepo, eventClientComms)     
         {
             // The outputs are fixed at construction. LoadXml expects every saved ID to exist here.
-            OutputsRef = _runningEvent.getItemsForCategory<OutputItemViewModel>(ElementCategoryViewModel.ElementCategory.OUTPUTS).ToList();
+            OutputsRef = _runningEvent.getItemsForCategory<OutputItemViewModel>(ElementCategoryViewModel.ElementCategory.Outputs).ToList();
             foreach (var curOutput in OutputsRef)
             {
                 // The EventOutput reads its saved row count from the repository, so the counting
@@ -54,7 +53,8 @@ namespace CALLAREL.EventLogger.Managers
                 _runningEvent.SensorFeed.RegisterForDataFeeds(newEventOutput.SensorIDsForThisOutput.Select((curSensorID) => SourceIdFactory.Unknown(curSensorID, "")).ToArray());
             }
             // Attach to the sensor feed's observation event
-            _runningEvent.SensorFeed.SensorObservationMade += OnIncomingSensorData;
+            _onIncomingSensorData = OnIncomingSensorData;
+            _runningEvent.SensorFeed.SensorObservationMade += _onIncomingSensorData;
         }
 
         /// <summary>
@@ -108,7 +108,7 @@ namespace CALLAREL.EventLogger.Managers
             
             var logMsg = string.Format("Unable to increment row count for output with ID: {0}", outputID);
             _logger.Warn(logMsg);
-            _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Error, logMsg);
+            _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Critical, logMsg);
             return -1;
         }
 
@@ -169,17 +169,17 @@ namespace CALLAREL.EventLogger.Managers
                 if (o.VmRef.IsSnapshot)
                 {
                     if (enabled)
-                        _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Information, "Output '{0}' has been triggered", o.Name);
+                        _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Informative, "Output '{0}' has been triggered", o.Name);
                 }
                 else
                 {
-                    _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Information, "Output '{0}' has been {1}", o.Name, enabled ? "enabled" : "disabled");
+                    _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Informative, "Output '{0}' has been {1}", o.Name, enabled ? "enabled" : "disabled");
                 }
                 return true;
             }
             var logMsg = string.Format("Unable to set enabled/disabled state for output with ID: {0}", outputID);
             _logger.Warn(logMsg);
-            _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Error, logMsg);
+            _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Critical, logMsg);
             return false;
         }
 
@@ -254,7 +254,7 @@ namespace CALLAREL.EventLogger.Managers
                 curOutput.Dispose();
             }
             if (_onIncomingSensorData != null)
-                _onIncomingSensorData -= OnIncomingSensorData;
+                _runningEvent.SensorFeed.SensorObservationMade -= _onIncomingSensorData;
             _onIncomingSensorData = null;
 
             // Base cleanup runs last, after every output has stopped writing.
@@ -375,9 +375,9 @@ namespace CALLAREL.EventLogger.Managers
                     // triggers are searched first, then the sensor triggers.
                     if (VmRef.IsSnapshot && TriggeredBy != null && TriggeredBy.HasValue)
                     {
-                        var inStateRef = _runningEvent.getItemFromCategory<TriggerItemBaseViewModel>(ElementCategoryViewModel.ElementCategory.IN_STATE_TRIGGERS, TriggeredBy.Value);
+                        var inStateRef = _runningEvent.getItemFromCategory<TriggerItemBaseViewModel>(ElementCategoryViewModel.ElementCategory.ManualTriggers, TriggeredBy.Value);
                         if (inStateRef == null)
-                            inStateRef = _runningEvent.getItemFromCategory<TriggerItemBaseViewModel>(ElementCategoryViewModel.ElementCategory.SENSOR_TRIGGER, TriggeredBy.Value);
+                            inStateRef = _runningEvent.getItemFromCategory<TriggerItemBaseViewModel>(ElementCategoryViewModel.ElementCategory.AutoTriggers, TriggeredBy.Value);
                         // This throws if the trigger is in neither category. The catch below turns
                         // that into a logged error with no row written.
                         toWrite += inStateRef.Name + ",";
@@ -417,13 +417,13 @@ namespace CALLAREL.EventLogger.Managers
                         base.RowCount++;
                     else
                     {
-                        _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Error, "Error writting to output {0} (ID: {1})!", VmRef.Name, VmRef.ID);
+                        _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Critical, "Error writting to output {0} (ID: {1})!", VmRef.Name, VmRef.ID);
                     }
                 }
                 catch (Exception ex)
                 {
                     _logger.Error(ex, "Error writting to output named: " + Name);
-                    _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Error, "Error writting to output {0} (ID: {1})!", VmRef.Name, VmRef.ID);
+                    _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Critical, "Error writting to output {0} (ID: {1})!", VmRef.Name, VmRef.ID);
                 }
             }
 

@@ -1,6 +1,6 @@
 using NLog;
 using CALLAREL.EventModel;
-using CALLAREL.EventModel.EventCommon;
+using static CALLAREL.EventModel.EventCommon;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -37,7 +37,7 @@ namespace CALLAREL.EventLogger.Managers
         {
             // The tracked bars are fixed at construction. Bars that are not in this list are
             // rejected by Increment and are never exported.
-            ProgressBarsRef = _runningEvent.getItemsForCategory<ProgressBarItemViewModel>(ElementCategoryViewModel.ElementCategory.PROGRESS_BARS).ToList();
+            ProgressBarsRef = _runningEvent.getItemsForCategory<ProgressBarItemViewModel>(ElementCategoryViewModel.ElementCategory.ProgressBars).ToList();
             foreach (var curPB in ProgressBarsRef)
             {
                 // Each bar starts at its own Min rather than zero. For example, a bar with Min 5
@@ -72,7 +72,7 @@ namespace CALLAREL.EventLogger.Managers
                     // overflow is visible to clients as well as in the log files.
                     string lMsg = string.Format("Attempt made to increase progress bar for event {0} ({1}) beyond it's max of {2}!", _runningEvent.EventVM.TemplateName, _runningEvent.EventID, bar.Max);
                     _logger.Warn(lMsg);
-                    _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Error, lMsg);
+                    _runningEvent.AddToDiagnosticsLog(EventNotificationLevel.Critical, lMsg);
                     newValue = bar.Max;
                 }
                 // The clamped value is stored before clients are told, so GetCurrentValues and

@@ -51,7 +51,7 @@ namespace CALLAREL.EventLogger.Managers
             // the dictionary directly, so an unknown ID throws KeyNotFoundException.
             _eventTimers = new ConcurrentDictionary<Guid, TimerState>();
 
-            TimersRef = _runningEvent.getItemsForCategory<TimerItemViewModel>(ElementCategoryViewModel.ElementCategory.Timer).ToList();
+            TimersRef = _runningEvent.getItemsForCategory<TimerItemViewModel>(ElementCategoryViewModel.ElementCategory.Timers).ToList();
 
             foreach (var curTimer in TimersRef)
                 _eventTimers.TryAdd(curTimer.ID, new TimerState()
@@ -107,7 +107,7 @@ namespace CALLAREL.EventLogger.Managers
             theTimer.IsEnabled = true;
 
             // A value of exactly zero is logged as Starting, and anything else as Resuming.
-            _runningEvent.AddToDiagnosticsLog(CALLAREL.EventModel.EventCommon.EventNotificationLevel.TimerStatus, "{0} timer '{1}'",
+            _runningEvent.AddToDiagnosticsLog(CALLAREL.EventModel.EventCommon.EventNotificationLevel.Informative, "{0} timer '{1}'",
                 theTimer.CurrentValue == TimeSpan.FromSeconds(0) ? "Starting" : "Resuming", theTimer.Ref.Name);
         }
         public void StopTimer(Guid timerID)
@@ -116,13 +116,13 @@ namespace CALLAREL.EventLogger.Managers
 
             theTimer.IsEnabled = false;
 
-            _runningEvent.AddToDiagnosticsLog(CALLAREL.EventModel.EventCommon.EventNotificationLevel.TimerStatus, "Stopping timer '{0}' at '{1}'", theTimer.Ref.Name, theTimer.CurrentValue.ToString());
+            _runningEvent.AddToDiagnosticsLog(CALLAREL.EventModel.EventCommon.EventNotificationLevel.Informative, "Stopping timer '{0}' at '{1}'", theTimer.Ref.Name, theTimer.CurrentValue.ToString());
         }
         public void ResetTimer(Guid timerID)
         {
             var theTimer = _eventTimers[timerID];
 
-            _runningEvent.AddToDiagnosticsLog(CALLAREL.EventModel.EventCommon.EventNotificationLevel.TimerStatus, "Resetting timer '{0}' from '{1}' to '00:00:00'",
+            _runningEvent.AddToDiagnosticsLog(CALLAREL.EventModel.EventCommon.EventNotificationLevel.Informative, "Resetting timer '{0}' from '{1}' to '00:00:00'",
                 theTimer.Ref.Name, theTimer.CurrentValue.ToString());
 
             // IsEnabled is left unchanged, so a running timer keeps counting from zero. The update

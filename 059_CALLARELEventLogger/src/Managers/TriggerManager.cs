@@ -8,9 +8,9 @@ using System.Xml.Linq;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.EventLoggerRepositories;
 using CALLAREL.EventModel;
-using CALLAREL.EventModel.EventCommon;
+using static CALLAREL.EventModel.EventCommon;
 using CALLAREL.EventModel.WCF;
-using CALLAREL.EventModel.WCF.Participant;
+using static CALLAREL.EventModel.WCF.Participant;
 using CALLAREL.Parsing;
 using CALLAREL.Parsing.Observations;
 using CALLAREL.TemplateManagerModel.ViewModels.Events;
@@ -32,8 +32,8 @@ namespace CALLAREL.EventLogger.Managers
         public TriggerManager(RunningEvent rEvt, IEventLoggerRepository elRepo, IEventClientNotifier eventClientComms)
             : base(rEvt, elRepo, eventClientComms)
         {
-            ManualTriggersRef = _runningEvent.getItemsForCategory<ManualTriggerItemViewModel>(ElementCategoryViewModel.ElementCategory.ManualTrigger).ToList();
-            AutoTriggersRef = _runningEvent.getItemsForCategory<AutoTriggerItemViewModel>(ElementCategoryViewModel.ElementCategory.AutoTrigger).ToList();
+            ManualTriggersRef = _runningEvent.getItemsForCategory<ManualTriggerItemViewModel>(ElementCategoryViewModel.ElementCategory.ManualTriggers).ToList();
+            AutoTriggersRef = _runningEvent.getItemsForCategory<AutoTriggerItemViewModel>(ElementCategoryViewModel.ElementCategory.AutoTriggers).ToList();
             _currentButtonStates = new ConcurrentDictionary<Guid, Button>();
             foreach (ManualTriggerItemViewModel btnVm in ManualTriggersRef)
             {
@@ -129,7 +129,7 @@ namespace CALLAREL.EventLogger.Managers
                 return;
             }
             _autoTrigger_StopExecuted = true;
-            var endEventAT = AutoTriggersRef.First(at => at.IsStartStopTrigger && at.TriggerRules.First().RuleType == AutoTriggerItemViewModel.TriggerRule.RuleTypes.EventEnd);
+            var endEventAT = AutoTriggersRef.First(at => at.IsStartStopTrigger && at.TriggerRules.First().RuleType == AutoTriggerItemViewModel.TriggerRule.RuleTypes.EventStop);
             // The action manager is prepared before the end trigger fires, and that trigger then
             // blocks until its sequences start.
             _runningEvent.ActionManagement.PrepForEndOfEvent();
@@ -369,7 +369,7 @@ namespace CALLAREL.EventLogger.Managers
             {
                 if (_runningEvent.IsEnding)
                 {
-                    var endEventAT = AutoTriggersRef.First(at => at.IsStartStopTrigger && at.TriggerRules.First().RuleType == AutoTriggerItemViewModel.TriggerRule.RuleTypes.EventEnd);
+                    var endEventAT = AutoTriggersRef.First(at => at.IsStartStopTrigger && at.TriggerRules.First().RuleType == AutoTriggerItemViewModel.TriggerRule.RuleTypes.EventStop);
                     // Once the event is ending, only the 'End Event' auto trigger may still run.
                     // Every other auto trigger is refused.
                     if (trigger.ID != endEventAT.ID) // end event auto trigger can occur
@@ -496,8 +496,8 @@ namespace CALLAREL.EventLogger.Managers
         }
 
         /// <summary>
-        /// This runs on the monitor's timer thread. UserID is null, which the permission check
-        /// never reads for auto triggers.
+        /// This runs on the monitor's timer thread. The logger's own user ID is sent, as for the
+        /// start and end triggers; the diagnostics log stores it as a Guid.
         /// </summary>
         void onAutoTriggerActivated(object sender, EventArgs e)
         {
@@ -506,7 +506,7 @@ namespace CALLAREL.EventLogger.Managers
             msg.EventID = _runningEvent.EventRef.EventID;
             msg.Timestamp = DateTime.UtcNow;
             msg.TriggerID = at.AutoTriggerRef.ID;
-            msg.UserID = null;
+            msg.UserID = EventLogger.UserID;
             msg.ComputerName = "LOCALHOST";
             msg.UserName = "EventLogger";
             FireTrigger(msg);
@@ -783,8 +783,8 @@ namespace CALLAREL.EventLogger.Managers
 
             List<AutoTriggerItemViewModel.TriggerRule> FindSensorsDefinedInAT(List<AutoTriggerItemViewModel.TriggerRule> rules)
             {
-                var retVal = rules.Where(curTR => curTR.RuleType == AutoTriggerItemViewModel.TriggerRule.RuleTypes.Sensor).ToList();
-                var topLevelGroups = rules.Where(curTR => curTR.RuleType == AutoTriggerItemViewModel.TriggerRule.RuleTypes.Group);
+                var retVal = rules.Where(curTR => curTR.RuleType == AutoTriggerItemViewModel.TriggerRule.RuleTypes.SensorValue).ToList();
+                var topLevelGroups = rules.Where(curTR => curTR.RuleType == AutoTriggerItemViewModel.TriggerRule.RuleTypes.RuleGroup);
                 foreach (var curGroup in topLevelGroups.Cast<AutoTriggerItemViewModel.TriggerRuleGroup>())
                 {
                     // Rules nested in groups are searched recursively, so sensors at any depth are
@@ -800,7 +800,7 @@ namespace CALLAREL.EventLogger.Managers
             List<AutoTriggerItemViewModel.TriggerRuleMetaItem> FindMetaItemsDefinedInAT(List<AutoTriggerItemViewModel.TriggerRule> rules)
             {
                 var retVal = rules.Where(curTR => curTR.RuleType == AutoTriggerItemViewModel.TriggerRule.RuleTypes.MetaItem).ToList();
-                var topLevelGroups = rules.Where(curTR => curTR.RuleType == AutoTriggerItemViewModel.TriggerRule.RuleTypes.Group);
+                var topLevelGroups = rules.Where(curTR => curTR.RuleType == AutoTriggerItemViewModel.TriggerRule.RuleTypes.RuleGroup);
                 foreach (var curGroup in topLevelGroups.Cast<AutoTriggerItemViewModel.TriggerRuleGroup>())
                 {
                     var curGrpRules = FindMetaItemsDefinedInAT(curGroup.RulesInGroup);

@@ -90,22 +90,22 @@ namespace CALLAREL.EventLogger.Managers
             var userPriviledgeLevel = Participant.EventPriviledgeLevel.None;
             try
             {
-                // LastDeviceCanBeLeader makes every joiner a Leader. OnlyFirstDeviceCanBeLeader
-                // makes only the first joiner a Leader and later ones Participants.
-                // RejectIfLocationInUse admits only the first joiner and refuses the rest. Any
-                // other value leaves the level at None and still admits the user.
+                // Full makes every joiner a Leader. ReadOnly makes only the first joiner a Leader
+                // and later ones (read-only) Participants. Single admits only the first joiner and
+                // refuses the rest. Any other value leaves the level at None and still admits the
+                // user.
                 switch(_runningEvent.EventVM.LocationRight)
                 {
-                    case LocationRights.LastDeviceCanBeLeader:
+                    case LocationRights.Full:
                         userPriviledgeLevel = Participant.EventPriviledgeLevel.Leader;
                         break;
-                    case LocationRights.OnlyFirstDeviceCanBeLeader:
+                    case LocationRights.ReadOnly:
                         if (_connectedUsers.Count() == 0)
                             userPriviledgeLevel = Participant.EventPriviledgeLevel.Leader;
                         else
                             userPriviledgeLevel = Participant.EventPriviledgeLevel.Participant;
                         break;
-                    case LocationRights.RejectIfLocationInUse:
+                    case LocationRights.Single:
                         if (_connectedUsers.Count() == 0)
                             userPriviledgeLevel = Participant.EventPriviledgeLevel.Leader;
                         else
@@ -134,7 +134,7 @@ namespace CALLAREL.EventLogger.Managers
                         Source = DiagnosticsLogEntry.EventNotificationSource.System,
                         TimeStamp = DateTime.UtcNow,
                         UserInfo = user,
-                        EventNotificationLevel = EventModel.EventCommon.EventNotificationLevel.ParticipantCommunications.ToString()
+                        EventNotificationLevel = EventModel.EventCommon.EventNotificationLevel.Informative.ToString()
                     });
 
                     return true;
@@ -147,7 +147,7 @@ namespace CALLAREL.EventLogger.Managers
                 var errMsg = string.Format("Error joining user {0} ({1}) to event {2}", msg.UserID, msg.UserName, msg.EventID);
                 _logger.Error(ex, errMsg);
 
-                _runningEvent.AddToDiagnosticsLog(new DiagnosticsLogEntry(msg, errMsg, EventModel.EventCommon.EventNotificationLevel.Error.ToString(), Participant.EventPriviledgeLevel.None));
+                _runningEvent.AddToDiagnosticsLog(new DiagnosticsLogEntry(msg, errMsg, EventModel.EventCommon.EventNotificationLevel.Critical.ToString(), Participant.EventPriviledgeLevel.None));
             }
 
             return false;
@@ -174,7 +174,7 @@ namespace CALLAREL.EventLogger.Managers
                             Source = DiagnosticsLogEntry.EventNotificationSource.System,
                             TimeStamp = DateTime.UtcNow,
                             UserInfo = existingUser,
-                            EventNotificationLevel = EventModel.EventCommon.EventNotificationLevel.ParticipantCommunications.ToString()
+                            EventNotificationLevel = EventModel.EventCommon.EventNotificationLevel.Informative.ToString()
                         });
 
                         return true;
@@ -186,7 +186,7 @@ namespace CALLAREL.EventLogger.Managers
                 var errMsg = string.Format("Error removing user {0} ({1}) from event {2}", msg.UserID, msg.UserName, msg.EventID);
                 _logger.Error(ex, errMsg);
 
-                _runningEvent.AddToDiagnosticsLog(new DiagnosticsLogEntry(msg, errMsg, EventModel.EventCommon.EventNotificationLevel.Error.ToString(), Participant.EventPriviledgeLevel.None));
+                _runningEvent.AddToDiagnosticsLog(new DiagnosticsLogEntry(msg, errMsg, EventModel.EventCommon.EventNotificationLevel.Critical.ToString(), Participant.EventPriviledgeLevel.None));
             }
 
             return false;

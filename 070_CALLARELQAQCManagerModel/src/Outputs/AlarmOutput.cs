@@ -89,10 +89,10 @@ namespace CALLAREL.QAQCManagerModel.Outputs
 				{
 					foreach (QualityAlert alert in qualityDefinition.QualityAlerts)
 					{
-						NotificationDisplayStyle displayStyle = NotificationDisplayStyle.Info;
+						NotificationDisplayStyle displayStyle = NotificationDisplayStyle.NOTIFY;
 						if (alert.QualityAlertType.QualityAlertTypeId == (int)AlertType.PopupAlert)
 						{
-							displayStyle = NotificationDisplayStyle.Error;
+							displayStyle = NotificationDisplayStyle.POPUPBOX;
 						}
 						var notification = new NotificationMessage(
 							qualityDefinition.DisplayName, value,
@@ -127,11 +127,11 @@ namespace CALLAREL.QAQCManagerModel.Outputs
 					{
 						NotificationDisplayStyle displayStyle;
 						if (alert.QualityAlertType.QualityAlertTypeId == (int)AlertType.PopupAlert)
-							displayStyle = NotificationDisplayStyle.Error;
+							displayStyle = NotificationDisplayStyle.POPUPBOX;
 						else if (alert.QualityAlertType.QualityAlertTypeId == (int)AlertType.SoundAlert)
-							displayStyle = NotificationDisplayStyle.Warning;
+							displayStyle = NotificationDisplayStyle.AUDIO;
 						else
-							displayStyle = NotificationDisplayStyle.Info;
+							displayStyle = NotificationDisplayStyle.NOTIFY;
 
 
 						var notification = new NotificationMessage(qualityDefinition.DisplayName, value, displayStyle);
