@@ -1,4 +1,3 @@
-using CALLAREL.CFEModel.Extensions;
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;

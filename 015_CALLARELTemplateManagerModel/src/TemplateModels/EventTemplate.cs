@@ -10,8 +10,6 @@ using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.TemplateManagerModel.ViewModels;
 using CALLAREL.TemplateManagerModel.Validation;
-using CALLAREL.TemplateManager;
-using CALLAREL.TemplateManagerModel.ViewModels.MapModels;
 using CALLAREL.TemplateManagerModel.ViewModels.Events;
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CFEViewModels;

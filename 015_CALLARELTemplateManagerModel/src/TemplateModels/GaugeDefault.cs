@@ -1,8 +1,6 @@
 using CALLAREL.CFEModel.Models;
 using System.ComponentModel.DataAnnotations;
 using System.Web.UI.WebControls;
-using static CALLAREL.TemplateManagerModel.TemplateModels.GaugeElement;
-using CR = CALLAREL.CFEModel.CommonResources;
 
 namespace CALLAREL.TemplateManagerModel.TemplateModels {
 	using CFEModel;

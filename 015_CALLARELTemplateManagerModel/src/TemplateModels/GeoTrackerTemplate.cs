@@ -2,7 +2,6 @@ using NLog;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.TemplateManagerModel.Library;
 using CALLAREL.TemplateManagerModel.ViewModels;
 using System;
 using System.Collections.Generic;

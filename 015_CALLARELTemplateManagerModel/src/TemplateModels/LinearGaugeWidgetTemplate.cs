@@ -2,7 +2,6 @@ using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.TemplateConverterManager.Business;
-using CALLAREL.TemplateManagerModel.Library;
 using CALLAREL.TemplateManagerModel.ViewModels;
 using System;
 using System.Xml.Linq;

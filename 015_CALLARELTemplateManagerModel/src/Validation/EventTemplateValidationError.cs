@@ -13,7 +13,7 @@ namespace CALLAREL.TemplateManagerModel.Validation
     {
         public EventTemplateValidationError(
             ElementItemBaseViewModel model = null, string propertyName = null,
-            ErrorLevel level = ErrorLevel.Warning, string errorMessage = null)
+            ErrorLevel errorLevel = ErrorLevel.Warning, string errorMessage = null)
         {
             if (model != null)
             {
@@ -26,7 +26,7 @@ namespace CALLAREL.TemplateManagerModel.Validation
             this.PropertyName = propertyName;
             this.ErrorMessage = errorMessage;
             this.FriendlyName = propertyName.ExpandString();
-            this.Level = level;
+            this.Level = errorLevel;
         }
 
         /// <summary>

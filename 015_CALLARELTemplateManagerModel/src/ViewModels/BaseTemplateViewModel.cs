@@ -1,5 +1,5 @@
 using CALLAREL.CFEViewModels;
-using CALLAREL.TemplateConverterManager.ViewModels.Templates.Gauges.Scales;
+using CALLAREL.TemplateManagerModel.ViewModels.Gauges;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -343,7 +343,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels
                 return Newtonsoft.Json.JsonConvert.SerializeObject(list);
             }
         }
-        public List<RadialScaleViewModel> Scales { get; set; }
+        public List<RadialScale> Scales { get; set; }
         public System.Guid FieldId { get; set; }
         public string FieldType { get; set; }
         public string DisplayText { get; set; }

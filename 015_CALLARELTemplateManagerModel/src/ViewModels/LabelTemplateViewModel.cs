@@ -1,5 +1,4 @@
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.CFEModel.Enums;
 using CALLAREL.CFEViewModels;
 using CALLAREL.CustomAttributes;
 using System.ComponentModel.DataAnnotations;

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.CFEModel.Enums;
 using CALLAREL.CFEViewModels;
 
 namespace CALLAREL.TemplateManagerModel.ViewModels

@@ -758,7 +758,7 @@ namespace CALLAREL.TemplateRepositories
             }
             else if (templateOwnerID == ReferenceModel.SYSTEM_Account_UserID)
             {
-                bool isUserSystemOrDeveloper = _currentUser != null ? _currentUser.IsInAnyRoles(new string[] { "Developer, System" }) : false;
+                bool isUserSystemOrDeveloper = _currentUser != null ? _currentUser.IsInAnyRoles(new string[] { "Developer", "System" }) : false;
                 string editedTemplatePermissionName = templateOtherPermissionName == "None" && isUserSystemOrDeveloper ? "Read" : templateOtherPermissionName;
                 return editedTemplatePermissionName;
 

@@ -47,7 +47,7 @@ namespace CALLAREL.TemplateRespositories
 						XValueType = "DateTime",
 						YValueType = "Double",
 						Color = "",
-						YChartAxis = CharAxisDesignation.Left
+						YChartAxis = CharAxisDesignation.Primary
 					};
 
 					// Every series gets a marker size of 3.

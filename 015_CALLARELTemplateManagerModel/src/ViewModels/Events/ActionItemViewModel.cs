@@ -1,6 +1,5 @@
 using CALLAREL.Common.Enums;
 using CALLAREL.Extensions;
-using CALLAREL.TemplateManagerModel.ViewModels.Events.Items;
 using CALLAREL.TemplateManagerModel.Validation;
 using NLog;
 using Newtonsoft.Json;

@@ -5,7 +5,6 @@ using CALLAREL.CFEModel.Models;
 using CALLAREL.CFEViewModels;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
-using CALLAREL.CFEModel.DataAccess;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.TemplateManagerModel.Validation;
 using CALLAREL.TemplateManagerModel.TemplateModels;

@@ -9,7 +9,6 @@ using CALLAREL.TemplateManagerModel.TemplateModels;
 using CALLAREL.TemplateManagerModel.Validation;
 using CALLAREL.Validation;
 using Newtonsoft.Json.Linq;
-using CALLAREL.Parsing.Sockets;
 
 namespace CALLAREL.TemplateManagerModel.ViewModels.Events
 {

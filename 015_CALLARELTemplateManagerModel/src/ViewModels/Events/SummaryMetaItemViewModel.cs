@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.TemplateManagerModel.Repositories;
 using CALLAREL.TemplateManagerModel.TemplateModels;
 using CALLAREL.TemplateManagerModel.Validation;
 using System;

@@ -69,7 +69,7 @@ namespace CALLAREL.Web.Views.HtmlHelpers
             // and after this switch.
             switch (_control.ChartType)
             {
-                case ChartType.BoxPlot:
+                case ChartType.Box:
                     chart.Series(seriesFactory =>
                     {
                         // No data is bound here, so the series reads Min, Q1, Median, Outliers,
