@@ -1,7 +1,6 @@
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.ResilientServiceClient.ConfigurationStoreClient;
 using CALLAREL.TemplateManagerModel.TemplateModels;
 using CALLAREL.TriggerActionModel;
 using System;

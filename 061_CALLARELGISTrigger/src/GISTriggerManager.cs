@@ -3,7 +3,6 @@ using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ConfigMonitoring.Client;
-using CALLAREL.ConfigMonitoring.Client.Model;
 using CALLAREL.DataManager.Client.Consumer;
 using CALLAREL.DataManager.Client.Provider;
 using CALLAREL.DataManagerModel;

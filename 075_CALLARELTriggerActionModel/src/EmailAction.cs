@@ -1,10 +1,12 @@
 using CALLAREL.CFEModel.Models;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using Validation = CALLAREL.CustomAttributes.Validation;
 
 namespace CALLAREL.TriggerActionModel
 {
+    // Declared here so it is found before the namespace CALLAREL.Validation.
+    using Validation = CALLAREL.CustomAttributes.Validation;
+
     /// <summary>
     /// This action handles sending of email.
     /// </summary>
