@@ -1331,6 +1331,14 @@ CREATE TABLE `time_server` (
   PRIMARY KEY (`physical_device_id`)
 );
 
+CREATE TABLE `time_server_acq_offset` (
+  `time_server_acq_offset_id` BIGINT UNSIGNED NOT NULL AUTO_INCREMENT,
+  `physical_device_id` CHAR(36) NOT NULL,
+  `acq_timestamp` DATETIME(6) NOT NULL,
+  `time_server_timestamp` DATETIME(6) NOT NULL,
+  PRIMARY KEY (`time_server_acq_offset_id`)
+);
+
 CREATE TABLE `time_server_protocol` (
   `time_server_protocol_id` INT NOT NULL AUTO_INCREMENT,
   `time_server_protocol_name` VARCHAR(255),
@@ -2003,8 +2011,11 @@ INSERT INTO role (role_id, role_name, is_user_assignable) VALUES
 
 INSERT INTO `user` (user_id, user_name, password_hash, email, security_stamp, email_confirmed, lockout_enabled, access_failed_count) VALUES
   ('0a9b8c7d-0001-4000-8000-000000000001', 'admin', 'AFwvDpp7MdTIahng87LXRY6Vjno1tw3YazC4gIcdZH7/PF1F9NfnD0MvpHYuY/rSNA==',
-   'admin@localhost', '3c5e7a91-2b4d-4f60-8e1a-9d0c2b4f6a81', 1, 0, 0);
+   'admin@localhost', '3c5e7a91-2b4d-4f60-8e1a-9d0c2b4f6a81', 1, 0, 0),
+-- The system account (ReferenceModel.SYSTEM_Account_UserID) owns system templates; it has no password.
+  ('c1492d44-41e9-47e2-b8fc-ee7a1908c708', 'system', NULL, NULL, '8f0e2d4c-6b1a-4e39-9c57-1a2b3c4d5e6f', 0, 0, 0);
 INSERT INTO user_role (user_id, role_id) VALUES
+  ('c1492d44-41e9-47e2-b8fc-ee7a1908c708', '6f1c2a3e-0005-4000-8000-000000000005'),
   ('0a9b8c7d-0001-4000-8000-000000000001', '6f1c2a3e-0005-4000-8000-000000000005'),
   ('0a9b8c7d-0001-4000-8000-000000000001', '6f1c2a3e-0004-4000-8000-000000000004');
 

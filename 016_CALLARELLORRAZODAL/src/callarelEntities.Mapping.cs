@@ -27,6 +27,8 @@ namespace CALLAREL.LORRAZO.DAL
                 .Configure(p => p.HasDatabaseGeneratedOption(DatabaseGeneratedOption.Identity));
             modelBuilder.Ignore<geographic_point>();
             modelBuilder.Ignore<configuration_publish_status>();
+            // no set and no navigation reaches it
+            modelBuilder.Entity<time_server_acq_offset>();
 
             // Natural and application-assigned keys
             modelBuilder.Entity<app_settings>().HasKey(e => e.setting_key);

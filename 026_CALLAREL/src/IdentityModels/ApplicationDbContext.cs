@@ -1,4 +1,5 @@
 using System.Data.Entity;
+using System.Linq;
 using CALLAREL.LORRAZO.DAL;
 
 namespace CALLAREL.IdentityModels
@@ -20,10 +21,11 @@ namespace CALLAREL.IdentityModels
         }
 
         /// <summary>
-        /// Users and Roles return the inherited users and roles sets; no separate sets are created.
+        /// Users and Roles return the inherited users and roles sets; no separate sets are created
+        /// (typed as queries: EF refuses a second DbSet property for the same entity type).
         /// </summary>
-        public DbSet<user> Users { get { return users; } }
+        public IQueryable<user> Users { get { return users; } }
 
-        public DbSet<role> Roles { get { return roles; } }
+        public IQueryable<role> Roles { get { return roles; } }
     }
 }
