@@ -7,7 +7,7 @@ using CALLAREL.LORRAZO.DAL;
 using MySql.Data.MySqlClient;
 using Xunit;
 
-namespace CALLAREL.Tests.Database
+namespace CALLAREL.Tests.Dal
 {
     /// <summary>
     /// callarelEntities against db/callarel.sql on the local MariaDB (connection string in App.config).
