@@ -1,4 +1,5 @@
 using System.Data.Entity;
+using System.Linq;
 using CALLAREL.LORRAZO.DAL;
 
 namespace CALLAREL.IdentityModels
@@ -21,9 +22,11 @@ namespace CALLAREL.IdentityModels
 
         /// <summary>
         /// Users and Roles return the inherited users and roles sets; no separate sets are created.
+        /// They are typed as queries, since EF builds this code-first model from every DbSet property
+        /// and rejects two sets of one entity type.
         /// </summary>
-        public DbSet<user> Users { get { return users; } }
+        public IQueryable<user> Users { get { return users; } }
 
-        public DbSet<role> Roles { get { return roles; } }
+        public IQueryable<role> Roles { get { return roles; } }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Principal;
 using Microsoft.AspNet.Identity;
 using NLog;
@@ -32,6 +33,22 @@ namespace CALLAREL.IdentityModels {
 
       // A claim that is not a GUID also yields Guid.Empty.
       return Guid.TryParse(userIdFromClaims, out returnGuid) ? returnGuid : Guid.Empty;
+    }
+
+    /// <summary>
+    /// True when the principal holds any of the roles; each entry may list several, comma-separated,
+    /// as in an Authorize attribute's Roles.
+    /// </summary>
+    public static bool IsInAnyRoles(this IPrincipal principal, string[] roles) {
+      return roles.SelectMany(r => r.Split(',')).Any(r => principal.IsInRole(r.Trim()));
+    }
+
+    /// <summary>
+    /// Administrators are the roles that may edit any user's template (System, Developer,
+    /// Administrator; see EditableTemplateRepository.GetTemplateRightsForUser).
+    /// </summary>
+    public static bool IsAdmin(this IPrincipal principal) {
+      return principal.IsInAnyRoles(new[] { "System", "Developer", "Administrator" });
     }
   }
 }

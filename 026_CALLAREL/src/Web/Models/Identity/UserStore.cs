@@ -76,7 +76,7 @@ namespace CALLAREL.Web.Models.Identity
       // This loop only sets owner_id and never adds or removes items, so the live collection can
       // be enumerated without copying.
       foreach (CALLAREL.LORRAZO.DAL.template template in (IEnumerable<CALLAREL.LORRAZO.DAL.template>) user.template)
-        template.owner_id = new Guid?(transferOwnershipToUserID);
+        template.owner_id = transferOwnershipToUserID;
       this._db.users.Remove(user);
       int num = this._db.SaveChanges();
       Console.Error.WriteLine("Error: " + num.ToString());
