@@ -21,9 +21,8 @@ namespace CALLAREL.IdentityModels
         }
 
         /// <summary>
-        /// Users and Roles return the inherited users and roles sets; no separate sets are created.
-        /// They are typed as queries, since EF builds this code-first model from every DbSet property
-        /// and rejects two sets of one entity type.
+        /// Users and Roles return the inherited users and roles sets; no separate sets are created
+        /// (typed as queries: EF refuses a second DbSet property for the same entity type).
         /// </summary>
         public IQueryable<user> Users { get { return users; } }
 
