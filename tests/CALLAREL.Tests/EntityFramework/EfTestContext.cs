@@ -61,7 +61,7 @@ namespace CALLAREL.Tests.EntityFramework
     {
         public const string Server = "server=127.0.0.1;port=3306;user id=callarel;password=callarel;";
 
-        static EfTestContext() => Database.SetInitializer<EfTestContext>(null);
+        static EfTestContext() => System.Data.Entity.Database.SetInitializer<EfTestContext>(null);
 
         public EfTestContext() : base(new MySqlConnection(Server + "database=callarel_eftest"), true) { }
 
