@@ -33,7 +33,8 @@ namespace CALLAREL.FileRepository
         #region Add
 
         /// <summary>
-        /// Adds a file to the configuration store or returns the existing record with the same ID.
+        /// Adds a file to the configuration store or returns the existing record with the same ID or,
+        /// failing that, the same content (whose ID the model then takes).
         /// With an external context, changes stay pending there and the caller saves; otherwise a
         /// private context is created, saved and disposed here.
         /// </summary>
@@ -65,6 +66,15 @@ namespace CALLAREL.FileRepository
                 {
                     // should not happen
                     _logger.Warn($"CALLAREL File found in callarel_file with the same Guid ID but different data! CallarelFileID: {callarelFile.CallarelFileID}, sent hash {callarelFile.Sha1Hash}, hash in db {fileEntity.file_data_sha1_hash}");
+                }
+
+                // With no record under this ID, a record holding the same content is the match, and
+                // the caller's model takes its ID.
+                if (fileEntity == null && dataMatch)
+                {
+                    fileEntity = fileDataEnt.callarel_file.FirstOrDefault();
+                    if (fileEntity != null)
+                        callarelFile.CallarelFileID = fileEntity.callarel_file_id;
                 }
 
                 if (fileEntity != null)
@@ -170,6 +180,15 @@ namespace CALLAREL.FileRepository
                     // should not happen
                     _logger.Warn($"CALLAREL File found in config_release_file_archive with the same Guid ID but different data! CallarelFileID: {callarelFile.CallarelFileID}, sent hash {callarelFile.Sha1Hash}, hash in db {archiveFileEntity.archive_file_data_sha1_hash}");
                 }
+                // With no archive entry under this ID, an entry holding the same content is the
+                // match, and the caller's model takes its ID.
+                if (archiveFileEntity == null && dataMatch)
+                {
+                    archiveFileEntity = fileDataEnt.config_release_file_archive.FirstOrDefault();
+                    if (archiveFileEntity != null)
+                        callarelFile.CallarelFileID = archiveFileEntity.archive_file_id;
+                }
+
                 if (archiveFileEntity != null)
                 {
                     _logger.Info($"Matching file found in config_release_file_archive by CallarelFileID ({callarelFile.CallarelFileID}).");

@@ -64,7 +64,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // force add the file id and name to the callarel_file data if was previously added - otherwise it's in the
             // `config_release_file_archive` which is not what we want for the Working InstallationPackage - this
             // is required for files on the Working InstallationPackage.
-            if (result != AddOrGetResult.AddedNew)
+            if (result == AddOrGetResult.ExstgFileFound)
             {
                 // Looked up by the pre-call id, so this finds the row as it was before any
                 // repointing in this method.
@@ -118,7 +118,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             }
 
             // Set flag to indicate whether an existing matching file was found rather than added as new
-            matchingFileFound = (result != AddOrGetResult.AddedNew); // false if added as new.
+            matchingFileFound = (result == AddOrGetResult.ExstgFileFound); // false if added as new or on error.
         }
 
         /// <summary>
