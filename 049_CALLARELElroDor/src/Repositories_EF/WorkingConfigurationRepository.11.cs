@@ -10,16 +10,11 @@ using System.Web;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.ElroDor.Adapters;
-using CALLAREL.ElroDor.Factories;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.ElroDor.Utils;
 using CALLAREL.ConfigZip;
 using CALLAREL.Exceptions;
 using CALLAREL.FileRepository;
-using CALLAREL.GenericRepository.DAL;
 
-using CALLAREL.AutoDetectModel.Models;
 
 namespace CALLAREL.ElroDor.Repositories_EF
 {
@@ -36,18 +31,18 @@ namespace CALLAREL.ElroDor.Repositories_EF
             List<DataFieldDefinitionModel> foundDF;
             if (isVector)
             {
-                foundDF = samosDefs.Where(m => m.CalculationFunctionCategoryId == (int)SamosConstants.CalcFunctionCategory.IndividualVector).SelectMany(md => md.DataFieldDefinitions).Select(x => x).GroupBy(g => g.ID).Select(f => f.First()).ToList();
+                foundDF = samosDefs.Where(m => m.CalculationFunctionCategoryId == (int)CalculationFunctionCategories.Vector).SelectMany(md => md.DataFieldDefinitions).Select(x => x).GroupBy(g => g.ID).Select(f => f.First()).ToList();
             }
             else
             {
-                foundDF = samosDefs.Where(m => m.CalculationFunctionCategoryId != (int)SamosConstants.CalcFunctionCategory.IndividualVector).SelectMany(md => md.DataFieldDefinitions).Select(x => x).ToList();
+                foundDF = samosDefs.Where(m => m.CalculationFunctionCategoryId != (int)CalculationFunctionCategories.Vector).SelectMany(md => md.DataFieldDefinitions).Select(x => x).ToList();
             }
             // Without includeBaseDF, only derived fields whose parent message definition sits
             // directly under a SAMOS derived interface are kept.
             if (includeBaseDF)
                 return foundDF;
             else
-                return foundDF.Where(df => df is DerivedDataFieldDefModel && ((ConfigModel)(df.Relationships.First(r => r.Type == RelationshipType.ParentChild).RelatedConfigModel as MessageDefinitionModel)).Relationships.First(r => r.Type == RelationshipType.ParentChild).RelatedConfigModel is SamosDerivedInterfaceModel).ToList();
+                return foundDF.Where(df => df is DerivedDataFieldDefModel && ((ConfigModel)(df.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel as MessageDefinitionModel)).Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel is SamosDerivedInterfaceModel).ToList();
         }
         
         /// <summary>
