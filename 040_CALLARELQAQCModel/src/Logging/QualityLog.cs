@@ -24,6 +24,21 @@ namespace CALLAREL.QAQCModel.Logging
         }
 
 
+        public override ConfigModel GetCopy()
+        {
+            var copy = new QualityLog();
+            setConfigModelCopyProperties(this, copy);
+            setMessageDefCopyProperties(this, copy);
+            copy.QualityDefinitionId = QualityDefinitionId;
+            copy.QualityFunctionId = QualityFunctionId;
+            copy.QualityFunctionName = QualityFunctionName;
+            copy.LastSeverityId = LastSeverityId;
+            copy.LastTransitionTimestamp = LastTransitionTimestamp;
+            copy.WarningCount = WarningCount;
+            copy.ErrorCount = ErrorCount;
+            return copy;
+        }
+
         public Guid QualityDefinitionId { get; set; }
         public int QualityFunctionId { get; set; }
         public string QualityFunctionName { get; set; }
