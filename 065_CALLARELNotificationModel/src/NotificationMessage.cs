@@ -6,11 +6,7 @@ namespace CALLAREL.NotificationModel
     {
         NOTIFY = 1,
         POPUPBOX,
-        AUDIO,
-        Ephemeral,
-        NoPopUp,
-        Persistent,
-        Ongoing
+        AUDIO
     }
 
     [DataContractAttribute]
