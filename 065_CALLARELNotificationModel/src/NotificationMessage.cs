@@ -21,6 +21,10 @@ namespace CALLAREL.NotificationModel
         [DataMemberAttribute]
         public NotificationDisplayStyle DisplayStyle { get; set; }
 
+        public NotificationMessage()
+        {
+        }
+
         public NotificationMessage(string title, string text, NotificationDisplayStyle style)
         {
             Title = title;
