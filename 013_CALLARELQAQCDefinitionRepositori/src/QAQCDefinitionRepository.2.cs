@@ -8,7 +8,6 @@ using System.Configuration;
 using System.Data.Entity.Migrations;
 using System.Linq;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.ElroDor.Factories;
 
 namespace CALLAREL.QAQCDefinitionRepositories
 {
@@ -48,7 +47,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 // ToList runs the query before the factory is applied, because the factory mapping
                 // cannot be translated to SQL.
                 var qualityDefinitions = context.quality_definition.Where(d =>
-                        d.ship_id == shipId && d.is_system && d.quality_function_id == QualityFunctions.Nmeacheck)
+                        d.ship_id == shipId && d.is_system && d.quality_function_id == QualityFunctions.NmeaCheck)
                     .ToList().Select(QualityDefinitionFactory.ToQualityDefinitionModel).ToList();
 
                 var messageDefinitionsModelIds = currentMessageDefinitions.Select(o => o.ID).ToList();
@@ -154,7 +153,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 {
                     //Add to quality definition add list for calling save functions
                     var qualityDefinitionId = Guid.NewGuid();
-                    var qualityDef = new QualityDefinition(qualityDefinitionId, shipId, QualityFunctions.Nmeacheck)
+                    var qualityDef = new QualityDefinition(qualityDefinitionId, shipId, QualityFunctions.NmeaCheck)
                     {
                         QualityParameters = CreateNmeaCheckQualityParameters(qualityDefinitionId, nmeaDefinition),
                         QualityFunctionArguments = CreateNmeaCheckQualityFunctionArguments(qualityDefinitionId, nmeaDefinition.SentenceLabel.EffectiveValue.Substring(1)),

@@ -1,10 +1,8 @@
 using Quality = CALLAREL.QAQCModel.Definitions;
 using System.Collections.Generic;
 using System.Data;
-using CALLAREL.QAQCDefinitionRepositories.Extensions;
 using CALLAREL.QAQCDefinitionRepositories.Interfaces;
 using CALLAREL.QAQCModel;
-using CALLAREL.CFEModel.Factories;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.LORRAZO.DAL;
 using System.Linq;
@@ -67,7 +65,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 var selectedDataFieldIds = deviceDataFieldsWithNoChildren.Select(d => d.ID).ToList();
 
                 //Get all the System Generated Range Checks for this ship
-                var rangeChecks = context.quality_definition.Where(d => d.is_system && d.ship_id == shipId && d.quality_function_id == (int)Quality.QualityFunctions.RangeCheck).ToList().Select(EntityFactory.Create).ToList();
+                var rangeChecks = context.quality_definition.Where(d => d.is_system && d.ship_id == shipId && d.quality_function_id == (int)Quality.QualityFunctions.Range).ToList().Select(EntityFactory.Create).ToList();
 
                 //No we need to determine which of these quality_definitions is associated with each default RANGE CHECK
                 foreach (var rangeCheck in rangeChecks)
@@ -175,7 +173,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                     var unitsSymbol = Reference.Units.Values.FirstOrDefault(u => u.ID == defaults.units_id)?.Symbol ?? string.Empty;
 
                     //Create a new Model
-                    Quality.QualityDefinition newRangeCheckQualityDefinition = new Quality.QualityDefinition(newRangeCheckId, shipId, (int)Quality.QualityFunctions.RangeCheck)
+                    Quality.QualityDefinition newRangeCheckQualityDefinition = new Quality.QualityDefinition(newRangeCheckId, shipId, (int)Quality.QualityFunctions.Range)
                     {
                         QualityParameters = CreateRangeQualityParameters(newRangeCheckId, dataField),
                         QualityFunctionArguments = CreateRangeQualityFunctionArguments(newRangeCheckId, dataField.ID, defaults.lower_bound, defaults.upper_bound, defaults.units_id, unitsSymbol),
@@ -255,8 +253,8 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 },
                 QualitySeverity = new Quality.QualitySeverity()
                 {
-                    QualitySeverityId = (int)Quality.QualitySeverities.CRITICAL,
-                    QualitySeverityName = Quality.QualitySeverities.CRITICAL.ToString()
+                    QualitySeverityId = (int)Quality.QualitySeverities.Error,
+                    QualitySeverityName = Quality.QualitySeverities.Error.ToString()
                 }
             };
 
@@ -275,8 +273,8 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 },
                 QualitySeverity = new Quality.QualitySeverity()
                 {
-                    QualitySeverityId = (int)Quality.QualitySeverities.CRITICAL,
-                    QualitySeverityName = Quality.QualitySeverities.CRITICAL.ToString()
+                    QualitySeverityId = (int)Quality.QualitySeverities.Error,
+                    QualitySeverityName = Quality.QualitySeverities.Error.ToString()
                 }
             };
 
@@ -329,8 +327,8 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 },
                 QualitySeverity = new Quality.QualitySeverity()
                 {
-                    QualitySeverityId = (int)Quality.QualitySeverities.CRITICAL,
-                    QualitySeverityName = Quality.QualitySeverities.CRITICAL.ToString()
+                    QualitySeverityId = (int)Quality.QualitySeverities.Error,
+                    QualitySeverityName = Quality.QualitySeverities.Error.ToString()
                 }
             };
 
@@ -396,8 +394,8 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 },
                 QualitySeverity = new Quality.QualitySeverity()
                 {
-                    QualitySeverityId = (int)Quality.QualitySeverities.CRITICAL,
-                    QualitySeverityName = Quality.QualitySeverities.CRITICAL.ToString()
+                    QualitySeverityId = (int)Quality.QualitySeverities.Error,
+                    QualitySeverityName = Quality.QualitySeverities.Error.ToString()
                 }
             };
 
@@ -448,8 +446,8 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 },
                 QualitySeverity = new Quality.QualitySeverity()
                 {
-                    QualitySeverityId = (int)Quality.QualitySeverities.CRITICAL,
-                    QualitySeverityName = Quality.QualitySeverities.CRITICAL.ToString()
+                    QualitySeverityId = (int)Quality.QualitySeverities.Error,
+                    QualitySeverityName = Quality.QualitySeverities.Error.ToString()
                 }
             };
 
@@ -470,7 +468,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
             List<Quality.QualityParameter> retVal = new List<Quality.QualityParameter>();
 
             //Just take the first (only) category id
-            int categoryId = (int)Quality.QualityInputCategories.DEVICE;
+            int categoryId = (int)Quality.QualityInputCategories.TimeServer;
 
             // The category name is the enum member name of DEVICE, so renaming that member changes
             // the stored name.

@@ -8,7 +8,7 @@ using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.QAQCDefinitionRepositories.Interfaces;
 using CALLAREL.QAQCModel.Definitions;
 using QualityDefinition = CALLAREL.QAQCModel.Definitions.QualityDefinition;
-using CALLAREL.AppSettingsRepositories.Interface;
+using CALLAREL.AppSettingsRepositories;
 using System.Data.Entity;
 
 namespace CALLAREL.QAQCDefinitionRepositories
@@ -140,7 +140,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                             isValid &= foundMessage & foundDataField;
                             break;
 
-                        case (int)QualityInputCategories.TrustedDataField:
+                        case (int)QualityInputCategories.QualityDataField:
                             // Trusted data fields are checked against the database, not the
                             // current device configuration: the message id must match an enabled
                             // quality definition and the data field id an eligible quality data
@@ -153,7 +153,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                             break;
                         // Device parameters are matched only against TimeServerModel entries in
                         // the configuration.
-                        case (int)QualityInputCategories.Device:
+                        case (int)QualityInputCategories.TimeServer:
                             //only time server for now
                             var foundItems = currentConfiguration.ConfigModels.Select(s => s.Value).Where(v => v is TimeServerModel).ToList();
                             var foundDevice = foundItems.Any(m => m.ID == param.ParameterBaseDevice.ParameterBaseId && m.IsEnabledAllOwners);
@@ -275,9 +275,9 @@ namespace CALLAREL.QAQCDefinitionRepositories
                         quality_input_category_id = param.QualityInputCategory.QualityInputCategoryId,
                         parameter_input_id =
                             param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.DataField
-                            || param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.TrustedDataField
+                            || param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.QualityDataField
                                 ? param.ParameterBaseDataField.ParameterBaseId
-                                : param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.Device
+                                : param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.TimeServer
                                   ? param.ParameterBaseDevice.ParameterBaseId
                                   : param.ParameterBaseMessage.ParameterBaseId
                     };

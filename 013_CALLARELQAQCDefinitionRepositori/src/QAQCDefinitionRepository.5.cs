@@ -126,7 +126,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                     quality_definition_id = param.QualityDefinitionId,
                     quality_parameter_name = param.ParameterDisplayName,
                     quality_input_category_id = param.QualityInputCategory.QualityInputCategoryId,
-                    parameter_input_id = param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategoryType.FLOAT || param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategoryType.INTEGER ? param.ParameterBaseDataField.ParameterBaseId : param.ParameterBaseMessage.ParameterBaseId
+                    parameter_input_id = param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.DataField || param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.QualityDataField ? param.ParameterBaseDataField.ParameterBaseId : param.ParameterBaseMessage.ParameterBaseId
                 };
                 context.Entry(paramEntity).State = EntityState.Added;
                 qualityDefinitionEntity.quality_parameter.Add(paramEntity);
@@ -139,7 +139,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
 
                 // This uses the same category rule as on create, so an update can switch a
                 // parameter between data field and message input.
-                if (param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategoryType.FLOAT || param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategoryType.INTEGER)
+                if (param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.DataField || param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.QualityDataField)
                 {
                     paramEntity.parameter_input_id = param.ParameterBaseDataField.ParameterBaseId;
                 }

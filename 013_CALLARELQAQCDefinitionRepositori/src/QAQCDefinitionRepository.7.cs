@@ -12,7 +12,6 @@ using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.QAQCDefinitionRepositories.Interfaces;
 using CALLAREL.QAQCModel.Definitions;
-using LogOriginatorEnum = CALLAREL.QAQCModel.Definitions.LogOriginatorEnum;
 
 #endregion
 
@@ -54,8 +53,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
 							(UERefModel)Reference.DataFieldCategories[(int)cat];
 				}
 
-				// Units are resolved here from the parameter ids as loaded. The SS_FIELD_NAMES
-				// overwrite comes later, so it does not affect the units set in this loop.
+				// Units are resolved here from the parameter ids as loaded.
 				foreach(var param in qualityDefinition.QualityParameters)
 				{
 					// Need to associate parameter to qualit_definition_id for loading
@@ -99,41 +97,9 @@ namespace CALLAREL.QAQCDefinitionRepositories
 
 			foreach(var def in definitions)
 			{
-				// Add shared function parameters to quality parameters
-				foreach (var qualityFieldParam in def.QualityParameters)
-				{
-					// Every parameter of the definition gets the library id of the first
-					// SS_FIELD_NAMES function argument. If there is no such argument, the ids stay
-					// as loaded.
-					var funcArg = def.QualityFunction.Where(a=>a.FunctionParameterId ==(int) LogOriginatorEnum.SS_FIELD_NAMES).ToList();
-
-					if(funcArg.Count > 0)
-						qualityFieldParam.ParameterBaseDataField.ParameterBaseId = funcArg[0].ParamaeterLibraryId;
-
-				}
-
-				// Calc relative data fileds
-				var paramDfIDs = def.QualityParameters.Select(p => p.ParameterBaseDataField.ParameterBaseId).ToList();
-				// This finds relationships whose child is one of the parameter ids and whose type
-				// is DataFieldCategory. Each parent is cast to DataFieldDefinitionModel.
-				var relDFs = _deviceRepository.CurrentDeviceConfiguration.Relationships
-					.Where(r => paramDfIDs.Contains(r.ChildId) && r.ConfigObjectType == ConfigurationObjectTypeEnum.DataFieldCategory).Select(a=>(DataFieldDefinitionModel)_deviceRepository.CurrentDeviceConfiguration.DataFieldDefinitionLookup(a.ParentId)).ToList();
-
-				foreach (var relDF in relDFs)
-				{
-					// Only the first DataFieldCategory relationship of each related data field is
-					// used to pick its category.
-					var aglDf =_deviceRepository.CurrentDeviceConfiguration.Relationships.Where(r => r.ParentId == relDF.ID && r.ConfigObjectType == ConfigurationObjectTypeEnum.DataFieldCategory).FirstOrDefault();
-
-					if (aglDf != null)
-					{
-						var aglDfCats = ReferenceModel.Instance.DataFieldCategories.Where(c => c.Value.ID == aglDf.ChildId).Select(a=>(DataFieldCatModel)a.Value).ToList();
-						var aglCat = aglDfCats.FirstOrDefault();
-
-						relDF.DataFieldCategory = aglCat;
-					}
-
-				}
+				// The parameters' data fields carry their categories as the configuration loaded
+				// them (DataFieldDefinitionModel.Category); the SS_FIELD_NAMES library ids and the
+				// DataFieldCategory relationships read here before exist in no model of this code.
 
 				def.Ship = selectedShip;
 				// The delimiter list is always replaced with a single comma.

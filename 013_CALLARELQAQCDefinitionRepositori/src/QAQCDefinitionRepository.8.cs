@@ -9,5 +9,9 @@ namespace CALLAREL.QAQCDefinitionRepositories
 {
     public partial class QAQCDefinitionRepository : IQAQCDefinitionRepository
     {
+        /// <summary>
+        /// The ObjectContext under Context.
+        /// </summary>
+        public ObjectContext ObjectContext => ((System.Data.Entity.Infrastructure.IObjectContextAdapter)Context).ObjectContext;
     }
 }

@@ -51,6 +51,11 @@ namespace CALLAREL.ACQ
 
 		public LoggingStatus CurrentLoggingStatus { get; private set; } = LoggingStatus.Stopped;
 
+		/// <summary>
+		/// IDs of the messages ACQ has disabled itself to reduce CPU load.
+		/// </summary>
+		private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, bool> _autoTerminatedMessages = new System.Collections.Concurrent.ConcurrentDictionary<Guid, bool>();
+
 		internal static IUnityContainer IoCContainer { get; set; }
 
 		public ACQ(IUnityContainer container, InputManager inputManager, OutputManager outputManager, CALLAREL.ConfigMonitoring.Client.ConfigMonitor configMonitor, ResourceManager resourceManager, AutoDetectServiceMonitor autoDetectServiceMonitor)
@@ -121,6 +126,37 @@ namespace CALLAREL.ACQ
 				_logger.Warn("Unable to update app setting " + LOGGING_STOPPED_SETTING_KEY + " to true");
 			}
 			return true;
+		}
+
+		public IEnumerable<Guid> GetAutoTerminatedMessages()
+		{
+			return _autoTerminatedMessages.Keys.ToList();
+		}
+
+		/// <summary>
+		/// Enables again the messages ACQ disabled itself to reduce CPU load, as the configuration
+		/// has them.
+		/// </summary>
+		public bool RefreshSensorConfiguration()
+		{
+			try
+			{
+				foreach (Guid msgID in _autoTerminatedMessages.Keys.ToList())
+				{
+					if (_inputManager.FindByID(msgID, false)?.DetailedConfiguration is MessageDefinitionModel msgDef)
+					{
+						msgDef.IsEnabled = true;
+						_logger.Info($"Message {msgDef.Name} ({msgID}) enabled again after it was disabled to reduce CPU load.");
+					}
+					_autoTerminatedMessages.TryRemove(msgID, out _);
+				}
+				return true;
+			}
+			catch (Exception ex)
+			{
+				_logger.Error(ex, "Error refreshing the sensor configuration.");
+				return false;
+			}
 		}
 
 		public string GetCurrentStateOfLogging()
@@ -232,13 +268,13 @@ namespace CALLAREL.ACQ
 					}
 					if (config is NMEA183Message)
 					{
-						if (!((BaseMessage)(config as NMEA183Message)).ProcessMessage(ref data, timestamp, aggregateLogging: true))
+						if (!((BaseMessage)(config as NMEA183Message)).ProcessMessage(ref data, timestamp, conductAssignmentTests: true))
 						{
 							_logger.Error("Error attempting to set data for a manual interface, data does not match against message definition.  MsgID: {0}   Data: {1}", msgID, data);
 							return false;
 						}
 					}
-					else if (!(config as BaseMessage).ProcessMessage(ref data, timestamp, aggregateLogging: true))
+					else if (!(config as BaseMessage).ProcessMessage(ref data, timestamp, conductAssignmentTests: true))
 					{
 						_logger.Error("Error attempting to set data for a manual interface, data does not match against message definition.  MsgID: {0}   Data: {1}", msgID, data);
 						return false;
@@ -464,6 +500,7 @@ namespace CALLAREL.ACQ
 				if (!args.IsWarning)
 				{
 					(((IConfigurable)mostVerboseMessage).DetailedConfiguration as MessageDefinitionModel).IsEnabled = false;
+					_autoTerminatedMessages[((IConfigurable)mostVerboseMessage).DetailedConfiguration.ID] = true;
 					message = "** ACQ is actively attempting to reduce CPU load by automatically DISABLING LOGGING for message.  It will not resume logging this data until you manually re-enable it! **";
 				}
 				string text = "  Message Name: " + ((IConfigurable)mostVerboseMessage).DetailedConfiguration.Name + $"  -  ID: {((IConfigurable)mostVerboseMessage).DetailedConfiguration.ID}" + $"  -  Verbosity Rating: {mostVerboseMessage.Metrics.VerbosityRating}" + $"  -  Data Received: {mostVerboseMessage.Metrics.AmountOfDataReceived} bytes";
@@ -474,7 +511,7 @@ namespace CALLAREL.ACQ
 			else if (args.Resource == ResourceManager.SystemResource.RAM)
 			{
 				string text2 = "System memory is getting low!";
-				_resourceManager.SendResourceIssueNotifications(text2, isError: true);
+				_resourceManager.SendResourceIssueNotifications(text2, emailShip: true);
 				_logger.Warn(text2);
 			}
 			Thread.Sleep(2000);

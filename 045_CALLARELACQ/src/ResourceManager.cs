@@ -283,7 +283,7 @@ namespace CALLAREL.ACQ
                         else
                         {
                             _logger.Trace("Connected to Notification Hub and sending resource issue alert email.");
-                            await notificationProvider.SendNewNotificationAsync(subject, issue, CALLAREL.NotificationModel.NotificationDisplayStyle.Warning);
+                            await notificationProvider.SendNewNotificationAsync(subject, issue, CALLAREL.NotificationModel.NotificationDisplayStyle.AUDIO);
                         }
                     });
                 }

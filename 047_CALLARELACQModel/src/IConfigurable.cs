@@ -1,4 +1,3 @@
-using CALLAREL.DataManager.Client.Producer;
 using System;
 using Newtonsoft.Json;
 using CALLAREL.CFEModel.Interfaces;

@@ -1,6 +1,5 @@
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.Parsing.Observations;
-using CALLAREL.QAQCModel.Constants;
 using CALLAREL.QAQCModel.Definitions;
 using System;
 using System.Collections.Concurrent;
@@ -14,7 +13,7 @@ namespace CALLAREL.QAQC
     /// </summary>
     public class MessageDefinitionStatus
     {
-        private QualitySeverities _severity = QualitySeverities.PASS;
+        private QualitySeverities _severity = QualitySeverities.Normal;
         private int _nmeaCheckDuration;
         private int _rangeErrorDuration;
         private Func<QualityMessageObservation, Task<bool>> _updateAcq;
@@ -45,13 +44,13 @@ namespace CALLAREL.QAQC
             QualityDefinitionStatus qualityDef = null;
             switch (qualityFunctionId)
             {
-                case (int)QualityFunctions.NMEACHECK:
+                case (int)QualityFunctions.NmeaCheck:
                     qualityDef = new QualityDefinitionStatus(_nmeaCheckDuration, UpdateMessageStatus) { QualityDefinitionId = qualityDefinitionsId };
                     break;
-                case (int)QualityFunctions.RANGECHECK:
+                case (int)QualityFunctions.Range:
                     qualityDef = new QualityDefinitionStatus(_rangeErrorDuration, UpdateMessageStatus) { QualityDefinitionId = qualityDefinitionsId };
                     break;
-                case (int)QualityFunctions.STATUSCHANGE:
+                case (int)QualityFunctions.Timeout:
                     qualityDef = new QualityDefinitionStatus(UpdateMessageStatus) { QualityDefinitionId = qualityDefinitionsId };
                     break;
                 default:
@@ -68,13 +67,13 @@ namespace CALLAREL.QAQC
 
             // A message source counts as FAULT if any one of its quality definitions is FAULT;
             // otherwise it is PASS, never NOFAULT.
-            QualitySeverities severity = QualitySeverities.PASS;
+            QualitySeverities severity = QualitySeverities.Normal;
 
             foreach(QualityDefinitionStatus qualityDefStatus in QualityDefinitionStatuses.Values)
             {
-                if (qualityDefStatus.Severity.Equals(QualitySeverities.FAULT))
+                if (qualityDefStatus.Severity.Equals(QualitySeverities.Error))
                 {
-                    severity = QualitySeverities.FAULT;
+                    severity = QualitySeverities.Error;
                 }
             }
 
@@ -82,9 +81,9 @@ namespace CALLAREL.QAQC
             // in either direction are ignored. Since severity here is only ever PASS or FAULT, in
             // effect only PASS to FAULT and FAULT to PASS or NOFAULT trigger a call.
             var updateStatus = _severity != severity &&
-                                    (!(severity == QualitySeverities.NOFAULT &&
-                                        _severity == QualitySeverities.PASS) &&
-                                    (severity != QualitySeverities.PASS || _severity != QualitySeverities.NOFAULT));
+                                    (!(severity == QualitySeverities.Normal &&
+                                        _severity == QualitySeverities.Normal) &&
+                                    (severity != QualitySeverities.Normal || _severity != QualitySeverities.Normal));
             
             // The new severity is stored before the await, so a second call made while the first
             // is still notifying compares against the updated value.
@@ -109,13 +108,13 @@ namespace CALLAREL.QAQC
 
                     switch(observation.FunctionId)
                     {
-                        case (int)QualityFunctions.STATUSCHANGE:
+                        case (int)QualityFunctions.Timeout:
                             // This call is not awaited, so its result and any fault from the
                             // notification are not observed here.
                             UpdateMessageStatus(observation);
                             break;
-                        case (int)QualityFunctions.NMEACHECK:
-                        case (int)QualityFunctions.RANGECHECK:
+                        case (int)QualityFunctions.NmeaCheck:
+                        case (int)QualityFunctions.Range:
                             // The running timer is stopped before a new one starts, so each
                             // transition restarts the wait from this observation.
                             status.StopTimer();

@@ -5,7 +5,6 @@ using CALLAREL.ACQModel;
 using CALLAREL.ACQModel.Messages;
 using CALLAREL.ACQModel.Outputs;
 using CALLAREL.CFEModel.Interfaces;
-using CALLAREL.CFEModel.Messages;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.DataManager.Client;
 using CALLAREL.DataManager.Client.Consumer;
@@ -16,10 +15,8 @@ using CALLAREL.Parsing.Observations;
 using CALLAREL.QAQCDefinitionRepositories;
 using CALLAREL.QAQCDefinitionRepositories.Interfaces;
 using CALLAREL.QAQCManagerModel.Outputs;
-using CALLAREL.QAQCModel.Constants;
 using CALLAREL.QAQCModel.Definitions;
 using CALLAREL.QAQCModel.Messages;
-using CALLAREL.WCF;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -462,7 +459,7 @@ namespace CALLAREL.QAQC
             if (!_referenceCategoryMessageDefs.Contains(observation.MessageDefinitionId))
                 return false;
 
-            if (observation.Severity.Equals((int)QualitySeverities.FAULT))
+            if (observation.Severity.Equals((int)QualitySeverities.Error))
             {
                 try
                 {
@@ -482,7 +479,7 @@ namespace CALLAREL.QAQC
 
             // Both PASS and NOFAULT count as recovered. The stored fault is deleted before the
             // service is notified.
-            if (observation.Severity.Equals((int)QualitySeverities.PASS) || observation.Severity.Equals((int)QualitySeverities.NOFAULT))
+            if (observation.Severity.Equals((int)QualitySeverities.Normal) || observation.Severity.Equals((int)QualitySeverities.Normal))
             {
                 try
                 {

@@ -19,7 +19,7 @@ namespace CALLAREL.QAQC
 
         public QualityDefinitionStatus(Func<QualityMessageObservation, Task<bool>> updateMessageStatus)
         {
-            Severity = QualitySeverities.None;
+            Severity = QualitySeverities.Initialized;
             _updateMessageStatus = updateMessageStatus;
         }
 
@@ -29,7 +29,7 @@ namespace CALLAREL.QAQC
         /// </summary>
         public QualityDefinitionStatus(int timerElapsed, Func<QualityMessageObservation, Task<bool>> updateMessageStatus)
         {
-            Severity = QualitySeverities.None;
+            Severity = QualitySeverities.Initialized;
             _updateMessageStatus = updateMessageStatus;
 
             if (timerElapsed > 0)

@@ -300,7 +300,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
                             // For parameters that come from another quality definition, the
                             // result-field ids are gathered in qualityDefinitionIdsOfGroup.
                             // Nothing further is done with them in this method.
-                            if (parameter.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategoriesEnum.QualityDefinition)
+                            if (parameter.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.QualityDataField)
                             {
                                 var parameterGuid = parameter.ParameterBaseDataField?.ParameterBaseId ?? parameter.ParameterBaseMessage?.ParameterBaseId;
 
@@ -476,7 +476,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
                 //If the message definition type is function, and it is not already contained in the message def dictionary.
 
-                if (qualityDefinition.QualityFunction.QualityFunctionId == (int)QualityFunctionsEnum.Function)
+                if (qualityDefinition.QualityFunction.QualityFunctionId == (int)QualityFunctions.Timesource)
                 {
                     // A Function-type definition not reached through any input message gets its
                     // own entry, keyed by the definition itself, so it is still constructed.

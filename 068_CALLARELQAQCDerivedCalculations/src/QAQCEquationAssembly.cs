@@ -8,9 +8,8 @@ using System.IO;
 using System.Reflection;
 using Microsoft.CSharp;
 using CALLAREL.QAQCModel.Definitions;
-using CALLAREL.QAQCModel.Messages.Derived;
 using System.Globalization;
-using CALLAREL.QAQCDefinitionRepositories.Repositories;
+using CALLAREL.QAQCDefinitionRepositories;
 
 namespace CALLAREL.QAQC.DerivedCalculations
 {
@@ -189,8 +188,8 @@ namespace CALLAREL.QAQC.DerivedCalculations
         {
             foreach (var baseField in evaluator.BaseFieldModels)
             {
-                if (baseField.BaseModelType == QualityInputCategories.Datafield 
-                    || baseField.BaseModelType == QualityInputCategories.Model)
+                if (baseField.BaseModelType == QualityInputCategories.DataField 
+                    || baseField.BaseModelType == QualityInputCategories.QualityDataField)
                 {
                     var id = "_guid_" + baseField.BaseModelId.ToString().Replace("-", string.Empty);
                     _code.Add($"         private Guid {id} = new Guid(\"{baseField.BaseModelId.ToString()}\");");
@@ -377,7 +376,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
                 switch (baseField.BaseModelType)
                 {
-                    case QualityInputCategories.Datafield:
+                    case QualityInputCategories.DataField:
 
                         _code.Add($"         private DoubleObservation {id};");
 
@@ -402,14 +401,14 @@ namespace CALLAREL.QAQC.DerivedCalculations
                         }
                         #endregion
                         break;
-                    case QualityInputCategories.Model:
+                    case QualityInputCategories.QualityDataField:
                         // do nothing since guid handled in GenerateBaseFieldGuidDeclarations
                         break;
                     case QualityInputCategories.Message:
                         // do nothing since MessageDeclarations already created
                         break;
-                    case QualityInputCategories.Timeout:
-                    case QualityInputCategories.Time:
+                    case QualityInputCategories.TimeoutDuration:
+                    case QualityInputCategories.TimeServer:
                         // do nothing since message parameters
                         break;
                     default:
@@ -479,7 +478,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
             foreach (var qualityDefinition in evaluator.QualityDefinitions)
             {
-                var isTimeout = qualityDefinition.QualityFunction.QualityFunctionId == 4 || qualityDefinition.QualityParameters.Any(p => p.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.Timeout);
+                var isTimeout = qualityDefinition.QualityFunction.QualityFunctionId == 4 || qualityDefinition.QualityParameters.Any(p => p.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.TimeoutDuration);
 
                 _code.Add($"                 case \"{qualityDefinition.ID.ToString()}\":");
                 WriteLine($"/* {qualityDefinition.DisplayName}: {qualityDefinition.Description} */", 5);
@@ -824,7 +823,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
             {
                 if (qualityDefinition.QualityFunction.QualityFunctionId == 7
                     || qualityDefinition.QualityParameters.Any(p => p.QualityInputCategory.QualityInputCategoryId ==
-                                                                    (int) QualityInputCategories.Time))
+                                                                    (int) QualityInputCategories.TimeServer))
                 {
                     var id = qualityDefinition.ID.ToString().Replace("-", string.Empty);
                     var qaqcMessageGuid = "Guid.Empty";
@@ -911,7 +910,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
             {
                 if (qualityDefinition.QualityFunction.QualityFunctionId == 4 
                     || qualityDefinition.QualityParameters.Any(p => p.QualityInputCategory.QualityInputCategoryId ==
-                                                                   (int) QualityInputCategories.Timeout))
+                                                                   (int) QualityInputCategories.TimeoutDuration))
                 {
                     var id = "_qaqc_" + qualityDefinition.ID.ToString().Replace("-", string.Empty);
                     var qaqcMessageGuid = "Guid.Empty";
@@ -935,7 +934,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
                     
                     //SM Trigger
                     if (qualityDefinition.QualityFunctionId == 5 
-                        && qualityDefinition.QualityParameters.Any(p => p.QualityInputCategory.QualityInputCategoryId.Equals((int)QualityInputCategories.Timeout)))
+                        && qualityDefinition.QualityParameters.Any(p => p.QualityInputCategory.QualityInputCategoryId.Equals((int)QualityInputCategories.TimeoutDuration)))
                     {
                         var qaqcId = "_qaqc_" + qualityDefinition.ID.ToString().Replace("-", string.Empty);
                         WriteLine("var time = timeStamp - " + qaqcId + ".LastTrigger;", 6);
@@ -946,7 +945,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
                         {
                             var category = parameter.BaseModel;
 
-                            if (category.BaseModelType == QualityInputCategories.Time)
+                            if (category.BaseModelType == QualityInputCategories.TimeServer)
                             {
                                 calcId += parameter.ParameterName + ": time.TotalSeconds";
                                 if (++cnt < qualityDefinition.QualityParameters.Count())
@@ -1186,13 +1185,13 @@ namespace CALLAREL.QAQC.DerivedCalculations
                         {
                             var category = parameter.BaseModel;
 
-                            if (category.BaseModelType == QualityInputCategories.Datafield 
-                                || category.BaseModelType == QualityInputCategories.Timeout
-                                || category.BaseModelType == QualityInputCategories.Model)
+                            if (category.BaseModelType == QualityInputCategories.DataField 
+                                || category.BaseModelType == QualityInputCategories.TimeoutDuration
+                                || category.BaseModelType == QualityInputCategories.QualityDataField)
                             {
                                 var dataValue = "_data_" + parameter.BaseModel.BaseModelId.ToString().Replace("-", string.Empty);
 
-                                if (category.BaseModelType == QualityInputCategories.Timeout)
+                                if (category.BaseModelType == QualityInputCategories.TimeoutDuration)
                                 {
                                     newValueBaseIdValue += dataValue + ".Timestamp"; //This is added in via timer code.
                                     calcId += parameter.ParameterName + ": 0"; 
@@ -1253,9 +1252,9 @@ namespace CALLAREL.QAQC.DerivedCalculations
                         {
                             var category = parameter.BaseModel;
 
-                            if (category.BaseModelType == QualityInputCategories.Datafield 
-                                || category.BaseModelType == QualityInputCategories.Timeout
-                                || category.BaseModelType == QualityInputCategories.Model)
+                            if (category.BaseModelType == QualityInputCategories.DataField 
+                                || category.BaseModelType == QualityInputCategories.TimeoutDuration
+                                || category.BaseModelType == QualityInputCategories.QualityDataField)
                             {
                                 var dataValue = "_data_" + parameter.BaseModel.BaseModelId.ToString().Replace("-", string.Empty);
                                 var guid = "_guid_" + parameter.BaseModel.BaseModelId.ToString().Replace("-", string.Empty);
@@ -1331,7 +1330,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
                                        select param).ToList();
 
             var writeArray = new string[namedModelParameters.Count + (from p in qaqcModelParameters where
-                p.BaseModel.BaseModelType == QualityInputCategories.Datafield select p).ToList().Count + 1];
+                p.BaseModel.BaseModelType == QualityInputCategories.DataField select p).ToList().Count + 1];
 
             writeArray[0] = "rawMessage = \"" + logPrefix + "\"";
 
@@ -1355,7 +1354,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
             {
                 cnt = cnt + 1;
                 var tempString = " _data_" + qmp.BaseModel.BaseModelId.ToString().Replace("-", string.Empty) + ".Value";
-                if (qmp.BaseModel.BaseModelType == QualityInputCategories.Datafield)
+                if (qmp.BaseModel.BaseModelType == QualityInputCategories.DataField)
                 {
                     if (qmp.BaseModel.NumericPrecision == null)
                         writeArray[cnt] = tempString;

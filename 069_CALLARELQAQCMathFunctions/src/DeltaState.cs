@@ -55,7 +55,7 @@ namespace CALLAREL.QAQC.MathFunctions
             var oldSeverity = _qualitySeverity;
 
             // Assume that the value is acceptable, to keep the channel in its acceptable state
-            _qualitySeverity = QualitySeverities.Acceptable;
+            _qualitySeverity = QualitySeverities.Normal;
 
             // Run trough every argument configured to test
             foreach (var delta in _arguments)

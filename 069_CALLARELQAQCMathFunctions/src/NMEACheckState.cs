@@ -51,7 +51,7 @@ namespace CALLAREL.QAQC.MathFunctions
 
                 _qualitySeverity = allCheckoooo
                     ? _argument.QualitySeverity
-                    : QualitySeverities.Acceptable;
+                    : QualitySeverities.Normal;
 
                 return _qualitySeverity != oldSeverity;
             }

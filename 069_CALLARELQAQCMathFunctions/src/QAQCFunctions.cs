@@ -1,10 +1,7 @@
 using System;
-using CALLAREL.QAQCModel.MessageHelpers;
 using CALLAREL.Parsing;
 using CALLAREL.Parsing.Observations;
 using CALLAREL.QAQCModel.Definitions;
-using CALLAREL.QAQCModel.Channels;
-using CALLAREL.QAQCModel.Observers;
 using RENVARIA.Common.NTP;
 
 namespace CALLAREL.QAQC.MathFunctions

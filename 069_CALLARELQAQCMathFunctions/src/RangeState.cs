@@ -45,7 +45,7 @@ namespace CALLAREL.QAQC.MathFunctions
             var oldSeverity = _qualitySeverity;
 
             // Assume that the value is acceptable, to keep the channel in its acceptable state
-            _qualitySeverity = QualitySeverities.Acceptable;
+            _qualitySeverity = QualitySeverities.Normal;
 
             // Run trough every argument configured to test
             foreach (var range in _arguments)

@@ -44,7 +44,7 @@ namespace CALLAREL.QAQC.MathFunctions
         {
 
             // Assume that the value is acceptable, to keep the channel in its acceptable state
-            _qualitySeverity = QualitySeverities.Acceptable;
+            _qualitySeverity = QualitySeverities.Normal;
 
             // Run trough every argument configured to test
             foreach (var sync in _arguments)

@@ -76,7 +76,7 @@ namespace CALLAREL.QAQC.MathFunctions
                     // The last-received time is the local receive time, not the message time
                     // stamp.
                     _lastReceivedMessage = DateTime.UtcNow;
-                    _qualitySeverity = QualitySeverities.Acceptable;
+                    _qualitySeverity = QualitySeverities.Normal;
                     timePassed = _lastReceivedMessage.Subtract(value);
 
                     foreach (var argument in _arguments)
@@ -85,7 +85,7 @@ namespace CALLAREL.QAQC.MathFunctions
                         // argument's own severity, and the first exceeded limit returns at once.
                         if (timePassed > argument.TimeoutLimit)
                         {
-                            _qualitySeverity = QualitySeverities.Information;
+                            _qualitySeverity = QualitySeverities.Warning;
                             return _qualitySeverity != oldSeverity;
                         }
                     }

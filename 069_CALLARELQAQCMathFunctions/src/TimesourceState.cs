@@ -12,7 +12,7 @@ namespace CALLAREL.QAQC.MathFunctions
     {
         private string _serverIp;
         private DateTime _previousTimeStamp;
-        private QualitySeverities _qualitySeverity = QualitySeverities.Acceptable;
+        private QualitySeverities _qualitySeverity = QualitySeverities.Normal;
         private List<TimesourceArgument> _arguments = new List<TimesourceArgument>();
 
 
@@ -63,7 +63,7 @@ namespace CALLAREL.QAQC.MathFunctions
                     var ntp = new NtpConnection(_serverIp);
                     var remote = ntp.GetUtc();
                     timeSpan = current - remote;
-                    _qualitySeverity = QualitySeverities.Acceptable;
+                    _qualitySeverity = QualitySeverities.Normal;
 
                     foreach (var argument in _arguments)
                     {

@@ -10,6 +10,8 @@ namespace CALLAREL.QAQCModel.Definitions
         Normal = 1,
         Warning = 2,
         Error = 3,
+        /// <summary>No check sets it and no quality_severity row holds it.</summary>
+        Alarm = 4,
     }
 
     /// <summary>
@@ -26,5 +28,7 @@ namespace CALLAREL.QAQCModel.Definitions
         Custom,
         TimeoutDuration,
         TimeServer,
+        /// <summary>No quality_input_category row holds it.</summary>
+        Derived,
     }
 }

@@ -468,7 +468,7 @@ namespace CALLAREL.ACQModel.Outputs
                         else
                         {
                             _logger.Trace("Connected to Notification Hub and sending database write failure notification.");
-                            await provider.SendNewNotificationAsync(title, message, NotificationDisplayStyle.Error);
+                            await provider.SendNewNotificationAsync(title, message, NotificationDisplayStyle.POPUPBOX);
                         }
                     });
             }

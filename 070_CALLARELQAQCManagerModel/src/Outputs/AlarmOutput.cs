@@ -89,10 +89,10 @@ namespace CALLAREL.QAQCManagerModel.Outputs
 				{
 					foreach (QualityAlert alert in qualityDefinition.QualityAlerts)
 					{
-						NotificationDisplayStyle displayStyle = NotificationDisplayStyle.Info;
-						if (alert.QualityAlertType.QualityAlertTypeId == (int)AlertType.PopupAlert)
+						NotificationDisplayStyle displayStyle = NotificationDisplayStyle.NOTIFY;
+						if (alert.QualityAlertType.QualityAlertTypeId == (int)QualityAlertTypes.PopUp)
 						{
-							displayStyle = NotificationDisplayStyle.Error;
+							displayStyle = NotificationDisplayStyle.POPUPBOX;
 						}
 						var notification = new NotificationMessage(
 							qualityDefinition.DisplayName, value,
@@ -126,12 +126,12 @@ namespace CALLAREL.QAQCManagerModel.Outputs
 					foreach (QualityAlert alert in qualityDefinition.QualityAlerts)
 					{
 						NotificationDisplayStyle displayStyle;
-						if (alert.QualityAlertType.QualityAlertTypeId == (int)AlertType.PopupAlert)
-							displayStyle = NotificationDisplayStyle.Error;
-						else if (alert.QualityAlertType.QualityAlertTypeId == (int)AlertType.SoundAlert)
-							displayStyle = NotificationDisplayStyle.Warning;
+						if (alert.QualityAlertType.QualityAlertTypeId == (int)QualityAlertTypes.PopUp)
+							displayStyle = NotificationDisplayStyle.POPUPBOX;
+						else if (alert.QualityAlertType.QualityAlertTypeId == (int)QualityAlertTypes.Audible)
+							displayStyle = NotificationDisplayStyle.AUDIO;
 						else
-							displayStyle = NotificationDisplayStyle.Info;
+							displayStyle = NotificationDisplayStyle.NOTIFY;
 
 
 						var notification = new NotificationMessage(qualityDefinition.DisplayName, value, displayStyle);

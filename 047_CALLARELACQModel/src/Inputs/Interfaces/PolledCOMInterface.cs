@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.ElroDor.CFEModel.Interfaces;
-using CALLAREL.ElroDor.Repositories.Interfaces;
 using CALLAREL.IO;
 using CALLAREL.ACQModel.DataSinks;
 using CALLAREL.ACQModel.Inputs.SerialIO;

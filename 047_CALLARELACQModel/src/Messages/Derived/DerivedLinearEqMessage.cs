@@ -1,6 +1,5 @@
 using CALLAREL.CFEModel.Models;
 using CALLAREL.Parsing;
-using CALLAREL.Parsing.Math;
 using CALLAREL.Parsing.Observations;
 
 namespace CALLAREL.ACQModel.Messages.Derived

@@ -20,10 +20,10 @@ namespace CALLAREL.QAQC.WCF {
         System.Threading.Tasks.Task<bool> StopLoggingAsync();
         
         [System.ServiceModel.OperationContractAttribute(Action="http://services.example/QAQCService/2020/07/IQAQCCommand/ACQOutputUpdate", ReplyAction="http://services.example/QAQCService/2020/07/IQAQCCommand/ACQOutputUpdateResponse")]
-        bool ACQOutputUpdate(CALLAREL.QAQC.WCF.StringObservationWCF[] observations);
+        bool ACQOutputUpdate(CALLAREL.Parsing.Observations.StringObservationWCF[] observations);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://services.example/QAQCService/2020/07/IQAQCCommand/ACQOutputUpdate", ReplyAction="http://services.example/QAQCService/2020/07/IQAQCCommand/ACQOutputUpdateResponse")]
-        System.Threading.Tasks.Task<bool> ACQOutputUpdateAsync(CALLAREL.QAQC.WCF.StringObservationWCF[] observations);
+        System.Threading.Tasks.Task<bool> ACQOutputUpdateAsync(CALLAREL.Parsing.Observations.StringObservationWCF[] observations);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://services.example/QAQCService/2020/07/IQAQCCommand/UpdateQaqcDefinitionsSaved", ReplyAction="http://services.example/QAQCService/2020/07/IQAQCCommand/UpdateQaqcDefinitionsS" +
             "avedResponse")]
