@@ -90,7 +90,7 @@ namespace CALLAREL.QAQCManagerModel.Outputs
 					foreach (QualityAlert alert in qualityDefinition.QualityAlerts)
 					{
 						NotificationDisplayStyle displayStyle = NotificationDisplayStyle.NOTIFY;
-						if (alert.QualityAlertType.QualityAlertTypeId == (int)AlertType.PopupAlert)
+						if (alert.QualityAlertType.QualityAlertTypeId == (int)QualityAlertTypes.PopUp)
 						{
 							displayStyle = NotificationDisplayStyle.POPUPBOX;
 						}
@@ -126,9 +126,9 @@ namespace CALLAREL.QAQCManagerModel.Outputs
 					foreach (QualityAlert alert in qualityDefinition.QualityAlerts)
 					{
 						NotificationDisplayStyle displayStyle;
-						if (alert.QualityAlertType.QualityAlertTypeId == (int)AlertType.PopupAlert)
+						if (alert.QualityAlertType.QualityAlertTypeId == (int)QualityAlertTypes.PopUp)
 							displayStyle = NotificationDisplayStyle.POPUPBOX;
-						else if (alert.QualityAlertType.QualityAlertTypeId == (int)AlertType.SoundAlert)
+						else if (alert.QualityAlertType.QualityAlertTypeId == (int)QualityAlertTypes.Audible)
 							displayStyle = NotificationDisplayStyle.AUDIO;
 						else
 							displayStyle = NotificationDisplayStyle.NOTIFY;
