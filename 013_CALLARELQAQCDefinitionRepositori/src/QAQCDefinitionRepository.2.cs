@@ -47,8 +47,8 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 // ToList runs the query before the factory is applied, because the factory mapping
                 // cannot be translated to SQL.
                 var qualityDefinitions = context.quality_definition.Where(d =>
-                        d.ship_id == shipId && d.is_system && d.quality_function_id == QualityFunctions.NmeaCheck)
-                    .ToList().Select(QualityDefinitionFactory.ToQualityDefinitionModel).ToList();
+                        d.ship_id == shipId && d.is_system && d.quality_function_id == (int)QualityFunctions.NmeaCheck)
+                    .ToList().Select(q => new QualityDefinition(q, deviceConfiguration)).ToList();
 
                 var messageDefinitionsModelIds = currentMessageDefinitions.Select(o => o.ID).ToList();
 
@@ -66,7 +66,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                     // A definition is dropped when any one of its parameters has no source left in
                     // the current configuration, even if its other parameters still match.
                     if (qualityDef.QualityParameters.Any(d =>
-                            !d.QualityParameterSources.Any(s => messageDefinitionsModelIds.Contains(s.MessageDefId))))
+                            !messageDefinitionsModelIds.Contains(d.ParameterBaseMessage.ParameterBaseId)))
                     {
                         //Associated sensors no longer exist in the current configurtion and are marked for deletion
                         deleteQualityDefinitions.Add(qualityDef);
@@ -95,8 +95,8 @@ namespace CALLAREL.QAQCDefinitionRepositories
                     // and the first data field def on it. First throws if a definition has no such
                     // parameter or no data field defs, so every stored NMEA check must carry one.
                     var currentConfigMessageDef = currentMessageDefinitions.FirstOrDefault(d => d.ID == nmeaCheck.QualityParameters.First(p =>
-                            p.QualityFunctionArgument.ParameterID == QualityArguments.NmeaCheckSensorI)
-                        .QualityDatafieldDefs.First().DataFieldDefID);
+                            p.QualityFunctionParameterId == (int)PersistedFunctionParameters.NmeaDataFieldID)
+                        .ParameterBaseMessage.ParameterBaseId);
 
                     if (currentConfigMessageDef != null)
                     {
@@ -110,16 +110,16 @@ namespace CALLAREL.QAQCDefinitionRepositories
                         // This runs only when the sensor still exists. A definition with no
                         // NmeaCheckExpectedValue argument gives null here, and the comparison
                         // below would throw.
-                        var lookupArgument = nmeaCheck.QualityFunctionArguments.ToList().FirstOrDefault(o => o.ParameterID == QualityArguments.NmeaCheckExpectedValue);
+                        var lookupArgument = nmeaCheck.QualityFunctionArguments.ToList().FirstOrDefault(o => o.FunctionParameterId == (int)PersistedFunctionParameters.NmeaMessageLabel);
 
                         // ArgumentValue holds the sentence label without its first character, so a
                         // label of 5 characters is stored as its last 4. The definition is
                         // rewritten when that value, the NmeaWord unit or the display name differs
                         // from what the current sensor gives.
-                        if (lookupArgument.ArgumentValue != currentConfigMessageDef.SentenceLabel.EffectiveValue.Substring(1) || lookupArgument.ParameterUnitsBase.UnitsId != (short)UnitTypes.NmeaWord || !tempDisplayName.Equals(nmeaCheck.DisplayName))
+                        if (lookupArgument.ArgumentValue != currentConfigMessageDef.SentenceLabel.EffectiveValue.Substring(1) || lookupArgument.ParameterUnitsBase.UnitsId != (short)PersistantReferences.Units.None || !tempDisplayName.Equals(nmeaCheck.DisplayName))
                         {
                             lookupArgument.ArgumentValue = currentConfigMessageDef.SentenceLabel.EffectiveValue.Substring(1);
-                            lookupArgument.ParameterUnitsBase = new ParameterUnitsBase() { UnitsId = (short)UnitTypes.NmeaWord };
+                            lookupArgument.ParameterUnitsBase = new ParameterUnitsBase() { UnitsId = (short)PersistantReferences.Units.None };
                             updateQualityDefinitions.Add(nmeaCheck);
                         }
                     }
@@ -137,8 +137,8 @@ namespace CALLAREL.QAQCDefinitionRepositories
 
                 //Grab inputs from each createQualityParameter
                 var createQualityDefinitionsInputs = createQualityDefinitions.Select(o => o.QualityParameters
-                    .Where(param => param.QualityFunctionArgument.ParameterID == QualityArguments.AmbiguousInput)
-                    .SelectMany(val => val.QualityDatafieldDefs.Select(param => param.DataFieldDefID)).ToList())
+                    .Where(param => param.QualityFunctionParameterId == (int)PersistedFunctionParameters.NmeaDataFieldID)
+                    .Select(val => val.ParameterBaseMessage.ParameterBaseId).ToList())
                     .ToList();
 
                 // Message defs already covered by a surviving definition's AmbiguousInput
@@ -153,7 +153,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 {
                     //Add to quality definition add list for calling save functions
                     var qualityDefinitionId = Guid.NewGuid();
-                    var qualityDef = new QualityDefinition(qualityDefinitionId, shipId, QualityFunctions.NmeaCheck)
+                    var qualityDef = new QualityDefinition(qualityDefinitionId, shipId, (int)QualityFunctions.NmeaCheck)
                     {
                         QualityParameters = CreateNmeaCheckQualityParameters(qualityDefinitionId, nmeaDefinition),
                         QualityFunctionArguments = CreateNmeaCheckQualityFunctionArguments(qualityDefinitionId, nmeaDefinition.SentenceLabel.EffectiveValue.Substring(1)),
@@ -170,7 +170,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                     // "SEVERITY OF NMEA CHECK: <sensor>".
                     qualityDef.QualityDatafields[0].DisplayName = $"SEVERITY OF {qualityDef.DisplayName}";
                     qualityDef.QualityDatafields[0].CalcResultName = $"SEVERITY OF {qualityDef.DisplayName}";
-                    qualityDef.QualityDatafields[0].DataFieldCategoryId = (byte)DataFieldCategories.Severity;
+                    qualityDef.QualityDatafields[0].DataFieldCategoryId = (byte)DataFieldCategories.OtherInteger;
                     // The severity result is the first data field of the definition.
                     qualityDef.QualityDatafields[0].DataFieldPosition = 1;
                     newQualityDefinitions.Add(qualityDef);
@@ -216,7 +216,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 // timeout checks.
                 var currentMessageDefinitions = keyValuePairs.Where(o => o.Value.GetType() == typeof(MessageDefinitionModel)).Select(o => (MessageDefinitionModel)o.Value).ToList();
 
-                var qualityDefinitions = context.quality_definition.Where(d => d.ship_id == shipId && d.is_system && d.quality_function_id == QualityFunctions.Timeout).ToList().Select(QualityDefinitionFactory.ToQualityDefinitionModel).ToList();
+                var qualityDefinitions = context.quality_definition.Where(d => d.ship_id == shipId && d.is_system && d.quality_function_id == (int)QualityFunctions.Timeout).ToList().Select(q => new QualityDefinition(q, deviceConfiguration)).ToList();
                 var messageDefinitionsModelIds = currentMessageDefinitions.Select(o => o.ID).ToList();
 
                 //Remove quality definitions that might be outdated due to custom generated sensors
@@ -229,7 +229,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                         continue;
                     }
 
-                    if (qualityDef.QualityParameters.Any(d => !d.QualityParameterSources.Any(s => messageDefinitionsModelIds.Contains(s.MessageDefId))))
+                    if (qualityDef.QualityParameters.Any(d => !messageDefinitionsModelIds.Contains(d.ParameterBaseMessage.ParameterBaseId)))
                     {
                         //Associated sensors no longer exist in the current configurtion and are marked for deletion
                         deleteQualityDefinitions.Add(qualityDef);
@@ -247,7 +247,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 {
                     // As with NMEA checks, First throws if a definition has no TimeoutSensorI
                     // parameter or that parameter has no data field defs.
-                    var currentConfigMessageDef = currentMessageDefinitions.FirstOrDefault(d => d.ID == timeoutCheck.QualityParameters.First(p => p.QualityFunctionArgument.ParameterID == QualityArguments.TimeoutSensorI).QualityDatafieldDefs.First().DataFieldDefID);
+                    var currentConfigMessageDef = currentMessageDefinitions.FirstOrDefault(d => d.ID == timeoutCheck.QualityParameters.First(p => p.QualityFunctionParameterId == (int)PersistedFunctionParameters.TimeoutDataFieldID).ParameterBaseMessage.ParameterBaseId);
                     if (currentConfigMessageDef != null)
                     {
                         var tempDisplayName = timeoutCheck.DisplayName;
@@ -255,7 +255,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                         timeoutCheck.QualityDatafields[0].DisplayName = $"SEVERITY OF {timeoutCheck.DisplayName}";
                         timeoutCheck.QualityDatafields[0].CalcResultName = $"SEVERITY OF {timeoutCheck.DisplayName}";
 
-                        var lookupArgument = timeoutCheck.QualityFunctionArguments.ToList().FirstOrDefault(o => o.ParameterID == QualityArguments.TimeoutDuration);
+                        var lookupArgument = timeoutCheck.QualityFunctionArguments.ToList().FirstOrDefault(o => o.FunctionParameterId == (int)PersistedFunctionParameters.Timeout);
                         
                         //Something in config and param has changed, disable it
                         if (lookupArgument == null)
@@ -269,7 +269,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                         {
                             lookupArgument.ArgumentValue = messageTimeoutDuration.ToString();
                             lookupArgument.ParameterUnitsBase = new ParameterUnitsBase()
-                            { UnitsId = (short)UnitTypes.Seconds, UnitsSymbol = "s" };
+                            { UnitsId = (short)PersistantReferences.Units.Seconds, UnitsSymbol = "s" };
                             updateQualityDefinitions.Add(timeoutCheck);
                         }
                     }
@@ -287,8 +287,8 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 //Grab inputs from each createQualityParameter
                 var createQualityDefinitionsInputs = createQualityDefinitions.Select(o =>
                     o.QualityParameters.Where(param =>
-                            param.QualityFunctionArgument.ParameterID == QualityArguments.AmbiguousInput).SelectMany(val =>
-                            val.QualityDatafieldDefs.Select(param => param.DataFieldDefID)).ToList())
+                            param.QualityFunctionParameterId == (int)PersistedFunctionParameters.TimeoutDataFieldID).Select(val =>
+                            val.ParameterBaseMessage.ParameterBaseId).ToList())
                     .ToList();
 
                 // Flattens the lists of inputs from the surviving definitions. A message def with
@@ -302,7 +302,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 {
                     //Add to quality definition add list for calling save functions
                     var qualityDefinitionId = Guid.NewGuid();
-                    var qualityDef = new QualityDefinition(qualityDefinitionId, shipId, QualityFunctions.Timeout)
+                    var qualityDef = new QualityDefinition(qualityDefinitionId, shipId, (int)QualityFunctions.Timeout)
                     {
                         QualityParameters = CreateTimeoutQualityParameters(qualityDefinitionId, timeoutDefinition),
                         QualityFunctionArguments = CreateTimeoutQualityFunctionArguments(qualityDefinitionId),
@@ -317,7 +317,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
 
                     qualityDef.QualityDatafields[0].DisplayName = $"SEVERITY OF {qualityDef.DisplayName}";
                     qualityDef.QualityDatafields[0].CalcResultName = $"SEVERITY OF {qualityDef.DisplayName}";
-                    qualityDef.QualityDatafields[0].DataFieldCategoryId = (byte)DataFieldCategories.Severity;
+                    qualityDef.QualityDatafields[0].DataFieldCategoryId = (byte)DataFieldCategories.OtherInteger;
                     qualityDef.QualityDatafields[0].DataFieldPosition = 1;
                     newQualityDefinitions.Add(qualityDef);
                 }

@@ -51,21 +51,20 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 // True wind fields are added without the eligibility and enabled-for-all-owners
                 // filters, and may duplicate a field already in the list; a duplicate yields two
                 // identical ids in the selection below.
-                var trueWindDataFields = deviceConfigurationModel.ConfigModels.Values.OfType<DataFieldDefinitionModel>().Where(curCM => trueWindDataFieldCategories.Contains(curCM.Category.SelectedReference)).Select(curCM => curCM).ToList();
+                var trueWindDataFields = deviceConfigurationModel.ConfigModels.Values.OfType<DataFieldDefinitionModel>().Where(curCM => trueWindDataFieldCategories.Contains(curCM.Category.SelectedRefModel)).Select(curCM => curCM).ToList();
                 //Add the true wind data fields to the list of valid data fields for QC Checks
                 deviceDataFieldModels.AddRange(trueWindDataFields);
 
                 //Remove datafield models that have children...we won't generate the quality default range check for these.
                 var deviceDataFieldsWithNoChildren = deviceDataFieldModels.Where(dfCM => 
-                                                                                 dfCM.Children == null 
-                                                                              || dfCM.Children.Count==0);
+                                                                                 !dfCM.Relationships.Any(r => r.Type == RelationshipType.Owner));
 
                 // Only childless fields count; a field with children never gets a range check and
                 // never keeps one through the update pass.
                 var selectedDataFieldIds = deviceDataFieldsWithNoChildren.Select(d => d.ID).ToList();
 
                 //Get all the System Generated Range Checks for this ship
-                var rangeChecks = context.quality_definition.Where(d => d.is_system && d.ship_id == shipId && d.quality_function_id == (int)Quality.QualityFunctions.Range).ToList().Select(EntityFactory.Create).ToList();
+                var rangeChecks = context.quality_definition.Where(d => d.is_system && d.ship_id == shipId && d.quality_function_id == (int)Quality.QualityFunctions.Range).ToList().Select(q => new Quality.QualityDefinition(q, deviceConfigurationModel)).ToList();
 
                 //No we need to determine which of these quality_definitions is associated with each default RANGE CHECK
                 foreach (var rangeCheck in rangeChecks)
@@ -158,7 +157,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 // Creation skips every field already referenced by a surviving check and every
                 // field not marked checkable, so a field is given at most one system range check
                 // per run.
-                foreach (var dataField in deviceDataFieldsWithNoChildren.Where(d => d.IsCheckable && !rangeChecksDataFieldIds.Contains(d.ID)))
+                foreach (var dataField in deviceDataFieldsWithNoChildren.Where(d => d.IsEligibleBaseDataField && !rangeChecksDataFieldIds.Contains(d.ID)))
                 {
                     // The id is generated first because the parameters and arguments built below
                     // all carry it as their QualityDefinitionId.
@@ -195,7 +194,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                     ((DerivedDataFieldDefModel)newRangeCheckQualityDefinition.QualityDatafields[0]).CalcResultName = "SEVERITY OF " + newRangeCheckQualityDefinition.DisplayName;
                     // Tagging the result field with the range check category and position 1
                     // identifies it as the severity output of this check.
-                    newRangeCheckQualityDefinition.QualityDatafields[0].DataFieldCategoryId = (int)PersistantReferences.DataFieldCategories.RangeCheck;
+                    newRangeCheckQualityDefinition.QualityDatafields[0].DataFieldCategoryId = (int)Quality.DataFieldCategories.OtherInteger;
                     ((DerivedDataFieldDefModel)newRangeCheckQualityDefinition.QualityDatafields[0]).DataFieldPosition = 1;
                     defsToCreate.Add(newRangeCheckQualityDefinition);
                 }
@@ -442,7 +441,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 ParameterPosition = 2,
                 ParameterUnitsBase = new Quality.ParameterUnitsBase()
                 {
-                    UnitsId = (int)Quality.PersistantReferences.Units.Base
+                    UnitsId = (int)Quality.PersistantReferences.Units.None
                 },
                 QualitySeverity = new Quality.QualitySeverity()
                 {

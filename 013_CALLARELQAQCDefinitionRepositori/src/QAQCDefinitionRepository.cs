@@ -134,7 +134,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 // Function id 7 selects existing time source checks. New checks below are created
                 // with the same id, so both must stay in step.
                 var currentQaList = dbEntitiesContext.quality_definition.Where(
-                    d => d.ship_id == shipId && d.is_system && d.quality_function_id == 7).ToList().Select(Create).ToList();
+                    d => d.ship_id == shipId && d.is_system && d.quality_function_id == 7).ToList().Select(q => new QualityDefinition(q, deviceConfig)).ToList();
 
                 var timeServerIds = timeServers.Select(t => t.ID).ToList();
 
@@ -149,7 +149,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                     }
                     else
                     {
-                        if (qualityDefinition.QualityParameters.Any(p => (p.ParameterBaseMessage.ParameterBaseType == ConfigModels.TIME_SERVER && !timeServerIds.Contains(p.ParameterBaseMessage.ParameterBaseId))))
+                        if (qualityDefinition.QualityParameters.Any(p => (p.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.TimeServer && !timeServerIds.Contains(p.ParameterBaseDevice.ParameterBaseId))))
                         {
                             newList.Add(qualityDefinition);
                         }
@@ -165,7 +165,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 {
                     // The device is looked up by the first parameter's device id among physical
                     // devices only, so ids that are not physical devices are never found.
-                    var timeServer = configModels.FirstOrDefault(m => m.ID == timesourceCheckDefinition.QualityParameters[0].ParameterDeviceId);
+                    var timeServer = configModels.FirstOrDefault(m => m.ID == timesourceCheckDefinition.QualityParameters.First().ParameterBaseDevice.ParameterBaseId);
                     if (timeServer is TimeServerModel)
                     {
                         timesourceCheckDefinition.DisplayName = "TIME SOURCE CHECK: " + timeServer.DisplayName;
@@ -183,7 +183,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
 
                         // The IP address argument is refreshed from the time server, so a changed
                         // address is picked up on the next run.
-                        var ipAddressArg = timesourceCheckDefinition.QualityFunctionArguments.ToList().FirstOrDefault(a => a.FunctionArgumentId == FunctionArgumentsModel.IP_ADDRESS);
+                        var ipAddressArg = timesourceCheckDefinition.QualityFunctionArguments.ToList().FirstOrDefault(a => a.FunctionParameterId == (int)PersistedFunctionParameters.TimesourceTimesource);
                         ipAddressArg.ArgumentValue = ((TimeServerModel)timeServer).IpAddress;
                         ipAddressArg.ParameterUnitsBase = new ParameterUnitsBase { UnitsId = 2 };
                     }
@@ -197,7 +197,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
 
                 // This flattens the device ids of all kept definitions. For example, definitions
                 // on servers A and B give [A, B], and only a third server C then gets a new check.
-                var usedTimesourceIds = currentList.Select(d => d.QualityParameters.Select(p => p.ParameterDeviceId).ToList()).SelectMany(ids => ids, (ids, timesourceInDef) => timesourceInDef).ToList();
+                var usedTimesourceIds = currentList.Select(d => d.QualityParameters.Select(p => p.ParameterBaseDevice.ParameterBaseId).ToList()).SelectMany(ids => ids, (ids, timesourceInDef) => timesourceInDef).ToList();
                 var unusedTimeServers = timeServers.Where(t => !usedTimesourceIds.Contains(t.ID)).ToList();
 
                 foreach (var timeServer in unusedTimeServers)

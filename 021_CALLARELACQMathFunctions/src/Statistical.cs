@@ -283,7 +283,7 @@ namespace CALLAREL.ACQ.MathFunctions {
             return series.Max(m => m.CurrentValue.Value);
         }
 
-        private double RankineToKelvin(double temperature) {
+        public double RankineToKelvin(double temperature) {
             return temperature * 5.0 / 9.0;
         }
 
@@ -296,7 +296,7 @@ namespace CALLAREL.ACQ.MathFunctions {
             return temperature + 273.15;
         }
 
-        private double RankineToFahrenheit(double temperature) {
+        public double RankineToFahrenheit(double temperature) {
             return temperature - 459.67;
         }
 

@@ -30,14 +30,6 @@ namespace CALLAREL.QAQCModel.Messages
       }
     }
 
-    private enum DataFieldCategories
-    {
-      Time = 13,
-      OtherInteger = 19,
-      OtherDouble = 20,
-      Other = 21,
-    }
-
     private List<Guid> _sourceDF_IDs = new List<Guid>();
     private QualityDefinition _qualityDefinition;
 

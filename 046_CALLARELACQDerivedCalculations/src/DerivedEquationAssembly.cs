@@ -930,7 +930,7 @@ using CALLAREL.CFEModel.Models;
 
         private void WriteTemperatureConversionToKelvin(DerivedMessageDefModel derivedMessageDefModel)
         {
-            var temperatureParam = derivedMessageDefModel.CalculationParameters.FirstOrDefault(p => p.UnitsTypeId == CALLAREL.ACQModel.Messages.Derived.UnitsType.Temperature);
+            var temperatureParam = derivedMessageDefModel.CalculationParameters.FirstOrDefault(p => p.UnitsTypeId == (int)UnitsTypes.Temperature);
             if (temperatureParam != null)
             {
                 var units = temperatureParam.ParameterBaseDataFieldDef.Units.SelectedRefModel.ID;
@@ -957,7 +957,7 @@ using CALLAREL.CFEModel.Models;
 
         private void WriteTemperatureConversionToFahrenheit(DerivedMessageDefModel derivedMessageDefModel)
         {
-            var temperatureParam = derivedMessageDefModel.CalculationParameters.FirstOrDefault(p => p.UnitsTypeId == CALLAREL.ACQModel.Messages.Derived.UnitsType.Temperature);
+            var temperatureParam = derivedMessageDefModel.CalculationParameters.FirstOrDefault(p => p.UnitsTypeId == (int)UnitsTypes.Temperature);
             if (temperatureParam != null)
             {
                 var units = temperatureParam.ParameterBaseDataFieldDef.Units.SelectedRefModel.ID;

@@ -15,5 +15,10 @@ namespace CALLAREL.Parsing
 		DataFieldCategory = 3,
 		QualityMessage = 4,
         QualityDataField = 5,
+        /// <summary>
+        /// A calculation's own source; the data hub has no route for it (SignalROutput sends it as
+        /// a message).
+        /// </summary>
+        Calculation = 6,
     }
 }

@@ -25,14 +25,6 @@ namespace CALLAREL.QAQC.DerivedCalculations
         private List<QAQCEvaluator> _evaluators;
         private readonly ReferenceModel _referenceModel;
 
-        private enum DataFieldCategories
-        {
-            Time = 13,
-            OtherDecimal = 20,
-            OtherInteger = 19,
-            Other = 21
-        }
-
         public QAQCEquationAssembly(DeviceConfigurationModel deviceConfiguration)
         {
             _referenceModel = ReferenceModel.Instance;

@@ -36,7 +36,7 @@ namespace CALLAREL.QAQCModel.Definitions
             DataFieldCategoryId = d.data_field_cat_id;
             // Always puts the field in the QualityResult category, whatever data_field_cat_id
             // says.
-            Category.SelectedRefModel = ReferenceModel.Instance.DataFieldCategories[(int)DataFieldCategories.QualityResult];
+            Category.SelectedRefModel = ReferenceModel.Instance.DataFieldCategories[(int)DataFieldCategories.OtherInteger];
         }
 
         public Guid QualityDatafieldId

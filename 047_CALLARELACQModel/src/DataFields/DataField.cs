@@ -22,7 +22,18 @@ namespace CALLAREL.ACQModel.DataFields
     }
 
     /// <summary>Decimal and coordinate values.</summary>
-    public class NumericDataField : DataField { }
+    public class NumericDataField : DataField
+    {
+        /// <summary>
+        /// The latest value as a number (null while the field holds a value of another kind, such
+        /// as a coordinate).
+        /// </summary>
+        public new Observation<double> CurrentValue
+        {
+            get => base.CurrentValue as Observation<double>;
+            set => base.CurrentValue = value;
+        }
+    }
 
     /// <summary>Integer values.</summary>
     public class IntegerDataField : DataField { }

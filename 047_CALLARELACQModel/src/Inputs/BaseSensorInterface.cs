@@ -123,12 +123,12 @@ namespace CALLAREL.ACQModel.Inputs
                 };
                 try
                 {
-                    m.AmountOfDataReceived = Messages.Values.Sum(curMsg => curMsg.Metrics.AmountOfDataReceived);
-                    m.MessageCount = Messages.Values.Sum(curMsg => curMsg.Metrics.MessageCount);
+                    m.AmountOfDataReceived = Messages.Values.Aggregate(0UL, (sum, curMsg) => sum + curMsg.Metrics.AmountOfDataReceived);
+                    m.MessageCount = Messages.Values.Aggregate(0UL, (sum, curMsg) => sum + curMsg.Metrics.MessageCount);
                     // Min throws when there are no message definitions; the catch below then logs
                     // an error and the zeroed metrics are returned.
                     m.ProcessingStartTime = Messages.Values.Min(curMsg => curMsg.Metrics.ProcessingStartTime);
-                    m.VerbosityRating = Messages.Values.Sum(curMsg => curMsg.Metrics.VerbosityRating);
+                    m.VerbosityRating = Messages.Values.Aggregate(0UL, (sum, curMsg) => sum + curMsg.Metrics.VerbosityRating);
                 }
                 catch (Exception e)
                 {

@@ -1,5 +1,6 @@
 using NLog;
 using CALLAREL.ACQModel.Inputs.Derived;
+using CALLAREL.ACQModel.Inputs.Interfaces;
 using CALLAREL.ACQModel.Inputs.Network;
 using CALLAREL.ACQModel.Inputs.SerialIO;
 using CALLAREL.CFEModel.Interfaces;

@@ -24,7 +24,7 @@ namespace CALLAREL.ACQModel.Messages
         {
             get
             {
-                return MessageDefConfigModel.Delimiters.Select(curDelimiter => curDelimiter.CharAsciiCode);
+                return MessageDefConfigModel.Delimiters.Select(curDelimiter => (int)curDelimiter.CharAsciiCode);
             }
         }
 

@@ -106,7 +106,7 @@ namespace CALLAREL.ACQModel.Outputs
             // cut starts at index 27 of the whole string.
             rawConnStr = rawConnStr.Substring(rawConnStr.IndexOf("provider connection string=") + 28);//the connection part of the SQL, nothing else
             rawConnStr = rawConnStr.Substring(0, rawConnStr.Length - 1);
-            MySqlConnectionStringBuilder connStrBuild = new MySqlConnectionStringBuilder(rawConnStr, false);
+            MySqlConnectionStringBuilder connStrBuild = new MySqlConnectionStringBuilder(rawConnStr);
             if (IsLocalHost)
             {
                 connStrBuild.Server = "localhost";

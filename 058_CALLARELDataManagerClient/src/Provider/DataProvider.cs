@@ -464,7 +464,7 @@ namespace CALLAREL.DataManager.Client.Provider
             }
             
             // If Observation type isn't numeric don't attempt unit conversion
-            if (dataFieldObs.ObservationType != ObservationType.Number)
+            if (dataFieldObs.ObservationType != ObservationType.Double)
             {
                 return dataFieldObs.Value;
             }
