@@ -34,8 +34,17 @@ namespace CALLAREL.ACQ
         {
             // Status is cached by ServiceController; without Refresh every tick would report the
             // first value read.
-            _seviceController.Refresh();
-            bool serviceStatus = _seviceController.Status == ServiceControllerStatus.Running;
+            bool serviceStatus;
+            try
+            {
+                _seviceController.Refresh();
+                serviceStatus = _seviceController.Status == ServiceControllerStatus.Running;
+            }
+            catch (NotImplementedException)
+            {
+                // Mono has no service control manager; the service counts as not running.
+                serviceStatus = false;
+            }
             if (serviceStatus != IsAutoDetectServiceEnabled)
             {
                 IsAutoDetectServiceEnabled = serviceStatus;

@@ -103,8 +103,12 @@ namespace CALLAREL.ACQ {
 
             }
             catch (CALLARELHubConnectionException ex) {
-                _logger.Error(ex);
-                throw;
+                // Rethrown from this async void method the exception ended the process; the data
+                // hub may not be up yet, so a new consumer tries again.
+                _logger.Error(ex, "InputManager could not connect to the data hub; trying again in 30 seconds.");
+                _datahubClient.Dispose();
+                await Task.Delay(TimeSpan.FromSeconds(30));
+                openDataConsumer();
             }
         }
 

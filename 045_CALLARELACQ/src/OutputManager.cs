@@ -332,11 +332,8 @@ namespace CALLAREL.ACQ
                             if (obs.Config.DetailedConfiguration is MessageDefinitionModel)
                             {
                                 //only tagged Samos messages will be checked for publication status 
-                                if ((obs.Config.DetailedConfiguration as MessageDefinitionModel).Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel is SamosDerivedInterfaceModel)
+                                if ((obs.Config.DetailedConfiguration as MessageDefinitionModel).Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy)?.RelatedConfigModel is SamosDerivedInterfaceModel)
                                 {
-                                    // First() throws when a message definition has no Derived
-                                    // relationship; that exception escapes to the outer catch and
-                                    // stops the worker for good.
                                     DateTime lastPublication;
                                     if (_samosHistory.TryGetValue(obs.Config.DetailedConfiguration.ID, out lastPublication))
                                     {

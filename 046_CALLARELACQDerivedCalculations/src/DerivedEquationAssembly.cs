@@ -1224,11 +1224,12 @@ using CALLAREL.CFEModel.Models;
             var dllAssembly = Assembly.GetExecutingAssembly().Location;
             compilerParameters.ReferencedAssemblies.Add(dllAssembly);
             compilerParameters.ReferencedAssemblies.Add("System.dll");
-            compilerParameters.ReferencedAssemblies.Add("System.Runtime.dll");
+            // Mono keeps the System.Runtime facade in Facades/ beside mscorlib, where its compiler does not look.
+            var runtimeFacade = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "Facades", "System.Runtime.dll");
+            compilerParameters.ReferencedAssemblies.Add(File.Exists(runtimeFacade) ? runtimeFacade : "System.Runtime.dll");
             compilerParameters.ReferencedAssemblies.Add("System.Core.dll");
 
-            var curDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            curDir = curDir.Replace(@"file:\", "");
+            var curDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
             compilerParameters.ReferencedAssemblies.Add(Path.Combine(curDir, "CALLAREL.ACQ.Exceptions.dll"));
             compilerParameters.ReferencedAssemblies.Add(Path.Combine(curDir, "CALLAREL.ACQ.MathFunctions.dll"));

@@ -179,9 +179,7 @@ namespace CALLAREL.QAQC
             IsLogging = false;
             if(Outputs != null)
             {
-                // First throws if no QualitySQLOutput is present, so the null check below only
-                // guards against the cast.
-                var qualitySQLOutput = Outputs.First(o => o is QualitySQLOutput) as QualitySQLOutput;
+                var qualitySQLOutput = Outputs.FirstOrDefault(o => o is QualitySQLOutput) as QualitySQLOutput;
                 if(qualitySQLOutput != null)
                 {
                     qualitySQLOutput.IsLogging = false;
@@ -194,7 +192,7 @@ namespace CALLAREL.QAQC
             IsLogging = true;
             if (Outputs != null)
             {
-                var qualitySQLOutput = Outputs.First(o => o is QualitySQLOutput) as QualitySQLOutput;
+                var qualitySQLOutput = Outputs.FirstOrDefault(o => o is QualitySQLOutput) as QualitySQLOutput;
                 if (qualitySQLOutput != null)
                 {
                     qualitySQLOutput.IsLogging = true;
@@ -569,12 +567,7 @@ namespace CALLAREL.QAQC
 
         public void Dispose()
         {
-            // When there are no quality messages, this returns early, and the task, queue and
-            // outputs are not disposed.
-            if (_inputManager.QualityMessages == null)
-                return;
-
-            foreach (var msgDef in _inputManager.QualityMessages)
+            foreach (var msgDef in _inputManager.QualityMessages ?? new List<QualityMessage>())
             {
                 msgDef.MessageUpdated -= onMessageUpdated;
             }

@@ -324,9 +324,8 @@ namespace CALLAREL.QAQC
             {
                 try
                 {
-                    // A fresh client is in Created, not Opened, state, so this branch is normally
-                    // skipped and the client aborted.
-                    if (client.State == CommunicationState.Opened)
+                    // A fresh client is in Created state; the channel opens on first use.
+                    if (client.State == CommunicationState.Opened || client.State == CommunicationState.Created)
                     {
                         client.OnQAQCOperationChange(0);
                         client.Close();

@@ -693,11 +693,11 @@ namespace CALLAREL.QAQC.DerivedCalculations
             cp.ReferencedAssemblies.Add(location);
             cp.ReferencedAssemblies.Add("System.dll");
             cp.ReferencedAssemblies.Add("System.Core.dll");
-            cp.ReferencedAssemblies.Add("System.Runtime.dll");
+            // Mono keeps the System.Runtime facade in Facades/ beside mscorlib, where its compiler does not look.
+            var runtimeFacade = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "Facades", "System.Runtime.dll");
+            cp.ReferencedAssemblies.Add(File.Exists(runtimeFacade) ? runtimeFacade : "System.Runtime.dll");
 
-            var codeBase = Assembly.GetExecutingAssembly().GetName().CodeBase;
-            codeBase = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            codeBase = codeBase.Replace("file:\\", "");
+            var codeBase = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
             cp.ReferencedAssemblies.Add(Path.Combine(codeBase, "CALLAREL.QAQC.Exceptions.dll"));
             cp.ReferencedAssemblies.Add(Path.Combine(codeBase, "CALLAREL.QAQC.MathFunctions.dll"));

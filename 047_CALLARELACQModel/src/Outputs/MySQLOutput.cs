@@ -347,7 +347,9 @@ namespace CALLAREL.ACQModel.Outputs
                                             {
                                                 try
                                                 {
-                                                    bool result = qaqXClient.ACQErrorUpdate(e.Message, e.InnerException);
+                                                    // WCF serializes only a plain System.Exception here (an unknown exception type
+                                                    // fails the call), so the inner error goes as its message.
+                                                    bool result = qaqXClient.ACQErrorUpdate(e.Message, new Exception(e.InnerException?.Message ?? e.Message));
                                                     qaqXClient.Close();
                                                 }
                                                 catch (Exception qaqEx)

@@ -166,8 +166,9 @@ namespace CALLAREL.ACQModel.Inputs.Interfaces
                 throw new ArgumentException($"Invalid parity specified for COM{Config.ComPort} - {Config.Parity.Name}");
 
             // The port name is "COM" followed by the configured number, for example ComPort 3
-            // gives "COM3".
-            _serialIO = new dotNETSerial(_dataSink, "COM" + Config.ComPort.ToString(), Config.BaudRate, Config.DataBits, parity, parseStopBits(Config.StopBits.Name), parseFlowControl(Config.FlowControl.Name));
+            // gives "COM3"; off Windows the same port is /dev/ttyS2.
+            string portName = Environment.OSVersion.Platform == PlatformID.Win32NT ? "COM" + Config.ComPort.ToString() : "/dev/ttyS" + (Config.ComPort - 1);
+            _serialIO = new dotNETSerial(_dataSink, portName, Config.BaudRate, Config.DataBits, parity, parseStopBits(Config.StopBits.Name), parseFlowControl(Config.FlowControl.Name));
         }
 
         void disposeOfCOM()

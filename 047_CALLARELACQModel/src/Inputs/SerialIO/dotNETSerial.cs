@@ -23,12 +23,14 @@ namespace CALLAREL.ACQModel.Inputs.SerialIO
 
         /// <summary>
         /// Read through the Win32 precise clock, so the timestamp has sub-millisecond resolution
-        /// and is in UTC.
+        /// and is in UTC; off Windows (no Kernel32) DateTime.UtcNow has that resolution.
         /// </summary>
         static DateTime HighResolutionDateTime
         {
             get
             {
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    return DateTime.UtcNow;
                 GetSystemTimePreciseAsFileTime(out long tmp);
                 return DateTime.FromFileTimeUtc(tmp);
             }
@@ -99,6 +101,10 @@ namespace CALLAREL.ACQModel.Inputs.SerialIO
             // Cleared after the port opens so stale chunks from an earlier session never reach the
             // consumer.
             DataSink.Clear();
+
+            // Mono raises no DataReceived events, so off Windows the blocking read loop reads the port.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                Task.Factory.StartNew(read, TaskCreationOptions.LongRunning);
 
             _logger.Trace("Starting read on {0}.", _comPort.PortName);
         }

@@ -31,6 +31,7 @@ namespace CALLAREL.QAQCManagerModel.Inputs.Database
 
         public override void Open()
         {
+            _cancelSource = new System.Threading.CancellationTokenSource();
             StartProcessingData();
         }
 
