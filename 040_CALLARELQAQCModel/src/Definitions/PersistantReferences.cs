@@ -18,12 +18,11 @@ namespace CALLAREL.QAQCModel.Definitions
     public static class PersistantReferences
     {
         /// <summary>
-        /// units_id values of the system definitions' arguments; Hertz has no units row in the
-        /// seeded database.
+        /// units_id values of the system definitions' arguments (None is 013's Units.None); Hertz
+        /// has no units row in the seeded database.
         /// </summary>
         public enum Units
         {
-            None = 2,
             Seconds = 73,
             Hertz = 74,
         }
