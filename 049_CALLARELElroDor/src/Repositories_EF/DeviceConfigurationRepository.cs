@@ -276,6 +276,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     {
                         var dataFieldDefinitionModel = new DelimitedDataFieldDefModel();
                         dataFieldDefinitionModel.LoadXml(dataFieldDefinition);
+                        // A fresh ID, as AddNmeaMessageDef gives, so the template can serve more than one message.
+                        dataFieldDefinitionModel.ID = Guid.NewGuid();
                         dataFieldDefinitionModel.Ship = nmeaMessageDefModel.Ship;
                         // Both directions of the link are recorded: the new field is a member of
                         // the message, and the message is its parent at the next order slot.
