@@ -8,7 +8,6 @@ using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.QAQCDefinitionRepositories.Interfaces;
 using CALLAREL.QAQCModel.Definitions;
 using QualityDefinition = CALLAREL.QAQCModel.Definitions.QualityDefinition;
-using CALLAREL.AppSettingsRepositories;
 using System.Data.Entity;
 
 namespace CALLAREL.QAQCDefinitionRepositories
@@ -32,7 +31,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 QualityParameterId = Guid.NewGuid(),
                 ParameterBaseDataField = null,
                 ParameterBaseMessage = new ParameterBase() { ParameterBaseId = messageDefinition.ID, ParameterBaseDisplayName = messageDefinition.DisplayName},
-                QualityFunctionParameterId = (int)QualityFunctionParameterTypes.CheckMessage,
+                QualityFunctionParameterId = (int)PersistedFunctionParameters.NmeaDataFieldID,
                 QualityDefinitionId = qualityDefId,
                 QualityInputCategory = qic,
                 ParameterPosition = 1,
@@ -55,7 +54,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 QualityParameterId = Guid.NewGuid(),
                 ParameterBaseDataField = null,
                 ParameterBaseMessage = new ParameterBase() { ParameterBaseId = messageDefinition.ID, ParameterBaseDisplayName = messageDefinition.DisplayName },
-                QualityFunctionParameterId = (int)QualityFunctionParameterTypes.CheckMessage,
+                QualityFunctionParameterId = (int)PersistedFunctionParameters.TimeoutDataFieldID,
                 QualityDefinitionId = qualityDefId,
                 QualityInputCategory = qic,
                 ParameterPosition = 1,
@@ -80,7 +79,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 QualityParameterId = Guid.NewGuid(),
                 ParameterBaseDataField = new ParameterBase() { ParameterBaseId = dataField.ID, ParameterBaseDisplayName = dataField.DisplayName },
                 ParameterBaseMessage = new ParameterBase() { ParameterBaseId = dataField.MessageDefId, ParameterBaseDisplayName = dataField.MessageDefName },
-                QualityFunctionParameterId = (int)QualityFunctionParameterTypes.RangeCheck,
+                QualityFunctionParameterId = (int)PersistedFunctionParameters.DataFieldID,
                 QualityDefinitionId = qualityDefId,
                 QualityInputCategory = qic,
                 ParameterPosition = 1,
