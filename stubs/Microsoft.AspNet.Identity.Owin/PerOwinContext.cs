@@ -1,6 +1,6 @@
 // Stand-in for ASP.NET Identity 2's OWIN assembly (Microsoft.AspNet.Identity.Owin), which is not
 // served here: one instance per request (CreatePerOwinContext in a Startup), disposed when the
-// request ends, and GetUserManager to reach it from a controller.
+// request ends, and Get / GetUserManager to reach it from a controller.
 using System;
 using System.Threading.Tasks;
 using Microsoft.AspNet.Identity.Owin;
@@ -45,10 +45,13 @@ namespace Microsoft.AspNet.Identity.Owin
     {
         internal static string KeyOf<T>() => "AspNet.Identity.Owin:" + typeof(T).AssemblyQualifiedName;
 
-        public static TManager GetUserManager<TManager>(this IOwinContext context)
+        public static TManager GetUserManager<TManager>(this IOwinContext context) => context.Get<TManager>();
+
+        /// <summary>This request's instance of T, as CreatePerOwinContext made it.</summary>
+        public static T Get<T>(this IOwinContext context)
         {
             if (context == null) throw new ArgumentNullException(nameof(context));
-            return context.Get<TManager>(KeyOf<TManager>());
+            return context.Get<T>(KeyOf<T>());
         }
     }
 }
