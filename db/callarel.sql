@@ -2002,12 +2002,14 @@ INSERT INTO app_settings (setting_key, setting_value) VALUES
 
 INSERT INTO permission (permission_id, permission_name) VALUES (1, 'None'), (2, 'Read'), (3, 'ReadWrite');
 
+-- System, Developer and Administrator keep the ids 020 (EditableTemplateRepository) checks for.
 INSERT INTO role (role_id, role_name, is_user_assignable) VALUES
-  ('6f1c2a3e-0001-4000-8000-000000000001', 'Scientist', 1),
-  ('6f1c2a3e-0002-4000-8000-000000000002', 'Technician', 1),
-  ('6f1c2a3e-0003-4000-8000-000000000003', 'Operator', 1),
-  ('6f1c2a3e-0004-4000-8000-000000000004', 'Developer', 1),
-  ('6f1c2a3e-0005-4000-8000-000000000005', 'System', 0);
+  ('00000000-5c55-0000-7653-000000000000', 'System', 0),
+  ('00000000-5c55-0000-7653-000000000010', 'Developer', 1),
+  ('00000000-5c55-0000-7653-000000000020', 'Scientist', 1),
+  ('00000000-5c55-0000-7653-000000000030', 'Technician', 1),
+  ('00000000-5c55-0000-7653-000000000040', 'Operator', 1),
+  ('00000000-5c55-0000-7653-000000000050', 'Administrator', 1);
 
 INSERT INTO `user` (user_id, user_name, password_hash, email, security_stamp, email_confirmed, lockout_enabled, access_failed_count) VALUES
   ('0a9b8c7d-0001-4000-8000-000000000001', 'admin', 'AFwvDpp7MdTIahng87LXRY6Vjno1tw3YazC4gIcdZH7/PF1F9NfnD0MvpHYuY/rSNA==',
@@ -2015,9 +2017,10 @@ INSERT INTO `user` (user_id, user_name, password_hash, email, security_stamp, em
 -- The system account (ReferenceModel.SYSTEM_Account_UserID) owns system templates; it has no password.
   ('c1492d44-41e9-47e2-b8fc-ee7a1908c708', 'system', NULL, NULL, '8f0e2d4c-6b1a-4e39-9c57-1a2b3c4d5e6f', 0, 0, 0);
 INSERT INTO user_role (user_id, role_id) VALUES
-  ('c1492d44-41e9-47e2-b8fc-ee7a1908c708', '6f1c2a3e-0005-4000-8000-000000000005'),
-  ('0a9b8c7d-0001-4000-8000-000000000001', '6f1c2a3e-0005-4000-8000-000000000005'),
-  ('0a9b8c7d-0001-4000-8000-000000000001', '6f1c2a3e-0004-4000-8000-000000000004');
+  ('c1492d44-41e9-47e2-b8fc-ee7a1908c708', '00000000-5c55-0000-7653-000000000000'),
+  ('0a9b8c7d-0001-4000-8000-000000000001', '00000000-5c55-0000-7653-000000000000'),
+  ('0a9b8c7d-0001-4000-8000-000000000001', '00000000-5c55-0000-7653-000000000010'),
+  ('0a9b8c7d-0001-4000-8000-000000000001', '00000000-5c55-0000-7653-000000000050');
 
 INSERT INTO sensor_interface_type (sensor_interface_type_id, sensor_interface_type_name, sensor_interface_type_desc) VALUES
   (1, 'COM', 'A sensor on a serial (COM) port that sends data on its own.'),

@@ -52,7 +52,7 @@ namespace CALLAREL.Tests.Dal
                 Assert.Equal("PD " + parentId, child.physical_device2.display_name);
 
                 var admin = ctx.users.Include(u => u.user_role.Select(r => r.role)).Single(u => u.user_name == "admin");
-                Assert.Equal(new[] { "Developer", "System" }, admin.user_role.Select(r => r.role.role_name).OrderBy(n => n));
+                Assert.Equal(new[] { "Administrator", "Developer", "System" }, admin.user_role.Select(r => r.role.role_name).OrderBy(n => n));
                 Assert.Equal("Other", ctx.manufacturers.Find(1).model.manufacturer.manufacturer_name);
 
                 ctx.clear_working_configuration(1);
