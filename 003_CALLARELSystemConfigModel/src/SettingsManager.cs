@@ -126,7 +126,7 @@ namespace CALLAREL.SystemConfigModel
             // prefix ahead of the provider settings; a shorter string throws
             // ArgumentOutOfRangeException, and a missing "callarelEntities" entry throws
             // NullReferenceException.
-            var connSettingStr = connectionString.ConnectionString.Substring(134).Replace("&quot;", "");
+            var connSettingStr = connectionString.ConnectionString.Substring(134).Replace("\"", "");
             // Only key=value pairs survive, and any "password" key is dropped whatever its case or
             // surrounding spaces; a value holding '=' is cut at the first '='.
             var connectionSettings = connSettingStr.Split(';').Select(x => x.Split('=')).Where(y => y.Length > 1 && !string.Equals(y[0].Trim(), "password", StringComparison.OrdinalIgnoreCase));

@@ -4,11 +4,9 @@ using NLog;
 using CALLAREL.AutoDetectModel;
 using CALLAREL.AutoDetectModel.WCF;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.ElroDor.Classes;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.DataManager.Client.Consumer;
 using System;
-using CALLAREL.IO.Sockets;
 using CALLAREL.IO;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -17,10 +15,8 @@ using System.Configuration;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using CALLAREL.ConfigMonitoring.Client;
-using CALLAREL.CFEModel.Collections;
 using CALLAREL.DataManager.Client.Provider;
 using CALLAREL.DataManager.Client;
-using CALLAREL.AutoDetectModel.Contracts;
 using Unity;
 
 #endregion Using Directives

@@ -65,7 +65,7 @@ namespace CALLAREL.AutoDetect
             _dataSink = dataSink;
             // These are placeholder settings for the initial port object. setupCOM replaces it
             // with the settings under test before each open.
-            _serialIO = new dotNETSerial(_dataSink, _thisMessageInterface.Name,
+            _serialIO = new dotNETSerial(_dataSink, ((ServerSerialPort)_thisMessageInterface).DevicePath,
                 4800, 8, Parity.None, StopBits.One, Handshake.None);
             
             setPortSettings();
@@ -360,7 +360,7 @@ namespace CALLAREL.AutoDetect
         {
             // The old port is always released before a new one is created on the same COM name.
             disposeOfCOM();
-            _serialIO = new dotNETSerial(_dataSink, _thisMessageInterface.Name,
+            _serialIO = new dotNETSerial(_dataSink, ((ServerSerialPort)_thisMessageInterface).DevicePath,
                 settings.BaudRate, settings.DataBits, settings.ParityValue, settings.StopBitsValue, settings.FlowControl);
         }
 

@@ -58,15 +58,6 @@ namespace CALLAREL.AutoDetect
                 _detectedMessageRep.DeleteExpiredIgnoredMessages();
                 _detectedMessageRep.CleanupMessagesExceptIgnored();
 
-                // initialize this instance with the server's ports (and their associated enabled sensor interface if they have one)
-                string[] portNames = SerialPort.GetPortNames();
-                foreach (string p in portNames)
-                {
-                    _logger.Trace("SerialPortSensorDetector loading ServerSerialPort for " + p);
-                    ServerSerialPort newPort = getInitializedServerSerialPort(p);
-                    _serverPorts.Add(newPort);
-                }
-
                 // in the event the port and message cleanup is not performed elsewhere, it is done on a periodic schedule
                 _expiredPortAndMsgCleanupTimer = new Timer()
                 {
@@ -133,7 +124,7 @@ namespace CALLAREL.AutoDetect
                 // iterate those statuses
                 foreach (var s in detectingPortStatuses)
                 {
-                    _detectedMessageRep.SetPortDetectionComplete(s.port_name, DetectionCompleteReason.Aborted);
+                    _detectedMessageRep.SetPortDetectionComplete(s.port_name, DetectionCompleteReason.DetectionStopped);
                 }
 
                 // clear the active ports collections
@@ -298,7 +289,7 @@ namespace CALLAREL.AutoDetect
                 var portStatus = _detectedMessageRep.GetAutoDetectionStatus(serialPortName);
                 if (portStatus != null && portStatus.is_detecting)
                 {
-                    _detectedMessageRep.SetPortDetectionComplete(portStatus.port_name, DetectionCompleteReason.Aborted);
+                    _detectedMessageRep.SetPortDetectionComplete(portStatus.port_name, DetectionCompleteReason.DetectionStopped);
                 }
 
                 // if there are no more active listeners or testers, set the IsDetecting variable appropriately
@@ -318,7 +309,7 @@ namespace CALLAREL.AutoDetect
 
             // only notify of detection complete if an active listener or tester was actually stopped
             if (portTaskFound)
-                notifyDetectionCompleteAsync(serialPortName, DetectionCompleteReason.Aborted);
+                notifyDetectionCompleteAsync(serialPortName, DetectionCompleteReason.DetectionStopped);
         }
 
         #endregion Public Methods
@@ -340,6 +331,8 @@ namespace CALLAREL.AutoDetect
         {
             string portName = serverSerialPort.Name;
 
+            // Mono's serial stream holds no Win32 COMMPROP to read them from: all baud rates stay available.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             _logger.Info("SerialPortSensorDetector getting settable baud rates for ServerSerialPort on " + portName);
             SerialPort port = null;
 
@@ -467,6 +460,16 @@ namespace CALLAREL.AutoDetect
             // initialization throws.
             if (ConfigModels != null)
                 throw new InvalidOperationException("ConfigModels collection has already been initialized.");
+
+            // The base constructor calls this before the constructor body runs, so the ports are read here.
+            // initialize this instance with the server's ports (and their associated enabled sensor interface if they have one)
+            string[] portNames = SerialPort.GetPortNames().Select(ServerSerialPort.GetComName).ToArray();
+            foreach (string p in portNames)
+            {
+                _logger.Trace("SerialPortSensorDetector loading ServerSerialPort for " + p);
+                ServerSerialPort newPort = getInitializedServerSerialPort(p);
+                _serverPorts.Add(newPort);
+            }
 
             // get the com interfaces from the device config model and sort them by dependencies
             var comInterfaces = _configMonitor.GetSensorInterfaceModels().Where(m => m is ComInterfaceModel).Cast<ComInterfaceModel>();
@@ -884,12 +887,12 @@ namespace CALLAREL.AutoDetect
             comPort.SetIsDetectingOff();
 
             // notify consumers detection is complete
-            DetectionCompleteReason reason = DetectionCompleteReason.Complete;
+            DetectionCompleteReason reason = DetectionCompleteReason.MessagesFound;
 
             // An empty result is reported with a different reason depending on whether only the
             // common settings were tried or all of them.
             if (listenResults.Count == 0)
-                reason = commonSettingsOnly ? DetectionCompleteReason.NoMessagesFoundOnAllCommonSettings : DetectionCompleteReason.NoMessagesFoundOnAllSettings;
+                reason = commonSettingsOnly ? DetectionCompleteReason.CommonSettingsExhausted : DetectionCompleteReason.AllSettingsExhausted;
 
                 await notifyDetectionCompleteAsync(comPort.Name, reason);
         }
@@ -1007,12 +1010,12 @@ namespace CALLAREL.AutoDetect
                                     {
                                         //if tester returns data, add to the active ports collection and let it continue to do its thing
                                         _logger.Info(port.Name + " found to have active data.  Adding to the list of active ports for listening.");
-                                        activePorts.Add(port);
+                                        lock (activePorts) activePorts.Add(port);
                                     }
                                     else
                                     {
                                         //if tester returns no data, add the port status to the database and let it finish -- no listening needed
-                                        await notifyDetectionCompleteAsync(port.Name, DetectionCompleteReason.NoActiveDataFound);
+                                        await notifyDetectionCompleteAsync(port.Name, DetectionCompleteReason.TestFoundNoData);
                                     }
                                 }
                                 catch (Exception ex)
@@ -1139,10 +1142,10 @@ namespace CALLAREL.AutoDetect
                     taskPort.SetIsDetectingOff();
 
                     // send messages to clients
-                    DetectionCompleteReason reason = DetectionCompleteReason.Complete;
+                    DetectionCompleteReason reason = DetectionCompleteReason.MessagesFound;
 
                     if (foundMessages.Count == 0)
-                        reason = commonSettingsOnly ? DetectionCompleteReason.NoMessagesFoundOnAllCommonSettings : DetectionCompleteReason.NoMessagesFoundOnAllSettings;
+                        reason = commonSettingsOnly ? DetectionCompleteReason.CommonSettingsExhausted : DetectionCompleteReason.AllSettingsExhausted;
 
                         await notifyDetectionCompleteAsync(taskPort.Name, reason);
                 }

@@ -53,7 +53,7 @@ namespace CALLAREL.AutoDetect
             {
                _logger.Info( "{0}: TestForData called on {1} while testing is underway on the port.  Disregarding.",
                     _typeName, _thisMessageInterface.Name );
-                return PortTestResult.TestUnderway;
+                return PortTestResult.Unknown;
             }
 
             try
@@ -62,7 +62,7 @@ namespace CALLAREL.AutoDetect
                 _stopListening = false;
 
                 // Only one test runs per port: a second call while this flag is set returns
-                // TestUnderway without touching the port.
+                // Unknown without touching the port.
                 await testAsync();
             }
             catch ( OperationCanceledException cex )
@@ -78,7 +78,7 @@ namespace CALLAREL.AutoDetect
             finally
             {
                 // Both flags are reset even on cancel or error, so a later TestForData call is not
-                // turned away as TestUnderway.
+                // turned away as Unknown.
                 _stopListening = false;
                 IsListening = false;
                 MessageInterface.SetIsDetectingOff();
@@ -86,7 +86,7 @@ namespace CALLAREL.AutoDetect
 
             // A canceled test still reports DataFound if any messages were detected before the
             // cancel.
-            return ( DetectedMessages.Any() ? PortTestResult.DataFound : PortTestResult.NoDataFound );
+            return ( DetectedMessages.Any() ? PortTestResult.DataFound : PortTestResult.NoData );
         }
 
         #region PRIVATE METHODS

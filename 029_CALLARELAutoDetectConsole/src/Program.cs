@@ -63,6 +63,8 @@ namespace CALLAREL.AutoDetect.Console
                 isValid = true;
 
                 string command = System.Console.ReadLine();
+                // No console input (started in the background): serve until the process is ended.
+                if (command == null) Thread.Sleep(Timeout.Infinite);
 
                 // The comparison ignores case, so "EXIT" or "Exit" also shuts down.
                 if (command.ToLower() == "exit")

@@ -52,6 +52,13 @@ namespace CALLAREL.AutoDetectModel
 		} //For Windows COM ports, only, which are named "COM#".
 
 		/// <summary>
+		/// The name the port is opened by: Name on Windows, /dev/ttyS(n-1) under Mono (as ACQ's
+		/// COMInterface opens COMn). GetComName gives the COM name of a listed port.
+		/// </summary>
+		public string DevicePath => Environment.OSVersion.Platform == PlatformID.Win32NT ? Name : "/dev/ttyS" + (ComPortNo - 1);
+		public static string GetComName(string portName) => portName.StartsWith("/dev/ttyS") ? "COM" + (int.Parse(portName.Substring(9)) + 1) : portName;
+
+		/// <summary>
 		/// AccessViolation:  Per https://www.codeproject.com/Articles/51654/Everything-about-the-AccessViolationException-exce
 		/// - https://docs.microsoft.com/en-us/dotnet/framework/misc/how-to-determine-equivalent-enumerations-between-win32-api-and-net-framework
 		/// Occurs when a Win32 API method completes normally, but did not support one of the requested baud rates.  Regrettable implication of an uninformative exception is that it is not clear at this
