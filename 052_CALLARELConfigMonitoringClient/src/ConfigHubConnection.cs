@@ -46,9 +46,7 @@ namespace CALLAREL.ConfigMonitoring.Client
                 //Disconnections should be handled within the SystemConfigProvider
                 Task.Run(() => {
                     try{
-                    // Wait wraps failures in AggregateException, so this catch does not see a hub
-                    // exception raised by Connect.
-                    _provider.Connect().Wait();
+                    _provider.Connect().GetAwaiter().GetResult();
                     }
                     catch (CALLARELHubConnectionException e)
                     {
