@@ -53,6 +53,8 @@ namespace CALLAREL.AutoDetect.Console
                 _wcfServiceHost = new ServiceHost(_container.Resolve<CALLAREL.AutoDetectModel.WCF.IAutoDetectCommand>());
                 // Opening starts listening; from this point clients can call into the detector.
                 _wcfServiceHost.Open();
+                // Mono's ServiceHost.Open leaves an ambient transaction on this thread, which EF refuses at shutdown.
+                System.Transactions.Transaction.Current = null;
 
                 _logger.Info("Sensor Auto-Detect Console started successfully.");
             }
