@@ -11,7 +11,7 @@ namespace CALLAREL.Tests
             Assert.True(Verify.IsRegisteredDeployedCallarelServer("ship-one"));
             Assert.True(Verify.IsRegisteredDeployedCallarelServer("SHIP-TWO"));
             Assert.False(Verify.IsRegisteredDeployedCallarelServer("ship-three"));
-            Assert.True(Verify.IsRegisteredCallarelShoreServer("SHORE.callarel.test"));
+            Assert.True(Verify.IsRegisteredCallarelShoreServer("SHORE"));
             Assert.False(Verify.IsRegisteredCallarelShoreServer("ship-one"));
         }
     }
