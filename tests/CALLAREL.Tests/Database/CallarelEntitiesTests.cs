@@ -7,7 +7,7 @@ using CALLAREL.LORRAZO.DAL;
 using MySql.Data.MySqlClient;
 using Xunit;
 
-namespace CALLAREL.Tests.Database
+namespace CALLAREL.Tests.Dal
 {
     /// <summary>
     /// callarelEntities against db/callarel.sql on the local MariaDB (connection string in App.config).
@@ -52,7 +52,7 @@ namespace CALLAREL.Tests.Database
                 Assert.Equal("PD " + parentId, child.physical_device2.display_name);
 
                 var admin = ctx.users.Include(u => u.user_role.Select(r => r.role)).Single(u => u.user_name == "admin");
-                Assert.Equal(new[] { "Developer", "System" }, admin.user_role.Select(r => r.role.role_name).OrderBy(n => n));
+                Assert.Equal(new[] { "Administrator", "Developer", "System" }, admin.user_role.Select(r => r.role.role_name).OrderBy(n => n));
                 Assert.Equal("Other", ctx.manufacturers.Find(1).model.manufacturer.manufacturer_name);
 
                 ctx.clear_working_configuration(1);
