@@ -43,7 +43,7 @@ namespace CALLAREL.FsdbSyncClient
 
         private IObservationParser _parser;
 
-        private readonly Guid _fsdbServerKey = Guid.Parse("ba8f68b0-44e8-477b-affe-5df292dbb484");
+        internal static readonly Guid _fsdbServerKey = Guid.Parse("ba8f68b0-44e8-477b-affe-5df292dbb484");
 
         // cancellation manager for async tasks
         private CancellationTokenSource _cancellationTokenSource;
