@@ -119,6 +119,29 @@ namespace CALLAREL.NetCdf.Models {
         
         readMetadata,
     }
+
+    [GeneratedCodeAttribute("Xsd2Code", "3.4.0.21908")]
+    [SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.unidata.ucar.edu/namespaces/netcdf/ncml-2.2")]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.unidata.ucar.edu/namespaces/netcdf/ncml-2.2", IsNullable=false)]
+    public class netcdf : CALLAREL.NetCdf.Common.Helpers.CommonSerializer<netcdf> {
+
+        [System.Xml.Serialization.XmlElementAttribute("attribute", typeof(attribute))]
+        public object[] Items { get; set; }
+    }
+
+    [GeneratedCodeAttribute("Xsd2Code", "3.4.0.21908")]
+    [SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://www.unidata.ucar.edu/namespaces/netcdf/ncml-2.2")]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="http://www.unidata.ucar.edu/namespaces/netcdf/ncml-2.2", IsNullable=false)]
+    public class attribute : CALLAREL.NetCdf.Common.Helpers.CommonSerializer<attribute> {
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string name { get; set; }
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string value { get; set; }
+    }
 }
 
 #pragma warning restore 1591
