@@ -2,6 +2,7 @@ using CALLAREL.LORRAZO.DAL;
 using CALLAREL.NetCdf.Models;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 
 namespace CALLAREL.NetCdf.Repositories
 {
@@ -11,6 +12,7 @@ namespace CALLAREL.NetCdf.Repositories
     /// </summary>
     public interface INetCdfExportRepository
     {
+        Configuration NetCdfSvcConfig { get; }
         netcdf_export_queue AddOrUpdate(netcdf_export_queue model);
         IEnumerable<netcdf_export_queue> AddOrUpdateAll(IEnumerable<netcdf_export_queue> models);
         netcdf_export_queue AddOrUpdate(netcdf_export_queue model, callarelEntities context);

@@ -76,7 +76,7 @@ namespace CALLAREL.NetCdf.Repositories
         /// </summary>
         /// <param name="messageDefinitionId">Message definition Id to get chunks for.</param>
         /// <param name="startDate">Earliest message Received Time to evaluate (Inclusive).</param>
-        /// <param name="endDate">Latest message Received Time allowed in results (Inclusive).</param>
+        /// <param name="endDate">End of the message Received Time range (Exclusive).</param>
         /// <param name="chunkSize">The number of messages in each chunk (the last chunk will be a remainder size). The chunk size is not exact to keep messages with the same time together.</param>
         /// <returns>A list of <see cref="MessageRangeChunk"/>'s to load and export to a data file.</returns>
         List<MessageRangeChunk> GetMessageChunks(Guid messageDefinitionId, DateTime startDate, DateTime endDate, int chunkSize);

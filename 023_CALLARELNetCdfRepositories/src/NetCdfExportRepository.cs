@@ -144,7 +144,7 @@ namespace CALLAREL.NetCdf.Repositories
         {
             using (var context = new callarelEntities())
             {
-                return context.netcdf_export_queue.Where(x => _readyAndPendingExportStatusIDs.Contains(x.netcdf_export_status_id) && x.netcdf_export_type_id == (int)NetCdfExportType.UserCriteria).ToList();
+                return context.netcdf_export_queue.Where(x => _readyAndPendingExportStatusIDs.Contains(x.netcdf_export_status_id) && x.netcdf_export_type_id == (int)NetCdfExportType.User).ToList();
             }
         }
 
@@ -152,7 +152,7 @@ namespace CALLAREL.NetCdf.Repositories
         {
             using (var context = new callarelEntities())
             {
-                return context.netcdf_export_queue.Where(x => _completedExportStatusIDs.Contains(x.netcdf_export_status_id) && x.netcdf_export_type_id == (int)NetCdfExportType.UserCriteria).ToList();
+                return context.netcdf_export_queue.Where(x => _completedExportStatusIDs.Contains(x.netcdf_export_status_id) && x.netcdf_export_type_id == (int)NetCdfExportType.User).ToList();
             }
         }
 
@@ -241,18 +241,18 @@ namespace CALLAREL.NetCdf.Repositories
             {
                 var parentExport = context.netcdf_export_queue.Find(id);
                 // A missing or canceled export reports null rather than a number.
-                if (parentExport == null || parentExport.netcdf_export_status_id == (int)NetCdfExportStatus.Canceled)//if the parent doesn't exist (or was cancelled), we can't progress in it!
+                if (parentExport == null || parentExport.netcdf_export_status_id == (int)NetCdfExportStatus.Cancelled)//if the parent doesn't exist (or was cancelled), we can't progress in it!
                 {
                     return null;
                 }
-                if (parentExport.netcdf_export_status_id == (int)NetCdfExportStatus.Complete || parentExport.netcdf_export_status_id == (int)NetCdfExportStatus.Failed || parentExport.netcdf_export_status_id == (int)NetCdfExportStatus.Canceled)//if the parent had finished or failed, we are done!
+                if (parentExport.netcdf_export_status_id == (int)NetCdfExportStatus.CompletedSuccessfully || parentExport.netcdf_export_status_id == (int)NetCdfExportStatus.CompletedWithException || parentExport.netcdf_export_status_id == (int)NetCdfExportStatus.Cancelled)//if the parent had finished or failed, we are done!
                 {
                     return 1;
                 }
 
                 // Only direct children are counted here.
                 int count = context.netcdf_export_queue.Count(x => x.netcdf_export_queue_parent_id == id);
-                int finished = context.netcdf_export_queue.Count(x => x.netcdf_export_queue_parent_id == id && (x.netcdf_export_status_id == (int)NetCdfExportStatus.Complete || x.netcdf_export_status_id == (int)NetCdfExportStatus.Failed || x.netcdf_export_status_id == (int)NetCdfExportStatus.Canceled));
+                int finished = context.netcdf_export_queue.Count(x => x.netcdf_export_queue_parent_id == id && (x.netcdf_export_status_id == (int)NetCdfExportStatus.CompletedSuccessfully || x.netcdf_export_status_id == (int)NetCdfExportStatus.CompletedWithException || x.netcdf_export_status_id == (int)NetCdfExportStatus.Cancelled));
 
                 if (count == 0) { return 0; }//if there are no children, assume it is just starting
 

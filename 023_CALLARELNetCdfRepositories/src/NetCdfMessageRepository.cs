@@ -80,7 +80,7 @@ namespace CALLAREL.NetCdf.Repositories
         {
             // Paging is done on ids first, ordered by timestamp, and the full rows are then joined
             // back on those ids.
-            var messageIds = context.message.AsNoTracking().Where(m => m.message_definition_id == chunk.MessageDefinitionId).Where(m => m.timestamp >= chunk.StartDate && m.timestamp <= chunk.EndDate)
+            var messageIds = context.message.AsNoTracking().Where(m => m.message_definition_id == chunk.MessageDefinitionId).Where(m => m.timestamp >= chunk.StartDate && m.timestamp < chunk.EndDate)
                                 .OrderBy(x => x.timestamp).Skip(chunk.Skip).Take(chunk.Take).Select(m => m.message_id);
 
             // The join itself has no ordering, so row order follows whatever the database returns
@@ -101,7 +101,7 @@ namespace CALLAREL.NetCdf.Repositories
                 context.Database.CommandTimeout = 300;//set the db timeout to 300 seconds (5 minutes) - it's sometimes slow
                 var messages = await context.message.AsNoTracking().Where(m => m.message_definition_id == chunk.MessageDefinitionId)
                                          .Where(m => m.timestamp >= chunk.StartDate)
-                                         .Where(m => m.timestamp <= chunk.EndDate)
+                                         .Where(m => m.timestamp < chunk.EndDate)
                                          .OrderBy(m => m.timestamp).Skip(chunk.Skip).Take(chunk.Take)
                                          .ToListAsync(token).ConfigureAwait(false);
                 return messages;
@@ -121,7 +121,7 @@ namespace CALLAREL.NetCdf.Repositories
                 context.Database.CommandTimeout = 300;//set the db timeout to 300 seconds (5 minutes) - it's sometimes slow
                 var totalCount = context.message.AsNoTracking().Where(m => m.message_definition_id == export.message_definition_id.Value)
                                        .Where(m => m.timestamp >= export.start_date.Value)
-                                       .Where(m => m.timestamp <= export.end_date.Value).Count();
+                                       .Where(m => m.timestamp < export.end_date.Value).Count();
 
                 // A range with no messages yields an empty list, never null.
                 if (totalCount == 0)//no results - empty list
@@ -135,19 +135,19 @@ namespace CALLAREL.NetCdf.Repositories
                 // never advances and the loop does not end.
                 for (int i = 0; i < totalCount; i += chunkSize)
                 {
-                    // The chunk end is the latest timestamp among the next chunkSize messages from
-                    // chunkStartDate, e.g. with chunkSize 1000 it is the 1000th message's
-                    // timestamp.
+                    // The chunk end (exclusive) is the timestamp of the message after the next
+                    // chunkSize messages from chunkStartDate, e.g. with chunkSize 1000 it is the
+                    // 1001st message's timestamp, or the export end when fewer remain.
                     DateTime chunkEndDate = context.message.AsNoTracking().Where(m => m.message_definition_id == export.message_definition_id.Value)
                                                 .Where(m => m.timestamp >= chunkStartDate)
-                                                .Where(m => m.timestamp <= export.end_date.Value)
-                                                .OrderBy(m => m.timestamp).Select(m => m.timestamp).Skip(0).Take(chunkSize).Max();
+                                                .Where(m => m.timestamp < export.end_date.Value)
+                                                .OrderBy(m => m.timestamp).Select(m => (DateTime?)m.timestamp).Skip(chunkSize).FirstOrDefault() ?? export.end_date.Value;
                     // Every chunk keeps Skip 0 and Take chunkSize, so a reader takes at most
                     // chunkSize rows from the chunk's start date.
                     chunks.Add(new MessageRangeChunk { MessageDefinitionId = export.message_definition_id.Value, StartDate = chunkStartDate, EndDate = chunkEndDate, Skip = 0, Take = chunkSize });
 
-                    // The next chunk starts at this chunk's end date, and both bounds are
-                    // inclusive, so messages stamped at a boundary fall in two adjacent chunks.
+                    // The next chunk starts at this chunk's (exclusive) end date, so a message
+                    // stamped at a boundary falls in one chunk only.
                     chunkStartDate = chunkEndDate;
                 }
                 return chunks;
@@ -155,15 +155,15 @@ namespace CALLAREL.NetCdf.Repositories
         }
 
         /// <summary>
-        /// Same chunking as the export overload but with explicit arguments; the same boundary
-        /// overlap and positive chunkSize rule apply.
+        /// Same chunking as the export overload but with explicit arguments; the same exclusive
+        /// end and positive chunkSize rule apply.
         /// </summary>
         public List<MessageRangeChunk> GetMessageChunks(Guid messageDefinitionId, DateTime startDate, DateTime endDate, int chunkSize)
         {
             using (var context = new callarelEntities())
             {
                 context.Database.CommandTimeout = 300;//set the db timeout to 300 seconds (5 minutes) - it's sometimes slow
-                var totalCount = context.message.AsNoTracking().Where(m => m.message_definition_id == messageDefinitionId).Where(m => m.timestamp >= startDate).Where(m => m.timestamp <= endDate).Count();
+                var totalCount = context.message.AsNoTracking().Where(m => m.message_definition_id == messageDefinitionId).Where(m => m.timestamp >= startDate).Where(m => m.timestamp < endDate).Count();
                 if (totalCount == 0)//no results - empty list
                 {
                     return Enumerable.Empty<MessageRangeChunk>().ToList();
@@ -175,8 +175,8 @@ namespace CALLAREL.NetCdf.Repositories
                 {
                     DateTime chunkEndDate = context.message.AsNoTracking().Where(m => m.message_definition_id == messageDefinitionId)
                                                 .Where(m => m.timestamp >= chunkStartDate)
-                                                .Where(m => m.timestamp <= endDate)
-                                                .OrderBy(m => m.timestamp).Select(m => m.timestamp).Skip(0).Take(chunkSize).Max();
+                                                .Where(m => m.timestamp < endDate)
+                                                .OrderBy(m => m.timestamp).Select(m => (DateTime?)m.timestamp).Skip(chunkSize).FirstOrDefault() ?? endDate;
                     chunks.Add(new MessageRangeChunk { MessageDefinitionId = messageDefinitionId, StartDate = chunkStartDate, EndDate = chunkEndDate, Skip = 0, Take = chunkSize });
 
                     chunkStartDate = chunkEndDate;
