@@ -25,6 +25,9 @@ namespace CALLAREL.CFEModel.Models
         FixedDataFieldDefModel,
         DeviceImageModel,
         StandardPhysicalDeviceModel,
-        TimeServerModel
+        TimeServerModel,
+        // Kinds 015's template helpers filter on; appended so the numbers above keep their values.
+        SensorInterface,
+        MessageDefinitionOutput
     }
 }
