@@ -2150,3 +2150,7 @@ INSERT INTO trigger_action_type (trigger_action_type_id, trigger_action_type_nam
 INSERT INTO gis_trigger_type (gis_trigger_type_id, gis_trigger_type_name) VALUES (1, 'Port'), (2, 'Point');
 INSERT INTO gis_trigger_direction (gis_trigger_direction_id, trigger_direction_name) VALUES (1, 'Enter'), (2, 'Exit');
 INSERT INTO event_global_metadata_datatype (event_global_metadata_datatype_id, datatype_name) VALUES (1, 'String'), (2, 'Int32'), (3, 'Double');
+
+-- ACQ (045 InputManager): minutes after a data hub client's last keep-alive before its data source
+-- is no longer sent to the hub.
+INSERT INTO app_settings (setting_key, setting_value) VALUES ('DataSource_KeepAlive_Timeout_Minutes', '15');

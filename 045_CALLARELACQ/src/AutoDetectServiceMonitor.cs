@@ -42,8 +42,8 @@ namespace CALLAREL.ACQ
             }
             catch (NotImplementedException)
             {
-                // Mono has no service control manager; the service counts as not running.
-                serviceStatus = false;
+                // Mono has no service control manager; the auto-detector's endpoint tells instead.
+                serviceStatus = CALLAREL.AutoDetect.WCF.AutoDetectCommandClient.IsServiceRunning();
             }
             if (serviceStatus != IsAutoDetectServiceEnabled)
             {

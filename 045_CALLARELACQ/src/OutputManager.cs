@@ -227,9 +227,9 @@ namespace CALLAREL.ACQ
                 if (!output.IsOpen)
                 {
                     output.Open();
-                    // Polls every 50 ms until the output reports open. With no cancellation this
-                    // can wait forever for an output that never opens.
-                    while (!output.IsOpen && !_cancellationOfProcessing.IsCancellationRequested)
+                    // Polls every 50 ms until the output reports open, for up to 30 s; one that
+                    // opens later (its hub is not up yet) is opened again by reopenClosedOutputs.
+                    for (int waits = 0; !output.IsOpen && !_cancellationOfProcessing.IsCancellationRequested && waits < 600; waits++)
                     {
                         Task.Delay(50).Wait(_cancellationOfProcessing.Token);
                     }

@@ -144,7 +144,10 @@ namespace CALLAREL.ACQ
             // Process counter for this process only, scaled 0..100 per core, which is why the
             // reading is later divided by the processor count.
             _cpuCounter = new PerformanceCounter("Process", "% Processor Time", Process.GetCurrentProcess().ProcessName);
-            _ramCounter = new PerformanceCounter("Memory", "Available MBytes");
+            // Mono has no "Memory" counters (it reads 0 MB); its "Mono Memory" category counts bytes.
+            _ramCounter = Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new PerformanceCounter("Memory", "Available MBytes")
+                : new PerformanceCounter("Mono Memory", "Available Physical Memory");
 
             _checkCurrentLevelsTimer = new System.Timers.Timer()
             {
@@ -209,7 +212,7 @@ namespace CALLAREL.ACQ
             //way to get a proper reading
             _ramCounter.NextValue();
             Thread.Sleep(1000);
-            return _ramCounter.NextValue();
+            return _ramCounter.CategoryName == "Memory" ? _ramCounter.NextValue() : _ramCounter.NextValue() / (1024 * 1024);
         }
 
         private void fireThresholdAlert(ResourceThresholdAlertArgs alertArgs)

@@ -103,7 +103,10 @@ namespace CALLAREL.QAQC
         public ResourceManager()
         {
             _cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
-            _ramCounter = new PerformanceCounter("Memory", "Available MBytes");
+            // Mono has no "Memory" counters (it reads 0 MB); its "Mono Memory" category counts bytes.
+            _ramCounter = Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new PerformanceCounter("Memory", "Available MBytes")
+                : new PerformanceCounter("Mono Memory", "Available Physical Memory");
 
             _checkCurrentLevelsTimer = new System.Timers.Timer() { AutoReset = true, Enabled = false, Interval = _checkInterval };
             _checkCurrentLevelsTimer.Elapsed += OnTimeToCheck;
@@ -171,7 +174,7 @@ namespace CALLAREL.QAQC
             _ramCounter.NextValue();
             Thread.Sleep(1000);//Sleeping for 1 second
 
-            return _ramCounter.NextValue();
+            return _ramCounter.CategoryName == "Memory" ? _ramCounter.NextValue() : _ramCounter.NextValue() / (1024 * 1024);
         }
 
 

@@ -35,10 +35,10 @@ namespace CALLAREL.QAQC.Service
 
         public static void RegisterTypes(IUnityContainer container)
         {
-            // The engine, its input manager and resource monitor, and the WCF handler over them.
+            // The engine, its input manager and the WCF handler over them; the engine disposes the
+            // resource monitor it is given.
             container.RegisterType<QAQC>(new ContainerControlledLifetimeManager());
             container.RegisterType<InputManager>(new ContainerControlledLifetimeManager());
-            container.RegisterType<ResourceManager>(new ContainerControlledLifetimeManager());
             container.RegisterType<QAQCCommand_WCF>(new ContainerControlledLifetimeManager());
 
             container.RegisterType<IQAQCDefinitionRepository, QAQCDefinitionRepository>(new ContainerControlledLifetimeManager());
