@@ -4,13 +4,16 @@ using System.Collections.Generic;
 using System.Linq;
 using NLog;
 using CALLAREL.ACQModel;
+using CALLAREL.ACQModel.DataSinks;
 using CALLAREL.ACQModel.Messages;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.DataManager.Client.Consumer;
 using CALLAREL.ElroDor.Interfaces;
+using CALLAREL.IO;
 using CALLAREL.Parsing.Observations;
 using CALLAREL.QAQC.DerivedCalculations;
 using CALLAREL.QAQCDefinitionRepositories.Interfaces;
+using CALLAREL.QAQCManagerModel.Inputs;
 using CALLAREL.QAQCModel.Definitions;
 using CALLAREL.QAQCModel.Messages;
 
@@ -18,8 +21,8 @@ namespace CALLAREL.QAQC
 {
     /// <summary>
     /// QAQC's inputs: the quality messages of the enabled definitions, wired by the compiled
-    /// checks (068 CalculationManager) to the messages they take as input, which are fed with the
-    /// observations ACQ sends.
+    /// checks (068 CalculationManager) to the messages they take as input (each held by a
+    /// QAQCInterface), which are fed with the observations ACQ sends.
     /// </summary>
     public class InputManager : IDisposable
     {
@@ -67,7 +70,7 @@ namespace CALLAREL.QAQC
             {
                 BaseMessage message = model is QualityDefinition
                     ? QualityMessages.FirstOrDefault(q => q.ID == model.ID)
-                    : MessageDefinitionFactory.GenerateMessageDefinition(model, null) as BaseMessage;
+                    : QAQCInterfaceFactory.GenerateSensorInterface(new BlockingCALLARELInterfaceDataSink<ByteBuffer>(), model)?.Messages.Values.FirstOrDefault() as BaseMessage;
                 if (message != null)
                 {
                     _baseMessages[model.ID] = message;
