@@ -215,7 +215,7 @@ namespace CALLAREL.ACQModel.Outputs
                     // The folder is created under the raw name but the file path uses the
                     // sanitized name. If they differ, the directory for the sanitized path may not
                     // exist and the catch below returns null.
-                    fileName = $@"{String.Join("_", subFolder.Split(Path.GetInvalidPathChars()))}\{fileName}";//get rid of any illegal characters
+                    fileName = Path.Combine(String.Join("_", subFolder.Split(Path.GetInvalidPathChars())), fileName);//get rid of any illegal characters
                     if (!Directory.Exists(Path.Combine(_rootDir, subFolder))) Directory.CreateDirectory(Path.Combine(_rootDir, subFolder));
                 }
 
@@ -224,7 +224,7 @@ namespace CALLAREL.ACQModel.Outputs
                 {
                     ConfigInformation = cfg,
                     CreationTime = DateTime.UtcNow,
-                    OutputStream = new StreamWriter($@"{_rootDir}\{fileName}", true, Encoding.UTF8)
+                    OutputStream = new StreamWriter(Path.Combine(_rootDir, fileName), true, Encoding.UTF8)
                     {
                         AutoFlush = true
                     }

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using CALLAREL.ACQModel;
+using CALLAREL.ACQModel.Outputs;
+using CALLAREL.AppSettingsRepositories;
+using CALLAREL.CFEModel.Models;
+using CALLAREL.LORRAZO.DAL;
+using CALLAREL.Parsing;
+using CALLAREL.Parsing.Observations;
+using Xunit;
+using static CALLAREL.Tests.Acq.AcqModels;
+
+namespace CALLAREL.Tests.Acq
+{
+    /// <summary>
+    /// ACQ's inputs and outputs: a UDP interface's message written to the message table, and a
+    /// message written to its raw data file.
+    /// </summary>
+    public class OutputTests
+    {
+        [Fact]
+        public void UdpMessageIsWrittenToMessageRows()
+        {
+            int portNo;
+            using (var probe = new UdpClient(0)) portNo = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            var port = Port(portNo);
+            var model = Message(port, new DelimitedMessageDefModel());
+            model.IsLogged = true;
+            Field(model, 0, "Shortwave Radiation");
+            var sensor = Interface(port);
+            var output = new MySQLOutput();
+            output.Open();
+            var written = new TaskCompletionSource<bool>();
+            sensor.Messages[model.ID].MessageUpdated += (s, observation) => { output.Write(observation, (IConfigurable)s); written.TrySetResult(true); };
+            sensor.Open();
+            try
+            {
+                using (var udp = new UdpClient())
+                {
+                    byte[] datagram = Encoding.ASCII.GetBytes("512.5,301.25\n");
+                    udp.Send(datagram, datagram.Length, "127.0.0.1", portNo);
+                }
+                Assert.True(written.Task.Wait(TimeSpan.FromSeconds(20)));
+                output.Close();
+            }
+            finally
+            {
+                sensor.Close();
+            }
+            using (var context = new callarelEntities())
+            {
+                Assert.Equal("512.5,301.25", context.message.Single(m => m.message_definition_id == model.ID).message_value);
+            }
+        }
+
+        [Fact]
+        public void MessageIsWrittenToItsRawDataFile()
+        {
+            var model = Message(Port(), new DelimitedMessageDefModel());
+            model.IsLogged = true;
+            model.LogFolderPath = "AcqTest" + Guid.NewGuid().ToString("N");
+            var settings = new AppSettingsRepository();
+            var output = new FileOutput(settings);
+            output.Open();
+            var time = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            output.Write(new MessageObservation(SourceIdFactory.Message(model), time, "512.5,301.25"), Create(model));
+            output.Close();
+
+            string folder = Path.Combine(settings.GetApplicationSetting("DefaultCALLARELFolder"), "DATA", "RAW DATA", model.LogFolderPath);
+            string[] lines = File.ReadAllLines(Directory.GetFiles(folder).Single());
+            Directory.Delete(folder, true);
+            Assert.Equal($"2024-05-06T07:08:09.0000000Z, {model.ID}, 512.5,301.25", lines[1]);
+        }
+    }
+}
