@@ -260,7 +260,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels
         public string Timestamp { get; set; }
 
         public DisplayTemplateItem() { }
-        public DisplayTemplateItem(Guid itemId, string itemType, string itemDiaplayName, Guid? parentId)
+        public DisplayTemplateItem(Guid itemId, string itemType, string itemDiaplayName, Guid? parentId = null)
         {
             ItemId = itemId;
             ItemType = itemType;            
