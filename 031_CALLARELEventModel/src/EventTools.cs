@@ -18,6 +18,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Configuration;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace CALLAREL.EventModel {
     /// <summary>
@@ -59,16 +60,17 @@ namespace CALLAREL.EventModel {
 
         public bool IsOpen { get; private set; }
 
+        private static readonly TimeSpan HubRetryPause = TimeSpan.FromSeconds(10);
+
         public void Open (bool isEventManager = false) {
 
             _logger.Debug("Opening SignalR Event Provider");
-            // Waits until the event hub connects, and rethrows hub connection failures to the
-            // caller.
+            // Waits for the first attempt on the event hub; if it fails, the attempts go on in the
+            // background.
             OpenEventProvider(isEventManager);                  //blocking.
 
             _logger.Debug("Opening SignalR Data Consumer");
-            // Async void, so Open returns before the data hub connects, and a connection failure
-            // there is not seen by the caller.
+            // Async void, so Open returns before the data hub connects; it retries until it does.
             OpenDataConsumer();                   //not waiting...hmmm
 
             _logger.Info("SignalR connections established");
@@ -249,18 +251,34 @@ namespace CALLAREL.EventModel {
             _eventProvider.ConnectionError += (e) => LogConnectionProblem("Event hub connection error: " + e.ToString());
             _eventProvider.FailedQueuedCall += LogFailedQueueCall;
 
+            // The first attempt is waited for. While the hub is down (the web app may start
+            // later), the attempts go on in the background, and IsOpen stays false until one
+            // connects.
             try {
-                // Wait wraps failures in an AggregateException, so this catch only sees a
-                // CALLARELHubConnectionException thrown directly; IsOpen stays false when
-                // connecting fails.
                 _eventProvider.Connect().Wait();
                 IsOpen = true;
             }
-            catch (CALLARELHubConnectionException e) {
-                _logger.Error(e);
-                throw;
+            catch (AggregateException e) when (e.InnerException is CALLARELHubConnectionException) {
+                _logger.Error(e.InnerException);
+                Task.Run(async () => { await connectWithRetries(_eventProvider); IsOpen = true; });
             }
            
+        }
+
+        /// <summary>
+        /// Tries the hub again every HubRetryPause until it connects or the link is closed.
+        /// </summary>
+        private async Task connectWithRetries(DataClient client) {
+            while (!client.CancellationToken.IsCancellationRequested) {
+                try {
+                    await client.Connect();
+                    return;
+                }
+                catch (CALLARELHubConnectionException e) {
+                    _logger.Warn("{0} Retrying in {1} s.", e.Message, HubRetryPause.TotalSeconds);
+                }
+                await Task.Delay(HubRetryPause);
+            }
         }
 
         /// <summary>
@@ -276,22 +294,14 @@ namespace CALLAREL.EventModel {
             _datahubClient.ConnectionClosed += () => LogConnectionProblem("Data hub connection unexpectedly closed");
             _datahubClient.ConnectionError += (e) => LogConnectionProblem("Data hub connection error: " + e.ToString());
 
-            try {
-                // An exception rethrown after this await leaves an async void method, so no caller
-                // can catch it.
-                await _datahubClient.Connect();
-                _datahubClient.ObservationMade += _datahubClient_ObservationMade;
+            // Retried until it connects, so no exception leaves this async void method.
+            await connectWithRetries(_datahubClient);
+            _datahubClient.ObservationMade += _datahubClient_ObservationMade;
 
-                //This allows us to detect that we need to use the fallback/secondary local database for reference data
-                //set all faulted items to the correct faulted state
-                _datahubClient.RefSourceMessageFaulted += _datahubClient_RefSourceMessageFaulted;
-                _datahubClient.RefSourceMessageRestored += _datahubClient_RefSourceMessageRestored;
-
-            }
-            catch (CALLARELHubConnectionException e) {
-                _logger.Error(e);
-                throw;
-            }
+            //This allows us to detect that we need to use the fallback/secondary local database for reference data
+            //set all faulted items to the correct faulted state
+            _datahubClient.RefSourceMessageFaulted += _datahubClient_RefSourceMessageFaulted;
+            _datahubClient.RefSourceMessageRestored += _datahubClient_RefSourceMessageRestored;
         }
 
         #endregion
