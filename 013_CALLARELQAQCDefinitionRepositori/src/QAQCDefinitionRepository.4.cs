@@ -31,7 +31,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 QualityParameterId = Guid.NewGuid(),
                 ParameterBaseDataField = null,
                 ParameterBaseMessage = new ParameterBase() { ParameterBaseId = messageDefinition.ID, ParameterBaseDisplayName = messageDefinition.DisplayName},
-                QualityFunctionParameterId = (int)QualityFunctionParameterTypes.CheckMessage,
+                QualityFunctionParameterId = (int)PersistedFunctionParameters.NmeaDataFieldID,
                 QualityDefinitionId = qualityDefId,
                 QualityInputCategory = qic,
                 ParameterPosition = 1,
@@ -54,7 +54,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 QualityParameterId = Guid.NewGuid(),
                 ParameterBaseDataField = null,
                 ParameterBaseMessage = new ParameterBase() { ParameterBaseId = messageDefinition.ID, ParameterBaseDisplayName = messageDefinition.DisplayName },
-                QualityFunctionParameterId = (int)QualityFunctionParameterTypes.CheckMessage,
+                QualityFunctionParameterId = (int)PersistedFunctionParameters.TimeoutDataFieldID,
                 QualityDefinitionId = qualityDefId,
                 QualityInputCategory = qic,
                 ParameterPosition = 1,
@@ -79,7 +79,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 QualityParameterId = Guid.NewGuid(),
                 ParameterBaseDataField = new ParameterBase() { ParameterBaseId = dataField.ID, ParameterBaseDisplayName = dataField.DisplayName },
                 ParameterBaseMessage = new ParameterBase() { ParameterBaseId = dataField.MessageDefId, ParameterBaseDisplayName = dataField.MessageDefName },
-                QualityFunctionParameterId = (int)QualityFunctionParameterTypes.RangeCheck,
+                QualityFunctionParameterId = (int)PersistedFunctionParameters.DataFieldID,
                 QualityDefinitionId = qualityDefId,
                 QualityInputCategory = qic,
                 ParameterPosition = 1,
@@ -139,7 +139,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                             isValid &= foundMessage & foundDataField;
                             break;
 
-                        case (int)QualityInputCategories.TrustedDataField:
+                        case (int)QualityInputCategories.QualityDataField:
                             // Trusted data fields are checked against the database, not the
                             // current device configuration: the message id must match an enabled
                             // quality definition and the data field id an eligible quality data
@@ -152,7 +152,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                             break;
                         // Device parameters are matched only against TimeServerModel entries in
                         // the configuration.
-                        case (int)QualityInputCategories.Device:
+                        case (int)QualityInputCategories.TimeServer:
                             //only time server for now
                             var foundItems = currentConfiguration.ConfigModels.Select(s => s.Value).Where(v => v is TimeServerModel).ToList();
                             var foundDevice = foundItems.Any(m => m.ID == param.ParameterBaseDevice.ParameterBaseId && m.IsEnabledAllOwners);
@@ -274,9 +274,9 @@ namespace CALLAREL.QAQCDefinitionRepositories
                         quality_input_category_id = param.QualityInputCategory.QualityInputCategoryId,
                         parameter_input_id =
                             param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.DataField
-                            || param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.TrustedDataField
+                            || param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.QualityDataField
                                 ? param.ParameterBaseDataField.ParameterBaseId
-                                : param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.Device
+                                : param.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.TimeServer
                                   ? param.ParameterBaseDevice.ParameterBaseId
                                   : param.ParameterBaseMessage.ParameterBaseId
                     };
@@ -318,7 +318,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                     {
                         quality_data_field_def_id = dataField.QualityDatafieldId,
                         display_order = dataField.DisplayOrder,
-                        units_id = (int)Units.None,
+                        units_id = (int)PersistantReferences.Units.None,
                         display_name = dataField.DisplayName.Length <= MaxLengthDisplayName 
                             ? dataField.DisplayName : dataField.DisplayName.Substring(0, MaxLengthDisplayName),
                         is_eligible_base_field = true,

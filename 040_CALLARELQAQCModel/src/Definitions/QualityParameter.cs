@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.QAQCModel.Messages;
 
 namespace CALLAREL.QAQCModel.Definitions
 {

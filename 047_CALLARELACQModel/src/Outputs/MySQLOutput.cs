@@ -106,7 +106,7 @@ namespace CALLAREL.ACQModel.Outputs
             // cut starts at index 27 of the whole string.
             rawConnStr = rawConnStr.Substring(rawConnStr.IndexOf("provider connection string=") + 28);//the connection part of the SQL, nothing else
             rawConnStr = rawConnStr.Substring(0, rawConnStr.Length - 1);
-            MySqlConnectionStringBuilder connStrBuild = new MySqlConnectionStringBuilder(rawConnStr, false);
+            MySqlConnectionStringBuilder connStrBuild = new MySqlConnectionStringBuilder(rawConnStr);
             if (IsLocalHost)
             {
                 connStrBuild.Server = "localhost";
@@ -347,7 +347,9 @@ namespace CALLAREL.ACQModel.Outputs
                                             {
                                                 try
                                                 {
-                                                    bool result = qaqXClient.ACQErrorUpdate(e.Message, e.InnerException);
+                                                    // WCF serializes only a plain System.Exception here (an unknown exception type
+                                                    // fails the call), so the inner error goes as its message.
+                                                    bool result = qaqXClient.ACQErrorUpdate(e.Message, new Exception(e.InnerException?.Message ?? e.Message));
                                                     qaqXClient.Close();
                                                 }
                                                 catch (Exception qaqEx)
@@ -468,7 +470,7 @@ namespace CALLAREL.ACQModel.Outputs
                         else
                         {
                             _logger.Trace("Connected to Notification Hub and sending database write failure notification.");
-                            await provider.SendNewNotificationAsync(title, message, NotificationDisplayStyle.Error);
+                            await provider.SendNewNotificationAsync(title, message, NotificationDisplayStyle.POPUPBOX);
                         }
                     });
             }

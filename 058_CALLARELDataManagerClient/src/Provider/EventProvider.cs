@@ -158,7 +158,7 @@ namespace CALLAREL.DataManager.Client.Provider
         [DataMember]
         public Guid AlarmInstanceID { get; set; }
 
-        public EventAlarm() : base()
+        public EventAlarm() : base(null, null, default)
         {
 
         }
