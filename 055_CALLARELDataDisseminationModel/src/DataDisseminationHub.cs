@@ -145,6 +145,42 @@ namespace CALLAREL.DataDisseminationModel
             }
         }
 
+        public void ACQUDPBroadcastModelAdded(ACQUDPBroadcastModel item)
+        {
+            try
+            {
+                Clients.Others.ACQUDPBroadcastModelAdded(item);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Error in DataDisseminationHub ACQUDPBroadcastModelAdded.");
+            }
+        }
+
+        public void ACQUDPBroadcastModelChanged(ACQUDPBroadcastModel item)
+        {
+            try
+            {
+                Clients.Others.ACQUDPBroadcastModelChanged(item);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Error in DataDisseminationHub ACQUDPBroadcastModelChanged.");
+            }
+        }
+
+        public void ACQUDPBroadcastModelRemoved(Guid id)
+        {
+            try
+            {
+                Clients.Others.ACQUDPBroadcastModelRemoved(id);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Error in DataDisseminationHub ACQUDPBroadcastModelRemoved.");
+            }
+        }
+
         public void EnableSAMOS(bool? enable = null)
         {
             try
