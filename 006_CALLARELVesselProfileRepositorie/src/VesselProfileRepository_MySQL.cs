@@ -134,16 +134,16 @@ namespace CALLAREL.VesselProfileRepositories
                 ship ship = cfeEntities.ship.Find(_shipID);
                 m.SideViewPhotoFile = generatePhotoFileModel(ship.side_view_photo_file_id
                                                            , ship.side_view_photo_submit_date
-                                                           , VesselFileType.SideView);
+                                                           , VesselFileType.SideViewPhotoFile);
                 m.SideViewSchematicFile = generatePhotoFileModel(ship.schematic_side_view_file_id
                                                                , ship.schematic_side_view_submit_date
-                                                               , VesselFileType.SideViewSchematic);
+                                                               , VesselFileType.SideViewSchematicFile);
                 m.TopViewSchematicFile = generatePhotoFileModel(ship.schematic_top_view_file_id
                                                               , ship.schematic_top_view_submit_date
-                                                              , VesselFileType.TopViewSchematic);
+                                                              , VesselFileType.TopViewSchematicFile);
                 m.BowSternViewSchematicFile = generatePhotoFileModel(ship.schematic_bow_view_file_id
                                                                    , ship.schematic_bow_view_submit_date
-                                                                   , VesselFileType.BowViewSchematic);
+                                                                   , VesselFileType.BowSternViewSchematicFile);
             }
             m.MastInstrumentPhotoSet = GetInstrumentMastPhotosForVessel().ToList();
         }
@@ -376,7 +376,7 @@ namespace CALLAREL.VesselProfileRepositories
                 if (imPhotoList != null)
                 {
                     photoFileList = imPhotoList.Select(x => generatePhotoFileModel((Guid?)x.callarel_file_id, (DateTime?)x.instrument_mast_photo_submit_date,
-                        VesselFileType.MastInstrument)).ToList();
+                        VesselFileType.MastInstrumentViewPhoto)).ToList();
                     if (photoFileList.Count > 0)
                     {
                         int fileIndex = 0;
@@ -389,7 +389,7 @@ namespace CALLAREL.VesselProfileRepositories
                 }
                 else
                 {
-                    PhotoAndFile newFile = new PhotoAndFile(VesselFileType.MastInstrument);
+                    PhotoAndFile newFile = new PhotoAndFile(VesselFileType.MastInstrumentViewPhoto);
                     newFile.FileIndex = 0;
                     photoFileList.Add(newFile);
                 }
@@ -433,35 +433,35 @@ namespace CALLAREL.VesselProfileRepositories
                         cfeEntities.Entry(ship).State = EntityState.Modified;
                         switch (vType)
                         {
-                            case VesselFileType.SideView:
+                            case VesselFileType.SideViewPhotoFile:
                                 file.ship = null;
                                 ship.side_view_photo_file_id = null;
                                 ship.side_view_photo_submit_date = null;
                                 cfeEntities.SaveChanges();
                                 returnvalue = _scsfileRepo.Delete(fileId);
                                 break;
-                            case VesselFileType.TopViewSchematic:
+                            case VesselFileType.TopViewSchematicFile:
                                 file.ship1 = null;
                                 ship.schematic_top_view_file_id = null;
                                 ship.schematic_top_view_submit_date = null;
                                 cfeEntities.SaveChanges();
                                 returnvalue = _scsfileRepo.Delete(fileId);
                                 break;
-                            case VesselFileType.SideViewSchematic:
+                            case VesselFileType.SideViewSchematicFile:
                                 file.ship2.Clear();
                                 ship.schematic_side_view_file_id = null;
                                 ship.schematic_side_view_submit_date = null;
                                 cfeEntities.SaveChanges();
                                 returnvalue = _scsfileRepo.Delete(fileId);
                                 break;
-                            case VesselFileType.BowViewSchematic:
+                            case VesselFileType.BowSternViewSchematicFile:
                                 file.ship3 = null;
                                 ship.schematic_bow_view_file_id = null;
                                 ship.schematic_bow_view_submit_date = null;
                                 cfeEntities.SaveChanges();
                                 returnvalue = _scsfileRepo.Delete(fileId);
                                 break;
-                            case VesselFileType.MastInstrument:
+                            case VesselFileType.MastInstrumentViewPhoto:
                                 var file2 = cfeEntities.instrument_mast_photo.Where(c => c.callarel_file_id == fileId && c.ship_id == _shipID).FirstOrDefault();
                                 if (file2 != null)
                                 {

@@ -9,7 +9,7 @@ namespace CALLAREL.VesselProfileModel
     public class VesselViewModel
     {
         public int ShipID { get; set; }
-        public bool isNoaaVessel { get; set; }
+        public bool isDalmeliaVessel { get; set; }
         public VesselInformation InfoVM { get; set; }
         public ContactInfo ContactVM { get; set; }
         public VesselLayout LayoutVM { get; set; }
@@ -25,7 +25,7 @@ namespace CALLAREL.VesselProfileModel
         public VesselViewModel()
         {
             // New view models start flagged as NOAA vessels until a caller clears it.
-            isNoaaVessel = true;
+            isDalmeliaVessel = true;
                 InfoVM = new VesselInformation();
                 ContactVM = new ContactInfo();
                 LayoutVM = new VesselLayout();
