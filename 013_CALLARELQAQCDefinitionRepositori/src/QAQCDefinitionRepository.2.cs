@@ -116,10 +116,10 @@ namespace CALLAREL.QAQCDefinitionRepositories
                         // label of 5 characters is stored as its last 4. The definition is
                         // rewritten when that value, the NmeaWord unit or the display name differs
                         // from what the current sensor gives.
-                        if (lookupArgument.ArgumentValue != currentConfigMessageDef.SentenceLabel.EffectiveValue.Substring(1) || lookupArgument.ParameterUnitsBase.UnitsId != (short)PersistantReferences.Units.None || !tempDisplayName.Equals(nmeaCheck.DisplayName))
+                        if (lookupArgument.ArgumentValue != currentConfigMessageDef.SentenceLabel.EffectiveValue.Substring(1) || lookupArgument.ParameterUnitsBase.UnitsId != (short)Units.None || !tempDisplayName.Equals(nmeaCheck.DisplayName))
                         {
                             lookupArgument.ArgumentValue = currentConfigMessageDef.SentenceLabel.EffectiveValue.Substring(1);
-                            lookupArgument.ParameterUnitsBase = new ParameterUnitsBase() { UnitsId = (short)PersistantReferences.Units.None };
+                            lookupArgument.ParameterUnitsBase = new ParameterUnitsBase() { UnitsId = (short)Units.None };
                             updateQualityDefinitions.Add(nmeaCheck);
                         }
                     }

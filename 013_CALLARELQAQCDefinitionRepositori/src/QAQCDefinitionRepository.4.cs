@@ -318,7 +318,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                     {
                         quality_data_field_def_id = dataField.QualityDatafieldId,
                         display_order = dataField.DisplayOrder,
-                        units_id = (int)PersistantReferences.Units.None,
+                        units_id = (int)Units.None,
                         display_name = dataField.DisplayName.Length <= MaxLengthDisplayName 
                             ? dataField.DisplayName : dataField.DisplayName.Substring(0, MaxLengthDisplayName),
                         is_eligible_base_field = true,
