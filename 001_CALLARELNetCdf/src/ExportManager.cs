@@ -136,7 +136,7 @@ namespace CALLAREL.NetCdf
                 source.Cancel();
 
                 var parent = _exportRepository.FindById(id);
-                if (parent.netcdf_export_status_id == (int)NetCdfExportStatus.Open)
+                if (parent.netcdf_export_status_id == (int)NetCdfExportStatus.Ready)
                     CancelExport(parent);
 
                 return true;
@@ -205,7 +205,7 @@ namespace CALLAREL.NetCdf
         private async Task ProcessExport(netcdf_export_queue export, CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
-            _exportRepository.SetStatus(export, NetCdfExportStatus.InProgress);
+            _exportRepository.SetStatus(export, NetCdfExportStatus.WaitingOnChildren);
 
             // Creates and stores the child rows, one per configuration period and message type,
             // before any child runs.
@@ -230,7 +230,7 @@ namespace CALLAREL.NetCdf
                     catch (Exception ex)
                     {
                         _logger.Error(ex, "Error processing child export " + ((netcdf_export_queue)child).Serialize());
-                        _exportRepository.SetStatus(child.Id, NetCdfExportStatus.Error);
+                        _exportRepository.SetStatus(child.Id, NetCdfExportStatus.CompletedWithException);
                     }
                 });
 
@@ -258,7 +258,7 @@ namespace CALLAREL.NetCdf
             // left out of the archive.
             var zippedExport = _exportFileHandler.ZipAllChildExports(export);
             _exportRepository.SetOutputFile(export, zippedExport);
-            _exportRepository.SetStatus(export, NetCdfExportStatus.Finished);
+            _exportRepository.SetStatus(export, NetCdfExportStatus.CompletedSuccessfully);
         }
 
         private async Task ProcessChildExport(ChildExportModel export, CancellationToken token)
@@ -266,7 +266,7 @@ namespace CALLAREL.NetCdf
             token.ThrowIfCancellationRequested();
 
             _logger.Info("Processing child export " + ((netcdf_export_queue)export).Serialize());
-            _exportRepository.SetStatus(export.Id, NetCdfExportStatus.InPartialProgress);
+            _exportRepository.SetStatus(export.Id, NetCdfExportStatus.Processing);
 
             // Producer/consumer: one task reads message chunks from the database while this thread
             // writes the previous chunk to the file.
@@ -330,7 +330,7 @@ namespace CALLAREL.NetCdf
                 }
             }
 
-            _exportRepository.SetStatus(export.Id, NetCdfExportStatus.Finished);
+            _exportRepository.SetStatus(export.Id, NetCdfExportStatus.CompletedSuccessfully);
 
             _logger.Trace("Finished processing child export " + ((netcdf_export_queue)export).Serialize());
         }
@@ -340,7 +340,7 @@ namespace CALLAREL.NetCdf
             var path = _exportFileHandler.GetOutputFilenameAndPath(export.MessageDefinitionModel, (netcdf_export_queue)export);
 
             // Raw format writes text files; every other format writes NetCDF.
-            if (export.Format == NetCdfExportFormat.Raw)
+            if (export.Format == NetCdfExportFormat.RawFile)
                 return new RawFileWriter(export.MessageDefinitionModel, path);
 
             return new NetCdfDataSetWriter(export.MessageDefinitionModel, path);

@@ -8,10 +8,15 @@ using CALLAREL.NetCdf.Repositories;
 using CALLAREL.NetCdf.ViewModel;
 using CALLAREL.Parsing;
 using System;
+using System.ServiceModel;
 using Unity;
 
 namespace CALLAREL.NetCdf
 {
+    /// <summary>
+    /// One instance serves every WCF call; the service host is given this instance.
+    /// </summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class NetCdf : INetCdfCommand, IDisposable
     {
         /// <summary>

@@ -35,7 +35,7 @@ namespace CALLAREL.NetCdf
             _commonServices = commonServices;
 
             // get the configuration name
-            if (!AppSettingsManager.TryReadSetting((_exportRepository as NetCdfExportRepository).NetCdfSvcConfig,
+            if (!AppSettingsManager.TryReadSetting(_exportRepository.NetCdfSvcConfig,
                 "OutputFolder", out _netCdfOutputFolderSetting))
             {
                 // Relative default used when the service configuration has no OutputFolder; it is
@@ -55,7 +55,7 @@ namespace CALLAREL.NetCdf
             // Only the Finished children are included; the query runs lazily while the archive is
             // written.
             var exports = _exportRepository.GetChildren(parentExport)
-                .Where(x => x.netcdf_export_status_id == (int)NetCdfExportStatus.Finished)
+                .Where(x => x.netcdf_export_status_id == (int)NetCdfExportStatus.CompletedSuccessfully)
                 .Select(x => getFullOutputFilePath(x));
             var folder = getOutputFolder(parentExport);
             // Archive name is the parent id, e.g. export 42 gives "42.zip" in that parent's
@@ -202,7 +202,7 @@ namespace CALLAREL.NetCdf
         {
             var folder = getOutputFolder(export);
             // The extension follows the format: "txt" for Raw, "nc" otherwise.
-            var ext = export.netcdf_export_format_id == (int)NetCdfExportFormat.Raw ? "txt" : "nc";
+            var ext = export.netcdf_export_format_id == (int)NetCdfExportFormat.RawFile ? "txt" : "nc";
             var filename = getOutputFilename(configModel, export, ext);
 
             return Path.Combine(folder, filename);

@@ -79,7 +79,7 @@ namespace CALLAREL.NetCdf
                             start_date = start,
                             end_date = end,
                             netcdf_export_queue_parent_id = export.netcdf_export_queue_id,
-                            netcdf_export_status_id = (int)NetCdfExportStatus.Open,
+                            netcdf_export_status_id = (int)NetCdfExportStatus.Ready,
                             netcdf_export_type_id = (int)NetCdfExportType.Child,
                             netcdf_export_format_id = export.netcdf_export_format_id
                         };

@@ -7,6 +7,7 @@ using NLog;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.DataManager.Client.Consumer;
 using CALLAREL.Exceptions;
+using CALLAREL.NetCdf.Models.WCF;
 using CALLAREL.NetCdf.WCF;
 using CALLAREL.Parsing.Observations;
 

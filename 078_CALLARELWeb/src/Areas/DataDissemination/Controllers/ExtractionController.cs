@@ -4,6 +4,7 @@ using NLog;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.NetCdf.Models;
 using CALLAREL.NetCdf.Repositories;
+using CALLAREL.NetCdf.Models.WCF;
 using CALLAREL.NetCdf.WCF;
 using CALLAREL.Web.Controllers;
 using System;
@@ -85,7 +86,7 @@ namespace CALLAREL.Web.Areas.DataDissemination.Controllers
                         await Task.Delay(1000); //wait 1 second between attempting to see if export is canceled
                         var export = _submissionQueueRepository.FindById(exportId);
 
-                        if (export.netcdf_export_status_id == (int)NetCdfExportStatus.Canceled)
+                        if (export.netcdf_export_status_id == (int)NetCdfExportStatus.Cancelled)
                         {
                             success = true;
                             break;
@@ -331,13 +332,13 @@ namespace CALLAREL.Web.Areas.DataDissemination.Controllers
 
                 switch (exportStatus)
                 {
-                    case NetCdfExportStatus.Pending:
+                    case NetCdfExportStatus.WaitingOnChildren:
                     case NetCdfExportStatus.Processing:
-                    case NetCdfExportStatus.Canceled:
+                    case NetCdfExportStatus.Cancelled:
                         return exportStatus.ToString();
-                    case NetCdfExportStatus.Completed:
+                    case NetCdfExportStatus.CompletedSuccessfully:
                         return "Completed Successfully";
-                    case NetCdfExportStatus.CompletedWithError:
+                    case NetCdfExportStatus.CompletedWithException:
                         return "Completed with Error";
                     case NetCdfExportStatus.Ready:
                         return "Waiting";
