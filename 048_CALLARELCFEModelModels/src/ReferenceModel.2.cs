@@ -12,7 +12,6 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using NLog;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.CFEModel.Validation;
 using CALLAREL.Extensions;
 using CALLAREL.Spatial;
 using CALLAREL.Units;

@@ -8,7 +8,6 @@ using NLog;
 
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.LORRAZO.DAL;
-using CALLAREL.CFEModel.DAL.DtoExtensions;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.FileRepository;
@@ -277,11 +276,13 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     {
                         var dataFieldDefinitionModel = new DelimitedDataFieldDefModel();
                         dataFieldDefinitionModel.LoadXml(dataFieldDefinition);
+                        // A fresh ID, as AddNmeaMessageDef gives, so the template can serve more than one message.
+                        dataFieldDefinitionModel.ID = Guid.NewGuid();
                         dataFieldDefinitionModel.Ship = nmeaMessageDefModel.Ship;
                         // Both directions of the link are recorded: the new field is a member of
                         // the message, and the message is its parent at the next order slot.
-                        dataFieldDefinitionModel.Relationships.Add(new RelationshipModel(nmeaMessageDefModel, RelationshipType.Member, 0, ""));
-                        nmeaMessageDefModel.Relationships.Add(new RelationshipModel(dataFieldDefinitionModel, RelationshipType.Parent, currRelationshipOrderInParent++, ""));
+                        dataFieldDefinitionModel.Relationships.Add(new RelationshipModel(nmeaMessageDefModel, RelationshipType.OwnedBy, 0, ""));
+                        nmeaMessageDefModel.Relationships.Add(new RelationshipModel(dataFieldDefinitionModel, RelationshipType.Owner, currRelationshipOrderInParent++, ""));
                     }
                 }
             }

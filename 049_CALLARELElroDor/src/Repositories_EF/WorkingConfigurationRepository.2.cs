@@ -7,7 +7,6 @@ using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.ConfigZip;
 using CALLAREL.Exceptions;
 using CALLAREL.FileRepository;
-using CALLAREL.GenericRepository;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity.Infrastructure;
@@ -34,8 +33,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
          if (!WorkingDeviceConfiguration.DeletedDeviceInstallationModels.ContainsKey(model.DeviceInstallationID))
             WorkingDeviceConfiguration.DeletedDeviceInstallationModels.Add(model.DeviceInstallationID, model);
 
-         ((List<DeviceInstallationModel>)((Interfaces.IInstallableConfigModel)model.SensorInterface).InstallationHistory).Remove(model);
-         ((List<DeviceInstallationModel>)((Interfaces.IInstallableConfigModel)model.PhysicalDevice).InstallationHistory).Remove(model);
+         ((List<DeviceInstallationModel>)((Interfaces::IInstallableConfigModel)model.SensorInterface).InstallationHistory).Remove(model);
+         ((List<DeviceInstallationModel>)((Interfaces::IInstallableConfigModel)model.PhysicalDevice).InstallationHistory).Remove(model);
 
          // Only an installation with no removal date is current, so only then are the Installed
          // relationships dropped; a past installation leaves the current ones alone.
@@ -43,10 +42,10 @@ namespace CALLAREL.ElroDor.Repositories_EF
          {
             // Removes the first Installed relationship found; if there is none, null is passed to
             // Remove.
-            var rmTemp = model.SensorInterface.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Installed);
+            var rmTemp = model.SensorInterface.Relationships.FirstOrDefault(r => r.Type == RelationshipType.CurrentInstallation);
             model.SensorInterface.Relationships.Remove(rmTemp);
 
-            rmTemp = model.PhysicalDevice.Relationships.FirstOrDefault(r => r.Type == RelationshipType.Installed);
+            rmTemp = model.PhysicalDevice.Relationships.FirstOrDefault(r => r.Type == RelationshipType.CurrentInstallation);
             model.PhysicalDevice.Relationships.Remove(rmTemp);
          }
          
@@ -175,7 +174,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
       public IEnumerable<string> GetInstalledPhysicalDeviceTypes()
       {
          return WorkingDeviceConfiguration.ConfigModels.Values
-            .Where(m => m is PhysicalDeviceModel && m is Interfaces.IInstallableConfigModel && ((Interfaces.IInstallableConfigModel)m).IsInstalled)
+            .Where(m => m is PhysicalDeviceModel && m is Interfaces::IInstallableConfigModel && ((Interfaces::IInstallableConfigModel)m).IsInstalled)
             .Cast<PhysicalDeviceModel>()
             .Where(d => d.Type != null)
             .Select(d => d.Type.SelectedRefModel.Name)
@@ -197,8 +196,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
          return WorkingDeviceConfiguration.TopLevelModels
             .Where(m => m is SensorInterfaceModel && !(m is DerivedInterfaceModel))
             .Cast<SensorInterfaceModel>()
-            .Where(m => m is Interfaces.IInstallableConfigModel && !((Interfaces.IInstallableConfigModel)m).IsInstalled
-                        || !(m is Interfaces.IInstallableConfigModel))
+            .Where(m => m is Interfaces::IInstallableConfigModel && !((Interfaces::IInstallableConfigModel)m).IsInstalled
+                        || !(m is Interfaces::IInstallableConfigModel))
             .OrderBy(m => m.DisplayOrder);
       }
 
@@ -207,10 +206,10 @@ namespace CALLAREL.ElroDor.Repositories_EF
          return WorkingDeviceConfiguration.TopLevelModels
                             .Where(m => m is SensorInterfaceModel && !(m is DerivedInterfaceModel))
                             .Cast<SensorInterfaceModel>()
-                            .Where(si => si is Interfaces.IInstallableConfigModel
-                                       && ((Interfaces.IInstallableConfigModel)si).IsInstalled
-                                       && ((PhysicalDeviceModel)((Interfaces.IInstallableConfigModel)si).CurrentlyInstalledModel).Type != null
-                                       && ((PhysicalDeviceModel)((Interfaces.IInstallableConfigModel)si).CurrentlyInstalledModel).Type.SelectedRefModel.Name == physDeviceType)
+                            .Where(si => si is Interfaces::IInstallableConfigModel
+                                       && ((Interfaces::IInstallableConfigModel)si).IsInstalled
+                                       && ((PhysicalDeviceModel)((Interfaces::IInstallableConfigModel)si).CurrentlyInstalledModel).Type != null
+                                       && ((PhysicalDeviceModel)((Interfaces::IInstallableConfigModel)si).CurrentlyInstalledModel).Type.SelectedRefModel.Name == physDeviceType)
                             .OrderBy(m => m.DisplayOrder);
       }
 
@@ -440,7 +439,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
                   // set the file store on all files to database & set all configs & installs to import
                   foreach (var fileModel in zipShipImportModel.CallarelFileModels.Values)
-                     fileModel.FileStore = CallarelFileStore.Database;
+                     fileModel.FileStore = CallarelFileStore.Configuration;
 
                   // Every config and installation model is marked Import so it is persisted as new
                   // when the working configuration is saved.
