@@ -930,7 +930,7 @@ using CALLAREL.CFEModel.Models;
 
         private void WriteTemperatureConversionToKelvin(DerivedMessageDefModel derivedMessageDefModel)
         {
-            var temperatureParam = derivedMessageDefModel.CalculationParameters.FirstOrDefault(p => p.UnitsTypeId == CALLAREL.ACQModel.Messages.Derived.UnitsType.Temperature);
+            var temperatureParam = derivedMessageDefModel.CalculationParameters.FirstOrDefault(p => p.UnitsTypeId == (int)UnitsTypes.Temperature);
             if (temperatureParam != null)
             {
                 var units = temperatureParam.ParameterBaseDataFieldDef.Units.SelectedRefModel.ID;
@@ -957,7 +957,7 @@ using CALLAREL.CFEModel.Models;
 
         private void WriteTemperatureConversionToFahrenheit(DerivedMessageDefModel derivedMessageDefModel)
         {
-            var temperatureParam = derivedMessageDefModel.CalculationParameters.FirstOrDefault(p => p.UnitsTypeId == CALLAREL.ACQModel.Messages.Derived.UnitsType.Temperature);
+            var temperatureParam = derivedMessageDefModel.CalculationParameters.FirstOrDefault(p => p.UnitsTypeId == (int)UnitsTypes.Temperature);
             if (temperatureParam != null)
             {
                 var units = temperatureParam.ParameterBaseDataFieldDef.Units.SelectedRefModel.ID;
@@ -1224,11 +1224,12 @@ using CALLAREL.CFEModel.Models;
             var dllAssembly = Assembly.GetExecutingAssembly().Location;
             compilerParameters.ReferencedAssemblies.Add(dllAssembly);
             compilerParameters.ReferencedAssemblies.Add("System.dll");
-            compilerParameters.ReferencedAssemblies.Add("System.Runtime.dll");
+            // Mono keeps the System.Runtime facade in Facades/ beside mscorlib, where its compiler does not look.
+            var runtimeFacade = Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location), "Facades", "System.Runtime.dll");
+            compilerParameters.ReferencedAssemblies.Add(File.Exists(runtimeFacade) ? runtimeFacade : "System.Runtime.dll");
             compilerParameters.ReferencedAssemblies.Add("System.Core.dll");
 
-            var curDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            curDir = curDir.Replace(@"file:\", "");
+            var curDir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
             compilerParameters.ReferencedAssemblies.Add(Path.Combine(curDir, "CALLAREL.ACQ.Exceptions.dll"));
             compilerParameters.ReferencedAssemblies.Add(Path.Combine(curDir, "CALLAREL.ACQ.MathFunctions.dll"));

@@ -5,7 +5,6 @@ using CALLAREL.ACQModel;
 using CALLAREL.ACQModel.Messages;
 using CALLAREL.ACQModel.Outputs;
 using CALLAREL.CFEModel.Interfaces;
-using CALLAREL.CFEModel.Messages;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.DataManager.Client;
 using CALLAREL.DataManager.Client.Consumer;
@@ -16,10 +15,8 @@ using CALLAREL.Parsing.Observations;
 using CALLAREL.QAQCDefinitionRepositories;
 using CALLAREL.QAQCDefinitionRepositories.Interfaces;
 using CALLAREL.QAQCManagerModel.Outputs;
-using CALLAREL.QAQCModel.Constants;
 using CALLAREL.QAQCModel.Definitions;
 using CALLAREL.QAQCModel.Messages;
-using CALLAREL.WCF;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -182,9 +179,7 @@ namespace CALLAREL.QAQC
             IsLogging = false;
             if(Outputs != null)
             {
-                // First throws if no QualitySQLOutput is present, so the null check below only
-                // guards against the cast.
-                var qualitySQLOutput = Outputs.First(o => o is QualitySQLOutput) as QualitySQLOutput;
+                var qualitySQLOutput = Outputs.FirstOrDefault(o => o is QualitySQLOutput) as QualitySQLOutput;
                 if(qualitySQLOutput != null)
                 {
                     qualitySQLOutput.IsLogging = false;
@@ -197,7 +192,7 @@ namespace CALLAREL.QAQC
             IsLogging = true;
             if (Outputs != null)
             {
-                var qualitySQLOutput = Outputs.First(o => o is QualitySQLOutput) as QualitySQLOutput;
+                var qualitySQLOutput = Outputs.FirstOrDefault(o => o is QualitySQLOutput) as QualitySQLOutput;
                 if (qualitySQLOutput != null)
                 {
                     qualitySQLOutput.IsLogging = true;
@@ -462,7 +457,7 @@ namespace CALLAREL.QAQC
             if (!_referenceCategoryMessageDefs.Contains(observation.MessageDefinitionId))
                 return false;
 
-            if (observation.Severity.Equals((int)QualitySeverities.FAULT))
+            if (observation.Severity.Equals((int)QualitySeverities.Error))
             {
                 try
                 {
@@ -482,7 +477,7 @@ namespace CALLAREL.QAQC
 
             // Both PASS and NOFAULT count as recovered. The stored fault is deleted before the
             // service is notified.
-            if (observation.Severity.Equals((int)QualitySeverities.PASS) || observation.Severity.Equals((int)QualitySeverities.NOFAULT))
+            if (observation.Severity.Equals((int)QualitySeverities.Normal) || observation.Severity.Equals((int)QualitySeverities.Normal))
             {
                 try
                 {
@@ -572,12 +567,7 @@ namespace CALLAREL.QAQC
 
         public void Dispose()
         {
-            // When there are no quality messages, this returns early, and the task, queue and
-            // outputs are not disposed.
-            if (_inputManager.QualityMessages == null)
-                return;
-
-            foreach (var msgDef in _inputManager.QualityMessages)
+            foreach (var msgDef in _inputManager.QualityMessages ?? new List<QualityMessage>())
             {
                 msgDef.MessageUpdated -= onMessageUpdated;
             }
