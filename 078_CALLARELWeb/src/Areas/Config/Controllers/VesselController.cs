@@ -22,7 +22,6 @@ using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.VesselProfileRepositories;
 using CALLAREL.VesselProfileModel;
 using CALLAREL.Web.Models;
-using CALLAREL.Models;
 
 namespace CALLAREL.Web.Areas.Config.Controllers
 {

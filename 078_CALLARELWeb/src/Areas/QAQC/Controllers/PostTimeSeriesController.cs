@@ -2,7 +2,6 @@ using NLog;
 using CALLAREL.QAQCDataRepositories.Interfaces;
 using CALLAREL.QAQCModel;
 using CALLAREL.Web.Areas.QAQC.Models;
-using CALLAREL.Web.Models.Common;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="CALLAREL.Web.MvcApplication" Language="C#" %>
