@@ -2,7 +2,7 @@ using MySql.Data.MySqlClient;
 using NLog;
 using System;
 using System.Collections.Generic;
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -145,14 +145,15 @@ namespace CALLAREL.Scheduler.Models.Tasks
             const string defaultsFile = "mysqldump.ini";
             string today = DateTime.Now.ToString("MM_dd_yyyy");
             // A staging folder for today, deleted in finally once it is zipped.
-            string backupFolder = _backupFolder + @"\" + today;
+            string backupFolder = Path.Combine(_backupFolder, today);
 
             _logger.Info("Dumping the database and creating a database backup zip file for " + today);
             try
             {
                 createDefaultsFile(defaultsFile, _connection.UserID, _connection.Password);  //Avoids password on the command line.
 
-                string dumpApp = "C:\\Program Files\\MySQL\\MySQL Server 8.0\\bin\\mysqldump.exe";
+                // Off Windows, Tasks.Backup.DumpApp names the platform's mysqldump.
+                string dumpApp = AppSettingsManager.ReadSetting("Tasks.Backup.DumpApp", "C:\\Program Files\\MySQL\\MySQL Server 8.0\\bin\\mysqldump.exe");
 
                 if(!Directory.Exists(backupFolder))
                     Directory.CreateDirectory(backupFolder);
@@ -170,7 +171,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
 
                 /* Backup for structure plus data */
                 string backup1FileName = $"backup_{today}_1_with_data.sql";
-                string backup1File = $@"{backupFolder}\{backup1FileName}";
+                string backup1File = Path.Combine(backupFolder, backup1FileName);
                 string backup1Dump = "--defaults-extra-file=" + defaultsFile + " --single-transaction -h" + _connection.Server
                                + " --databases " + _connection.Database
                                + " --no-tablespaces"
@@ -191,7 +192,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
 
                 /* Backup for structure only, no database info, no data -- Just to add back the tables that were not backed up with data. */
                 string backup2FileName = $"backup_{today}_2_ignored_tbl_struct_only.sql";
-                string backup2File = $@"{backupFolder}\{backup2FileName}";
+                string backup2File = Path.Combine(backupFolder, backup2FileName);
                 // The second dump puts back the log tables' structure with no rows, so restoring
                 // both files gives the full schema. In this form the database name comes first and
                 // --tables makes the trailing names tables.
@@ -308,10 +309,12 @@ namespace CALLAREL.Scheduler.Models.Tasks
 
         private void sync()
         {
-            string syncApp = "robocopy";
+            // Off Windows, Tasks.Backup.SyncApp and Tasks.Backup.SyncArguments name the platform's
+            // copy ({0} the backup folder, {1} the target).
+            string syncApp = AppSettingsManager.ReadSetting("Tasks.Backup.SyncApp", "robocopy");
             // /mir makes the target an exact mirror, deleting files there that are missing
             // locally. /w:5 /r:10 waits 5 seconds and retries 10 times per failed file.
-            string arguments = quoteArgument(_backupFolder) + " " + quoteArgument(_targetOutput) + " /mir /w:5 /r:10";
+            string arguments = string.Format(AppSettingsManager.ReadSetting("Tasks.Backup.SyncArguments", "{0} {1} /mir /w:5 /r:10"), quoteArgument(_backupFolder), quoteArgument(_targetOutput));
 
             ProcessStartInfo info = new ProcessStartInfo(syncApp, arguments)
             {

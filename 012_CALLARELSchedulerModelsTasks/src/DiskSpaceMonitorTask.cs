@@ -96,9 +96,8 @@ namespace CALLAREL.Scheduler.Models.Tasks
 
             using(var provider = new DataDisseminationProvider("Scheduler.DiskSpaceMonitorTask", _hubUrl, "DataDisseminationHub"))
             {
-                // The async lambda makes ContinueWith return a nested task, so awaiting it waits
-                // only until the lambda first awaits, not for SendEmailToShip to finish before the
-                // provider is disposed.
+                // The async lambda makes ContinueWith return a nested task; Unwrap waits for
+                // SendEmailToShip to finish before the provider is disposed.
                 await provider.Connect().ContinueWith(async task =>
                 {
                     if(task.IsFaulted)
@@ -109,7 +108,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
 
                     _logger.Trace("Connected to Data Dissemination Hub and sending alert email...");
                     await provider.SendEmailToShip(subject, body);
-                });
+                }).Unwrap();
             }
         }
     }

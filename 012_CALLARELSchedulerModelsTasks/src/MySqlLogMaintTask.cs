@@ -1,7 +1,7 @@
 using MySql.Data.MySqlClient;
 using NLog;
 using System;
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
@@ -26,7 +26,11 @@ namespace CALLAREL.Scheduler.Models.Tasks
         /// </summary>
         private string _batFileName = "MySqlLogMaint.bat";
         private readonly string _mysqlDataFolder;
-        private readonly string _mysqlAdmin = @"C:\Program Files\MySQL\MySQL Server 8.0\bin\mysqladmin.exe";
+        private readonly string _mysqlAdmin = AppSettingsManager.ReadSetting("Tasks.MySqlLogMaint.MySqlAdmin", @"C:\Program Files\MySQL\MySQL Server 8.0\bin\mysqladmin.exe");
+        /// <summary>
+        /// Off Windows the same steps are written as a POSIX shell script and run by /bin/sh.
+        /// </summary>
+        private static readonly bool _isWindows = Path.DirectorySeparatorChar == '\\';
 
         public override byte Target => 7;
         public override TimeSpan Interval { get; } = TimeSpan.FromDays(30);
@@ -58,7 +62,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
 
             // Reached even in Error. Path.Combine throws on a null folder, so a missing setting
             // fails construction instead of leaving the task in Error.
-            _mysqlDataFolder = Path.Combine(callarelFolder, @"MySqlData\Data");
+            _mysqlDataFolder = AppSettingsManager.ReadSetting("Tasks.MySqlLogMaint.DataFolder", Path.Combine(callarelFolder, @"MySqlData\Data"));
         }
 
         public override void Run_Internal()
@@ -109,6 +113,15 @@ namespace CALLAREL.Scheduler.Models.Tasks
             string logOldSlow = Environment.MachineName + "-slow.log.old";
             string logOldErr = Environment.MachineName + ".err.old";
 
+            string dir = _mysqlDataFolder + "/", host = Environment.MachineName;
+            if(!_isWindows)
+                return "rm -f " + dir + logOldSlow + " " + dir + logOldErr + Environment.NewLine
+                     + "mv " + dir + host + "-slow.log " + dir + logOldSlow + Environment.NewLine
+                     + "mv " + dir + host + ".err " + dir + logOldErr + Environment.NewLine
+                     + "\"" + _mysqlAdmin + "\" --user=" + connection.UserID + " --password=" + connection.Password + " flush-logs" + Environment.NewLine
+                     + "[ -e " + dir + host + "-slow.log ] || mv " + dir + logOldSlow + " " + dir + host + "-slow.log" + Environment.NewLine
+                     + "[ -e " + dir + host + ".err ] || mv " + dir + logOldErr + " " + dir + host + ".err" + Environment.NewLine;
+
             // Old .old copies are removed first because rename fails on an existing target. After
             // the flush, the .old file is renamed back if the server did not recreate the live
             // log, so the log is never left missing.
@@ -123,7 +136,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
 
         private void runMaintenance()
         {
-            ProcessStartInfo info = new ProcessStartInfo(_batFileName)
+            ProcessStartInfo info = new ProcessStartInfo(_isWindows ? _batFileName : "/bin/sh", _isWindows ? "" : _batFileName)
             {
                 RedirectStandardError = true,
                 CreateNoWindow = true,

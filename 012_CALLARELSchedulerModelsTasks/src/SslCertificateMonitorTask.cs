@@ -104,7 +104,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
                         using (var provider = new DataDisseminationProvider("Scheduler.SslCertificateMonitorTask", _hubUrl, "DataDisseminationHub"))
                         {
                             AsyncHelper.RunSync(() => provider.Connect());
-                            provider.SendEmail("cert.alerts@example.com", "CALLAREL - Expiring DoD Certificate", "SSL Certificate for '" + host + "' is expiring on " + certExpiration.ToShortDateString(), "cert.alerts.cc@example.com");
+                            provider.SendEmail("cert.alerts@example.com", "CALLAREL - Expiring DoD Certificate", "SSL Certificate for '" + host + "' is expiring on " + certExpiration.ToShortDateString(), "cert.alerts.cc@example.com", "", false);
                         }
                     }
                 }

@@ -1,5 +1,4 @@
 using NLog;
-using Rebex.Net;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.DataDisseminationModel;
 using CALLAREL.DataDisseminationRepositories.Constants;

@@ -4,10 +4,15 @@ using CALLAREL.Scheduler.Models.Tasks;
 using CALLAREL.Scheduler.Models.WCF;
 using System;
 using System.Linq;
+using System.ServiceModel;
 using Unity;
 
 namespace CALLAREL.Scheduler
 {
+    /// <summary>
+    /// One instance serves every WCF call; the service host is given this instance.
+    /// </summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class Scheduler : ISchedulerCommand, IDisposable
     {
         #region Properties
