@@ -21,11 +21,8 @@ using CALLAREL.Parsing;
 using CALLAREL.LORRAZO;
 using CALLAREL.DataManager.Client.Provider;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.DataManagerModel.VesselPositionModels;
 using CALLAREL.TemplateManagerModel.TemplateModels;
 using CALLAREL.TemplateRepositories;
-using CALLAREL.TemplateManagement;
-using CALLAREL.DataManagerModels.ResultModels;
 
 namespace CALLAREL.DataDisseminator
 {

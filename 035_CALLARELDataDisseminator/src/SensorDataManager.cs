@@ -1,7 +1,6 @@
 using NLog;
 using CALLAREL.DataManager.Client.Consumer;
 using CALLAREL.DataManager.Client.Provider;
-using CALLAREL.DataManagerModels.ResultModels;
 using CALLAREL.Parsing;
 using CALLAREL.Parsing.Observations;
 using System;

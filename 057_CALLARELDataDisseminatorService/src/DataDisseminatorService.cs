@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.ServiceProcess;
+using System.Threading.Tasks;
 using NLog;
 using Unity;
 
@@ -31,8 +32,9 @@ namespace CALLAREL.DataDisseminator.Service
         protected override void OnStart(string[] args)
         {
             Logger.Info("Starting Data Disseminator Service.");
-            // Resolving the singleton builds its whole dependency graph, and any failure there is
-            // fatal.
+            // Resolving the singleton builds its whole dependency graph, which connects to the
+            // hubs; they (or the database) may not be up yet, so a failure is logged and the start
+            // is tried again in 30 seconds on a new container.
             try
             {
                 // Most of the functionality we need for the service to do its job.
@@ -40,12 +42,11 @@ namespace CALLAREL.DataDisseminator.Service
             }
             catch (Exception e)
             {
-                Logger.Fatal(e, "An error was encountered during startup of the CALLAREL Data Disseminator service!");
-                // Environment.Exit ends the process at once, so the success message below is
-                // logged only when the resolve worked.
-                ExitCode = 1;
-                Environment.Exit(1);
-
+                Logger.Error(e, "An error was encountered during startup of the CALLAREL Data Disseminator service! Trying again in 30 seconds.");
+                UnityContainer.Dispose();
+                UnityConfig.RegisterTypes(UnityContainer = new UnityContainer());
+                Task.Delay(TimeSpan.FromSeconds(30)).ContinueWith(t => OnStart(args));
+                return;
             }
             Logger.Info("Data Disseminator Service started successfully.");
         }

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Practices.Unity.Configuration;
 using NLog;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.ElroDor.Interfaces;
@@ -8,6 +7,7 @@ using CALLAREL.ConfigMonitoring.Client;
 using CALLAREL.DataDisseminationRepositories;
 using CALLAREL.DataDisseminationRepositories.SAMOS;
 using CALLAREL.DataDisseminator.NCEI;
+using CALLAREL.DataDisseminator.NCEI.Transmitter;
 using CALLAREL.DataDisseminator.SAMOS;
 using CALLAREL.DataDisseminator.TSG;
 using CALLAREL.DataManagerModel;
@@ -121,11 +121,9 @@ namespace CALLAREL.DataDisseminator.Service
             container.RegisterType<TSGManager, TSGManager>(new ContainerControlledLifetimeManager());
             container.RegisterType<SAMOSManager, SAMOSManager>(new ContainerControlledLifetimeManager());
 
-            // Runs after the code registrations, so config entries for the same type and name
-            // replace them. GetSection returns null when the unity section is absent, and
-            // Configure then throws. The "Transmitter" container must exist in that section.
-            UnityConfigurationSection section = (UnityConfigurationSection)ConfigurationManager.GetSection(UnityConfigurationSection.SectionName);
-            section.Configure(container, "Transmitter");
+            // The NCEI transmitter is the type the NCEI.Transmitter setting names
+            // ("Namespace.Class, Assembly"); a missing or unknown type throws here.
+            container.RegisterType(typeof(INceiTransmitter), Type.GetType(ConfigurationManager.AppSettings["NCEI.Transmitter"], true));
 
             // Add the ResilientServiceClient for making web calls
             container.RegisterType<IServiceNoAuth, ServiceNoAuth>();

@@ -103,7 +103,7 @@ namespace CALLAREL.DataDisseminator.CustomMessages
                 var sensorIDs = components.Where(smc => smc is CustomMessageViewModel.SensorCustomMessageComponent).Cast<CustomMessageViewModel.SensorCustomMessageComponent>().Where(smc => !Disseminator.SensorDataHub.IsBeingMonitored(smc.SourceID)).Select(smc => SourceIdFactory.Unknown(smc.SourceID)).ToArray();
                 if (sensorIDs.Length > 0)
                 {
-                    Disseminator.SensorDataHub.Register(sensorIDs);
+                    Disseminator.SensorDataHub.Register(sensorIDs, null);
                     // Demo sources stay registered for 30 minutes so repeated previews reuse them
                     // instead of registering each time.
                     Task.Run(() => deregisterTemplatedSensors(sensorIDs));

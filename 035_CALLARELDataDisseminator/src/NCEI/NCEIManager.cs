@@ -8,7 +8,6 @@ using NLog;
 using CALLAREL.AppConfiguration;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.DataDisseminationModel;
-using CALLAREL.DataDisseminationModel.Models;
 using CALLAREL.DataDisseminator.NCEI.Transmitter;
 using CALLAREL.WCF.Helpers;
 using Timer = System.Timers.Timer;
@@ -49,7 +48,7 @@ namespace CALLAREL.DataDisseminator.NCEI
 
         private TimeSpan _submissionTime = TimeSpan.FromHours(1);
 
-        private WcfProxy<NetCdf.WCF.NetCdfCommandClient,NetCdf.WCF.INetCdfCommand> _netcdfProxy;
+        private WcfProxy<NetCdf.WCF.NetCdfCommandClient,NetCdf.Models.WCF.INetCdfCommand> _netcdfProxy;
 
         private bool _isEnabled;
 
@@ -155,7 +154,7 @@ namespace CALLAREL.DataDisseminator.NCEI
             // LoadConfig runs.
             _nceiTimer = new Timer();
             _nceiTimer.Elapsed += NCEITimer_Elapsed;
-            _netcdfProxy = new WcfProxy<NetCdf.WCF.NetCdfCommandClient, NetCdf.WCF.INetCdfCommand>(10000);
+            _netcdfProxy = new WcfProxy<NetCdf.WCF.NetCdfCommandClient, NetCdf.Models.WCF.INetCdfCommand>(10000);
             LoadConfig();
             // The notification timer starts after the config is loaded and runs whether or not
             // submission is enabled.
@@ -325,7 +324,7 @@ namespace CALLAREL.DataDisseminator.NCEI
                 // transmitter.
                 if(!packagePath.EndsWith(@"\"))
                     packagePath += @"\";
-                UpdateJobStatus(dayToSend, DateInProgress.PackageState.Transmitting, 0);
+                UpdateJobStatus(dayToSend, DateInProgress.PackageState.Transferring, 0);
             }
             catch (OperationCanceledException)
             {
@@ -339,14 +338,14 @@ namespace CALLAREL.DataDisseminator.NCEI
                 return;
             }
             // The switch has no default branch. A result outside these three cases leaves the job
-            // in Transmitting.
+            // in Transferring.
             NceiTransmissionResult result = NceiTransmissionResult.Cancelled;
             result = _nceiDataTransmitter.Transmit(dayToSend, packagePath, DayTransmitted, job.CancelToken.Token, true);
             switch(result)
             {
                 case NceiTransmissionResult.Complete:
                     _logger.Info($"NCEI submission for day {dayToSend} completed successfully!");
-                    UpdateJobStatus(dayToSend, DateInProgress.PackageState.Received, 100);
+                    UpdateJobStatus(dayToSend, DateInProgress.PackageState.Complete, 100);
                     _logger.Warn($"Not submitting SDAT data for {dayToSend} because the " +
                                  $"SDAT site is not configured for it yet. This needs to be fixed prior to production release.");
                     break;

@@ -3,7 +3,6 @@ using System.Configuration;
 using NLog;
 using CALLAREL.AppConfiguration;
 using CALLAREL.AppSettingsRepositories;
-using CALLAREL.DataDisseminationModel.Models;
 using CALLAREL.DataDisseminationRepositories;
 using Timer = System.Timers.Timer;
 
@@ -50,11 +49,12 @@ namespace CALLAREL.DataDisseminator.SAMOS
                     return;
                 }
                 _submissionTime = value;
-                // Time until the next run: tomorrow's midnight minus (now - submission time). For
-                // example, at 23:00 with a 00:05 submission time this gives 1:00 + 0:05 = 65
-                // minutes.
-                _samosTimer.Interval = DateTime.UtcNow.AddDays(1).Date
-                    .Subtract(DateTime.UtcNow.Subtract(_submissionTime)).TotalMilliseconds;
+                // Time until the next run: today's submission time if it is still ahead, else
+                // tomorrow's. For example, at 23:00 with a 00:05 submission time this gives 65
+                // minutes, and at 00:01 it gives 4 minutes.
+                var now = DateTime.UtcNow;
+                var nextTime = now.Date.Add(_submissionTime);
+                _samosTimer.Interval = ((nextTime > now ? nextTime : nextTime.AddDays(1)) - now).TotalMilliseconds;
                 _logger.Info($"SAMOS submission time updated. Set to run at {_submissionTime} UTC daily.");
                 if (_samosTimer.Enabled)
                 {
@@ -93,8 +93,9 @@ namespace CALLAREL.DataDisseminator.SAMOS
                 _logger.Info("SAMOS Submission: " + (_isEnabled ? "enabled" : "disabled"));
                 if (IsEnabled)
                 {
-                    _samosTimer.Interval = DateTime.UtcNow.AddDays(1).Date
-                        .Subtract(DateTime.UtcNow.Subtract(SubmissionTime)).TotalMilliseconds;
+                    var now = DateTime.UtcNow;
+                    var nextTime = now.Date.Add(SubmissionTime);
+                    _samosTimer.Interval = ((nextTime > now ? nextTime : nextTime.AddDays(1)) - now).TotalMilliseconds;
                     _samosTimer.Start();
                     _logger.Info($"SAMOS submission enabled. Next run in {_samosTimer.Interval} ms.");
 

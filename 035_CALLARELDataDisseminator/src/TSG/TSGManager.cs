@@ -1,7 +1,6 @@
 using NLog;
 using CALLAREL.AppConfiguration;
 using CALLAREL.AppSettingsRepositories;
-using CALLAREL.DataDisseminationModel.Models;
 using CALLAREL.DataDisseminationRepositories;
 using CALLAREL.TemplateRespositories;
 using System;
@@ -49,12 +48,12 @@ namespace CALLAREL.DataDisseminator.TSG
                     return;
                 }
                 _submissionTime = value;
-                // Time until the next run: tomorrow's midnight minus (now - submission time). For
-                // example, at 22:00 with a 04:00 submission time this gives 2:00 + 4:00 = 6 hours.
-                // The result always falls between the submission time and 24h plus the submission
-                // time, so a time already passed today lands tomorrow, not later today.
-                _tsgTimer.Interval = DateTime.UtcNow.AddDays(1).Date
-                    .Subtract(DateTime.UtcNow.Subtract(_submissionTime)).TotalMilliseconds;
+                // Time until the next run: today's submission time if it is still ahead, else
+                // tomorrow's. For example, at 22:00 with a 04:00 submission time this gives 6 hours,
+                // and at 03:00 it gives 1 hour.
+                var now = DateTime.UtcNow;
+                var nextTime = now.Date.Add(_submissionTime);
+                _tsgTimer.Interval = ((nextTime > now ? nextTime : nextTime.AddDays(1)) - now).TotalMilliseconds;
                 _logger.Info($"TSG submission time updated. Set to run at {_submissionTime} UTC daily.");
                 if (_tsgTimer.Enabled)
                 {
@@ -85,7 +84,9 @@ namespace CALLAREL.DataDisseminator.TSG
                 _logger.Info("TSG Submission: " + (_isEnabled ? "enabled" : "disabled"));
                 if (IsEnabled)
                 {
-                    _tsgTimer.Interval = DateTime.UtcNow.AddDays(1).Date.Subtract(DateTime.UtcNow.Subtract(SubmissionTime)).TotalMilliseconds;
+                    var now = DateTime.UtcNow;
+                    var nextTime = now.Date.Add(SubmissionTime);
+                    _tsgTimer.Interval = ((nextTime > now ? nextTime : nextTime.AddDays(1)) - now).TotalMilliseconds;
                     _tsgTimer.Start();
                     _logger.Info($"TSG submission enabled. Next run in {_tsgTimer.Interval} ms.");
                     

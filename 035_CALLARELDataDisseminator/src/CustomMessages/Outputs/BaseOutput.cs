@@ -1,6 +1,6 @@
 using NLog;
 using CALLAREL.AppSettingsRepositories;
-using CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
+using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
 using System;
 using System.Net.Sockets;
 
@@ -68,9 +68,9 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
                 {
                     case IPCustomMessageOutput.IPProtocol.TCP:
                         return new TCPOutput(templateID, ipOut);
-                    case IPCustomMessageOutput.IPProtocol.UDP_Broadcast:
-                    case IPCustomMessageOutput.IPProtocol.UDP_Multicast:
-                    case IPCustomMessageOutput.IPProtocol.UDP_PointToPoint:
+                    case IPCustomMessageOutput.IPProtocol.UDPBroadcast:
+                    case IPCustomMessageOutput.IPProtocol.UDPMulticast:
+                    case IPCustomMessageOutput.IPProtocol.UDP:
                         return new UDPOutput(templateID, ipOut);
                     default:
                         throw new ArgumentException("Invalid IP output specified");

@@ -1,6 +1,6 @@
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.DataDisseminationModel;
-using CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
+using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -39,10 +39,10 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
             {
                 case PackagingFormats.Exact:
                     break;
-                case PackagingFormats.Delimited_Comma:
+                case PackagingFormats.CommaDelimited:
                     fileExt = "csv";
                     break;
-                case PackagingFormats.Delimited_Tab:
+                case PackagingFormats.TabDelimited:
                     break;
                 case PackagingFormats.JSON:
                     fileExt = "json";

@@ -1,4 +1,4 @@
-using CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
+using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
 using System;
 using System.IO;
 using System.Text;
@@ -34,10 +34,10 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
             {
                 case PackagingFormats.Exact:
                     break;
-                case PackagingFormats.Delimited_Comma:
+                case PackagingFormats.CommaDelimited:
                     fileExt = "csv";
                     break;
-                case PackagingFormats.Delimited_Tab:
+                case PackagingFormats.TabDelimited:
                     break;
                 case PackagingFormats.JSON:
                     fileExt = "json";

@@ -1,6 +1,6 @@
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.Extensions;
-using CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
+using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
 using System;
 using NLog;
 using System.Text;

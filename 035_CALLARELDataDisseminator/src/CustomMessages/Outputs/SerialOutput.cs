@@ -3,7 +3,7 @@ using CALLAREL.ACQModel.DataSinks;
 using CALLAREL.ACQModel.Inputs.SerialIO;
 using CALLAREL.AutoDetect.WCF;
 using CALLAREL.IO;
-using CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
+using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
 using System;
 using System.IO.Ports;
 using System.ServiceModel;

@@ -1,6 +1,6 @@
 using CALLAREL.DataDisseminationModel;
 using CALLAREL.ResilientServiceClient;
-using CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
+using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
 using System;
 
 namespace CALLAREL.DataDisseminator.CustomMessages.Outputs

@@ -1,6 +1,6 @@
 using NLog;
 using CALLAREL.Parsing;
-using CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
+using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -50,7 +50,7 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
                         break;
 
 
-                    case IPCustomMessageOutput.IPProtocol.Broadcast:
+                    case IPCustomMessageOutput.IPProtocol.UDPBroadcast:
                         // The limited broadcast address stays on the local subnet.
                         _ip = new IPEndPoint(IPAddress.Parse("255.255.255.255"), OutputRef.Port);
                         _udpClient = new UdpClient();
@@ -58,7 +58,7 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
                         break;
 
 
-                    case IPCustomMessageOutput.IPProtocol.Multicast:
+                    case IPCustomMessageOutput.IPProtocol.UDPMulticast:
                         _ip = new IPEndPoint(IPAddress.Parse(OutputRef.IPMulticast), OutputRef.Port);
 
                         _udpClient = new UdpClient();

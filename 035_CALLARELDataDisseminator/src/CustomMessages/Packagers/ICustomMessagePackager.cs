@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
+using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
 
 namespace CALLAREL.DataDisseminator.CustomMessages.Packagers
 {

@@ -1,6 +1,6 @@
 using NLog;
 using CALLAREL.Parsing.Observations;
-using CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
+using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,15 +35,15 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Packagers
                 {
                     switch (latLonComp.LatLonFormat)
                     {
-                        case LatLonSensorCustomMessageComponent.FormatTypes.Original:
+                        case LatLonSensorCustomMessageComponent.FormatTypes.exact:
                             // Falls back to "-Unknown-" when the observation kept no original
                             // text.
                             strVal = llObs.OriginalValue ?? "-Unknown-";
                             break;
-                        case LatLonSensorCustomMessageComponent.FormatTypes.DecimalDegrees:
+                        case LatLonSensorCustomMessageComponent.FormatTypes.DecimalDeg:
                             strVal = llObs.Value.ToDD().ToString();
                             break;
-                        case LatLonSensorCustomMessageComponent.FormatTypes.NMEA:
+                        case LatLonSensorCustomMessageComponent.FormatTypes.DegDecMin:
                             strVal = llObs.Value.ToNMEAString();
                             break;
                         case LatLonSensorCustomMessageComponent.FormatTypes.DegMinSec:
@@ -68,9 +68,9 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Packagers
             {
                 case PackagingFormats.Exact:
                     return new ExactPackager();
-                case PackagingFormats.Delimited_Comma:
+                case PackagingFormats.CommaDelimited:
                     return new DelimitedPackager(',');
-                case PackagingFormats.Delimited_Tab:
+                case PackagingFormats.TabDelimited:
                     return new DelimitedPackager('\t');
                 case PackagingFormats.JSON:
                     return new JsonPackager();

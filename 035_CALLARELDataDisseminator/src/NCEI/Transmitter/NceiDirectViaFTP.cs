@@ -20,8 +20,10 @@ namespace CALLAREL.DataDisseminator.NCEI.Transmitter
 
         private readonly IVesselProfileRepository _vesselRepo;
         private readonly IAppSettingsRepository _appSettings;
-        private readonly string _host;
-        private readonly string _remoteDirectoryPath;
+        // Read when transmitting, so a missing setting fails the transmission, not the service
+        // (which builds this transmitter whether or not NCEI is enabled).
+        private string _host => _appSettings.GetApplicationSetting(NCEI_FTP_HOST_SETTING_KEY) ?? throw new AppSettingNotFoundException(NCEI_FTP_HOST_SETTING_KEY);
+        private string _remoteDirectoryPath => ConfigurationManager.AppSettings[NCEI_FTP_REMOTE_DIRECTORY_PATH_SETTING_KEY] ?? throw new AppSettingNotFoundException(NCEI_FTP_REMOTE_DIRECTORY_PATH_SETTING_KEY);
 
         private string ShipEmail { get => _vesselRepo.GetProfiles().Contact.PrimaryPOC?.EMail ?? "CALLAREL.SYSTEM@AGENCY.EXAMPLE"; }
         private readonly Logger _logger = NLog.LogManager.GetCurrentClassLogger();
@@ -30,11 +32,6 @@ namespace CALLAREL.DataDisseminator.NCEI.Transmitter
         {
             _vesselRepo = vesselRepo;
             _appSettings = appSettings;
-
-            _host = _appSettings.GetApplicationSetting(NCEI_FTP_HOST_SETTING_KEY) ?? throw new AppSettingNotFoundException(NCEI_FTP_HOST_SETTING_KEY);
-            // The host is read from the settings repository, but the remote directory comes from
-            // the application config file, so both must be set.
-            _remoteDirectoryPath = ConfigurationManager.AppSettings[NCEI_FTP_REMOTE_DIRECTORY_PATH_SETTING_KEY] ?? throw new AppSettingNotFoundException(NCEI_FTP_REMOTE_DIRECTORY_PATH_SETTING_KEY);
         }
 
         public NceiTransmissionResult Transmit(DateTime dayToSend, string targetFolder, Action<DateTime, int> percentPackaged, CancellationToken token, bool deleteTempFiles = true)
