@@ -5,19 +5,31 @@ using System.Security.Principal;
 using System.Web;
 using System.Web.Mvc;
 using CALLAREL.AppSettingsRepositories;
+using CALLAREL.Data;
+using CALLAREL.DataDisseminationRepositories;
+using CALLAREL.DataDisseminationRepositories.SAMOS;
 using CALLAREL.DataManagerModel;
 using CALLAREL.DataManagerRepositories;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.ElroDor.Repositories_EF;
+using CALLAREL.EventLogger.WCF;
+using CALLAREL.EventLoggerRepositories;
 using CALLAREL.FileRepository;
+using CALLAREL.GISTriggerModel;
+using CALLAREL.GISTriggerRepositories;
 using CALLAREL.IdentityModels;
+using CALLAREL.LogRepositories;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.NetCdf.Repositories;
 using CALLAREL.Parsing;
 using CALLAREL.QAQCDataRepositories;
 using CALLAREL.QAQCDataRepositories.Interfaces;
 using CALLAREL.QAQCDefinitionRepositories;
 using CALLAREL.QAQCDefinitionRepositories.Interfaces;
+using CALLAREL.QAQCManagerModel;
 using CALLAREL.TemplateRepositories;
+using CALLAREL.TriggerActionModel;
+using CALLAREL.TriggerActionRepositories;
 using CALLAREL.VesselProfileRepositories;
 using CALLAREL.Web.Models.Identity;
 using Microsoft.AspNet.Identity.Owin;
@@ -79,6 +91,18 @@ namespace CALLAREL.Web
             container.RegisterType<IQAQCDefinitionRepository, QAQCDefinitionRepository>();
             container.RegisterType<IQAQCMonitorRepository, QAQCMonitorRepository>();
             container.RegisterType<IPostTimeSeriesRepository, PostTimeSeriesRepository>();
+            container.RegisterType<ILogRepository, LogRepository>();
+            container.RegisterType<IEventLoggerRepository, EventLoggerRepository_MySQL>();
+            container.RegisterType<ISAMOSDataPackager, SAMOSDataPackagerV1>();
+            container.RegisterType<ITSGDataPackager, TSGDataPackager>();
+            container.RegisterType<IDataDisseminationRepository, DataDisseminationRepository>();
+            container.RegisterType<IRepository<GISTriggerDefinition, callarelEntities>, GISTriggerRepository>();
+            container.RegisterType<IRepository<ServiceAction, callarelEntities>, ServiceActionRepository>();
+            container.RegisterType<IRepository<EmailAction, callarelEntities>, EmailActionRepository>();
+            container.RegisterType<IRepository<EventAction, callarelEntities>, EventActionRepository>();
+            container.RegisterType<IRepository<CustomMessageAction, callarelEntities>, CustomMessageActionRepository>();
+            container.RegisterType<IRepository<RestApiAction, callarelEntities>, RestApiActionRepository>();
+            container.RegisterType<IRepository<LoggingControlAction, callarelEntities>, LoggingControlActionRepository>();
 
             // Users: the request's signed-in user and database context (Startup makes one context per request).
             container.RegisterFactory<IPrincipal>(c => HttpContext.Current.User);
@@ -88,6 +112,8 @@ namespace CALLAREL.Web
 
             // Hubs.
             container.RegisterFactory<IUserIdProvider>(c => GlobalHost.DependencyResolver.Resolve<IUserIdProvider>());
+            container.RegisterType<IEventLoggerCommand, EventLoggerCommandClient>(new InjectionConstructor());
+            container.RegisterType<IQaqcDataManager, QAQCSignalRManager>(new ContainerControlledLifetimeManager());
 
             SourceIdExtensions.Init(() => container.Resolve<IDeviceConfigurationRepository>());
         }
