@@ -59,6 +59,31 @@ namespace CALLAREL.Tests.Acq
         }
 
         [Fact]
+        public void DataNoMessageMatchesIsReportedAsUnknown()
+        {
+            int portNo;
+            using (var probe = new UdpClient(0)) portNo = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            var port = Port(portNo);
+            Message(port, new NmeaMessageDefModel(), "$WIMDA");
+            var sensor = (CALLAREL.ACQModel.Inputs.BaseSensorInterface)Interface(port);
+            var unknown = new TaskCompletionSource<string>();
+            sensor.OnUnknownDataFound += (s, data) => unknown.TrySetResult(data);
+            sensor.Open();
+            try
+            {
+                string junk = new string('x', 1200) + "\n";
+                using (var udp = new UdpClient())
+                    udp.Send(Encoding.ASCII.GetBytes(junk), junk.Length, "127.0.0.1", portNo);
+                Assert.True(unknown.Task.Wait(TimeSpan.FromSeconds(20)));
+                Assert.Equal(junk, unknown.Task.Result);
+            }
+            finally
+            {
+                sensor.Close();
+            }
+        }
+
+        [Fact]
         public void MessageIsWrittenToItsRawDataFile()
         {
             var model = Message(Port(), new DelimitedMessageDefModel());
