@@ -2154,3 +2154,20 @@ INSERT INTO event_global_metadata_datatype (event_global_metadata_datatype_id, d
 -- ACQ (045 InputManager): minutes after a data hub client's last keep-alive before its data source
 -- is no longer sent to the hub.
 INSERT INTO app_settings (setting_key, setting_value) VALUES ('DataSource_KeepAlive_Timeout_Minutes', '15');
+
+-- QAQC functions' parameters (040 PersistedFunctionParameters; names as the 069 *Argument
+-- properties the generated checks set from the severity-dependent ones), and hertz for the
+-- time source check's frequency (040 PersistantReferences.Units).
+INSERT INTO units (units_id, units_name, units_symbol, units_type_id) VALUES (74, 'hertz', 'Hz', 1);
+INSERT INTO quality_function_parameter (quality_function_parameter_id, quality_function_id, quality_parameter_name, display_name,
+  quality_parameter_position, quality_input_category_id, match_field_units, units_id, is_severity_dependent) VALUES
+  (1, 1, 'dataFieldID', 'Data field', 1, 2, 0, 2, 0), (12, 1, 'SyncString', 'Sync string', 2, 4, 0, 2, 1),
+  (13, 1, 'SyncPosition', 'Sync position', 3, 3, 0, 2, 1),
+  (2, 2, 'dataFieldID', 'Data field', 1, 2, 0, 2, 0), (3, 2, 'RangeLow', 'Range low', 2, 3, 1, 2, 1),
+  (4, 2, 'RangeHigh', 'Range high', 3, 3, 1, 2, 1),
+  (5, 3, 'dataFieldID', 'Data field', 1, 2, 0, 2, 0), (6, 3, 'DeltaLow', 'Delta low', 2, 3, 1, 2, 1),
+  (7, 3, 'DeltaHigh', 'Delta high', 3, 3, 1, 2, 1),
+  (8, 4, 'messageID', 'Message', 1, 1, 0, 2, 0), (9, 4, 'TimeoutLimitSeconds', 'Timeout', 2, 7, 0, 73, 1),
+  (10, 6, 'messageID', 'Message', 1, 1, 0, 2, 0), (11, 6, 'MessageLabel', 'Message label', 2, 4, 0, 2, 1),
+  (15, 7, 'timesource', 'Time source', 1, 8, 0, 2, 0), (16, 7, 'frequency', 'Frequency', 2, 3, 0, 74, 0),
+  (17, 7, 'TimeLapseLimit', 'Time lapse limit', 3, 3, 0, 73, 1);

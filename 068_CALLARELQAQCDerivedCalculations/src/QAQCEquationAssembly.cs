@@ -687,7 +687,9 @@ namespace CALLAREL.QAQC.DerivedCalculations
         private static Assembly GetAssembly(string code)
         {
             var codeProvider = new CSharpCodeProvider();
-            var cp = new CompilerParameters { GenerateExecutable = false, GenerateInMemory = true };
+            // Level 2: the generated checks declare helper variables that not every check uses (level-3
+            // warnings), which would otherwise fail every compilation below.
+            var cp = new CompilerParameters { GenerateExecutable = false, GenerateInMemory = true, WarningLevel = 2 };
 
             var location = Assembly.GetExecutingAssembly().Location;
             cp.ReferencedAssemblies.Add(location);

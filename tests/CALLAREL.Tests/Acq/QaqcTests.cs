@@ -1,0 +1,73 @@
+using System;
+using System.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.Threading.Tasks;
+using CALLAREL.ACQModel;
+using CALLAREL.AppSettingsRepositories;
+using CALLAREL.CFEModel.Models;
+using CALLAREL.ElroDor.Interfaces;
+using CALLAREL.LORRAZO.DAL;
+using CALLAREL.Parsing;
+using CALLAREL.Parsing.Observations;
+using CALLAREL.QAQCDefinitionRepositories;
+using CALLAREL.QAQCManagerModel.Outputs;
+using Xunit;
+using static CALLAREL.Tests.Acq.AcqModels;
+
+namespace CALLAREL.Tests.Acq
+{
+    /// <summary>
+    /// A stored range check, compiled by QAQC, rating an out-of-range value and logged to quality_log.
+    /// </summary>
+    public class QaqcTests
+    {
+        /// <summary>The device configuration repository of a configuration held in memory (only CurrentDeviceConfiguration answers).</summary>
+        private class Configuration : RealProxy
+        {
+            private readonly DeviceConfigurationModel _model;
+            internal Configuration(DeviceConfigurationModel model) : base(typeof(IDeviceConfigurationRepository)) { _model = model; }
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                return new ReturnMessage(call.MethodName == "get_CurrentDeviceConfiguration" ? _model : null, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        [Fact]
+        public void OutOfRangeValueIsLoggedAsARangeError()
+        {
+            var port = Port();
+            var model = Message(port, new DelimitedMessageDefModel());
+            var field = Field(model, 0, "Shortwave Radiation");
+            var config = new DeviceConfigurationModel();
+            foreach (ConfigModel m in new ConfigModel[] { port, model, field }) config.ConfigModels[m.ID] = m;
+            Guid id = Guid.NewGuid();
+            using (var context = new callarelEntities())
+                context.Database.ExecuteSqlCommand($@"
+                    INSERT INTO quality_definition VALUES ('{id}', 2, '', 'RANGE CHECK', 1, 1, 1, 1, 0, NULL, NULL, NULL);
+                    INSERT INTO quality_parameter VALUES (UUID(), 2, '{id}', 'dataFieldID', '{field.ID}', 2);
+                    INSERT INTO quality_function_argument VALUES (UUID(), '{id}', 2, 'dataFieldID', 2, NULL),
+                      (UUID(), '{id}', 3, '0', 2, 3), (UUID(), '{id}', 4, '1500', 2, 3);
+                    INSERT INTO quality_data_field_def (quality_data_field_def_id, ship_id, quality_definition_id, data_field_cat_id,
+                      data_field_position, display_name, calc_result_name, units_id, is_eligible_base_field, display_order)
+                      VALUES (UUID(), 1, '{id}', 19, 1, 'SEVERITY', 'SEVERITY', 2, 1, 0);");
+
+            var devices = (IDeviceConfigurationRepository)new Configuration(config).GetTransparentProxy();
+            var inputs = new QAQC.InputManager(new QAQCDefinitionRepository(new AppSettingsRepository(), devices), devices);
+            inputs.Open();
+            inputs.Initialize(null);
+            var output = new QualitySQLOutput();
+            output.Open();
+            var rated = new TaskCompletionSource<bool>();
+            inputs.QualityMessages.Single(q => q.ID == id).MessageUpdated += (s, o) => { output.Write(o, (IConfigurable)s); rated.TrySetResult(true); };
+            inputs.ProcessMessages(new[] { new MessageObservation(SourceIdFactory.Message(model), DateTime.UtcNow, "1512.5") });
+            Assert.True(rated.Task.Wait(TimeSpan.FromSeconds(20)));
+            output.Close();
+            inputs.Dispose();
+
+            using (var context = new callarelEntities())
+                Assert.Equal(3, context.quality_log.Single(l => l.quality_definition_id == id).quality_severity_id);
+        }
+    }
+}
