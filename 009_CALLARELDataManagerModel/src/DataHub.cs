@@ -85,11 +85,23 @@ namespace CALLAREL.DataManagerModel
 
         private static readonly string _AllSourcesGroup = Guid.Empty.ToString();
 
-        public DataHub(IReferenceDataSources refDataSources)
+        private readonly IDataManager _dataManager;
+
+        public DataHub(IReferenceDataSources refDataSources, IDataManager dataManager)
         {
             _logger.Debug("Initializing DataHub");
 
             _refDataSources = refDataSources;
+            _dataManager = dataManager;
+        }
+
+        /// <summary>
+        /// The stored observations of a source since a time, for a client catching up
+        /// (058 DataConsumer.ObservationsSince).
+        /// </summary>
+        public ObservationSet ObservationsSince(SourceId sensor, DateTime lastReceived)
+        {
+            return _dataManager.GetObservations(sensor, lastReceived, DateTime.UtcNow);
         }
 
         public static ulong Count

@@ -1,3 +1,4 @@
+using System;
 using CALLAREL.Parsing;
 using CALLAREL.Parsing.Observations;
 
@@ -21,6 +22,11 @@ namespace CALLAREL.DataManagerModel
         /// Takes the same request as GenerateHistoricalDataSet and returns observation sets.
         /// </summary>
         ObservationSet[] GenerateAllHistoricalDataSetCode(DatasetRequest req);
+
+        /// <summary>
+        /// The stored observations of one source between two times.
+        /// </summary>
+        ObservationSet GetObservations(SourceId id, DateTime start, DateTime end);
 
         /// <param name="value">The observation to parse.</param>
         /// <returns>An array of observations.</returns>

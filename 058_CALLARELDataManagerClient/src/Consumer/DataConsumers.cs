@@ -159,7 +159,6 @@ namespace CALLAREL.DataManager.Client.Consumer
         private InvokeQueue<bool> _registerQueue;
         private InvokeQueue<bool> _deregisterQueue;
         private InvokeQueue<HistoricalResponse> _historicalQueue;
-        private InvokeQueue<ObservationSet> _sinceQueue;
 
 
         /// <summary>
@@ -210,7 +209,7 @@ namespace CALLAREL.DataManager.Client.Consumer
                 _onObservationMadeHandler = Hub.On<Observation>("OnObservationMade", (obs) => OnObservationMadeReceived(new ObservationEventArgs() { Observation = obs }));
 
                 _onQualityDefinitionChangedHandler?.Dispose();
-                _onQualityDefinitionChangedHandler = Hub.On<SourceId>("OnQualityDefinitionChanged", (src) => OnQualityDefinitionChangedReceived(new DataSourceChangedEventArgs() { ChangedSource = src }));
+                _onQualityDefinitionChangedHandler = Hub.On<SourceId>("OnDataSourceChanged", (src) => OnQualityDefinitionChangedReceived(new DataSourceChangedEventArgs() { ChangedSource = src }));
                 
                 Logger.Trace("Registered OnObservationMade, OnQualityDefinitionChangedReceived");
             }
@@ -225,16 +224,15 @@ namespace CALLAREL.DataManager.Client.Consumer
             // adding a duplicate set to InvokeQueues and starting them again.
             if (_registerQueue != null) return;
 
-            // All four queues use the same CancellationToken and the same 10000 value, so
+            // All three queues use the same CancellationToken and the same 10000 value, so
             // cancelling the client stops all of them together.
             _registerQueue = new InvokeQueue<bool>(this, CancellationToken, "RegisterQueue", 10000);
             _deregisterQueue = new InvokeQueue<bool>(this, CancellationToken, "DeRegisterQueue", 10000);
             _historicalQueue = new InvokeQueue<HistoricalResponse>(this, CancellationToken, "historicalQueue", 10000);
-            _sinceQueue = new InvokeQueue<ObservationSet>(this, CancellationToken, "sinceQueue", 10000);
 
             // Every queue is added to the shared InvokeQueues list and then started. Any queue
             // left out of this list is never started by this method.
-            InvokeQueues.AddRange(new IInvokeQueue[] { _deregisterQueue, _historicalQueue, _registerQueue, _sinceQueue });
+            InvokeQueues.AddRange(new IInvokeQueue[] { _deregisterQueue, _historicalQueue, _registerQueue });
             InvokeQueues.ForEach(x => x.Start(true));
         }
 
@@ -278,13 +276,6 @@ namespace CALLAREL.DataManager.Client.Consumer
             // The callback receives the result that the historical queue produces for this
             // request.
             _historicalQueue.SendInvokeToQueue("RequestDataSet", new object[] { request }, callback);
-        }
-
-        public void ObservationsSince(SourceId sensor, DateTime lastReceived, Action<ObservationSet> callback)
-        {
-            // Both the sensor and the timestamp are sent as positional hub arguments, in this
-            // order.
-            _sinceQueue.SendInvokeToQueue("ObservationsSince", new object[] { sensor, lastReceived }, callback);
         }
 
         #region Event Handlers
