@@ -244,7 +244,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
                 }
 
                 //Create zip archive of the database dump.
-                string backupZipFile = _backupFolder + @"\backup_" + today + ".zip";
+                string backupZipFile = Path.Combine(_backupFolder, "backup_" + today + ".zip");
                 _logger.Trace("Zipping the database backup files to " + backupZipFile);
                 // Throws if today's zip already exists, so a second run on the same day fails
                 // here. The finally block still cleans up.

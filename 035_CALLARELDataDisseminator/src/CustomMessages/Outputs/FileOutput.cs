@@ -70,7 +70,7 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
                 Close();
 
                 //Always open a new timestamped file.
-                var tmp_path = $"{Path.GetDirectoryName(OutputRef.FilePath)}\\{DateTime.UtcNow.ToString("yyyyMMddHHmmssfffZ")}_{Path.GetFileName(OutputRef.FilePath)}";
+                var tmp_path = Path.Combine(Path.GetDirectoryName(OutputRef.FilePath), $"{DateTime.UtcNow.ToString("yyyyMMddHHmmssfffZ")}_{Path.GetFileName(OutputRef.FilePath)}");
                 // This check uses tmp_path, but the writer below builds its own name from a second
                 // clock read, so the two names can differ.
                 if (tmp_path.StartsWith(@"C:\Windows"))
@@ -79,7 +79,7 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
                 if (!Directory.Exists(Path.GetDirectoryName(tmp_path)))
                     Directory.CreateDirectory(Path.GetDirectoryName(tmp_path));
 
-                _fileStream = new StreamWriter($"{Path.GetDirectoryName(OutputRef.FilePath)}\\{DateTime.UtcNow.ToString("yyyyMMddHHmmssfffZ")}_{Path.GetFileName(OutputRef.FilePath)}", false, Encoding.UTF8);
+                _fileStream = new StreamWriter(Path.Combine(Path.GetDirectoryName(OutputRef.FilePath), $"{DateTime.UtcNow.ToString("yyyyMMddHHmmssfffZ")}_{Path.GetFileName(OutputRef.FilePath)}"), false, Encoding.UTF8);
 
                 _fileStream.AutoFlush = true;
 

@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using CALLAREL.DataDisseminator;
+using CALLAREL.DataDisseminator.CustomMessages.Outputs;
+using CALLAREL.DataDisseminator.CustomMessages.Packagers;
+using CALLAREL.DataManager.Client.Provider;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
+
+namespace CALLAREL.Tests.Dissemination
+{
+    public class CustomMessageTests
+    {
+        [Fact]
+        public void MessagePackagedEachWayAndSentOverUdpAndToAFile()
+        {
+            // The outputs report each message to the dissemination hub; here its client is not
+            // connected, as while the web app is down.
+            typeof(Disseminator).GetProperty(nameof(Disseminator.DisseminationHub)).SetValue(null, new DataDisseminationProvider("test", "http://127.0.0.1:9/"));
+            var components = new List<BaseCustomMessageComponent>
+            {
+                new StringCustomMessageComponent { Text = "B", DisplayOrder = 2 },
+                new StringCustomMessageComponent { Text = "A", DisplayOrder = 1 }
+            };
+
+            Assert.Equal("AB", new ExactPackager().PackageMessage(components));
+            Assert.Equal("A,B\r\n", new DelimitedPackager(',').PackageMessage(components));
+            Assert.Equal(new[] { "A", "B" }, JArray.Parse(new JsonPackager().PackageMessage(components)).Select(c => (string)c["Value"]));
+            string xml = new XmlPackager().PackageMessage(components);
+            Assert.Contains("<StringCustomMessageComponent", xml);
+            Assert.Contains("<![CDATA[B]]>", xml);
+
+            // UDP multicast to a group this test joined on the loopback host.
+            using (var receiver = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
+            {
+                int port = ((IPEndPoint)receiver.Client.LocalEndPoint).Port;
+                receiver.JoinMulticastGroup(IPAddress.Parse("239.255.77.1"));
+                receiver.Client.ReceiveTimeout = 5000;
+                var udp = new UDPOutput(Guid.NewGuid(), new IPCustomMessageOutput { Protocol = IPCustomMessageOutput.IPProtocol.UDPMulticast, IPMulticast = "239.255.77.1", Port = port });
+                udp.Open();
+                Assert.True(udp.IsOpen);
+                udp.Send("AB");
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                Assert.Equal("AB", Encoding.ASCII.GetString(receiver.Receive(ref from)));
+                udp.Dispose();
+            }
+
+            // The file output keeps a well-formed XML file, a new one on each open.
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            try
+            {
+                var file = new FileOutput(Guid.NewGuid(), PackagingFormats.XML, new FileCustomMessageOutput { FilePath = Path.Combine(folder, "messages") });
+                file.Open();
+                file.Send(xml);
+                file.Send(xml);
+                file.Dispose();
+                var written = System.Xml.Linq.XDocument.Load(Directory.GetFiles(folder).Single());
+                Assert.Equal(2, written.Root.Elements("CALLARELCustomMessage").Count());
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}
