@@ -44,6 +44,9 @@ namespace CALLAREL.EventLogger.Service
 
                 _wcfServiceHost = new ServiceHost(_container.Resolve<IEventLoggerCommand>());
                 _wcfServiceHost.Open();
+                // Mono's ServiceHost.Open leaves an open ambient transaction on this thread, which
+                // OnStop also runs on; EF refuses to save the event states under it.
+                System.Transactions.Transaction.Current = null;
             }
             catch (Exception ex)
             {

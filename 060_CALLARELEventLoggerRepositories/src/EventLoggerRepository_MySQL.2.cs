@@ -134,9 +134,9 @@ namespace CALLAREL.EventLoggerRepositories
 
                     if (!isInit)
                     {
-                        // The lookup matches on the metaitem ID only, so the first row found for
-                        // that metaitem is updated, whichever event it belongs to.
-                        var metaitemValue = ctx.event_metaitem_value.FirstOrDefault(curMI => curMI.event_metaitem_id == metaitemID);
+                        // The row of this event's metaitem: the same template's other events
+                        // share its metaitem IDs.
+                        var metaitemValue = ctx.event_metaitem_value.FirstOrDefault(curMI => curMI.event_metaitem_id == metaitemID && curMI.event_id == eventID);
                         if (metaitemValue != null)
                         {
                             metaitemValue.timestamp = timestamp;

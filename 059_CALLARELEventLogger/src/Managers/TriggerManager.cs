@@ -742,7 +742,7 @@ namespace CALLAREL.EventLogger.Managers
                 // Sensors
                 SensorsForThisTrigger = new HashSet<Guid>();
                 _sensorRules = FindSensorsDefinedInAT(AutoTriggerRef.TriggerRules);
-                SensorsForThisTrigger.UnionWith(_sensorRules.Select(curAT => curAT.ID).Distinct().ToList());
+                SensorsForThisTrigger.UnionWith(_sensorRules.Cast<AutoTriggerItemViewModel.TriggerRuleSensor>().Select(curAT => curAT.DataFieldID).Distinct().ToList());
 
                 // Meta Items
                 MetaItemsForThisTrigger = new HashSet<Guid>();
@@ -760,7 +760,7 @@ namespace CALLAREL.EventLogger.Managers
                 {
                     // The lock keeps rule value updates from running during an evaluation on the
                     // timer thread.
-                    var relevantRules = _sensorRules.Where(curSR => curSR.ID == obs.Source.Id).Cast<AutoTriggerItemViewModel.TriggerRuleSensor>().ToList();
+                    var relevantRules = _sensorRules.Cast<AutoTriggerItemViewModel.TriggerRuleSensor>().Where(curSR => curSR.DataFieldID == obs.Source.Id).ToList();
                     foreach (var curRule in relevantRules)
                     {
                         curRule.UpdateSensorValue(obs);
