@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using CALLAREL.CFEModel.Models;
+using CALLAREL.GISTrigger;
+using CALLAREL.GISTriggerModel;
+using CALLAREL.Parsing;
+using CALLAREL.Parsing.Observations;
+using CALLAREL.ResilientServiceClient;
+using CALLAREL.Spatial;
+using CALLAREL.TriggerActionModel;
+using Xunit;
+
+namespace CALLAREL.Tests.Events
+{
+    public class GisTriggerTests
+    {
+        private class Factory : IHttpClientFactory
+        {
+            public HttpClient CreateClient(string name) => new HttpClient();
+        }
+
+        [Fact]
+        public void CrossingIntoAPointsRadiusCallsItsRestAction()
+        {
+            var listener = new HttpListener();
+            var port = new Random().Next(30000, 40000);
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            var called = listener.GetContextAsync();
+
+            var trigger = new GISTriggerDefinition
+            {
+                ID = Guid.NewGuid(), TriggerName = "Station 4", IsActive = true, RadiusNauticalMiles = 10,
+                TriggerType = new RefModel { ID = 3 },
+                ReferencePoint = new GeographicPointModel { Point = new GeographicPoint(10, -50) },
+                Actions = new List<TriggerActionWithDirection> { new TriggerActionWithDirection {
+                    TriggerAction = new RestApiAction { URL = $"http://127.0.0.1:{port}/station" }, TriggerDirection = new RefModel { ID = 3 } } }
+            };
+            var monitor = new GISTriggerMonitor(trigger, null, null, null, null, new ServiceNoAuth(new Factory()));
+            var source = SourceIdFactory.Unknown(Guid.NewGuid(), "");
+            var start = DateTime.UtcNow;
+
+            // 12 nm north of the point, then 8 nm: the boundary is crossed by more than its margin.
+            monitor.SetCurrentPosition(new GeographicPointObservation(source, start, new GeographicPoint(10.2, -50)));
+            Assert.False(called.Wait(300));
+            monitor.SetCurrentPosition(new GeographicPointObservation(source, start.AddMinutes(11), new GeographicPoint(10 + 8.0 / 60, -50)));
+
+            Assert.True(called.Wait(10000));
+            Assert.Equal("/station", called.Result.Request.Url.AbsolutePath);
+            called.Result.Response.Close();
+            listener.Close();
+        }
+    }
+}
