@@ -2002,12 +2002,14 @@ INSERT INTO app_settings (setting_key, setting_value) VALUES
 
 INSERT INTO permission (permission_id, permission_name) VALUES (1, 'None'), (2, 'Read'), (3, 'ReadWrite');
 
+-- System, Developer and Administrator keep the ids 020 (EditableTemplateRepository) checks for.
 INSERT INTO role (role_id, role_name, is_user_assignable) VALUES
-  ('6f1c2a3e-0001-4000-8000-000000000001', 'Scientist', 1),
-  ('6f1c2a3e-0002-4000-8000-000000000002', 'Technician', 1),
-  ('6f1c2a3e-0003-4000-8000-000000000003', 'Operator', 1),
-  ('6f1c2a3e-0004-4000-8000-000000000004', 'Developer', 1),
-  ('6f1c2a3e-0005-4000-8000-000000000005', 'System', 0);
+  ('00000000-5c55-0000-7653-000000000000', 'System', 0),
+  ('00000000-5c55-0000-7653-000000000010', 'Developer', 1),
+  ('00000000-5c55-0000-7653-000000000020', 'Scientist', 1),
+  ('00000000-5c55-0000-7653-000000000030', 'Technician', 1),
+  ('00000000-5c55-0000-7653-000000000040', 'Operator', 1),
+  ('00000000-5c55-0000-7653-000000000050', 'Administrator', 1);
 
 INSERT INTO `user` (user_id, user_name, password_hash, email, security_stamp, email_confirmed, lockout_enabled, access_failed_count) VALUES
   ('0a9b8c7d-0001-4000-8000-000000000001', 'admin', 'AFwvDpp7MdTIahng87LXRY6Vjno1tw3YazC4gIcdZH7/PF1F9NfnD0MvpHYuY/rSNA==',
@@ -2015,9 +2017,10 @@ INSERT INTO `user` (user_id, user_name, password_hash, email, security_stamp, em
 -- The system account (ReferenceModel.SYSTEM_Account_UserID) owns system templates; it has no password.
   ('c1492d44-41e9-47e2-b8fc-ee7a1908c708', 'system', NULL, NULL, '8f0e2d4c-6b1a-4e39-9c57-1a2b3c4d5e6f', 0, 0, 0);
 INSERT INTO user_role (user_id, role_id) VALUES
-  ('c1492d44-41e9-47e2-b8fc-ee7a1908c708', '6f1c2a3e-0005-4000-8000-000000000005'),
-  ('0a9b8c7d-0001-4000-8000-000000000001', '6f1c2a3e-0005-4000-8000-000000000005'),
-  ('0a9b8c7d-0001-4000-8000-000000000001', '6f1c2a3e-0004-4000-8000-000000000004');
+  ('c1492d44-41e9-47e2-b8fc-ee7a1908c708', '00000000-5c55-0000-7653-000000000000'),
+  ('0a9b8c7d-0001-4000-8000-000000000001', '00000000-5c55-0000-7653-000000000000'),
+  ('0a9b8c7d-0001-4000-8000-000000000001', '00000000-5c55-0000-7653-000000000010'),
+  ('0a9b8c7d-0001-4000-8000-000000000001', '00000000-5c55-0000-7653-000000000050');
 
 INSERT INTO sensor_interface_type (sensor_interface_type_id, sensor_interface_type_name, sensor_interface_type_desc) VALUES
   (1, 'COM', 'A sensor on a serial (COM) port that sends data on its own.'),
@@ -2079,6 +2082,15 @@ INSERT INTO ignore_port_reason (ignore_port_reason_id, ignore_reason) VALUES
   (1, 'Ignored by user'), (2, 'In use'), (3, 'Locked by template');
 
 INSERT INTO sentence_label (sentence_label_id, sentence_label_value, sentence_label_desc) VALUES (1, 'Other', 'Other');
+-- Rows the configuration models read by fixed id (048/049): delimiters and terminators by their
+-- ASCII code, the derived sentence label.
+INSERT INTO ascii_character (ascii_character_id, character_name, char_ascii_code) VALUES (10, 'LF', 10), (13, 'CR', 13), (44, ',', 44);
+INSERT INTO sentence_label (sentence_label_id, sentence_label_value, sentence_label_desc) VALUES (2, '$DERIV', 'Derived'), (3, '$GPGLL', 'Geographic position');
+INSERT INTO sentence_label_type (sentence_label_type_id, label_type, label_type_desc) VALUES (1, 'GLL', 'Geographic position');
+INSERT INTO config_model_template_type (config_model_template_type_id, config_model_template_type_name, config_model_template_type_desc) VALUES (1, 'NMEA Message Definition', 'NMEA 0183 message definition');
+-- GLL fields; the optional FAA mode indicator (position 7) is added only when a sample sentence has it.
+INSERT INTO config_model_template (config_model_template_id, config_model_template_type_id, template_name, template_desc, template_xml, sentence_label_type_id, sentence_label_id) VALUES
+  (1, 1, 'GLL', 'Geographic position, latitude / longitude', '<config_model_template><has_optional_faa_mode_ind>true</has_optional_faa_mode_ind><message_definition><name>-$GPGLL</name><message_type>NMEA 0183</message_type><display_name>[Message Definition Display Name]</display_name><field_delimiters><delimiter_ascii_code>44</delimiter_ascii_code></field_delimiters><is_enabled>1</is_enabled><is_logged>0</is_logged><termination_character><termination_char_ascii_code>10</termination_char_ascii_code></termination_character><is_relay_via_udp_broadcast>0</is_relay_via_udp_broadcast><display_order>1</display_order><sentence_label>$GPGLL</sentence_label><other_sentence_label /><is_extended_label>0</is_extended_label><data_field_definition data_field_def_id="a5ae3ded-5e24-477d-8827-ebe6d7d82e66"><name>-[Message Definition Display Name] Latitude</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Latitude</display_name><data_field_category>Latitude</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>1</display_order><data_field_position>1</data_field_position></data_field_definition><data_field_definition data_field_def_id="593bf1f2-c0b6-49f4-ab7f-9c512760fad2"><name>-[Message Definition Display Name] Latitude Direction</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Latitude Direction</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>2</display_order><data_field_position>2</data_field_position></data_field_definition><data_field_definition data_field_def_id="d89d6457-2aa0-49e8-b811-ef3eb4ab0a73"><name>-[Message Definition Display Name] Longitude</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Longitude</display_name><data_field_category>Longitude</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>3</display_order><data_field_position>3</data_field_position></data_field_definition><data_field_definition data_field_def_id="f4f4ff75-4d69-4526-b09e-4beec2a69f76"><name>-[Message Definition Display Name] Longitude Direction</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Longitude Direction</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>4</display_order><data_field_position>4</data_field_position></data_field_definition><data_field_definition data_field_def_id="72836a5d-0fbe-45f9-b554-48c5d9f3c4ca"><name>-[Message Definition Display Name] Time</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Time</display_name><data_field_category>Time</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>5</display_order><data_field_position>5</data_field_position></data_field_definition><data_field_definition data_field_def_id="a197c01a-c033-4ca0-a36e-de70e0dd46d7"><name>-[Message Definition Display Name] Status</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Status</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>6</display_order><data_field_position>6</data_field_position></data_field_definition><data_field_definition data_field_def_id="0502a433-ed98-4f90-84c5-196678309045"><name>-[Message Definition Display Name] Mode Indicator</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Mode Indicator</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>7</display_order><data_field_position>7</data_field_position></data_field_definition></message_definition></config_model_template>', 1, NULL);
 INSERT INTO physical_device_type (physical_device_type_id, physical_device_type_name, physical_device_cat_node_id, sensor_interface_cat_node_id, has_subtype_table) VALUES
   (1, 'Other', '2d6b1f30-0001-4000-8000-000000000001', '2d6b1f30-0002-4000-8000-000000000001', 0),
   (2, 'Time Server', '2d6b1f30-0001-4000-8000-000000000002', '2d6b1f30-0002-4000-8000-000000000002', 1);
@@ -2138,3 +2150,7 @@ INSERT INTO trigger_action_type (trigger_action_type_id, trigger_action_type_nam
 INSERT INTO gis_trigger_type (gis_trigger_type_id, gis_trigger_type_name) VALUES (1, 'Port'), (2, 'Point');
 INSERT INTO gis_trigger_direction (gis_trigger_direction_id, trigger_direction_name) VALUES (1, 'Enter'), (2, 'Exit');
 INSERT INTO event_global_metadata_datatype (event_global_metadata_datatype_id, datatype_name) VALUES (1, 'String'), (2, 'Int32'), (3, 'Double');
+
+-- ACQ (045 InputManager): minutes after a data hub client's last keep-alive before its data source
+-- is no longer sent to the hub.
+INSERT INTO app_settings (setting_key, setting_value) VALUES ('DataSource_KeepAlive_Timeout_Minutes', '15');

@@ -441,7 +441,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 ParameterPosition = 2,
                 ParameterUnitsBase = new Quality.ParameterUnitsBase()
                 {
-                    UnitsId = (int)Quality.PersistantReferences.Units.None
+                    UnitsId = (int)Units.None
                 },
                 QualitySeverity = new Quality.QualitySeverity()
                 {
