@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using CALLAREL.CFEModel.Models;
+using CALLAREL.ConfigMonitoring.Client;
 using CALLAREL.GISTrigger;
 using CALLAREL.GISTriggerModel;
 using CALLAREL.Parsing;
@@ -11,10 +14,31 @@ using CALLAREL.Parsing.Observations;
 using CALLAREL.ResilientServiceClient;
 using CALLAREL.Spatial;
 using CALLAREL.TriggerActionModel;
+using Unity;
+using Unity.Injection;
 using Xunit;
 
 namespace CALLAREL.Tests.Events
 {
+    /// <summary>
+    /// Runs where the reference rows carry the data field categories 061's GISDataManager takes by
+    /// id, each with its data hub source: 2 (SOG), 6 (latitude), 7 (longitude), 33 (geographic point).
+    /// </summary>
+    public sealed class GisReferenceFactAttribute : FactAttribute
+    {
+        public GisReferenceFactAttribute()
+        {
+            var ids = new[] { 2, 6, 7, 33 };
+            try
+            {
+                using (var ctx = new CALLAREL.LORRAZO.DAL.callarelEntities())
+                    if (ctx.data_field_category.Count(c => ids.Contains(c.data_field_cat_id) && c.data_hub_source_id != null) == ids.Length) return;
+            }
+            catch (Exception) { }
+            Skip = "db/callarel.sql lacks data_field_category 2, 6, 7 and 33 (SOG, latitude, longitude, geographic point) with data_hub_source_id.";
+        }
+    }
+
     public class GisTriggerTests
     {
         private class Factory : IHttpClientFactory
@@ -52,6 +76,32 @@ namespace CALLAREL.Tests.Events
             Assert.Equal("/station", called.Result.Request.Url.AbsolutePath);
             called.Result.Response.Close();
             listener.Close();
+        }
+
+        /// <summary>
+        /// The engine as its owner (the data disseminator) starts it: a container with the
+        /// owner's repositories (here 005's), 061's registrations and a web client; the manager
+        /// connects to the DataHub, DataDisseminationHub and EventHub at GISTrigger.HubBaseUrl.
+        /// </summary>
+        [GisReferenceFact]
+        public void GisTriggerManagerStartsFromItsRegistrations()
+        {
+            using (var hub = new HubStandIn(ConfigurationManager.AppSettings["GISTrigger.HubBaseUrl"]))
+            using (var container = new UnityContainer())
+            {
+                CALLAREL.EventLogger.Service.UnityConfig.RegisterTypes(container);
+                container.RegisterType<IHubConnection, ConfigHubConnection>("HubConnection_Config",
+                    new InjectionConstructor(ConfigurationManager.AppSettings["GISTrigger.HubBaseUrl"], "GISTrigger"));
+                container.RegisterInstance<IServiceNoAuth>(new ServiceNoAuth(new Factory()));
+                GISTriggerRegistrations.RegisterTypes(container);
+
+                var manager = container.Resolve<GISTriggerManager>();
+                Assert.True(manager.StartMonitoring());
+                Assert.Same(manager, container.Resolve<GISTriggerManager>());
+                foreach (var name in new[] { "DataHub", "DataDisseminationHub", "EventHub" })
+                    EventLoggerService.WaitFor(() => hub.HasConnectionTo(name));
+                manager.Dispose();
+            }
         }
     }
 }

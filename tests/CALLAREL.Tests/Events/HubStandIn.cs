@@ -42,6 +42,8 @@ namespace CALLAREL.Tests.Events
 
         public bool WasCalled(string method) => Calls.Any(c => (string)c["M"] == method);
 
+        public bool HasConnectionTo(string hub) => _hubsOf.Values.Any(h => h.IndexOf(hub, StringComparison.OrdinalIgnoreCase) >= 0);
+
         public void Push(string hub, string method, params JToken[] args)
         {
             foreach (var conn in _hubsOf.Where(h => h.Value.IndexOf(hub, StringComparison.OrdinalIgnoreCase) >= 0))
