@@ -12,7 +12,7 @@ namespace CALLAREL.CFEViewModels
         /// <param name="type">How is this child nested?.</param>
         /// <param name="displayOrder">Display order / precedence value.</param>
         /// <param name="relationshipName">Display name.</param>
-        public NodeChildRelationship(Guid childNodeID, NodeChildRelationshipType type, short displayOrder, string relationshipName)
+        public NodeChildRelationship(Guid childNodeID, NodeChildRelationshipType type, short displayOrder, string relationshipName = null)
         {
             this.ChildNodeID = childNodeID;
             this.Type = type;

@@ -28,6 +28,10 @@ namespace CALLAREL.CFEModel.Models
         TimeServerModel,
         // Kinds 015's template helpers filter on; appended so the numbers above keep their values.
         SensorInterface,
-        MessageDefinitionOutput
+        MessageDefinitionOutput,
+        // Kinds the web's lists and tree moves test for; no model has them.
+        Interface,
+        SimulatedSource,
+        CommandDefinition
     }
 }

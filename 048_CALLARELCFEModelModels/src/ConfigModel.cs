@@ -15,7 +15,7 @@ namespace CALLAREL.CFEModel.Models
     /// <summary>
     /// Class representing the base for all model classes that are part of the CALLAREL Configuration model.
     /// </summary>
-    public abstract class ConfigModel : IConfigModel, IXmlObject, IModelWithState
+    public abstract class ConfigModel : IConfigModel, IXmlObject, IModelWithState, IDisplayOrderedObject
     {
         #region Fields
 
@@ -112,6 +112,7 @@ namespace CALLAREL.CFEModel.Models
 
         public List<RelationshipModel> Relationships { get; set; }
         public CallarelModelState State { get; set; }
+        public abstract short DisplayOrder { get; set; }
 
         /// <summary>
         /// True only for data field definitions whose selected category yields numeric values.

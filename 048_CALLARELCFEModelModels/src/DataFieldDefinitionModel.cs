@@ -171,7 +171,7 @@ namespace CALLAREL.CFEModel.Models
 		/// <summary>
 		/// The order in which the data fields are displayed on the list page.
 		/// </summary>
-		public virtual short DisplayOrder { get; set; }
+		public override short DisplayOrder { get; set; }
 
 		/// <summary>
 		/// Whether or not the data field is of the derived type.

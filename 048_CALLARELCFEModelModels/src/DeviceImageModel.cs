@@ -45,7 +45,7 @@ namespace CALLAREL.CFEModel.Models
         [IncludeInSearch(false, "File")]
         public CallarelFileModel File { get; set; }
 
-        public Int16 DisplayOrder { get; set; }
+        public override Int16 DisplayOrder { get; set; }
 
         public override XElement GetXml()
         {

@@ -143,7 +143,7 @@ namespace CALLAREL.CFEModel.Models
         [IncludeInSearchAttribute(false, "Polled Queue Order")]
         public virtual int? PolledQueueOrder { get; set; }
 
-        public short DisplayOrder { get; set; }
+        public override short DisplayOrder { get; set; }
 
         #endregion
 

@@ -124,7 +124,7 @@ namespace CALLAREL.CFEModel.Models
     [CFEModel.Infrastructure.IncludeInSearch(false, "Location")]
     public RefModel Location { get; set; }
 
-    public short DisplayOrder { get; set; }
+    public override short DisplayOrder { get; set; }
 
     public bool IsNoCalibration { get; set; }
 

@@ -204,6 +204,8 @@ namespace CALLAREL.CFEModel.Models {
         public ImmutableDictionary<int, DeviceModelModel> ModelNos => _modelNos.Value;
         public ImmutableDictionary<int, UnitsModel> Units => _units.Value;
         public ImmutableDictionary<int, RefModel> UnitsTypes => _unitsTypes.Value;
+        /// <summary>The units named "None", for a field without a units selection.</summary>
+        public UnitsModel NoneTimeUnits() => Units.Values.First(u => u.Name == "None");
         public ImmutableDictionary<int, DataFieldCatModel> DataFieldCategories => _dataFieldCategories.Value;
 
         public ImmutableDictionary<Guid, DataFieldCatModel> DataHubCategorySources => _dataHubCategorySources.Value;

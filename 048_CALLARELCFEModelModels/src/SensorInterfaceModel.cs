@@ -69,7 +69,7 @@ namespace CALLAREL.CFEModel.Models
 
         public virtual bool IsEnabled { get; set; }
 
-        public short DisplayOrder { get; set; }
+        public override short DisplayOrder { get; set; }
 
         public virtual IEnumerable<MessageDefinitionModel> MessageDefinitions 
         { 

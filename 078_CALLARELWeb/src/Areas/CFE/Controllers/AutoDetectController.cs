@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.ServiceModel;
-using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Web.Configuration;
 using System.Web.Mvc;
@@ -369,10 +368,9 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
       try
       {
         client = new AutoDetect.WCF.AutoDetectCommandClient();
-        var service = new ServiceController("CALLAREL Sensor Auto-Detector");
-        // The Windows service state is checked before the WCF call, so a stopped service gets a
+        // The service state is checked before the WCF call, so a stopped service gets a
         // clear message instead of a connection failure.
-        if (service.Status != ServiceControllerStatus.Running)
+        if (!AutoDetect.WCF.AutoDetectCommandClient.IsServiceRunning())
         {
           return Json(new { message = "The CALLAREL Sensor Auto-Detector Service is not running.  The service must be running to detect messages on a port.", success = false });
         }
@@ -412,8 +410,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
       try
       {
         client = new AutoDetect.WCF.AutoDetectCommandClient();
-        var service = new ServiceController("CALLAREL Sensor Auto-Detector");
-        if (service.Status != ServiceControllerStatus.Running)
+        if (!AutoDetect.WCF.AutoDetectCommandClient.IsServiceRunning())
         {
           return Json(new { message = "The CALLAREL Sensor Auto-Detector Service is not running.  The service must be running to perform this operation.", success = false });
         }
@@ -450,8 +447,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
       try
       {
         client = new AutoDetect.WCF.AutoDetectCommandClient();
-        var service = new ServiceController("CALLAREL Sensor Auto-Detector");
-        if (service.Status != ServiceControllerStatus.Running)
+        if (!AutoDetect.WCF.AutoDetectCommandClient.IsServiceRunning())
         {
           return Json(new { message = "The CALLAREL Sensor Auto-Detector Service is not running.  The service must be running to detect messages.", success = false });
         }
@@ -486,8 +482,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
       try
       {
         client = new AutoDetect.WCF.AutoDetectCommandClient();
-        var service = new ServiceController("CALLAREL Sensor Auto-Detector");
-        if (service.Status != ServiceControllerStatus.Running)
+        if (!AutoDetect.WCF.AutoDetectCommandClient.IsServiceRunning())
         {
           return Json(new { message = "The CALLAREL Sensor Auto-Detector Service is not running.  The service must be running to perform this operation.", success = false });
         }

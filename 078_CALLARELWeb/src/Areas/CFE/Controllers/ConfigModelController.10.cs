@@ -18,8 +18,6 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 {
     public partial class ConfigModelController : Controller
     {
-        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
-
         /// <summary>
         /// Gets the partial view for the edit config model.  This helper function will set the view name in the
         /// view bag, as we use a generic .cshtml view for all config models.

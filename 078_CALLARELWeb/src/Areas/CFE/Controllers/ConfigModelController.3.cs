@@ -1,28 +1,19 @@
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.Models.Jaxb;
 using CALLAREL.CFEViewModels;
-using CALLAREL.CFEViewModels.ViewModels;
 using System;
 using System.Collections.Immutable;
 using CALLAREL.ElroDor;
-using CALLAREL.QAQCRepository.Models;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using CALLAREL.Web.Services;
 using CALLAREL.IdentityModels;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.QAQCRepository.Interfaces;
-using CALLAREL.Web.ControllerHelpers;
 using Microsoft.AspNet.Identity;
 using System.Data.Entity.Validation;
 using Microsoft.AspNet.Identity.Owin;
 using System.ServiceProcess;
-using static CALLAREL.Web.Controllers.ManageController;
-using System.IdentityModel;
 using NLog;
 using CALLAREL.Web.Helpers;
-using CALLAREL.Web.Areas.CFE.ControllerHelpers;
 using CALLAREL.CustomAttributes;
 
 namespace CALLAREL.Web.Areas.CFE.Controllers

@@ -1,18 +1,11 @@
 using Microsoft.AspNet.Identity;
-using Microsoft.AspNet.Identity.EntityFramework;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.ValueConverters.Validation;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.ElroDor.Repositories;
 using CALLAREL.CFEViewModels;
 using CALLAREL.CustomAttributes;
-using CALLAREL.EventLoggerRepositories.Repositories;
-using CALLAREL.ExceptionHandling;
-using CALLAREL.FileRepository.Repositories;
-using CALLAREL.SessionState;
 using CALLAREL.Validation;
 using CALLAREL.WCF;
 using Kendo.Mvc.Extensions;
@@ -24,19 +17,10 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using CALLAREL.Web.ViewModels;
-using CALLAREL.CFEModel.ValueConverters;
-using CALLAREL.CFEModel.Enumerations;
 using System.ServiceModel;
-using static CALLAREL.QCCommandOptionModels.QCCommandConfigHelpers.CommonAdHocQCOptions;
 using CALLAREL.CFEModel.Interfaces;
 using System.ServiceModel.Channels;
 using CALLAREL.CFEModel;
-using CALLAREL.DataManagerModel.DAL;
-using CALLAREL.TriggerAction.Repository;
-using CALLAREL.TriggerActionModel.DAL;
-using CALLAREL.Message.Repository.Repositories;
-using CALLAREL.SystemConfigModel.DAL;
 
 namespace CALLAREL.Web.Areas.CFE.Controllers
 {

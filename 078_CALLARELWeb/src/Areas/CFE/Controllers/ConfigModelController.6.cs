@@ -209,7 +209,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 		{
 			var unsorted =
 				from r in ReferenceModel.Instance.ConcreteTypeMetadata
-				where (r.Value.RootType == RootModelType.Interface)
+				where (r.Value.RootType == RootModelType.SensorInterface)
 				select new { ID = r.Key.ToString(), Name = r.Value.FriendlyTypeName, Help = r.Value.Help };
 
 			var List = unsorted.ToList();
@@ -221,7 +221,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 		{
 			var unsorted =
 				from r in ReferenceModel.Instance.ConcreteTypeMetadata
-				where (r.Value.RootType == RootModelType.Interface && r.Key != ConcreteType.SimulatedSource)
+				where (r.Value.RootType == RootModelType.SensorInterface && r.Key != ConcreteType.SimulatedSource)
 				select new { ID = r.Key.ToString(), Name = r.Value.FriendlyTypeName, Help = r.Value.Help };
 
 			var List = unsorted.ToList();

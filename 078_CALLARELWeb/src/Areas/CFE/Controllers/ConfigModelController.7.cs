@@ -10,8 +10,6 @@ using Kendo.Mvc.UI;
 using NLog;
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CFEModel.Models;
-using CALLAREL.CFEModel.Models.BaseClasses;
-using CALLAREL.CFEModel.Models.Interfaces;
 using CALLAREL.ElroDor;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.CFEViewModels;

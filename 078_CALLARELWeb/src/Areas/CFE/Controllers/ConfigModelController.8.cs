@@ -9,6 +9,7 @@ using Kendo.Mvc.UI;
 
 using CALLAREL.CFEModel;
 using CALLAREL.CFEModel.Models;
+using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.ElroDor;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.CFEViewModels;
@@ -18,15 +19,9 @@ using CALLAREL.EventLoggerRepositories;
 using CALLAREL.EventModel;
 using CALLAREL.FileRepository;
 using CALLAREL.IdentityModels;
-using CALLAREL.QAQCRepository;
 using CALLAREL.SignalR;
 using CALLAREL.TemplateConverterManager;
 using CALLAREL.TemplateManagerModel;
-using CALLAREL.TemplateRespositories.Interfaces;
-using CALLAREL.Web.Hubs;
-using CALLAREL.Web.Notifications;
-using CALLAREL.Web.Notifications.Messages;
-using CALLAREL.Web.Authorization;
 using NLog;
 
 using CALLAREL.Web.Areas.CFE.Infrastructure;

@@ -6,8 +6,6 @@ using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.CFEViewModels;
-using CALLAREL.WCF.Service.DataManager;
-using CALLAREL.WCF.Service.QAQC;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -104,9 +102,9 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 {
                     // A sensor interface's counterpart is the physical device, and vice versa.
                     if (parentModel is SensorInterfaceModel)
-                        installedModelLatestInst = getLatestInstallation(parentModelLatestInst.PhysicalDevice);
+                        installedModelLatestInst = getLatestInstallation((IInstallableConfigModel)parentModelLatestInst.PhysicalDevice);
                     else
-                        installedModelLatestInst = getLatestInstallation(parentModelLatestInst.SensorInterface);
+                        installedModelLatestInst = getLatestInstallation((IInstallableConfigModel)parentModelLatestInst.SensorInterface);
                 }
 
                 // If found, end the parent model's latest installation.

@@ -7,9 +7,7 @@ using CALLAREL.CFEModel.Models;
 using CALLAREL.SignalR;
 using Kendo.Mvc.UI;
 using Kendo.Mvc.Extensions;
-using CALLAREL.EventModel.Order;
 using CALLAREL.EventModel.WCF;
-using CALLAREL.Web.Areas.CFE.ViewModels;
 
 using System.ComponentModel.DataAnnotations;
 using NLog;
@@ -19,8 +17,6 @@ using System.Xml.Linq;
 using CALLAREL.CFEViewModels;
 using CALLAREL.Parsing;
 using System.Web.Routing;
-using CALLAREL.Exceptions.NmeaParsing;
-using CALLAREL.Parsing.NmeaParsing;
 using CALLAREL.Exceptions;
 using CALLAREL.Validation;
 using CALLAREL.Web.Areas.CFE.Infrastructure;

@@ -27,7 +27,6 @@ using CALLAREL.Parsing;
 using CALLAREL.TemplateRepositories;
 using CALLAREL.Validation;
 using CALLAREL.Web.Areas.CFE.Infrastructure;
-using CALLAREL.Web.Extensions;
 using CALLAREL.CFEViewModels;
 
 using CALLAREL.NewConfiguration;
@@ -103,10 +102,10 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 // Only the four top-level category roots are returned. Their descendants reach the
                 // client through each node's Children.
                 IEnumerable<NavNodeViewModel> nodes = NavHierarchy.NavNodeViewModels.Values.Where(n =>
-                    n.CatNodeType == NavCatNodeType.ConfigModels ||
-                    n.CatNodeType == NavCatNodeType.Interfaces ||
-                    n.CatNodeType == NavCatNodeType.CalculatedMeasurements ||
-                    n.CatNodeType == NavCatNodeType.SamosCalculatedMeasurements);
+                    n.CatNodeType == NavCatNodeType.PhysicalDeviceCategory ||
+                    n.CatNodeType == NavCatNodeType.SensorInterfaceCategory ||
+                    n.CatNodeType == NavCatNodeType.CalculatedCategory ||
+                    n.CatNodeType == NavCatNodeType.SamosCalculatedCategory);
 
                 return Json(nodes.OrderBy(n => n.DisplayOrder), JsonRequestBehavior.AllowGet);
             }
@@ -422,7 +421,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 NavNodeViewModel newParentNode = navHierarchy.NavNodeViewModels[parentNodeID];
                 // The old parent is found by searching every node for a Display relationship to
                 // the dragged node. Installation relationships are not counted.
-                NavNodeViewModel oldParentNode = navHierarchy.NavNodeViewModels.Values.FirstOrDefault(n => n.ChildNodes.Any(r => r.ChildNodeID == draggedNodeID && r.Type == NodeChildRelationshipType.Display));
+                NavNodeViewModel oldParentNode = navHierarchy.NavNodeViewModels.Values.FirstOrDefault(n => n.ChildNodes.Any(r => r.ChildNodeID == draggedNodeID && r.Type == NodeChildRelationshipType.Owner));
 
                 if (newParentNode == null || oldParentNode == null)
                 {
@@ -435,7 +434,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 // the parent already has any, the move is ignored.
                 if (draggedNode.ConfigModelType == ConcreteType.Interface)
                 {
-                    if (newParentNode.ChildNodes.Count(r => r.Type == NodeChildRelationshipType.Display) > 0)
+                    if (newParentNode.ChildNodes.Count(r => r.Type == NodeChildRelationshipType.Owner) > 0)
                     {
                         return Json(new { }, JsonRequestBehavior.AllowGet);
                     }
@@ -452,7 +451,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 bool parentsAreSame = oldParentNode.NodeId == newParentNode.NodeId;
 
                 //Get the old display order
-                int oldDisplayOrder = oldParentNode.ChildNodes.FirstOrDefault(r => r.ChildNodeID == draggedNodeID && r.Type == NodeChildRelationshipType.Display).DisplayOrder;
+                int oldDisplayOrder = oldParentNode.ChildNodes.FirstOrDefault(r => r.ChildNodeID == draggedNodeID && r.Type == NodeChildRelationshipType.Owner).DisplayOrder;
 
                 //Determine the new display order target (either set to be "BEFORE" or "AFTER" this child based on the position of the 
                 //target child within the parent).
@@ -484,14 +483,14 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 }
                 //Special handling is required if the child being moved is a Derived Parameter or Sample Derived Parameter; DP and SDP have stricter ordering
                 //requirements than other types that can be moved around freely in the hierarchy.
-                if (draggedNode.ConfigModelType == ConcreteType.DerivedInterface)
+                if (draggedNode.ConfigModelType == ConcreteType.DerivedInterfaceModel)
                 {
                     // Derived Parameters must stay in the leading block of Derived Parameter
                     // slots. The target is clamped to the number of Derived Parameters, plus one
                     // when the node comes from another parent. For example, with 3 Derived
                     // Parameters under a new parent, a drop at 7 becomes 4.
                     int maxDpDisplayOrder =
-                            newParentNode.Children.Count(c => c.ConfigModelType == ConcreteType.DerivedInterface);
+                            newParentNode.Children.Count(c => c.ConfigModelType == ConcreteType.DerivedInterfaceModel);
 
                     if (!parentsAreSame)
                     {
@@ -514,7 +513,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                     // moved after it.
                     int minDisplayOrder =
                             newParentNode.Children.Count(
-                            c => c.ConfigModelType == ConcreteType.DerivedInterface);
+                            c => c.ConfigModelType == ConcreteType.DerivedInterfaceModel);
                     if (tempNewDisplayOrder <= minDisplayOrder)
                     {
                         tempNewDisplayOrder = minDisplayOrder + 1;
@@ -584,7 +583,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 
         private bool isPhysicalDevice(ConcreteType configModelType)
         {
-            if (configModelType == ConcreteType.Platform || configModelType == ConcreteType.ProcessingSource)
+            if (configModelType == ConcreteType.StandardPhysicalDeviceModel || configModelType == ConcreteType.TimeServerModel)
                 return true;
 
             return false;
@@ -1019,19 +1018,19 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             var navHierarchy = new NavHierarchyViewModel(getUseDisplayNames());
 
             //Setup the root Nodes (Sub-Categories well be left out to start with until we know they have data below them)
-            var navCatNode = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.ConfigModels);
+            var navCatNode = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.PhysicalDeviceCategory);
             var navNode = getNavNodeViewModel(navCatNode);
             navHierarchy.NavNodeViewModels.Add(navNode.NodeId, navNode);
 
-            navCatNode = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.Interfaces);
+            navCatNode = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.SensorInterfaceCategory);
             navNode = getNavNodeViewModel(navCatNode);
             navHierarchy.NavNodeViewModels.Add(navNode.NodeId, navNode);
 
-            navCatNode = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.CalculatedMeasurements);
+            navCatNode = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.CalculatedCategory);
             navNode = getNavNodeViewModel(navCatNode);
             navHierarchy.NavNodeViewModels.Add(navNode.NodeId, navNode);
 
-            navCatNode = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.SamosCalculatedMeasurements);
+            navCatNode = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.SamosCalculatedCategory);
             navNode = getNavNodeViewModel(navCatNode);
             navHierarchy.NavNodeViewModels.Add(navNode.NodeId, navNode);
 
@@ -1120,20 +1119,20 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
         private void setPhysicalInventoryDescendants(NavHierarchyViewModel navHierarchy)
         {
             //Get the node for the Config Models main category and its view model
-            var hierarchyNode = navHierarchy.NavNodeViewModels.Values.First(c => c.CatNodeType == NavCatNodeType.ConfigModels);
+            var hierarchyNode = navHierarchy.NavNodeViewModels.Values.First(c => c.CatNodeType == NavCatNodeType.PhysicalDeviceCategory);
             short displayOrder = 0;
 
             //Update the Name of any of the platform and source sub-categories to reflect the TYPE that is in it (if one exists)
             var models = _configRepository.WorkingDeviceConfiguration.TopLevelModels.Where(m => m is PhysicalDeviceModel).Cast<PhysicalDeviceModel>();
 
             //Unconfigured Processors have no type
-            var subCatNav = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.PhysicalInventory && c.Name == "Unknown");
+            var subCatNav = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.PhysicalDeviceSubCat && c.Name == "Unknown");
             var subCatParent = getNavNodeViewModel(subCatNav);
             var nonInstalledModels = models.Where(m => m.Type == null).OrderBy(m => m.DisplayOrder);
             if (populateSubCatWithChildConfigModels(subCatParent, nonInstalledModels, navHierarchy))
             {
                 displayOrder++;
-                var subCatRelationship = new NodeChildRelationship(subCatParent.NodeId, NodeChildRelationshipType.Display, displayOrder);
+                var subCatRelationship = new NodeChildRelationship(subCatParent.NodeId, NodeChildRelationshipType.Owner, displayOrder);
                 hierarchyNode.ChildNodes.Add(subCatRelationship);
                 hierarchyNode.Children.Add(subCatParent);
             }
@@ -1149,12 +1148,12 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 // The counter advances even when a type sub-category ends up empty and is not
                 // added, so sub-category orders can have gaps.
                 displayOrder++;
-                subCatNav = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.PhysicalInventory && c.Name == pdType);
+                subCatNav = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.PhysicalDeviceSubCat && c.Name == pdType);
                 subCatParent = getNavNodeViewModel(subCatNav);
                 var subCatModels = _configRepository.GetPhysicalDevices(pdType);
                 if (populateSubCatWithChildConfigModels(subCatParent, subCatModels, navHierarchy))
                 {
-                    var subCatRelationship = new NodeChildRelationship(subCatParent.NodeId, NodeChildRelationshipType.Display, displayOrder);
+                    var subCatRelationship = new NodeChildRelationship(subCatParent.NodeId, NodeChildRelationshipType.Owner, displayOrder);
                     hierarchyNode.ChildNodes.Add(subCatRelationship);
                     hierarchyNode.Children.Add(subCatParent);
                 }
@@ -1168,23 +1167,23 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
         private void setSensorInterfaceDescendants(NavHierarchyViewModel navHierarchy)
         {
             //Get the node for Interfaces the main category and its view model
-            var hierarchyNode = navHierarchy.NavNodeViewModels.Values.First(c => c.CatNodeType == NavCatNodeType.Interfaces);
+            var hierarchyNode = navHierarchy.NavNodeViewModels.Values.First(c => c.CatNodeType == NavCatNodeType.SensorInterfaceCategory);
             short displayOrder = 0;
 
             //Update the Name of any of the platform and source sub-categories to reflect the TYPE that is in it (if one exists)
             //Model Not Installed and Unknown will have null Types
-            var subCatNav = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.SensorInterfaces && c.Name == "Not Installed");
+            var subCatNav = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.SensorInterfaceSubCat && c.Name == "Not Installed");
             var subCatParent = getNavNodeViewModel(subCatNav);
             var subCatModels = _configRepository.GetNotInstalledSensorInterfaces();
             if (populateSubCatWithChildConfigModels(subCatParent, subCatModels, navHierarchy))
             {
                 displayOrder++;
-                var subCatRelationship = new NodeChildRelationship(subCatParent.NodeId, NodeChildRelationshipType.Display, displayOrder);
+                var subCatRelationship = new NodeChildRelationship(subCatParent.NodeId, NodeChildRelationshipType.Owner, displayOrder);
                 hierarchyNode.ChildNodes.Add(subCatRelationship);
                 hierarchyNode.Children.Add(subCatParent);
             }
 
-            subCatNav = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.SensorInterfaces && c.Name == "Unknown");
+            subCatNav = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.SensorInterfaceSubCat && c.Name == "Unknown");
             subCatParent = getNavNodeViewModel(subCatNav);
             // Installed interfaces whose installing device has a null Type go under "Unknown". The
             // cast assumes the installed model is a PhysicalDeviceModel.
@@ -1193,7 +1192,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             if (populateSubCatWithChildConfigModels(subCatParent, subCatModels, navHierarchy))
             {
                 displayOrder++;
-                var subCatRelationship = new NodeChildRelationship(subCatParent.NodeId, NodeChildRelationshipType.Display, displayOrder);
+                var subCatRelationship = new NodeChildRelationship(subCatParent.NodeId, NodeChildRelationshipType.Owner, displayOrder);
                 hierarchyNode.ChildNodes.Add(subCatRelationship);
                 hierarchyNode.Children.Add(subCatParent);
             }
@@ -1207,12 +1206,12 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                     continue;
                 }
                 displayOrder++;
-                subCatNav = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.SensorInterfaces && c.Name == pdType);
+                subCatNav = navHierarchy.NavCatNodeReference.First(c => c.NodeType == NavCatNodeType.SensorInterfaceSubCat && c.Name == pdType);
                 subCatParent = getNavNodeViewModel(subCatNav);
                 subCatModels = _configRepository.GetInstalledSensorInterfaces(pdType);
                 if (populateSubCatWithChildConfigModels(subCatParent, subCatModels, navHierarchy))
                 {
-                    var subCatRelationship = new NodeChildRelationship(subCatParent.NodeId, NodeChildRelationshipType.Display, displayOrder);
+                    var subCatRelationship = new NodeChildRelationship(subCatParent.NodeId, NodeChildRelationshipType.Owner, displayOrder);
                     hierarchyNode.ChildNodes.Add(subCatRelationship);
                     hierarchyNode.Children.Add(subCatParent);
                 }
@@ -1226,14 +1225,14 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
         private void setCalculatedDescendants(NavHierarchyViewModel navHierarchy)
         {
             //Get the node for the "Calculated Measurements" main category and its view model
-            var hierarchyNode = navHierarchy.NavNodeViewModels.Values.First(c => c.CatNodeType == NavCatNodeType.CalculatedMeasurements);
+            var hierarchyNode = navHierarchy.NavNodeViewModels.Values.First(c => c.CatNodeType == NavCatNodeType.CalculatedCategory);
 
             //Get the DPs
             var derivedInterfaces = _configRepository.GetDerivedInterfaces();
             foreach (var derivedInterface in derivedInterfaces)
             {
                 var navNodeViewModel = getNavNodeViewModelOrNew(derivedInterface, navHierarchy);
-                var childRelationship = new NodeChildRelationship(navNodeViewModel.NodeId, NodeChildRelationshipType.Display, derivedInterface.DisplayOrder);
+                var childRelationship = new NodeChildRelationship(navNodeViewModel.NodeId, NodeChildRelationshipType.Owner, derivedInterface.DisplayOrder);
 
                 hierarchyNode.ChildNodes.Add(childRelationship);
                 hierarchyNode.Children.Add(navNodeViewModel);
@@ -1247,14 +1246,14 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
         private void setSamosCalculatedDescendants(NavHierarchyViewModel navHierarchy)
         {
             //Get the node for the "Samos_DerivedParameters" main category and its view model
-            var hierarchyNode = navHierarchy.NavNodeViewModels.Values.First(c => c.CatNodeType == NavCatNodeType.SamosCalculatedMeasurements);
+            var hierarchyNode = navHierarchy.NavNodeViewModels.Values.First(c => c.CatNodeType == NavCatNodeType.SamosCalculatedCategory);
 
             //Get the SAMOS DPs
             var samosDerivedInterfaces = _configRepository.GetSamosDerivedInterfaces();
             foreach (var samosDerivedInterface in samosDerivedInterfaces)
             {
                 var navNodeViewModel = getNavNodeViewModelOrNew(samosDerivedInterface, navHierarchy);
-                var childRelationship = new NodeChildRelationship(navNodeViewModel.NodeId, NodeChildRelationshipType.Display, samosDerivedInterface.DisplayOrder);
+                var childRelationship = new NodeChildRelationship(navNodeViewModel.NodeId, NodeChildRelationshipType.Owner, samosDerivedInterface.DisplayOrder);
 
                 hierarchyNode.ChildNodes.Add(childRelationship);
                 hierarchyNode.Children.Add(navNodeViewModel);
@@ -1274,7 +1273,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 var navNodeViewModel = getNavNodeViewModelOrNew(configModel, navHierarchy);
                 var childRelationship = new NodeChildRelationship(
                         navNodeViewModel.NodeId,
-                        NodeChildRelationshipType.Display,
+                        NodeChildRelationshipType.Owner,
                          (configModel as IDisplayOrderedObject).DisplayOrder);
 
                 subCat.ChildNodes.Add(childRelationship);
@@ -1282,7 +1281,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             }
 
             //No point in adding the sub-category unless there is something in it
-            if (subCat.ChildNodes.Any(c => c.Type == NodeChildRelationshipType.Display))
+            if (subCat.ChildNodes.Any(c => c.Type == NodeChildRelationshipType.Owner))
             {
                 navHierarchy.NavNodeViewModels.Add(subCat.NodeId, subCat);
 
@@ -1341,7 +1340,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                             //Build the child/display relationship
                             viewModel.ChildNodes.Add(new NodeChildRelationship(
                                 childNavNodeViewModel.NodeId,
-                                NodeChildRelationshipType.Display,
+                                NodeChildRelationshipType.Owner,
                                 relationship.DisplayOrder,
                                 relationship.RelationshipName));
                             viewModel.Children.Add(childNavNodeViewModel);
@@ -1357,7 +1356,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 
                                 viewModel.ChildNodes.Add(new NodeChildRelationship(
                                         childNavNodeViewModel.NodeId,
-                                        NodeChildRelationshipType.Installation,
+                                        NodeChildRelationshipType.CurrentInstallation,
                                         relationship.DisplayOrder,
                                         relationship.RelationshipName));
                                 viewModel.Children.Add(currentInstallationNavViewModel);
@@ -1436,18 +1435,18 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             // Derived Parameters stay in place at the top and are numbered first. Sorted children
             // are numbered after them. For example, with 2 Derived Parameters the first sorted
             // child gets 3.
-            var displayOrderInitialValue = parentNode.Children.Where(c => c.ConfigModelType == ConcreteType.DerivedInterface).Count();
+            var displayOrderInitialValue = parentNode.Children.Where(c => c.ConfigModelType == ConcreteType.DerivedInterfaceModel).Count();
             //Sort the Children by Name, and start the numbering how we need it
             if (sortDescending)
             {
                  //Sort the Children by Name...with sensible sorting: get all COM ports, and make sure COM1 gets sorted before say, COM 11 (because 1 < 11), by adding a leading 0 to COM1
-                sortedChildren = parentNode.Children.Where(c => c.ConfigModelType != ConcreteType.DerivedInterface && !c.IsCurrentInstNode).OrderByDescending(c =>
+                sortedChildren = parentNode.Children.Where(c => c.ConfigModelType != ConcreteType.DerivedInterfaceModel && !c.IsCurrentInstNode).OrderByDescending(c =>
                     Regex.Replace(c.Name, @"COM\d\b", x => "COM0" + x.Value.Substring(3, 1))).ToList();
             }
             else
             {
                 //Sort the Children by Name...with sensible sorting: get all COM ports, and make sure COM1 gets sorted before say, COM 11 (because 1 < 11), by adding a leading 0 to COM1
-                sortedChildren = parentNode.Children.Where(c => c.ConfigModelType != ConcreteType.DerivedInterface && !c.IsCurrentInstNode).OrderBy(c =>
+                sortedChildren = parentNode.Children.Where(c => c.ConfigModelType != ConcreteType.DerivedInterfaceModel && !c.IsCurrentInstNode).OrderBy(c =>
                     Regex.Replace(c.Name, @"COM\d\b", x => "COM0" + x.Value.Substring(3, 1))).ToList();
             }
             // Children are renumbered one at a time, in sorted order. Each move goes through the

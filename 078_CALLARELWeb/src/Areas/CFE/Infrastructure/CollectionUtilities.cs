@@ -22,7 +22,7 @@ namespace CALLAREL.Web.Areas.CFE.Infrastructure
 		private readonly NavHierarchyViewModel _navHierarchy;
 
 
-		public CollectionUtilities(IWorkingConfigurationRepository configRepository, NavHierarchyViewModel navHierarchy)
+		public CollectionUtilities(IWorkingConfigurationRepository configRepository, NavHierarchyViewModel navHierarchy = null)
 		{
 			_configRepository = configRepository;
 			_navHierarchy = navHierarchy;
@@ -402,7 +402,7 @@ namespace CALLAREL.Web.Areas.CFE.Infrastructure
 		{
 			var orderedChildRelationships = parent.ChildNodes.Cast<IDisplayOrderedObject>().ToList();
 
-			var childRelationship = new NodeChildRelationship(childBeingAdded.NodeId, NodeChildRelationshipType.Child, childBeingAdded.DisplayOrder);
+			var childRelationship = new NodeChildRelationship(childBeingAdded.NodeId, NodeChildRelationshipType.Owner, childBeingAdded.DisplayOrder);
 			reorderForAdd(orderedChildRelationships, childRelationship);
 			orderedChildRelationships.Add(childRelationship);
 

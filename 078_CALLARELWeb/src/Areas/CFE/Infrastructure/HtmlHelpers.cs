@@ -47,7 +47,7 @@ namespace CALLAREL.Web.Areas.CFE.Infrastructure
                 // Inside a reference editor the view model is the reference itself, so the owning
                 // ConfigModel comes from the container metadata. The key becomes for example
                 // "Units.SelectedRefModel.ID".
-                propertyName = ((UserEditableReferenceModel)htmlHelper.ViewData.Model).PropertyName + ".SelectedRefModel.ID";
+                propertyName = (htmlHelper.ViewData.Model as UserEditableReferenceModel).PropertyName + ".SelectedRefModel.ID";
             }
             // If the view is not for a config model, or the container is not one, no warning is
             // shown.
@@ -67,8 +67,7 @@ namespace CALLAREL.Web.Areas.CFE.Infrastructure
                                             "<i class=\"fa fa-exclamation-triangle k-notification-warning val-result-icon\"></i>" +
                                         "</span>";
                 output += warning.ErrorMessage;
-                // This closes both the inner title span and the outer notification span.
-                output += "</span></span>";
+                output += "</span>";
             }
             return MvcHtmlString.Create(output);
         }
@@ -81,7 +80,7 @@ namespace CALLAREL.Web.Areas.CFE.Infrastructure
         public static MvcHtmlString ConfigModelValidationMessageFor<TModel, TProperty>(this HtmlHelper<TModel> htmlHelper, Expression<Func<TModel, TProperty>> expression)
         {
 
-            if (htmlHelper.ViewData.Model is UserEditableReferenceModel && ((UserEditableReferenceModel)htmlHelper.ViewData.Model).SelectedRefModel == null)
+            if (htmlHelper.ViewData.Model is UserEditableReferenceModel && (htmlHelper.ViewData.Model as UserEditableReferenceModel).SelectedRefModel == null)
             {
                 // With no selected reference, critical styling is always applied without looking
                 // at the errors.
