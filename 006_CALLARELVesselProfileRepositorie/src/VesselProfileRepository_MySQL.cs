@@ -376,7 +376,7 @@ namespace CALLAREL.VesselProfileRepositories
                 if (imPhotoList != null)
                 {
                     photoFileList = imPhotoList.Select(x => generatePhotoFileModel((Guid?)x.callarel_file_id, (DateTime?)x.instrument_mast_photo_submit_date,
-                        VesselFileType.MastInstrumentViewPhoto)).ToList();
+                        VesselFileType.MastInstrumentPhotoSetDisplay)).ToList();
                     if (photoFileList.Count > 0)
                     {
                         int fileIndex = 0;
@@ -389,7 +389,7 @@ namespace CALLAREL.VesselProfileRepositories
                 }
                 else
                 {
-                    PhotoAndFile newFile = new PhotoAndFile(VesselFileType.MastInstrumentViewPhoto);
+                    PhotoAndFile newFile = new PhotoAndFile(VesselFileType.MastInstrumentPhotoSetDisplay);
                     newFile.FileIndex = 0;
                     photoFileList.Add(newFile);
                 }
@@ -461,7 +461,7 @@ namespace CALLAREL.VesselProfileRepositories
                                 cfeEntities.SaveChanges();
                                 returnvalue = _scsfileRepo.Delete(fileId);
                                 break;
-                            case VesselFileType.MastInstrumentViewPhoto:
+                            case VesselFileType.MastInstrumentPhotoSetDisplay:
                                 var file2 = cfeEntities.instrument_mast_photo.Where(c => c.callarel_file_id == fileId && c.ship_id == _shipID).FirstOrDefault();
                                 if (file2 != null)
                                 {

@@ -16,7 +16,7 @@ public enum VesselFileType
     /// string too.
     /// </summary>
     SideViewPhotoFile = 1, SideViewSchematicFile = 2, TopViewSchematicFile, BowSternViewSchematicFile,
-    MastInstrumentViewPhoto, MICachehoto
+    MastInstrumentPhotoSetDisplay, MastInstrumentPhotoSet
 }
 
 namespace CALLAREL.VesselProfileModel
@@ -100,8 +100,8 @@ namespace CALLAREL.VesselProfileModel
             SubmitDate = DateTime.UtcNow;
             CallarelFileType = fileType;
             // Only the side view photo and the mast instrument photo are image-only; the schematic
-            // types and MICachehoto are not.
-            IsImageOnly = fileType == VesselFileType.MastInstrumentViewPhoto || fileType == VesselFileType.SideViewPhotoFile;
+            // types and MastInstrumentPhotoSet are not.
+            IsImageOnly = fileType == VesselFileType.MastInstrumentPhotoSetDisplay || fileType == VesselFileType.SideViewPhotoFile;
             OwnerIsConfigModel = false;
         }
 
@@ -111,7 +111,7 @@ namespace CALLAREL.VesselProfileModel
             // A null submit date becomes DateTime.MinValue, not the current time as in the other
             // constructors.
             SubmitDate = submitDate.GetValueOrDefault();
-            IsImageOnly = fileType == VesselFileType.MastInstrumentViewPhoto || fileType == VesselFileType.SideViewPhotoFile;
+            IsImageOnly = fileType == VesselFileType.MastInstrumentPhotoSetDisplay || fileType == VesselFileType.SideViewPhotoFile;
             FileName = fielName;
             CallarelFileID = scsfileId;
             FileSize = fileSize;

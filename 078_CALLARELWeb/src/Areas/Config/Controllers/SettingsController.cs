@@ -16,7 +16,6 @@ using CALLAREL.SystemConfigModel;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.DataDisseminationRepositories;
 using CALLAREL.Web.Models;
-using CALLAREL.Web.Extensions;
 using CALLAREL.DataManagerModel;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.DataDisseminationModel;
@@ -217,7 +216,7 @@ namespace CALLAREL.Web.Areas.Config.Controllers
             // one service does not block the other.
             try
             {
-                var client = new QAQC.WCF.QAQCCommandClient();
+                var client = new CALLAREL.QAQC.WCF.QAQCCommandClient();
 
                 if (EnableLogging)
                 {

@@ -98,7 +98,7 @@ namespace CALLAREL.Web.Areas.Config.Controllers
             return View();
         }
 
-        public ActionResult _readUsers(DataSourceRequest request)
+        public ActionResult _readUsers([DataSourceRequest] DataSourceRequest request)
         {
             // ToArray pulls all users into memory before mapping, so the name and system-account
             // filters and the Kendo paging, sorting and filtering all run in memory. The two

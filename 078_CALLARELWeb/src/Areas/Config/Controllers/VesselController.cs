@@ -967,7 +967,7 @@ namespace CALLAREL.Web.Areas.Config.Controllers
         /// Creates an IQueryable to the port data
         /// </summary>
         /// <returns>An IQueryable of the port data</returns>
-        public IQueryable<PortViewModel> GetPortViewModels(bool useCityAsDisplayNameForUSA)
+        private IQueryable<PortViewModel> GetPortViewModels(bool useCityAsDisplayNameForUSA)
         {
             // The list is materialized here, so the sorting and filtering done by ReadPorts run in
             // memory over all ports. Ports with a negative ID have no country, so their country

@@ -3,7 +3,6 @@ using Kendo.Mvc.Extensions;
 using Kendo.Mvc.UI;
 using CALLAREL.Cleanup;
 using CALLAREL.Exceptions;
-using CALLAREL.Web.Utilities;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
