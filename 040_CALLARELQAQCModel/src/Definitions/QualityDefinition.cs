@@ -43,7 +43,7 @@ namespace CALLAREL.QAQCModel.Definitions
         /// <summary>
         /// Every definition gets one result field, and a Timesource function gets a second one.
         /// </summary>
-        public QualityDefinition(Guid id, int shipId, int functionId)
+        public QualityDefinition(Guid id, int shipId, int functionId = (int)QualityFunctions.Unknown)
         {
             QualityDefinitionId = ID = id;
             QualityFunctionId = functionId;

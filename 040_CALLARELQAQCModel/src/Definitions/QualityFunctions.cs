@@ -5,6 +5,8 @@ namespace CALLAREL.QAQCModel.Definitions
     /// </summary>
     public enum QualityFunctions
     {
+        /// <summary>A definition not yet given a function; no quality_function row holds it.</summary>
+        Unknown = 0,
         Sync = 1,
         Range = 2,
         Delta = 3,

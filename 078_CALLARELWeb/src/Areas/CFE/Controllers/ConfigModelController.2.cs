@@ -101,7 +101,8 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
         /// Returns a List of all DataFieldDefinitionModels that use the selected RefModel as their category
         /// </summary>
         /// <param name="categoryID">The RefModel ID for the Category in the DataFieldDefinition</param>
-        [HttpGet]
+        /// <remarks>Called by the action above; MVC cannot choose between two actions of one name.</remarks>
+        [NonAction]
         public JsonResult GetDataFieldsForCategory(int categoryID)
         {
             try

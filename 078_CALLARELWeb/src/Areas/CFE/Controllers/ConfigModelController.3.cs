@@ -189,7 +189,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 			workingModel.CalcFunctionArguments = incomingModel.CalcFunctionArguments;
 			// A null function ID clears the calculation function. Otherwise the ID must exist in
 			// the reference calculation functions, or the lookup throws KeyNotFoundException.
-			workingModel.CalculationFunction = incomingModel.CalculationFunctionId == null ? null : ReferenceModel.Instance.CalculationFunctions[(Guid)incomingModel.CalculationFunctionId];
+			workingModel.CalculationFunction = incomingModel.CalculationFunctionId == null ? null : ReferenceModel.Instance.CalculationFunctions[(int)incomingModel.CalculationFunctionId];
 			workingModel.IsSamos = incomingModel.IsSamos;
 
 			workingConfigModel = workingModel;

@@ -224,11 +224,11 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
         private int getDefaultTcpPort()
         {
             int st = 10000;
-            // Network ports are drawn from two sources: LAN interface local ports and the board
-            // port of associated commands. Both share one pool, so a number used by either is
+            // Network ports are drawn from two sources: network interface ports and manual
+            // interface ports. Both share one pool, so a number used by either is
             // never offered. Duplicates from the second source are not added twice.
-            var used = _configRepository.WorkingDeviceConfiguration.ConfigModels.Values.Where(m => m is LanInterfaceModel).Select(m => (m as LanInterfaceModel).LocalPortNo).Where(p => p > st).ToList();
-            foreach (int l in _configRepository.WorkingDeviceConfiguration.ConfigModels.Values.Where(m => m is AssociatedCommandModel).Select(m => (m as AssociatedCommandModel).CommandSendOptions.BoardPortNo).Where(p => p > st))
+            var used = _configRepository.WorkingDeviceConfiguration.ConfigModels.Values.Where(m => m is NetworkInterfaceModel).Select(m => (m as NetworkInterfaceModel).PortNo).Where(p => p > st).ToList();
+            foreach (int l in _configRepository.WorkingDeviceConfiguration.ConfigModels.Values.Where(m => m is ManualInterfaceModel).Select(m => (m as ManualInterfaceModel).PortNo).Where(p => p > st))
             {
                 if (!used.Contains(l))
                 {

@@ -757,7 +757,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 // Only the file name part is kept, so the upload lands directly in the temp
                 // folder. Any earlier file with the same name is deleted first.
                 var filePath = Path.Combine(Path.GetTempPath (), Path.GetFileName(file.FileName));
-                File.Delete(filePath);
+                System.IO.File.Delete(filePath);
                 file.SaveAs(filePath);
 
                 bool wasValidZipship;
@@ -1101,7 +1101,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
         /// <param name="model">config model for which to validate</param>
         private void fullyValidateModel(ConfigModel model)
         {
-            _configRepository.ConfigurationValidator.ValidateConfigModel(model);
+            _configRepository.ConfigurationValidator.ValidateConfigModel(model, null);
             // The costlier attribute validation runs only for models enabled for all owners.
             var isEnabledForAllDownloads = model.IsEnabledAllOwners;
             //don't run expensive BaseValidationService validations when config model has no enable for all downloadables

@@ -41,7 +41,7 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
         {
             var vm = new QAQCMonitorViewModel
                      {
-                         FunctionTypes = _configRepository.Reference.QualityFunctions.Values.Where(f => f.ID != (int)QualityFunctionType.Unknown)
+                         FunctionTypes = _configRepository.Reference.QualityFunctions.Values.Where(f => f.ID != (int)QualityFunctions.Unknown)
                                                        .Select(f => new DTObj<int> { ID = f.ID, Name = f.Name })
                                                        .ToList(),
                          SeverityTypes = _configRepository.Reference.QualitySeverities.Values.Select(f => new DTObj<int> { ID = f.ID, Name = f.Name }).ToList()
@@ -148,7 +148,7 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
                                    Id = qualityDefinition.QualityDefinitionId,
                                    DisplayName = qualityDefinition.DisplayName,
                                    QualityFunctionName = qualityDefinition.QualityFunction.QualityFunctionName,
-                                   LastSeverityID = (int)QualitySeverityType.OK,
+                                   LastSeverityID = (int)QualitySeverities.Normal,
                                    LastTimestamp = null,
                                    SeverityCount_ERRORS = 0,
                                    SeverityCount_WARNINGS = 0
@@ -182,7 +182,7 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
                 // A row whose severity is OK gets no timestamp; a row with any other severity,
                 // including a null severity, keeps its transition time. The stored ticks are
                 // re-stamped as UTC so the client does not shift them a second time.
-                var lastDate = curSummary.last_severity_id != (int)QualitySeverityType.OK ? curSummary.last_transition_timestamp != null ? new DateTime(curSummary.last_transition_timestamp.Value.Ticks, DateTimeKind.Utc) : (DateTime?)null : null;
+                var lastDate = curSummary.last_severity_id != (int)QualitySeverities.Normal ? curSummary.last_transition_timestamp != null ? new DateTime(curSummary.last_transition_timestamp.Value.Ticks, DateTimeKind.Utc) : (DateTime?)null : null;
                 var mDefQAQCDefs = _qaqcRepository.GetQAQCDefsForMessageDef(curSummary.message_definition_id, qaqcDefinitions);
                 var newSummaryVm = result.FirstOrDefault(r => r.MessageDefId == mDef.ID);
                 if (newSummaryVm != null)
@@ -190,7 +190,7 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
                     var qdSummary = newSummaryVm.SeverityStatuses.FirstOrDefault(s => s.QualityDefinitionId == curSummary.quality_definition_id);
                     if (qdSummary != null)
                     {
-                        qdSummary.SeverityId = curSummary.last_severity_id ?? (int)QualitySeverityType.OK;
+                        qdSummary.SeverityId = curSummary.last_severity_id ?? (int)QualitySeverities.Normal;
                         qdSummary.TotalErrorTime = TimeSpan.FromHours(curSummary.total_error_time_hours == null ? 0 : (double)curSummary.total_error_time_hours);
                         qdSummary.TotalWarningTime = TimeSpan.FromHours(curSummary.total_warning_time_hours == null ? 0 : (double)curSummary.total_warning_time_hours);
                         qdSummary.LastTimestamp = lastDate;
@@ -199,21 +199,21 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
                         // OK. Its timestamp is the earliest among the statuses at that severity.
                         // Min over nullable dates skips nulls and yields null when every one is
                         // null.
-                        if (newSummaryVm.SeverityStatuses.Any(s => s.SeverityId == (int)QualitySeverityType.Error))
+                        if (newSummaryVm.SeverityStatuses.Any(s => s.SeverityId == (int)QualitySeverities.Error))
                         {
-                            var minDate = newSummaryVm.SeverityStatuses.Where(s => s.SeverityId == (int)QualitySeverityType.Error).Min(m => m.LastTimestamp);
-                            newSummaryVm.LastSeverityID = (int)QualitySeverityType.Error;
+                            var minDate = newSummaryVm.SeverityStatuses.Where(s => s.SeverityId == (int)QualitySeverities.Error).Min(m => m.LastTimestamp);
+                            newSummaryVm.LastSeverityID = (int)QualitySeverities.Error;
                             newSummaryVm.LastTimestamp = minDate;
                         }
-                        else if (newSummaryVm.SeverityStatuses.Any(s => s.SeverityId == (int)QualitySeverityType.Warning))
+                        else if (newSummaryVm.SeverityStatuses.Any(s => s.SeverityId == (int)QualitySeverities.Warning))
                         {
-                            var minDate = newSummaryVm.SeverityStatuses.Where(s => s.SeverityId == (int)QualitySeverityType.Warning).Min(m => m.LastTimestamp);
-                            newSummaryVm.LastSeverityID = (int)QualitySeverityType.Warning;
+                            var minDate = newSummaryVm.SeverityStatuses.Where(s => s.SeverityId == (int)QualitySeverities.Warning).Min(m => m.LastTimestamp);
+                            newSummaryVm.LastSeverityID = (int)QualitySeverities.Warning;
                             newSummaryVm.LastTimestamp = minDate;
                         }
                         else
                         {
-                            newSummaryVm.LastSeverityID = (int)QualitySeverityType.OK;
+                            newSummaryVm.LastSeverityID = (int)QualitySeverities.Normal;
                             newSummaryVm.LastTimestamp = null;
                         }
 
@@ -240,7 +240,7 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
                     var qdSummary = newSummary.FirstOrDefault(s => s.QualityDefinitionId == curSummary.quality_definition_id);
                     if (qdSummary != null)
                     {
-                        qdSummary.SeverityId = curSummary.last_severity_id ?? (int)QualitySeverityType.OK;
+                        qdSummary.SeverityId = curSummary.last_severity_id ?? (int)QualitySeverities.Normal;
                         qdSummary.TotalErrorTime = TimeSpan.FromHours(curSummary.total_error_time_hours == null ? 0 : (double)curSummary.total_error_time_hours);
                         qdSummary.TotalWarningTime = TimeSpan.FromHours(curSummary.total_warning_time_hours == null ? 0 : (double)curSummary.total_warning_time_hours);
                         qdSummary.LastTimestamp = lastDate;
@@ -248,8 +248,8 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
 
                     result.Add(new MessageDefinitionModelMonitorViewModel(mDef)
                                {
-                                   LastSeverityID = newSummary.Any(s => s.SeverityId == (int) QualitySeverityType.Error) ? (int) QualitySeverityType.Error :
-                                                    newSummary.Any(s => s.SeverityId == (int) QualitySeverityType.Warning) ? (int) QualitySeverityType.Warning : (int) QualitySeverityType.OK,
+                                   LastSeverityID = newSummary.Any(s => s.SeverityId == (int) QualitySeverities.Error) ? (int) QualitySeverities.Error :
+                                                    newSummary.Any(s => s.SeverityId == (int) QualitySeverities.Warning) ? (int) QualitySeverities.Warning : (int) QualitySeverities.Normal,
                                    LastTimestamp = lastDate,
                                    TotalErrorTime = TimeSpan.FromHours(curSummary.total_error_time_hours == null ? 0 : (double)curSummary.total_error_time_hours),
                                    TotalWarningTime = TimeSpan.FromHours(curSummary.total_warning_time_hours == null ? 0 : (double)curSummary.total_warning_time_hours),
@@ -284,8 +284,8 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
                                    QualityDefinitionId = summary.quality_definition_id,
                                    DisplayName = qaqcDef.DisplayName,
                                    QualityFunctionName = qaqcDef.QualityFunction.QualityFunctionName,
-                                   LastSeverityID = summary.last_severity_id ?? (int)QualitySeverityType.OK,
-                                   LastTimestamp = summary.last_severity_id != (int)QualitySeverityType.OK ? summary.last_transition_timestamp != null ? new DateTime(summary.last_transition_timestamp.Value.Ticks, DateTimeKind.Utc) : (DateTime?)null : null,
+                                   LastSeverityID = summary.last_severity_id ?? (int)QualitySeverities.Normal,
+                                   LastTimestamp = summary.last_severity_id != (int)QualitySeverities.Normal ? summary.last_transition_timestamp != null ? new DateTime(summary.last_transition_timestamp.Value.Ticks, DateTimeKind.Utc) : (DateTime?)null : null,
                                    SeverityCount_ERRORS = summary.error_count ?? 0,
                                    SeverityCount_WARNINGS = summary.warning_count ?? 0
                                });
@@ -299,7 +299,7 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
                                    Id = qaqcDef.QualityDefinitionId,
                                    DisplayName = qaqcDef.DisplayName,
                                    QualityFunctionName = qaqcDef.QualityFunction.QualityFunctionName,
-                                   LastSeverityID = (int)QualitySeverityType.OK,
+                                   LastSeverityID = (int)QualitySeverities.Normal,
                                    LastTimestamp = null,
                                    SeverityCount_ERRORS = 0,
                                    SeverityCount_WARNINGS = 0
