@@ -234,6 +234,8 @@ namespace CALLAREL.Web.Controllers
         {
             List<CallarelServicesViewModel> callarelServicesList = new List<CallarelServicesViewModel>();
 
+            try
+            {
             foreach (var service in System.ServiceProcess.ServiceController.GetServices())
             {
                 if (service.DisplayName.StartsWith("CALLAREL"))
@@ -245,6 +247,20 @@ namespace CALLAREL.Web.Controllers
                         Status = service.Status.ToString()
                     };
                     callarelServicesList.Add(svm);
+                }
+            }
+            }
+            catch (NotImplementedException)
+            {
+                // Mono has no service control manager: each service this app calls (the WCF clients
+                // in Web.config) runs when its endpoint takes connections.
+                var clients = (System.ServiceModel.Configuration.ClientSection)System.Configuration.ConfigurationManager.GetSection("system.serviceModel/client");
+                foreach (System.ServiceModel.Configuration.ChannelEndpointElement endpoint in clients.Endpoints)
+                {
+                    bool isRunning;
+                    try { using (new System.Net.Sockets.TcpClient(endpoint.Address.Host, endpoint.Address.Port)) isRunning = true; }
+                    catch (System.Net.Sockets.SocketException) { isRunning = false; }
+                    callarelServicesList.Add(new CallarelServicesViewModel { ServiceName = "CALLAREL " + endpoint.Name.Replace("Command", ""), IsRunning = isRunning, Status = isRunning ? "Running" : "Stopped" });
                 }
             }
 
