@@ -1050,12 +1050,16 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             navHierarchy.ConfigStatus = _configRepository.GetConfigStatus();
 
             // If the sync service is not installed, FsdbSyncClientServiceRunning keeps its
-            // default.
-            var fsdbService = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "CALLARELFsdbSyncService");
-            if (fsdbService != null)
+            // default; so it does without a service control manager (Mono), where none is.
+            try
             {
-                navHierarchy.FsdbSyncClientServiceRunning = fsdbService.Status == ServiceControllerStatus.Running;
+                var fsdbService = ServiceController.GetServices().FirstOrDefault(s => s.ServiceName == "CALLARELFsdbSyncService");
+                if (fsdbService != null)
+                {
+                    navHierarchy.FsdbSyncClientServiceRunning = fsdbService.Status == ServiceControllerStatus.Running;
+                }
             }
+            catch (NotImplementedException) { }
             navHierarchy.FsdbSubsystemEnabled = bool.Parse(_appSettingsRepository.GetApplicationSetting("SubsystemEnabled_FSDB"));
 
             return navHierarchy;
