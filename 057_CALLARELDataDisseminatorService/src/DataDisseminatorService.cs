@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using NLog;
+using CALLAREL.GISTrigger;
 using Unity;
 
 namespace CALLAREL.DataDisseminator.Service
@@ -12,6 +13,7 @@ namespace CALLAREL.DataDisseminator.Service
     {
         private IUnityContainer UnityContainer;
         protected Disseminator DataDisseminator;
+        protected GISTriggerManager GISTriggers;
         public DataDisseminatorService()
         {
             // Field initializers run before this body, so Logger is already set although it is
@@ -39,6 +41,8 @@ namespace CALLAREL.DataDisseminator.Service
             {
                 // Most of the functionality we need for the service to do its job.
                 DataDisseminator = UnityContainer.Resolve<Disseminator>();
+                GISTriggers = UnityContainer.Resolve<GISTriggerManager>();
+                GISTriggers.StartMonitoring();
             }
             catch (Exception e)
             {
@@ -90,6 +94,12 @@ namespace CALLAREL.DataDisseminator.Service
                     // Cleared even when Dispose throws, so it is never retried.
                     DataDisseminator = null;
                 }
+            }
+
+            if (GISTriggers != null)
+            {
+                GISTriggers.Dispose();
+                GISTriggers = null;
             }
 
             // We must also dispose of the UnityContainer, or Unity test will fail when

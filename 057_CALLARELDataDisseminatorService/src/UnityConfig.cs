@@ -13,6 +13,7 @@ using CALLAREL.DataDisseminator.TSG;
 using CALLAREL.DataManagerModel;
 using CALLAREL.DataManagerRepositories;
 using CALLAREL.FileRepository;
+using CALLAREL.GISTrigger;
 using CALLAREL.Parsing;
 using CALLAREL.ResilientServiceClient;
 using CALLAREL.TemplateRepositories;
@@ -127,6 +128,10 @@ namespace CALLAREL.DataDisseminator.Service
 
             // Add the ResilientServiceClient for making web calls
             container.RegisterType<IServiceNoAuth, ServiceNoAuth>();
+
+            // The GIS trigger engine this service owns (started by the service after the
+            // disseminator).
+            GISTriggerRegistrations.RegisterTypes(container);
 
             var services = new ServiceCollection();
             services.AddHttpClient();
