@@ -65,8 +65,9 @@
                         $.post(o.destroy, $.param(o.destroyData ? o.destroyData(row) : callarelForm(row))).done(grid.reload);
                     });
                 });
-                var pages = o.pageSize ? Math.max(1, Math.ceil(result.Total / o.pageSize)) : 1;
-                pager.empty().append(document.createTextNode(result.Total + " item(s)  "));
+                var total = result.Total === undefined ? grid.rows.length : result.Total;   // tree results have no total
+                var pages = o.pageSize ? Math.max(1, Math.ceil(total / o.pageSize)) : 1;
+                pager.empty().append(document.createTextNode(total + " item(s)  "));
                 if (pages > 1) {
                     $("<button type='button'>&lt;</button>").prop("disabled", page <= 1).click(function () { page--; grid.reload(); }).appendTo(pager);
                     pager.append(" page " + page + " of " + pages + " ");
