@@ -2145,9 +2145,19 @@ INSERT INTO template_type (template_type_id, template_type_name, template_model_
   (25, 'Linear Gauge Widget', 'CALLAREL.TemplateManagerModel.TemplateModels.LinearGaugeWidgetTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.LinearGaugeWidget', 'CALLAREL.TemplateManagerModel', 1),
   (26, 'Numeric Gauge Widget', 'CALLAREL.TemplateManagerModel.TemplateModels.NumericGaugeWidgetTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.NumericGaugeWidget', 'CALLAREL.TemplateManagerModel', 1);
 
+-- Ids as the action models (075), the action runner (076), 041 and the trigger screen use them.
 INSERT INTO trigger_action_type (trigger_action_type_id, trigger_action_type_name) VALUES
-  (1, 'Event'), (2, 'Email'), (3, 'Custom Message'), (4, 'Service'), (5, 'Logging Control'), (6, 'REST API'), (7, 'Mark Cruise Leg');
-INSERT INTO gis_trigger_type (gis_trigger_type_id, gis_trigger_type_name) VALUES (1, 'Port'), (2, 'Point');
+  (1, 'Service'), (2, 'Event'), (3, 'Email'), (5, 'Custom Message'), (6, 'REST API'), (7, 'Logging Control'), (8, 'Mark Cruise Leg');
+-- The two system-supplied logging control actions of ship 1 (011 reads them, never writes them).
+INSERT INTO trigger_action (trigger_action_id, ship_id, trigger_action_type_id, action_name, action_desc) VALUES
+  ('9d0c1f5e-2b7a-4c61-9a43-1f6f2f6d0a01', 1, 7, 'Start Logging', 'Starts ACQ and QAQC data logging'),
+  ('9d0c1f5e-2b7a-4c61-9a43-1f6f2f6d0a02', 1, 7, 'Stop Logging', 'Stops ACQ and QAQC data logging');
+INSERT INTO logging_control_action (trigger_action_id, is_start) VALUES
+  ('9d0c1f5e-2b7a-4c61-9a43-1f6f2f6d0a01', 1), ('9d0c1f5e-2b7a-4c61-9a43-1f6f2f6d0a02', 0);
+-- Ids as 061's GISTriggerMonitor and the trigger screen read them: 1 and 4 follow the nearest port,
+-- 2 and 5 a chosen port, 3 a point; 4 and 5 fire on arrival/departure (speed over ground).
+INSERT INTO gis_trigger_type (gis_trigger_type_id, gis_trigger_type_name) VALUES
+  (1, 'Nearest Port'), (2, 'Port'), (3, 'Point'), (4, 'Arrival/Departure at Any Port'), (5, 'Arrival/Departure at Port');
 INSERT INTO gis_trigger_direction (gis_trigger_direction_id, trigger_direction_name) VALUES (1, 'Enter'), (2, 'Exit');
 INSERT INTO event_global_metadata_datatype (event_global_metadata_datatype_id, datatype_name) VALUES (1, 'String'), (2, 'Int32'), (3, 'Double');
 
