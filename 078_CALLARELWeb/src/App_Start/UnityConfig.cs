@@ -17,7 +17,6 @@ using CALLAREL.FileRepository;
 using CALLAREL.GISTriggerRepositories;
 using CALLAREL.IdentityModels;
 using CALLAREL.LogRepositories;
-using CALLAREL.LORRAZO.DAL;
 using CALLAREL.NetCdf;
 using CALLAREL.NetCdf.Repositories;
 using CALLAREL.Parsing;
