@@ -10,7 +10,8 @@ namespace CALLAREL.Web
 {
     /// <summary>
     /// The user manager of a request, over the request's ApplicationDbContext (Startup makes one of
-    /// each per OWIN context).
+    /// each per OWIN context). Over CallarelUserStore: CallarelUserStore_Slim saves on every setter,
+    /// so the password hash a new user gets before it is created turned into an update of no row.
     /// </summary>
     public class ApplicationUserManager : UserManager<user, Guid>
     {
@@ -21,7 +22,7 @@ namespace CALLAREL.Web
 
         public static ApplicationUserManager Create(IdentityFactoryOptions<ApplicationUserManager> options, IOwinContext context)
         {
-            return new ApplicationUserManager(new CallarelUserStore_Slim(context.Get<ApplicationDbContext>()));
+            return new ApplicationUserManager(new CallarelUserStore(context.Get<ApplicationDbContext>()));
         }
     }
 }

@@ -77,14 +77,14 @@ namespace CALLAREL.Web.Models.Identity
             try
             {
                 // mark associated user characteristics for deletion
-                foreach (var claim in user.user_claim)
+                foreach (var claim in user.user_claim.ToArray())
                     _db.user_claim.Remove(claim);
-                foreach (var login in user.user_login)
+                foreach (var login in user.user_login.ToArray())
                     _db.user_login.Remove(login);
-                foreach (var role in user.user_role)
+                foreach (var role in user.user_role.ToArray())
                     _db.user_role.Remove(role);
-                // This loop works on an array copy, so removing a setting from the set cannot
-                // change user.user_setting while it is being enumerated.
+                // These loops work on array copies, so removing a row from its set cannot
+                // change the user's collection while it is being enumerated.
                 foreach (var setting in user.user_setting.ToArray())
                     _db.user_setting.Remove(setting);
 

@@ -553,11 +553,11 @@ namespace CALLAREL.Web.Areas.Config.Controllers
                 {
                     if (vftype == VesselFileType.SideViewPhotoFile || vftype == VesselFileType.MastInstrumentPhotoSetDisplay)
                     {
-                        return File("~/Content/images/noImage.png", "image/png");
+                        return File(Server.MapPath("~/Content/images/noImage.png"), "image/png");
 
                     }
                     else
-                        return File("~/Content/images/nofile.png", "image/png");
+                        return File(Server.MapPath("~/Content/images/nofile.png"), "image/png");
                 }
 
 
@@ -583,11 +583,11 @@ namespace CALLAREL.Web.Areas.Config.Controllers
                     if (objData.Length != 0)
                         return new FileContentResult(objData, "image/jpeg");
                     else
-                        return File("~/Content/images/noImage.png", "image/png");
+                        return File(Server.MapPath("~/Content/images/noImage.png"), "image/png");
                 }
                 // Schematic types never show a real thumbnail. They always get the generic file
                 // icon.
-                return File("~/Content/images/pdffile.png", "image/png");
+                return File(Server.MapPath("~/Content/images/pdffile.png"), "image/png");
 
             }catch(Exception e){
                 _logger.Error(e, "Error retrieving binary thumbnail data for image file {0}.", callarelFileId);
