@@ -2154,6 +2154,14 @@ INSERT INTO trigger_action (trigger_action_id, ship_id, trigger_action_type_id, 
   ('9d0c1f5e-2b7a-4c61-9a43-1f6f2f6d0a02', 1, 7, 'Stop Logging', 'Stops ACQ and QAQC data logging');
 INSERT INTO logging_control_action (trigger_action_id, is_start) VALUES
   ('9d0c1f5e-2b7a-4c61-9a43-1f6f2f6d0a01', 1), ('9d0c1f5e-2b7a-4c61-9a43-1f6f2f6d0a02', 0);
+-- References the vessel profile and the port triggers pick from: a vessel type, a country, a port.
+INSERT INTO vessel_type (vessel_type_code, vessel_type_name) VALUES ('RV', 'Research Vessel');
+INSERT INTO country (country_id, country_name, iso_alpha2_code, iso_alpha3_code, iso_numeric_code) VALUES (1, 'United States', 'US', 'USA', '840');
+INSERT INTO ms_time_zone (ms_time_zone_id, time_zone_info_id) VALUES (1, 'Hawaiian Standard Time');
+INSERT INTO reference_geographic_point (reference_geographic_point_id, latitude, longitude) VALUES (1, 21.3069, -157.8583);
+INSERT INTO port (port_id, country_id, reference_geographic_point_id, port_name, us_city, ms_time_zone_id) VALUES (1, 1, 1, 'Honolulu', 'Honolulu', 1);
+-- Ship 1 is a DALMELIA vessel: its type and call sign are kept centrally, and the vessel profile requires them.
+UPDATE ship SET vessel_type_code = 'RV', call_sign = 'WSHP1' WHERE ship_id = 1;
 -- Ids as 061's GISTriggerMonitor and the trigger screen read them: 1 and 4 follow the nearest port,
 -- 2 and 5 a chosen port, 3 a point; 4 and 5 fire on arrival/departure (speed over ground).
 INSERT INTO gis_trigger_type (gis_trigger_type_id, gis_trigger_type_name) VALUES
