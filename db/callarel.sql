@@ -2190,3 +2190,9 @@ INSERT INTO quality_function_parameter (quality_function_parameter_id, quality_f
   (10, 6, 'messageID', 'Message', 1, 1, 0, 2, 0), (11, 6, 'MessageLabel', 'Message label', 2, 4, 0, 2, 1),
   (15, 7, 'timesource', 'Time source', 1, 8, 0, 2, 0), (16, 7, 'frequency', 'Frequency', 2, 3, 0, 74, 0),
   (17, 7, 'TimeLapseLimit', 'Time lapse limit', 3, 3, 0, 73, 1);
+
+-- The NMEA field picker of the configuration editor (CFE ConfigModel GetNmeaMessageFieldSelector)
+-- reads the template message's description.
+UPDATE config_model_template SET template_xml = REPLACE(template_xml, '<message_definition><name>-$GPGLL</name>',
+  '<message_definition><name>-$GPGLL</name><description>Geographic position, latitude / longitude</description>')
+  WHERE config_model_template_id = 1;
