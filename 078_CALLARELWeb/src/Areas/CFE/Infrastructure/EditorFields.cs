@@ -50,7 +50,8 @@ namespace CALLAREL.Web.Areas.CFE.Infrastructure
         private static string select(string name, string url, string value)
         {
             return "<select name=\"" + name + "\" data-source=\"" + HttpUtility.HtmlAttributeEncode(url) + "\" data-value=\""
-                + HttpUtility.HtmlAttributeEncode(value ?? "") + "\"><option value=\"\"></option></select>";
+                + HttpUtility.HtmlAttributeEncode(value ?? "") + "\"><option value=\"" + HttpUtility.HtmlAttributeEncode(value ?? "") + "\">"
+                + HttpUtility.HtmlEncode(value ?? "") + "</option></select>";
         }
 
         private static string text(string name, string value)
