@@ -2000,7 +2000,9 @@ INSERT INTO app_settings (setting_key, setting_value) VALUES
   ('SubsystemEnabled_SAMOS', 'False'),
   ('SubsystemEnabled_TSG', 'False');
 
-INSERT INTO permission (permission_id, permission_name) VALUES (1, 'None'), (2, 'Read'), (3, 'ReadWrite');
+-- Ids as 015 TemplateRightsForUser (1 reads, 2 writes) and 020 (2 ReadWrite) use them; a template
+-- with no other-users permission stores 0.
+INSERT INTO permission (permission_id, permission_name) VALUES (0, 'None'), (1, 'Read'), (2, 'ReadWrite');
 
 -- System, Developer and Administrator keep the ids 020 (EditableTemplateRepository) checks for.
 INSERT INTO role (role_id, role_name, is_user_assignable) VALUES
@@ -2036,39 +2038,68 @@ INSERT INTO data_field_type (data_field_type_id, data_field_type_name, data_fiel
   (1, 'Fixed', 'A field at fixed character positions.'), (2, 'Delimited', 'A field by its position between delimiters.'),
   (3, 'Derived', 'A calculated field.');
 
+-- Angle 2 (048/049/046 directions), Temperature 26 (046 UnitsTypes), Time Duration 27 (049 SAMOS time spans).
 INSERT INTO units_type (units_type_id, units_type_name) VALUES
-  (0, 'None'), (1, 'Other'), (2, 'Angle'), (3, 'Speed'), (4, 'Temperature'), (5, 'Pressure'), (6, 'Conductivity'),
-  (7, 'Precipitation Rate'), (27, 'Time Duration');
+  (0, 'None'), (1, 'Other'), (2, 'Angle'), (3, 'Speed'), (5, 'Pressure'), (6, 'Conductivity'),
+  (7, 'Precipitation Rate'), (26, 'Temperature'), (27, 'Time Duration');
 -- Ids as CALLAREL.Units.UnitsConverterCollection (043) and the SAMOS averages (049) use them.
 INSERT INTO units (units_id, units_name, units_symbol, units_type_id) VALUES
   (1, 'Other', 'Other', 1), (2, 'None', 'None', 0), (4, 'degree', 'deg', 2),
   (5, 'kilometer per hour', 'km/h', 3), (6, 'knot', 'kn', 3), (7, 'meter per second', 'm/s', 3),
   (8, 'centimeter per second', 'cm/s', 3), (9, 'meter per minute', 'm/min', 3), (10, 'foot per second', 'ft/s', 3),
-  (11, 'foot per minute', 'ft/min', 3), (14, 'degree Celsius', 'degC', 4), (15, 'degree Fahrenheit', 'degF', 4),
-  (16, 'degree Rankine', 'degR', 4), (17, 'bar', 'bar', 5), (18, 'millibar', 'mbar', 5), (19, 'decibar', 'dbar', 5),
+  (11, 'foot per minute', 'ft/min', 3), (14, 'degree Celsius', 'degC', 26), (15, 'degree Fahrenheit', 'degF', 26),
+  (16, 'degree Rankine', 'degR', 26), (17, 'bar', 'bar', 5), (18, 'millibar', 'mbar', 5), (19, 'decibar', 'dbar', 5),
   (20, 'hectopascal', 'hPa', 5), (21, 'kilopascal', 'kPa', 5), (22, 'pound (force) per square inch', 'psi', 5),
   (23, 'millisiemens per centimeter', 'mS/cm', 6), (24, 'siemens per meter', 'S/m', 6),
   (25, 'microsiemens per centimeter', 'uS/cm', 6), (26, 'millimeter per hour', 'mm/h', 7), (27, 'inch per hour', 'in/h', 7),
-  (34, 'kelvin', 'K', 4), (73, 'second', 's', 27);
+  (34, 'kelvin', 'K', 26), (73, 'second', 's', 27);
 
-INSERT INTO data_field_category (data_field_cat_id, data_field_cat_name) VALUES
-  (1, 'Latitude'), (2, 'Longitude'), (3, 'Time'), (4, 'Datetime'), (5, 'Relative Wind Direction'),
-  (6, 'Atmospheric Pressure'), (7, 'Shortwave Radiation'), (8, 'Longwave Radiation'),
-  (19, 'Other'), (20, 'Unspecified'), (21, 'None');
+-- Data field categories: the names 066 (DataFieldParserFactory), 015 and 048 compare against, at the
+-- ids the code fixes: 2 speed over ground, 6/7 latitude/longitude (061 GISDataManager, 048, 049),
+-- 13 Time (025, 040), 16/17 true wind (013), 19/20/21 the "other" items (048 ReferenceModel),
+-- 32 for an unknown name (048 DataFieldDefinitionModel), 33 the geographic point (003, 009, 061).
+-- Data hub sources where the code reads a category's source: GIS (2, 6, 7, 33; 059 fixes those of
+-- 6 and 7) and the TSG sea surface temperature (056); SAMOS designators the SAMOS code reads (049).
+INSERT INTO data_field_category (data_field_cat_id, data_field_cat_name, data_hub_source_id, samos_designator) VALUES
+  (1, 'Depth', NULL, NULL), (2, 'Speed Over Ground', '09d7f090-c3b8-456a-b69f-50d09670fd49', NULL),
+  (3, 'Course Over Ground True', NULL, NULL), (4, 'Course Over Ground Magnetic', NULL, NULL), (5, 'Heading True', NULL, NULL),
+  (6, 'Latitude', '852829d4-26e1-4edf-8797-f8eae03e6b64', NULL), (7, 'Longitude', 'b53a7df4-17a3-4308-970d-9a1867926834', NULL),
+  (8, 'Heading Magnetic', NULL, NULL), (9, 'Datetime', NULL, 'DT'), (10, 'Atmospheric Pressure', NULL, NULL),
+  (11, 'Air Temperature', NULL, NULL), (12, 'Relative Humidity', NULL, NULL), (13, 'Time', NULL, 'TM'),
+  (14, 'Relative Wind Direction', NULL, 'WD'), (15, 'Relative Wind Speed', NULL, 'WS'),
+  (16, 'True Wind Direction', NULL, 'TI'), (17, 'True Wind Speed', NULL, 'TW'),
+  (18, 'Sea Surface Temperature', 'e48e4834-a99d-4684-b871-2659599512f7', NULL), (19, 'Other -- Integer', NULL, NULL), (20, 'Other -- Decimal', NULL, NULL),
+  (21, 'Other', NULL, NULL), (22, 'Wet Bulb Temperature', NULL, NULL), (23, 'Dew Point Temperature', NULL, NULL),
+  (24, 'Speed Over Water', NULL, NULL), (25, 'Water Temperature', NULL, NULL), (26, 'Water Conductivity', NULL, NULL),
+  (27, 'Water Salinity', NULL, NULL), (28, 'Shortwave Radiation', NULL, NULL), (29, 'Longwave Radiation', NULL, NULL),
+  (30, 'Rain Rate', NULL, NULL), (31, 'Count', NULL, NULL), (32, 'Unspecified', NULL, NULL),
+  (33, 'Geographic Point', 'db542e85-b12b-4df4-9069-a91cd6ed59a6', NULL), (34, 'Specific Humidity', NULL, NULL), (35, 'Bearing True', NULL, NULL),
+  (36, 'Bearing Magnetic', NULL, NULL), (37, 'Water Speed', NULL, NULL), (38, 'Sound Velocity', NULL, NULL);
+-- Standard units of a category, by units type.
+INSERT INTO data_field_category_units_type (data_field_cat_id, units_type_id) VALUES
+  (2, 3), (15, 3), (17, 3), (24, 3), (37, 3),
+  (3, 2), (4, 2), (5, 2), (8, 2), (14, 2), (16, 2), (35, 2), (36, 2),
+  (10, 5), (11, 26), (18, 26), (22, 26), (23, 26), (25, 26), (26, 6), (30, 7);
+-- Format names as 066 DataFieldParserFactory parses them; 1 is the one derived fields use (049, 078).
 INSERT INTO latitude_format (latitude_format_id, latitude_format_name, priority) VALUES
-  (1, 'Decimal Degrees', 1), (2, 'Degrees Decimal Minutes', 2), (3, 'Degrees Decimal Minutes Seconds', 3);
+  (1, 'Decimal Degrees', 1), (2, 'Degrees-Minutes', 2), (3, 'Degrees-Minutes-Seconds', 3);
 INSERT INTO longitude_format (longitude_format_id, longitude_format_name, priority) VALUES
-  (1, 'Decimal Degrees', 1), (2, 'Degrees Decimal Minutes', 2), (3, 'Degrees Decimal Minutes Seconds', 3);
+  (1, 'Decimal Degrees', 1), (2, 'Degrees-Minutes', 2), (3, 'Degrees-Minutes-Seconds', 3);
 INSERT INTO datetime_value_format (datetime_value_format_id, datetime_value_format_name, dotnet_format_string) VALUES
   (1, 'ddMMyy', 'ddMMyy'), (2, 'MMddyy', 'MMddyy'), (3, 'yyyyddd', 'yyyyddd');
-INSERT INTO time_value_format (time_value_format_id, time_value_format_name, dotnet_format_string) VALUES (1, 'HHmmss.f', 'HHmmss.f');
+-- TimeSpan formats (066 TimeSpanCategoryDataParser), '|' between them.
+INSERT INTO time_value_format (time_value_format_id, time_value_format_name, dotnet_format_string) VALUES
+  (1, 'HHmmss.f', 'hhmmss|hhmmss\\.f|hhmmss\\.ff|hhmmss\\.fff');
 INSERT INTO precision_ref (numeric_precision) VALUES (0), (1), (2), (3), (4), (5), (6), (7), (8), (9), (10);
 INSERT INTO press_adjusted_to_sea_level (press_adjusted_to_sea_level_id, press_adjusted_to_sea_level_name) VALUES (1, 'Unknown'), (2, 'Yes'), (3, 'No');
 INSERT INTO radiometer_direction (radiometer_direction_id, radiometer_direction_name) VALUES (1, 'Unknown'), (2, 'Upward'), (3, 'Downward');
-INSERT INTO network_protocol (network_protocol_id, network_protocol_name) VALUES (1, 'UDP Broadcast'), (2, 'TCP');
+-- Names as 047 SensorInterfaceFactory opens them.
+INSERT INTO network_protocol (network_protocol_id, network_protocol_name) VALUES (1, 'UDP Broadcast'), (2, 'TCP'), (3, 'UDP');
 INSERT INTO time_server_protocol (time_server_protocol_id, time_server_protocol_name) VALUES (1, 'NTP');
+-- Delimiters and terminators by their ASCII code, which is also their id (048 MessageDefinitionModel
+-- stores the id as the code).
 INSERT INTO ascii_character (ascii_character_id, character_name, char_ascii_code) VALUES
-  (1, 'CR LF', 10), (2, 'Comma', 44), (3, 'Space', 32), (4, 'Tab', 9), (5, 'Semicolon', 59);
+  (9, 'Tab', 9), (10, 'LF', 10), (13, 'CR', 13), (32, 'Space', 32), (44, ',', 44), (59, ';', 59);
 
 -- Serial settings: the ids 027 maps System.IO.Ports values to.
 INSERT INTO parity (parity_id, parity_name, priority) VALUES (1, 'Odd', 2), (2, 'Even', 3), (3, 'None', 1), (4, 'Mark', 4), (5, 'Space', 5);
@@ -2082,32 +2113,53 @@ INSERT INTO ignore_port_reason (ignore_port_reason_id, ignore_reason) VALUES
   (1, 'Ignored by user'), (2, 'In use'), (3, 'Locked by template');
 
 INSERT INTO sentence_label (sentence_label_id, sentence_label_value, sentence_label_desc) VALUES (1, 'Other', 'Other');
--- Rows the configuration models read by fixed id (048/049): delimiters and terminators by their
--- ASCII code, the derived sentence label.
-INSERT INTO ascii_character (ascii_character_id, character_name, char_ascii_code) VALUES (10, 'LF', 10), (13, 'CR', 13), (44, ',', 44);
+-- The derived sentence label the configuration models read by fixed id (048/049).
 INSERT INTO sentence_label (sentence_label_id, sentence_label_value, sentence_label_desc) VALUES (2, '$DERIV', 'Derived'), (3, '$GPGLL', 'Geographic position');
 INSERT INTO sentence_label_type (sentence_label_type_id, label_type, label_type_desc) VALUES (1, 'GLL', 'Geographic position');
 INSERT INTO config_model_template_type (config_model_template_type_id, config_model_template_type_name, config_model_template_type_desc) VALUES (1, 'NMEA Message Definition', 'NMEA 0183 message definition');
 -- GLL fields; the optional FAA mode indicator (position 7) is added only when a sample sentence has it.
 INSERT INTO config_model_template (config_model_template_id, config_model_template_type_id, template_name, template_desc, template_xml, sentence_label_type_id, sentence_label_id) VALUES
-  (1, 1, 'GLL', 'Geographic position, latitude / longitude', '<config_model_template><has_optional_faa_mode_ind>true</has_optional_faa_mode_ind><message_definition><name>-$GPGLL</name><message_type>NMEA 0183</message_type><display_name>[Message Definition Display Name]</display_name><field_delimiters><delimiter_ascii_code>44</delimiter_ascii_code></field_delimiters><is_enabled>1</is_enabled><is_logged>0</is_logged><termination_character><termination_char_ascii_code>10</termination_char_ascii_code></termination_character><is_relay_via_udp_broadcast>0</is_relay_via_udp_broadcast><display_order>1</display_order><sentence_label>$GPGLL</sentence_label><other_sentence_label /><is_extended_label>0</is_extended_label><data_field_definition data_field_def_id="a5ae3ded-5e24-477d-8827-ebe6d7d82e66"><name>-[Message Definition Display Name] Latitude</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Latitude</display_name><data_field_category>Latitude</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>1</display_order><data_field_position>1</data_field_position></data_field_definition><data_field_definition data_field_def_id="593bf1f2-c0b6-49f4-ab7f-9c512760fad2"><name>-[Message Definition Display Name] Latitude Direction</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Latitude Direction</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>2</display_order><data_field_position>2</data_field_position></data_field_definition><data_field_definition data_field_def_id="d89d6457-2aa0-49e8-b811-ef3eb4ab0a73"><name>-[Message Definition Display Name] Longitude</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Longitude</display_name><data_field_category>Longitude</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>3</display_order><data_field_position>3</data_field_position></data_field_definition><data_field_definition data_field_def_id="f4f4ff75-4d69-4526-b09e-4beec2a69f76"><name>-[Message Definition Display Name] Longitude Direction</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Longitude Direction</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>4</display_order><data_field_position>4</data_field_position></data_field_definition><data_field_definition data_field_def_id="72836a5d-0fbe-45f9-b554-48c5d9f3c4ca"><name>-[Message Definition Display Name] Time</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Time</display_name><data_field_category>Time</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>5</display_order><data_field_position>5</data_field_position></data_field_definition><data_field_definition data_field_def_id="a197c01a-c033-4ca0-a36e-de70e0dd46d7"><name>-[Message Definition Display Name] Status</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Status</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>6</display_order><data_field_position>6</data_field_position></data_field_definition><data_field_definition data_field_def_id="0502a433-ed98-4f90-84c5-196678309045"><name>-[Message Definition Display Name] Mode Indicator</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Mode Indicator</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>7</display_order><data_field_position>7</data_field_position></data_field_definition></message_definition></config_model_template>', 1, NULL);
+  (1, 1, 'GLL', 'Geographic position, latitude / longitude', '<config_model_template><has_optional_faa_mode_ind>true</has_optional_faa_mode_ind><message_definition><name>-$GPGLL</name><message_type>NMEA 0183</message_type><display_name>[Message Definition Display Name]</display_name><field_delimiters><delimiter_ascii_code>44</delimiter_ascii_code></field_delimiters><is_enabled>1</is_enabled><is_logged>0</is_logged><termination_character><termination_char_ascii_code>10</termination_char_ascii_code></termination_character><is_relay_via_udp_broadcast>0</is_relay_via_udp_broadcast><display_order>1</display_order><sentence_label>$GPGLL</sentence_label><other_sentence_label /><is_extended_label>0</is_extended_label><data_field_definition data_field_def_id="a5ae3ded-5e24-477d-8827-ebe6d7d82e66"><name>-[Message Definition Display Name] Latitude</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Latitude</display_name><data_field_category>Latitude</data_field_category><other_data_field_category /><units>None</units><other_units /><latitude_format>Degrees-Minutes</latitude_format><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>1</display_order><data_field_position>1</data_field_position></data_field_definition><data_field_definition data_field_def_id="593bf1f2-c0b6-49f4-ab7f-9c512760fad2"><name>-[Message Definition Display Name] Latitude Direction</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Latitude Direction</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>2</display_order><data_field_position>2</data_field_position></data_field_definition><data_field_definition data_field_def_id="d89d6457-2aa0-49e8-b811-ef3eb4ab0a73"><name>-[Message Definition Display Name] Longitude</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Longitude</display_name><data_field_category>Longitude</data_field_category><other_data_field_category /><units>None</units><other_units /><longitude_format>Degrees-Minutes</longitude_format><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>3</display_order><data_field_position>3</data_field_position></data_field_definition><data_field_definition data_field_def_id="f4f4ff75-4d69-4526-b09e-4beec2a69f76"><name>-[Message Definition Display Name] Longitude Direction</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Longitude Direction</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>4</display_order><data_field_position>4</data_field_position></data_field_definition><data_field_definition data_field_def_id="72836a5d-0fbe-45f9-b554-48c5d9f3c4ca"><name>-[Message Definition Display Name] Time</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Time</display_name><data_field_category>Time</data_field_category><other_data_field_category /><units>None</units><other_units /><time_value_format>HHmmss.f</time_value_format><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>5</display_order><data_field_position>5</data_field_position></data_field_definition><data_field_definition data_field_def_id="a197c01a-c033-4ca0-a36e-de70e0dd46d7"><name>-[Message Definition Display Name] Status</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Status</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>6</display_order><data_field_position>6</data_field_position></data_field_definition><data_field_definition data_field_def_id="0502a433-ed98-4f90-84c5-196678309045"><name>-[Message Definition Display Name] Mode Indicator</name><data_field_type>Delimited</data_field_type><display_name>[Message Definition Display Name] Mode Indicator</display_name><data_field_category>Other</data_field_category><other_data_field_category /><units>None</units><other_units /><is_eligible_base_data_field>0</is_eligible_base_data_field><is_included_as_ref_data_source_for_cat>1</is_included_as_ref_data_source_for_cat><reference_order_in_cat>999</reference_order_in_cat><is_excluded_from_samos>0</is_excluded_from_samos><display_order>7</display_order><data_field_position>7</data_field_position></data_field_definition></message_definition></config_model_template>', 1, NULL);
+-- Physical device types: 23 Time Server (078 QAQC time sources), GNSS by name (048 validation);
+-- the TSG instruments, their maker and models at the ids 056 (Constants) selects them by.
 INSERT INTO physical_device_type (physical_device_type_id, physical_device_type_name, physical_device_cat_node_id, sensor_interface_cat_node_id, has_subtype_table) VALUES
   (1, 'Other', '2d6b1f30-0001-4000-8000-000000000001', '2d6b1f30-0002-4000-8000-000000000001', 0),
-  (2, 'Time Server', '2d6b1f30-0001-4000-8000-000000000002', '2d6b1f30-0002-4000-8000-000000000002', 1);
-INSERT INTO manufacturer (manufacturer_id, manufacturer_name) VALUES (1, 'Other');
-INSERT INTO model (model_id, manufacturer_id, physical_device_type_id, model_name) VALUES (1, 1, 1, 'Other');
+  (3, 'SBE 45', '2d6b1f30-0001-4000-8000-000000000003', '2d6b1f30-0002-4000-8000-000000000003', 0),
+  (4, 'SBE 38', '2d6b1f30-0001-4000-8000-000000000004', '2d6b1f30-0002-4000-8000-000000000004', 0),
+  (5, 'GNSS', '2d6b1f30-0001-4000-8000-000000000005', '2d6b1f30-0002-4000-8000-000000000005', 0),
+  (23, 'Time Server', '2d6b1f30-0001-4000-8000-000000000023', '2d6b1f30-0002-4000-8000-000000000023', 1);
+INSERT INTO manufacturer (manufacturer_id, manufacturer_name) VALUES (1, 'Other'), (2, 'Sea-Bird Electronics, Inc.');
+INSERT INTO model (model_id, manufacturer_id, physical_device_type_id, model_name) VALUES
+  (1, 1, 1, 'Other'), (2, 2, 3, 'TSG'), (3, 2, 3, 'SBE 45'), (4, 2, 4, 'SBE 38'), (5, 2, 1, 'Other');
 UPDATE manufacturer SET other_model_id = 1 WHERE manufacturer_id = 1;
+UPDATE manufacturer SET other_model_id = 5 WHERE manufacturer_id = 2;
 INSERT INTO user_editable_ref_table (ref_table_name, table_pk_column_name, table_value_column_name) VALUES
   ('data_field_category', 'data_field_cat_id', 'data_field_cat_name'), ('units', 'units_id', 'units_name'),
   ('sentence_label', 'sentence_label_id', 'sentence_label_value'), ('physical_device_type', 'physical_device_type_id', 'physical_device_type_name'),
   ('manufacturer', 'manufacturer_id', 'manufacturer_name'), ('model', 'model_id', 'model_name');
 
--- Derived calculations the SAMOS averages (049) use by id.
-INSERT INTO calculation_function_category (function_category_id, function_category_name) VALUES (1, 'scalar'), (2, 'vector');
+-- Derived calculations: categories and functions as 046 (Contract.cs FunctionCategory and
+-- CalculationFunction) numbers them, category names as 046 compares them, function names as the
+-- 021 methods the expressions call (078 compares them); the parameters 049 (SAMOS averages) and
+-- 046 (15, the relative wind direction of TrueWind) use by id.
+INSERT INTO calculation_function_category (function_category_id, function_category_name) VALUES
+  (1, 'statistical'), (2, 'vector'), (3, 'statistical sample'), (4, 'polar statistical'), (5, 'polar statistical sample'), (6, 'array');
 INSERT INTO calculation_function (function_id, function_category_id, function_name, display_name) VALUES
-  (1, 1, 'Average', 'Average'), (3, 1, 'PolarAverage', 'Polar Average'), (6, 2, 'VectorAverage', 'Vector Average');
+  (1, 1, 'Average', 'Average'), (2, 3, 'Average', 'Average (samples)'), (3, 4, 'PolarAverage', 'Polar Average'),
+  (4, 5, 'PolarAverage', 'Polar Average (samples)'), (5, 2, 'TrueWind', 'True Wind'), (6, 2, 'VectorAverage', 'Vector Average'),
+  (7, 2, 'VectorAverage', 'Vector Average (samples)'), (8, 1, 'StandardDeviation', 'Standard Deviation'),
+  (9, 3, 'StandardDeviation', 'Standard Deviation (samples)'), (10, 1, 'Kurtosis', 'Kurtosis'), (11, 3, 'Kurtosis', 'Kurtosis (samples)'),
+  (12, 1, 'Skewness', 'Skewness'), (13, 3, 'Skewness', 'Skewness (samples)'), (14, 1, 'PearsonCorrelation', 'Pearson Correlation'),
+  (15, 3, 'PearsonCorrelation', 'Pearson Correlation (samples)'), (16, 1, 'Min', 'Minimum'), (17, 3, 'Min', 'Minimum (samples)'),
+  (18, 1, 'Max', 'Maximum'), (19, 3, 'Max', 'Maximum (samples)'), (20, 1, 'SeaLevelPressure', 'Sea Level Pressure'),
+  (21, 1, 'HeatIndex', 'Heat Index'), (22, 1, 'LinearEquation', 'Linear Equation');
 INSERT INTO calculation_function_parameter (function_parameter_id, function_id, parameter_name, parameter_position, units_type_id, is_series, is_datafield, display_name) VALUES
   (1, 1, 'series', 1, 1, 1, 1, 'Series'), (2, 1, 'timeSpan', 2, 27, 0, 0, 'Time Span'), (3, 1, 'timeSpanUnits', 3, 0, 0, 0, 'Time Span Units'),
+  (4, 2, 'series', 1, 1, 1, 1, 'Series'), (5, 2, 'sampleSize', 2, 0, 0, 0, 'Sample Size'),
+  (6, 3, 'series', 1, 2, 1, 1, 'Series'), (7, 3, 'timeSpan', 2, 27, 0, 0, 'Time Span'), (8, 3, 'timeSpanUnits', 3, 0, 0, 0, 'Time Span Units'),
+  (9, 4, 'series', 1, 2, 1, 1, 'Series'), (10, 4, 'sampleSize', 2, 0, 0, 0, 'Sample Size'),
+  (11, 5, 'sog', 1, 3, 0, 1, 'Speed over ground'), (12, 5, 'cog', 2, 2, 0, 1, 'Course over ground'), (13, 5, 'heading', 3, 2, 0, 1, 'Heading'),
+  (14, 5, 'relativeWindSpeed', 4, 3, 0, 1, 'Relative wind speed'), (15, 5, 'relativeWindDirection', 5, 2, 0, 1, 'Relative wind direction'),
   (16, 6, 'magnitude', 1, 1, 1, 1, 'Series magnitude'), (17, 6, 'direction', 2, 2, 1, 1, 'Series direction name');
 INSERT INTO ref_data_source_setting_reason (ref_data_source_setting_reason_id, setting_reason_name) VALUES
   (1, 'Configuration Publish'), (2, 'Message Failover'), (3, 'Failed Message Restoration');
@@ -2128,7 +2180,8 @@ INSERT INTO netcdf_export_status (netcdf_export_status_id, status) VALUES
 INSERT INTO netcdf_export_type (netcdf_export_type_id, type) VALUES (1, 'User'), (2, 'Stream'), (3, 'System'), (4, 'Child');
 INSERT INTO netcdf_export_format (netcdf_export_format_id, name) VALUES (1, 'NetCDF'), (2, 'RawFile');
 
--- Display templates: the model and view model classes of 015 (id 5 events, 9 screen layouts; widgets from 24).
+-- Display templates: the model and view model classes of 015 (id 5 events, 9 screen layouts, 22 custom
+-- messages; widgets from 24; 078 takes type 10 for a screen layout window, which has no template).
 INSERT INTO template_type (template_type_id, template_type_name, template_model_type, template_model_assembly, template_viewmodel_type, template_viewmodel_assembly, is_widget_layoutable) VALUES
   (1, 'Real Time Display', 'CALLAREL.TemplateManagerModel.TemplateModels.RealTimeDisplayTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.RealTimeDisplayTemplateViewModel', 'CALLAREL.TemplateManagerModel', 1),
   (2, 'Data Display', 'CALLAREL.TemplateManagerModel.TemplateModels.DataDisplayTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.DataDisplayTemplateViewModel', 'CALLAREL.TemplateManagerModel', 1),
@@ -2139,17 +2192,25 @@ INSERT INTO template_type (template_type_id, template_type_name, template_model_
   (7, 'Linear Gauge', 'CALLAREL.TemplateManagerModel.TemplateModels.LinearGaugeTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.Gauges.LinearGaugeControl', 'CALLAREL.TemplateManagerModel', 1),
   (8, 'Numeric Gauge', 'CALLAREL.TemplateManagerModel.TemplateModels.NumericGaugeTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.Gauges.NumericGaugeControl', 'CALLAREL.TemplateManagerModel', 1),
   (9, 'Screen Layout', 'CALLAREL.TemplateManagerModel.TemplateModels.ScreenLayout', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.ScreenLayoutViewModel', 'CALLAREL.TemplateManagerModel', 0),
-  (10, 'Geo Tracker', 'CALLAREL.TemplateManagerModel.TemplateModels.GeoTrackerTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.GeoTrackerViewModel', 'CALLAREL.TemplateManagerModel', 1),
+  (12, 'Geo Tracker', 'CALLAREL.TemplateManagerModel.TemplateModels.GeoTrackerTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.GeoTrackerViewModel', 'CALLAREL.TemplateManagerModel', 1),
   (11, 'Widget Group', 'CALLAREL.TemplateManagerModel.TemplateModels.WidgetGroup', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.WidgetGroupViewModel', 'CALLAREL.TemplateManagerModel', 0),
+  (22, 'Custom Message', 'CALLAREL.TemplateManagerModel.TemplateModels.CustomMessageTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel', 'CALLAREL.TemplateManagerModel', 0),
   (24, 'Radial Gauge Widget', 'CALLAREL.TemplateManagerModel.TemplateModels.RadialGaugeWidgetTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.RadialGaugeWidget', 'CALLAREL.TemplateManagerModel', 1),
   (25, 'Linear Gauge Widget', 'CALLAREL.TemplateManagerModel.TemplateModels.LinearGaugeWidgetTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.LinearGaugeWidget', 'CALLAREL.TemplateManagerModel', 1),
   (26, 'Numeric Gauge Widget', 'CALLAREL.TemplateManagerModel.TemplateModels.NumericGaugeWidgetTemplate', 'CALLAREL.TemplateManagerModel', 'CALLAREL.TemplateManagerModel.ViewModels.NumericGaugeWidget', 'CALLAREL.TemplateManagerModel', 1);
 
+-- Trigger actions as 075 (the action models) and 041 (GISTriggerRepository) number them; GIS trigger
+-- types and directions as 061 GISTriggerMonitor tells them apart (2 and 5 have a reference port,
+-- 3 a reference point, 1 and 4 the nearest port; direction 3 fires both ways).
 INSERT INTO trigger_action_type (trigger_action_type_id, trigger_action_type_name) VALUES
-  (1, 'Event'), (2, 'Email'), (3, 'Custom Message'), (4, 'Service'), (5, 'Logging Control'), (6, 'REST API'), (7, 'Mark Cruise Leg');
-INSERT INTO gis_trigger_type (gis_trigger_type_id, gis_trigger_type_name) VALUES (1, 'Port'), (2, 'Point');
-INSERT INTO gis_trigger_direction (gis_trigger_direction_id, trigger_direction_name) VALUES (1, 'Enter'), (2, 'Exit');
-INSERT INTO event_global_metadata_datatype (event_global_metadata_datatype_id, datatype_name) VALUES (1, 'String'), (2, 'Int32'), (3, 'Double');
+  (1, 'Service'), (2, 'Event'), (3, 'Email'), (5, 'Custom Message'), (6, 'REST API'), (7, 'Logging Control'), (8, 'Mark Cruise Leg');
+INSERT INTO gis_trigger_type (gis_trigger_type_id, gis_trigger_type_name) VALUES
+  (1, 'Nearest Port'), (2, 'Port'), (3, 'Point'), (4, 'Arrive/Depart Any Port'), (5, 'Arrive/Depart Specific Port');
+INSERT INTO gis_trigger_direction (gis_trigger_direction_id, trigger_direction_name) VALUES (1, 'Enter'), (2, 'Exit'), (3, 'Both');
+-- Datatype names as 060 (EventLoggerRepository_MySQL) normalises the options by.
+INSERT INTO event_global_metadata_datatype (event_global_metadata_datatype_id, datatype_name) VALUES (1, 'string'), (2, 'integer'), (3, 'decimal');
+-- The country 006 (VesselProfileRepository_MySQL) shows home ports with states for.
+INSERT INTO country (country_id, country_name, iso_alpha2_code, iso_alpha3_code, iso_numeric_code) VALUES (188, 'United States', 'US', 'USA', '840');
 
 -- ACQ (045 InputManager): minutes after a data hub client's last keep-alive before its data source
 -- is no longer sent to the hub.

@@ -21,15 +21,19 @@ namespace CALLAREL.DataDisseminationRepositories.Constants
         SBE38 = 4
     }
 
+    // Seeded categories: Latitude, Datetime, Sea Surface Temperature, Water Temperature, Water
+    // Salinity, Water Conductivity. EXT (the SBE38) and INT (the SBE45's own temperature) are each
+    // read inside their instrument's message definition, so both are Water Temperature; SST is
+    // the reference source of its own category, from any instrument.
     public enum DataCategory
     {
-        Latitude = 1,
-        Timestamp = 4,
-        Sea_Sur_Temperature = 9,
-        EXT_Temperature = 10,
-        Hull_Tmp_Int = 11,
-        SBE45_Salinity = 12,
-        Conductivity = 13
+        Latitude = 6,
+        Timestamp = 9,
+        Sea_Sur_Temperature = 18,
+        EXT_Temperature = 25,
+        Hull_Tmp_Int = 25,
+        SBE45_Salinity = 27,
+        Conductivity = 26
     }
 }
 
