@@ -74,7 +74,7 @@ namespace CALLAREL.Tests.Dissemination
                 : base(new ReferenceRepository(settings), settings, new CallarelFileRepository(settings))
             {
                 var pressure = new DerivedDataFieldDefModel { ID = Guid.NewGuid(), DataFieldPosition = 1, DisplayOrder = 1, SamosDesignator = "P" };
-                pressure.Category.SelectedRefModel = ReferenceModel.Instance.DataFieldCategories[6];
+                pressure.Category.SelectedRefModel = ReferenceModel.Instance.DataFieldCategories[10];
                 Average.Relationships.Add(new RelationshipModel(pressure, RelationshipType.Owner));
             }
 

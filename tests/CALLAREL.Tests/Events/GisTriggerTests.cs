@@ -20,25 +20,6 @@ using Xunit;
 
 namespace CALLAREL.Tests.Events
 {
-    /// <summary>
-    /// Runs where the reference rows carry the data field categories 061's GISDataManager takes by
-    /// id, each with its data hub source: 2 (SOG), 6 (latitude), 7 (longitude), 33 (geographic point).
-    /// </summary>
-    public sealed class GisReferenceFactAttribute : FactAttribute
-    {
-        public GisReferenceFactAttribute()
-        {
-            var ids = new[] { 2, 6, 7, 33 };
-            try
-            {
-                using (var ctx = new CALLAREL.LORRAZO.DAL.callarelEntities())
-                    if (ctx.data_field_category.Count(c => ids.Contains(c.data_field_cat_id) && c.data_hub_source_id != null) == ids.Length) return;
-            }
-            catch (Exception) { }
-            Skip = "db/callarel.sql lacks data_field_category 2, 6, 7 and 33 (SOG, latitude, longitude, geographic point) with data_hub_source_id.";
-        }
-    }
-
     public class GisTriggerTests
     {
         private class Factory : IHttpClientFactory
@@ -83,7 +64,7 @@ namespace CALLAREL.Tests.Events
         /// owner's repositories (here 005's), 061's registrations and a web client; the manager
         /// connects to the DataHub, DataDisseminationHub and EventHub at GISTrigger.HubBaseUrl.
         /// </summary>
-        [GisReferenceFact]
+        [Fact]
         public void GisTriggerManagerStartsFromItsRegistrations()
         {
             using (var hub = new HubStandIn(ConfigurationManager.AppSettings["GISTrigger.HubBaseUrl"]))
