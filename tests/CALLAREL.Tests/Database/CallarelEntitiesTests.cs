@@ -26,8 +26,8 @@ namespace CALLAREL.Tests.Dal
                 ship.country1 = new country { country_name = "Operating " + interfaceId };
                 var sensor = new sensor_interface { sensor_interface_id = interfaceId, ship_id = 1, sensor_interface_type_id = 1, display_name = "SI " + interfaceId,
                     com_interface = new com_interface { com_port = 7, baud_rate = 4800, data_bits = 8, parity_id = 3, stop_bits_id = 1, flow_control_id = 1 } };
-                var message = new message_definition { message_definition_id = Guid.NewGuid(), message_type_id = 2, ship_id = 1, display_name = "MD " + interfaceId, termination_character_id = 1 };
-                message.ascii_character1.Add(ctx.ascii_character.Find(2));
+                var message = new message_definition { message_definition_id = Guid.NewGuid(), message_type_id = 2, ship_id = 1, display_name = "MD " + interfaceId, termination_character_id = 10 };
+                message.ascii_character1.Add(ctx.ascii_character.Find(44));
                 sensor.message_definition.Add(message);
                 ctx.sensor_interface.Add(sensor);
                 var parent = new physical_device { physical_device_id = parentId, ship_id = 1, display_name = "PD " + parentId, physical_device_type_id = 1, manufacturer_id = 1, model_id = 1 };
@@ -45,8 +45,8 @@ namespace CALLAREL.Tests.Dal
                 var sensor = ctx.sensor_interface.Include(i => i.com_interface).Include(i => i.message_definition.Select(m => m.ascii_character1))
                     .Single(i => i.sensor_interface_id == interfaceId);
                 Assert.Equal(7, sensor.com_interface.com_port);
-                Assert.Equal("Comma", sensor.message_definition.Single().ascii_character1.Single().character_name);
-                Assert.Equal("CR LF", sensor.message_definition.Single().ascii_character.character_name);
+                Assert.Equal(",", sensor.message_definition.Single().ascii_character1.Single().character_name);
+                Assert.Equal("LF", sensor.message_definition.Single().ascii_character.character_name);
 
                 var child = ctx.physical_device.Include(p => p.physical_device2).Single(p => p.parent_physical_device_id == parentId);
                 Assert.Equal("PD " + parentId, child.physical_device2.display_name);

@@ -71,7 +71,7 @@ namespace CALLAREL.Tests.Events
             using (var ctx = new callarelEntities())
             {
                 ctx.template.Add(new template { template_id = id, template_type_id = 5, ship_id = 1, template_name = "Test event " + id, template_xml = xml.ToString(),
-                    owner_id = ctx.users.Single(u => u.user_name == "admin").Id, other_permission_id = 3 });
+                    owner_id = ctx.users.Single(u => u.user_name == "admin").Id, other_permission_id = 2 });
                 ctx.SaveChanges();
             }
             return id;
