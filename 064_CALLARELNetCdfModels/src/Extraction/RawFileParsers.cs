@@ -107,9 +107,9 @@ namespace CALLAREL.NetCdf.Models.Extraction
 
         /// <summary>
         /// The greedy ConfigName takes text up to the last double space, so the DateTime group must
-        /// contain no double space.
+        /// contain no double space; the DateTime group ends at its Z, before the file's suffix.
         /// </summary>
-        private readonly Regex _regex = new Regex("(?<ConfigName>.+)\\s{2}(?<DateTime>.+)", RegexOptions.Compiled);
+        private readonly Regex _regex = new Regex("(?<ConfigName>.+)\\s{2}(?<DateTime>.+?Z)", RegexOptions.Compiled);
 
         //Set to United States for easier formatting when compared to the end raw file format
         private readonly IFormatProvider _usCultureInfo = CultureInfo.CreateSpecificCulture("en-US");

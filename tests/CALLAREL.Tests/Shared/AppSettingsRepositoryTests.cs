@@ -69,14 +69,20 @@ namespace CALLAREL.Tests.Shared
         }
 
         [Theory]
-        [InlineData("0", "2020-01-02 03.04.05Z  GPS_GGA.RAW.log")]
-        [InlineData("1", "GPS_GGA  2020-01-02 03.04.05Z.RAW.log")]
-        [InlineData("2", "1577934245_GPS_GGA.RAW.log")]
-        [InlineData("3", "20200102T030405Z_GPS_GGA.RAW.log")]
-        public void OutputFileNameFollowsTheConfiguredFormat(string format, string expected)
+        [InlineData(0, "2020-01-02 03.04.05Z  GPS_GGA.RAW.log")]
+        [InlineData(1, "GPS_GGA  2020-01-02 03.04.05Z.RAW.log")]
+        [InlineData(2, "1577934245_GPS_GGA.RAW.log")]
+        [InlineData(3, "20200102T030405Z_GPS_GGA.RAW.log")]
+        public void OutputFileNameFollowsTheConfiguredFormatAndIsReadBackByItsParser(int format, string expected)
         {
-            withSetting("OutputFileNameFormat", format, () =>
-                Assert.Equal(expected, _repo.GetOutputFilename("GPS/GGA", new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), "RAW", "log")));
+            var start = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            withSetting("OutputFileNameFormat", format.ToString(), () =>
+            {
+                var name = _repo.GetOutputFilename("GPS/GGA", start, "RAW", "log");
+                Assert.Equal(expected, name);
+                Assert.True(CALLAREL.NetCdf.Models.Extraction.RawFileParserFactory.CreateRawFileParser(format).TryParse("/data/RAW DATA/" + name, out var file));
+                Assert.Equal(start, file.Timestamp);
+            });
         }
     }
 }
