@@ -32,10 +32,14 @@ namespace CALLAREL.Tests.Dissemination
     public class NetCdfServiceTests
     {
         /// <summary>
-        /// In this process the Windows path the file handler joins is one file name.
+        /// The installed service's exe.config where the repository joins its Windows path: under
+        /// MONO_IOMAP=all (CI) in the folder Services/NetCdf, without it one file name.
         /// </summary>
         private static void writeServiceConfig(TestSettings settings)
-            => File.WriteAllText(Path.Combine(settings.Folder, @"Services\NetCdf\CALLAREL.NetCdf.Service.exe.config"), "<configuration />");
+        {
+            Directory.CreateDirectory(Path.Combine(settings.Folder, "Services", "NetCdf"));
+            File.WriteAllText(Path.Combine(settings.Folder, @"Services\NetCdf\CALLAREL.NetCdf.Service.exe.config"), "<configuration />");
+        }
 
         private static void addMessages(Guid definitionId, params DateTime[] stamps)
         {
