@@ -21,8 +21,7 @@ namespace CALLAREL.Tests.Dissemination
                     scheduler.Initialize();
                     scheduler.RunTask("Backup");
                 }
-                // BackupFolder's default, Backup\db, is one folder name off Windows.
-                using (var zip = ZipFile.OpenRead(Path.Combine(settings.Folder, "Backup\\db", $"backup_{DateTime.Now:MM_dd_yyyy}.zip")))
+                using (var zip = ZipFile.OpenRead(Path.Combine(settings.Folder, "Backup", "db", $"backup_{DateTime.Now:MM_dd_yyyy}.zip")))
                 using (var dump = new StreamReader(zip.Entries.Single(e => e.Name.EndsWith("_1_with_data.sql")).Open()))
                 {
                     Assert.Contains("CREATE TABLE `ship`", dump.ReadToEnd());
