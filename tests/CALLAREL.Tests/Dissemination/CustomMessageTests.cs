@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using CALLAREL.DataDisseminator;
 using CALLAREL.DataDisseminator.CustomMessages.Outputs;
@@ -15,14 +16,22 @@ using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
 
 namespace CALLAREL.Tests.Dissemination
 {
-    public class CustomMessageTests
+    public class CustomMessageTests : IDisposable
     {
+        private static readonly PropertyInfo _hub = typeof(Disseminator).GetProperty(nameof(Disseminator.DisseminationHub));
+        private readonly object _hubBefore = _hub.GetValue(null);
+
+        /// <summary>
+        /// Puts back the dissemination hub the test replaced.
+        /// </summary>
+        public void Dispose() => _hub.SetValue(null, _hubBefore);
+
         [Fact]
         public void MessagePackagedEachWayAndSentOverUdpAndToAFile()
         {
             // The outputs report each message to the dissemination hub; here its client is not
             // connected, as while the web app is down.
-            typeof(Disseminator).GetProperty(nameof(Disseminator.DisseminationHub)).SetValue(null, new DataDisseminationProvider("test", "http://127.0.0.1:9/"));
+            _hub.SetValue(null, new DataDisseminationProvider("test", "http://127.0.0.1:9/"));
             var components = new List<BaseCustomMessageComponent>
             {
                 new StringCustomMessageComponent { Text = "B", DisplayOrder = 2 },
