@@ -1998,7 +1998,9 @@ INSERT INTO app_settings (setting_key, setting_value) VALUES
   ('SubsystemEnabled_FSDB', 'False'),
   ('SubsystemEnabled_NCEI', 'False'),
   ('SubsystemEnabled_SAMOS', 'False'),
-  ('SubsystemEnabled_TSG', 'False');
+  ('SubsystemEnabled_TSG', 'False'),
+  -- The installer's choice (042); the Scheduler (072) starts the tasks of this role.
+  ('ServerSetupType', 'SingleMachine');
 
 -- Ids as 015 TemplateRightsForUser (1 reads, 2 writes) and 020 (2 ReadWrite) use them; a template
 -- with no other-users permission stores 0.
