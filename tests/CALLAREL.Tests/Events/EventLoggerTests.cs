@@ -52,6 +52,9 @@ namespace CALLAREL.Tests.Events
             _host.Open();
             System.Transactions.Transaction.Current = null; // as 005's OnStart does after Open
             Client = new EventLoggerCommandClient(new BasicHttpBinding(), new EndpointAddress(address));
+            // The service opens the data hub without waiting for it; an event started before it
+            // connects fails.
+            WaitFor(() => Hub.HasConnectionTo("DataHub"));
         }
 
         /// <summary>
@@ -166,7 +169,7 @@ namespace CALLAREL.Tests.Events
             Assert.True(Client.FireTrigger(Press(evt.EventID, user, second.ID)));
 
             Assert.True(Client.EndEvent(evt.EventID));
-            EventLoggerService.WaitFor(() => _service.Hub.WasCalled("EventDataFilesCreated"));
+            EventLoggerService.WaitFor(() => _service.Hub.Calls.Any(c => (string)c["M"] == "EventDataFilesCreated" && (string)c["A"][1] == evt.EventID.ToString()));
             var result = XDocument.Load(Path.Combine(_service.EventDataFolder, evt.EventID + ".xml"));
             var data = result.Root.Element("EventData");
             Assert.Equal("Count,1", data.Element("Outputs").Elements("Output").Single(o => (string)o.Attribute("output-id") == output.ID.ToString()).Element("DataItem").Value);

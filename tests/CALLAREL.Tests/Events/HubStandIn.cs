@@ -60,7 +60,6 @@ namespace CALLAREL.Tests.Events
                 case "negotiate":
                     token = Guid.NewGuid().ToString("N");
                     _outboxes[token] = new BlockingCollection<JToken>();
-                    _hubsOf[token] = query["connectionData"] ?? "";
                     reply = JsonConvert.SerializeObject(new { Url = "/signalr", ConnectionToken = token, ConnectionId = token, KeepAliveTimeout = (double?)null,
                         DisconnectTimeout = 30.0, ConnectionTimeout = 110.0, TryWebSockets = false, ProtocolVersion = query["clientProtocol"], TransportConnectTimeout = 5.0, LongPollDelay = 0.0 });
                     break;
@@ -69,6 +68,8 @@ namespace CALLAREL.Tests.Events
                     reply = messages(token, 0, true);
                     break;
                 case "start":
+                    // A connection counts from its start, when the client takes it as established.
+                    _hubsOf[token] = query["connectionData"] ?? "";
                     reply = "{\"Response\":\"started\"}";
                     break;
                 case "poll":
