@@ -811,6 +811,9 @@ CREATE TABLE `netcdf_export_queue` (
   `netcdf_export_format_id` INT NOT NULL,
   PRIMARY KEY (`netcdf_export_queue_id`)
 );
+-- No code sets the export queue's created/updated dates (the export screen shows them): the database does.
+CREATE TRIGGER netcdf_export_queue_created BEFORE INSERT ON netcdf_export_queue FOR EACH ROW SET NEW.created_date = COALESCE(NEW.created_date, UTC_TIMESTAMP(6));
+CREATE TRIGGER netcdf_export_queue_updated BEFORE UPDATE ON netcdf_export_queue FOR EACH ROW SET NEW.updated_date = UTC_TIMESTAMP(6);
 
 CREATE TABLE `netcdf_export_results` (
   `netcdf_export_results_id` INT NOT NULL AUTO_INCREMENT,
