@@ -811,6 +811,9 @@ CREATE TABLE `netcdf_export_queue` (
   `netcdf_export_format_id` INT NOT NULL,
   PRIMARY KEY (`netcdf_export_queue_id`)
 );
+-- No code sets the export queue's created/updated dates (the export screen shows them): the database does.
+CREATE TRIGGER netcdf_export_queue_created BEFORE INSERT ON netcdf_export_queue FOR EACH ROW SET NEW.created_date = COALESCE(NEW.created_date, UTC_TIMESTAMP(6));
+CREATE TRIGGER netcdf_export_queue_updated BEFORE UPDATE ON netcdf_export_queue FOR EACH ROW SET NEW.updated_date = UTC_TIMESTAMP(6);
 
 CREATE TABLE `netcdf_export_results` (
   `netcdf_export_results_id` INT NOT NULL AUTO_INCREMENT,
@@ -2213,6 +2216,19 @@ INSERT INTO gis_trigger_direction (gis_trigger_direction_id, trigger_direction_n
 INSERT INTO event_global_metadata_datatype (event_global_metadata_datatype_id, datatype_name) VALUES (1, 'string'), (2, 'integer'), (3, 'decimal');
 -- The country 006 (VesselProfileRepository_MySQL) shows home ports with states for.
 INSERT INTO country (country_id, country_name, iso_alpha2_code, iso_alpha3_code, iso_numeric_code) VALUES (188, 'United States', 'US', 'USA', '840');
+-- The two system-supplied logging control actions of ship 1 (011 reads them, never writes them).
+INSERT INTO trigger_action (trigger_action_id, ship_id, trigger_action_type_id, action_name, action_desc) VALUES
+  ('9d0c1f5e-2b7a-4c61-9a43-1f6f2f6d0a01', 1, 7, 'Start Logging', 'Starts ACQ and QAQC data logging'),
+  ('9d0c1f5e-2b7a-4c61-9a43-1f6f2f6d0a02', 1, 7, 'Stop Logging', 'Stops ACQ and QAQC data logging');
+INSERT INTO logging_control_action (trigger_action_id, is_start) VALUES
+  ('9d0c1f5e-2b7a-4c61-9a43-1f6f2f6d0a01', 1), ('9d0c1f5e-2b7a-4c61-9a43-1f6f2f6d0a02', 0);
+-- References the vessel profile and the port triggers pick from: a vessel type and a port.
+INSERT INTO vessel_type (vessel_type_code, vessel_type_name) VALUES ('RV', 'Research Vessel');
+INSERT INTO ms_time_zone (ms_time_zone_id, time_zone_info_id) VALUES (1, 'Hawaiian Standard Time');
+INSERT INTO reference_geographic_point (reference_geographic_point_id, latitude, longitude) VALUES (1, 21.3069, -157.8583);
+INSERT INTO port (port_id, country_id, reference_geographic_point_id, port_name, us_city, ms_time_zone_id) VALUES (1, 188, 1, 'Honolulu', 'Honolulu', 1);
+-- Ship 1 is a DALMELIA vessel: its type and call sign are kept centrally, and the vessel profile requires them.
+UPDATE ship SET vessel_type_code = 'RV', call_sign = 'WSHP1' WHERE ship_id = 1;
 
 -- ACQ (045 InputManager): minutes after a data hub client's last keep-alive before its data source
 -- is no longer sent to the hub.
