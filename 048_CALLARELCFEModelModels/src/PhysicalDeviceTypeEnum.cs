@@ -5,7 +5,7 @@ namespace CALLAREL.CFEModel.Models
     /// </summary>
     public enum PhysicalDeviceTypeEnum
     {
-        Time = 2,
+        Time = 23,
         GNSS = 5
     }
 }
