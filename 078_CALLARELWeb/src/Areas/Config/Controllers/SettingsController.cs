@@ -234,8 +234,9 @@ namespace CALLAREL.Web.Areas.Config.Controllers
                 _logger.Error(e, "Error starting/stopping data logging!");
             }
 
-            // The view gets the requested state, not a state read back from the services.
-            return View(EnableLogging);
+            // The view gets the requested state, not a state read back from the services, in the
+            // GET's form: true when logging is not running.
+            return View(!EnableLogging);
         }
 
         public ActionResult SubmissionSettings()
