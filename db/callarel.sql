@@ -2255,7 +2255,8 @@ INSERT INTO quality_function_parameter (quality_function_parameter_id, quality_f
   (17, 7, 'TimeLapseLimit', 'Time lapse limit', 3, 3, 0, 73, 1);
 
 -- The NMEA field picker of the configuration editor (CFE ConfigModel GetNmeaMessageFieldSelector)
--- reads the template message's description.
+-- reads the template message's description element (left empty: a message built from the template
+-- takes it as its own description).
 UPDATE config_model_template SET template_xml = REPLACE(template_xml, '<message_definition><name>-$GPGLL</name>',
-  '<message_definition><name>-$GPGLL</name><description>Geographic position, latitude / longitude</description>')
+  '<message_definition><name>-$GPGLL</name><description></description>')
   WHERE config_model_template_id = 1;
