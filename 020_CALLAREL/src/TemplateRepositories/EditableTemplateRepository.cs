@@ -430,7 +430,7 @@ namespace CALLAREL.TemplateRepositories
             using (callarelEntities context = new callarelEntities())
             {
                 _logger.Debug("looking for template type that matches view model {0} ", typeName);
-                template_type ttype = context.template_type.FirstOrDefault(x => x.template_viewmodel_type.Equals(typeName, StringComparison.InvariantCultureIgnoreCase));
+                template_type ttype = context.template_type.FirstOrDefault(x => x.template_viewmodel_type == typeName);
 
                 if (ttype != null)
                 {

@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using CALLAREL.TemplateConverterManager.ViewModels.Templates;
 using System.Web.Mvc;
 using System.Web;
-using CALLAREL.TemplateConverterManager.ViewModels.Templates.Elements;
 using System.Security.Policy;
 
 namespace CALLAREL.Web.Views.HtmlHelpers

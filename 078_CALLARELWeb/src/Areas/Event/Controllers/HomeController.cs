@@ -17,6 +17,7 @@ using Kendo.Mvc.UI;
 using Kendo.Mvc.Extensions;
 using Microsoft.AspNet.SignalR;
 using CALLAREL.EventLogger.WCF;
+using CALLAREL.EventModel.WCF;
 using CALLAREL.EventModel.ViewModels.Management;
 using CALLAREL.EventModel.ViewModels.Participation;
 using CALLAREL.EventModel.ViewModels.Feedback;
@@ -24,7 +25,7 @@ using NLog;
 
 namespace CALLAREL.Web.Areas.Event.Controllers
 {
-	[Authorize]
+	[System.Web.Mvc.Authorize]
 	public class HomeController : Controller
 	{
 		#region Data

@@ -2,7 +2,6 @@ using Kendo.Mvc.Extensions;
 using Kendo.Mvc.UI;
 using NLog;
 using Newtonsoft.Json;
-using CALLAREL.CFEModel.Constants;
 using CALLAREL.CFEModel.Interfaces;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
@@ -11,28 +10,16 @@ using CALLAREL.Exceptions;
 using CALLAREL.Extensions;
 using CALLAREL.SignalR;
 using CALLAREL.TemplateManagerModel;
-using CALLAREL.TemplateManagerModel.Model;
-using CALLAREL.TemplateManagerModel.Parsing;
 using CALLAREL.TemplateManagerModel.TemplateModels;
-using CALLAREL.TemplateManagerModel.Utilities;
 using CALLAREL.TemplateManagerModel.Validation;
 using CALLAREL.TemplateManagerModel.ViewModels;
 using CALLAREL.TemplateManagerModel.ViewModels.Charts;
 using CALLAREL.TemplateManagerModel.ViewModels.Events;
 using CALLAREL.TemplateManagerModel.ViewModels.Gauges;
-using CALLAREL.TemplateManagerModel.ViewModels.QuickViz;
-using CALLAREL.TemplateManagerModel.ViewModels.Sensor;
-using CALLAREL.TemplateManagerModel.ViewModels.Sources;
-using CALLAREL.TemplateManagerModel.ViewModels.Timers;
-using CALLAREL.TemplateManagerModel.ViewModels.Tracking;
-using CALLAREL.TemplateManagerModel.ViewModels.Weather;
 using CALLAREL.TemplateRepositories;
 using CALLAREL.Validation;
 using CALLAREL.Web.Areas.Template.Models;
-using CALLAREL.Web.Areas.Template.Utilities;
-using CALLAREL.Web.Areas.Template.ViewModels;
 using CALLAREL.Web.Filters;
-using CALLAREL.Web.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Text;
@@ -44,19 +31,11 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Security;
 using WebGrease.Css.Extensions;
-using CALLAREL.TemplateManagerModel.Utilities.Event;
-using CALLAREL.Web.Areas.Template._Helpers;
-using CALLAREL.SignalR.Models.Editor;
 using CALLAREL.EventLoggerRepositories;
-using CALLAREL.TemplateManagerModel.ViewModels.Platform;
-using CALLAREL.TemplateManagerModel.ViewModels.Widgets;
 using System.Web.UI.WebControls;
 using CALLAREL.IdentityModels;
-using CALLAREL.IdentityModels.Models;
 using CALLAREL.ElroDor;
 using System.Collections.Concurrent;
-using static CALLAREL.TemplateManagerModel.ViewModels.QuickViz.QuickVizPointMetricSelectorViewModel;
-using CALLAREL.CFEModel.Enums;
 
 namespace CALLAREL.Web.Areas.Template.Controllers
 {
@@ -325,7 +304,7 @@ namespace CALLAREL.Web.Areas.Template.Controllers
                 catch (NoPublishedConfigurationsException e)
                 {
                     _logger.Error(e, "Creating template before any published configurations");
-                    return PartialView("_LayoutEditorDialog", "NoConfigurationsPublished");
+                    return PartialView("NoConfigurationsPublished");
                 }
             }
         #endregion

@@ -1,13 +1,9 @@
 using NLog;
 using System.Web.Mvc;
 using CALLAREL.Web.Filters;
-using CALLAREL.Web.Areas.Template.ViewModels;
 using System.Collections.Generic;
-using CALLAREL.Web.Utilities;
 using CALLAREL.TemplateRepositories;
 using CALLAREL.TemplateManagerModel;
-using CALLAREL.TemplateManagerModel.Utilities;
-using CALLAREL.Web.Areas.Template.Utilities;
 using CALLAREL.TemplateManagerModel.TemplateModels;
 using Newtonsoft.Json;
 using CALLAREL.SignalR;
@@ -19,14 +15,10 @@ using CALLAREL.TemplateManagerModel.Validation;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.NetCdf.Models;
 using CALLAREL.NetCdf.Models.Errors;
-using CALLAREL.Web.Areas.Template._Helpers;
 using CALLAREL.Web.Areas.Template.Models;
-using CALLAREL.SignalR.Models.Editor;
 using CALLAREL.TemplateManagerModel.Model;
-using CALLAREL.TemplateManagerModel.ViewModels.QuickViz;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using CALLAREL.NetCdf.ViewModel.Errors;
 
 namespace CALLAREL.Web.Areas.Template.Controllers
 {
