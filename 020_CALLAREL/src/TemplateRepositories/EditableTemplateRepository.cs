@@ -466,10 +466,10 @@ namespace CALLAREL.TemplateRepositories
 
                 context.Set<template>().AddOrUpdate(template);
 
-				// An update copies the values onto the copy AddOrUpdate loaded and leaves this one
-				// out, so only an added template's type is attached (attaching it with this template
-				// in its graph clashed with that copy).
-				if (context.Entry(template).State != EntityState.Detached && context.Entry(template.template_type).State == EntityState.Detached)
+				// An added template brings its type along as added too, which inserted a copy of the
+				// type; an update copies the values onto the copy AddOrUpdate loaded and leaves this
+				// one out (attaching the type with this template in its graph clashed with that copy).
+				if (context.Entry(template).State == EntityState.Added && context.Entry(template.template_type).State != EntityState.Unchanged)
 				{
                     context.Entry(template.template_type).State = EntityState.Unchanged;
 				}
