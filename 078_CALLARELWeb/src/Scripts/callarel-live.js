@@ -3,7 +3,7 @@
 // proxy.on(...) before callarelHubStart(name) starts it (the promise resolves once connected).
 // callarelLive(element, model) shows the live values of every data source (ItemId/FieldId) a
 // template view model names, from DataHub's OnObservationMade, in the elements marked
-// data-field="<id>" (a <meter> takes the number as its value).
+// data-field="<id>" (a <meter> takes the number as its value), in a table (in its .liveValues) for the rest.
 (function ($) {
     var proxies = {}, started = {}, live = [];
 
@@ -38,8 +38,8 @@
     };
 
     window.callarelLive = function (element, model) {
-        var el = $(element), sources = callarelSources(model);
-        var table = $("<table border='1'><tr><th>Source</th><th>Value</th><th>Time (UTC)</th></tr></table>").appendTo(el);
+        var el = $(element), sources = callarelSources(model), target = el.find(".liveValues");
+        var table = $("<table border='1'><tr><th>Source</th><th>Value</th><th>Time (UTC)</th></tr></table>").appendTo(target.length ? target : el);
         $.each(sources, function (id, name) {
             if (!el.find("[data-field='" + id + "']").length)
                 $("<tr>").append($("<td>").text(name), $("<td data-field='" + id + "'>"), $("<td data-time='" + id + "'>")).appendTo(table);
