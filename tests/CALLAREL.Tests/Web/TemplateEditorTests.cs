@@ -6,10 +6,14 @@ using System.Web;
 using System.Web.Mvc;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.ElroDor.Repositories_EF;
+using CALLAREL.EventLoggerRepositories;
 using CALLAREL.FileRepository;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.TemplateManagerModel.ViewModels;
 using CALLAREL.TemplateRepositories;
+using CALLAREL.Validation;
+using CALLAREL.Web.Areas.Template.Models;
+using Newtonsoft.Json.Linq;
 using CALLAREL.Web.Areas.Template.Controllers;
 using Xunit;
 
@@ -19,8 +23,14 @@ namespace CALLAREL.Tests.Web
     /// Reads the database, so it stays out of the "SystemWeb" collection: its request is a plain
     /// HttpContextBase, which does not start System.Web's runtime (and its configuration swap).
     /// </summary>
-    public class TemplateEditorTests
+    public class TemplateEditorTests : IDisposable
     {
+        /// <summary>
+        /// The editor's hub notices build SignalR's global hub manager, which lists the hubs of the
+        /// assemblies loaded by then: a fresh one lets later hosts find theirs (ConfigHub).
+        /// </summary>
+        public void Dispose() => Microsoft.AspNet.SignalR.GlobalHost.DependencyResolver = new Microsoft.AspNet.SignalR.DefaultDependencyResolver();
+
         /// <summary>The request the editor's actions run in: the signed-in user and a session.</summary>
         private class Request : HttpContextBase
         {
@@ -42,17 +52,24 @@ namespace CALLAREL.Tests.Web
         /// A radial gauge made from the Displays page (CreateTemplateImmediate) keeps the seeded type
         /// (no copy of the type row), and an edit of it posted to UpdateEditedTemplate is saved.
         /// </summary>
-        [Fact]
-        public void WidgetIsCreatedAndItsEditSaved()
+        /// <summary>The Displays pages' controller as the admin's request finds it.</summary>
+        private static HomeController Displays(out EditableTemplateRepository templates)
         {
             var admin = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, "0a9b8c7d-0001-4000-8000-000000000001"), new Claim(ClaimTypes.Name, "admin") }, "ApplicationCookie"));
             var settings = new AppSettingsRepository();
             var files = new CallarelFileRepository(settings);
             var reference = new ReferenceRepository(settings);
             var devices = new DeviceConfigurationRepository(reference, settings, files);
-            var templates = new EditableTemplateRepository(devices, reference, admin, settings, files, null);
-            var controller = new HomeController(templates, devices, reference, settings, null, null);
+            templates = new EditableTemplateRepository(devices, reference, admin, settings, files, null);
+            var controller = new HomeController(templates, devices, reference, settings, new EventLoggerRepository_MySQL(devices, templates, settings), null);
             controller.ControllerContext = new ControllerContext(new Request { User = admin }, new System.Web.Routing.RouteData(), controller);
+            return controller;
+        }
+
+        [Fact]
+        public void WidgetIsCreatedAndItsEditSaved()
+        {
+            var controller = Displays(out var templates);
             int TypeCount() { using (var db = new callarelEntities()) return db.template_type.Count(); }
             var types = TypeCount();
 
@@ -64,6 +81,29 @@ namespace CALLAREL.Tests.Web
             var result = controller.UpdateEditedTemplate(created).Data;
             Assert.Equal("Update successful", result.GetType().GetProperty("msg").GetValue(result));
             Assert.Equal("edited", templates.GetTemplateModel(created.TemplateId, true).Description);
+        }
+    
+
+        /// <summary>
+        /// An event template's document (as the editor sends it) whose manual trigger starts no
+        /// action sequence is reported by ValidateViewModel.
+        /// </summary>
+        [Fact]
+        public void EventTriggerWithoutActionSequenceIsReported()
+        {
+            var controller = Displays(out _);
+            var blank = new EventTemplateViewModel();
+            var doc = JObject.FromObject(blank);
+            foreach (var category in blank.Categories)
+                doc[category.Category.ToString().ToLowerInvariant()] = new JArray();
+            var trigger = JObject.FromObject(blank.ManualTrigger.BlankObject);
+            trigger["ID"] = Guid.NewGuid();
+            trigger["Name"] = "Start cast";
+            doc["manualtriggers"] = new JArray(trigger);
+
+            var result = (TemplateUpdateReturnViewModel)controller.ValidateViewModel(new EventTemplateViewModel { TemplateName = "Cast", modelAsJSON = Uri.EscapeDataString(doc.ToString()) }).Data;
+
+            Assert.Contains(result.details, e => e.PropertyName == "TriggeredActions" && e.Level == ErrorLevel.Error);
         }
     }
 }
