@@ -430,7 +430,7 @@ namespace CALLAREL.TemplateRepositories
             using (callarelEntities context = new callarelEntities())
             {
                 _logger.Debug("looking for template type that matches view model {0} ", typeName);
-                template_type ttype = context.template_type.FirstOrDefault(x => x.template_viewmodel_type.Equals(typeName, StringComparison.InvariantCultureIgnoreCase));
+                template_type ttype = context.template_type.FirstOrDefault(x => x.template_viewmodel_type == typeName);
 
                 if (ttype != null)
                 {
@@ -466,7 +466,10 @@ namespace CALLAREL.TemplateRepositories
 
                 context.Set<template>().AddOrUpdate(template);
 
-				if (context.Entry(template.template_type).State == EntityState.Detached)
+				// An added template brings its type along as added too, which inserted a copy of the
+				// type; an update copies the values onto the copy AddOrUpdate loaded and leaves this
+				// one out (attaching the type with this template in its graph clashed with that copy).
+				if (context.Entry(template).State == EntityState.Added && context.Entry(template.template_type).State != EntityState.Unchanged)
 				{
                     context.Entry(template.template_type).State = EntityState.Unchanged;
 				}

@@ -17,6 +17,7 @@ using CALLAREL.FileRepository;
 using CALLAREL.GISTriggerRepositories;
 using CALLAREL.IdentityModels;
 using CALLAREL.LogRepositories;
+using CALLAREL.LORRAZO.DAL;
 using CALLAREL.NetCdf;
 using CALLAREL.NetCdf.Repositories;
 using CALLAREL.Parsing;
