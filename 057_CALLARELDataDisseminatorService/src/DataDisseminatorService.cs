@@ -14,6 +14,7 @@ namespace CALLAREL.DataDisseminator.Service
         private IUnityContainer UnityContainer;
         protected Disseminator DataDisseminator;
         protected GISTriggerManager GISTriggers;
+        protected FsdbSyncClient.FsdbSyncClient FsdbSync;
         public DataDisseminatorService()
         {
             // Field initializers run before this body, so Logger is already set although it is
@@ -43,6 +44,8 @@ namespace CALLAREL.DataDisseminator.Service
                 DataDisseminator = UnityContainer.Resolve<Disseminator>();
                 GISTriggers = UnityContainer.Resolve<GISTriggerManager>();
                 GISTriggers.StartMonitoring();
+                FsdbSync = UnityContainer.Resolve<FsdbSyncClient.FsdbSyncClient>();
+                FsdbSync.StartContinuousSync();
             }
             catch (Exception e)
             {
@@ -100,6 +103,13 @@ namespace CALLAREL.DataDisseminator.Service
             {
                 GISTriggers.Dispose();
                 GISTriggers = null;
+            }
+
+            if (FsdbSync != null)
+            {
+                FsdbSync.StopContinuousSync();
+                FsdbSync.Dispose();
+                FsdbSync = null;
             }
 
             // We must also dispose of the UnityContainer, or Unity test will fail when

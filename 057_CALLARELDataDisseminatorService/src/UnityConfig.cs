@@ -13,6 +13,7 @@ using CALLAREL.DataDisseminator.TSG;
 using CALLAREL.DataManagerModel;
 using CALLAREL.DataManagerRepositories;
 using CALLAREL.FileRepository;
+using CALLAREL.FsdbSyncClient;
 using CALLAREL.GISTrigger;
 using CALLAREL.Parsing;
 using CALLAREL.ResilientServiceClient;
@@ -116,6 +117,13 @@ namespace CALLAREL.DataDisseminator.Service
                     ConfigurationManager.AppSettings["Disseminator.HubBaseUrl"],
                     "DataDisseminator"));
             container.RegisterType<ICallarelFileRepository, CallarelFileRepository>();
+            // The ship side of the FSDB sync (032), which the service starts: it runs when the
+            // ConfigHub asks for a sync.
+            container.RegisterType<IWorkingConfigurationRepository, WorkingConfigurationRepository>(new ContainerControlledLifetimeManager());
+            container.RegisterType<IDataManager, DataManagerModel.DataManager>();
+            container.RegisterType<FsdbSyncMonitor, FsdbSyncMonitor>(
+                new InjectionConstructor(new ResolvedParameter<IHubConnection>("HubConnection_Config")));
+            container.RegisterType<FsdbSyncClient.FsdbSyncClient, FsdbSyncClient.FsdbSyncClient>(new ContainerControlledLifetimeManager());
             container.RegisterType<ISAMOSDataPackager, SAMOSDataPackagerV1>();
             container.RegisterType<ITSGDataPackager, TSGDataPackager>();
             container.RegisterType<INceiPackager, NceiCallarelPackager>();
