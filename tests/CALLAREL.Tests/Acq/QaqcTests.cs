@@ -23,7 +23,7 @@ namespace CALLAREL.Tests.Acq
     public class QaqcTests
     {
         /// <summary>The device configuration repository of a configuration held in memory (only CurrentDeviceConfiguration answers).</summary>
-        private class Configuration : RealProxy
+        internal class Configuration : RealProxy
         {
             private readonly DeviceConfigurationModel _model;
             internal Configuration(DeviceConfigurationModel model) : base(typeof(IDeviceConfigurationRepository)) { _model = model; }
