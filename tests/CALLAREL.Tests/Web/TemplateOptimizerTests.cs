@@ -4,7 +4,6 @@ using System.Security.Principal;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
-using CALLAREL.ElroDor.Repositories_EF;
 using CALLAREL.FileRepository;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.TemplateManagerModel.TemplateModels;
@@ -30,7 +29,7 @@ namespace CALLAREL.Tests.Web
 
         public TemplateOptimizerTests()
         {
-            // The default ranges are read once, on the first optimizer's use in this process.
+            // A reference model of its own reads the default ranges on its first use, after these.
             using (var context = new callarelEntities())
                 context.Database.ExecuteSqlCommand(@"
                     INSERT INTO quality_default_range (data_field_cat_id, units_id, lower_bound, upper_bound)
@@ -48,7 +47,12 @@ namespace CALLAREL.Tests.Web
             foreach (ConfigModel m in new ConfigModel[] { port, _message, _wind, _pressure }) config.ConfigModels[m.ID] = m;
             var devices = (IDeviceConfigurationRepository)new Acq.QaqcTests.Configuration(config).GetTransparentProxy();
             var settings = new AppSettingsRepository();
-            _templates = new EditableTemplateRepository(devices, new ReferenceRepository(settings), new GenericPrincipal(new GenericIdentity("admin"), null), settings, new CallarelFileRepository(settings), null);
+            _templates = new EditableTemplateRepository(devices, new FreshReference(), new GenericPrincipal(new GenericIdentity("admin"), null), settings, new CallarelFileRepository(settings), null);
+        }
+
+        private class FreshReference : IReferenceRepository
+        {
+            public ReferenceModel Reference { get; } = (ReferenceModel)Activator.CreateInstance(typeof(ReferenceModel), true);
         }
 
         /// <summary>A template made on the sources, named as the quick view names it, and its view model.</summary>
