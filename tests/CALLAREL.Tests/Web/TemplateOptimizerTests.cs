@@ -29,13 +29,6 @@ namespace CALLAREL.Tests.Web
 
         public TemplateOptimizerTests()
         {
-            // A reference model of its own reads the default ranges on its first use, after these.
-            using (var context = new callarelEntities())
-                context.Database.ExecuteSqlCommand(@"
-                    INSERT INTO quality_default_range (data_field_cat_id, units_id, lower_bound, upper_bound)
-                      SELECT 5, 4, 0, 360 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM quality_default_range WHERE data_field_cat_id = 5 AND units_id = 4);
-                    INSERT INTO quality_default_range (data_field_cat_id, units_id, lower_bound, upper_bound)
-                      SELECT 6, 2, -5, 1100 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM quality_default_range WHERE data_field_cat_id = 6 AND units_id = 2);");
             var port = Port();
             _message = Message(port, new DelimitedMessageDefModel());
             _wind = Field(_message, 0, "Relative Wind Direction");
@@ -43,6 +36,12 @@ namespace CALLAREL.Tests.Web
             _wind.Units.SelectedRefModel = Reference.Units[4];
             _pressure = Field(_message, 1, "Atmospheric Pressure");
             _pressure.DisplayName = "Pressure";
+            // A reference model of its own reads the default ranges on its first use, after these.
+            const string range = @"INSERT INTO quality_default_range (data_field_cat_id, units_id, lower_bound, upper_bound)
+                SELECT @p0, @p1, @p2, @p3 FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM quality_default_range WHERE data_field_cat_id = @p0 AND units_id = @p1)";
+            using (var context = new callarelEntities())
+                foreach (var (field, low, high) in new[] { (_wind, 0, 360), (_pressure, -5, 1100) })
+                    context.Database.ExecuteSqlCommand(range, field.Category.SelectedRefModel.ID, field.Units.SelectedRefModel.ID, low, high);
             var config = new DeviceConfigurationModel();
             foreach (ConfigModel m in new ConfigModel[] { port, _message, _wind, _pressure }) config.ConfigModels[m.ID] = m;
             var devices = (IDeviceConfigurationRepository)new Acq.QaqcTests.Configuration(config).GetTransparentProxy();
