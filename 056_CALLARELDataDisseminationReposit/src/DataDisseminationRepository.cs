@@ -238,6 +238,13 @@ namespace CALLAREL.DataDisseminationRepositories
                 .ToList();
         }
 
+        /// <summary>
+        /// IsSamos is set only while CFE builds the averages (no release keeps it); a loaded
+        /// configuration's SAMOS messages are those owned by a SAMOS derived interface.
+        /// </summary>
+        private static bool isSamos(DerivedMessageDefModel d) =>
+            d.IsSamos || d.Relationships.Any(r => r.Type == RelationshipType.OwnedBy && r.RelatedConfigModel is SamosDerivedInterfaceModel);
+
         private string CallSign => _vesselRepo.GetProfiles().VInfo?.CallSign;
 
         public async Task<bool> SendDayToSAMOS(DateTime dayToSend)
@@ -247,7 +254,7 @@ namespace CALLAREL.DataDisseminationRepositories
                 var data = new StringBuilder();
                 foreach (var (config, start, end) in configurationsForDay(dayToSend.Date))
                 {
-                    var messages = config.ConfigModels.Values.OfType<DerivedMessageDefModel>().Where(d => d.IsSamos)
+                    var messages = config.ConfigModels.Values.OfType<DerivedMessageDefModel>().Where(isSamos)
                         .SelectMany(d => _messageRepo.GetMessages(d.ID, start, end)).Where(m => m.timestamp < end)
                         .OrderBy(m => m.timestamp).ToList();
                     _samosPackager.BuildSAMOSMessages(data, config, messages, start);
@@ -281,7 +288,7 @@ namespace CALLAREL.DataDisseminationRepositories
         {
             var lines = new StringBuilder("designator,name,units" + Environment.NewLine);
             var config = _deviceConfigRepo.CurrentDeviceConfiguration;
-            foreach (var df in config.ConfigModels.Values.OfType<DerivedMessageDefModel>().Where(d => d.IsSamos)
+            foreach (var df in config.ConfigModels.Values.OfType<DerivedMessageDefModel>().Where(isSamos)
                          .SelectMany(d => d.DataFieldDefinitions).OfType<DerivedDataFieldDefModel>().Where(df => !df.IsExcludedFromSAMOS))
                 lines.AppendLine($"{SAMOSDataPackagerV1.GetSamosDesignator(df)},{df.DisplayName},{df.Units?.SelectedRefModel?.Name}");
             return await mailFiles("SAMOS.MetadataEmailAddress", $"SAMOS instrument metadata {CallSign}", file($"{CallSign}_instruments.csv", lines.ToString()));
