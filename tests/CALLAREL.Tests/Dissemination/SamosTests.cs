@@ -67,7 +67,7 @@ namespace CALLAREL.Tests.Dissemination
         /// </summary>
         private class ConfigurationsWithSamosAverage : DeviceConfigurationRepository
         {
-            public readonly DerivedMessageDefModel Average = new DerivedMessageDefModel { ID = Guid.NewGuid(), IsSamos = true, Delimiters = new[] { ReferenceModel.Instance.AsciiCharacters[44] } };
+            public readonly DerivedMessageDefModel Average = new DerivedMessageDefModel { ID = Guid.NewGuid(), Delimiters = new[] { ReferenceModel.Instance.AsciiCharacters[44] } };
             private readonly Dictionary<Guid, DeviceConfigurationModel> _read = new Dictionary<Guid, DeviceConfigurationModel>();
 
             public ConfigurationsWithSamosAverage(AppSettingsRepository settings)
@@ -76,6 +76,8 @@ namespace CALLAREL.Tests.Dissemination
                 var pressure = new DerivedDataFieldDefModel { ID = Guid.NewGuid(), DataFieldPosition = 1, DisplayOrder = 1, SamosDesignator = "P" };
                 pressure.Category.SelectedRefModel = ReferenceModel.Instance.DataFieldCategories[10];
                 Average.Relationships.Add(new RelationshipModel(pressure, RelationshipType.Owner));
+                // As a release loads it: owned by its SAMOS interface, IsSamos not set.
+                Average.Relationships.Add(new RelationshipModel(new SamosDerivedInterfaceModel(), RelationshipType.OwnedBy));
             }
 
             public override DeviceConfigurationModel GetDeviceConfiguration(Guid xmlReleaseID)
