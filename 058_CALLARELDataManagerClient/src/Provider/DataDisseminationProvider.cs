@@ -71,9 +71,11 @@ namespace CALLAREL.DataManager.Client.Provider
                 EnableTSG?.Invoke(this, enable); 
             });
 
+            // A day's submission runs off the connection's receive loop, so that the hub's other
+            // calls (a cancel of that submission among them) reach the service meanwhile.
             Hub.On<DateTime?>("SubmitDayToNCEI", dayToSend => {
                 _logger.Trace("Triggering SubmitDayToNCEI in DataDisseminationProvider.");
-                SubmitDayToNCEI?.Invoke(this, dayToSend); 
+                Task.Run(() => SubmitDayToNCEI?.Invoke(this, dayToSend)); 
             });
 
             Hub.On<DateTime?>("CancelActiveSubmission", dayToSend => {
