@@ -1998,6 +1998,8 @@ INSERT INTO app_settings (setting_key, setting_value) VALUES
   ('NCEI.FTP.Host', '127.0.0.1'),
   ('SMTP.Host', '127.0.0.1'),
   ('SMTP.Port', '25'),
+  -- Raw file names: 0 is the date first (AppSettingsRepository.GetOutputFileName).
+  ('OutputFileNameFormat', '0'),
   ('SubsystemEnabled_FSDB', 'False'),
   ('SubsystemEnabled_NCEI', 'False'),
   ('SubsystemEnabled_SAMOS', 'False'),
