@@ -167,7 +167,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
                         // Placeholder suffixes use the list index i, which keeps names unique
                         // across rows. A skipped, ignored message leaves its index and parameter
-                        // slots unused.
+                        // slots unused, and a skipped last message leaves the trailing comma: both
+                        // are left out when the query is sent.
                         query.AppendFormat("(@message{0},@insert_timestamp{0},@com_port{0},@baud_rate{0},@parity_id{0},@data_bits{0},@stop_bits_id{0},@flow_control_id{0},@sentence_label_id{0},@sensor_interface_id{0},@ignore_until{0}),", i);
                         // The row for the last list element ends the VALUES list by turning its
                         // trailing comma into a semicolon.
@@ -205,7 +206,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             if (insertSomething)
             {
                 // Execute the insert query
-                rowsAffected = MySqlHelper.ExecuteNonQuery(_mySqlConnString, query.ToString(), queryParameters);
+                rowsAffected = MySqlHelper.ExecuteNonQuery(_mySqlConnString, query.ToString().TrimEnd(','), queryParameters.Where(p => p != null).ToArray());
             }
             _logger.Trace("{0} new detected messages inserted.", rowsAffected);
             return rowsAffected;
