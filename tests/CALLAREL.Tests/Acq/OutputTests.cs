@@ -59,6 +59,16 @@ namespace CALLAREL.Tests.Acq
         }
 
         [Fact]
+        public void UdpInterfaceLoadedFromItsReleaseKeepsItsAddress()
+        {
+            var published = Port(10111);
+            published.NetworkProtocol = Reference.NetworkProtocols.Values.First(p => p.Name == "UDP");
+            var loaded = new NetworkInterfaceModel();
+            loaded.LoadXml(published.GetXml());
+            Assert.Equal("127.0.0.1", loaded.IpAddress);
+        }
+
+        [Fact]
         public void DataNoMessageMatchesIsReportedAsUnknown()
         {
             int portNo;
