@@ -303,15 +303,12 @@ namespace CALLAREL.QAQCDataRepositories
                         // Releases come newest first, so the first one released before the day
                         // starts is the setup in force at midnight. It and every newer release
                         // from inside the day are kept, and older ones are dropped. If nothing was
-                        // released before the day, the list stays empty even when releases exist
-                        // within the day.
+                        // released before the day, every release within the day is kept.
                         int idx = releaseData.FindIndex(r => r.release_timestamp < day);
-                        if (idx > -1)
+                        if (idx == -1) idx = releaseData.Count - 1;
+                        for (int i = 0; i <= idx; i++)
                         {
-                            for (int i = 0; i <= idx; i++)
-                            {
-                                cfgs.Add(_cfgRepo.GetDeviceConfiguration(releaseData[i].xml_release_id));
-                            }
+                            cfgs.Add(_cfgRepo.GetDeviceConfiguration(releaseData[i].xml_release_id));
                         }
                     }
                     if (cfgs != null && cfgs.Any())

@@ -10,6 +10,7 @@ using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.Parsing;
 using CALLAREL.Parsing.Observations;
+using CALLAREL.QAQCDataRepositories;
 using CALLAREL.QAQCDefinitionRepositories;
 using CALLAREL.QAQCManagerModel.Outputs;
 using Xunit;
@@ -22,7 +23,7 @@ namespace CALLAREL.Tests.Acq
     /// </summary>
     public class QaqcTests
     {
-        /// <summary>The device configuration repository of a configuration held in memory (only CurrentDeviceConfiguration answers).</summary>
+        /// <summary>The device configuration repository of a configuration held in memory (only CurrentDeviceConfiguration and GetDeviceConfiguration answer).</summary>
         internal class Configuration : RealProxy
         {
             private readonly DeviceConfigurationModel _model;
@@ -30,7 +31,7 @@ namespace CALLAREL.Tests.Acq
             public override IMessage Invoke(IMessage msg)
             {
                 var call = (IMethodCallMessage)msg;
-                return new ReturnMessage(call.MethodName == "get_CurrentDeviceConfiguration" ? _model : null, null, 0, call.LogicalCallContext, call);
+                return new ReturnMessage(call.MethodName == "get_CurrentDeviceConfiguration" || call.MethodName == "GetDeviceConfiguration" ? _model : null, null, 0, call.LogicalCallContext, call);
             }
         }
 
@@ -68,6 +69,23 @@ namespace CALLAREL.Tests.Acq
 
             using (var context = new callarelEntities())
                 Assert.Equal(3, context.quality_log.Single(l => l.quality_definition_id == id).quality_severity_id);
+        }
+
+        [Fact]
+        public void PostTimeSeriesReadsTheLoggedMessagesOfADayWhoseFirstReleaseIsWithinIt()
+        {
+            var model = Message(Port(), new DelimitedMessageDefModel());
+            var field = Field(model, 0, "Shortwave Radiation");
+            var config = new DeviceConfigurationModel { ReleaseTimestamp = new DateTime(2000, 1, 5, 10, 0, 0) };
+            foreach (ConfigModel m in new ConfigModel[] { model, field }) config.ConfigModels[m.ID] = m;
+            using (var context = new callarelEntities())
+                context.Database.ExecuteSqlCommand(@"
+                    INSERT INTO configuration_xml_release (xml_release_id, ship_id, release_timestamp, config_xml_schema_def_id) VALUES (UUID(), 1, '2000-01-05 10:00', 1);
+                    INSERT INTO message (`timestamp`, message_definition_id, message_value) VALUES ('2000-01-05 12:00', @p0, '512.5,301.25');", model.ID.ToString());
+
+            var devices = (IDeviceConfigurationRepository)new Configuration(config).GetTransparentProxy();
+            var values = new PostTimeSeriesRepository(devices, null, null, null).GetDataFieldValuesForDay(new DateTime(2000, 1, 5), field.ID);
+            Assert.Equal(512.5m, values.Single().Value);
         }
     }
 }
