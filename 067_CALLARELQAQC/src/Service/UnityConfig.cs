@@ -58,7 +58,9 @@ namespace CALLAREL.QAQC.Service
 
             // The outputs the QAQC output manager writes quality observations to.
             container.RegisterType<IOutput, QualitySQLOutput>("Output_QualitySQL");
-            container.RegisterType<IOutput, QualitySignalROutput>("Output_QualitySignalR");
+            // Quality messages are parsed by their quality definitions, not by the device configuration.
+            container.RegisterType<IOutput, QualitySignalROutput>("Output_QualitySignalR",
+                new InjectionConstructor(new ResolvedParameter<IQAQCDefinitionRepository>(), new ResolvedParameter<QAQCObservationParser>()));
             container.RegisterType<IOutput, AlarmOutput>("Output_Alarm");
 
             SourceIdExtensions.Init(() => container.Resolve<IDeviceConfigurationRepository>());

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Threading.Tasks;
@@ -13,6 +14,7 @@ using CALLAREL.Parsing.Observations;
 using CALLAREL.QAQCDataRepositories;
 using CALLAREL.QAQCDefinitionRepositories;
 using CALLAREL.QAQCManagerModel.Outputs;
+using Unity;
 using Xunit;
 using static CALLAREL.Tests.Acq.AcqModels;
 
@@ -35,14 +37,9 @@ namespace CALLAREL.Tests.Acq
             }
         }
 
-        [Fact]
-        public void OutOfRangeValueIsLoggedAsARangeError()
+        /// <summary>A stored range check (0 to 1500, error) on the field.</summary>
+        private static Guid RangeCheck(DataFieldDefinitionModel field)
         {
-            var port = Port();
-            var model = Message(port, new DelimitedMessageDefModel());
-            var field = Field(model, 0, "Shortwave Radiation");
-            var config = new DeviceConfigurationModel();
-            foreach (ConfigModel m in new ConfigModel[] { port, model, field }) config.ConfigModels[m.ID] = m;
             Guid id = Guid.NewGuid();
             using (var context = new callarelEntities())
                 context.Database.ExecuteSqlCommand($@"
@@ -53,6 +50,18 @@ namespace CALLAREL.Tests.Acq
                     INSERT INTO quality_data_field_def (quality_data_field_def_id, ship_id, quality_definition_id, data_field_cat_id,
                       data_field_position, display_name, calc_result_name, units_id, is_eligible_base_field, display_order)
                       VALUES (UUID(), 1, '{id}', 19, 1, 'SEVERITY', 'SEVERITY', 2, 1, 0);");
+            return id;
+        }
+
+        [Fact]
+        public void OutOfRangeValueIsLoggedAsARangeError()
+        {
+            var port = Port();
+            var model = Message(port, new DelimitedMessageDefModel());
+            var field = Field(model, 0, "Shortwave Radiation");
+            var config = new DeviceConfigurationModel();
+            foreach (ConfigModel m in new ConfigModel[] { port, model, field }) config.ConfigModels[m.ID] = m;
+            Guid id = RangeCheck(field);
 
             var devices = (IDeviceConfigurationRepository)new Configuration(config).GetTransparentProxy();
             var inputs = new QAQC.InputManager(new QAQCDefinitionRepository(new AppSettingsRepository(), devices), devices);
@@ -72,6 +81,23 @@ namespace CALLAREL.Tests.Acq
         }
 
         [Fact]
+        public void QaqcServiceHubOutputParsesAQualityMessage()
+        {
+            var model = Message(Port(), new DelimitedMessageDefModel());
+            var field = Field(model, 0, "Shortwave Radiation");
+            var config = new DeviceConfigurationModel();
+            foreach (ConfigModel m in new ConfigModel[] { model, field }) config.ConfigModels[m.ID] = m;
+            Guid id = RangeCheck(field);
+            var container = new UnityContainer();
+            CALLAREL.QAQC.Service.UnityConfig.RegisterTypes(container);
+            container.RegisterInstance((IDeviceConfigurationRepository)new Configuration(config).GetTransparentProxy());
+            var output = container.Resolve<CALLAREL.ACQModel.Outputs.IOutput>("Output_QualitySignalR");
+            var parser = (IObservationParser)typeof(QualitySignalROutput).GetField("_parser", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(output);
+            var quality = parser.Parse(new MessageObservation(SourceIdFactory.Message(id, ""), DateTime.UtcNow, "$QAQC,3,1512.5"));
+            Assert.Equal("3", quality.Single(o => !o.IsError).AsValueString);
+        }
+
+        [Fact]
         public void PostTimeSeriesReadsTheLoggedMessagesOfADayWhoseFirstReleaseIsWithinIt()
         {
             var model = Message(Port(), new DelimitedMessageDefModel());
@@ -85,6 +111,8 @@ namespace CALLAREL.Tests.Acq
 
             var devices = (IDeviceConfigurationRepository)new Configuration(config).GetTransparentProxy();
             var values = new PostTimeSeriesRepository(devices, null, null, null).GetDataFieldValuesForDay(new DateTime(2000, 1, 5), field.ID);
+            using (var context = new callarelEntities())
+                context.Database.ExecuteSqlCommand("DELETE FROM configuration_xml_release WHERE release_timestamp = '2000-01-05 10:00'");
             Assert.Equal(512.5m, values.Single().Value);
         }
     }
