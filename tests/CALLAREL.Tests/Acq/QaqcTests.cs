@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Threading.Tasks;
@@ -10,8 +11,10 @@ using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.Parsing;
 using CALLAREL.Parsing.Observations;
+using CALLAREL.QAQCDataRepositories;
 using CALLAREL.QAQCDefinitionRepositories;
 using CALLAREL.QAQCManagerModel.Outputs;
+using Unity;
 using Xunit;
 using static CALLAREL.Tests.Acq.AcqModels;
 
@@ -22,7 +25,7 @@ namespace CALLAREL.Tests.Acq
     /// </summary>
     public class QaqcTests
     {
-        /// <summary>The device configuration repository of a configuration held in memory (only CurrentDeviceConfiguration answers).</summary>
+        /// <summary>The device configuration repository of a configuration held in memory (only CurrentDeviceConfiguration and GetDeviceConfiguration answer).</summary>
         internal class Configuration : RealProxy
         {
             private readonly DeviceConfigurationModel _model;
@@ -30,18 +33,13 @@ namespace CALLAREL.Tests.Acq
             public override IMessage Invoke(IMessage msg)
             {
                 var call = (IMethodCallMessage)msg;
-                return new ReturnMessage(call.MethodName == "get_CurrentDeviceConfiguration" ? _model : null, null, 0, call.LogicalCallContext, call);
+                return new ReturnMessage(call.MethodName == "get_CurrentDeviceConfiguration" || call.MethodName == "GetDeviceConfiguration" ? _model : null, null, 0, call.LogicalCallContext, call);
             }
         }
 
-        [Fact]
-        public void OutOfRangeValueIsLoggedAsARangeError()
+        /// <summary>A stored range check (0 to 1500, error) on the field.</summary>
+        private static Guid RangeCheck(DataFieldDefinitionModel field)
         {
-            var port = Port();
-            var model = Message(port, new DelimitedMessageDefModel());
-            var field = Field(model, 0, "Shortwave Radiation");
-            var config = new DeviceConfigurationModel();
-            foreach (ConfigModel m in new ConfigModel[] { port, model, field }) config.ConfigModels[m.ID] = m;
             Guid id = Guid.NewGuid();
             using (var context = new callarelEntities())
                 context.Database.ExecuteSqlCommand($@"
@@ -52,6 +50,18 @@ namespace CALLAREL.Tests.Acq
                     INSERT INTO quality_data_field_def (quality_data_field_def_id, ship_id, quality_definition_id, data_field_cat_id,
                       data_field_position, display_name, calc_result_name, units_id, is_eligible_base_field, display_order)
                       VALUES (UUID(), 1, '{id}', 19, 1, 'SEVERITY', 'SEVERITY', 2, 1, 0);");
+            return id;
+        }
+
+        [Fact]
+        public void OutOfRangeValueIsLoggedAsARangeError()
+        {
+            var port = Port();
+            var model = Message(port, new DelimitedMessageDefModel());
+            var field = Field(model, 0, "Shortwave Radiation");
+            var config = new DeviceConfigurationModel();
+            foreach (ConfigModel m in new ConfigModel[] { port, model, field }) config.ConfigModels[m.ID] = m;
+            Guid id = RangeCheck(field);
 
             var devices = (IDeviceConfigurationRepository)new Configuration(config).GetTransparentProxy();
             var inputs = new QAQC.InputManager(new QAQCDefinitionRepository(new AppSettingsRepository(), devices), devices);
@@ -68,6 +78,42 @@ namespace CALLAREL.Tests.Acq
 
             using (var context = new callarelEntities())
                 Assert.Equal(3, context.quality_log.Single(l => l.quality_definition_id == id).quality_severity_id);
+        }
+
+        [Fact]
+        public void QaqcServiceHubOutputParsesAQualityMessage()
+        {
+            var model = Message(Port(), new DelimitedMessageDefModel());
+            var field = Field(model, 0, "Shortwave Radiation");
+            var config = new DeviceConfigurationModel();
+            foreach (ConfigModel m in new ConfigModel[] { model, field }) config.ConfigModels[m.ID] = m;
+            Guid id = RangeCheck(field);
+            var container = new UnityContainer();
+            CALLAREL.QAQC.Service.UnityConfig.RegisterTypes(container);
+            container.RegisterInstance((IDeviceConfigurationRepository)new Configuration(config).GetTransparentProxy());
+            var output = container.Resolve<CALLAREL.ACQModel.Outputs.IOutput>("Output_QualitySignalR");
+            var parser = (IObservationParser)typeof(QualitySignalROutput).GetField("_parser", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(output);
+            var quality = parser.Parse(new MessageObservation(SourceIdFactory.Message(id, ""), DateTime.UtcNow, "$QAQC,3,1512.5"));
+            Assert.Equal("3", quality.Single(o => !o.IsError).AsValueString);
+        }
+
+        [Fact]
+        public void PostTimeSeriesReadsTheLoggedMessagesOfADayWhoseFirstReleaseIsWithinIt()
+        {
+            var model = Message(Port(), new DelimitedMessageDefModel());
+            var field = Field(model, 0, "Shortwave Radiation");
+            var config = new DeviceConfigurationModel { ReleaseTimestamp = new DateTime(2000, 1, 5, 10, 0, 0) };
+            foreach (ConfigModel m in new ConfigModel[] { model, field }) config.ConfigModels[m.ID] = m;
+            using (var context = new callarelEntities())
+                context.Database.ExecuteSqlCommand(@"
+                    INSERT INTO configuration_xml_release (xml_release_id, ship_id, release_timestamp, config_xml_schema_def_id) VALUES (UUID(), 1, '2000-01-05 10:00', 1);
+                    INSERT INTO message (`timestamp`, message_definition_id, message_value) VALUES ('2000-01-05 12:00', @p0, '512.5,301.25');", model.ID.ToString());
+
+            var devices = (IDeviceConfigurationRepository)new Configuration(config).GetTransparentProxy();
+            var values = new PostTimeSeriesRepository(devices, null, null, null).GetDataFieldValuesForDay(new DateTime(2000, 1, 5), field.ID);
+            using (var context = new callarelEntities())
+                context.Database.ExecuteSqlCommand("DELETE FROM configuration_xml_release WHERE release_timestamp = '2000-01-05 10:00'");
+            Assert.Equal(512.5m, values.Single().Value);
         }
     }
 }
