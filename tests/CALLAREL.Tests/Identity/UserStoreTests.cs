@@ -32,6 +32,40 @@ namespace CALLAREL.Tests.Identity
         }
 
         [Fact]
+        public async Task EditingAUserRemovesAnUntickedRoleAndSavesTheOtherChanges()
+        {
+            var name = "user" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            Guid userId;
+            using (var db = new ApplicationDbContext())
+            using (var manager = new UserManager<user, Guid>(new CallarelUserStore(db)))
+            {
+                var created = new user { Id = Guid.NewGuid(), user_name = name, email = name + "@localhost" };
+                Assert.True((await manager.CreateAsync(created, "secret-1")).Succeeded);
+                manager.AddToRoles(created.Id, "Scientist", "Technician");
+                userId = created.Id;
+            }
+
+            // As Config/User Edit does: the role unticked, then the e-mail and the lockout saved.
+            using (var db = new ApplicationDbContext())
+            {
+                var store = new CallarelUserStore_Slim(db);
+                var user = await store.FindByIdAsync(userId);
+                await store.RemoveFromRoleAsync(user, "Technician");
+                await store.SetEmailAsync(user, "new-" + name + "@localhost");
+                user.lockout_enabled = true;
+                await store.UpdateAsync(user);
+            }
+
+            using (var db = new ApplicationDbContext())
+            {
+                var user = db.users.Single(u => u.Id == userId);
+                Assert.Equal(new[] { "Scientist" }, db.user_role.Where(r => r.user_id == userId).Select(r => r.role.role_name).ToArray());
+                Assert.Equal("new-" + name + "@localhost", user.email);
+                Assert.True(user.lockout_enabled);
+            }
+        }
+
+        [Fact]
         public async Task DeletingAUserHandsItsTemplatesToTheGivenUser()
         {
             var name = "user" + Guid.NewGuid().ToString("N").Substring(0, 12);

@@ -516,7 +516,9 @@ namespace CALLAREL.Web.Models.Identity
                 user_role o = user.user_role.SingleOrDefault(r => r.role.role_name == roleName);
                 if (o != null)
                 {
-                    user.user_role.Remove(o);
+                    // Removed from the set, so the row is deleted (and leaves user.user_role too):
+                    // taken only from the collection it would be an orphan with a non-nullable user_id.
+                    _db.user_role.Remove(o);
                     await _db.SaveChangesAsync();
                 }
             }
