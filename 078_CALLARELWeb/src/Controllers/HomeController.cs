@@ -13,6 +13,7 @@ using CALLAREL.Parsing.Observations;
 using CALLAREL.TemplateManagerModel.ViewModels;
 using CALLAREL.TemplateRepositories;
 using CALLAREL.VesselProfileRepositories;
+using CALLAREL.WCF.Helpers;
 using CALLAREL.Web.Models;
 using Kendo.Mvc.Extensions;
 using Kendo.Mvc.UI;
@@ -234,33 +235,17 @@ namespace CALLAREL.Web.Controllers
         {
             List<CallarelServicesViewModel> callarelServicesList = new List<CallarelServicesViewModel>();
 
-            try
-            {
-            foreach (var service in System.ServiceProcess.ServiceController.GetServices())
+            foreach (var service in WcfClientUtils.GetServices())
             {
                 if (service.DisplayName.StartsWith("CALLAREL"))
                 {
                     CallarelServicesViewModel svm = new CallarelServicesViewModel
                     {
                         ServiceName = service.DisplayName,
-                        IsRunning = service.Status.ToString() == "Running",
-                        Status = service.Status.ToString()
+                        IsRunning = service.Status == "Running",
+                        Status = service.Status
                     };
                     callarelServicesList.Add(svm);
-                }
-            }
-            }
-            catch (NotImplementedException)
-            {
-                // Mono has no service control manager: each service this app calls (the WCF clients
-                // in Web.config) runs when its endpoint takes connections.
-                var clients = (System.ServiceModel.Configuration.ClientSection)System.Configuration.ConfigurationManager.GetSection("system.serviceModel/client");
-                foreach (System.ServiceModel.Configuration.ChannelEndpointElement endpoint in clients.Endpoints)
-                {
-                    bool isRunning;
-                    try { using (new System.Net.Sockets.TcpClient(endpoint.Address.Host, endpoint.Address.Port)) isRunning = true; }
-                    catch (System.Net.Sockets.SocketException) { isRunning = false; }
-                    callarelServicesList.Add(new CallarelServicesViewModel { ServiceName = "CALLAREL " + endpoint.Name.Replace("Command", ""), IsRunning = isRunning, Status = isRunning ? "Running" : "Stopped" });
                 }
             }
 

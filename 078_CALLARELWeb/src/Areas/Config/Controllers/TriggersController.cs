@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using System.Net.Http.Headers;
 using CALLAREL.DataManager.Client.Provider;
+using CALLAREL.WCF.Helpers;
 
 namespace CALLAREL.Web.Areas.Config.Controllers
 {
@@ -417,8 +418,8 @@ namespace CALLAREL.Web.Areas.Config.Controllers
         public JsonResult WindowsServices_Read()
         {
             // Lists the Windows services on the web server's own machine, named by display name,
-            // with ServiceName as the value that gets saved.
-            var serviceControllers = ServiceController.GetServices().Select(curService =>
+            // with ServiceName as the value that gets saved (on Mono the services this app calls).
+            var serviceControllers = WcfClientUtils.GetServices().Select(curService =>
                     new { Name = curService.DisplayName, ID = curService.ServiceName })
                 .OrderBy(s => s.Name)
                 .ToList();
