@@ -1993,7 +1993,7 @@ INSERT INTO ship (ship_id, ship_code, ship_name, working_configuration_status_id
 INSERT INTO app_settings (setting_key, setting_value) VALUES
   ('CurrentShipID', '1'),
   ('DefaultCALLARELFolder', '/var/lib/callarel'),
-  ('DatabaseServerName', '127.0.0.1'),
+  ('DatabaseServerName', 'localhost'),
   ('ShoreWebBaseUrl', 'http://127.0.0.1/'),
   ('NCEI.FTP.Host', '127.0.0.1'),
   ('SMTP.Host', '127.0.0.1'),
