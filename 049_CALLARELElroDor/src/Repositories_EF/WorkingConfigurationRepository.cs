@@ -512,7 +512,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 xDoc.Root.Attribute("xml_release_id").SetValue(releaseID);
             }
 
-            DateTime releaseTimestamp = DateTime.UtcNow;
+            // Whole milliseconds, as the sync archives carry it, so a synced release compares equal on both sides.
+            DateTime releaseTimestamp = new DateTime(DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond * TimeSpan.TicksPerMillisecond, DateTimeKind.Utc);
 
             if (xDoc.Root.Attribute("release_timestamp") == null)
             {

@@ -56,5 +56,30 @@ namespace CALLAREL.Tests.Cfe
             using (var context = new callarelEntities())
                 Assert.Equal("pushed release", context.configuration_xml_release.Find(release.XmlReleaseID).release_description);
         }
+
+        [Fact]
+        public void PublishedReleaseComparesEqualToItsArchive()
+        {
+            Guid id;
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                WorkingConfigurationTests.BuildConfiguration(repo, out _);
+                WorkingConfigurationTests.Publish(repo, "synced release");
+                id = repo.CurrentConfigurationRelease.XmlReleaseID;
+            }
+            // The stored release as the ship's sync state lists it, against the one its push archive
+            // carries (which the shore stores): unequal, the release is pushed and pulled on every run.
+            ReleaseStub stored;
+            using (var context = new callarelEntities())
+                stored = new ReleaseStub { XmlReleaseID = id, ReleaseTimestamp = DateTime.SpecifyKind(context.configuration_xml_release.Find(id).release_timestamp, DateTimeKind.Utc) };
+            var files = new CallarelFileRepository(new AppSettingsRepository());
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            using (var push = new ZipFsdbPush(files))
+            using (var received = new ZipFsdbPush(files))
+            {
+                received.LoadZip(push.CreateFsdbPushArchive(repo.GetConfigurationRelease(id), null));
+                Assert.Equal(stored, received.SyncRelease);
+            }
+        }
     }
 }
