@@ -2233,7 +2233,8 @@ INSERT INTO ms_time_zone (ms_time_zone_id, time_zone_info_id) VALUES (1, 'Hawaii
 INSERT INTO reference_geographic_point (reference_geographic_point_id, latitude, longitude) VALUES (1, 21.3069, -157.8583);
 INSERT INTO port (port_id, country_id, reference_geographic_point_id, port_name, us_city, ms_time_zone_id) VALUES (1, 188, 1, 'Honolulu', 'Honolulu', 1);
 -- Ship 1 is a DALMELIA vessel: its type and call sign are kept centrally, and the vessel profile requires them.
-UPDATE ship SET vessel_type_code = 'RV', call_sign = 'WSHP1' WHERE ship_id = 1;
+-- Its home port: the profile saves the port it shows (0 when the ship has none, which the port key refuses).
+UPDATE ship SET vessel_type_code = 'RV', call_sign = 'WSHP1', home_port_id = 1 WHERE ship_id = 1;
 
 -- ACQ (045 InputManager): minutes after a data hub client's last keep-alive before its data source
 -- is no longer sent to the hub.
