@@ -7,10 +7,12 @@ namespace RENVARIA.Common.Extensions
         /// <summary>
         /// Puts insertText between the words of a PascalCase name. A run of capitals counts as one
         /// word, so "SensorID" gives "Sensor-ID" and "HTMLData" gives "HTML-Data" (with "-").
-        /// With toLower the result is lower-cased ("sensor-id").
+        /// With toLower the result is lower-cased ("sensor-id"). Null gives null.
         /// </summary>
         public static string InsertBetweenCaps(this string value, string insertText, bool toLower = false)
         {
+            if (value == null)
+                return null;
             var result = new StringBuilder(value.Length * 2);
             for (int i = 0; i < value.Length; i++)
             {

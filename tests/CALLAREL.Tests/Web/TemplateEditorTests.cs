@@ -105,5 +105,31 @@ namespace CALLAREL.Tests.Web
 
             Assert.Contains(result.details, e => e.PropertyName == "TriggeredActions" && e.Level == ErrorLevel.Error);
         }
+
+        /// <summary>
+        /// A meta item and a button of one name get the editor's duplicate-name message from
+        /// ValidateViewModel.
+        /// </summary>
+        [Fact]
+        public void ItemsOfOneNameAreReported()
+        {
+            var controller = Displays(out _);
+            var blank = new EventTemplateViewModel();
+            var doc = JObject.FromObject(blank);
+            foreach (var category in blank.Categories)
+                doc[category.Category.ToString().ToLowerInvariant()] = new JArray();
+            var count = JObject.FromObject(blank.MetaItemTemplates.First(t => t.TypeOfBlank == "Manual - Integer").BlankObject);
+            count["ID"] = Guid.NewGuid();
+            count["Name"] = "Count";
+            doc["metaitems"] = new JArray(count);
+            var button = JObject.FromObject(blank.ManualTrigger.BlankObject);
+            button["ID"] = Guid.NewGuid();
+            button["Name"] = "Count";
+            doc["manualtriggers"] = new JArray(button);
+
+            var result = (TemplateUpdateReturnViewModel)controller.ValidateViewModel(new EventTemplateViewModel { TemplateName = "Cast", modelAsJSON = Uri.EscapeDataString(doc.ToString()) }).Data;
+
+            Assert.Contains(result.details, e => e.PropertyName == "Name" && e.ErrorMessage == "2 elements found with label/name 'Count'");
+        }
     }
 }
