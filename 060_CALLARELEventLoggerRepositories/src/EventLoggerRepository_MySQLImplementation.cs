@@ -408,6 +408,7 @@ namespace CALLAREL.EventLoggerRepositories
                     _logger.Trace("Event ID: {0} - {1}", eventID, "Creating EventResult XML doc.");
                     _logger.Info("Event ID: {0} - {1}", eventID, "Saving the resulting EventResult XML to file.");
                     string xmlFilePath = compiledFilePath;
+                    Directory.CreateDirectory(_completedEventDataFolder);
 
                     XmlWriterSettings settings = new XmlWriterSettings();
                     settings.Indent = true;

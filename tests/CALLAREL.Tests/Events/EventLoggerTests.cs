@@ -41,7 +41,6 @@ namespace CALLAREL.Tests.Events
         public EventLoggerService()
         {
             EventDataFolder = Path.Combine(new AppSettingsRepository().GetApplicationSetting("DefaultCALLARELFolder"), @"Data\EventData");
-            Directory.CreateDirectory(EventDataFolder);
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
