@@ -3,7 +3,8 @@
 // proxy.on(...) before callarelHubStart(name) starts it (the promise resolves once connected).
 // callarelLive(element, model) shows the live values of every data source (ItemId/FieldId) a
 // template view model names, from DataHub's OnObservationMade, in the elements marked
-// data-field="<id>" (a <meter> takes the number as its value), in a table (in its .liveValues) for the rest.
+// data-field="<id>" (a <meter> takes the number as its value, an element with data-decimals the number
+// with that many decimals), in a table (in its .liveValues) for the rest.
 (function ($) {
     var proxies = {}, started = {}, live = [];
 
@@ -51,9 +52,12 @@
             data.on("OnObservationMade", function (obs) {
                 var id = obs && obs.Source && obs.Source.Id;
                 if (!id) return;
+                // A coordinate's Value is an object whose Value is the signed degrees.
+                var number = parseFloat(obs.Value !== null && typeof obs.Value === "object" ? obs.Value.Value : obs.Value);
                 $.each(live, function (i, e) {
                     e.find("[data-field='" + id + "']").each(function () {
-                        if (this.tagName === "METER") this.value = parseFloat(obs.Value);
+                        if (this.tagName === "METER") this.value = number;
+                        else if (this.hasAttribute("data-decimals")) $(this).text(number.toFixed(this.getAttribute("data-decimals")));
                         else $(this).text(obs.AsValueString !== undefined ? obs.AsValueString : obs.Value);
                     });
                     e.find("[data-time='" + id + "']").text(callarelValue(obs.Timestamp));
