@@ -1,7 +1,8 @@
 // Stand-in for Scientific DataSet's NetCDF-4 provider (Microsoft.Research.Science.Data.NetCDF4), which is
 // not served here: only the members CALLAREL calls, written from its callers. It writes NetCDF-4 files
-// through the system's libnetcdf (Debian package libnetcdf19). Every new dimension is unlimited; string
-// metadata becomes text attributes and string variables NC_STRING.
+// through the system's libnetcdf (Debian package libnetcdf19), which is not thread-safe: its calls from all
+// data sets are made one at a time. Every new dimension is unlimited; string metadata becomes text
+// attributes and string variables NC_STRING.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +38,9 @@ namespace Microsoft.Research.Science.Data.NetCDF4
             { typeof(sbyte), 1 }, { typeof(int), 4 }, { typeof(double), 6 }, { typeof(long), 10 }, { typeof(string), 12 }
         };
 
+        /// <summary>Held around every call into libnetcdf (through the constructor, WriteChanges, Dispose).</summary>
+        private static readonly object NativeLock = new object();
+
         private readonly Dictionary<string, int> _dimensions = new Dictionary<string, int>();
         private int _ncid = -1;
         private int[] _chunkSizes;
@@ -44,7 +48,8 @@ namespace Microsoft.Research.Science.Data.NetCDF4
         internal NetCDFDataSet(NetCDFUri uri)
         {
             // ResourceOpenMode.Create: a new NetCDF-4 file, replacing any file of that name.
-            Check(Native.nc_create(uri.FileName, Native.NC_NETCDF4, out _ncid));
+            lock (NativeLock)
+                Check(Native.nc_create(uri.FileName, Native.NC_NETCDF4, out _ncid));
         }
 
         /// <summary>Chunk sizes for the variables defined from now on that have as many dimensions.</summary>
@@ -55,16 +60,19 @@ namespace Microsoft.Research.Science.Data.NetCDF4
 
         protected override void WriteChanges()
         {
-            WriteAttributes(Native.NC_GLOBAL, Metadata);
-            foreach (var variable in Variables)
+            lock (NativeLock)
             {
-                if (!variable.IsDefined)
-                    Define(variable);
-                WriteAttributes(variable.Id, variable.Metadata);
+                WriteAttributes(Native.NC_GLOBAL, Metadata);
+                foreach (var variable in Variables)
+                {
+                    if (!variable.IsDefined)
+                        Define(variable);
+                    WriteAttributes(variable.Id, variable.Metadata);
+                }
+                foreach (var variable in Variables.Where(v => v.PendingValues.Count > 0))
+                    WriteValues(variable);
+                Check(Native.nc_sync(_ncid));
             }
-            foreach (var variable in Variables.Where(v => v.PendingValues.Count > 0))
-                WriteValues(variable);
-            Check(Native.nc_sync(_ncid));
         }
 
         private void Define(Variable variable)
@@ -170,9 +178,12 @@ namespace Microsoft.Research.Science.Data.NetCDF4
         public override void Dispose()
         {
             if (_ncid < 0) return;
-            var status = Native.nc_close(_ncid);
-            _ncid = -1;
-            Check(status);
+            lock (NativeLock)
+            {
+                var status = Native.nc_close(_ncid);
+                _ncid = -1;
+                Check(status);
+            }
         }
 
         private static class Native

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -51,28 +52,41 @@ namespace CALLAREL.Tests.Dissemination
             }
         }
 
+        /// <summary>
+        /// A range with two message definitions is exported by two child exports at once, each
+        /// writing its own NetCDF file: each of ten exports finishes with both files whole.
+        /// </summary>
         [Fact]
         public void ExportAndRawFileZipThroughTheService()
         {
             using (var settings = new TestSettings("OutputFileNameFormat", "3"))
             {
                 NmeaMessageDefModel gll;
+                var definitions = new List<NmeaMessageDefModel>();
                 DateTime released;
                 using (var repo = WorkingConfigurationTests.NewRepository())
                 {
-                    WorkingConfigurationTests.BuildConfiguration(repo, out gll);
-                    gll.IsLogged = true;
-                    // The formats the GLL fields are read in.
-                    gll.DataFieldDefinitions.Single(f => f.Category.SelectedRefModel.Name == "Time").TimeFormat = ReferenceModel.Instance.TimeValueFormats[1];
-                    gll.DataFieldDefinitions.Single(f => f.Category.SelectedRefModel.Name == "Latitude").LatitudeFormat = ReferenceModel.Instance.LatitudeFormats[2];
-                    gll.DataFieldDefinitions.Single(f => f.Category.SelectedRefModel.Name == "Longitude").LongitudeFormat = ReferenceModel.Instance.LongitudeFormats[2];
+                    var port = WorkingConfigurationTests.BuildConfiguration(repo, out gll);
+                    definitions.Add(gll);
+                    // A second GLL, from the GNSS talker: its file is named after its own label.
+                    definitions.Add(repo.AddNmeaMessageDef("$GPGLL", "GNSS position", port, new[] { 1, 2, 3, 4, 5, 6 }));
+                    definitions[1].SentenceLabel.UserEnteredValue = "$GNGLL";
+                    foreach (var definition in definitions)
+                    {
+                        definition.IsLogged = true;
+                        // The formats the GLL fields are read in.
+                        definition.DataFieldDefinitions.Single(f => f.Category.SelectedRefModel.Name == "Time").TimeFormat = ReferenceModel.Instance.TimeValueFormats[1];
+                        definition.DataFieldDefinitions.Single(f => f.Category.SelectedRefModel.Name == "Latitude").LatitudeFormat = ReferenceModel.Instance.LatitudeFormats[2];
+                        definition.DataFieldDefinitions.Single(f => f.Category.SelectedRefModel.Name == "Longitude").LongitudeFormat = ReferenceModel.Instance.LongitudeFormats[2];
+                    }
                     WorkingConfigurationTests.Publish(repo, "netcdf export");
                     released = repo.GetCurrentConfigurationReleaseForShip(1).ReleaseTimestamp;
                 }
                 // Five rows in three chunks of two (MaxDatabaseMessagesChunkSize): a row on a chunk
                 // boundary is written once.
                 var stamps = Enumerable.Range(1, 5).Select(i => released.AddMilliseconds(100 * i)).ToArray();
-                addMessages(gll.ID, stamps);
+                foreach (var definition in definitions)
+                    addMessages(definition.ID, stamps);
                 while (DateTime.UtcNow < stamps.Last().AddSeconds(1))
                     Thread.Sleep(100);
 
@@ -103,21 +117,28 @@ namespace CALLAREL.Tests.Dissemination
                     try
                     {
                         var client = new NetCdfCommandClient(new BasicHttpBinding(), new EndpointAddress(address));
-                        ExportViewModel export = null;
-                        for (int i = 0; i < 120 && export == null; i++)
+                        for (int run = 0; run < 10; run++)
                         {
-                            try { export = client.CreateExportJob(new CreateExportContract { StartDate = released, EndDate = DateTime.UtcNow.AddMinutes(1), ExportType = NetCdfExportType.User, ExportFormat = NetCdfExportFormat.NetCDF }); }
-                            catch (CommunicationException) { client.Abort(); client = new NetCdfCommandClient(new BasicHttpBinding(), new EndpointAddress(address)); Thread.Sleep(500); }
-                        }
-                        for (int i = 0; i < 600 && client.GetExportJobProgress(export.Id) != 1; i++)
-                            Thread.Sleep(100);
-                        Assert.Equal((int)NetCdfExportStatus.CompletedSuccessfully, new NetCdfExportRepository(new AppSettingsRepository()).FindById(export.Id).netcdf_export_status_id);
+                            ExportViewModel export = null;
+                            for (int i = 0; i < 120 && export == null; i++)
+                            {
+                                try { export = client.CreateExportJob(new CreateExportContract { StartDate = released, EndDate = DateTime.UtcNow.AddMinutes(1), ExportType = NetCdfExportType.User, ExportFormat = NetCdfExportFormat.NetCDF }); }
+                                catch (CommunicationException) { client.Abort(); client = new NetCdfCommandClient(new BasicHttpBinding(), new EndpointAddress(address)); Thread.Sleep(500); }
+                            }
+                            for (int i = 0; i < 300 && client.GetExportJobProgress(export.Id) != 1; i++)
+                                Thread.Sleep(100);
+                            Assert.Equal((int)NetCdfExportStatus.CompletedSuccessfully, new NetCdfExportRepository(new AppSettingsRepository()).FindById(export.Id).netcdf_export_status_id);
 
-                        string nc = Path.Combine(settings.Folder, "export.nc");
-                        using (var zip = ZipFile.OpenRead(client.GetExportFilePath(export.Id)))
-                            zip.Entries.Single().ExtractToFile(nc);
-                        var ncdump = Process.Start(new ProcessStartInfo("ncdump", "-h " + nc) { RedirectStandardOutput = true, UseShellExecute = false });
-                        Assert.Contains("obs = UNLIMITED ; // (5 currently)", ncdump.StandardOutput.ReadToEnd());
+                            string nc = Path.Combine(settings.Folder, "export" + run);
+                            using (var zip = ZipFile.OpenRead(client.GetExportFilePath(export.Id)))
+                                zip.ExtractToDirectory(nc);
+                            Assert.Equal(2, Directory.GetFiles(nc).Length);
+                            foreach (var file in Directory.GetFiles(nc))
+                            {
+                                var ncdump = Process.Start(new ProcessStartInfo("ncdump", "-h " + file) { RedirectStandardOutput = true, UseShellExecute = false });
+                                Assert.Contains("obs = UNLIMITED ; // (5 currently)", ncdump.StandardOutput.ReadToEnd());
+                            }
+                        }
 
                         // The zip lies under a Windows path the service mapped onto existing folders.
                         string rawZip = client.ExportRawFiles(new RawFileExportContract { StartDate = new DateTime(2024, 3, 1), EndDate = new DateTime(2024, 3, 2) });
@@ -127,7 +148,7 @@ namespace CALLAREL.Tests.Dissemination
                     }
                     finally
                     {
-                        service.Kill();
+                        if (!service.HasExited) service.Kill();
                     }
                 }
             }
