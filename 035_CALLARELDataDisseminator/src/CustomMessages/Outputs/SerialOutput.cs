@@ -1,5 +1,6 @@
 using CALLAREL.ACQModel;
 using CALLAREL.ACQModel.DataSinks;
+using CALLAREL.ACQModel.Inputs.Interfaces;
 using CALLAREL.ACQModel.Inputs.SerialIO;
 using CALLAREL.AutoDetect.WCF;
 using CALLAREL.IO;
@@ -46,7 +47,7 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
                 // already hold the COM port.
                 stopAutoDetectAndLockPort();
 
-                _serialIO = new dotNETSerial(new BlockingInterfaceDataSink<ByteBuffer>(), "COM" + OutputRef.Port.ToString(),
+                _serialIO = new dotNETSerial(new BlockingInterfaceDataSink<ByteBuffer>(), COMInterface.PortName(OutputRef.Port),
                 OutputRef.BaudRate, OutputRef.DataBits, OutputRef.Parity, OutputRef.StopBits, Handshake.None);
                 _serialIO.Open();
                 IsOpen = true;

@@ -165,11 +165,14 @@ namespace CALLAREL.ACQModel.Inputs.Interfaces
             if (!Enum.TryParse(Config.Parity.Name, out parity))
                 throw new ArgumentException($"Invalid parity specified for COM{Config.ComPort} - {Config.Parity.Name}");
 
-            // The port name is "COM" followed by the configured number, for example ComPort 3
-            // gives "COM3"; off Windows the same port is /dev/ttyS2.
-            string portName = Environment.OSVersion.Platform == PlatformID.Win32NT ? "COM" + Config.ComPort.ToString() : "/dev/ttyS" + (Config.ComPort - 1);
-            _serialIO = new dotNETSerial(_dataSink, portName, Config.BaudRate, Config.DataBits, parity, parseStopBits(Config.StopBits.Name), parseFlowControl(Config.FlowControl.Name));
+            _serialIO = new dotNETSerial(_dataSink, PortName(Config.ComPort), Config.BaudRate, Config.DataBits, parity, parseStopBits(Config.StopBits.Name), parseFlowControl(Config.FlowControl.Name));
         }
+
+        /// <summary>
+        /// The name serial port n opens by (here and for the custom message serial output): "COM"
+        /// followed by the number, for example 3 gives "COM3"; off Windows the same port is /dev/ttyS2.
+        /// </summary>
+        public static string PortName(int comPort) => Environment.OSVersion.Platform == PlatformID.Win32NT ? "COM" + comPort : "/dev/ttyS" + (comPort - 1);
 
         void disposeOfCOM()
         {
