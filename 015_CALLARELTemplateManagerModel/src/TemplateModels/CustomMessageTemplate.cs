@@ -51,16 +51,20 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
 
 		/// <summary>
 		/// Takes the edited view model; its message components come from the "messageComponents"
-		/// of the editor's JSON when it sent some.
+		/// of the editor's JSON, and its output from the "output" there (the template's Output
+		/// element, as GetXml writes it), when it sent them.
 		/// </summary>
 		public override void UpdateFromViewModel(EditableTemplateViewModel viewModelIn, List<CallarelFileModel> files)
 		{
 			var vm = (CustomMessageViewModel)viewModelIn;
 			if (!string.IsNullOrWhiteSpace(vm.modelAsJSON))
 			{
-				var components = JObject.Parse(Uri.UnescapeDataString(vm.modelAsJSON))["messageComponents"];
+				var json = JObject.Parse(Uri.UnescapeDataString(vm.modelAsJSON));
+				var components = json["messageComponents"];
 				if (components != null)
 					vm.MessageComponents = components.Select(curMC => CustomMessageViewModel.BaseCustomMessageComponent.GenComponenetFromJSON(curMC)).ToList();
+				if (!string.IsNullOrWhiteSpace((string)json["output"]))
+					vm.OutputInfo = CustomMessageViewModel.BaseCustomMessageOutput.GenOutputFromXML(XElement.Parse((string)json["output"]));
 			}
 			base.UpdateFromViewModel(viewModelIn, files);
 			ViewModel = vm;

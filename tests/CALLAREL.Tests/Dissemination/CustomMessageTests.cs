@@ -10,6 +10,9 @@ using CALLAREL.DataDisseminator;
 using CALLAREL.DataDisseminator.CustomMessages.Outputs;
 using CALLAREL.DataDisseminator.CustomMessages.Packagers;
 using CALLAREL.DataManager.Client.Provider;
+using CALLAREL.TemplateManagerModel.TemplateModels;
+using CALLAREL.TemplateManagerModel.ViewModels;
+using CALLAREL.Tests.Web;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
@@ -24,7 +27,34 @@ namespace CALLAREL.Tests.Dissemination
         /// <summary>
         /// Puts back the dissemination hub the test replaced.
         /// </summary>
-        public void Dispose() => _hub.SetValue(null, _hubBefore);
+        public void Dispose()
+        {
+            _hub.SetValue(null, _hubBefore);
+            // The editor's hub notices built SignalR's hub manager: a fresh one for later hosts.
+            Microsoft.AspNet.SignalR.GlobalHost.DependencyResolver = new Microsoft.AspNet.SignalR.DefaultDependencyResolver();
+        }
+
+        /// <summary>
+        /// A custom message made and saved from the Displays editor (CreateTemplateImmediate,
+        /// UpdateEditedTemplate with the modelAsJSON the editor sends) is stored with the UDP
+        /// output chosen there.
+        /// </summary>
+        [Fact]
+        public void MessageSavedFromTheEditorKeepsItsOutput()
+        {
+            var controller = TemplateEditorTests.Displays(out var templates);
+            var created = (CustomMessageViewModel)controller.CreateTemplateImmediate(22, "Test message " + Guid.NewGuid(), "", "", "None").Data;
+            created.setModelJSON(Uri.EscapeDataString(new JObject { ["messageComponents"] = new JArray(),
+                ["output"] = "<Output><IPMessageOutput port=\"5000\" update-rate=\"1\" ip=\"127.0.0.1\" enable_ip=\"true\" protocol=\"UDP\" /></Output>" }.ToString()));
+
+            var result = controller.UpdateEditedTemplate(created).Data;
+            Assert.Equal("Update successful", result.GetType().GetProperty("msg").GetValue(result));
+            var stored = ((CustomMessageTemplate)templates.GetTemplateModel(created.TemplateId, true)).ViewModel.OutputInfo;
+            var udp = Assert.IsType<IPCustomMessageOutput>(stored);
+            Assert.Equal(IPCustomMessageOutput.IPProtocol.UDP, udp.Protocol);
+            Assert.Equal("127.0.0.1", udp.IPDirect);
+            Assert.Equal(5000, udp.Port);
+        }
 
         [Fact]
         public void MessagePackagedEachWayAndSentOverUdpAndToAFile()

@@ -53,7 +53,7 @@ namespace CALLAREL.Tests.Web
         /// (no copy of the type row), and an edit of it posted to UpdateEditedTemplate is saved.
         /// </summary>
         /// <summary>The Displays pages' controller as the admin's request finds it.</summary>
-        private static HomeController Displays(out EditableTemplateRepository templates)
+        internal static HomeController Displays(out EditableTemplateRepository templates)
         {
             var admin = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, "0a9b8c7d-0001-4000-8000-000000000001"), new Claim(ClaimTypes.Name, "admin") }, "ApplicationCookie"));
             var settings = new AppSettingsRepository();
