@@ -2066,21 +2066,22 @@ INSERT INTO units (units_id, units_name, units_symbol, units_type_id) VALUES
 -- 13 Time (025, 040), 16/17 true wind (013), 19/20/21 the "other" items (048 ReferenceModel),
 -- 32 for an unknown name (048 DataFieldDefinitionModel), 33 the geographic point (003, 009, 061).
 -- Data hub sources where the code reads a category's source: GIS (2, 6, 7, 33; 059 fixes those of
--- 6 and 7) and the TSG sea surface temperature (056); SAMOS designators the SAMOS code reads (049).
+-- 6 and 7) and the TSG sea surface temperature (056); SAMOS designators the SAMOS code reads (049):
+-- the code's own for date, time and wind, the SAMOS format's for the scalar categories it averages.
 INSERT INTO data_field_category (data_field_cat_id, data_field_cat_name, data_hub_source_id, samos_designator) VALUES
-  (1, 'Depth', NULL, NULL), (2, 'Speed Over Ground', '09d7f090-c3b8-456a-b69f-50d09670fd49', NULL),
+  (1, 'Depth', NULL, NULL), (2, 'Speed Over Ground', '09d7f090-c3b8-456a-b69f-50d09670fd49', 'PL_SPD'),
   (3, 'Course Over Ground True', NULL, NULL), (4, 'Course Over Ground Magnetic', NULL, NULL), (5, 'Heading True', NULL, NULL),
   (6, 'Latitude', '852829d4-26e1-4edf-8797-f8eae03e6b64', NULL), (7, 'Longitude', 'b53a7df4-17a3-4308-970d-9a1867926834', NULL),
-  (8, 'Heading Magnetic', NULL, NULL), (9, 'Datetime', NULL, 'DT'), (10, 'Atmospheric Pressure', NULL, NULL),
-  (11, 'Air Temperature', NULL, NULL), (12, 'Relative Humidity', NULL, NULL), (13, 'Time', NULL, 'TM'),
+  (8, 'Heading Magnetic', NULL, NULL), (9, 'Datetime', NULL, 'DT'), (10, 'Atmospheric Pressure', NULL, 'P'),
+  (11, 'Air Temperature', NULL, 'T'), (12, 'Relative Humidity', NULL, 'RH'), (13, 'Time', NULL, 'TM'),
   (14, 'Relative Wind Direction', NULL, 'WD'), (15, 'Relative Wind Speed', NULL, 'WS'),
   (16, 'True Wind Direction', NULL, 'TI'), (17, 'True Wind Speed', NULL, 'TW'),
-  (18, 'Sea Surface Temperature', 'e48e4834-a99d-4684-b871-2659599512f7', NULL), (19, 'Other -- Integer', NULL, NULL), (20, 'Other -- Decimal', NULL, NULL),
-  (21, 'Other', NULL, NULL), (22, 'Wet Bulb Temperature', NULL, NULL), (23, 'Dew Point Temperature', NULL, NULL),
-  (24, 'Speed Over Water', NULL, NULL), (25, 'Water Temperature', NULL, NULL), (26, 'Water Conductivity', NULL, NULL),
-  (27, 'Water Salinity', NULL, NULL), (28, 'Shortwave Radiation', NULL, NULL), (29, 'Longwave Radiation', NULL, NULL),
-  (30, 'Rain Rate', NULL, NULL), (31, 'Count', NULL, NULL), (32, 'Unspecified', NULL, NULL),
-  (33, 'Geographic Point', 'db542e85-b12b-4df4-9069-a91cd6ed59a6', NULL), (34, 'Specific Humidity', NULL, NULL), (35, 'Bearing True', NULL, NULL),
+  (18, 'Sea Surface Temperature', 'e48e4834-a99d-4684-b871-2659599512f7', 'TS'), (19, 'Other -- Integer', NULL, NULL), (20, 'Other -- Decimal', NULL, NULL),
+  (21, 'Other', NULL, NULL), (22, 'Wet Bulb Temperature', NULL, NULL), (23, 'Dew Point Temperature', NULL, 'TD'),
+  (24, 'Speed Over Water', NULL, NULL), (25, 'Water Temperature', NULL, NULL), (26, 'Water Conductivity', NULL, 'CNDC'),
+  (27, 'Water Salinity', NULL, 'SSPS'), (28, 'Shortwave Radiation', NULL, 'RAD_SW'), (29, 'Longwave Radiation', NULL, 'RAD_LW'),
+  (30, 'Rain Rate', NULL, 'RRATE'), (31, 'Count', NULL, NULL), (32, 'Unspecified', NULL, NULL),
+  (33, 'Geographic Point', 'db542e85-b12b-4df4-9069-a91cd6ed59a6', NULL), (34, 'Specific Humidity', NULL, 'SPH'), (35, 'Bearing True', NULL, NULL),
   (36, 'Bearing Magnetic', NULL, NULL), (37, 'Water Speed', NULL, NULL), (38, 'Sound Velocity', NULL, NULL);
 -- Standard units of a category, by units type.
 INSERT INTO data_field_category_units_type (data_field_cat_id, units_type_id) VALUES

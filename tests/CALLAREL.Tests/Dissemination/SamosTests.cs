@@ -133,4 +133,37 @@ namespace CALLAREL.Tests.Dissemination
             }
         }
     }
+    /// <summary>
+    /// A publish with SAMOS enabled validates the averages it adds, whose text starts System.Web's
+    /// runtime: so in the "SystemWeb" collection, hosted as a web app reading this assembly's
+    /// configuration (as FsdbSyncTests hosts it, when that has not run first).
+    /// </summary>
+    [Collection("SystemWeb")]
+    public class SamosPublishTests
+    {
+        [Fact]
+        public void PublishBuildsTheSamosAverageOfAPressureField()
+        {
+            if (AppDomain.CurrentDomain.GetData(".appPath") == null)
+            {
+                File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Web.config"), true);
+                AppDomain.CurrentDomain.SetData(".appVPath", "/");
+                AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+                AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
+            }
+            using (new TestSettings("SubsystemEnabled_SAMOS", "true"))
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                WorkingConfigurationTests.BuildConfiguration(repo, out var gll);
+                var pressure = gll.DataFieldDefinitions.Single(f => f.Category.SelectedRefModel.Name == "Latitude");
+                pressure.Category.SelectedRefModel = ReferenceModel.Instance.DataFieldCategories[10];
+                WorkingConfigurationTests.Publish(repo, "samos averages");
+
+                var average = repo.GetCurrentDeviceConfigurationForShip(1).ConfigModels.Values.OfType<DerivedDataFieldDefModel>().Single();
+                Assert.Equal("SAMOS-Avg-P0-VALUE", average.DisplayName);
+                Assert.Equal(pressure.ID, ((DerivedMessageDefModel)average.Relationships.Single(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel)
+                    .CalculationParameters.Single(p => p.ParameterBaseDataFieldDef != null).ParameterBaseDataFieldDef.ID);
+            }
+        }
+    }
 }
