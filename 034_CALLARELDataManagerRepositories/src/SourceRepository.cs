@@ -242,11 +242,13 @@ namespace CALLAREL.DataManagerRepositories
             { 
                 // Find the parent message def id if the datafield source id is not NULL
                 Guid? parentMessageDefID = null;
-                if (newOriginatingDataFieldSourceId.HasValue && CurrentDevCfg != null)
+                var currentDevCfg = _configurationRepository.CurrentDeviceConfiguration;
+                if (newOriginatingDataFieldSourceId.HasValue && currentDevCfg != null)
                 {
-                    // Reads CurrentDevCfg, which may differ from the repository's current
-                    // configuration; an id absent there throws.
-                    var dfConfModel = CurrentDevCfg.ConfigModels[newOriginatingDataFieldSourceId.Value];
+                    // The repository's current configuration, the one the reference data sources
+                    // were just refreshed from (the CurrentDevCfg cache may still hold an earlier
+                    // release after a publish).
+                    var dfConfModel = currentDevCfg.ConfigModels[newOriginatingDataFieldSourceId.Value];
                     var msgDefModel =
                         dfConfModel.Relationships
                                    .Where(x => x.Type == RelationshipType.OwnedBy)

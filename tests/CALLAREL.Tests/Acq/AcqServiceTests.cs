@@ -1,8 +1,13 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using CALLAREL.ACQ.WCF;
+using CALLAREL.CFEModel.Models;
+using CALLAREL.DataManagerModel;
+using CALLAREL.LORRAZO.DAL;
+using CALLAREL.Tests.Cfe;
 using Unity;
 using Xunit;
 
@@ -46,5 +51,36 @@ namespace CALLAREL.Tests.Acq
                 container.Dispose();
             }
         }
-    }
+    
+        /// <summary>
+        /// ACQ's reference data sources, as its container builds them, across two publishes after
+        /// the one it started on: the category's source is logged from the newest release.
+        /// </summary>
+        [Fact]
+        public void ReferenceSourcesFollowEachNewRelease()
+        {
+            NmeaMessageDefModel gll;
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                WorkingConfigurationTests.BuildConfiguration(repo, out gll);
+                WorkingConfigurationTests.Publish(repo, "acq started on");
+            }
+            using (var container = new UnityContainer())
+            {
+                CALLAREL.ACQ.Service.UnityConfig.RegisterTypes(container);
+                var sources = container.Resolve<IReferenceDataSources>();
+                for (int publish = 1; publish <= 2; publish++)
+                {
+                    using (var repo = WorkingConfigurationTests.NewRepository())
+                    {
+                        WorkingConfigurationTests.BuildConfiguration(repo, out gll);
+                        WorkingConfigurationTests.Publish(repo, "release " + publish);
+                    }
+                    sources.UpdateAfterPublish();
+                }
+            }
+            using (var context = new callarelEntities())
+                Assert.Equal(gll.ID, context.ref_data_source_history.Where(h => h.data_field_cat_id == 6).OrderByDescending(h => h.as_of_timestamp).First().ref_message_def_id);
+        }
+}
 }
