@@ -212,7 +212,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
                 //Copy the 'create_callarel_users.sql' file to the backup folder.
                 string callarelFolder = this._callarelFolder + "\\Services\\Scheduler";
                 
-                /* create_callarel_users.sql contains the script to create a "root_callarel" user */
+                /* create_callarel_users.sql contains the script to create the application login */
                 string fileName = "create_callarel_users.sql";
                 if(File.Exists(callarelFolder + "\\" + fileName))
                 {
