@@ -21,7 +21,8 @@ namespace CALLAREL.Parsing
         /// </summary>
         public DateTime EndTime { get; set; }
         /// <summary>
-        /// milliseconds
+        /// 0 for the readings themselves, else the BoxDuration of the quartile boxes (1 one minute,
+        /// 2 ten minutes, 3 thirty minutes, 4 hour, 5 day, 6 week, 7 month).
         /// </summary>
         public int Interval { get; set; }
 
