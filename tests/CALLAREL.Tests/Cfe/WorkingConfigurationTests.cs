@@ -7,6 +7,8 @@ using CALLAREL.AppSettingsRepositories;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Repositories_EF;
 using CALLAREL.FileRepository;
+using CALLAREL.Parsing;
+using CALLAREL.Parsing.Observations;
 using CALLAREL.Validation;
 using Xunit;
 
@@ -69,7 +71,7 @@ namespace CALLAREL.Tests.Cfe
             using (var repo = NewRepository())
             {
                 var port = BuildConfiguration(repo, out var gll);
-                Assert.Equal(new short[] { 1, 2, 3, 4, 5, 6 }, gll.DataFieldDefinitions.Cast<DelimitedDataFieldDefModel>().Select(f => f.DataFieldPosition).OrderBy(p => p));
+                Assert.Equal(new short[] { 1, 3, 5, 6 }, gll.DataFieldDefinitions.Cast<DelimitedDataFieldDefModel>().Select(f => f.DataFieldPosition).OrderBy(p => p));
                 Assert.Empty(repo.ValidateWorkingConfiguration().Where(e => e.Level == ErrorLevel.Critical));
                 Publish(repo, "first release");
 
@@ -78,7 +80,26 @@ namespace CALLAREL.Tests.Cfe
                 Assert.Equal(3, readPort.ComPort);
                 var device = (PhysicalDeviceModel)readPort.CurrentlyInstalledModel;
                 Assert.Equal("cal.txt", device.PhysicalDeviceCalibrations.Single().CalibrationFile.FileName);
-                Assert.Equal(6, readPort.MessageDefinitions.Single().DataFieldDefinitions.Count());
+                Assert.Equal(4, readPort.MessageDefinitions.Single().DataFieldDefinitions.Count());
+            }
+        }
+
+        /// <summary>
+        /// A GLL definition made from the seeded template has no field position conflicts and reads
+        /// each coordinate with its hemisphere: 4916.45,N and 12311.12,W are +49.27 and -123.18.
+        /// </summary>
+        [Fact]
+        public void GllFromTheTemplateReadsSignedCoordinates()
+        {
+            using (var repo = NewRepository())
+            {
+                BuildConfiguration(repo, out var gll);
+                Assert.DoesNotContain(repo.ValidateWorkingConfiguration(), e => e.PropertyName.EndsWith("FieldPosition"));
+                var parser = MessageParser.Create(gll);
+                var coordinates = parser.Parse(new MessageObservation(parser.Source, DateTime.UtcNow, "$GPGLL,4916.45,N,12311.12,W,225444,A*1D"))
+                    .OfType<CoordinateObservation>().ToDictionary(o => o.CoordinateType, o => o.Value.Value);
+                Assert.Equal(49.2742, coordinates[CoordinateType.Latitude], 4);
+                Assert.Equal(-123.1853, coordinates[CoordinateType.Longitude], 4);
             }
         }
 
@@ -117,7 +138,7 @@ namespace CALLAREL.Tests.Cfe
                 var file = device.PhysicalDeviceCalibrations.Single().CalibrationFile;
                 repo.LoadCallarelFileData(file, true, false);
                 Assert.StartsWith("offset 0.25", System.Text.Encoding.ASCII.GetString(file.FileData));
-                Assert.Equal(6, port.MessageDefinitions.Single().DataFieldDefinitions.Count());
+                Assert.Equal(4, port.MessageDefinitions.Single().DataFieldDefinitions.Count());
             }
         }
     }

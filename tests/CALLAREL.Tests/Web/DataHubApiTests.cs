@@ -30,8 +30,10 @@ namespace CALLAREL.Tests.Web
             {
                 WorkingConfigurationTests.BuildConfiguration(repo, out gll);
                 gll.DataFieldDefinitions.Single(f => f.Category.SelectedRefModel.Name == "Time").TimeFormat = ReferenceModel.Instance.TimeValueFormats[1];
-                // The data set holds numeric readings: the latitude field configured as a pressure.
-                gll.DataFieldDefinitions.Single(f => f.Category.SelectedRefModel.Name == "Latitude").Category.SelectedRefModel = ReferenceModel.Instance.DataFieldCategories.Values.First(c => c.Name == "Atmospheric Pressure");
+                // The data set holds numeric readings: the latitude field (without its hemisphere) configured as a pressure.
+                var latitude = (DelimitedDataFieldDefModel)gll.DataFieldDefinitions.Single(f => f.Category.SelectedRefModel.Name == "Latitude");
+                latitude.Category.SelectedRefModel = ReferenceModel.Instance.DataFieldCategories.Values.First(c => c.Name == "Atmospheric Pressure");
+                latitude.LatLonDirectionFieldPosition = null;
                 gll.DataFieldDefinitions.Single(f => f.Category.SelectedRefModel.Name == "Longitude").LongitudeFormat = ReferenceModel.Instance.LongitudeFormats[2];
                 WorkingConfigurationTests.Publish(repo, "data hub api");
                 stamp = repo.GetCurrentConfigurationReleaseForShip(1).ReleaseTimestamp.AddSeconds(1);
