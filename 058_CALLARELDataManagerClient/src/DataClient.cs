@@ -10,7 +10,8 @@ namespace CALLAREL.DataManager.Client
     /// <summary>
     /// Base of every service-side SignalR hub client: one connection to {baseUrl}signalr and one
     /// proxy for the hub, both made here so that invoke queues can be set up before Connect.
-    /// A client whose connection has closed is done; its owner makes a new one.
+    /// A connection that closes without Cancel (SignalR gave up reconnecting, e.g. while the web
+    /// app restarted) connects again, see <see cref="connectAgain"/>.
     /// </summary>
     public abstract class DataClient : IDisposable
     {
@@ -39,7 +40,7 @@ namespace CALLAREL.DataManager.Client
             _instanceIdentifier = $"{clientName} ({hubName} client {Guid.NewGuid():N})";
             Conn = new HubConnection(BaseUrl);
             Hub = Conn.CreateHubProxy(HubName);
-            Conn.Closed += () => { if (!CancellationToken.IsCancellationRequested) ConnectionClosed?.Invoke(); };
+            Conn.Closed += () => { if (!CancellationToken.IsCancellationRequested) { ConnectionClosed?.Invoke(); connectAgain(); } };
             Conn.Error += e => ConnectionError?.Invoke(e);
             Conn.Reconnected += Conn_Reconnected;
         }
@@ -63,6 +64,26 @@ namespace CALLAREL.DataManager.Client
         public bool IsConnected()
         {
             return Conn != null && Conn.State == ConnectionState.Connected;
+        }
+
+        /// <summary>
+        /// Starts a closed connection again 30 seconds later (its hub handlers stay on the proxy) and
+        /// restores what the client had registered, as after a reconnect. A start that fails closes
+        /// the connection again, which tries again; Cancel ends it.
+        /// </summary>
+        private async void connectAgain()
+        {
+            await Task.Delay(TimeSpan.FromSeconds(30));
+            if (CancellationToken.IsCancellationRequested) return;
+            try
+            {
+                await Conn.Start();
+                Conn_Reconnected();
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn($"{_instanceIdentifier} could not connect to {HubName} at {BaseUrl} again: {ex.Message}; trying again in 30 seconds.");
+            }
         }
 
         /// <summary>

@@ -53,7 +53,7 @@ namespace CALLAREL.DataManager.Client
                     Arguments = dataObjects
                 };
                 // Add throws InvalidOperationException once CompleteAdding has been called, which
-                // happens after the connection closes.
+                // happens once the client is cancelled.
                 _invokeQueue.Add(qItem);
             }
             else
@@ -64,7 +64,8 @@ namespace CALLAREL.DataManager.Client
 
         private void Conn_Closed()
         {
-            Stop();
+            // A connection closed without Cancel connects again (DataClient), and its queues go on.
+            if (_cts.IsCancellationRequested) Stop();
         }
 
 

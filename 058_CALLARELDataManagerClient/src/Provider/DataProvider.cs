@@ -65,10 +65,11 @@ namespace CALLAREL.DataManager.Client.Provider
                 try
                 {
                     // Readings are taken one at a time in arrival order, so parsing and queueing
-                    // keep the same order in which callers added them.
+                    // keep the same order in which callers added them. While the connection is
+                    // down (and connects again) the hub refuses calls, so those readings are dropped.
                     foreach (Observation observation in _invokesPendingParsing.GetConsumingEnumerable(CancellationToken.Token))
                     {
-                        InvokeObservation(observation);
+                        if (IsConnected()) InvokeObservation(observation);
                     }
                 }
                 catch (OperationCanceledException)

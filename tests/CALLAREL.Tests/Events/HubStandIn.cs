@@ -14,13 +14,14 @@ namespace CALLAREL.Tests.Events
     /// <summary>
     /// Stands in for the web app's SignalR hubs (EventHub, DataHub, ConfigHub) on 127.0.0.1: it takes
     /// the .NET client's long-polling connections, records every hub call and answers it with true,
-    /// and pushes hub-to-client calls to the connections of a hub.
+    /// pushes hub-to-client calls to the connections of a hub, and drops them as a host that goes away.
     /// </summary>
     public sealed class HubStandIn : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
         private readonly ConcurrentDictionary<string, BlockingCollection<JToken>> _outboxes = new ConcurrentDictionary<string, BlockingCollection<JToken>>();
         private readonly ConcurrentDictionary<string, string> _hubsOf = new ConcurrentDictionary<string, string>();
+        private readonly ConcurrentDictionary<string, bool> _dropped = new ConcurrentDictionary<string, bool>();
         private int _messageId;
 
         public ConcurrentQueue<JObject> Calls { get; } = new ConcurrentQueue<JObject>();
@@ -50,18 +51,29 @@ namespace CALLAREL.Tests.Events
                 _outboxes[conn.Key].Add(JObject.FromObject(new { H = hub, M = method, A = args }));
         }
 
+        /// <summary>Seconds a client tries to reconnect before it closes its connection.</summary>
+        public double DisconnectTimeout { get; set; } = 30.0;
+
+        /// <summary>Drops every connection as a host does that goes away: each later request of one fails.</summary>
+        public void DropConnections()
+        {
+            foreach (var token in _hubsOf.Keys)
+                if (_hubsOf.TryRemove(token, out _)) _dropped[token] = true;
+        }
+
         private void answer(HttpListenerContext ctx)
         {
             var query = ctx.Request.QueryString;
             var token = query["connectionToken"] ?? "";
             string reply = "";
-            switch (ctx.Request.Url.Segments.Last())
+            if (_dropped.ContainsKey(token)) ctx.Response.StatusCode = 503;
+            else switch (ctx.Request.Url.Segments.Last())
             {
                 case "negotiate":
                     token = Guid.NewGuid().ToString("N");
                     _outboxes[token] = new BlockingCollection<JToken>();
                     reply = JsonConvert.SerializeObject(new { Url = "/signalr", ConnectionToken = token, ConnectionId = token, KeepAliveTimeout = (double?)null,
-                        DisconnectTimeout = 30.0, ConnectionTimeout = 110.0, TryWebSockets = false, ProtocolVersion = query["clientProtocol"], TransportConnectTimeout = 5.0, LongPollDelay = 0.0 });
+                        DisconnectTimeout, ConnectionTimeout = 110.0, TryWebSockets = false, ProtocolVersion = query["clientProtocol"], TransportConnectTimeout = 5.0, LongPollDelay = 0.0 });
                     break;
                 case "connect":
                     if (query["transport"] != "longPolling") { ctx.Response.StatusCode = 400; break; }

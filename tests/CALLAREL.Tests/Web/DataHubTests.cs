@@ -5,6 +5,7 @@ using CALLAREL.DataManager.Client.Provider;
 using CALLAREL.Parsing;
 using CALLAREL.Parsing.Observations;
 using CALLAREL.Spatial;
+using CALLAREL.Tests.Events;
 using Xunit;
 
 namespace CALLAREL.Tests.Web
@@ -21,6 +22,30 @@ namespace CALLAREL.Tests.Web
 
     public class DataHubTests
     {
+        /// <summary>
+        /// A publisher used as the GIS engine uses it, whose hub connection the host drops for good
+        /// (as a restarting web app does), connects again and goes on publishing.
+        /// </summary>
+        [Fact]
+        public async Task APublisherWhoseConnectionClosedConnectsAgain()
+        {
+            const string url = "http://127.0.0.1:8747/";
+            using (var hub = new HubStandIn(url) { DisconnectTimeout = 3 })
+            using (var provider = new DataProvider(null, null, "DataHubTests.Provider", url))
+            {
+                var closed = new TaskCompletionSource<bool>();
+                provider.ConnectionClosed += () => closed.TrySetResult(true);
+                await provider.Connect();
+                hub.DropConnections();
+                Assert.Same(closed.Task, await Task.WhenAny(closed.Task, Task.Delay(TimeSpan.FromSeconds(10))));
+
+                for (int i = 0; i < 600 && !provider.IsConnected(); i++) await Task.Delay(100);
+                provider.InvokeObservation(new GeographicPointObservation(SourceIdFactory.Unknown(Guid.NewGuid(), "position"), DateTime.UtcNow, new GeographicPoint(49.27, -123.18)));
+                EventLoggerService.WaitFor(() => hub.WasCalled("GeoPointObservationMade"));
+            }
+        }
+
+
         /// <summary>
         /// A position published by a DataProvider reaches a DataConsumer registered for its source,
         /// through the DataHub the web app serves.
