@@ -372,6 +372,10 @@ namespace CALLAREL.ElroDor.Repositories_EF
             dd.keywords = ddm.Keywords;
             string type = _reference.ConcreteTypeMetadata[ddm.ConfigModelType].DbTypeName;
             dd.data_field_type = context.data_field_type.FirstOrDefault(t => t.data_field_type_name == type);
+            // Category and units are required (critical in validation) and their columns NOT NULL,
+            // so a field without them is refused by name rather than failing on a null reference.
+            if (ddm.Category.SelectedRefModel == null || ddm.Units.SelectedRefModel == null)
+                throw new CALLAREL.Exceptions.WorkingConfigurationException($"Data field {ddm.DisplayName} needs a category and units before it can be saved.");
             dd.data_field_cat_id = ddm.Category.SelectedRefModel.ID;
             dd.other_data_field_category = ddm.Category.UserEnteredValue;
             dd.display_name = string.IsNullOrEmpty(ddm.DisplayName) ? ddm.Name : ddm.DisplayName;

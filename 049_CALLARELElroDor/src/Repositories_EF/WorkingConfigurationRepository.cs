@@ -162,6 +162,23 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
         public bool SaveWorkingConfiguration()
         {
+            // A failed save leaves its entities pending in the shared context, where the next save
+            // would find them (an edit of a pending insert updates no row: "affected 0 rows"), so
+            // the context is replaced and the next save starts again from the database.
+            try
+            {
+                return saveWorkingConfiguration();
+            }
+            catch
+            {
+                _cfeContext.Dispose();
+                _cfeContext = new callarelEntities();
+                throw;
+            }
+        }
+
+        private bool saveWorkingConfiguration()
+        {
             // Reading WorkingDeviceConfiguration may load or restore the configuration before the
             // change check runs.
             bool hasChanges = WorkingDeviceConfiguration.HasDataChanges;
