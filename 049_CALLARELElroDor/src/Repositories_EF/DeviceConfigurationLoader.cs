@@ -329,7 +329,9 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
         /// <summary>
         /// Creates an empty derived message under parentInterface, marked New and placed last in
-        /// display order. The calculation expression starts as a single space instead of empty.
+        /// display order, with its interface's ship and the comma delimiter and line feed
+        /// terminator a message row needs. The calculation expression starts as a single space
+        /// instead of empty.
         /// </summary>
         public DerivedMessageDefModel AddDerivedMessageDef(DerivedInterfaceModel parentInterface)
         {
@@ -338,8 +340,10 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 ID = Guid.NewGuid()
             };
             md.IsEnabled = true;
+            md.ShipID = parentInterface.ShipID;
             md.DisplayOrder = (short)(parentInterface.MessageDefinitions.Count() + 1);
             md.Delimiters = new List<AsciiCharacterModel>() { _reference.AsciiCharacters[44] };
+            md.TerminationCharacter = _reference.AsciiCharacters[10];
             md.IsEquation = parentInterface.IsEquation;
             md.State = CallarelModelState.New;
             md.CalculationFunctionId = null;

@@ -1,13 +1,20 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Claims;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.CFEModel.Models;
+using CALLAREL.ElroDor.Repositories_EF;
+using CALLAREL.Exceptions;
+using CALLAREL.Tests.Acq;
 using CALLAREL.Tests.Cfe;
+using CALLAREL.Validation;
 using CALLAREL.Web.Areas.CFE.Controllers;
+using Kendo.Mvc.UI;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace CALLAREL.Tests.Web
@@ -15,6 +22,16 @@ namespace CALLAREL.Tests.Web
     [Collection("SystemWeb")]
     public class CfeEditorTests
     {
+        /// <summary>The configuration editor's controller over the repository, as a signed-in administrator calls it.</summary>
+        private static ConfigModelController NewController(WorkingConfigurationRepository repo, string url)
+        {
+            var controller = new ConfigModelController(repo, new AppSettingsRepository(), null);
+            var http = new HttpContext(new HttpRequest("", url, ""), new HttpResponse(new StringWriter()));
+            http.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, Guid.NewGuid().ToString()) }, "ApplicationCookie"));
+            controller.ControllerContext = new ControllerContext(new HttpContextWrapper(http), new RouteData(), controller);
+            return controller;
+        }
+
         /// <summary>
         /// The configuration editor's Apply: the edited serial port, posted to CacheChanges, is
         /// wired into the working configuration and its editor comes back.
@@ -25,10 +42,7 @@ namespace CALLAREL.Tests.Web
             using (var repo = WorkingConfigurationTests.NewRepository())
             {
                 var port = WorkingConfigurationTests.BuildConfiguration(repo, out _);
-                var controller = new ConfigModelController(repo, new AppSettingsRepository(), null);
-                var http = new HttpContext(new HttpRequest("", "http://localhost/CFE/ConfigModel/CacheChanges", ""), new HttpResponse(new StringWriter()));
-                http.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, Guid.NewGuid().ToString()) }, "ApplicationCookie"));
-                controller.ControllerContext = new ControllerContext(new HttpContextWrapper(http), new RouteData(), controller);
+                var controller = NewController(repo, "http://localhost/CFE/ConfigModel/CacheChanges");
                 var reference = ReferenceModel.Instance;
                 var edited = new ComInterfaceModel { ID = port.ID, State = CallarelModelState.Modified, DisplayName = "GPS port", DisplayOrder = 1, IsEnabled = true,
                     ComPort = 9, BaudRate = 9600, DataBits = 8, Parity = reference.Parities[3], StopBits = reference.StopBits[1], FlowControl = reference.FlowControls[1] };
@@ -43,6 +57,56 @@ namespace CALLAREL.Tests.Web
                 Assert.Equal(9, working.ComPort);
                 Assert.Equal(9600, working.BaudRate);
                 Assert.Equal("GPS port", working.DisplayName);
+            }
+        }
+
+        /// <summary>
+        /// A Calculated interface added in the editor saves with the message it comes with, which
+        /// then becomes a true wind message: the function's parameters as the editor lists them
+        /// (one the trigger) and two result fields at positions 1 and 2. A save while a result
+        /// field has no units is refused, and once it has them the configuration saves and its
+        /// derived models validate.
+        /// </summary>
+        [Fact]
+        public void CalculatedTrueWindMessageSavesAndValidates()
+        {
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                var wind = AcqModels.Message(WorkingConfigurationTests.BuildConfiguration(repo, out _), new DelimitedMessageDefModel());
+                repo.AddWorkingConfigModel(wind);
+                var bases = new[] { "Speed Over Ground", "Course Over Ground True", "Heading True", "Relative Wind Speed", "Relative Wind Direction" }
+                    .Select((category, i) => AcqModels.Field(wind, (short)(i + 1), category)).ToList();
+                bases.ForEach(repo.AddWorkingConfigModel);
+                var controller = NewController(repo, "http://localhost/CFE/ConfigModel/Add");
+                Func<JsonResult, Guid> added = r => JObject.FromObject(r.Data).Value<Guid?>("addedConfigModelID") ?? throw new Exception(JObject.FromObject(r.Data).ToString());
+
+                var derivedInterface = (DerivedInterfaceModel)repo.GetWorkingConfigModel(added(controller.Add(new DerivedInterfaceModel { State = CallarelModelState.Added, DisplayName = "Wind", IsEnabled = true }, null)));
+                Assert.True(repo.SaveWorkingConfiguration());
+                var message = ((DerivedInterfaceModel)repo.GetWorkingConfigModel(derivedInterface.ID)).MessageDefinitions.Single();
+                var parameters = ((DataSourceResult)controller.GetCalculationParameters(new DataSourceRequest(), 5).Data).Data.Cast<CalculationParameterModel>().ToList();
+                for (int i = 0; i < parameters.Count; i++) parameters[i].ParameterBaseDataFieldDefId = bases[i].ID;
+                parameters.Last().IsComputeOnUpdate = true;
+                controller.CacheChanges(new DerivedMessageDefModel { ID = message.ID, State = CallarelModelState.Modified, DisplayName = "True wind", IsEnabled = true, IsLogged = true,
+                    TerminationCharacter = message.TerminationCharacter, CalculationExpression = "TrueWind(sog, cog, heading, relativeWindSpeed, relativeWindDirection)",
+                    CalculationFunctionId = 5, CalculationFunctionCategoryId = 2, CalculationParameters = parameters });
+                Func<string, short, int?, DerivedDataFieldDefModel> result = (name, position, units) =>
+                {
+                    var field = new DerivedDataFieldDefModel { State = CallarelModelState.Modified, DisplayName = name, CalcResultName = name, DataFieldPosition = position };
+                    field.ID = message.DataFieldDefinitions.FirstOrDefault(f => f.DisplayName == name)?.ID ?? added(controller.Add(new DerivedDataFieldDefModel { State = CallarelModelState.Added, DisplayName = name }, message.ID));
+                    field.Category.SelectedRefModel = ReferenceModel.Instance.DataFieldCategories.Values.First(c => c.Name == name);
+                    field.Units.SelectedRefModel = units.HasValue ? ReferenceModel.Instance.Units[units.Value] : null;
+                    controller.CacheChanges(field);
+                    return field;
+                };
+                var direction = result("True Wind Direction", 1, 4);
+                var speed = result("True Wind Speed", 2, null);
+
+                Assert.Throws<WorkingConfigurationException>(() => repo.SaveWorkingConfiguration());
+                result("True Wind Speed", 2, 6);
+                Assert.True(repo.SaveWorkingConfiguration());
+                var saved = (DerivedMessageDefModel)repo.GetWorkingConfigModel(message.ID);
+                Assert.Equal(5, saved.CalculationParameters.Count());
+                Assert.DoesNotContain(repo.ValidateWorkingConfiguration(), e => new[] { derivedInterface.ID, message.ID, direction.ID, speed.ID }.Contains(e.ConfigModelID) && e.Level != ErrorLevel.Warning);
             }
         }
     }
