@@ -149,8 +149,9 @@ namespace CALLAREL.ACQ {
 
             //  open all enabled sensor interfaces
 
-            //  filter to only enabled interfaces
-            foreach (var sInterface in Devices.Values.Where(sInterface => ((SensorInterfaceModel)sInterface.DetailedConfiguration).IsEnabled))
+            //  filter to only enabled interfaces; one already open (StopLogging leaves inputs open) is
+            //  left receiving, as reopening it closed its client under a pending read
+            foreach (var sInterface in Devices.Values.Where(sInterface => ((SensorInterfaceModel)sInterface.DetailedConfiguration).IsEnabled && sInterface.OpenState != BaseSensorInterface.OpenStates.Open))
                 try {
                     _logger.Trace("Opening Input Interface: " + sInterface.DetailedConfiguration.Name);
                     // Each interface is opened in its own try, so one failing interface is logged

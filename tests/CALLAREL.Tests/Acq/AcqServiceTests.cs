@@ -2,7 +2,16 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Text;
+using System.Threading;
+using CALLAREL.ACQ;
 using CALLAREL.ACQ.WCF;
+using CALLAREL.ACQModel.DataSinks;
+using CALLAREL.ACQModel.Outputs;
+using CALLAREL.CFEModel.Models;
+using CALLAREL.ConfigMonitoring.Client;
+using CALLAREL.IO;
+using CALLAREL.Tests.Cfe;
 using Unity;
 using Xunit;
 
@@ -45,6 +54,49 @@ namespace CALLAREL.Tests.Acq
                 host.Close();
                 container.Dispose();
             }
+        }
+
+        /// <summary>
+        /// Logging stopped and started again several times: the published UDP interface, which a
+        /// stop leaves open, hands its message each datagram, one sent while logging starts again.
+        /// </summary>
+        [Fact]
+        public void UdpInterfaceKeepsReceivingWhenLoggingIsStoppedAndStarted()
+        {
+            int portNo;
+            using (var probe = new UdpClient(0)) portNo = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            var port = AcqModels.Port(portNo);
+            var message = AcqModels.Message(port, new DelimitedMessageDefModel());
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                repo.ClearWorkingConfiguration();
+                foreach (ConfigModel model in new ConfigModel[] { port, message, AcqModels.Field(message, 1, "Shortwave Radiation") })
+                    repo.AddWorkingConfigModel(model);
+                WorkingConfigurationTests.Publish(repo, "UDP logging restart");
+            }
+            var services = new UnityContainer();
+            CALLAREL.ACQ.Service.UnityConfig.RegisterTypes(services);
+            // The service's parts, logging to the database only (its hub outputs wait for a web app).
+            var container = new UnityContainer().RegisterType<IInterfaceDataSink<ByteBuffer>, BlockingCALLARELInterfaceDataSink<ByteBuffer>>()
+                .RegisterType<IOutput, MySQLOutput>("Output_MySQL");
+            var inputs = services.Resolve<InputManager>();
+            using (var acq = new CALLAREL.ACQ.ACQ(container, inputs, services.Resolve<OutputManager>(), services.Resolve<ConfigMonitor>(), null, null))
+            using (var udp = new UdpClient())
+            {
+                int received = 0;
+                inputs.Devices[port.ID].Messages[message.ID].MessageUpdated += (s, o) => Interlocked.Increment(ref received);
+                Assert.True(acq.StartLoggingAsync().Result);
+                for (int start = 1; start <= 5; start++)
+                {
+                    Assert.True(acq.StopLogging());
+                    var started = acq.StartLoggingAsync();
+                    Thread.Sleep(1000);
+                    udp.Send(Encoding.ASCII.GetBytes("512.5\n"), 6, "127.0.0.1", portNo);
+                    Assert.True(started.Result);
+                    Assert.True(SpinWait.SpinUntil(() => received >= start, 10000), $"Nothing received after restart {start}.");
+                }
+            }
+            services.Dispose();
         }
     }
 }
