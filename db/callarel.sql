@@ -1877,35 +1877,38 @@ BEGIN
 END$$
 
 -- Per message and quality definition: the counts of warnings (severity 2) and errors (3) and the
--- hours spent in each, a log row's severity lasting until the definition's next row (or now).
+-- hours spent in each, a log row's severity lasting until the definition's next row (or now). A
+-- finding reaches its message through its definition's data field (live findings carry message_id 0).
 CREATE PROCEDURE get_qaqc_summary(IN cutoff_timestamp DATETIME(6), IN ignored_quality_definition_ids TEXT)
 BEGIN
-  SELECT m.message_definition_id, t.quality_definition_id,
+  SELECT t.message_definition_id, t.quality_definition_id,
          MAX(t.last_severity_id) AS last_severity_id, MAX(t.`timestamp`) AS last_transition_timestamp,
          SUM(t.quality_severity_id = 2) AS warning_count, SUM(t.quality_severity_id = 3) AS error_count,
          IFNULL(SUM(CASE WHEN t.quality_severity_id = 2 THEN TIMESTAMPDIFF(SECOND, t.`timestamp`, t.until_timestamp) END), 0) / 3600 AS total_warning_time_hours,
          IFNULL(SUM(CASE WHEN t.quality_severity_id = 3 THEN TIMESTAMPDIFF(SECOND, t.`timestamp`, t.until_timestamp) END), 0) / 3600 AS total_error_time_hours
   FROM (SELECT l.*,
                IFNULL(LEAD(l.`timestamp`) OVER (PARTITION BY l.quality_definition_id ORDER BY l.`timestamp`, l.quality_log_id), UTC_TIMESTAMP(6)) AS until_timestamp,
-               FIRST_VALUE(l.quality_severity_id) OVER (PARTITION BY l.quality_definition_id ORDER BY l.`timestamp` DESC, l.quality_log_id DESC) AS last_severity_id
+               FIRST_VALUE(l.quality_severity_id) OVER (PARTITION BY l.quality_definition_id ORDER BY l.`timestamp` DESC, l.quality_log_id DESC) AS last_severity_id,
+               (SELECT f.message_definition_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
+                 WHERE qp.quality_definition_id = l.quality_definition_id ORDER BY qp.quality_function_parameter_id LIMIT 1) AS message_definition_id
         FROM quality_log l
         WHERE l.`timestamp` >= cutoff_timestamp
           AND NOT FIND_IN_SET(CONCAT('''', l.quality_definition_id, ''''), IFNULL(ignored_quality_definition_ids, ''))) t
-  JOIN message m ON m.message_id = t.message_id
-  GROUP BY m.message_definition_id, t.quality_definition_id;
+  WHERE t.message_definition_id IS NOT NULL
+  GROUP BY t.message_definition_id, t.quality_definition_id;
 END$$
 
 CREATE PROCEDURE get_qaqc_for_message(IN cutoff_timestamp DATETIME(6), IN ignored_quality_definition_ids TEXT, IN message_definition_ids TEXT, IN data_field_def_ids TEXT)
 BEGIN
   SELECT t.* FROM (
     SELECT l.quality_log_id, l.`timestamp`, l.quality_definition_id, d.display_name, l.quality_function_id, l.quality_severity_id,
-           m.message_definition_id,
+           (SELECT f.message_definition_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
+             WHERE qp.quality_definition_id = l.quality_definition_id ORDER BY qp.quality_function_parameter_id LIMIT 1) AS message_definition_id,
            (SELECT qp.parameter_input_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
              WHERE qp.quality_definition_id = l.quality_definition_id ORDER BY qp.quality_function_parameter_id LIMIT 1) AS data_field_def_id,
            l.message_value, l.log_value
     FROM quality_log l
     JOIN quality_definition d ON d.quality_definition_id = l.quality_definition_id
-    LEFT JOIN message m ON m.message_id = l.message_id
     WHERE l.`timestamp` >= cutoff_timestamp
       AND NOT FIND_IN_SET(CONCAT('''', l.quality_definition_id, ''''), IFNULL(ignored_quality_definition_ids, ''))) t
   WHERE (IFNULL(message_definition_ids, '') IN ('', '*') OR FIND_IN_SET(CONCAT('''', t.message_definition_id, ''''), message_definition_ids))
@@ -1933,12 +1936,13 @@ BEGIN
          t.quality_function_id, t.message_definition_id, t.message_id, t.message_value
   FROM (
     SELECT l.quality_log_id, l.log_value AS data_as_string, l.`timestamp`, l.quality_severity_id, l.quality_definition_id, d.display_name,
-           l.quality_function_id, m.message_definition_id, l.message_id, l.message_value,
+           l.quality_function_id, (SELECT f.message_definition_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
+             WHERE qp.quality_definition_id = l.quality_definition_id ORDER BY qp.quality_function_parameter_id LIMIT 1) AS message_definition_id,
+           l.message_id, l.message_value,
            (SELECT qp.parameter_input_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
              WHERE qp.quality_definition_id = l.quality_definition_id ORDER BY qp.quality_function_parameter_id LIMIT 1) AS data_field_def_id
     FROM quality_log l
     JOIN quality_definition d ON d.quality_definition_id = l.quality_definition_id
-    LEFT JOIN message m ON m.message_id = l.message_id
     WHERE l.`timestamp` >= cutoff_timestamp
       AND NOT FIND_IN_SET(CONCAT('''', l.quality_definition_id, ''''), IFNULL(ignored_quality_definition_ids, ''))) t
   WHERE (IFNULL(message_definition_ids, '') IN ('', '*') OR FIND_IN_SET(CONCAT('''', t.message_definition_id, ''''), message_definition_ids))

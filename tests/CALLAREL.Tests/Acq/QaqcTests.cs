@@ -80,6 +80,28 @@ namespace CALLAREL.Tests.Acq
                 Assert.Equal(3, context.quality_log.Single(l => l.quality_definition_id == id).quality_severity_id);
         }
 
+        /// <summary>
+        /// The QAQC monitor's summary lists a live finding (message_id 0, as QAQC logs it) under the
+        /// message of its definition's data field.
+        /// </summary>
+        [Fact]
+        public void SummaryListsALiveFindingUnderItsMessage()
+        {
+            NmeaMessageDefModel gll;
+            using (var repo = Cfe.WorkingConfigurationTests.NewRepository())
+            {
+                Cfe.WorkingConfigurationTests.BuildConfiguration(repo, out gll);
+                Assert.True(repo.SaveWorkingConfiguration());
+            }
+            Guid id = RangeCheck(gll.DataFieldDefinitions.First());
+            using (var context = new callarelEntities())
+                context.Database.ExecuteSqlCommand(@"INSERT INTO quality_log (quality_function_id, quality_definition_id, `timestamp`, log_value, quality_severity_id, message_id, message_value)
+                    VALUES (2, @p0, UTC_TIMESTAMP(6), '3,4916.45', 3, 0, '4916.45')", id.ToString());
+
+            var summary = new QAQCMonitorRepository(null, new AppSettingsRepository(), null).GetQaQcSummary(DateTime.UtcNow.AddHours(-1), new Guid[0]);
+            Assert.Equal(1, summary.Single(s => s.quality_definition_id == id && s.message_definition_id == gll.ID).error_count);
+        }
+
         [Fact]
         public void QaqcServiceHubOutputParsesAQualityMessage()
         {
