@@ -2104,6 +2104,10 @@ INSERT INTO time_value_format (time_value_format_id, time_value_format_name, dot
 INSERT INTO precision_ref (numeric_precision) VALUES (0), (1), (2), (3), (4), (5), (6), (7), (8), (9), (10);
 INSERT INTO press_adjusted_to_sea_level (press_adjusted_to_sea_level_id, press_adjusted_to_sea_level_name) VALUES (1, 'Unknown'), (2, 'Yes'), (3, 'No');
 INSERT INTO radiometer_direction (radiometer_direction_id, radiometer_direction_name) VALUES (1, 'Unknown'), (2, 'Upward'), (3, 'Downward');
+-- The wind direction conventions 048 DataFieldDefinitionModel asks for (FROM or TO which the wind blows)
+-- and 039 DeviceMetaInformation records (toward or from).
+INSERT INTO wind_dir_convention (wind_dir_convention_id, wind_dir_convention_name, wind_dir_convention_desc) VALUES
+  (1, 'From', 'The direction from which the wind is blowing'), (2, 'Toward', 'The direction toward which the wind is blowing');
 -- Names as 047 SensorInterfaceFactory opens them; id 3 is UDP Broadcast, as 048 NetworkInterfaceModel reads it.
 INSERT INTO network_protocol (network_protocol_id, network_protocol_name) VALUES (1, 'UDP'), (2, 'TCP'), (3, 'UDP Broadcast');
 INSERT INTO time_server_protocol (time_server_protocol_id, time_server_protocol_name) VALUES (1, 'NTP');
