@@ -84,6 +84,15 @@ namespace CALLAREL.Tests.Web
         }
     
 
+        /// <summary>The event document the editor sends for a template with no items.</summary>
+        private static JObject EmptyEventDocument(EventTemplateViewModel blank)
+        {
+            var doc = JObject.FromObject(blank);
+            foreach (var category in blank.Categories)
+                doc[category.Category.ToString().ToLowerInvariant()] = new JArray();
+            return doc;
+        }
+
         /// <summary>
         /// An event template's document (as the editor sends it) whose manual trigger starts no
         /// action sequence is reported by ValidateViewModel.
@@ -93,9 +102,7 @@ namespace CALLAREL.Tests.Web
         {
             var controller = Displays(out _);
             var blank = new EventTemplateViewModel();
-            var doc = JObject.FromObject(blank);
-            foreach (var category in blank.Categories)
-                doc[category.Category.ToString().ToLowerInvariant()] = new JArray();
+            var doc = EmptyEventDocument(blank);
             var trigger = JObject.FromObject(blank.ManualTrigger.BlankObject);
             trigger["ID"] = Guid.NewGuid();
             trigger["Name"] = "Start cast";
@@ -115,9 +122,7 @@ namespace CALLAREL.Tests.Web
         {
             var controller = Displays(out _);
             var blank = new EventTemplateViewModel();
-            var doc = JObject.FromObject(blank);
-            foreach (var category in blank.Categories)
-                doc[category.Category.ToString().ToLowerInvariant()] = new JArray();
+            var doc = EmptyEventDocument(blank);
             var count = JObject.FromObject(blank.MetaItemTemplates.First(t => t.TypeOfBlank == "Manual - Integer").BlankObject);
             count["ID"] = Guid.NewGuid();
             count["Name"] = "Count";
