@@ -356,14 +356,14 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
         /// <summary>
         /// Looks first for a template matching the exact sentence label, then for one matching the
-        /// label's last three characters as a type. A label shorter than 3 characters makes
-        /// Substring throw.
+        /// label's last three characters as a type. A label shorter than 3 characters (such as
+        /// $P) has no type, so only the exact match is tried.
         /// </summary>
         public static ConfigModelTemplateModel GetConfigModelTemplate(string sentenceLabel)
         {
-            var labelType = sentenceLabel.Substring(sentenceLabel.Length - 3);
+            var labelType = sentenceLabel.Length < 3 ? null : sentenceLabel.Substring(sentenceLabel.Length - 3);
             var ret = ReferenceModel.Instance.ConfigModelTemplates.Values.FirstOrDefault(t => t.SentenceLabel?.Name == sentenceLabel);
-            if (ret == null)
+            if (ret == null && labelType != null)
             {
                 ret = ReferenceModel.Instance.ConfigModelTemplates.Values.FirstOrDefault(t => t.SentenceLabelType?.Name == labelType);
             }

@@ -149,10 +149,10 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                         }
                     }
 
-                    // Positions arrive comma-separated, so "1,3,4" becomes [1, 3, 4]. A blank or
-                    // non-numeric entry makes int.Parse throw, and the catch below turns that into
-                    // an error response.
-                    string[] indexes = nmeaFieldPositions?.Split(',');
+                    // Positions arrive comma-separated, so "1,3,4" becomes [1, 3, 4]. An empty value
+                    // (no fields to pick) counts as none given. A blank or non-numeric entry makes
+                    // int.Parse throw, and the catch below turns that into an error response.
+                    string[] indexes = string.IsNullOrEmpty(nmeaFieldPositions) ? null : nmeaFieldPositions.Split(',');
                     if (indexes != null)
                     {
                         nmeaDataFieldPosToAdd = Array.ConvertAll(indexes, item => int.Parse(item));
