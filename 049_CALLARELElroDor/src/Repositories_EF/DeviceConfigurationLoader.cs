@@ -214,7 +214,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
         /// <summary>
         /// Builds a new NMEA message definition under parentInterface. The template for the label
-        /// is used if one exists; otherwise an empty definition is made. A label that is not in the
+        /// is used if one exists; otherwise an empty definition is made, with its interface's ship
+        /// and the line feed terminator a message row needs. A label that is not in the
         /// reference list is stored as "Other", with the typed text kept as the user-entered value.
         /// </summary>
         public NmeaMessageDefModel AddNmeaMessageDef(string sentenceLabel, string displayName, SensorInterfaceModel parentInterface, int[] nmeaDataFieldPosToAdd = null)
@@ -234,12 +235,14 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 };
 
                 md.IsEnabled = true;
+                md.ShipID = parentInterface.ShipID;
                 // The new definition goes last. With 3 existing definitions it gets DisplayOrder
                 // 4.
                 md.DisplayOrder = (short)(parentInterface.MessageDefinitions.Count() + 1);
                 md.DisplayName = displayName;
                 // Key 44 in the ASCII reference table is taken as the default field delimiter.
                 md.Delimiters = new List<AsciiCharacterModel>() { _reference.AsciiCharacters[44] };
+                md.TerminationCharacter = _reference.AsciiCharacters[10];
                 if (labelModel != null)
                 { md.SentenceLabel.SelectedRefModel = labelModel; }
                 else
