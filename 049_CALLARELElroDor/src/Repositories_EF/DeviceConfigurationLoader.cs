@@ -214,7 +214,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
         /// <summary>
         /// Builds a new NMEA message definition under parentInterface. The template for the label
-        /// is used if one exists; otherwise an empty definition is made. A label that is not in the
+        /// is used if one exists; otherwise an empty definition is made, with its interface's ship
+        /// and the line feed terminator a message row needs. A label that is not in the
         /// reference list is stored as "Other", with the typed text kept as the user-entered value.
         /// </summary>
         public NmeaMessageDefModel AddNmeaMessageDef(string sentenceLabel, string displayName, SensorInterfaceModel parentInterface, int[] nmeaDataFieldPosToAdd = null)
@@ -234,12 +235,14 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 };
 
                 md.IsEnabled = true;
+                md.ShipID = parentInterface.ShipID;
                 // The new definition goes last. With 3 existing definitions it gets DisplayOrder
                 // 4.
                 md.DisplayOrder = (short)(parentInterface.MessageDefinitions.Count() + 1);
                 md.DisplayName = displayName;
                 // Key 44 in the ASCII reference table is taken as the default field delimiter.
                 md.Delimiters = new List<AsciiCharacterModel>() { _reference.AsciiCharacters[44] };
+                md.TerminationCharacter = _reference.AsciiCharacters[10];
                 if (labelModel != null)
                 { md.SentenceLabel.SelectedRefModel = labelModel; }
                 else
@@ -356,14 +359,14 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
         /// <summary>
         /// Looks first for a template matching the exact sentence label, then for one matching the
-        /// label's last three characters as a type. A label shorter than 3 characters makes
-        /// Substring throw.
+        /// label's last three characters as a type. A label shorter than 3 characters (such as
+        /// $P) has no type, so only the exact match is tried.
         /// </summary>
         public static ConfigModelTemplateModel GetConfigModelTemplate(string sentenceLabel)
         {
-            var labelType = sentenceLabel.Substring(sentenceLabel.Length - 3);
+            var labelType = sentenceLabel.Length < 3 ? null : sentenceLabel.Substring(sentenceLabel.Length - 3);
             var ret = ReferenceModel.Instance.ConfigModelTemplates.Values.FirstOrDefault(t => t.SentenceLabel?.Name == sentenceLabel);
-            if (ret == null)
+            if (ret == null && labelType != null)
             {
                 ret = ReferenceModel.Instance.ConfigModelTemplates.Values.FirstOrDefault(t => t.SentenceLabelType?.Name == labelType);
             }
