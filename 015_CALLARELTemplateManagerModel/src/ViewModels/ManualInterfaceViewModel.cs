@@ -18,6 +18,9 @@ namespace CALLAREL.TemplateManagerModel.ViewModels
 
             public string Value { get; set; }
 
+            // The MVC model binder creates the fields of a saved display, and it needs a parameterless constructor.
+            public ManualInterfaceDataField() : this(0) { }
+
             public ManualInterfaceDataField(int pos = 0, string name = "", string val =null)
             {
                 Position = pos;
