@@ -1,19 +1,27 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using CALLAREL.DataDisseminator;
 using CALLAREL.DataDisseminator.CustomMessages.Outputs;
 using CALLAREL.DataDisseminator.CustomMessages.Packagers;
 using CALLAREL.DataManager.Client.Provider;
 using CALLAREL.TemplateManagerModel.TemplateModels;
 using CALLAREL.TemplateManagerModel.ViewModels;
+using CALLAREL.Tests.Cfe;
+using CALLAREL.Tests.Infra;
 using CALLAREL.Tests.Web;
+using Microsoft.AspNet.SignalR.Client;
 using Newtonsoft.Json.Linq;
+using Owin;
+using Unity;
 using Xunit;
 using static CALLAREL.TemplateManagerModel.ViewModels.CustomMessageViewModel;
 
@@ -54,6 +62,58 @@ namespace CALLAREL.Tests.Dissemination
             Assert.Equal(IPCustomMessageOutput.IPProtocol.UDP, udp.Protocol);
             Assert.Equal("127.0.0.1", udp.IPDirect);
             Assert.Equal(5000, udp.Port);
+        }
+
+        /// <summary>
+        /// The Custom messages page's calls on the DataDisseminationHub, answered by the
+        /// DataDisseminator as its service builds it: a message saved from the editor, loaded and
+        /// not started (not auto-started), is reported with no output yet; EnableCustomMessage
+        /// starts it, its outputs come as CustomMessageData, and stopping it ends them.
+        /// </summary>
+        [Fact]
+        public void PageStartsAndStopsALoadedMessage()
+        {
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                // Templates are read under a published configuration.
+                WorkingConfigurationTests.BuildConfiguration(repo, out _);
+                WorkingConfigurationTests.Publish(repo, "custom messages");
+            }
+            int port;
+            using (var probe = new UdpClient(0)) port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            var controller = TemplateEditorTests.Displays(out _);
+            var created = (CustomMessageViewModel)controller.CreateTemplateImmediate(22, "Page message " + Guid.NewGuid(), "", "", "Read").Data;
+            created.setModelJSON(Uri.EscapeDataString(new JObject { ["messageComponents"] = new JArray(new JObject { ["TypeName"] = "StringCustomMessageComponent", ["MCValue"] = "CM1", ["DisplayOrder"] = 1 }),
+                ["output"] = $"<Output><IPMessageOutput port=\"{port}\" update-rate=\"1\" ip=\"127.0.0.1\" enable_ip=\"true\" protocol=\"UDP\" /></Output>" }.ToString()));
+            controller.UpdateEditedTemplate(created);
+
+            // The editor's hub notices built SignalR's hub manager before the host below: a fresh one finds its hubs.
+            Microsoft.AspNet.SignalR.GlobalHost.DependencyResolver = new Microsoft.AspNet.SignalR.DefaultDependencyResolver();
+            string url = ConfigurationManager.AppSettings["Disseminator.HubBaseUrl"];
+            using (new OwinListener(url, app => app.MapSignalR()))
+            using (var container = new UnityContainer())
+            using (var page = new HubConnection(url))
+            {
+                CALLAREL.DataDisseminator.Service.UnityConfig.RegisterTypes(container);
+                var disseminator = container.Resolve<Disseminator>();
+                var hub = page.CreateHubProxy("DataDisseminationHub");
+                var outputs = new BlockingCollection<string>();
+                hub.On<Guid, DateTime?, string, bool>("CustomMessageInitData", (id, time, msg, dirty) => { if (id == created.TemplateId) outputs.Add("loaded" + msg); });
+                hub.On<Guid, DateTime, string, bool>("CustomMessageData", (id, time, msg, dirty) => { if (id == created.TemplateId) outputs.Add(msg); });
+                page.Start().Wait();
+
+                hub.Invoke("RequestCurrentCustomMessageStates").Wait();
+                Assert.True(outputs.TryTake(out var state, 10000));
+                Assert.Equal("loaded", state);
+                hub.Invoke("EnableCustomMessage", created.TemplateId, true).Wait();
+                Assert.True(outputs.TryTake(out var sent, 10000));
+                Assert.Equal("CM1\r\n", sent);
+                hub.Invoke("EnableCustomMessage", created.TemplateId, false).Wait();
+                Thread.Sleep(1500);
+                while (outputs.TryTake(out _)) { }
+                Assert.False(outputs.TryTake(out _, 3000));
+                disseminator.Dispose();
+            }
         }
 
         [Fact]

@@ -48,8 +48,9 @@ namespace CALLAREL.Tests.Infra
                 ["owin.RequestHeaders"] = request.Headers.AllKeys.ToDictionary(k => k, k => request.Headers.GetValues(k), StringComparer.OrdinalIgnoreCase),
                 ["owin.ResponseHeaders"] = response.Headers, ["owin.ResponseBody"] = response, ["owin.CallCancelled"] = CancellationToken.None,
             };
-            await app(response.Environment);
-            response.Close();
+            // A request the pipeline fails (a hub the default resolver cannot make) still ends.
+            try { await app(response.Environment); }
+            finally { response.Close(); }
         }
 
         public void Dispose() => _listener.Close();
