@@ -505,11 +505,11 @@ namespace CALLAREL.ACQ {
                             if (Devices.TryGetValue(parentSInt.ID, out foundInterface)) {
                                 foundInterface.DetailedConfiguration = parentSInt;
 
-                                // Add the new interface to the quickFinder
-                                registerWithQuickFinder(foundInterface);
+                                // Build the message and add it to the interface
+                                foundInterface.AddMessage(MessageDefinitionFactory.GenerateMessageDefinition(messageDef, foundInterface));
 
-                                // Add the message and add to the interface
-                                foundInterface.AddMessage(FindByID(messageDef.ID, false) as IMessageDefinition);
+                                // Register the interface, with its new message, in the quickFinder
+                                registerWithQuickFinder(foundInterface);
 
                                 // Add the message to the event hub with clients
                                 Publish_MessageAdded?.Invoke(this, FindByID(messageDef.ID, false) as IMessageDefinition);
