@@ -132,5 +132,53 @@ namespace CALLAREL.Tests.Acq
             }
             services.Dispose();
         }
+
+        /// <summary>
+        /// A VTG published onto a UDP interface ACQ already reads a GLL from: after that release one
+        /// datagram holding both sentences reaches each message.
+        /// </summary>
+        [Fact]
+        public void MessageAddedToARunningInterfaceIsReceivedAfterTheRelease()
+        {
+            int portNo;
+            using (var probe = new UdpClient(0)) portNo = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            var port = AcqModels.Port(portNo);
+            // Plain UDP: a broadcast interface's address reads back from its release as
+            // 255.255.255.255, which would make the second publish reset the interface.
+            port.NetworkProtocol = AcqModels.Reference.NetworkProtocols.Values.First(p => p.Name == "UDP");
+            var gll = AcqModels.Message(port, new NmeaMessageDefModel(), "$GPGLL");
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                repo.ClearWorkingConfiguration();
+                foreach (ConfigModel model in new ConfigModel[] { port, gll })
+                    repo.AddWorkingConfigModel(model);
+                WorkingConfigurationTests.Publish(repo, "GLL");
+            }
+            var services = new UnityContainer();
+            CALLAREL.ACQ.Service.UnityConfig.RegisterTypes(services);
+            var container = new UnityContainer().RegisterType<IInterfaceDataSink<ByteBuffer>, BlockingCALLARELInterfaceDataSink<ByteBuffer>>()
+                .RegisterType<IOutput, MySQLOutput>("Output_MySQL").RegisterInstance(services.Resolve<ConfigMonitor>())
+                .RegisterInstance(services.Resolve<CALLAREL.Parsing.IObservationParser>());
+            var inputs = services.Resolve<InputManager>();
+            using (var acq = new CALLAREL.ACQ.ACQ(container, inputs, services.Resolve<OutputManager>(), services.Resolve<ConfigMonitor>(), null, null))
+            using (var udp = new UdpClient())
+            {
+                Assert.True(acq.StartLoggingAsync().Result);
+                var vtg = AcqModels.Message(port, new NmeaMessageDefModel(), "$GPVTG");
+                vtg.DisplayName = "VTG";
+                using (var repo = WorkingConfigurationTests.NewRepository())
+                {
+                    repo.AddWorkingConfigModel(vtg);
+                    WorkingConfigurationTests.Publish(repo, "GLL and VTG");
+                    Assert.True(acq.NewSensorConfigurationPublished(CALLAREL.WCF.Helpers.WcfClientUtils.GetArgsFromDelta(repo.CurrentDeviceConfiguration.ConfigurationDelta)));
+                }
+                var received = new[] { gll.ID, vtg.ID }.Select(id => inputs.Devices[port.ID].Messages[id])
+                    .Select(m => { var got = new ManualResetEventSlim(); m.MessageUpdated += (s, o) => got.Set(); return got; }).ToList();
+                string data = "$GPGLL,4916.45,N,12311.12,W,225444,A*31\n$GPVTG,054.7,T,034.4,M,005.5,N,010.2,K*48\n";
+                udp.Send(Encoding.ASCII.GetBytes(data), data.Length, "127.0.0.1", portNo);
+                Assert.All(received, got => Assert.True(got.Wait(10000)));
+            }
+            services.Dispose();
+        }
     }
 }
