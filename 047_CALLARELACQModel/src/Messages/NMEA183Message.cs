@@ -108,8 +108,8 @@ namespace CALLAREL.ACQModel.Messages
         #region IMessageDefinition Interface Implementation(s)
         public override bool IsDefinedByThisMsgDef(string input)
         {
-            // Reuses one variable for both out parameters. Only the boolean result matters here.
-            return this.IsDefinedByThisMsgDef(input, out int thisMnaDw, out thisMnaDw);
+            // Only the boolean result matters here.
+            return this.IsDefinedByThisMsgDef(input, out _, out _);
         }
 
         public override bool IsDefinedByThisMsgDef(string input, out int countMatchedMessages)
