@@ -1876,9 +1876,14 @@ BEGIN
   ORDER BY d.display_order, d.display_name;
 END$$
 
+-- The message a quality definition watches: that of the data field its first parameter reads. The
+-- QAQC procedures below reach a finding's message this way (live findings carry message_id 0).
+CREATE FUNCTION quality_definition_message_id(def_id CHAR(36)) RETURNS CHAR(36) READS SQL DATA
+  RETURN (SELECT f.message_definition_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
+          WHERE qp.quality_definition_id = def_id ORDER BY qp.quality_function_parameter_id LIMIT 1)$$
+
 -- Per message and quality definition: the counts of warnings (severity 2) and errors (3) and the
--- hours spent in each, a log row's severity lasting until the definition's next row (or now). A
--- finding reaches its message through its definition's data field (live findings carry message_id 0).
+-- hours spent in each, a log row's severity lasting until the definition's next row (or now).
 CREATE PROCEDURE get_qaqc_summary(IN cutoff_timestamp DATETIME(6), IN ignored_quality_definition_ids TEXT)
 BEGIN
   SELECT t.message_definition_id, t.quality_definition_id,
@@ -1889,8 +1894,7 @@ BEGIN
   FROM (SELECT l.*,
                IFNULL(LEAD(l.`timestamp`) OVER (PARTITION BY l.quality_definition_id ORDER BY l.`timestamp`, l.quality_log_id), UTC_TIMESTAMP(6)) AS until_timestamp,
                FIRST_VALUE(l.quality_severity_id) OVER (PARTITION BY l.quality_definition_id ORDER BY l.`timestamp` DESC, l.quality_log_id DESC) AS last_severity_id,
-               (SELECT f.message_definition_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
-                 WHERE qp.quality_definition_id = l.quality_definition_id ORDER BY qp.quality_function_parameter_id LIMIT 1) AS message_definition_id
+               quality_definition_message_id(l.quality_definition_id) AS message_definition_id
         FROM quality_log l
         WHERE l.`timestamp` >= cutoff_timestamp
           AND NOT FIND_IN_SET(CONCAT('''', l.quality_definition_id, ''''), IFNULL(ignored_quality_definition_ids, ''))) t
@@ -1902,8 +1906,7 @@ CREATE PROCEDURE get_qaqc_for_message(IN cutoff_timestamp DATETIME(6), IN ignore
 BEGIN
   SELECT t.* FROM (
     SELECT l.quality_log_id, l.`timestamp`, l.quality_definition_id, d.display_name, l.quality_function_id, l.quality_severity_id,
-           (SELECT f.message_definition_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
-             WHERE qp.quality_definition_id = l.quality_definition_id ORDER BY qp.quality_function_parameter_id LIMIT 1) AS message_definition_id,
+           quality_definition_message_id(l.quality_definition_id) AS message_definition_id,
            (SELECT qp.parameter_input_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
              WHERE qp.quality_definition_id = l.quality_definition_id ORDER BY qp.quality_function_parameter_id LIMIT 1) AS data_field_def_id,
            l.message_value, l.log_value
@@ -1936,8 +1939,7 @@ BEGIN
          t.quality_function_id, t.message_definition_id, t.message_id, t.message_value
   FROM (
     SELECT l.quality_log_id, l.log_value AS data_as_string, l.`timestamp`, l.quality_severity_id, l.quality_definition_id, d.display_name,
-           l.quality_function_id, (SELECT f.message_definition_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
-             WHERE qp.quality_definition_id = l.quality_definition_id ORDER BY qp.quality_function_parameter_id LIMIT 1) AS message_definition_id,
+           l.quality_function_id, quality_definition_message_id(l.quality_definition_id) AS message_definition_id,
            l.message_id, l.message_value,
            (SELECT qp.parameter_input_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
              WHERE qp.quality_definition_id = l.quality_definition_id ORDER BY qp.quality_function_parameter_id LIMIT 1) AS data_field_def_id
