@@ -90,6 +90,37 @@ namespace CALLAREL.Tests.Acq
                 Assert.Equal(gll.ID, context.ref_data_source_history.Where(h => h.data_field_cat_id == 6).OrderByDescending(h => h.as_of_timestamp).First().ref_message_def_id);
         }
 
+        private static int FreeUdpPort()
+        {
+            using (var probe = new UdpClient(0)) return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
+
+        /// <summary>Publishes the models as the whole configuration.</summary>
+        private static void PublishOnly(string description, params ConfigModel[] models)
+        {
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                repo.ClearWorkingConfiguration();
+                foreach (var model in models)
+                    repo.AddWorkingConfigModel(model);
+                WorkingConfigurationTests.Publish(repo, description);
+            }
+        }
+
+        /// <summary>
+        /// ACQ from the service's parts in services, logging to the database only (its hub outputs
+        /// wait for a web app).
+        /// </summary>
+        private static CALLAREL.ACQ.ACQ NewAcq(UnityContainer services, out InputManager inputs)
+        {
+            CALLAREL.ACQ.Service.UnityConfig.RegisterTypes(services);
+            var container = new UnityContainer().RegisterType<IInterfaceDataSink<ByteBuffer>, BlockingCALLARELInterfaceDataSink<ByteBuffer>>()
+                .RegisterType<IOutput, MySQLOutput>("Output_MySQL").RegisterInstance(services.Resolve<ConfigMonitor>())
+                .RegisterInstance(services.Resolve<CALLAREL.Parsing.IObservationParser>());
+            inputs = services.Resolve<InputManager>();
+            return new CALLAREL.ACQ.ACQ(container, inputs, services.Resolve<OutputManager>(), services.Resolve<ConfigMonitor>(), null, null);
+        }
+
         /// <summary>
         /// Logging stopped and started again several times: the published UDP interface, which a
         /// stop leaves open, hands its message each datagram, one sent while logging starts again.
@@ -97,24 +128,11 @@ namespace CALLAREL.Tests.Acq
         [Fact]
         public void UdpInterfaceKeepsReceivingWhenLoggingIsStoppedAndStarted()
         {
-            int portNo;
-            using (var probe = new UdpClient(0)) portNo = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-            var port = AcqModels.Port(portNo);
+            var port = AcqModels.Port(FreeUdpPort());
             var message = AcqModels.Message(port, new DelimitedMessageDefModel());
-            using (var repo = WorkingConfigurationTests.NewRepository())
-            {
-                repo.ClearWorkingConfiguration();
-                foreach (ConfigModel model in new ConfigModel[] { port, message, AcqModels.Field(message, 1, "Shortwave Radiation") })
-                    repo.AddWorkingConfigModel(model);
-                WorkingConfigurationTests.Publish(repo, "UDP logging restart");
-            }
+            PublishOnly("UDP logging restart", port, message, AcqModels.Field(message, 1, "Shortwave Radiation"));
             var services = new UnityContainer();
-            CALLAREL.ACQ.Service.UnityConfig.RegisterTypes(services);
-            // The service's parts, logging to the database only (its hub outputs wait for a web app).
-            var container = new UnityContainer().RegisterType<IInterfaceDataSink<ByteBuffer>, BlockingCALLARELInterfaceDataSink<ByteBuffer>>()
-                .RegisterType<IOutput, MySQLOutput>("Output_MySQL");
-            var inputs = services.Resolve<InputManager>();
-            using (var acq = new CALLAREL.ACQ.ACQ(container, inputs, services.Resolve<OutputManager>(), services.Resolve<ConfigMonitor>(), null, null))
+            using (var acq = NewAcq(services, out var inputs))
             using (var udp = new UdpClient())
             {
                 int received = 0;
@@ -125,7 +143,7 @@ namespace CALLAREL.Tests.Acq
                     Assert.True(acq.StopLogging());
                     var started = acq.StartLoggingAsync();
                     Thread.Sleep(1000);
-                    udp.Send(Encoding.ASCII.GetBytes("512.5\n"), 6, "127.0.0.1", portNo);
+                    udp.Send(Encoding.ASCII.GetBytes("512.5\n"), 6, "127.0.0.1", port.PortNo);
                     Assert.True(started.Result);
                     Assert.True(SpinWait.SpinUntil(() => received >= start, 10000), $"Nothing received after restart {start}.");
                 }
@@ -140,27 +158,14 @@ namespace CALLAREL.Tests.Acq
         [Fact]
         public void MessageAddedToARunningInterfaceIsReceivedAfterTheRelease()
         {
-            int portNo;
-            using (var probe = new UdpClient(0)) portNo = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
-            var port = AcqModels.Port(portNo);
+            var port = AcqModels.Port(FreeUdpPort());
             // Plain UDP: a broadcast interface's address reads back from its release as
             // 255.255.255.255, which would make the second publish reset the interface.
             port.NetworkProtocol = AcqModels.Reference.NetworkProtocols.Values.First(p => p.Name == "UDP");
             var gll = AcqModels.Message(port, new NmeaMessageDefModel(), "$GPGLL");
-            using (var repo = WorkingConfigurationTests.NewRepository())
-            {
-                repo.ClearWorkingConfiguration();
-                foreach (ConfigModel model in new ConfigModel[] { port, gll })
-                    repo.AddWorkingConfigModel(model);
-                WorkingConfigurationTests.Publish(repo, "GLL");
-            }
+            PublishOnly("GLL", port, gll);
             var services = new UnityContainer();
-            CALLAREL.ACQ.Service.UnityConfig.RegisterTypes(services);
-            var container = new UnityContainer().RegisterType<IInterfaceDataSink<ByteBuffer>, BlockingCALLARELInterfaceDataSink<ByteBuffer>>()
-                .RegisterType<IOutput, MySQLOutput>("Output_MySQL").RegisterInstance(services.Resolve<ConfigMonitor>())
-                .RegisterInstance(services.Resolve<CALLAREL.Parsing.IObservationParser>());
-            var inputs = services.Resolve<InputManager>();
-            using (var acq = new CALLAREL.ACQ.ACQ(container, inputs, services.Resolve<OutputManager>(), services.Resolve<ConfigMonitor>(), null, null))
+            using (var acq = NewAcq(services, out var inputs))
             using (var udp = new UdpClient())
             {
                 Assert.True(acq.StartLoggingAsync().Result);
@@ -175,7 +180,7 @@ namespace CALLAREL.Tests.Acq
                 var received = new[] { gll.ID, vtg.ID }.Select(id => inputs.Devices[port.ID].Messages[id])
                     .Select(m => { var got = new ManualResetEventSlim(); m.MessageUpdated += (s, o) => got.Set(); return got; }).ToList();
                 string data = "$GPGLL,4916.45,N,12311.12,W,225444,A*31\n$GPVTG,054.7,T,034.4,M,005.5,N,010.2,K*48\n";
-                udp.Send(Encoding.ASCII.GetBytes(data), data.Length, "127.0.0.1", portNo);
+                udp.Send(Encoding.ASCII.GetBytes(data), data.Length, "127.0.0.1", port.PortNo);
                 Assert.All(received, got => Assert.True(got.Wait(10000)));
             }
             services.Dispose();
