@@ -1876,11 +1876,14 @@ BEGIN
   ORDER BY d.display_order, d.display_name;
 END$$
 
--- The message a quality definition watches: that of the data field its first parameter reads. The
--- QAQC procedures below reach a finding's message this way (live findings carry message_id 0).
+-- The message a quality definition watches: that of the data field its first parameter reads, or the
+-- message itself that it reads (input category 1, Message: Timeout, NMEACheck). The QAQC procedures
+-- below reach a finding's message this way (live findings carry message_id 0).
 CREATE FUNCTION quality_definition_message_id(def_id CHAR(36)) RETURNS CHAR(36) READS SQL DATA
-  RETURN (SELECT f.message_definition_id FROM quality_parameter qp JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
-          WHERE qp.quality_definition_id = def_id ORDER BY qp.quality_function_parameter_id LIMIT 1)$$
+  RETURN (SELECT IFNULL(f.message_definition_id, qp.parameter_input_id) FROM quality_parameter qp
+          LEFT JOIN data_field_definition f ON f.data_field_def_id = qp.parameter_input_id
+          WHERE qp.quality_definition_id = def_id AND (f.data_field_def_id IS NOT NULL OR qp.quality_input_category_id = 1)
+          ORDER BY qp.quality_function_parameter_id LIMIT 1)$$
 
 -- Per message and quality definition: the counts of warnings (severity 2) and errors (3) and the
 -- hours spent in each, a log row's severity lasting until the definition's next row (or now).

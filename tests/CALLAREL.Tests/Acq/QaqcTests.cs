@@ -82,7 +82,7 @@ namespace CALLAREL.Tests.Acq
 
         /// <summary>
         /// The QAQC monitor's summary lists a live finding (message_id 0, as QAQC logs it) under the
-        /// message of its definition's data field.
+        /// message of its definition's data field, and a timeout's under the message it watches.
         /// </summary>
         [Fact]
         public void SummaryListsALiveFindingUnderItsMessage()
@@ -93,13 +93,16 @@ namespace CALLAREL.Tests.Acq
                 Cfe.WorkingConfigurationTests.BuildConfiguration(repo, out gll);
                 Assert.True(repo.SaveWorkingConfiguration());
             }
-            Guid id = RangeCheck(gll.DataFieldDefinitions.First());
+            Guid id = RangeCheck(gll.DataFieldDefinitions.First()), timeout = Guid.NewGuid();
             using (var context = new callarelEntities())
-                context.Database.ExecuteSqlCommand(@"INSERT INTO quality_log (quality_function_id, quality_definition_id, `timestamp`, log_value, quality_severity_id, message_id, message_value)
-                    VALUES (2, @p0, UTC_TIMESTAMP(6), '3,4916.45', 3, 0, '4916.45')", id.ToString());
+                context.Database.ExecuteSqlCommand(@"INSERT INTO quality_definition VALUES (@p1, 4, '', 'TIMEOUT', 1, 0, 1, 1, 0, NULL, NULL, NULL);
+                    INSERT INTO quality_parameter VALUES (UUID(), 8, @p1, 'messageID', @p2, 1);
+                    INSERT INTO quality_log (quality_function_id, quality_definition_id, `timestamp`, log_value, quality_severity_id, message_id, message_value)
+                    VALUES (2, @p0, UTC_TIMESTAMP(6), '3,4916.45', 3, 0, '4916.45'), (4, @p1, UTC_TIMESTAMP(6), '2', 2, 0, NULL);", id.ToString(), timeout.ToString(), gll.ID.ToString());
 
             var summary = new QAQCMonitorRepository(null, new AppSettingsRepository(), null).GetQaQcSummary(DateTime.UtcNow.AddHours(-1), new Guid[0]);
             Assert.Equal(1, summary.Single(s => s.quality_definition_id == id && s.message_definition_id == gll.ID).error_count);
+            Assert.Equal(1, summary.Single(s => s.quality_definition_id == timeout && s.message_definition_id == gll.ID).warning_count);
         }
 
         [Fact]
