@@ -164,15 +164,16 @@ namespace CALLAREL.NetCdf
 
         /// <summary>
         /// async void on the consumer thread: the loop runs on a pool thread after its first await,
-        /// and an exception other than OperationCanceledException escapes this method instead of
-        /// being logged.
+        /// and an exception other than OperationCanceledException is logged and marks the export
+        /// as CompletedWithException.
         /// </summary>
         private async void ProcessExports()
         {
+            var exportCancellationDict = _exportCancellationDict;
             foreach (var export in _pendingExports.GetConsumingEnumerable())
             {
 
-                if (_exportCancellationDict.TryGetValue(export.netcdf_export_queue_id, out var source))
+                if (exportCancellationDict.TryGetValue(export.netcdf_export_queue_id, out var source))
                 {
                     var token = source.Token;
                     try
@@ -185,11 +186,23 @@ namespace CALLAREL.NetCdf
                     {
                         _exportRepository.SetStatus(export, NetCdfExportStatus.Cancelled);
                     }
+                    catch (Exception ex)
+                    {
+                        _logger.Error(ex, "Error processing Export " + export.Serialize());
+                        try
+                        {
+                            _exportRepository.SetStatus(export, NetCdfExportStatus.CompletedWithException);
+                        }
+                        catch (Exception statusEx)
+                        {
+                            _logger.Error(statusEx, "Unable to set error status for Export " + export.Serialize());
+                        }
+                    }
                     finally
                     {
                         // Removing the entry always happens, success or failure, so Close's wait
                         // loop can finish and the id can be queued again.
-                        if (_exportCancellationDict.TryRemove(export.netcdf_export_queue_id, out var removed))
+                        if (exportCancellationDict.TryRemove(export.netcdf_export_queue_id, out var removed))
                         {
                             removed.Dispose();
                         }
