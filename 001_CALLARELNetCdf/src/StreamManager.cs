@@ -69,9 +69,8 @@ namespace CALLAREL.NetCdf
             // A foreground thread keeps the process alive until the consuming loop ends, which
             // happens only after CompleteAdding and an empty queue.
             _processingThread = new Thread(ProcessMessages) { IsBackground = false };
-            _processingThread.Start();
-
             IsOpen = true;
+            _processingThread.Start();
         }
 
         public void Close()
@@ -87,7 +86,7 @@ namespace CALLAREL.NetCdf
 
             // Waits up to 60 one-second polls, about a minute, for the worker to drain the queue.
             // Writers are disposed after that whether or not it has finished.
-            while (_pendingMessages.Count > 0 && sleepCounter++ < 60)
+            while (_processingThread.IsAlive && sleepCounter++ < 60)
                 Thread.Sleep(1000);
 
             if (_pendingMessages.Count > 0)
@@ -98,14 +97,16 @@ namespace CALLAREL.NetCdf
                 );
             }
 
-            // This runs on the calling thread, so a writer may be disposed while the worker is
-            // still writing to it if messages remain.
-            foreach (NetCdfDataSetWriter output in _outputs.Values)
-                output.Dispose();
+            // The lock waits for any write in progress; the worker stops once IsOpen is false.
+            lock (_outputGeneratorLock)
+            {
+                foreach (NetCdfDataSetWriter output in _outputs.Values)
+                    output.Dispose();
 
-            _outputs.Clear();
+                _outputs.Clear();
 
-            IsOpen = false;
+                IsOpen = false;
+            }
         }
 
         #region [ StreamProcessor ]
@@ -113,11 +114,24 @@ namespace CALLAREL.NetCdf
         private void ProcessMessages()
         {
             // Blocks until a message arrives and ends only after CompleteAdding with an empty
-            // queue. An exception from a writer ends this thread.
+            // queue. An exception from a writer is logged and the next message is processed.
             foreach (message message in _pendingMessages.GetConsumingEnumerable(CancellationToken.None))
             {
-                NetCdfDataSetWriter output = GetOutput(message.message_definition_id);
-                output.WriteMessageData(message);
+                lock (_outputGeneratorLock)
+                {
+                    if (!IsOpen)
+                        break;
+
+                    try
+                    {
+                        NetCdfDataSetWriter output = GetOutput(message.message_definition_id);
+                        output.WriteMessageData(message);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Error(ex, $"Failed to write message for MessageDefinition {message.message_definition_id}");
+                    }
+                }
             }
         }
 
