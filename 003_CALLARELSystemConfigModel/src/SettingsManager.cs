@@ -127,9 +127,9 @@ namespace CALLAREL.SystemConfigModel
             // ArgumentOutOfRangeException, and a missing "callarelEntities" entry throws
             // NullReferenceException.
             var connSettingStr = connectionString.ConnectionString.Substring(134).Replace("\"", "");
-            // Only key=value pairs survive, and any "password" key is dropped whatever its case or
+            // Only key=value pairs survive, and any "password" or "pwd" key is dropped whatever its case or
             // surrounding spaces; a value holding '=' is cut at the first '='.
-            var connectionSettings = connSettingStr.Split(';').Select(x => x.Split('=')).Where(y => y.Length > 1 && !string.Equals(y[0].Trim(), "password", StringComparison.OrdinalIgnoreCase));
+            var connectionSettings = connSettingStr.Split(';').Select(x => x.Split('=')).Where(y => y.Length > 1 && !string.Equals(y[0].Trim(), "password", StringComparison.OrdinalIgnoreCase) && !string.Equals(y[0].Trim(), "pwd", StringComparison.OrdinalIgnoreCase));
 
             foreach (var setting in connectionSettings)
                 settings.Add(new Setting { Area = "Connection", SetttingName = setting[0], Value = setting[1] });
