@@ -51,7 +51,7 @@ namespace CALLAREL.DataManagerModel
             foreach (var messageSet in messageSets)
             {
                 var messageObservations = messageSet.Observations.ToArray();
-                var observations = new List<DoubleObservation>();
+                var observations = new Dictionary<SourceId, List<DoubleObservation>>();
                 SourceId source = null;
                 foreach (var observation in messageObservations)
                 {
@@ -59,6 +59,12 @@ namespace CALLAREL.DataManagerModel
                     foreach (var datafield in datafields)
                     {
                         source = datafield.Source;
+                        List<DoubleObservation> fieldReadings;
+                        if (!observations.TryGetValue(datafield.Source, out fieldReadings))
+                        {
+                            fieldReadings = new List<DoubleObservation>();
+                            observations.Add(datafield.Source, fieldReadings);
+                        }
                         foreach (var obs in datafield.Observations)
                             try
                             {
@@ -71,7 +77,7 @@ namespace CALLAREL.DataManagerModel
                                     // A reading that is not a DoubleObservation fails the cast
                                     // here. The catch logs it and moves on, so one bad reading
                                     // skips only itself, not the rest of the set.
-                                    observations.Add((DoubleObservation)obs);
+                                    fieldReadings.Add((DoubleObservation)obs);
                                 }
                             }
                             catch (Exception ex2)
@@ -82,9 +88,10 @@ namespace CALLAREL.DataManagerModel
                 }
 
                 // Only message sets that produced at least one requested field are returned.
-                // Readings from every matching field share one set, labelled with the last field
-                // seen.
-                if (source != null) fields.Add(new ObservationSet(source, observations));
+                // Each matching field gets its own set, labelled with that field.
+                if (source != null)
+                    foreach (var pair in observations)
+                        fields.Add(new ObservationSet(pair.Key, pair.Value));
             }
 
             return fields;
@@ -97,13 +104,19 @@ namespace CALLAREL.DataManagerModel
             {
                 var messageObservations = messageSet.Observations.ToArray();
                 var datafield = _sourceRepository.GetDatafieldIdsFromMessageId(messageSet.Source);
-                var quartileFactory = new QuartileObservationFactory(messageSet.Source, request.Interval);
+                var quartileFactories = new Dictionary<SourceId, QuartileObservationFactory>();
                 foreach (var observation in messageObservations)
                 {
                     var fieldObservations = ParseObservation(observation).Where(o => request.FieldIds.Contains(o.Source)).ToList();
                     foreach (var f in fieldObservations)
                     {
-                        quartileFactory.Source = f.Source;
+                        QuartileObservationFactory quartileFactory;
+                        if (!quartileFactories.TryGetValue(f.Source, out quartileFactory))
+                        {
+                            quartileFactory = new QuartileObservationFactory(messageSet.Source, request.Interval);
+                            quartileFactory.Source = f.Source;
+                            quartileFactories.Add(f.Source, quartileFactory);
+                        }
                         // Only the first reading of each field is boxed. A null or NaN value is
                         // passed on as null rather than dropped, so its timestamp still reaches
                         // the interval logic.
@@ -118,8 +131,11 @@ namespace CALLAREL.DataManagerModel
                 }
                 // The final interval is still open when the loop ends, so it must be closed before
                 // the set is built.
-                quartileFactory.AddLastBox();
-                data.Add(quartileFactory.GetObservationSet());
+                foreach (var quartileFactory in quartileFactories.Values)
+                {
+                    quartileFactory.AddLastBox();
+                    data.Add(quartileFactory.GetObservationSet());
+                }
             }
 
             return data;
@@ -127,10 +143,9 @@ namespace CALLAREL.DataManagerModel
 
         public ObservationSet[] GenerateAllHistoricalDataSetCode(DatasetRequest req)
         {
-            // Only the start is converted to UTC. The end is relabelled as is, so for a local end
-            // time the range is off by the UTC offset.
+            // Both the start and the end are converted to UTC.
             var utcStartTime = new DateTime(req.StartTime.ToUniversalTime().Ticks, DateTimeKind.Utc);
-            var utcEndTime = new DateTime(req.EndTime.Ticks, DateTimeKind.Utc);
+            var utcEndTime = new DateTime(req.EndTime.ToUniversalTime().Ticks, DateTimeKind.Utc);
             var all = ObservationRepository.ObservationsFromDatabase(utcStartTime, utcEndTime);
             return all;
         }
