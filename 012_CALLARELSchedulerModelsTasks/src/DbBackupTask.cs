@@ -46,11 +46,18 @@ namespace CALLAREL.Scheduler.Models.Tasks
 
             _callarelFolder = appSettings.GetApplicationSetting("DefaultCALLARELFolder");
             string backupFolder = AppSettingsManager.ReadSetting("BackupFolder", "Backup\\db");
-            // If DefaultCALLARELFolder is null, Path.Combine throws, so the task fails to construct
-            // rather than entering Error.
-            _backupFolder = Path.Combine(_callarelFolder, backupFolder);
-            if(!Directory.Exists(_backupFolder))
-                Directory.CreateDirectory(_backupFolder);
+            // A missing DefaultCALLARELFolder leaves the task in Error instead of failing to construct.
+            if(string.IsNullOrEmpty(_callarelFolder))
+            {
+                _logger.Warn("DbBackupTask cannot run because required app setting 'DefaultCALLARELFolder' is missing or empty.");
+                State = ScheduledTaskState.Error;
+            }
+            else
+            {
+                _backupFolder = Path.Combine(_callarelFolder, backupFolder);
+                if(!Directory.Exists(_backupFolder))
+                    Directory.CreateDirectory(_backupFolder);
+            }
 
             //Read connection
             string connectioNString = ConnectionStringManager.Get("callarelEntities");
@@ -274,8 +281,8 @@ namespace CALLAREL.Scheduler.Models.Tasks
 
             _logger.Info("Starting DB backup dump to file " + outputFile);
             // Only stderr is redirected. Reading it to the end before the using block closes also
-            // waits for mysqldump to close its stream. Exit codes are not checked, so a failure
-            // shows only in the logged stderr.
+            // waits for mysqldump to close its stream. A non-zero exit code throws, so no zip is
+            // created from a failed dump.
             using(Process p = Process.Start(info))
             {
                 using(StreamReader errOut = p.StandardError)
@@ -292,6 +299,9 @@ namespace CALLAREL.Scheduler.Models.Tasks
                         _logger.Error(message);
                     }
                 }
+                p.WaitForExit();
+                if(p.ExitCode != 0)
+                    throw new InvalidOperationException("mysqldump exited with code " + p.ExitCode + " while dumping to file " + outputFile);
             }
             _logger.Trace("DB backup dump tofile " + outputFile + " complete");
         }
