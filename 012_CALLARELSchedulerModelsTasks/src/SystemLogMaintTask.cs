@@ -52,9 +52,9 @@ namespace CALLAREL.Scheduler.Models.Tasks
                 if(Int32.TryParse(daysDbString, out int daysDb))
                     _daysToKeepDB = daysDb;
 
-            // Reached even when DefaultCALLARELFolder is missing. A null value throws here, so
-            // construction fails.
-            _logsFolder = Path.Combine(callarelFolder, "Logs");
+            // Reached even when DefaultCALLARELFolder is missing. The logs folder is then left
+            // null and the task stays in the Error state.
+            _logsFolder = string.IsNullOrEmpty(callarelFolder) ? null : Path.Combine(callarelFolder, "Logs");
             _logRepo = logRepo;
         }
 
