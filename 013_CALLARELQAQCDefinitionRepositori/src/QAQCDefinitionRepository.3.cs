@@ -77,11 +77,10 @@ namespace CALLAREL.QAQCDefinitionRepositories
                         continue;
                     }
 
-                    // A check is dropped when any of its parameters points at a field still in the
-                    // selected set, so every selected leaf field gets a fresh check in the
-                    // creation pass below; for such a check the update loop that follows never
-                    // finds a match, because it only runs over checks left after this removal.
-                    if (rangeCheck.QualityParameters.Any(p => selectedDataFieldIds.Contains(p.ParameterBaseDataField.ParameterBaseId)))
+                    // A check is dropped when none of its parameters points at a field still in the
+                    // selected set; the checks that remain are kept and brought up to date by the
+                    // update loop that follows.
+                    if (!rangeCheck.QualityParameters.Any(p => selectedDataFieldIds.Contains(p.ParameterBaseDataField.ParameterBaseId)))
                     {
                         defsToDelete.Add(rangeCheck);
                     }
