@@ -124,10 +124,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
 		{
 			get
 			{
-				using(var entity = new callarelEntities())
-				{
-					return entity;
-				}
+				return new callarelEntities();
 			}
 		}
 	}
