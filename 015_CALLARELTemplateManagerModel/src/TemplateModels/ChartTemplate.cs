@@ -11,6 +11,7 @@ using CALLAREL.TemplateManagerModel.ViewModels;
 using CALLAREL.TemplateManagerModel.ViewModels.Charts;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -84,14 +85,14 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                             {
                                 // An unparsable Min leaves the axis minimum as it was, null by
                                 // default, which leaves the range open.
-                                if (double.TryParse(min.Value, out double d))
+                                if (double.TryParse(min.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double d))
                                     _axisYMin = d;
                             }
 
                             XAttribute? max = primary.Attribute("Max");
                             if (max != null)
                             {
-                                if (double.TryParse(max.Value, out double d))
+                                if (double.TryParse(max.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double d))
                                     _axisYMax = d;
                             }
 
@@ -107,17 +108,17 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                                     if (plotBand != null)
                                     {
                                         var plotAttr = plotBand.Attribute("To");
-                                        // To, From and Color are read without a null check, so a
-                                        // band element missing one of them throws.
-                                        if (double.TryParse(plotAttr.Value, out var plotTo))
+                                        // A missing To, From or Color leaves that band value at
+                                        // its default.
+                                        if (double.TryParse(plotAttr?.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var plotTo))
                                             newPlot.To = plotTo;
 
                                         plotAttr = plotBand.Attribute("From");
-                                        if (double.TryParse(plotAttr.Value, out var plotFrom))
+                                        if (double.TryParse(plotAttr?.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var plotFrom))
                                             newPlot.From = plotFrom;
 
                                         plotAttr = plotBand.Attribute("Color");
-                                        newPlot.Color = plotAttr.Value;
+                                        newPlot.Color = plotAttr?.Value;
                                     }
 
                                     _plotBandsY.Add(newPlot);
@@ -139,14 +140,14 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                             XAttribute? min = secondary.Attribute("Min");
                             if (min != null)
                             {
-                                if (double.TryParse(min.Value, out double d))
+                                if (double.TryParse(min.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double d))
                                     _axisY2Min = d;
                             }
 
                             XAttribute? max = secondary.Attribute("Max");
                             if (max != null)
                             {
-                                if (double.TryParse(max.Value, out double d))
+                                if (double.TryParse(max.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double d))
                                     _axisY2Max = d;
                             }
 
@@ -162,15 +163,15 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                                     if (plotBand != null)
                                     {
                                         var plotAttr = plotBand.Attribute("To");
-                                        if (double.TryParse(plotAttr.Value, out var plotTo))
+                                        if (double.TryParse(plotAttr?.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var plotTo))
                                             newPlot.To = plotTo;
 
                                         plotAttr = plotBand.Attribute("From");
-                                        if (double.TryParse(plotAttr.Value, out var plotFrom))
+                                        if (double.TryParse(plotAttr?.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var plotFrom))
                                             newPlot.From = plotFrom;
 
                                         plotAttr = plotBand.Attribute("Color");
-                                        newPlot.Color = plotAttr.Value;
+                                        newPlot.Color = plotAttr?.Value;
                                     }
 
                                     _plotBandsY2.Add(newPlot);
