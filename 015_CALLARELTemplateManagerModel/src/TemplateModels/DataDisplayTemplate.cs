@@ -131,7 +131,7 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                 }).ToList();
                 
                 // Icon has changed
-                if ((viewModel.Icon != null) || ((viewModel.Icon != null) && (viewModel.Icon.FileSize != 0) && (viewModel.Icon.FileName != "No file")))
+                if ((viewModel.Icon != null) && (viewModel.Icon.FileSize != 0) && (viewModel.Icon.FileName != "No file"))
                 {
                     // The stored file is deleted only when its hash differs. The matching file is
                     // then looked up in files and re-added, which may be null when no uploaded
@@ -181,8 +181,7 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
         }
 
         /// <summary>
-        /// Results from the base validation always gain one extra Critical error with a fixed
-        /// message.
+        /// Returns the results from the base validation.
         /// </summary>
         public override ICollection<TemplateValidationError> ValidateViewModel(EditableTemplateViewModel viewModelIn, TemplateValidation validation)
         {
@@ -198,7 +197,6 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                 Resolutions=new[] { "Resolution 1", "Resolution 2"},
                 TargetID = System.Guid.Empty
             };
-            result.Add(dummyError);
             return result;
         }
    }
