@@ -3,6 +3,7 @@ using CALLAREL.CFEModel.Models;
 using CALLAREL.ElroDor.Interfaces;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using CALLAREL.TemplateManagerModel.ViewModels;
@@ -147,11 +148,11 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                         var scaleRange = new GaugeScaleRange();
                         if (rangeElement?.Attribute("To") != null)
                         {
-                            scaleRange.To = double.Parse(rangeElement.Attribute("To").Value);
+                            scaleRange.To = double.Parse(rangeElement.Attribute("To").Value, CultureInfo.InvariantCulture);
                         }
                         if (rangeElement?.Attribute("From") != null)
                         {
-                            scaleRange.From = double.Parse(rangeElement.Attribute("From").Value);
+                            scaleRange.From = double.Parse(rangeElement.Attribute("From").Value, CultureInfo.InvariantCulture);
                         }
                         if (rangeElement?.Attribute("Color") != null)
                         {
@@ -168,8 +169,8 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
 
 
         /// <summary>
-        /// Numeric attributes are parsed with the current culture, so the decimal separator in
-        /// stored values must match the culture in use when loading.
+        /// Numeric attributes are parsed with the invariant culture, so stored values load the
+        /// same whatever culture is in use when loading.
         /// </summary>
         protected GaugeScale GetScale(XElement scaleElement, GaugeScale scale)
         {
@@ -178,22 +179,22 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
 
                 if (scaleElement.Attribute("Max") != null)
                 {
-                    scale.Max = double.Parse(scaleElement.Attribute("Max").Value);
+                    scale.Max = double.Parse(scaleElement.Attribute("Max").Value, CultureInfo.InvariantCulture);
                 }
 
                 if (scaleElement.Attribute("Min") != null)
                 {
-                    scale.Min = double.Parse(scaleElement.Attribute("Min").Value);
+                    scale.Min = double.Parse(scaleElement.Attribute("Min").Value, CultureInfo.InvariantCulture);
                 }
 
                 if (scaleElement.Attribute("MajorUnit") != null)
                 {
-                    scale.MajorUnit = double.Parse(scaleElement.Attribute("MajorUnit").Value);
+                    scale.MajorUnit = double.Parse(scaleElement.Attribute("MajorUnit").Value, CultureInfo.InvariantCulture);
                 }
 
                 if (scaleElement.Attribute("MinorUnit") != null)
                 {
-                    scale.MinorUnit = double.Parse(scaleElement.Attribute("MinorUnit").Value);
+                    scale.MinorUnit = double.Parse(scaleElement.Attribute("MinorUnit").Value, CultureInfo.InvariantCulture);
                 }
 
 
@@ -207,12 +208,12 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
 
                 if (scaleElement.Attribute("RangeDistance") != null)
                 {
-                    scale.RangeDistance = double.Parse(scaleElement.Attribute("RangeDistance").Value);
+                    scale.RangeDistance = double.Parse(scaleElement.Attribute("RangeDistance").Value, CultureInfo.InvariantCulture);
                 }
 
                 if (scaleElement.Attribute("RangeSize") != null)
                 {
-                    scale.RangeSize = double.Parse(scaleElement.Attribute("RangeSize").Value);
+                    scale.RangeSize = double.Parse(scaleElement.Attribute("RangeSize").Value, CultureInfo.InvariantCulture);
                 }
 
 
