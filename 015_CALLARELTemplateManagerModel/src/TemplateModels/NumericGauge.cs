@@ -6,6 +6,7 @@ using CALLAREL.TemplateManagerModel.ViewModels;
 using CALLAREL.TemplateManagerModel.ViewModels.Gauges;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -58,8 +59,8 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                     if (indicatorEl.Attribute("Color") != null) _model.Color = indicatorEl.Attribute("Color").Value;
                     if (indicatorEl.Attribute("Font") != null) _model.Font = indicatorEl.Attribute("Font").Value;
                     if (indicatorEl.Attribute("FontSize") != null) _model.FontSize = Int32.Parse(indicatorEl.Attribute("FontSize").Value);
-                    if (indicatorEl.Attribute("Min") != null) _model.Min = Double.Parse(indicatorEl.Attribute("Min").Value);
-                    if (indicatorEl.Attribute("Max") != null) _model.Max = Double.Parse(indicatorEl.Attribute("Max").Value);
+                    if (indicatorEl.Attribute("Min") != null) _model.Min = Double.Parse(indicatorEl.Attribute("Min").Value, CultureInfo.InvariantCulture);
+                    if (indicatorEl.Attribute("Max") != null) _model.Max = Double.Parse(indicatorEl.Attribute("Max").Value, CultureInfo.InvariantCulture);
                     // Decimals, Precision and Exponential are checked in this order. If more than
                     // one is present, the last one found sets FormatType, which ends up 3 when
                     // Exponential is present.
