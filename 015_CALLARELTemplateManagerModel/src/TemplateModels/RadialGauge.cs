@@ -286,7 +286,7 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                                     if ((pointerEl).Attribute("CapColor") != null)
                                         radialScalePointer.CapColor = (pointerEl).Attribute("CapColor").Value;
                                     if ((pointerEl).Attribute("CapSize") != null)
-                                        radialScalePointer.CapSize = Double.Parse((pointerEl).Attribute("CapSize").Value);
+                                        radialScalePointer.CapSize = Double.Parse((pointerEl).Attribute("CapSize").Value, System.Globalization.CultureInfo.InvariantCulture);
                                     if ((pointerEl).Attribute("UseThemeColor") != null)
                                         radialScalePointer.UseThemeColor = Boolean.Parse((pointerEl).Attribute("UseThemeColor").Value);
 
@@ -319,10 +319,10 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                             _model.Scale = (RadialScale)GetScale(scaleEl, _model.Scale);
 
                             if (scaleEl.Attribute("StartAngle") != null)
-                                _model.Scale.StartAngle =  Double.Parse(scaleEl.Attribute("StartAngle").Value);
+                                _model.Scale.StartAngle =  Double.Parse(scaleEl.Attribute("StartAngle").Value, System.Globalization.CultureInfo.InvariantCulture);
 
                             if(scaleEl.Attribute("EndAngle") != null)
-                                _model.Scale.EndAngle =  Double.Parse(scaleEl.Attribute("EndAngle").Value);
+                                _model.Scale.EndAngle =  Double.Parse(scaleEl.Attribute("EndAngle").Value, System.Globalization.CultureInfo.InvariantCulture);
 
 
                         }
