@@ -128,7 +128,7 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
             XDocument xDoc = new XDocument();
             XDocument xout = xDoc;
             xout.Add(new XElement("ScreenLayout",
-                new XAttribute("id", Id.ToString("D")), new XAttribute("displayName", Name)));
+                new XAttribute("id", Id.ToString("D")), new XAttribute("displayName", Name ?? string.Empty)));
             foreach (ScreenLayoutWindow curWin in Windows)
             {
                 XElement winRoot = new XElement("Window",
