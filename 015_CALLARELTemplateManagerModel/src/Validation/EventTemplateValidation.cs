@@ -139,7 +139,7 @@ namespace CALLAREL.TemplateManagerModel.Validation
                             new EventTemplateValidationError(null, null, ErrorLevel.Warning)
                             {
                                 ComponentName = "Global Meta Item",
-                                ErrorMessage = String.Format($"Source for Global Meta Item (" + curGMI.Name + ") not found"),
+                                ErrorMessage = String.Format("Source for Global Meta Item ({0}) not found", curGMI.Name),
                                 FriendlyName = "Source",
                                 Level = ErrorLevel.Warning,
                                 PropertyName = "Source",
@@ -150,7 +150,7 @@ namespace CALLAREL.TemplateManagerModel.Validation
                     this._errors.Add(new EventTemplateValidationError(null, null, ErrorLevel.Warning)
                     {
                         ComponentName = "Global Meta Item",
-                        ErrorMessage = String.Format(curGMI.Name + " does not have a specified source"),
+                        ErrorMessage = String.Format("{0} does not have a specified source", curGMI.Name),
                         FriendlyName = "Source",
                         Level = ErrorLevel.Warning,
                         PropertyName = "Source",
