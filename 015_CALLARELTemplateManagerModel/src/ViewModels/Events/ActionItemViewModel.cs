@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -95,7 +96,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
                     Clip = new AudioClip { FileName = curMedEl.Attribute("audio-clip-file")?.Value},
                     Delay = TimeSpan.FromTicks(Convert.ToInt64(curMedEl.Attribute("time-delay-ticks").Value)),
                     ExecutionOrder = int.Parse(curMedEl.Attribute("execution-order").Value),
-                    IncrementBy = double.Parse(curMedEl.Attribute("increment-by").Value),
+                    IncrementBy = double.Parse(curMedEl.Attribute("increment-by").Value, CultureInfo.InvariantCulture),
                     WebHookURL = curMedEl.Attribute("web-hook-url")?.Value,
                     ReplacementValue = curMedEl.Attribute("replacement-value").Value,
                     TypeOfAction = (ActionItemViewModel.ActionVM.AutomationActionType)Enum.Parse(typeof(ActionItemViewModel.ActionVM.AutomationActionType), curMedEl.Attribute("target-type").Value),
@@ -131,7 +132,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
                                                                 new XAttribute("execution-order", curOption.ExecutionOrder),
                                                                 new XAttribute("increment-by", curOption.IncrementBy),
                                                                 new XAttribute("web-hook-url", curOption.WebHookURL ?? ""),
-                                                                new XAttribute("replacement-value", curOption.ReplacementValue),
+                                                                new XAttribute("replacement-value", curOption.ReplacementValue ?? ""),
                                                                 new XAttribute("time-delay-ticks", curOption.Delay.Ticks),
                                                                 new XAttribute("target-type", curOption.TypeOfAction.ToString()),
                                                                 new XAttribute("audio-clip-file", curOption.Clip?.FileName ?? ""),
