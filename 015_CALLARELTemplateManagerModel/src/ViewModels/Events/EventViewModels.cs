@@ -151,7 +151,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
         {
             return new XAttribute[] {
                     new XAttribute("id", ID.ToString()),
-                    new XAttribute("name", Name),
+                    new XAttribute("name", Name ?? string.Empty),
                     new XAttribute("name-position", NamePosition.ToString()),
                     new XAttribute("display-order", DisplayOrder.ToString())
                     };
