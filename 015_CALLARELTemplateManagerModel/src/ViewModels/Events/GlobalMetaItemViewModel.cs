@@ -35,10 +35,11 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
         /// </summary>
         public GlobalMetaItemViewModel(XElement xmlToLoad, ElroDor.Interfaces.IDeviceConfigurationRepository configuration) : base(xmlToLoad)
         {
+            Source = new DTObj<Guid>();
             LoadXml(xmlToLoad);
 
-            // If there is no SourceGMI node, LoadXml leaves Source unset, so the Source.ID access
-            // throws.
+            // If there is no SourceGMI node, LoadXml leaves Source empty, so the name lookup is
+            // skipped.
             if (Source.ID != Guid.Empty)
             {
                 // A null current configuration is handled the same way as an ID that is not in it.
