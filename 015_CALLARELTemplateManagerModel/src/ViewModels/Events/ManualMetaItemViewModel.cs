@@ -272,7 +272,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
                     new XElement("SelectableOptions", this.SelectableOptions
                         .Select(curOption => new XElement("Option",
                             new XAttribute("display-order", curOption.DisplayOrder.ToString()),
-                            curOption.Item.ToString()))
+                            curOption.Item == null ? "" : curOption.Item.ToString()))
                         .ToList()));
             }
 
