@@ -93,7 +93,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
                 new XAttribute(XName.Get("min"), Min.ToString()),
                 new XAttribute(XName.Get("max"), Max.ToString()),
                 new XAttribute(XName.Get("orientation"), Orientation),
-                new XAttribute(XName.Get("display-text"), DisplayText),
+                new XAttribute(XName.Get("display-text"), DisplayText ?? String.Empty),
                 new XAttribute(XName.Get("embedded-button-id"), EmbeddedInButtonID.ToString()),
                 UIAttributes.GetXml()
                 );
