@@ -52,6 +52,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
         {
             // Runs after the base constructor, so ID and Name are already set for the log messages
             // below.
+            Source = new DTObj<Guid>();
             LoadXml(xmlToLoad);
 
             // An empty source ID skips the name lookup; validation reports it as a missing source.
