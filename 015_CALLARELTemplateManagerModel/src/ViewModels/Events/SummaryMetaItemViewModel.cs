@@ -319,17 +319,17 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
 
                         // An ID that is not a device config model is taken to be a meta item; a
                         // SensorMetaItemViewModel is replaced by its underlying datafield ID so
-                        // the GNSS lookup sees the real Lat/Lon definition. First throws if the ID
-                        // is not among the meta items either.
+                        // the GNSS lookup sees the real Lat/Lon definition. An ID that is not
+                        // among the meta items either, such as a DataHub category source, is kept.
                         if (!container.DevCfg.ConfigModels.ContainsKey(src1ID))
                         {
-                            SensorMetaItemViewModel mic = container.ViewModel.Categories.First(cat => cat.Category == ElementCategoryViewModel.ElementCategory.MetaItems).Items.First(curMI => curMI.ID == src1ID) as SensorMetaItemViewModel;
+                            SensorMetaItemViewModel mic = container.ViewModel.Categories.First(cat => cat.Category == ElementCategoryViewModel.ElementCategory.MetaItems).Items.FirstOrDefault(curMI => curMI.ID == src1ID) as SensorMetaItemViewModel;
                             if (mic != null)
                                 src1ID = mic.Source.ID;
                         }
                         if (!container.DevCfg.ConfigModels.ContainsKey(src2ID))
                         {
-                            SensorMetaItemViewModel mic = container.ViewModel.Categories.First(cat => cat.Category == ElementCategoryViewModel.ElementCategory.MetaItems).Items.First(curMI => curMI.ID == src2ID) as SensorMetaItemViewModel;
+                            SensorMetaItemViewModel mic = container.ViewModel.Categories.First(cat => cat.Category == ElementCategoryViewModel.ElementCategory.MetaItems).Items.FirstOrDefault(curMI => curMI.ID == src2ID) as SensorMetaItemViewModel;
                             if (mic != null)
                                 src2ID = mic.Source.ID;
                         }
@@ -379,13 +379,13 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
 
                             if (!container.DevCfg.ConfigModels.ContainsKey(src3ID))
                             {
-                                SensorMetaItemViewModel mic = container.ViewModel.Categories.First(cat => cat.Category == ElementCategoryViewModel.ElementCategory.MetaItems).Items.First(curMI => curMI.ID == src3ID) as SensorMetaItemViewModel;
+                                SensorMetaItemViewModel mic = container.ViewModel.Categories.First(cat => cat.Category == ElementCategoryViewModel.ElementCategory.MetaItems).Items.FirstOrDefault(curMI => curMI.ID == src3ID) as SensorMetaItemViewModel;
                                 if (mic != null)
                                     src3ID = mic.Source.ID;
                             }
                             if (!container.DevCfg.ConfigModels.ContainsKey(src4ID))
                             {
-                                SensorMetaItemViewModel mic = container.ViewModel.Categories.First(cat => cat.Category == ElementCategoryViewModel.ElementCategory.MetaItems).Items.First(curMI => curMI.ID == src4ID) as SensorMetaItemViewModel;
+                                SensorMetaItemViewModel mic = container.ViewModel.Categories.First(cat => cat.Category == ElementCategoryViewModel.ElementCategory.MetaItems).Items.FirstOrDefault(curMI => curMI.ID == src4ID) as SensorMetaItemViewModel;
                                 if (mic != null)
                                     src4ID = mic.Source.ID;
                             }
@@ -672,10 +672,10 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
                     }
                     else
                     {
-                        // First throws if src.ID is neither a device config model nor a meta item,
-                        // for example a DataHub category source, even though the numeric check
-                        // above has already reported it.
-                        IElementItemViewModel srcMI = container.ViewModel.Categories.First(cat => cat.Category == ElementCategoryViewModel.ElementCategory.MetaItems).Items.First(curMI => curMI.ID == src.ID);
+                        // FirstOrDefault gives null if src.ID is neither a device config model nor a
+                        // meta item, for example a DataHub category source; that is reported below
+                        // as a non-polar source.
+                        IElementItemViewModel srcMI = container.ViewModel.Categories.First(cat => cat.Category == ElementCategoryViewModel.ElementCategory.MetaItems).Items.FirstOrDefault(curMI => curMI.ID == src.ID);
                         if(!(srcMI is ManualMetaItemViewModel<int>) && !(srcMI is ManualMetaItemViewModel<double>))
                         {
                             if (!(srcMI is SensorMetaItemViewModel) || !container.ViewModel.PolarDataFields.Any(curPDF => curPDF.ID == (srcMI as SensorMetaItemViewModel).Source.ID))
