@@ -15,11 +15,12 @@ namespace CALLAREL.ACQ.MathFunctions {
         }
 
         /// <summary>
-        /// Components comes from the chained constructor with two NaN entries.
+        /// Components holds one NaN entry per dimension.
         /// </summary>
         public Vector(int dimension)
             : this(Guid.NewGuid(), Guid.NewGuid()) {
             this._dimension = dimension;
+            this.Components = Enumerable.Repeat(double.NaN, dimension).ToList();
         }
 
         private DateTime _timeStamp;
@@ -68,13 +69,13 @@ namespace CALLAREL.ACQ.MathFunctions {
 
         public Vector(params double[] components) {
             this._dimension = components.Length;
-            this.Components = new List<double>(2);
+            this.Components = new List<double>(components);
             this._timeStamp = DateTime.MinValue;
         }
 
         public Vector(DateTime timeStamp, params double[] components) {
             this._dimension = components.Length;
-            this.Components = new List<double>(2);
+            this.Components = new List<double>(components);
             this._timeStamp = timeStamp;
         }
 
@@ -159,6 +160,9 @@ namespace CALLAREL.ACQ.MathFunctions {
                 this._polarAngle = this._values[this._polarAngleGuid] = value;
                 this.Components[0] = this._magnitude * Math.Sin(this._polarAngle) * Math.Cos(this._azimuthAngle);
                 this.Components[1] = this._magnitude * Math.Sin(this._polarAngle) * Math.Sin(this._azimuthAngle);
+                if (this._dimension > 2) {
+                    this.Components[2] = this._magnitude * Math.Cos(this._polarAngle);
+                }
             }
         }
 
