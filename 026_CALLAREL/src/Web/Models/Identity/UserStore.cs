@@ -274,7 +274,7 @@ namespace CALLAREL.Web.Models.Identity
     {
       if (user == null)
         throw new ArgumentNullException(nameof (user));
-      return Task.FromResult<IList<string>>((IList<string>) ((IEnumerable<CALLAREL.LORRAZO.DAL.user_role>) user.user_role).Join((IEnumerable<CALLAREL.LORRAZO.DAL.user_role>) this._db.user_role, (Func<CALLAREL.LORRAZO.DAL.user_role, Guid>) (ur => ur.role_id), (Func<CALLAREL.LORRAZO.DAL.user_role, Guid>) (r => r.role_id), (Func<CALLAREL.LORRAZO.DAL.user_role, CALLAREL.LORRAZO.DAL.user_role, string>) ((ur, r) => r.role.role_name)).ToList<string>());
+      return Task.FromResult<IList<string>>((IList<string>) ((IEnumerable<CALLAREL.LORRAZO.DAL.user_role>) user.user_role).Select<CALLAREL.LORRAZO.DAL.user_role, string>((Func<CALLAREL.LORRAZO.DAL.user_role, string>) (ur => ur.role.role_name)).ToList<string>());
     }
 
     public Task<bool> IsInRoleAsync(CALLAREL.LORRAZO.DAL.user user, string roleName)
