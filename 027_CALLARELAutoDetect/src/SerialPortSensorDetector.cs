@@ -179,7 +179,12 @@ namespace CALLAREL.AutoDetect
                 _detectedMessageRep.DeleteAutoDetectionStatus(comPortName);
 
                 // start a new asynchronous detection task on the interface
-                Task.Run(() => runSinglePortDetectionAsync(serialPort, commonSettingsOnly));
+                Task.Run(() => runSinglePortDetectionAsync(serialPort, commonSettingsOnly)).ContinueWith(t =>
+                {
+                    _logger.Error(t.Exception.GetBaseException(), "Error encountered running single port auto-detection on " + comPortName);
+                    _activeListeners.TryRemove(serialPort, out SerialPortListener rt);
+                    serialPort.SetIsDetectingOff();
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -1097,10 +1102,11 @@ namespace CALLAREL.AutoDetect
             // perform parallel looping on listeners until all are done or an exit is requested
             while (_stopDetection == false && _activePortListeningTasks.Count > 0)
             {
+                Task<List<MessageInterfaceMessage>> completedTask = null;
                 try
                 {
                     // take the first task to complete and grab the port for which it completed
-                    Task<List<MessageInterfaceMessage>> completedTask = await Task.WhenAny(_activePortListeningTasks);
+                    completedTask = await Task.WhenAny(_activePortListeningTasks);
                     // The port is found by task ID, because Task.WhenAny returns only the task
                     // itself.
                     ServerSerialPort taskPort = _taskIdToPort[completedTask.Id];
@@ -1152,6 +1158,14 @@ namespace CALLAREL.AutoDetect
                 catch (Exception ex)
                 {
                     _logger.Error(ex, "Error encountered during serial port sensor auto-detection.");
+                    if (completedTask != null)
+                    {
+                        lock (_locker)
+                        {
+                            _activePortListeningTasks.Remove(completedTask);
+                            _taskIdToPort.Remove(completedTask.Id);
+                        }
+                    }
                 }
             }
 
