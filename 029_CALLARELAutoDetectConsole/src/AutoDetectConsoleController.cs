@@ -38,7 +38,7 @@ namespace CALLAREL.AutoDetect.Console
         internal async Task StartSensorAutoDetectServiceAsync()
         {
             _logger.Info("Console:  Controller requested to start Auto-Detection service.");
-            // Every startup exception is logged as fatal and swallowed, so the caller never sees a
+            // Every startup exception is logged as fatal and rethrown, so the caller sees the
             // failure. With no await inside, the method also finishes before returning.
             try
             {
@@ -61,6 +61,7 @@ namespace CALLAREL.AutoDetect.Console
             catch (Exception exception)
             {
                 _logger.Fatal(exception, "An error was encountered during startup of the Sensor Auto-Detect Console.");
+                throw;
             }
         }
 
