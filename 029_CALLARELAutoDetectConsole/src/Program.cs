@@ -45,9 +45,9 @@ namespace CALLAREL.AutoDetect.Console
             
             try
             {
-                // Not awaited. Startup runs synchronously and logs its own failures, so this catch
-                // does not see them.
-                _controller.StartSensorAutoDetectServiceAsync();
+                // Waited on, so a startup failure, which the controller logs and rethrows, reaches
+                // this catch.
+                _controller.StartSensorAutoDetectServiceAsync().GetAwaiter().GetResult();
                 System.Console.WriteLine("Sensor auto-detection service started.  Enter 'exit' to shut down service.");
             }
             catch(Exception exc)
