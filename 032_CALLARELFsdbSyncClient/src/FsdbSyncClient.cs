@@ -56,8 +56,8 @@ namespace CALLAREL.FsdbSyncClient
 
         /// <summary>
         /// Runs once, before the first use of the type, and reads the shore URL from the database.
-        /// If the setting row is absent, baseUrl is null and EndsWith throws, which leaves the type
-        /// unusable for the life of the process.
+        /// If the setting row is absent, baseUrl is null and no base address is set on the shared
+        /// client.
         /// </summary>
         static FsdbSyncClient()
         {
@@ -76,8 +76,11 @@ namespace CALLAREL.FsdbSyncClient
             // Relative request paths such as "svc/GetStatus/..." replace the last segment of a
             // base path that has no trailing slash. With ".../app/" the request goes to
             // ".../app/svc/GetStatus", and with ".../app" it goes to ".../svc/GetStatus".
-            var baseUrlWithSlash = baseUrl.EndsWith("/") ? baseUrl : baseUrl + "/";
-            FsdbSyncHttpClient.BaseAddress = new Uri(baseUrlWithSlash);
+            if (baseUrl != null)
+            {
+                var baseUrlWithSlash = baseUrl.EndsWith("/") ? baseUrl : baseUrl + "/";
+                FsdbSyncHttpClient.BaseAddress = new Uri(baseUrlWithSlash);
+            }
         }
 
         // Constructor
@@ -540,6 +543,7 @@ namespace CALLAREL.FsdbSyncClient
             {
                 if (disposing)
                 {
+                    StopContinuousSync();
                     // Can be null when the subsystem was disabled at construction.
                     _cancellationTokenSource?.Dispose();
                     if (_fsdbSyncMonitor != null)
