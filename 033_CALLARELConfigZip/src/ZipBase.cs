@@ -261,13 +261,13 @@ namespace CALLAREL.ConfigZip
         /// </summary>
         protected CallarelFileModel getCallarelFileFromZipFile(string filePathAndName)
         {
-            FileInfo fileInfo;
+            FileInfo fileInfo = new FileInfo(filePathAndName);
             byte[] fileData;
             byte[] thumbnailData;
-            GetDataFromDiskFile(filePathAndName, _logger, out fileInfo, out fileData, out thumbnailData);
 
             try
             {
+                GetDataFromDiskFile(filePathAndName, _logger, out fileInfo, out fileData, out thumbnailData);
                 _logger.Trace("Getting Name and ID for zipped file {0}.", fileInfo.Name);
 
                 Guid callarelFileId = Guid.Empty;
