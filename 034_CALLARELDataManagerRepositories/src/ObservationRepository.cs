@@ -65,7 +65,7 @@ namespace CALLAREL.DataManagerRepositories
 
             foreach (var id in sources)
             {
-                var source = ToMessageDefinitionSourceId(id);
+                var source = id is DataFieldCategorySourceId ? id : ToMessageDefinitionSourceId(id);
 
                 IEnumerable<message> messages;
 
@@ -78,9 +78,9 @@ namespace CALLAREL.DataManagerRepositories
                 // message definition.
                 if (dSource != null)
                 {
-                    // Assumes the configuration holds id.Id as a DataFieldDefinitionModel whose
-                    // category has a selected reference model; otherwise this throws.
-                    var catID = ((DataFieldDefinitionModel)_configuration.CurrentDeviceConfiguration.ConfigModels[id.Id]).Category.SelectedRefModel.ID;
+                    // The id of a category source is the category's data hub source id, not a
+                    // config model id, so the category is looked up from it.
+                    var catID = dSource.DataFieldCategoryId;
                     messages = _messageRepository.GetReferenceMessagesForCat(catID, start, end);
                 }
                 else {
@@ -98,7 +98,7 @@ namespace CALLAREL.DataManagerRepositories
 
         public ObservationSet ObservationsFromDatabase(SourceId id, DateTime start, DateTime end)
         {
-            var source = ToMessageDefinitionSourceId(id);
+            var source = id is DataFieldCategorySourceId ? id : ToMessageDefinitionSourceId(id);
 
             IEnumerable<message> messages;
             
@@ -107,11 +107,10 @@ namespace CALLAREL.DataManagerRepositories
             // for the messages associated with the DataFieldCat that this
             // reference is attached to.
             var dSource = source as DataFieldCategorySourceId;
-            // Unlike the array overload, this checks the mapped source, so the category branch
-            // only runs if ToMessageDefinitionSourceId returns a DataFieldCategorySourceId.
+            // A category id is kept unmapped as the source, so the category branch runs for it.
             if (dSource != null)
             {
-                var catID = ((DataFieldDefinitionModel)_configuration.CurrentDeviceConfiguration.ConfigModels[id.Id]).Category.SelectedRefModel.ID;
+                var catID = dSource.DataFieldCategoryId;
                 messages = _messageRepository.GetReferenceMessagesForCat(catID, start, end);
             }
             else
