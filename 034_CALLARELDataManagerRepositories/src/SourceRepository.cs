@@ -106,10 +106,17 @@ namespace CALLAREL.DataManagerRepositories
                 return new SourceId[0];
             }
 
-            // The indexer on ConfigModels is not null-conditional, so an id missing from the
-            // configuration throws rather than returning null.
-            var parentModels = _configurationRepository.CurrentDeviceConfiguration
-                ?.ConfigModels[datafieldId.Id]?.Relationships
+            // An id missing from the configuration is logged and yields an empty array.
+            var deviceConfiguration = _configurationRepository.CurrentDeviceConfiguration;
+            ConfigModel dfModel = null;
+            if (deviceConfiguration != null && !deviceConfiguration.ConfigModels.TryGetValue(datafieldId.Id, out dfModel))
+            {
+                _logger.Warn($"Data field not defined in configuration: {datafieldId.Id} datafieldId");
+
+                return new SourceId[0];
+            }
+
+            var parentModels = dfModel?.Relationships
                 .Where(x => x.Type == RelationshipType.OwnedBy)
                 .Select(y => y.RelatedConfigModel);
 
