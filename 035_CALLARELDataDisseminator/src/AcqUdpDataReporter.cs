@@ -124,9 +124,9 @@ namespace CALLAREL.DataDisseminator
                         }
                     }
                     //  Check for removals
-                    foreach (var deadId in Broadcasts.Keys.Except(config.Select(bm => bm.ID)))
+                    foreach (var deadId in Broadcasts.Keys.Except(config.Select(bm => bm.ID)).ToList())
                     {
-                        // Except materialises its first source before it yields anything. That is
+                        // ToList copies the IDs to remove before the loop starts. That is
                         // why Broadcasts can be changed inside this loop without an enumeration
                         // error.
                         Broadcasts.Remove(deadId);
