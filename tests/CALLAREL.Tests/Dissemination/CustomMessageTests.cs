@@ -150,7 +150,7 @@ namespace CALLAREL.Tests.Dissemination
                 udp.Dispose();
             }
 
-            // The file output keeps a well-formed XML file, a new one on each open.
+            // The file output keeps a well-formed XML or JSON file, a new one on each open.
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             try
             {
@@ -161,6 +161,15 @@ namespace CALLAREL.Tests.Dissemination
                 file.Dispose();
                 var written = System.Xml.Linq.XDocument.Load(Directory.GetFiles(folder).Single());
                 Assert.Equal(2, written.Root.Elements("CALLARELCustomMessage").Count());
+
+                // A JSON file holds one array of the messages.
+                var jsonFile = new FileOutput(Guid.NewGuid(), PackagingFormats.JSON, new FileCustomMessageOutput { FilePath = Path.Combine(folder, "json", "messages") });
+                jsonFile.Open();
+                jsonFile.Send("{\"a\":1}");
+                jsonFile.Send("{\"a\":2}");
+                jsonFile.Dispose();
+                var array = JArray.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(folder, "json")).Single()));
+                Assert.Equal(new[] { 1, 2 }, array.Select(t => (int)t["a"]));
             }
             finally
             {

@@ -11,6 +11,7 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
         #region Fields
 
         private StreamWriter _fileStream;
+        private bool _jsonHasItems;
 
         #endregion Fields
 
@@ -91,10 +92,11 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
                 }
                 else if (OutputRef.FilePath.EndsWith("json", StringComparison.CurrentCultureIgnoreCase))//JSON
                 {
-                    // The JSON skeleton is "[", CRLF, ",", CRLF, "]". Each append removes the last
-                    // 3 characters (CRLF plus "]") and writes "," plus the message plus CRLF plus
-                    // "]".
-                    _fileStream.Write("[\r\n,\r\n]");
+                    // The JSON skeleton is "[", CRLF, "]". Each append removes the last
+                    // 3 characters (CRLF plus "]") and writes "," (except before the first
+                    // message) plus the message plus CRLF plus "]".
+                    _fileStream.Write("[\r\n]");
+                    _jsonHasItems = false;
                 }
 
                 IsOpen = true;
@@ -154,7 +156,9 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
 
                     if (OutputRef.FilePath.EndsWith("json", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        _fileStream.Write(",");
+                        if (_jsonHasItems)
+                            _fileStream.Write(",");
+                        _jsonHasItems = true;
                     }
 
                     _fileStream.Write(msg);
