@@ -105,6 +105,7 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
             // Every address binds the same port, so a port already in use fails each bind
             // separately and each failure calls Close.
             IPEndPoint localEndPoint = new IPEndPoint(ipAddress, OutputRef.Port);
+            CancellationTokenSource cancelTokenSrc = _cancelTokenSrc;
             Socket listener = null;
             lock (OutputRef)
             {
@@ -121,7 +122,7 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
                 IsOpen = true;
                 // One accept is pending at a time; the loop waits on _allDone and checks for
                 // cancellation after each accepted connection or after Close sets the event.
-                while (_cancelTokenSrc.IsCancellationRequested == false)
+                while (cancelTokenSrc.IsCancellationRequested == false)
                 {
                     // Set the event to nonsignaled state.
                     _allDone.Reset();
