@@ -52,12 +52,13 @@ namespace CALLAREL.DataDisseminator.NCEI
             if (!Directory.Exists(rawDataDirectory)) { return rawfiles; }
 
             var parser = RawFileParserFactory.CreateRawFileParser(outputFileNameFormat);
-            // "*.CALC.log" also matches "*.TW.CALC.log", so the second pass adds those files again
-            // and they appear twice.
+            // "*.CALC.log" also matches "*.TW.CALC.log", so those files are skipped here and
+            // added by the second pass.
             var rawFiles = Directory.EnumerateFiles(rawDataDirectory, "*.CALC.log", SearchOption.AllDirectories);
 
             foreach (var file in rawFiles)
             {
+                if (file.EndsWith(".TW.CALC.log", StringComparison.OrdinalIgnoreCase)) { continue; }
                 if (parser.TryParse(file, out RawFile rawFile))
                 {
                     if (rawFile.Timestamp >= startDate && rawFile.Timestamp <= endDate) { rawfiles.Add(rawFile); }
