@@ -42,19 +42,14 @@ namespace CALLAREL.DataDisseminator
             _currentSensorValues.AddOrUpdate(obs.Source.Id, obs, (key, oldValue) => obs);
         }
         /// <summary>
-        /// The read and the write of the count are separate steps. Two Register calls running at
-        /// once for the same ID can lose an increment. A duplicate ID within one array is counted
+        /// The count for each ID is incremented atomically. A duplicate ID within one array is counted
         /// twice.
         /// </summary>
         public override void Register(SourceId[] ids, Action<bool> callback)
         {
             foreach (var id in ids.Select(s => s.Id))
             {
-                int curCount;
-                if (_currentlyMonitoredCounts.TryGetValue(id, out curCount))
-                    curCount++;
-                else curCount = 1;
-                _currentlyMonitoredCounts.AddOrUpdate(id, curCount, (key, oldValue) => curCount);
+                _currentlyMonitoredCounts.AddOrUpdate(id, 1, (key, oldValue) => oldValue + 1);
             }
             base.Register(ids, callback);
         }
@@ -68,9 +63,7 @@ namespace CALLAREL.DataDisseminator
         {
             foreach (var id in ids)
             {
-                int curCount;
-                _currentlyMonitoredCounts.TryGetValue(id.Id, out curCount);
-                curCount--;
+                int curCount = _currentlyMonitoredCounts.AddOrUpdate(id.Id, -1, (key, oldValue) => oldValue - 1);
                 if (curCount == 0)
                 {
                     _logger.Info($"All references to sensor {id.Id} have been de-registered, removing it from the in-memory dictionaries");
@@ -79,8 +72,6 @@ namespace CALLAREL.DataDisseminator
                     _currentSensorValues.TryRemove(id.Id, out obs);
                     base.Deregister(new SourceId[] { id.Clone() });
                 }
-                else
-                    _currentlyMonitoredCounts.AddOrUpdate(id.Id, curCount, (key, oldValue) => curCount);
             }
         }
         /// <summary>
