@@ -19,7 +19,7 @@ namespace CALLAREL.VesselProfileModel
 
         /// <summary>
         /// The range accepts six-digit values from 100000 up, despite the seven-digit message. The
-        /// constructor's default of 0 falls outside it.
+        /// constructor leaves it empty, which the range check accepts.
         /// </summary>
         [Display(Name = "IMO Number", Description = "The number issued by the International Maritime Organization(e.g. 8717283) to uniquely identify the vessel.This number stays with the vessel even if the name and call sign are changed.")]
         [Range(100000, 9999999, ErrorMessage = "IMO Number is a seven-digit number.")]
@@ -54,15 +54,15 @@ namespace CALLAREL.VesselProfileModel
         public int? DataReportingInterval { get; set; }
 
         /// <summary>
-        /// The defaults here are what a new form shows; a zero IMO number fails the Range check
-        /// unless it is changed or cleared.
+        /// The defaults here are what a new form shows; the IMO number starts empty so the
+        /// optional field passes the Range check.
         /// </summary>
         public VesselInformation()
         {
             Name = "";
             TypeCode = "RV";
             CallSign = "";
-            IMONumber = 0;
+            IMONumber = null;
             RecruitingCountryId = 188;
             OperatingCountryId = 188;
             HomePortId = 4198;
