@@ -91,13 +91,12 @@ namespace CALLAREL.QAQCModel.Definitions
             if (ReferenceEquals(this, y)) return true;
             if (y == null) return false;
 
-            // A non-argument object makes the cast null and throws. Severity is compared with ==,
-            // which compares references because QualitySeverity overrides Equals but not the
-            // operator.
+            // A non-argument object makes the cast null and throws. Severity is compared with
+            // Equals because QualitySeverity overrides Equals but not the operator.
             return (QualityDefinitionId == (y as QualityFunctionArgument).QualityDefinitionId) &&
                 (ArgumentId == (y as QualityFunctionArgument).ArgumentId) &&
                 (ArgumentValue == (y as QualityFunctionArgument).ArgumentValue) &&
-                QualitySeverity == (y as QualityFunctionArgument).QualitySeverity &&
+                Equals(QualitySeverity, (y as QualityFunctionArgument).QualitySeverity) &&
                 (FunctionParameterId == (y as QualityFunctionArgument).FunctionParameterId);
 
         }
