@@ -53,7 +53,7 @@ namespace CALLAREL.QAQCModel.Definitions
                 QualityInputCategoryId = inputcategory.quality_input_category_id,
                 QualityInputCategoryName = inputcategory.quality_input_category_name
             };
-            switch (parameter.quality_function_parameter.quality_input_category_id)
+            switch (parameter.quality_function_parameter?.quality_input_category_id ?? inputcategory.quality_input_category_id)
             {
                 case (int)QualityInputCategories.DataField:
                     Guid messageId = Guid.Empty;
