@@ -20,7 +20,7 @@ namespace RENVARIA.Common.Encryption
 
         public static string ComputeSaltedHash(this SecureString sensitiveString, int salt)
         {
-            ASCIIEncoding encoder = new ASCIIEncoding();
+            UTF8Encoding encoder = new UTF8Encoding();
             byte[] data = encoder.GetBytes(sensitiveString.ConvertToInsecureString());
             byte[] saltBytes = new byte[4];
 
@@ -56,7 +56,7 @@ namespace RENVARIA.Common.Encryption
 
         public static string ComputeHash(this SecureString sensitiveString)
         {
-            var data = Encoding.ASCII.GetBytes(sensitiveString.ConvertToInsecureString());
+            var data = Encoding.UTF8.GetBytes(sensitiveString.ConvertToInsecureString());
             data = new SHA256Managed().ComputeHash(data);
             return Convert.ToBase64String(data);
         }
