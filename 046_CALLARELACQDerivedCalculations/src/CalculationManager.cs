@@ -113,6 +113,14 @@ namespace CALLAREL.ACQ.DerivedCalculations
         /// </summary>
         private void ProcessCalculationModels()
         {
+            _derivedMessageDefModels.Clear();
+            _sequence.Clear();
+            _evaluatorGroups.Clear();
+            _baseMessages.Clear();
+            _evaluators.Clear();
+            _baseFieldModels.Clear();
+            _derivedFieldModels.Clear();
+            _derivedBaseFieldMessageModels.Clear();
             GetDerivedMessageDefModels();
             SortAndGroupCalculationsByDependencies();
         }
