@@ -374,7 +374,8 @@ using CALLAREL.CFEModel.Models;
                             // this is a statisitcal calculation
                             if (isVector)
                             {
-                                calculationString = "derivedVector = " + statisticalCalculation.Function + "(";
+                                vectorName = "_vector_" + calculationModel.ID.ToString().Replace("-", string.Empty);
+                                calculationString = "vector = " + statisticalCalculation.Function + "(";
                             }
                             else
                             {
@@ -779,7 +780,7 @@ using CALLAREL.CFEModel.Models;
             foreach (var derivedMessage in evaluator.DerivedMessageDefModels)
             {
                 _code.Add("                 case \"" + derivedMessage.ID + "\":");
-                WriteLine("// " + derivedMessage.DisplayName + ": " + derivedMessage.Description, 5);
+                WriteLine("// " + derivedMessage.DisplayName + ": " + (derivedMessage.Description ?? string.Empty).Replace("\r", " ").Replace("\n", " "), 5);
                 var derivedMsgObjName = "_derived_" + derivedMessage.ID.ToString().Replace("-", string.Empty);
 
                 var parserObj = "_parser_" + derivedMessage.ID.ToString().Replace("-", string.Empty);
