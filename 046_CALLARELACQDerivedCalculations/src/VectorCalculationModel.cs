@@ -89,10 +89,10 @@ namespace CALLAREL.ACQ.DerivedCalculations
                     }
 
                     // Every parameter builds the same series from the message definition, so
-                    // Contains keeps just one when equality compares by value.
+                    // only the first one built is kept.
                     VectorSeriesModel vm = new VectorSeriesModel(_derivedMessageDefModel, sampleSize, timeSpan, units);
 
-                    if (!_vectorSeriesModels.Contains(vm))
+                    if (!_vectorSeriesModels.Any())
                         _vectorSeriesModels.Add(vm);
                 }
             }
