@@ -18,6 +18,8 @@ namespace CALLAREL.ACQModel.DataSinks
 
         object _readWriteLock = new object();
         ManualResetEventSlim _resetEvt = new ManualResetEventSlim(false);
+        object _addChainLock = new object();
+        Task _addChain = Task.FromResult(0);
 
         public BlockingCALLARELInterfaceDataSink()
         {
@@ -60,14 +62,17 @@ namespace CALLAREL.ACQModel.DataSinks
             // Seems adding to the collection may be a thread bound operation that can cause delays in instrument sampling...
             // Not sure if this will push to the background or not - but I want to have this operation complete without blocking the thread
             // and fully exit this method so the serialIO operation can continue without any interruption...
-            Task.Run(() =>
+            lock (_addChainLock)
             {
-                lock (_readWriteLock)
+                _addChain = _addChain.ContinueWith(_ =>
                 {
-                    this._dataBuffer.Add(dataToAdd);
-                    _resetEvt.Set();
-                }
-            });
+                    lock (_readWriteLock)
+                    {
+                        this._dataBuffer.Add(dataToAdd);
+                        _resetEvt.Set();
+                    }
+                }, TaskScheduler.Default);
+            }
         }
 
         public virtual void Clear()
