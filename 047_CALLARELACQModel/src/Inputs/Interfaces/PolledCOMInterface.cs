@@ -22,6 +22,7 @@ namespace CALLAREL.ACQModel.Inputs.Interfaces
     {
         Timer _pollingTimer = null;
         Dictionary<int, MessagePoll> _messagePolls = null;
+        int _pollInProgress = 0;
 
         #region ctor*
 
@@ -52,7 +53,7 @@ namespace CALLAREL.ACQModel.Inputs.Interfaces
         protected override void startProcessingData()
         {
             // For example, a PollingRate of 10 gives a 10000 ms interval; AutoReset fires it again
-            // even while a previous tick is still polling.
+            // on schedule, and a tick that finds the previous one still polling returns at once.
             _pollingTimer = new Timer(TimeSpan.FromSeconds(this.PollingRate).TotalMilliseconds);
             _pollingTimer.Elapsed += _pollingTimer_Elapsed;
             _pollingTimer.AutoReset = true;
@@ -121,6 +122,11 @@ namespace CALLAREL.ACQModel.Inputs.Interfaces
             if (_cancelSource == null || _cancelSource.IsCancellationRequested)
                 return;
 
+            if (Interlocked.CompareExchange(ref _pollInProgress, 1, 0) != 0)
+                return;
+
+            try
+            {
             // Polls run one at a time in QueueOrder, each on its own task, so only one prompt is
             // waiting for a reply at once.
             foreach (var msgPoll in this._messagePolls.OrderBy(m => m.Key))
@@ -155,6 +161,11 @@ namespace CALLAREL.ACQModel.Inputs.Interfaces
                 {
                     _logger.Error(ee, $"Error processing Polled COM data on COM{this.Config.ComPort} polled queue order {msgPoll.Key}!");
                 }
+            }
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _pollInProgress, 0);
             }
         }
 
