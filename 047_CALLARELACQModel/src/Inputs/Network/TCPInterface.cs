@@ -88,7 +88,7 @@ namespace CALLAREL.ACQModel.Inputs.Network
         }
 
         /// <summary>
-        /// Reads one chunk of up to 4096 bytes and then calls itself again. A zero-byte read means
+        /// Reads chunks of up to 4096 bytes in a loop. A zero-byte read means
         /// the remote side closed the stream, which ends the loop without a reset.
         /// </summary>
         protected override async Task readAsync()
@@ -96,36 +96,35 @@ namespace CALLAREL.ACQModel.Inputs.Network
             _logger.Trace("Beginning read of TCP stream");
             int numBytesRead = 0;
 
-            try
+            do
             {
-                numBytesRead = await _ioStream.ReadAsync(_buffer, 0, _buffer.Length, _cancelSource.Token);
-                // Copied out because _buffer is reused by the next read while the sink still holds
-                // this data.
-                var received = new byte[numBytesRead];
-                Buffer.BlockCopy(_buffer, 0, received, 0, numBytesRead);
-                _dataSink.Add(new ByteBuffer(received));
+                try
+                {
+                    numBytesRead = await _ioStream.ReadAsync(_buffer, 0, _buffer.Length, _cancelSource.Token);
+                    // Copied out because _buffer is reused by the next read while the sink still holds
+                    // this data.
+                    var received = new byte[numBytesRead];
+                    Buffer.BlockCopy(_buffer, 0, received, 0, numBytesRead);
+                    _dataSink.Add(new ByteBuffer(received));
+                }
+                catch (System.IO.IOException ex)
+                {
+                    _logger.Warn(ex, "Exception reading from TCP interface!");
+                    // Errors after cancellation come from Close and are not treated as connection
+                    // failures.
+                    if (_cancelSource != null && !_cancelSource.Token.IsCancellationRequested)
+                        await this.ResetInterface(1);
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    _logger.Warn(ex, "Exception reading from TCP interface!");
+                    if (_cancelSource != null && !_cancelSource.Token.IsCancellationRequested)
+                        await this.ResetInterface(1);
+                    return;
+                }
             }
-            catch (System.IO.IOException ex)
-            {
-                _logger.Warn(ex, "Exception reading from TCP interface!");
-                // Errors after cancellation come from Close and are not treated as connection
-                // failures.
-                if (_cancelSource != null && !_cancelSource.Token.IsCancellationRequested)
-                    await this.ResetInterface(1);
-                return;
-            }
-            catch (Exception ex)
-            {
-                _logger.Warn(ex, "Exception reading from TCP interface!");
-                if (_cancelSource != null && !_cancelSource.Token.IsCancellationRequested)
-                    await this.ResetInterface(1);
-                return;
-            }
-            
-            if (numBytesRead > 0)
-            {
-                await readAsync();
-            }
+            while (numBytesRead > 0);
         }
     }
 }
