@@ -182,12 +182,17 @@ namespace CALLAREL.ACQModel.Inputs.SerialIO
                 {
                     // "0x" is removed but the remaining digits are parsed as decimal, so "<0x13>"
                     // gives the character with code 13, not 19.
-                    string remSplit = controllCharSplit[i].Replace("0x", "").Replace(">", "").ToUpper().Trim();
+                    int closeIdx = controllCharSplit[i].IndexOf('>');
+                    string literalText = closeIdx >= 0 ? controllCharSplit[i].Substring(closeIdx + 1) : "";
+                    string remSplit = (closeIdx >= 0 ? controllCharSplit[i].Substring(0, closeIdx) : controllCharSplit[i]).Replace("0x", "").Replace(">", "").ToUpper().Trim();
 
                     // if the structure matches a correct prompt character constrol such as "<71>" then remSplit[0] will be a letter from the enum lookup collection
                     // if not it's a decimal number!
                     if (remSplit == "" || string.IsNullOrWhiteSpace(remSplit))
+                    {
+                        newStr += literalText;
                         continue;
+                    }
 
                     // A leading non-digit is looked up by name in ControlCharacters; an unknown
                     // name throws, and the text converted so far is kept and cached.
@@ -195,6 +200,8 @@ namespace CALLAREL.ACQModel.Inputs.SerialIO
                         newStr += ((char)(int)(Enum.Parse(typeof(ControlCharacters), remSplit))).ToString();
                     else
                         newStr += ((char)int.Parse(remSplit)).ToString();
+
+                    newStr += literalText;
                 }
             }
             catch (Exception ee)
