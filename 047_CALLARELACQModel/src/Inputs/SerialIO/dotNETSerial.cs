@@ -149,14 +149,16 @@ namespace CALLAREL.ACQModel.Inputs.SerialIO
                     // Re-open replaces _comPort and _cancelToken; this handler is detached by
                     // Dispose, and Open attaches it to the new port.
                     this.Dispose();
-                    this.Open();
+                    try { this.Open(); }
+                    catch (Exception reopenEx) { _logger.Error(reopenEx, $"Unable to re-open serial port ({_portName})!"); }
                 }
                 catch (Exception e)
                 {
                     if (_cancelToken.IsCancellationRequested) return;
                     _logger.Error(e, $"Error reading from serial port ({_portName}), attempting to re-open!");
                     this.Dispose();
-                    this.Open();
+                    try { this.Open(); }
+                    catch (Exception reopenEx) { _logger.Error(reopenEx, $"Unable to re-open serial port ({_portName})!"); }
                 }
             }
         }
