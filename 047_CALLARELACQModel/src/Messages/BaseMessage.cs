@@ -393,10 +393,10 @@ namespace CALLAREL.ACQModel.Messages
                     }
                     else
                     {
-                        // A fixed record with no terminator takes the whole buffer, even if it is
-                        // longer than MaxRecordSize.
-                        newMessage = incomingData;
-                        incomingData = "";
+                        // A fixed record with no terminator takes MaxRecordSize characters, and
+                        // the rest stays in the buffer.
+                        newMessage = incomingData.Substring(0, this.MaxRecordSize);
+                        incomingData = incomingData.Remove(0, this.MaxRecordSize);
                     }
 
                     this.Update(newMessage, timestamp);
@@ -432,8 +432,8 @@ namespace CALLAREL.ACQModel.Messages
                     }
                     else
                     {
-                        newMessage = incomingData;
-                        incomingData = "";
+                        newMessage = incomingData.Substring(0, this.MaxRecordSize);
+                        incomingData = incomingData.Remove(0, this.MaxRecordSize);
                     }
 
                     this.Update(newMessage, timestamp, messageId);

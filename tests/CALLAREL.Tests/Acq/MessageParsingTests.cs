@@ -47,5 +47,19 @@ namespace CALLAREL.Tests.Acq
             Assert.Equal(1009.0, Value(fixedMessage, head));
             Assert.Equal("", record);
         }
+
+        [Fact]
+        public void FixedRecordsWithoutATerminatorAreTakenOneRecordAtATime()
+        {
+            var fixedModel = Message(Port(), new FixedMessageDefModel { RecordSize = 10 });
+            fixedModel.TerminationCharacter = null;
+            var head = Own(fixedModel, new FixedDataFieldDefModel { StartCharPosition = 1, EndCharPosition = 5, DisplayName = "head" });
+            head.Category.SelectedRefModel = Reference.DataFieldCategories.Values.First(c => c.Name == "Atmospheric Pressure");
+            var fixedMessage = Create(fixedModel);
+            string records = "1009.ABCDE1012.FGHIJ";
+            Assert.True(fixedMessage.ProcessMessage(ref records, DateTime.UtcNow, 3m, true));
+            Assert.Equal(1009.0, Value(fixedMessage, head));
+            Assert.Equal("1012.FGHIJ", records);
+        }
     }
 }
