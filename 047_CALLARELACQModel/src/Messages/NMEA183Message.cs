@@ -139,10 +139,9 @@ namespace CALLAREL.ACQModel.Messages
                     }
                     else   
                     {
-                        // Split starts at the label, so field 0 is the label field and the start
-                        // index becomes relative to that substring.
+                        // Split starts at the label, so field 0 is the label field. The start
+                        // index stays relative to the whole input.
                         string[] split = input.Substring(startIndex).Split(this.Splitters);
-                        startIndex = 0;
                         // Every extender position must exist in the split. With the largest
                         // position at 3, at least 4 fields are needed.
                         if (split.Length <= this.LabelExtenders.Select((le) => le.FieldPosition).Max()) // length check index checks as well
@@ -166,7 +165,7 @@ namespace CALLAREL.ACQModel.Messages
                             {
                                 // Counts every label occurrence in the whole buffer, so several
                                 // queued records can be reported in one call.
-                                MatchCollection mc = Regex.Matches(input, this._sentenceLabelMatch);
+                                MatchCollection mc = Regex.Matches(input, Regex.Escape(this.SentenceLabel));
                                 countMatchedMessages = mc.Count;
                                 result = true;
                             }
