@@ -83,10 +83,12 @@ namespace CALLAREL.ACQModel.Outputs
         }
 
         /// <summary>
-        /// A faulted channel cannot be closed normally, so it is aborted here; IsOpen is not reset.
+        /// A faulted channel cannot be closed normally, so it is aborted here and IsOpen is reset.
         /// </summary>
         private void ChannelFactory_Faulted(object sender, EventArgs e)
         {
+            IsOpen = false;
+            AcqProcessCancellationTokenSource?.Cancel();
             Client.Abort();
             Logger.Info("ACQ Entered a Faulted State!");
         }
@@ -119,6 +121,7 @@ namespace CALLAREL.ACQModel.Outputs
         {
             try
             {
+                AcqProcessCancellationTokenSource?.Cancel();
                 // Only an opened or faulted client is closed and cleared; any other state leaves
                 // Client and IsOpen as they were.
                 if (Client.State == CommunicationState.Opened || Client.State == CommunicationState.Faulted)
@@ -177,8 +180,7 @@ namespace CALLAREL.ACQModel.Outputs
             }
         }
         /// <summary>
-        /// Blocks on the buffer until it is marked complete; the token is checked only after an
-        /// item arrives, so cancelling an idle consumer takes effect on the next reading.
+        /// Blocks on the buffer until it is marked complete or the token is cancelled.
         /// </summary>
         private void ConsumerBuffer(CancellationToken ct)
         {
@@ -186,7 +188,7 @@ namespace CALLAREL.ACQModel.Outputs
             {
                 int counter = 0;
 
-                foreach (MessageContract message in MessageBuffer.GetConsumingEnumerable())
+                foreach (MessageContract message in MessageBuffer.GetConsumingEnumerable(ct))
                 {
                     if (ct.IsCancellationRequested)
                     {
@@ -195,8 +197,19 @@ namespace CALLAREL.ACQModel.Outputs
                     Logger.Trace($"ACQ Outgoing Buffer Count: {MessageBuffer.Count} Item #:{counter++}");
 
                     // A false return is logged and the reading is not requeued, so it is lost.
-                    var tmp = Client.StreamObservation(message);
-                    if (!tmp) Logger.Error("The NetCDF service failed to enqueue this message.");
+                    try
+                    {
+                        var tmp = Client.StreamObservation(message);
+                        if (!tmp) Logger.Error("The NetCDF service failed to enqueue this message.");
+                    }
+                    catch (TimeoutException ex)
+                    {
+                        Logger.Error("The NetCDF service operation timed out. " + ex.Message);
+                    }
+                    catch (CommunicationException ex)
+                    {
+                        Logger.Error("There was a communication problem. " + ex.Message);
+                    }
 
                 }
             }
