@@ -88,16 +88,16 @@ namespace CALLAREL.ACQModel.Outputs
             {
                 var messageCount = _bulkLoadBuffer.Count;
                 _logger.Info($"Closing QAQCOutput.  Writing final {messageCount} messages in the buffer to the database.");
-                // processBuffer is not awaited, so Close returns before the final batch is
-                // confirmed.
-                processBuffer(messageCount);
+                // Close waits for the final batch, so readings that fail to send are back in the
+                // buffer for Dispose.
+                Task.Run(() => processBuffer(messageCount)).GetAwaiter().GetResult();
             }
         }
 
         public void Dispose()
         {
-            // Runs whether or not Close was called; any readings Close has already dequeued are no
-            // longer counted and are not saved.
+            // Runs whether or not Close was called; readings from a failed final batch are back in
+            // the buffer and are saved.
             if (_bulkLoadBuffer.Count > 0)
             {
                 _logger.Warn($"Disposing of QAQCOutput with {_bulkLoadBuffer.Count} messages in the buffer.  Serializing messages to file.");
@@ -228,7 +228,7 @@ namespace CALLAREL.ACQModel.Outputs
             ThreadPool.GetMaxThreads(out maxWorkers, out maxIO);
             // Skips the call, returning false, when fewer than 100 worker threads, or fewer than
             // 10% of the maximum, are free. For example, a maximum of 2000 needs at least 200
-            // free. The batch is already dequeued, so it is lost.
+            // free. The batch is then put back in the buffer.
             if (availableWorkers < 100 || availableWorkers < maxWorkers * 0.10)
             {
                 _logger.Error("THREAD POOL NEARLY EXHAUSTED — SKIPPING QAQC CALL");
@@ -291,7 +291,7 @@ namespace CALLAREL.ACQModel.Outputs
         private async Task processBuffer(int messageCount)
         {
             // Assumes at least messageCount items are queued; a concurrent flush can take them
-            // first, and then the loop throws partway with the rest already dequeued.
+            // first, and then the loop puts back what it took and throws.
             StringObservation[] rollbackMessages = new StringObservation[messageCount];
             var wcfMessages = new StringObservationWCF[messageCount];
 
@@ -299,6 +299,7 @@ namespace CALLAREL.ACQModel.Outputs
             {
                 if (!_bulkLoadBuffer.TryDequeue(out StringObservation messageToQaqc))
                 {
+                    for (int j = 0; j < i; j++) _bulkLoadBuffer.Enqueue(rollbackMessages[j]);
                     throw new WriteToOutputException(
                         $"Queue is empty, cannot dequeue observation.");
                 }
@@ -314,10 +315,11 @@ namespace CALLAREL.ACQModel.Outputs
                 messageToQaqc = null; // clear reference
             }
 
-            // While the status is 0 or less, the dequeued batch is thrown away and not sent.
-            if (_qaqcOperatingStatus > 0)
+            // While the status is 0 or less, the dequeued batch is thrown away and not sent; a send
+            // that fails or is skipped puts the batch back in the buffer.
+            if (_qaqcOperatingStatus > 0 && !await NotifyQaqcAsync(wcfMessages))
             {
-                await NotifyQaqcAsync(wcfMessages);
+                foreach (var rollbackMessage in rollbackMessages) _bulkLoadBuffer.Enqueue(rollbackMessage);
             }
         }
 
