@@ -193,10 +193,9 @@ namespace CALLAREL.CFEModel.Models
                 int hashPosition = DataFieldPosition.GetHashCode();
                 int hashSeries = IsSeries.GetHashCode();
                 int hashComputeOnUpdate = IsComputeOnUpdate.GetHashCode();
-                // DisplayOrder is part of the hash but not of Equals. Two objects that are equal
-                // can therefore hash differently if only DisplayOrder differs.
+                // DisplayOrder is not part of Equals, so it is kept out of the combined hash.
                 int hashDisplayOrder = DisplayOrder.GetHashCode();
-                return hashID ^ hashDataFieldDefID ^ hashName ^ hashPosition ^ hashSeries ^ hashComputeOnUpdate ^ hashDisplayOrder;
+                return hashID ^ hashDataFieldDefID ^ hashName ^ hashPosition ^ hashSeries ^ hashComputeOnUpdate;
             }
         }
 
@@ -211,6 +210,7 @@ namespace CALLAREL.CFEModel.Models
             copy.ParameterBaseDataFieldDefId = this.ParameterBaseDataFieldDefId;
             copy.ParameterBaseDataFieldDef = this.ParameterBaseDataFieldDef;
             copy.BaseFieldDisplayName = this.BaseFieldDisplayName;
+            copy.BaseFieldSystemName = this.BaseFieldSystemName;
             copy.ParameterName = this.ParameterName;
             copy.ParameterDisplayName = this.ParameterDisplayName;
             copy.DataFieldPosition = this.DataFieldPosition;
