@@ -206,12 +206,15 @@ namespace CALLAREL.CFEModel.Models
 
         protected void setDataFieldDefCopyProperties(DataFieldDefinitionModel source, DataFieldDefinitionModel copy)
         {
-            // Category and the format selections are assigned, not cloned, so source and copy
-            // refer to the same selection objects.
-            copy.Category                         = source.Category;
+            // The copy keeps its own Category and Units instances from the constructor; only the
+            // selections and user-entered values are carried over. The format selections are
+            // shared reference items.
+            copy.Category.SelectedRefModel        = source.Category.SelectedRefModel;
+            copy.Category.UserEnteredValue        = source.Category.UserEnteredValue;
             copy.DisplayName                      = source.DisplayName;
             copy.NameSuffix                       = source.NameSuffix;
-            copy.Units                            = source.Units;
+            copy.Units.SelectedRefModel           = source.Units.SelectedRefModel;
+            copy.Units.UserEnteredValue           = source.Units.UserEnteredValue;
             copy.IsEligibleBaseDataField          = source.IsEligibleBaseDataField;
             copy.IsIncludedAsRefDataSourceForCat  = source.IsIncludedAsRefDataSourceForCat;
             copy.ReferenceOrderInCat              = source.ReferenceOrderInCat;
@@ -336,7 +339,9 @@ namespace CALLAREL.CFEModel.Models
                 var configModelType         = GetType();
                 // The property name must name a public property of this runtime type.
                 var propOrField             = configModelType.GetProperty(propertyName);
-                var customCriticalValAttrbs = propOrField.GetCustomAttributes(true).Where(a => a is ICriticalValidationAttribute);
+                var customCriticalValAttrbs = propOrField == null
+                                              ? Enumerable.Empty<object>()
+                                              : propOrField.GetCustomAttributes(true).Where(a => a is ICriticalValidationAttribute);
                 var criticalValAttrbs       = customCriticalValAttrbs as object[] ?? customCriticalValAttrbs.ToArray();
                 if (!criticalValAttrbs.Any())
                 {
@@ -531,10 +536,10 @@ namespace CALLAREL.CFEModel.Models
             foreach (var compProp in searchableProperties)
             {
                 var compPropVal = compProp.GetValue(propertyValueToSearch);
-                if (compPropVal == null) return;
+                if (compPropVal == null) continue;
 
                 string stringValue;
-                if (!isSearchableType(compPropVal, out stringValue)) return;
+                if (!isSearchableType(compPropVal, out stringValue)) continue;
 
                 var attrb = (IncludeInSearchAttribute)Attribute.GetCustomAttribute(compProp, typeof(IncludeInSearchAttribute), true);
                 searchObject(searchString, compPropVal, attrb.SearchMarkedChildProperties, attrb.PropertyFriendlyName, ref modelMatches);
