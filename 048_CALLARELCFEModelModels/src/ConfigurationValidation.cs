@@ -344,10 +344,14 @@ namespace CALLAREL.CFEModel.Models
                     conflictingModel.ValidationErrors = new List<ConfigValidationError>();
                 // Each conflicting model gets a message built from its own point of view. That
                 // message lists the other parties, which include the model that triggered it.
-                if (!conflictingModel.ValidationErrors.Exists(e => e.PropertyName == propertyName))
+                // A data field whose data position matches this model's Lat/Lon direction position
+                // is told about this model under its own DataFieldPosition.
+                bool isLatLonDir = propertyName == "LatLonDirectionFieldPosition";
+                string reciprocalPropertyName = isLatLonDir ? "DataFieldPosition" : propertyName;
+                if (!conflictingModel.ValidationErrors.Exists(e => e.PropertyName == reciprocalPropertyName))
                 {
-                    var errorMessage = getValidationMessage(conflictingModelID, propertyName, conflictingModelID1, conflictingModelID2, charOutOfRange, recordSize);
-                    conflictingModel.AddError(propertyName, errorMessage, ref m, propertyFriendlyName, isCriticalError);
+                    var errorMessage = isLatLonDir ? getDataFieldPositionConflictMsg(conflictingModelID, 1, new List<Guid>(), new List<Guid>() { model.ID }) : getValidationMessage(conflictingModelID, propertyName, conflictingModelID1, conflictingModelID2, charOutOfRange, recordSize);
+                    conflictingModel.AddError(reciprocalPropertyName, errorMessage, ref m, propertyFriendlyName, isCriticalError);
                 }
             }
         }
