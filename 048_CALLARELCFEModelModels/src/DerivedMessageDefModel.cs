@@ -146,9 +146,8 @@ namespace CALLAREL.CFEModel.Models
         public void DeleteCalculationParameter(CalculationParameterModel calculationParameter)
         {
             if (calculationParameter == null) return;
-            // Removes every CalculationDependency relationship whose related model has this
-            // definition's own ID, not the one for the given parameter, so the parameter's base
-            // data field relationship is not matched by this filter.
+            // Removes every CalculationDependency relationship whose related model is the given
+            // parameter's base data field.
             removeCalcBaseDataFieldRelationship(calculationParameter);
             _calcParameters.Remove(calculationParameter);
             _calculationParameterHashSet = _calcParameters.ToHashSet();
@@ -213,7 +212,7 @@ namespace CALLAREL.CFEModel.Models
         private void removeCalcBaseDataFieldRelationship(CalculationParameterModel calcParam)
         {
             Relationships.RemoveAll(r =>
-                r.Type == RelationshipType.CalculationDependency && r.RelatedConfigModel.ID == ID);
+                r.Type == RelationshipType.CalculationDependency && r.RelatedConfigModel.ID == calcParam.ParameterBaseDataFieldDef?.ID);
         }
 
         public override void Validate(ModelStateDictionary modelState)
@@ -387,16 +386,15 @@ namespace CALLAREL.CFEModel.Models
                 Guid magDataFieldDefId = Guid.Empty;
                 foreach (var calcResDataFld in calcResDataFldList)
                 {
-                    // If the category is not a DataFieldCatModel, selectedDataFieldCat is null and
-                    // the next line throws. If the units are not a UnitsModel, units is null and
-                    // the Any check throws while the category has standard units.
+                    // A missing category or missing units is reported as invalid units for the
+                    // category.
                     var selectedDataFieldCat = (calcResDataFld.Category.SelectedRefModel as DataFieldCatModel);
 
-                    var stdCategories = selectedDataFieldCat.StandardUnits;
+                    var stdCategories = selectedDataFieldCat?.StandardUnits;
 
                     var units = calcResDataFld.Units.SelectedRefModel as UnitsModel;
                     // An empty StandardUnits list means the category allows any units.
-                    if (stdCategories.Any() && !stdCategories.Any(u => u.ID == units.ID))
+                    if (stdCategories == null || units == null || (stdCategories.Any() && !stdCategories.Any(u => u.ID == units.ID)))
                     {
                         modelKey = "Data Field Category, Units";
                         modelMessage = "Selected Units are not valid for given Data Field Category.";
