@@ -53,7 +53,9 @@ namespace CALLAREL.CFEModel.Models
             code.Add(WriteLine(string.Empty, 0 ));
 
             // The equation is spliced in as raw source text and must be a single expression
-            // convertible to double.
+            // convertible to double; statement and block delimiters are not accepted.
+            if (equation != null && equation.IndexOfAny(new[] { ';', '{', '}' }) >= 0)
+                return false;
             code.Add(WriteLine("return " + equation + ";", 4 ));
             code.Add(WriteLine(string.Empty, 0 ));
             code.Add(WriteLine("}", 2 ));
