@@ -201,9 +201,10 @@ namespace CALLAREL.CFEModel.Models
             this.setConfigModelCopyProperties(this, retVal);
             this.setMessageDefCopyProperties(this, retVal);
 
-            // SentenceLabel is assigned by reference, not copied, so the copy and the original
-            // share one label object and edits to either affect both.
-            retVal.SentenceLabel = this.SentenceLabel;
+            // The copy keeps its own SentenceLabel instance from the constructor; only the selected
+            // reference label and the user-entered value are carried over.
+            retVal.SentenceLabel.SelectedRefModel = this.SentenceLabel.SelectedRefModel;
+            retVal.SentenceLabel.UserEnteredValue = this.SentenceLabel.UserEnteredValue;
             retVal.IsExtendedLabel = this.IsExtendedLabel;
 
             var deepCopies = new List<LabelExtenderModel>();
