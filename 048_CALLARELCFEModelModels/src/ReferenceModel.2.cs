@@ -2080,7 +2080,6 @@ namespace CALLAREL.CFEModel.Models {
                 new PropertyToElementMapping("File"                             ,  "callarel_file"                       ,false), 
                 new PropertyToElementMapping("TimeServerProtocol"               ,  "time_server_protocol"           ,true), 
                 new PropertyToElementMapping("ProtocolVersion"                  ,  "protocol_version"               ,false), 
-                new PropertyToElementMapping("IpAddress"                        ,  "ip_address"                     ,true), 
             });
 
 
