@@ -71,7 +71,7 @@ namespace CALLAREL.CFEModel.Models
             // With nothing selected, the element is still written but holds an empty value.
             return new XElement(SelectedItemXmlElementName)
             {
-                Value = SelectedRefModel?.Name
+                Value = SelectedRefModel?.Name ?? string.Empty
             };
         }
 
