@@ -14,15 +14,15 @@ namespace CALLAREL.CFEModel.Models
     public static string GetXmlDateTimeString(this DateTime dateTimeValue)
     {
       // A literal Z is appended without converting to UTC, so callers must pass UTC values.
-      // Formatting uses the current culture.
-      return dateTimeValue.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.CurrentCulture);
+      // Formatting uses the invariant culture.
+      return dateTimeValue.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
     }
 
     public static DateTime ParseXmlDateTimeString(this string dateTimeString)
     {
       // AdjustToUniversal turns zoned input into UTC. Input with no zone is marked as UTC as it
       // is, with no shift.
-      DateTime result = DateTime.Parse(dateTimeString, CultureInfo.CurrentCulture, DateTimeStyles.AdjustToUniversal);
+      DateTime result = DateTime.Parse(dateTimeString, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
       if (result.Kind == DateTimeKind.Unspecified)
       {
         result = DateTime.SpecifyKind(result, DateTimeKind.Utc);
@@ -127,8 +127,8 @@ namespace CALLAREL.CFEModel.Models
     public static int? GetNullableInt32(this XElement parentElement, string childElementName)
     {
       XElement child = parentElement.Element(childElementName);
-      // A missing element gives null, but an empty or non-numeric one throws FormatException.
-      return child == null ? (int?)null : int.Parse(child.Value);
+      // A missing or empty element gives null, but a non-numeric one throws FormatException.
+      return child == null || string.IsNullOrEmpty(child.Value) ? (int?)null : int.Parse(child.Value);
     }
 
     public static short? GetNullableInt16(XElement parentElement, string childElementName)
@@ -146,8 +146,8 @@ namespace CALLAREL.CFEModel.Models
     public static double? GetNullableDouble(XElement parentElement, string childElementName)
     {
       XElement child = parentElement.Element(childElementName);
-      // Parses with the current culture, so the decimal separator depends on the server locale.
-      return child == null ? (double?)null : double.Parse(child.Value);
+      // Parses with the invariant culture, matching the form the value is written in.
+      return child == null ? (double?)null : double.Parse(child.Value, CultureInfo.InvariantCulture);
     }
 
     public static Guid? GetNullableGuid(XElement parentElement, string childElementName)
@@ -165,11 +165,11 @@ namespace CALLAREL.CFEModel.Models
     public static RefModel GetNullableRefModel(this XElement parentElement, string childElementName, ImmutableDictionary<int, RefModel> referenceValues)
     {
       XElement child = parentElement.Element(childElementName);
-      if (child == null)
+      if (child == null || string.IsNullOrEmpty(child.Value))
       {
         return null;
       }
-      // First throws when no reference name matches; an empty element looks up the name "".
+      // First throws when no reference name matches; an empty element gives null.
       return referenceValues.First(r => r.Value.Name == child.Value).Value;
     }
 
