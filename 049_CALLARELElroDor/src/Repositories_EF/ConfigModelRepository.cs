@@ -510,6 +510,10 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 }
                 else
                 {
+                    if (cal.CalibrationFile.FileData == null && entity.calibration_file_id != cal.CalibrationFile.CallarelFileID)
+                    {
+                        fileRepository.LoadCallarelFileData(cal.CalibrationFile, true, true);
+                    }
                     if(entity.calibration_file_id == null)
                     {
                         addCalibrationFile(cal.CalibrationFile, entity, context, fileRepository); 
