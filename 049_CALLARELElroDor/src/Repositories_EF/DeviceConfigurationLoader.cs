@@ -619,7 +619,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                                 FunctionParameter = _reference.CalculationFunctionParameters[a.FunctionParameterID],
                                 ArgumentValue = a.ArgumentValue,
                                 Units = _reference.Units[a.UnitsID]
-                            });
+                            }).ToList();
 
                         (mdm as DerivedMessageDefModel).IsEquation = (mdm as DerivedMessageDefModel)
                                                                      .CalculationFunctionId == null;
