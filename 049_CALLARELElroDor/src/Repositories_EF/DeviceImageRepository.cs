@@ -180,15 +180,16 @@ namespace CALLAREL.ElroDor.Repositories_EF
       public DeviceImageModel SelectById( Guid id, bool includeFileData, bool includeThumbnailData )
       {
          // When the cached collection is empty the database is queried with the requested flags.
-         // Otherwise the cached model is returned as it is, so the flags are ignored and file
-         // bytes are present only if the cached model already had them.
+         // Otherwise the cached model is used only when no file or thumbnail bytes are requested.
          if( !_aggregateCollection.Any() )
          {
             return GetModelFromEntities( id, includeFileData, includeThumbnailData );
          }
-         // This returns null when the ID is not in the cached collection, even if the row exists
-         // in the database.
-         return _aggregateCollection.Find( m => m.ID == id );
+         // When the ID is not in the cached collection, the database is queried instead.
+         DeviceImageModel cachedModel = _aggregateCollection.Find( m => m.ID == id );
+         return cachedModel != null && !includeFileData && !includeThumbnailData
+            ? cachedModel
+            : GetModelFromEntities( id, includeFileData, includeThumbnailData );
       }
 
       #endregion
