@@ -139,9 +139,15 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
          transferDataToEntities( item, fixedDataFieldDefEntity, context );
          // Both rows are marked as modified, because the edited values are split between the
-         // parent table and the child table.
-         context.Entry( fixedDataFieldDefEntity.data_field_definition ).State = EntityState.Modified;
-         context.Entry( fixedDataFieldDefEntity ).State = EntityState.Modified;
+         // parent table and the child table. Rows still waiting to be inserted stay as added.
+         if( context.Entry( fixedDataFieldDefEntity.data_field_definition ).State != EntityState.Added )
+         {
+            context.Entry( fixedDataFieldDefEntity.data_field_definition ).State = EntityState.Modified;
+         }
+         if( context.Entry( fixedDataFieldDefEntity ).State != EntityState.Added )
+         {
+            context.Entry( fixedDataFieldDefEntity ).State = EntityState.Modified;
+         }
       }
 
 
