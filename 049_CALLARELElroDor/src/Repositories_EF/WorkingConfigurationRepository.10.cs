@@ -15,7 +15,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // Existing averages are keyed by datafield ID, so only fields with no non-vector
             // derived message yet get one; a field already averaged is skipped and rerunning does
             // not duplicate it.
-            var samosDFs = getDerivedDatafieldsUsedInSamos(samosInterfaces, true, false).ToDictionary(d => d.ID);
+            var samosDFs = getDerivedDatafieldsUsedInSamos(samosInterfaces, true, false).GroupBy(d => d.ID).ToDictionary(g => g.Key, g => g.First());
             foreach (var item in datafieldsOfInterest.ToList().Where(f => !samosDFs.ContainsKey(f.ID)))
             {
                 var samosInterface = new SamosDerivedInterfaceModel()
