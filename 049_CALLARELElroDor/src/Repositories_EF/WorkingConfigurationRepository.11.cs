@@ -184,8 +184,11 @@ namespace CALLAREL.ElroDor.Repositories_EF
                         // so cutting at the last hyphen drops the trailing ship_id and keeps the
                         // display name, e.g. 'Gyro-A-3' gives "Gyro-A".
                         int startIdx = eex.Message.IndexOf("'") + 1;
-                        var eMsg = eex.Message.Substring(startIdx, eex.Message.IndexOf("'", startIdx) - startIdx);
-                        eMsg = eMsg.Substring(0, eMsg.LastIndexOf("-"));
+                        int endIdx = startIdx > 0 ? eex.Message.IndexOf("'", startIdx) : -1;
+                        var eMsg = endIdx >= 0 ? eex.Message.Substring(startIdx, endIdx - startIdx) : eex.Message;
+                        int hyphenIdx = eMsg.LastIndexOf("-");
+                        if (hyphenIdx >= 0)
+                            eMsg = eMsg.Substring(0, hyphenIdx);
                         displayNameUniqueErrMsg += $"{curUniqueIndex.FriendlyName}:  '{eMsg}', ";
                     }
                 }
