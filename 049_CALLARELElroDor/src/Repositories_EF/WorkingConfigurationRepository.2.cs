@@ -272,7 +272,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
          // A hash is computed only when none is stored and there is data; an empty file with no
          // hash is matched against files whose hash is null or equal to it.
          if (string.IsNullOrEmpty(hash) && file.FileData.Length > 0)
-            hash = ReferenceModel.GetSha1Hash(file.FileData);
+            hash = file.Sha1Hash = ReferenceModel.GetSha1Hash(file.FileData);
 
          var existingFile = WorkingDeviceConfiguration.CallarelFileModels.Values.FirstOrDefault(f => f.Sha1Hash == hash);
 
