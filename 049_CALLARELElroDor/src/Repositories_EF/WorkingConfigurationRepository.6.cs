@@ -48,10 +48,9 @@ namespace CALLAREL.ElroDor.Repositories_EF
                             var childMsg = dado.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel;
 
                             // Renaming takes place only when the field's message is a derived
-                            // message, and that message's first calculation relationship points to
-                            // an averaging device. Any other chain is skipped without error, and
-                            // its index stays unchanged.
-                            if (childMsg is DerivedMessageDefModel dmdm && dmdm.Relationships.Any()
+                            // message, and that message is owned by an averaging device. Any other
+                            // chain is skipped without error, and its index stays unchanged.
+                            if (childMsg is DerivedMessageDefModel dmdm && dmdm.Relationships.Any(r => r.Type == RelationshipType.OwnedBy)
                                 && dmdm.Relationships.First(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel is SamosDerivedInterfaceModel sdim)
                             {
                                 var omsg = childMsg as DerivedMessageDefModel;
