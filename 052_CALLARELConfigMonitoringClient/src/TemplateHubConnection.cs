@@ -54,9 +54,9 @@ namespace CALLAREL.ConfigMonitoring.Client
                 {
                     try
                     {
-                        // Wait wraps failures in AggregateException, so this catch does not see a
+                        // GetResult rethrows the original exception, so this catch sees a
                         // hub exception raised by Connect.
-                        _provider.Connect().Wait();
+                        _provider.Connect().GetAwaiter().GetResult();
                     }
                     catch (CALLARELHubConnectionException e)
                     {
