@@ -180,12 +180,14 @@ namespace CALLAREL.DatabaseUpdate
                 using (MySqlCommand cmd = new MySqlCommand(query, conn))
                 {
                     cmd.CommandTimeout = 7200; //2 hours
-                    var rdr = cmd.ExecuteReader();
-                    while (rdr.Read())
+                    using (var rdr = cmd.ExecuteReader())
                     {
-                        failedEvents.Add(new EventDataStoreModel() { EventID = rdr.GetString(0), TemplateValue = rdr.GetString(1), Started = rdr.GetDateTime(2), Ended = rdr.GetDateTime(3) });
+                        while (rdr.Read())
+                        {
+                            failedEvents.Add(new EventDataStoreModel() { EventID = rdr.GetString(0), TemplateValue = rdr.GetString(1), Started = rdr.GetDateTime(2), Ended = rdr.GetDateTime(3) });
+                        }
+                        rdr.Close();
                     }
-                    rdr.Close();
                 }
             }
             catch (Exception ex)
@@ -217,12 +219,14 @@ namespace CALLAREL.DatabaseUpdate
                     {
                         cmd.CommandTimeout = 7200; //2 hours
                         cmd.Parameters.AddWithValue("@event_id", curEDSM.EventID);
-                        var rdr = cmd.ExecuteReader();
-                        while (rdr.Read())
+                        using (var rdr = cmd.ExecuteReader())
                         {
-                            st.Add(new EventTriggerRecordModel() { TriggerID = rdr.GetString(0), Timestamp = rdr.GetDateTime(1), UserName = rdr.GetString(2) });
+                            while (rdr.Read())
+                            {
+                                st.Add(new EventTriggerRecordModel() { TriggerID = rdr.GetString(0), Timestamp = rdr.GetDateTime(1), UserName = rdr.GetString(2) });
+                            }
+                            rdr.Close();
                         }
-                        rdr.Close();
                     }
 
                     XElement stXML = new XElement("Triggers",
@@ -243,12 +247,14 @@ namespace CALLAREL.DatabaseUpdate
                     {
                         cmd.CommandTimeout = 7200; //2 hours
                         cmd.Parameters.AddWithValue("@event_id", curEDSM.EventID);
-                        var rdr = cmd.ExecuteReader();
-                        while (rdr.Read())
+                        using (var rdr = cmd.ExecuteReader())
                         {
-                            dl.Add(new EventDiagnosticLogModel() { Timestamp = rdr.GetDateTime(0), Computer = rdr.GetString(1), Level = rdr.GetString(2), SignalRContextID = rdr.GetString(3), Source = rdr.GetString(4), UserAccessLevel = rdr.GetString(5), UserName = rdr.GetString(6), Message = rdr.GetString(7) });
+                            while (rdr.Read())
+                            {
+                                dl.Add(new EventDiagnosticLogModel() { Timestamp = rdr.GetDateTime(0), Computer = rdr.GetString(1), Level = rdr.GetString(2), SignalRContextID = rdr.GetString(3), Source = rdr.GetString(4), UserAccessLevel = rdr.GetString(5), UserName = rdr.GetString(6), Message = rdr.GetString(7) });
+                            }
+                            rdr.Close();
                         }
-                        rdr.Close();
                     }
 
                     XElement dlXML = new XElement("DiagnosticsLog", (from curDLE in dl
@@ -271,12 +277,14 @@ namespace CALLAREL.DatabaseUpdate
                     {
                         cmd.CommandTimeout = 7200; //2 hours
                         cmd.Parameters.AddWithValue("@event_id", curEDSM.EventID);
-                        var rdr = cmd.ExecuteReader();
-                        while (rdr.Read())
+                        using (var rdr = cmd.ExecuteReader())
                         {
-                            mt.Add(new EventMetaItemValueModel() { Timestamp = rdr.GetDateTime(0), EventMetaItemID = rdr.GetString(1), Value = rdr.GetString(2) });
+                            while (rdr.Read())
+                            {
+                                mt.Add(new EventMetaItemValueModel() { Timestamp = rdr.GetDateTime(0), EventMetaItemID = rdr.GetString(1), Value = rdr.GetString(2) });
+                            }
+                            rdr.Close();
                         }
-                        rdr.Close();
                     }
 
                     // XmlEncode is applied to text that XElement escapes again on save. The value
@@ -296,12 +304,14 @@ namespace CALLAREL.DatabaseUpdate
                     {
                         cmd.CommandTimeout = 7200; //2 hours
                         cmd.Parameters.AddWithValue("@event_id", curEDSM.EventID);
-                        var rdr = cmd.ExecuteReader();
-                        while (rdr.Read())
+                        using (var rdr = cmd.ExecuteReader())
                         {
-                            ot.Add(new EventOutputValueModel() { EventOutputID = rdr.GetString(0), Timestamp = rdr.GetDateTime(1), Value = rdr.GetString(2) });
+                            while (rdr.Read())
+                            {
+                                ot.Add(new EventOutputValueModel() { EventOutputID = rdr.GetString(0), Timestamp = rdr.GetDateTime(1), Value = rdr.GetString(2) });
+                            }
+                            rdr.Close();
                         }
-                        rdr.Close();
                     }
 
                     // Output values are grouped by output ID, one Output per ID, with a DataItem
