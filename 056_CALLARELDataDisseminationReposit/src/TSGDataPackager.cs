@@ -257,7 +257,7 @@ namespace CALLAREL.DataDisseminationRepositories
                     PhysicalDeviceModel com = (mdModel.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy)?.RelatedConfigModel as IInstallableConfigModel)?.CurrentlyInstalledModel as PhysicalDeviceModel;
                     instrumentData.Append(string.Format(",{0}:{1}", "TSGMOD", com.ModelNo.SelectedRefModel.Name));
                     instrumentData.Append(string.Format(",{0}:{1}", "TSGSN", com.SerialNo));
-                    if(com.IsNoCalibration)
+                    if(!com.IsNoCalibration && com.LatestDeviceCalibration != null)
                         instrumentData.Append(string.Format(",{0}:{1}", "DCAL", com.LatestDeviceCalibration.CalibrationDate.ToShortDateString()));
                 }
             }
@@ -300,8 +300,8 @@ namespace CALLAREL.DataDisseminationRepositories
                 PhysicalDeviceModel dcl = (mdModel.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy)?.RelatedConfigModel as IInstallableConfigModel)?.CurrentlyInstalledModel as PhysicalDeviceModel;
                 instrumentData.Append(string.Format(",{0}:{1}", "EXTMOD", "SBE 38"));
                 instrumentData.Append(string.Format(",{0}:{1}", "EXTSN", dcl.SerialNo));
-                // DCAL fields are appended only when IsNoCalibration is true.
-                if (dcl.IsNoCalibration && dcl.LatestDeviceCalibration.CalibrationDate.ToShortDateString().Length > 0)
+                // DCAL fields are appended only when IsNoCalibration is false and a calibration exists.
+                if (!dcl.IsNoCalibration && dcl.LatestDeviceCalibration != null && dcl.LatestDeviceCalibration.CalibrationDate.ToShortDateString().Length > 0)
                     instrumentData.Append(string.Format(",{0}:{1}", "EXTDCAL", dcl.LatestDeviceCalibration.CalibrationDate.ToShortDateString()));
             }
             return data;
@@ -340,7 +340,7 @@ namespace CALLAREL.DataDisseminationRepositories
             }
             instrumentData.Append(string.Format(",{0}:{1}", "SSTMOD", sstPd.ModelNo.SelectedRefModel.Name));
             instrumentData.Append(string.Format(",{0}:{1}", "SSTSN", sstPd.SerialNo));
-            if (sstPd.IsNoCalibration && sstPd.LatestDeviceCalibration.CalibrationDate.ToShortDateString().Length > 0)
+            if (!sstPd.IsNoCalibration && sstPd.LatestDeviceCalibration != null && sstPd.LatestDeviceCalibration.CalibrationDate.ToShortDateString().Length > 0)
                 instrumentData.Append(string.Format(",{0}:{1}", "SSTDCAL", sstPd.LatestDeviceCalibration.CalibrationDate.ToShortDateString()));
 
             return data;
