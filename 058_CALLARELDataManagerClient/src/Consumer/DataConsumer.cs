@@ -61,8 +61,8 @@ namespace CALLAREL.DataManager.Client.Consumer
                 Interval = KeepAliveTimeout
             };
 
-            // System.Timers.Timer raises Elapsed on a thread-pool thread, so the handler reads
-            // _registered at the same time as queue callbacks change it.
+            // System.Timers.Timer raises Elapsed on a thread-pool thread, so the handler copies
+            // _registered under the same lock that queue callbacks take to change it.
             _aliveSendTimer.Elapsed += aliveSendTimer_Elapsed;
             _aliveSendTimer.Start();
 
@@ -158,6 +158,7 @@ namespace CALLAREL.DataManager.Client.Consumer
 			// is dropped or fails is not replayed on reconnect.
 			_registerQueue.SendInvokeToQueue("RegisterDataClient", data, x =>
 			{
+				lock (_registered)
 				foreach (var id in ids)
 				{
 					// HashSet.Add ignores duplicates, so registering the same id twice keeps a
@@ -214,6 +215,7 @@ namespace CALLAREL.DataManager.Client.Consumer
 			// sent in the meantime can still include them.
 			_deregisterQueue.SendInvokeToQueue("DeregisterDataClient", data, x =>
 			{
+				lock (_registered)
 				foreach (var id in ids)
 				{
 					_registered.Remove(id);
@@ -247,6 +249,17 @@ namespace CALLAREL.DataManager.Client.Consumer
                 DataClient.Logger.Trace($"{_clientName} DataConsumer KeepAlive invoked for {ids.Length} sensor data sources");
             });
 		}
+
+        /// <summary>
+        /// Copies the registered source ids while holding the lock on the set.
+        /// </summary>
+        private SourceId[] snapshotRegistered()
+        {
+            lock (_registered)
+            {
+                return _registered.ToArray();
+            }
+        }
 
         /// <summary>
         /// Registers to receive Reference Source Message Fault StateChanged events,
@@ -340,7 +353,7 @@ namespace CALLAREL.DataManager.Client.Consumer
             // Passing a null callback is allowed because the callback is invoked with ?.;
             // re-adding the ids already in the set has no effect on it.
             if (_registered.Count() > 0)
-                Register(_registered.ToArray(), null);
+                Register(snapshotRegistered(), null);
 
             if (_isRegForSourceChanged)
             {
@@ -421,7 +434,7 @@ namespace CALLAREL.DataManager.Client.Consumer
             {
                 // ToArray takes a snapshot, so the queued call is not affected by later changes to
                 // _registered.
-                keepAlive(_registered.ToArray());
+                keepAlive(snapshotRegistered());
             }
             catch(Exception ex)
             {
