@@ -32,12 +32,19 @@ namespace CALLAREL.DataManager.Client.Provider
 		/// </summary>
 		public async void SendAlert(AlarmMessage newalert)
 		{
-			await Hub.Invoke<AlarmMessage>("SendAlert", newalert)
-				.ContinueWith(task =>
-				{
-					if (task.IsFaulted)
-						_logger.Error(task.Exception.GetBaseException(), "There was an error calling SendAlert.");
-				});
+			try
+			{
+				await Hub.Invoke<AlarmMessage>("SendAlert", newalert)
+					.ContinueWith(task =>
+					{
+						if (task.IsFaulted)
+							_logger.Error(task.Exception.GetBaseException(), "There was an error calling SendAlert.");
+					});
+			}
+			catch (Exception ex)
+			{
+				_logger.Error(ex, "There was an error calling SendAlert.");
+			}
 		}
 
 
