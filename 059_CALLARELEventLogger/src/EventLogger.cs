@@ -51,6 +51,8 @@ namespace CALLAREL.EventLogger
 
         private readonly object _saveToDiskLock = new object();
 
+        private bool _stateFileLoadFailed;
+
         #endregion
 
         #region Static Values
@@ -237,7 +239,7 @@ namespace CALLAREL.EventLogger
                 //create a new running event
                 RunningEvent re = new RunningEvent(newEvt, template, _eventRepository, _signalRComms, _signalRComms, null);
                 re.EventStopped += OnRunningEventEnded;
-                RunningEvents.Add(re.EventRef.EventID, re);
+                lock (RunningEvents) RunningEvents.Add(re.EventRef.EventID, re);
 
                 _logger.Info("Event has STARTED (Event ID: {0}    TemplateID: {1})", newEvt.EventID, templateID);
 
@@ -257,6 +259,11 @@ namespace CALLAREL.EventLogger
             Task.Run(() => { CompileEventData(runEvt.EventID); })
                 .ContinueWith((t) =>
                 {
+                    if (t.IsFaulted)
+                    {
+                        _logger.Error(t.Exception, $"Error compiling event data for Event ID {runEvt.EventID}; temp event data has been kept.");
+                        return;
+                    }
                     try
                     {
                         _signalRComms.SendEventDataFilesCreated(runEvt.EventRef.TemplateID, runEvt.EventID);
@@ -271,7 +278,7 @@ namespace CALLAREL.EventLogger
                     }
                 });
 
-            RunningEvents.Remove(runEvt.EventID);
+            lock (RunningEvents) RunningEvents.Remove(runEvt.EventID);
             _logger.Debug("Event has ENDED (Event ID: {0})", runEvt.EventID);
         }
 
@@ -598,7 +605,9 @@ namespace CALLAREL.EventLogger
                     // EndEvent disposes the event. Its data is deleted here, so it is not compiled.
                     runningEvent.EventStopped -= OnRunningEventEnded;
                     runningEvent.EndEvent();
-                    if (!RunningEvents.Remove(eventID))
+                    bool removed;
+                    lock (RunningEvents) removed = RunningEvents.Remove(eventID);
+                    if (!removed)
                         _logger.Error($"Unable to delete an event from EventLogger memory (EventID: '{eventID}')");
                 }
             }
@@ -965,8 +974,8 @@ namespace CALLAREL.EventLogger
             }
             finally
             {
-                //if the ... state file ... still exists, delete it
-                if (File.Exists(RunningEventStateFile))
+                //if the ... state file ... still exists and was fully loaded, delete it
+                if (!_stateFileLoadFailed && File.Exists(RunningEventStateFile))
                     File.Delete(RunningEventStateFile);
             }
 
@@ -990,11 +999,13 @@ namespace CALLAREL.EventLogger
                         XDocument stateDoc = new XDocument(res.Element("RunningEvent")); //create a blank doc and add a copy of the state node to it (xelement isn't a child of xdocument above, so it can be reused below)
 
                         _logger.Debug($"Loading event state for Event ID {id} from file to database");
-                        _eventRepository.SetEventState(id, stateDoc, true);
+                        if (!_eventRepository.SetEventState(id, stateDoc, true))
+                            _stateFileLoadFailed = true;
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-                        _logger.Error($"Error loading state for Event ID {id} from file {RunningEventStateFile} to the database.");
+                        _stateFileLoadFailed = true;
+                        _logger.Error(e, $"Error loading state for Event ID {id} from file {RunningEventStateFile} to the database.");
                     }
                 }
             }
@@ -1008,7 +1019,9 @@ namespace CALLAREL.EventLogger
             lock(_saveToDiskLock) {
                 _logger.Info("Saving current state of event manager so it can be reloaded when service restarts");
                 
-                foreach (var running in RunningEvents.Values)
+                List<RunningEvent> snapshot;
+                lock (RunningEvents) snapshot = RunningEvents.Values.ToList();
+                foreach (var running in snapshot)
                 {
                     _logger.Trace("Saving current state of running event ({0}) for TemplateID {1}", running.EventID, running.EventVM.TemplateId);
                     try
