@@ -134,7 +134,12 @@ namespace CALLAREL.EventLogger.Managers
                 // DisplayOrder. This matches writeCurrentOutputStateToDB. For example, with 3 meta
                 // items, a sensor at sorted position 1 gets index 3 + 1 = 4.
                 if (idx == -1)
-                    idx = targOutput.MetaItemsToLog.Count() + targOutput.SensorsToLog.OrderBy((curSTL) => curSTL.DisplayOrder).ToList().FindIndex((curSTL) => curSTL.Item == srcID);
+                {
+                    int sensorIdx = targOutput.SensorsToLog.OrderBy((curSTL) => curSTL.DisplayOrder).ToList().FindIndex((curSTL) => curSTL.Item == srcID);
+                    if (sensorIdx == -1)
+                        return int.MinValue;
+                    idx = targOutput.MetaItemsToLog.Count() + sensorIdx;
+                }
             
                 // if targOutput.IsSnapshot then add "DATETIME" to this index
                 if (targOutput.IsSnapshot)
