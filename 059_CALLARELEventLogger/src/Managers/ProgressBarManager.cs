@@ -59,7 +59,7 @@ namespace CALLAREL.EventLogger.Managers
             // An unknown ID is only logged. No value changes and no client update is sent.
             if (bar == null)
                 _logger.Error("Attempt made to increase progress bar {0} for event {1}, but no progress bar found with that ID!", id, _runningEvent.EventID);
-            else
+            else lock (_eventPBs)
             {
                 // Only the upper bound is checked below. For example, a value of 18 plus an
                 // increase of 5 on a bar with Max 20 gives 23, which is stored as 20.
