@@ -67,7 +67,7 @@ namespace CALLAREL.EventLogger.Managers
         #region Internal Methods
         internal IEnumerable<KeyValuePair<Guid, string>> GetNameChanges()
         {
-            IEnumerable<KeyValuePair<Guid, string>> retVal = _currentButtonStates.Values.Where(curBtn => curBtn.CurrentName != curBtn.ButtonVM.Name).Select(curBtn => new KeyValuePair<Guid, string>(curBtn.ButtonVM.ID, curBtn.CurrentName));
+            IEnumerable<KeyValuePair<Guid, string>> retVal = _currentButtonStates.Values.Where(curBtn => curBtn.CurrentName != curBtn.OriginalName).Select(curBtn => new KeyValuePair<Guid, string>(curBtn.ButtonVM.ID, curBtn.CurrentName));
             return retVal.ToList();
         }
 
@@ -657,6 +657,7 @@ namespace CALLAREL.EventLogger.Managers
                         {
                             // An unparsable value restores the button as visible. An unparsable
                             // enabled value restores null, so rules decide again.
+                            btn.CurrentName = curMT.Attribute("name").Value;
                             btn.IsVisible = bool.TryParse(curMT.Attribute("hidden-by-action").Value, out isVisible) ? isVisible : true;
                             btn.IsEnabledByAction = bool.TryParse(curMT.Attribute("enabled-by-action").Value, out isEnabled) ? isEnabled : (bool?)null;
                         }
@@ -697,12 +698,14 @@ namespace CALLAREL.EventLogger.Managers
         {
             public ManualTriggerItemViewModel ButtonVM { get; private set; }
             public string CurrentName { get; set; }
+            public string OriginalName { get; private set; }
             public bool LastForcedOrderClicked { get; set; }
 
             public Button(ManualTriggerItemViewModel btnVM)
             {
                 ButtonVM = btnVM;
                 CurrentName = ButtonVM.Name;
+                OriginalName = ButtonVM.Name;
                 LastForcedOrderClicked = false;
             }
             public bool IsVisible { get; set; } = true;
