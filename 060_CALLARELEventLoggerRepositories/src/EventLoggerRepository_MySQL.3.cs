@@ -103,9 +103,9 @@ namespace CALLAREL.EventLoggerRepositories
                                     //This is where we have a lat/lon pair - need to use both
                                     else
                                     {
-                                        // In the lat/lon pair case, both ends of the span are
-                                        // taken from the latest timestamp of each source.
-                                        earliestDate = callarelEntities.event_metaitem_value.Where(curMIV => curMIV.event_id == eventID && curMIV.event_metaitem_id == vm.Source1.ID).Select(curMIV => curMIV.timestamp).Max();
+                                        // In the lat/lon pair case, the span runs from the earliest
+                                        // Source1 timestamp to the latest Source2 timestamp.
+                                        earliestDate = callarelEntities.event_metaitem_value.Where(curMIV => curMIV.event_id == eventID && curMIV.event_metaitem_id == vm.Source1.ID).Select(curMIV => curMIV.timestamp).Min();
                                         latestDate = callarelEntities.event_metaitem_value.Where(curMIV => curMIV.event_id == eventID && curMIV.event_metaitem_id == vm.Source2.ID).Select(curMIV => curMIV.timestamp).Max();
                                     }
                                     break;
