@@ -231,7 +231,7 @@ namespace CALLAREL.EventLoggerRepositories
                     if (string.IsNullOrWhiteSpace(name)) return false;
 
                     //If there's an existing GMI with the same name, don't allow the operation
-                    if (ctx.event_global_metadata_item.Any(curGMI => curGMI.metadata_item_name.Equals(name, StringComparison.CurrentCultureIgnoreCase)))
+                    if (ctx.event_global_metadata_item.Any(curGMI => curGMI.metadata_item_name.ToLower() == name.ToLower()))
                         return false;
 
                     // The datatype must already exist, so an unknown type ID returns false instead
