@@ -297,19 +297,21 @@ namespace CALLAREL.EventLoggerRepositories
             // MoveToContent moves past the prolog, so the first Read steps inside the root element
             // and the root itself is never returned.
             reader.MoveToContent();
+            reader.Read();
 
-            while (reader.Read())
+            while (!reader.EOF)
             {
-                if (reader.NodeType == System.Xml.XmlNodeType.Element)
+                if (reader.NodeType == System.Xml.XmlNodeType.Element && reader.Name.Equals(elementName))
                 {
-                    if (reader.Name.Equals(elementName))
-                    {
-                        // ReadFrom consumes the element and moves the reader past it. Nested
-                        // elements with the same name inside a returned element are therefore not
-                        // returned separately.
-                        var element = System.Xml.Linq.XNode.ReadFrom(reader) as System.Xml.Linq.XElement;
-                        yield return element;
-                    }
+                    // ReadFrom consumes the element and moves the reader past it. Nested
+                    // elements with the same name inside a returned element are therefore not
+                    // returned separately.
+                    var element = System.Xml.Linq.XNode.ReadFrom(reader) as System.Xml.Linq.XElement;
+                    yield return element;
+                }
+                else
+                {
+                    reader.Read();
                 }
             }
         }
