@@ -461,6 +461,7 @@ namespace CALLAREL.GISTrigger
             // The window is open at cacheStart and closed at asOf, so a SOG stamped exactly at
             // cacheStart is left out of the average.
             var sogs = RecentSogs.Where(s => s.Key.CompareTo(cacheStart) > 0 && s.Key.CompareTo(asOf) <= 0);
+            if (!sogs.Any()) return false;
 
             var averageSOG = sogs.Select(s => s.Value.Value).Average();
             _logger.Debug($"Average SOG over time range requested ({cacheStart.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")} to " +
@@ -495,6 +496,7 @@ namespace CALLAREL.GISTrigger
             }
 
             var sogs = RecentSogs.Where(s => s.Key.CompareTo(cacheStart) > 0 && s.Key.CompareTo(asOf) <= 0);
+            if (!sogs.Any()) return false;
 
             var averageSOG = sogs.Select(s => s.Value.Value).Average();
             _logger.Debug($"Average SOG over time range requested ({cacheStart.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")} to " +

@@ -59,6 +59,26 @@ namespace CALLAREL.Tests.Events
             listener.Close();
         }
 
+        [Fact]
+        public void SogGapInsideTheCheckedWindowsKeepsTheMonitorRunning()
+        {
+            var trigger = new GISTriggerDefinition
+            {
+                ID = Guid.NewGuid(), TriggerName = "Gap", IsActive = true, RadiusNauticalMiles = 10,
+                TriggerType = new RefModel { ID = 3 },
+                ReferencePoint = new GeographicPointModel { Point = new GeographicPoint(10, -50) }
+            };
+            var monitor = new GISTriggerMonitor(trigger, null, null, null, null, new ServiceNoAuth(new Factory()));
+            var source = SourceIdFactory.Unknown(Guid.NewGuid(), "");
+            var start = DateTime.UtcNow;
+            monitor.SetCurrentPosition(new GeographicPointObservation(source, start, new GeographicPoint(10, -50)));
+            monitor.SetCurrentSog(new DoubleObservation(source, start, 5.0));
+
+            // 45 minutes without SOG: the docked and underway windows hold no values.
+            monitor.SetCurrentSog(new DoubleObservation(source, start.AddMinutes(45), 5.0));
+            Assert.Equal(2, monitor.RecentSogs.Count);
+        }
+
         /// <summary>
         /// The engine as its owner (the data disseminator) starts it: a container with the
         /// owner's repositories (here 005's), 061's registrations and a web client; the manager
