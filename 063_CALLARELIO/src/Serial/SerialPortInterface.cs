@@ -156,19 +156,29 @@ namespace CALLAREL.IO.Serial
         /// </summary>
         private async void Read()
         {
+            // Locals keep the references valid after Close or Dispose drops the fields.
+            SerialPort serialPort = _serialPort;
+            BlockingCollection<ByteBuffer> pendingBuffers = _pendingBuffers;
             int len;
             // One reusable buffer the size of the port's read buffer, 4096 bytes.
-            var buffer = new byte[_serialPort.ReadBufferSize];
+            var buffer = new byte[serialPort.ReadBufferSize];
 
-            // A read of zero bytes ends the loop, as does completion of adding.
-            while (!_pendingBuffers.IsAddingCompleted && (len = await _serialPort.BaseStream.ReadAsync(buffer, 0, buffer.Length)) != 0)
+            try
             {
-                // Copies only the bytes read, because the shared buffer is overwritten by the next
-                // read.
-                byte[] subBuffer = new byte[len];
-                Buffer.BlockCopy(buffer, 0, subBuffer, 0, len);
+                // A read of zero bytes ends the loop, as does completion of adding.
+                while (!pendingBuffers.IsAddingCompleted && (len = await serialPort.BaseStream.ReadAsync(buffer, 0, buffer.Length)) != 0)
+                {
+                    // Copies only the bytes read, because the shared buffer is overwritten by the next
+                    // read.
+                    byte[] subBuffer = new byte[len];
+                    Buffer.BlockCopy(buffer, 0, subBuffer, 0, len);
 
-                _pendingBuffers.Add(new ByteBuffer(subBuffer));
+                    pendingBuffers.Add(new ByteBuffer(subBuffer));
+                }
+            }
+            catch (Exception)
+            {
+                // The port or queue was closed while a read was pending; reading simply ends.
             }
         }
 
