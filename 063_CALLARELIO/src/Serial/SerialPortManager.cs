@@ -31,8 +31,24 @@ namespace CALLAREL.IO.Serial
         {
             switch (e.EventType)
             {
-                // Removal events are ignored, so an unplugged port stays in the open set and is
-                // not reopened later.
+                // A removed port is closed and returned to the pending set with a fresh listener,
+                // so it is reopened when the device appears again.
+                case EventType.Removal:
+                    foreach (string portName in e.SerialPorts)
+                    {
+                        if (_serialPortListeners.TryRemove(portName, out SerialPortInterface removed))
+                        {
+                            removed.Dispose();
+                            var fresh = new SerialPortInterface(portName);
+                            fresh.MessageReceived += (s, args) =>
+                            {
+                                SerialConsoleWriter.Write(args);
+                            };
+                            _pendingSerialPortListeners.TryAdd(portName, fresh);
+                        }
+                    }
+
+                    break;
                 case EventType.Insertion:
                     foreach (string portName in e.SerialPorts)
                     {
