@@ -165,14 +165,14 @@ namespace CALLAREL.NetCdf.Models.Extraction
             var parsedDateTime = match.Groups["DateTime"]
                 .Value;
             // Example "20200102T030405Z"; the Z is a literal in the pattern, so the value parses
-            // as unspecified local time before ToUniversalTime shifts it.
+            // with an unspecified Kind and is marked UTC without shifting the clock value.
             if (!DateTime.TryParseExact(parsedDateTime, "yyyyMMddTHHmmssZ", CultureInfo.CurrentCulture, DateTimeStyles.None, out var timestamp))
             {
                 file = null;
                 return false;
             }
 
-            file = new RawFile(timestamp.ToUniversalTime(), filePath);
+            file = new RawFile(DateTime.SpecifyKind(timestamp, DateTimeKind.Utc), filePath);
 
             return true;
         }
