@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace CALLAREL.Parsing
@@ -29,7 +30,7 @@ namespace CALLAREL.Parsing
 
             var degrees = Double.Parse(match.Groups["Degrees"].Value);
             var minutes = Double.Parse(match.Groups["Minutes"].Value);
-            var seconds = Double.Parse(match.Groups["Seconds"].Value);
+            var seconds = Double.Parse(match.Groups["Seconds"].Value, CultureInfo.InvariantCulture);
 
             // Example: 48 + 7 / 60 + 2.5 / 3600 ≈ 48.1174.
             return degrees + (minutes / 60) + (seconds / 3600);
