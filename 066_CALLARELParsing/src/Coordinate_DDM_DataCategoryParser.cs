@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace CALLAREL.Parsing
@@ -27,8 +28,8 @@ namespace CALLAREL.Parsing
                 throw new ArgumentException("Cannot parse value " + value);
             }
 
-            var degrees = Double.Parse(match.Groups["Degrees"].Value);
-            var minutes = Double.Parse(match.Groups["Minutes"].Value);
+            var degrees = Double.Parse(match.Groups["Degrees"].Value, CultureInfo.InvariantCulture);
+            var minutes = Double.Parse(match.Groups["Minutes"].Value, CultureInfo.InvariantCulture);
 
             // Example: 48 + 7.038 / 60 = 48.1173.
             return degrees + (minutes / 60);
