@@ -41,8 +41,7 @@ namespace CALLAREL.Parsing.Models
         private readonly ConcurrentDictionary<Guid, Lazy<ConfigurationParser>> _configParsers = new ConcurrentDictionary<Guid, Lazy<ConfigurationParser>>();
         private readonly List<DateRangeModel> _ranges;
         /// <summary>
-        /// Set only while ConfigurationChanged holds the monitor, so readers lock only during an
-        /// update.
+        /// Set only while ConfigurationChanged holds the monitor.
         /// </summary>
         private bool _lockTaken = false;
 
@@ -71,7 +70,10 @@ namespace CALLAREL.Parsing.Models
             {
                 // Ranges are sorted by StartDate, so among overlapping ranges the earliest start
                 // wins.
-                releaseId = _ranges.Where((x) => x.Contains(timestamp)).Select((x) => x.XmlReleaseId).First();
+                lock (_ranges)
+                {
+                    releaseId = _ranges.Where((x) => x.Contains(timestamp)).Select((x) => x.XmlReleaseId).First();
+                }
             }
             // Each release loads its configuration once; later calls reuse the cached parser.
             return _configParsers.GetOrAdd(releaseId, k => new Lazy<ConfigurationParser>(() => new ConfigurationParser(_deviceConfigRepository.GetDeviceConfiguration(k)))).Value;
