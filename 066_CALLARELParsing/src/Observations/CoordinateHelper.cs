@@ -90,10 +90,10 @@ namespace CALLAREL.Parsing.Observations
                     {
                         if (Double.TryParse(coordinate.Substring(0, coordinate.Length - 1), out double number))
                         {
-                            // Convert.ToInt32 rounds to the nearest whole number; it does not
-                            // truncate. For example, 1230.5 gives 12 degrees and 30.5/60 minutes,
+                            // The cast truncates toward zero; it does not round. For example,
+                            // 1230.5 gives 12 degrees and 30.5/60 minutes,
                             // so the result is 12.50833.
-                            int degrees = Convert.ToInt32(number / 100);
+                            int degrees = (int)(number / 100);
                             double minutes = (number - degrees * 100) / 60;
 
                             decimalDegrees = degrees + minutes;

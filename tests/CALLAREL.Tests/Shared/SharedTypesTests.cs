@@ -26,6 +26,13 @@ namespace CALLAREL.Tests.Shared
         }
 
         [Fact]
+        public void PackedCoordinateConvertsItsWholeDegreesAndMinutes()
+        {
+            Assert.Equal(12.9833, CALLAREL.Parsing.Observations.CoordinateHelper.ConvertToDecimalDegrees("1259.00N"), 4);
+            Assert.Equal(-123.9833, CALLAREL.Parsing.Observations.CoordinateHelper.ConvertToDecimalDegrees("12359.00W"), 4);
+        }
+
+        [Fact]
         public void UnitsConvertBetweenEnumIds()
         {
             var conversion = new UnitsConversion();
