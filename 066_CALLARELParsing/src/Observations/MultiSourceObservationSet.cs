@@ -40,7 +40,8 @@ namespace CALLAREL.Parsing.Observations
             // The pairs are compared in dictionary enumeration order, so equal contents may still
             // compare unequal when that order differs.
             return other != null
-                && Observations.SequenceEqual(other.Observations);
+                && Observations.Count == other.Observations.Count
+                && Observations.Zip(other.Observations, (a, b) => a.Key.Equals(b.Key) && a.Value.SequenceEqual(b.Value)).All(x => x);
         }
 
         public override int GetHashCode()
