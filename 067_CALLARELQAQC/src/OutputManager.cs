@@ -272,7 +272,14 @@ namespace CALLAREL.QAQC
                 _logger.Info("SignalR output re-initialized.");
             });
 
-            await resetTask;
+            try
+            {
+                await resetTask;
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Error resetting SignalR output!");
+            }
         }
 
         /// <summary>
@@ -551,10 +558,11 @@ namespace CALLAREL.QAQC
                     _logger.Trace("Thread processing observation collected has been requested to cancel.");
                     _cancellationOfProcessing.Token.ThrowIfCancellationRequested();
                 }
-                catch (MySqlException)
+                catch (MySqlException ex)
                 {
                     // On a database or other write error, all outputs are reopened; the
                     // observation that failed is not retried.
+                    _logger.Error(ex, "Error writing to output ({0})!  -  {1}", currentOutput.ToString(), obs.Data.Value);
                     Open();
                 }
                 catch (Exception ex)
@@ -571,6 +579,9 @@ namespace CALLAREL.QAQC
             {
                 msgDef.MessageUpdated -= onMessageUpdated;
             }
+
+            if (Outputs != null)
+                Close();
 
             try
             {
@@ -610,8 +621,6 @@ namespace CALLAREL.QAQC
 
             if (Outputs != null)
             {
-                Close();
-
                 // Close waits for the queue to drain, so anything left here is dropped when the
                 // collection is disposed.
                 if (_obsToOutput.Count > 0)
