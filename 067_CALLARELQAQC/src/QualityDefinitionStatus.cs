@@ -35,7 +35,7 @@ namespace CALLAREL.QAQC
             if (timerElapsed > 0)
             {
                 _timer.Elapsed += TimerElapsed;
-                _timer.Enabled = true;
+                _timer.Enabled = false;
                 _timer.Interval = timerElapsed * 1000;
             }
         }
