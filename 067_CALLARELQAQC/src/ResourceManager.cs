@@ -16,14 +16,14 @@ namespace CALLAREL.QAQC
             public double Threshold { get; set; }
             /// <summary>
             /// CPU values are the free fraction, so lower is worse; RAM values are free MB. A value
-            /// past the threshold counts as a warning.
+            /// still above the threshold counts as a warning; at or below it is an alarm.
             /// </summary>
             public bool IsWarning
             {
                 get
                 {
                     if (Resource == SystemResource.CPU)
-                        return CurrentValue < Threshold; //less is warning for CPU
+                        return CurrentValue > Threshold; //more is warning for CPU
                     else if (Resource == SystemResource.RAM)
                         return CurrentValue > Threshold; //more is warning for RAM
                     else
