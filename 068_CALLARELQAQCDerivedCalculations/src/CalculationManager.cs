@@ -90,9 +90,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
         /// <summary>
         /// Builds the same state as Initialize but only checks compilation, without running. If
-        /// both are called on one instance, evaluators and base-message groups are built twice.
-        /// _baseMessages.Add then throws on the repeated group key, and the exception is caught
-        /// here.
+        /// both are called on one instance, the second call rebuilds the state from the start.
         /// </summary>
         public bool IsAssemblyValid()
         {
@@ -115,12 +113,19 @@ namespace CALLAREL.QAQC.DerivedCalculations
         }
 
         /// <summary>
-        /// Sorting depends on _qualityDefinitions being freshly loaded. _sequence and
-        /// _evaluatorGroups are never cleared, so a second call adds to the state left by the
-        /// first.
+        /// Sorting depends on _qualityDefinitions being freshly loaded. State left by an earlier
+        /// call is cleared first, so a second call starts afresh.
         /// </summary>
         private void ProcessCalculationModels()
         {
+            _sequence.Clear();
+            _evaluatorGroups.Clear();
+            _evaluators.Clear();
+            _baseMessages.Clear();
+            _baseFieldModels.Clear();
+            _derivedFieldModels.Clear();
+            _qualityBaseFieldMessageModels.Clear();
+
             GetQualityDefinitions();
 
             SortAndGroupCalculationsByDependencies();
@@ -644,8 +649,8 @@ namespace CALLAREL.QAQC.DerivedCalculations
         /// </summary>
         private bool HaveDependencies(QualityDefinition qaqcMessageDefModel, DataFieldDefinitionModel dataFieldDefinitionModel)
         {
-            // ParameterBaseDataField is dereferenced without a null check here.
-            if (qaqcMessageDefModel.QualityParameters.Any(x => x.ParameterBaseDataField.ParameterBaseId.Equals(dataFieldDefinitionModel.ID)))
+            // Parameters without a data-field reference are skipped here.
+            if (qaqcMessageDefModel.QualityParameters.Any(x => x.ParameterBaseDataField?.ParameterBaseId.Equals(dataFieldDefinitionModel.ID) == true))
             {
                 return true;
             }
@@ -673,7 +678,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
             foreach (var parameter in qaqcMessageDefModel.QualityParameters)
             {
-                var qadefinition = _qualityDefinitions.FirstOrDefault(qd => qd.QualityResultDataFieldDefs.Any(qr => qr.QualityDatafieldId == parameter.QualityDefinitionId));
+                var qadefinition = _qualityDefinitions.FirstOrDefault(qd => qd.QualityResultDataFieldDefs.Any(qr => qr.QualityDatafieldId == parameter.BaseModel.BaseModelId));
                 if (qadefinition != null)
                 {
                     if (HaveDependencies(qadefinition, messageDefinitionModel))
