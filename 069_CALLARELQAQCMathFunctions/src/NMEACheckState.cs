@@ -39,7 +39,7 @@ namespace CALLAREL.QAQC.MathFunctions
             {
                 var oldSeverity = _qualitySeverity;
 
-                var nmeaMessage = currentValue.AsValueString;
+                var nmeaMessage = StripTAGBlock(currentValue.AsValueString);
 
                 var ok1 = CheckStart(nmeaMessage);
 
