@@ -67,9 +67,9 @@ namespace CALLAREL.QAQC.MathFunctions
 
                     foreach (var argument in _arguments)
                     {
-                        // Only a local clock ahead by more than the limit is rated, since a clock
-                        // behind gives a negative span. The last exceeded argument wins.
-                        if (timeSpan > argument.TimeDifferenceLimit)
+                        // A local clock ahead of or behind the server by more than the limit is
+                        // rated. The last exceeded argument wins.
+                        if (timeSpan.Duration() > argument.TimeDifferenceLimit)
                         {
                             _qualitySeverity = argument.QualitySeverity;
                         }
