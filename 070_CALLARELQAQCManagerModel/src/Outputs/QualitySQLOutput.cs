@@ -183,11 +183,15 @@ namespace CALLAREL.QAQCManagerModel.Outputs
                 using (var bulkLoadCommand = getBulkLoadPreparedStatement(conn, messageCount))
                 {
                     // Throws if another writer drained the queue since the count was taken;
-                    // messages already dequeued in this loop are not restored.
+                    // messages already dequeued in this loop are put back on the queue first.
                     for (var n = 0; n < messageCount; n++)
                     {
                         if (!_bulkLoadBuffer.TryDequeue(out var msg))
+                        {
+                            for (var i = 0; i < n; i++)
+                                _bulkLoadBuffer.Enqueue(msgsFromQueue[i]);
                             throw new WriteToOutputException("Queue is empty, cannot dequeue observation.");
+                        }
                         // The narrowing cast overflows silently for ids above Int32.MaxValue even
                         // though the parameter is UInt64.
                         var msgInt = (int)msg.MessageId;
