@@ -80,10 +80,9 @@ namespace CALLAREL.QAQCDataRepositories
                         _lastConnectionState = _dbConnection.State;
                     }
 
-                    // If the open failed, the state is still the one just recorded. The call then
-                    // returns an empty batch with the token unchanged, so the next call resumes
-                    // from the same point.
-                    if (_lastConnectionState == _dbConnection.State)
+                    // If the open failed, the call returns an empty batch with the token
+                    // unchanged, so the next call resumes from the same point.
+                    if (error)
                     {
                         newToken = token;
                         return new ObservationSet[0];
@@ -132,7 +131,7 @@ namespace CALLAREL.QAQCDataRepositories
                         _lastConnectionState = _dbConnection.State;
                     }
 
-                    if (_lastConnectionState == _dbConnection.State)
+                    if (error)
                     {
                         newToken = token;
                         return new List<MessageObservation>();
