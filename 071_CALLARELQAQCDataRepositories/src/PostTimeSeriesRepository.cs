@@ -79,19 +79,22 @@ namespace CALLAREL.QAQCDataRepositories
         {
             _logger.Trace("Call to GetSubSampledDataForDay made for {0} against data field definition ID {1} with decimation factor of {2} seconds", day, dfdId, intervalInSeconds);
             List<DataFieldSamplePoint<decimal>> data = new List<DataFieldSamplePoint<decimal>>();
+            // A zero interval would never advance the loop below.
+            if (intervalInSeconds <= 0)
+                return data;
 
             List<DecimalObservation> dataFieldValues = GetDataFieldValuesForDay(day, dfdId);
 
             // Each bucket is centred on its timestamp and spans half an interval either side. With
             // 60 seconds, the first point is 00:00:30 and covers 00:00:00 up to but excluding
-            // 00:01:00. Integer halving of an odd interval, such as 61 giving 30, leaves gaps
-            // between buckets.
+            // 00:01:00. With an odd interval, such as 61, the extra second falls on the upper
+            // side of each bucket.
             for (DateTime curTimestamp = day.Date.AddSeconds((intervalInSeconds / 2));
                  curTimestamp < day.Date.AddDays(1); curTimestamp = curTimestamp.AddSeconds(intervalInSeconds))
             {
                 List<DecimalObservation> datapointSet = dataFieldValues
                                                         .Where(o => o.Timestamp >= curTimestamp.AddSeconds(-1 * (intervalInSeconds / 2))
-                                                                 && o.Timestamp < curTimestamp.AddSeconds(intervalInSeconds / 2))
+                                                                 && o.Timestamp < curTimestamp.AddSeconds(intervalInSeconds - (intervalInSeconds / 2)))
                                                                 .ToList();
 
                 // Empty buckets still produce a point, with Avg, Min and Max set to zero, so every
@@ -167,8 +170,8 @@ namespace CALLAREL.QAQCDataRepositories
                             foreach (Observation<string> msg in thisReleaseMessages)
                             {
                                 Observation curParsedValue;
-                                dfParser.TryParse(msg as MessageObservation, out curParsedValue);
-                                dfValues.Add(curParsedValue);
+                                if (dfParser.TryParse(msg as MessageObservation, out curParsedValue) && curParsedValue != null)
+                                    dfValues.Add(curParsedValue);
                             }
                         }
                         // A "NaN" value is stored as 0, so it pulls the averages down instead of
