@@ -158,7 +158,9 @@ namespace CALLAREL.QAQCDataRepositories
                             #region add series data
                             if (!series.ContainsKey(id.Value))
                             {
-                                qd = _qaqcRepository.RequestQualityDefinitions().ToList().FirstOrDefault(q => q.ID == id);
+                                var foundQd = _qaqcRepository.RequestQualityDefinitions().ToList().FirstOrDefault(q => q.ID == id);
+                                if (foundQd == null) continue;
+                                qd = foundQd;
                                 fields[0] = qd.QualityDatafields.FirstOrDefault(f => f.DataFieldPosition == 2);
                                 var serie = new TimeServerSeries()
                                 {
