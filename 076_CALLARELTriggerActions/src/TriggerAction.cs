@@ -52,7 +52,7 @@ namespace CALLAREL.TriggerActions
             {
                 try
                 {
-                    _eventProvider.Connect().Wait();
+                    _eventProvider.Connect().GetAwaiter().GetResult();
                 }
                 catch (CALLARELHubConnectionException ex)
                 {
@@ -154,7 +154,16 @@ namespace CALLAREL.TriggerActions
                 }
                 catch (Exception ex)
                 {
-                    _logger.Error(ex, string.Format("An error was encountered attempting to {0} the {1} service.  Service status is {2}.", action, svcAction.ServiceName, sc.Status));
+                    string status;
+                    try
+                    {
+                        status = sc.Status.ToString();
+                    }
+                    catch (Exception)
+                    {
+                        status = "unknown";
+                    }
+                    _logger.Error(ex, string.Format("An error was encountered attempting to {0} the {1} service.  Service status is {2}.", action, svcAction.ServiceName, status));
                 }
             }
         }
