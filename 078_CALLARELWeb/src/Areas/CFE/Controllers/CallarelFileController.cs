@@ -175,9 +175,11 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 var newID = Guid.NewGuid();
 
                 // Save the file to temp.
-                var tmpFilePath = Path.GetTempPath() + Path.GetFileName(uploadedFile.FileName);
-                // The temp path uses only the file name, so two uploads with the same name at once
-                // write to the same temp file.
+                var tmpDirPath = Path.Combine(Path.GetTempPath(), newID.ToString());
+                Directory.CreateDirectory(tmpDirPath);
+                var tmpFilePath = Path.Combine(tmpDirPath, Path.GetFileName(uploadedFile.FileName));
+                // Each upload gets its own temp folder, so two uploads with the same name at once
+                // write to different temp files.
                 uploadedFile.SaveAs(tmpFilePath);
 
                 // Load the file from disk; generate thumbnail.
@@ -204,6 +206,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 
                 // Delete temp file.
                 System.IO.File.Delete(tmpFilePath);
+                Directory.Delete(tmpDirPath);
 
                 // If the file is displayed on a DevImage, check duplicates.
                 if (fileProperty == FileProperty.DeviceImage)
