@@ -231,7 +231,10 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             {
                 if (workingUERefModel != null)
                 {
-                    incomingUERefModel.ID = workingUERefModel.ID;
+                    if (incomingUERefModel == null)
+                        incomingUERefModel = workingUERefModel;
+                    else
+                        incomingUERefModel.ID = workingUERefModel.ID;
                 }
             }
 
@@ -254,7 +257,10 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             {
                 if (workingManufacturerRefModel != null)
                 {
-                    incomingManufacturerRefModel.ID = workingManufacturerRefModel.ID;
+                    if (incomingManufacturerRefModel == null)
+                        incomingManufacturerRefModel = workingManufacturerRefModel;
+                    else
+                        incomingManufacturerRefModel.ID = workingManufacturerRefModel.ID;
                 }
             }
 
@@ -264,7 +270,10 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 // its ID is not 1.
                 if (workingModelRefModel != null && incomingManufacturerRefModel != null && incomingManufacturerRefModel.ID != 1)
                 {
-                    incomingModelRefModel.ID = workingModelRefModel.ID;
+                    if (incomingModelRefModel == null)
+                        incomingModelRefModel = workingModelRefModel;
+                    else
+                        incomingModelRefModel.ID = workingModelRefModel.ID;
                 }
             }
 
@@ -424,6 +433,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                     // protocol entry 1 is used. The bound-model error for that field is then
                     // cleared so validation does not reject the value just filled in.
                     workingNetworkInterface.NetworkProtocol = ReferenceModel.Instance.NetworkProtocols[1];
+                    incomingModel.NetworkProtocol = workingNetworkInterface.NetworkProtocol;
                     ModelState["NetworkProtocol"].Errors.Clear();
                 }
                 else
@@ -445,9 +455,9 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
             // A port of zero means none was supplied, so the default TCP port is used; any nonzero
             // value is copied through unchanged.
             workingNetworkInterface.PortNo = incomingModel.PortNo == 0 ? getDefaultTcpPort() : incomingModel.PortNo;
-            // This runs for both new and existing interfaces, so it replaces the protocol chosen
-            // in the new-interface branch with a lookup of the incoming protocol ID. A null
-            // incoming protocol leaves the working interface with no protocol.
+            // This runs for both new and existing interfaces; a new interface's default protocol
+            // was copied to the incoming model above, so the lookup keeps it. A null incoming
+            // protocol leaves the working interface with no protocol.
             workingNetworkInterface.NetworkProtocol = incomingModel.NetworkProtocol == null ? null : ReferenceModel.Instance.NetworkProtocols[incomingModel.NetworkProtocol.ID];
             workingNetworkInterface.IpAddress = incomingModel.IpAddress;
             workingConfigModel = workingNetworkInterface;
