@@ -263,7 +263,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 			// Only physical devices whose selected type is the reference GNSS or Time entry are
 			// kept. The comparison is by reference equality.
 			var Items = ((DeviceConfigurationModel)_configRepository.WorkingDeviceConfiguration).ConfigModels.Values
-					.Where(m => m is PhysicalDeviceModel && ((m as PhysicalDeviceModel).Type.SelectedRefModel == ReferenceModel.Instance.PhysicalDeviceTypes[(int)PhysicalDeviceTypeEnum.GNSS] || (m as PhysicalDeviceModel).Type.SelectedRefModel == ReferenceModel.Instance.PhysicalDeviceTypes[(int)PhysicalDeviceTypeEnum.Time]))
+					.Where(m => m is PhysicalDeviceModel && ((m as PhysicalDeviceModel).Type?.SelectedRefModel == ReferenceModel.Instance.PhysicalDeviceTypes[(int)PhysicalDeviceTypeEnum.GNSS] || (m as PhysicalDeviceModel).Type?.SelectedRefModel == ReferenceModel.Instance.PhysicalDeviceTypes[(int)PhysicalDeviceTypeEnum.Time]))
 					.Cast<PhysicalDeviceModel>()
 					.Select(d => new ConfigModelPickerViewModel { ID = d.ID, Name = getViewName(d), Help = d.Description })
 					.ToList()
