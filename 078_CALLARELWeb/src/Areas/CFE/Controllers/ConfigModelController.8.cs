@@ -57,7 +57,7 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                                                                          FileName = c.CalibrationFile.FileName,
                                                                          FileSize = c.CalibrationFile.FileSize,
                                                                          Sha1Hash = c.CalibrationFile.Sha1Hash,
-                                                                         FileStore = CallarelFileStore.Local,
+                                                                         FileStore = c.CalibrationFile.FileStore,
                                                                          IsImageOnly = false,
                                                                          OwnerIsConfigModel = true,
                                                                          OwnerID = c.DeviceCalibrationID,
