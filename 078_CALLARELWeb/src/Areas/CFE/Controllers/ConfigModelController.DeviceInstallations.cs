@@ -270,9 +270,9 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 
                 //Update the installation.
                 if (installedModel is SensorInterfaceModel)
-                    modInst.SensorInterface.ID = installedModel.ID;
+                    modInst.SensorInterface = (SensorInterfaceModel)installedModel;
                 else if (installedModel is PhysicalDeviceModel)
-                    modInst.PhysicalDevice.ID = installedModel.ID;
+                    modInst.PhysicalDevice = (PhysicalDeviceModel)installedModel;
                 // All editable fields are overwritten from the posted row, including a blank
                 // Installer. Unlike Create, there is no fallback to the current user.
                 modInst.InstallationDate = inst.InstallationDate;
