@@ -1518,20 +1518,20 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
                 return;
             }
             // Connect's continuation is an async lambda, so ContinueWith returns a Task<Task>.
-            // Awaiting it waits only until the outer task finishes, not for
-            // InvokeRunFsdbSynchronization to complete, and faults from the inner call are not
-            // observed here.
+            // Unwrap makes the await wait for InvokeRunFsdbSynchronization, and faults from the
+            // connection or the inner call reach the caller.
             await _configProvider.Connect().ContinueWith(async task =>
                                                            {
                                                                if (task.IsFaulted)
                                                                {
                                                                    _logger.Error(task.Exception.GetBaseException(),
                                                                        "There was an error setting up the SignalR connection to the Config Hub to start FSDB Sync.");
+                                                                   await task;
                                                                    return;
                                                                }
                                                                _logger.Trace("Connected to Config Hub and calling to start FSDB Sync.");
                                                                await _configProvider.InvokeRunFsdbSynchronization();
-                                                           });
+                                                           }).Unwrap();
         }
 
         public JsonResult HideValidationWarning(int noOfDays, Guid configModelID, string propertyName, string validationMessage)
