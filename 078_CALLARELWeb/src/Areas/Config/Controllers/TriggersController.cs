@@ -181,9 +181,9 @@ namespace CALLAREL.Web.Areas.Config.Controllers
                 List<GISTriggerModel.TriggerActionWithDirection> existingActions = new List<GISTriggerModel.TriggerActionWithDirection>();
 
                 var existingTriggerDef = _triggerRepo.SelectById(model.ID);
-                if (existingTriggerDef != null)
+                if (existingTriggerDef != null && existingTriggerDef.Actions != null)
                 {
-                    foreach (var curAction in existingTriggerDef?.Actions)
+                    foreach (var curAction in existingTriggerDef.Actions)
                     {
                         existingActions.Add(curAction);
                     }
@@ -306,7 +306,7 @@ namespace CALLAREL.Web.Areas.Config.Controllers
                     // fault is logged and the grid gets an empty list.
                     viewModels = _triggerRepo.SelectById(triggerDefID).Actions?
                         .Select(ta => new TriggerActionVM(ta.TriggerAction) { TriggerDirection = _reference.GISTriggerDirections[ta.TriggerDirection.ID] })
-                        .ToList();
+                        .ToList() ?? Enumerable.Empty<TriggerActionVM>();
                 }
             }
             catch (Exception ex)
