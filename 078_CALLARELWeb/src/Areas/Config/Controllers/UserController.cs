@@ -220,12 +220,12 @@ namespace CALLAREL.Web.Areas.Config.Controllers
                     {
                         // Roles are compared by name. Only the difference is applied: names in the
                         // form but not on the user are added, and names on the user but not in the
-                        // form are removed. A null Roles list, where no checkbox was posted,
-                        // removes every role.
+                        // form are removed, limited to user-assignable roles. A null Roles list,
+                        // where no checkbox was posted, removes every user-assignable role.
                         var existingRoles = user.user_role.Select(r => r.role.role_name).ToArray();
                         var newRoles = changes.Roles ?? new string[0];
                         var addedRoles = newRoles.Except(existingRoles);
-                        var deletedRoles = existingRoles.Except(newRoles);
+                        var deletedRoles = user.user_role.Where(r => r.role.is_user_assignable).Select(r => r.role.role_name).Except(newRoles).ToArray();
 
                         foreach (var role in addedRoles)
                         {
