@@ -733,6 +733,7 @@ namespace CALLAREL.Web.Areas.Config.Controllers
             {
                 _logger.Trace("Reading the data for file {0}.", filePathAndName);
                 fs.Read(fileData, 0, intLength);
+                fs.Position = 0;
                 // If it's an image, try to convert the image to a thumbnail.
                 if (MimeMapping.GetMimeMapping(filePathAndName).StartsWith("image/"))
                 {
