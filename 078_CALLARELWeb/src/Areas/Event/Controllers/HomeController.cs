@@ -368,7 +368,7 @@ namespace CALLAREL.Web.Areas.Event.Controllers
 				}
 			}
 
-			return Json(new ButtonPressViewModel(), JsonRequestBehavior.AllowGet);
+			return Json(new List<ButtonPressViewModel>(), JsonRequestBehavior.AllowGet);
 		}
 
 		public JsonResult GetButtonPressHistory(Guid eventID, Guid buttonID)
