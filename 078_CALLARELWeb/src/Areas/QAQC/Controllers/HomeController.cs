@@ -48,11 +48,11 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
             // waits for the config hub. Only CALLARELHubConnectionException is caught and logged. Any
             // other exception stays inside the unobserved task. The finally block always logs
             // whether the provider ended up connected.
-            Task.Run(() =>
+            Task.Run(async () =>
             {
                 try
                 {
-                    _configProvider.Connect().Wait();
+                    await _configProvider.Connect();
                 }
                 catch (CALLARELHubConnectionException ex)
                 {
@@ -67,6 +67,15 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
         }
 
         #endregion Constructor
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _configProvider?.Dispose();
+            }
+            base.Dispose(disposing);
+        }
 
 
         #region Private Methods
