@@ -274,9 +274,9 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
             var messageSummaries = _qaqcMonitorRepository.GetQaQcSummary(cutoffTimestamp, disabledQAQCIDs).ToList();
             foreach (var qaqcDef in relatedQaqcDefsForMsg)
             {
-                // The match is made on the quality definition id alone, taking the first summary
-                // row found for it, across all messages in the period.
-                var summary = messageSummaries.FirstOrDefault(q => q.quality_definition_id == qaqcDef.QualityDefinitionId);
+                // The match is made on the quality definition id and the requested message,
+                // taking the first summary row found for that pair in the period.
+                var summary = messageSummaries.FirstOrDefault(q => q.quality_definition_id == qaqcDef.QualityDefinitionId && q.message_definition_id == messageDefID);
                 if (summary != null)
                 {
                     result.Add(new QualityDefinitionModelMonitorViewModel(qaqcDef)
