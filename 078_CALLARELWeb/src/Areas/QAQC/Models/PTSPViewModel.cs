@@ -61,12 +61,14 @@ namespace CALLAREL.Web.Areas.QAQC.Models
                 // Read once so the whole loop uses a single step.
                 int decimation = this.DecimationInSeconds;
 
-                // Both ends are included. A zero step never advances curr, so the loop needs a
-                // range of at least one day and at least one series.
+                // Both ends are included. A zero step never advances curr, so it yields only the
+                // start.
                 while (curr <= end)
                 {
                     // Marked UTC without conversion; StartDate is assumed to already be UTC.
                     cats.Add(DateTime.SpecifyKind(curr, DateTimeKind.Utc));
+                    if (decimation <= 0)
+                        break;
                     curr = curr.AddSeconds(decimation);
                 }
 
