@@ -497,7 +497,9 @@ namespace CALLAREL.Web.Areas.Template.Controllers
             var templateModel = _editableTemplates.CreateTemplateOfType(typeId, dataSourceIDs);
             templateModel.Name = templateModel.Name ?? Guid.NewGuid().ToString();
 
-            var viewModel = _editableTemplates.ToViewModel(templateModel, windowID.Value);            
+            var viewModel = windowID != null
+                ? _editableTemplates.ToViewModel(templateModel, windowID.Value)
+                : _editableTemplates.ToViewModel(templateModel);
 
             return PartialView("RunTemplate", viewModel);
         }
