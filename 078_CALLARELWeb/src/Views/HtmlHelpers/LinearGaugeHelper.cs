@@ -105,9 +105,9 @@ namespace CALLAREL.Web.Views.HtmlHelpers
         }
 
         /// <summary>
-        /// Builds a fresh gauge on every call, reading the stored control directly. Pointers,
-        /// Scale.Ranges and Margin must be non-null: foreach over null and the margin copy both
-        /// throw.
+        /// Builds a fresh gauge on every call, reading the stored control directly except for the
+        /// scale's Min and Max, which the fluent setters can change. Pointers, Scale.Ranges and
+        /// Margin must be non-null: foreach over null and the margin copy both throw.
         /// </summary>
         public string ToHtmlString()
         {
@@ -214,8 +214,8 @@ namespace CALLAREL.Web.Views.HtmlHelpers
 
             KU.GaugeLinearScale scale = new KU.GaugeLinearScale(gauge)
             {
-                Max = _control.Scale.Max,
-                Min = _control.Scale.Min,
+                Max = _max,
+                Min = _min,
                 MajorTicks = majorTick,
                 MinorTicks = minorTicks,
                 Labels = scaleLabels,
