@@ -94,6 +94,8 @@ namespace CALLAREL.WebServer
                 // Exited fires on another thread once the process ends, and that handler is what
                 // brings about the restart.
                 _iisProcess.Exited += new EventHandler(process_Exited);
+                _iisProcess.OutputDataReceived += (s, a) => { if (a.Data != null) _logger.Trace(a.Data); };
+                _iisProcess.ErrorDataReceived += (s, a) => { if (a.Data != null) _logger.Trace(a.Data); };
 
                 _logger.Debug("Starting new IIS Express process.");
 
@@ -102,6 +104,8 @@ namespace CALLAREL.WebServer
                 // The priority can only be set after Start, because it needs a live process
                 // handle.
                 _iisProcess.PriorityClass = _processPriority;
+                _iisProcess.BeginOutputReadLine();
+                _iisProcess.BeginErrorReadLine();
 
                 _logger.Info("IIS Express process running.  Awaiting process exit.");
 
