@@ -60,9 +60,9 @@ namespace CALLAREL.Scheduler.Models.Tasks
                 if(TimeSpan.TryParse(intervalString, out TimeSpan interval))
                     Interval = interval;
 
-            // Reached even in Error. Path.Combine throws on a null folder, so a missing setting
-            // fails construction instead of leaving the task in Error.
-            _mysqlDataFolder = AppSettingsManager.ReadSetting("Tasks.MySqlLogMaint.DataFolder", Path.Combine(callarelFolder, @"MySqlData\Data"));
+            // Reached even in Error. A missing DefaultCALLARELFolder leaves no default folder and
+            // the task stays in Error.
+            _mysqlDataFolder = AppSettingsManager.ReadSetting("Tasks.MySqlLogMaint.DataFolder", string.IsNullOrEmpty(callarelFolder) ? null : Path.Combine(callarelFolder, @"MySqlData\Data"));
         }
 
         public override void Run_Internal()
