@@ -468,11 +468,10 @@ namespace CALLAREL.Web.Models.Identity
             {
                 throw new ArgumentNullException("user");
             }
-            // The join turns each of the user's role links into a role name. It matches every
-            // user's links that share the role, so Distinct is needed. For example, one role held
-            // by three users gives three rows and one name.
+            // Each of the user's own role links gives its role name; other users' links are not
+            // read.
             IList<string> result = user.user_role
-                .Join(_db.user_role, ur => ur.role_id, r => r.role_id, (ur, r) => r.role.role_name)
+                .Select(ur => ur.role.role_name)
                 .Distinct()
                 .ToList();
             return Task.FromResult(result);
