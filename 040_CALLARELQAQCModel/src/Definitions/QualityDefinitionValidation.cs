@@ -34,6 +34,9 @@ namespace CALLAREL.QAQCModel.Definitions
             declaration += ") {";
             code.Add(WriteLine(declaration, 3));
             code.Add(WriteLine(string.Empty, 0));
+            // Statement and block delimiters are not accepted in the spliced expression.
+            if (equation != null && equation.IndexOfAny(new[] { ';', '{', '}' }) >= 0)
+                return false;
             code.Add(WriteLine("return " + equation + ";", 4));
             code.Add(WriteLine(string.Empty, 0));
             code.Add(WriteLine("}", 2));
