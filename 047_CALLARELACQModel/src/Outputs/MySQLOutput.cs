@@ -288,10 +288,11 @@ namespace CALLAREL.ACQModel.Outputs
                     for (int i = 0; i < messageCount; i++)
                     {
                         StringObservation msg;
-                        // Messages already dequeued in this loop are not requeued when this
+                        // Messages already dequeued in this loop are requeued before this
                         // throws.
                         if(!_bulkLoadBuffer.TryDequeue(out msg))
                         {
+                            for (int j = 0; j < i; j++) _bulkLoadBuffer.Enqueue(bufferMessages[j]);
                             throw new WriteToOutputException("Queue is empty, cannot dequeue observation.");
                         }
                         cmd.Parameters["@message" + i.ToString()].Value = msg.AsValueString;
