@@ -111,9 +111,11 @@ namespace CALLAREL.ElroDor.Repositories_EF
 			transferDataToEntities(item, delimitedDataFieldDefEntity, context);
 
 			// The parent and the delimited row are both forced to Modified so every column is
-			// written, not only the changed ones.
-			context.Entry(delimitedDataFieldDefEntity.data_field_definition).State = EntityState.Modified;
-			context.Entry(delimitedDataFieldDefEntity).State = EntityState.Modified;
+			// written, not only the changed ones. Rows still waiting to be inserted stay as added.
+			if (context.Entry(delimitedDataFieldDefEntity.data_field_definition).State != EntityState.Added)
+				context.Entry(delimitedDataFieldDefEntity.data_field_definition).State = EntityState.Modified;
+			if (context.Entry(delimitedDataFieldDefEntity).State != EntityState.Added)
+				context.Entry(delimitedDataFieldDefEntity).State = EntityState.Modified;
 		}
 
 		public override void Delete(DelimitedDataFieldDefModel item, callarelEntities context)

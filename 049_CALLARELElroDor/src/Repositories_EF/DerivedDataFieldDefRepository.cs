@@ -89,9 +89,12 @@ namespace CALLAREL.ElroDor.Repositories_EF
 
       transferDataToEntities(item, entity, context);
 
-      // Both rows are marked Modified, since the transfer writes fields on each of them.
-      context.Entry(entity.data_field_definition).State = System.Data.Entity.EntityState.Modified;
-      context.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+      // Both rows are marked Modified, since the transfer writes fields on each of them. Rows
+      // still waiting to be inserted stay as added.
+      if (context.Entry(entity.data_field_definition).State != System.Data.Entity.EntityState.Added)
+        context.Entry(entity.data_field_definition).State = System.Data.Entity.EntityState.Modified;
+      if (context.Entry(entity).State != System.Data.Entity.EntityState.Added)
+        context.Entry(entity).State = System.Data.Entity.EntityState.Modified;
       }
 
 
