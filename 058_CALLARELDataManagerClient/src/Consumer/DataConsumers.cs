@@ -249,6 +249,7 @@ namespace CALLAREL.DataManager.Client.Consumer
             // reconnect.
             _registerQueue.SendInvokeToQueue("RegisterQAQCClient", new object[] {ids}, (x) => 
             {
+                lock (_registered)
                 if (!_registered.Contains(ids))
                     _registered.Add(ids);
                 // The callback is optional; replays from Conn_Reconnected pass null.
@@ -262,6 +263,7 @@ namespace CALLAREL.DataManager.Client.Consumer
             // only when it is the same array instance that was registered.
             _deregisterQueue.SendInvokeToQueue("DeregisterQAQCClient", new object[] {ids}, (x) => 
             {
+                lock (_registered)
                 _registered.Remove(ids);
             });
         }
@@ -313,7 +315,9 @@ namespace CALLAREL.DataManager.Client.Consumer
 
              Logger.Trace("Re-registering after disconnect");
 
-             foreach (var reg in _registered)
+             object[] regs;
+             lock (_registered) regs = _registered.ToArray();
+             foreach (var reg in regs)
              {
                  // Only SourceId[] entries are replayed; any other object in the list is skipped.
                  if (reg is SourceId[])
