@@ -528,6 +528,7 @@ namespace CALLAREL.EventLoggerRepositories
             catch (Exception ex)
             {
                 _logger.Error(ex, "Error in call to CompileEventData for eventID {0}", eventID);
+                throw;
             }
             finally
             {
