@@ -13,8 +13,8 @@ namespace CALLAREL.Parsing
         public override CoordinateFormat Format => CoordinateFormat.DecimalDegrees;
 
         /// <summary>
-        /// Plain decimal degrees, e.g. "12.5" gives 12.5; uses the current culture.
+        /// Plain decimal degrees, e.g. "12.5" gives 12.5, whatever the current culture.
         /// </summary>
-        protected override double ParseFormat(string value) => Double.Parse(value);
+        protected override double ParseFormat(string value) => Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
     }
 }
