@@ -86,7 +86,8 @@ namespace CALLAREL.Parsing
                 _logger.Error(kex, $"Could not find a parser for Message Definition {messageDefinitionId} at {timestamp}.  This may be due to a lagging dropped message after a configuration publish.  Trying again using the previous configuration.");
                 // Picks the latest-starting configuration range that had already ended by the
                 // message time, then retries at that range's start date.
-                DateRangeModel range = _parsers.ConfigurationRanges.OrderByDescending(r => r.StartDate).Where(r => r.EndDate <= timestamp).FirstOrDefault();
+                DateRangeModel range;
+                lock (_parsers.ConfigurationRanges) range = _parsers.ConfigurationRanges.OrderByDescending(r => r.StartDate).Where(r => r.EndDate <= timestamp).FirstOrDefault();
 
                 if (range == null)
                 {
