@@ -601,10 +601,10 @@ namespace CALLAREL.AutoDetect
                                         s.FlowControl);
                         if (_logger.IsTraceEnabled)
                         {
-                            var asd = Encoding.ASCII.GetBytes(data);
+                            var dataBytes = Encoding.ASCII.GetBytes(data);
                             // The rejected data is logged as byte values rather than text, so
                             // control characters stay visible.
-                            _logger.Trace("{0}: {1} rejected data ASCII: {2}", _typeName, _thisMessageInterface.Name, string.Join(",", asd));
+                            _logger.Trace("{0}: {1} rejected data ASCII: {2}", _typeName, _thisMessageInterface.Name, string.Join(",", dataBytes));
                         }
                         return;
 					}

@@ -41,15 +41,15 @@ namespace CALLAREL.QAQC.MathFunctions
 
                 var nmeaMessage = StripTAGBlock(currentValue.AsValueString);
 
-                var ok1 = CheckStart(nmeaMessage);
+                var startFailed = CheckStart(nmeaMessage);
 
-                var ok2 = CheckSentenceLabel(nmeaMessage);
+                var labelFailed = CheckSentenceLabel(nmeaMessage);
 
-                var ok3 = CheckSum(nmeaMessage);
+                var checksumFailed = CheckSum(nmeaMessage);
 
-                var allCheckoooo = ok1 | ok2 | ok3;
+                var anyCheckFailed = startFailed | labelFailed | checksumFailed;
 
-                _qualitySeverity = allCheckoooo
+                _qualitySeverity = anyCheckFailed
                     ? _argument.QualitySeverity
                     : QualitySeverities.Normal;
 

@@ -32,13 +32,13 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
         {
             try
             {
-                XDocument xup1Doc = XDocument.Parse(xmlString);
+                XDocument xDoc = XDocument.Parse(xmlString);
                 // Both the "ScreenLayout" and "Arrangement" root names are accepted. GetXml always
                 // writes "ScreenLayout".
-                XElement root = xup1Doc.Element("ScreenLayout");
+                XElement root = xDoc.Element("ScreenLayout");
                 if (root == null)
                 {
-                    root = xup1Doc.Element("Arrangement");
+                    root = xDoc.Element("Arrangement");
                 }
 
                 if ((root != null))
@@ -92,7 +92,7 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
                 }
                 else
                 {
-                    _Logger.Error("Bad XML in Arrangement {0} Arrangment content: {1} ", Id, xup1Doc.ToString());
+                    _Logger.Error("Bad XML in Arrangement {0} Arrangment content: {1} ", Id, xDoc.ToString());
                     AddErrorWindow();
                 }
             }
@@ -126,8 +126,7 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
         public override XElement GetXml()
         {
             XDocument xDoc = new XDocument();
-            XDocument xout = xDoc;
-            xout.Add(new XElement("ScreenLayout",
+            xDoc.Add(new XElement("ScreenLayout",
                 new XAttribute("id", Id.ToString("D")), new XAttribute("displayName", Name ?? string.Empty)));
             foreach (ScreenLayoutWindow curWin in Windows)
             {

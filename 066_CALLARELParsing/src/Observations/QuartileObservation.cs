@@ -188,7 +188,7 @@ namespace CALLAREL.Parsing.Observations
             {
                 // One-based rank (p/100)(n-1)+1. For n=5 and p=25: 0.25*4+1 = 2.0, so lower is
                 // item index 1 and upper is index 2.
-                double stuff = (percentile / 100.0) * (sortedData.Length - 1) + 1;
+                double rank = (percentile / 100.0) * (sortedData.Length - 1) + 1;
                 double lower;
                 double upper;
                 // K only picks between the rank lookup and the first two items; with n of 3 or
@@ -196,8 +196,8 @@ namespace CALLAREL.Parsing.Observations
                 var K = (sortedData.Length + 1) * percentile / 100.0;
                 if (K >= 1)
                 {
-                    lower = sortedData[(Int32)Math.Floor(stuff) - 1].Value;
-                    upper = sortedData[(Int32)Math.Floor(stuff)].Value;
+                    lower = sortedData[(Int32)Math.Floor(rank) - 1].Value;
+                    upper = sortedData[(Int32)Math.Floor(rank)].Value;
                 }
                 else
                 {
@@ -212,7 +212,7 @@ namespace CALLAREL.Parsing.Observations
                 }
 
                 // interpolate values
-                double fraction = stuff - Math.Floor(stuff);
+                double fraction = rank - Math.Floor(rank);
                 return lower + (fraction * (upper - lower));
             }
         }
