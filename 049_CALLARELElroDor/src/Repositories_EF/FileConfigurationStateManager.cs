@@ -507,8 +507,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
             return new DeviceInstallationModel()
             {
                 DeviceInstallationID = XmlHelpers.GetGuidValueFromAttribute(deletedDeviceInstXml, "device_installation_id"),
-                SensorInterface = (SensorInterfaceModel)(object)((DeviceConfigurationModel)configuration.WorkingDeviceConfiguration).ConfigModels[sensorInterfaceID],
-                PhysicalDevice = (PhysicalDeviceModel)(object)((DeviceConfigurationModel)configuration.WorkingDeviceConfiguration).ConfigModels[physicalDeviceID],
+                SensorInterface = (SensorInterfaceModel)((DeviceConfigurationModel)configuration.WorkingDeviceConfiguration).ConfigModels[sensorInterfaceID],
+                PhysicalDevice = (PhysicalDeviceModel)((DeviceConfigurationModel)configuration.WorkingDeviceConfiguration).ConfigModels[physicalDeviceID],
                 InstallationDate = XmlHelpers.GetDateTimeValue(deletedDeviceInstXml, "installation_date"),
                 RemovalDate = XmlHelpers.GetNullableDateTime(deletedDeviceInstXml, "removal_date")
             };

@@ -464,7 +464,7 @@ namespace CALLAREL.Web.Models.Identity
     public void Dispose()
     {
       this.Dispose(true);
-      GC.SuppressFinalize((object) this);
+      GC.SuppressFinalize(this);
     }
 
     /// <summary>
