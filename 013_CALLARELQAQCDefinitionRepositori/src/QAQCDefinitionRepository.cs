@@ -134,7 +134,7 @@ namespace CALLAREL.QAQCDefinitionRepositories
                 // Function id 7 selects existing time source checks. New checks below are created
                 // with the same id, so both must stay in step.
                 var currentQaList = dbEntitiesContext.quality_definition.Where(
-                    d => d.ship_id == shipId && d.is_system && d.quality_function_id == 7).ToList().Select(q => new QualityDefinition(q, deviceConfig)).ToList();
+                    d => d.ship_id == shipId && d.is_system && d.quality_function_id == (int)QualityFunctions.Timesource).ToList().Select(q => new QualityDefinition(q, deviceConfig)).ToList();
 
                 var timeServerIds = timeServers.Select(t => t.ID).ToList();
 

@@ -152,7 +152,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
                 var qualityDataField = evaluator.QualityDefinitions.First(q => q.DataFieldDefinitions.ToList().Any(d => d.ID == qaqcField.ID));
 
-                if (qualityDataField.QualityFunction.QualityFunctionId == 7 && ((QualityDatafield) qaqcField).DataFieldPosition == 2)
+                if (qualityDataField.QualityFunction.QualityFunctionId == (int)QualityFunctions.Timesource && ((QualityDatafield) qaqcField).DataFieldPosition == (int)DerivedDataFieldPosition.ExternalTime)
                 {
                     _code.Add($"         private DoubleObservation {id};");
                 }
@@ -296,7 +296,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
                 {
                     processedDefs.Add(qualityDefinition);
 
-                    if (qualityDefinition.QualityFunctionId == 5)
+                    if (qualityDefinition.QualityFunctionId == (int)QualityFunctions.Custom)
                     {
                         var calcMethod =
                             $"         private QualitySeverities _calc_{qualityDefinition.ID.ToString().Replace("-", string.Empty)}(";
@@ -409,7 +409,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
             }
 
             // Loop through QAQC Calculations and generate timers for them (only timeout needs this)
-            var qaqcCalculations = evaluator.QualityDefinitions.Where(d => d.QualityFunctionId == 7).ToList();
+            var qaqcCalculations = evaluator.QualityDefinitions.Where(d => d.QualityFunctionId == (int)QualityFunctions.Timesource).ToList();
             foreach (var calculation in qaqcCalculations)
             {
                 _code.Add($"         private System.Timers.Timer _timer_" + calculation.QualityDefinitionId.ToString().Replace("-", string.Empty) + " = new Timer();");
@@ -470,7 +470,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
             foreach (var qualityDefinition in evaluator.QualityDefinitions)
             {
-                var isTimeout = qualityDefinition.QualityFunction.QualityFunctionId == 4 || qualityDefinition.QualityParameters.Any(p => p.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.TimeoutDuration);
+                var isTimeout = qualityDefinition.QualityFunction.QualityFunctionId == (int)QualityFunctions.Timeout || qualityDefinition.QualityParameters.Any(p => p.QualityInputCategory.QualityInputCategoryId == (int)QualityInputCategories.TimeoutDuration);
 
                 _code.Add($"                 case \"{qualityDefinition.ID.ToString()}\":");
                 WriteLine($"/* {qualityDefinition.DisplayName}: {qualityDefinition.Description} */", 5);
@@ -528,7 +528,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
                 var message = messageToConstruct.Key;
                 var qualityDefinitions = messageToConstruct.Value;
 
-                if (message is QualityDefinition && ((QualityDefinition) message).QualityFunction.QualityFunctionId == 7)
+                if (message is QualityDefinition && ((QualityDefinition) message).QualityFunction.QualityFunctionId == (int)QualityFunctions.Timesource)
                 {
                     var qaqaDef = (QualityDefinition) message;
 
@@ -610,14 +610,14 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
                 foreach (var qualityDefinition in qualityDefinitions)
                 {
-                    if (qualityDefinition.QualityFunction.QualityFunctionId == 5)
+                    if (qualityDefinition.QualityFunction.QualityFunctionId == (int)QualityFunctions.Custom)
                     {
                         var code =  "      _qaqc_state_" + qualityDefinition.ID.ToString().Replace("-", string.Empty);
                         code += " = new " + qualityDefinition.QualityFunction.QualityFunctionName + "State();";
 
                         WriteLine(code, 2);
                     }
-                    else if (qualityDefinition.QualityFunction.QualityFunctionId == 7)
+                    else if (qualityDefinition.QualityFunction.QualityFunctionId == (int)QualityFunctions.Timesource)
                     {
                         //Do Nothing
                     }
@@ -639,7 +639,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
                             {
                                 var argumentValue = sevArgument.ArgumentValue;
 
-                                if ((qualityDefinition.QualityFunction.QualityFunctionId == 1 && sevArgument.ParameterPosition == 2)
+                                if ((qualityDefinition.QualityFunction.QualityFunctionId == (int)QualityFunctions.Sync && sevArgument.ParameterPosition == 2)
                                     || !double.TryParse(argumentValue, out var valueDouble))
                                 {
                                     argumentValue = "\"" + argumentValue + "\"";
@@ -815,7 +815,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
             foreach (var qualityDefinition in evaluator.QualityDefinitions)
             {
-                if (qualityDefinition.QualityFunction.QualityFunctionId == 7
+                if (qualityDefinition.QualityFunction.QualityFunctionId == (int)QualityFunctions.Timesource
                     || qualityDefinition.QualityParameters.Any(p => p.QualityInputCategory.QualityInputCategoryId ==
                                                                     (int) QualityInputCategories.TimeServer))
                 {
@@ -836,7 +836,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
                     OpenSection(4);
                     WriteLine("try", 5);
                     WriteLine("{", 5);
-                    if (qualityDefinition.QualityFunction.QualityFunctionId == 7)
+                    if (qualityDefinition.QualityFunction.QualityFunctionId == (int)QualityFunctions.Timesource)
                     {
                         WriteLine("if (_qaqc_state_" + qualityDefinition.ID.ToString().Replace("-", string.Empty) +
                                   ".CheckValue(out offset))", 6);
@@ -860,7 +860,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
                     WriteLine("var timeStamp = DateTime.UtcNow; ", 7);
 
-                    if (qualityDefinition.QualityFunction.QualityFunctionId == 7)
+                    if (qualityDefinition.QualityFunction.QualityFunctionId == (int)QualityFunctions.Timesource)
                     {
                         var offsetDataField = qualityDefinition.QualityDatafields.ToList().First(r => r.DataFieldPosition == 2);
                         baseIdValueObject = "_data_" + offsetDataField.ID.ToString().Replace("-", string.Empty);
@@ -902,7 +902,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
         {
             foreach (var qualityDefinition in evaluator.QualityDefinitions)
             {
-                if (qualityDefinition.QualityFunction.QualityFunctionId == 4 
+                if (qualityDefinition.QualityFunction.QualityFunctionId == (int)QualityFunctions.Timeout 
                     || qualityDefinition.QualityParameters.Any(p => p.QualityInputCategory.QualityInputCategoryId ==
                                                                    (int) QualityInputCategories.TimeoutDuration))
                 {
@@ -927,7 +927,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
                     WriteLine("{", 5);
                     
                     //SM Trigger
-                    if (qualityDefinition.QualityFunctionId == 5 
+                    if (qualityDefinition.QualityFunctionId == (int)QualityFunctions.Custom 
                         && qualityDefinition.QualityParameters.Any(p => p.QualityInputCategory.QualityInputCategoryId.Equals((int)QualityInputCategories.TimeoutDuration)))
                     {
                         var qaqcId = "_qaqc_" + qualityDefinition.ID.ToString().Replace("-", string.Empty);
@@ -1221,7 +1221,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
                         }
 
                         calcId += ")";
-                        if (qualityDefinition.QualityFunctionId == 5)
+                        if (qualityDefinition.QualityFunctionId == (int)QualityFunctions.Custom)
                         {
                             var resultId = "_result_" + qualityDefinition.ID.ToString().Replace("-", string.Empty);
 
@@ -1403,7 +1403,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
             {
                 var message = messageToConstruct.Key;
 
-                if (message is QualityDefinition && ((QualityDefinition) message).QualityFunction.QualityFunctionId == 7)
+                if (message is QualityDefinition && ((QualityDefinition) message).QualityFunction.QualityFunctionId == (int)QualityFunctions.Timesource)
                 {
                     var qaqaDef = (QualityDefinition) message;
 

@@ -225,7 +225,7 @@ namespace CALLAREL.QAQCDataRepositories
             // QAQC Function ID == 7 denotes the Time Source Monitor
             List<QualityDefinition> futureTimeDefinitions =
                 _qaqcRepository.RequestQualityDefinitions()
-                    .Where(d => d.QualityFunctionId == 7 && !disabledQAQCID.Contains(d.ID)).ToList();
+                    .Where(d => d.QualityFunctionId == (int)QualityFunctions.Timesource && !disabledQAQCID.Contains(d.ID)).ToList();
 
             return futureTimeDefinitions;
         }

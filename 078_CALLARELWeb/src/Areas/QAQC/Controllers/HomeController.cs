@@ -754,7 +754,7 @@ namespace CALLAREL.Web.Areas.QAQC.Controllers
                         dataids.Add(q.QualityDefinitionId);
                     }
                     // Only run this check if equation is checked.
-                    else if (q.QualityFunctionId == 5 && !q.ValidateEquation())
+                    else if (q.QualityFunctionId == (int)QualityFunctions.Custom && !q.ValidateEquation())
                     {
                         dataids.Add(q.QualityDefinitionId);
                     }
