@@ -156,7 +156,7 @@ namespace CALLAREL.CFEModel.Models
         private void validateNetworkSocket(ConfigModel model, ModelStateDictionary modelState)
         {
             if (!(model is NetworkInterfaceModel) && !(model is ManualInterfaceModel)) return;
-            if (!((SensorInterfaceModel)model).IsEnabled) return;             // #228 - Added. if this model is no enabled return.
+            if (!((SensorInterfaceModel)model).IsEnabled) return;             // Disabled interfaces are not validated.
             
             // UDP interfaces are ManualInterfaceModel, so both types compete for the same ports.
             // Disabled interfaces and the model itself are left out, so a disabled interface never
@@ -216,7 +216,7 @@ namespace CALLAREL.CFEModel.Models
 
         private void validateComPort(ConfigModel model, ModelStateDictionary modelState)
         {
-            if (!(model is ComInterfaceModel) || !((SensorInterfaceModel)model).IsEnabled) return; // #228 - Added check for IsEnabled
+            if (!(model is ComInterfaceModel) || !((SensorInterfaceModel)model).IsEnabled) return; // Disabled interfaces are not validated.
             // Two enabled COM interfaces on the same ComPort conflict. The Cast is only reached by
             // items the filter has already proven to be ComInterfaceModel.
             List<Guid> conflictingModels = _workingConfiguration.ConfigModels.Values.Where(m => m is ComInterfaceModel && (m as ComInterfaceModel).IsEnabled && m.ID != model.ID && (m as ComInterfaceModel).ComPort == (model as ComInterfaceModel).ComPort).Cast<ComInterfaceModel>().Select(m => m.ID).ToList();
