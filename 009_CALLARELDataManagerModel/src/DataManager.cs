@@ -52,13 +52,11 @@ namespace CALLAREL.DataManagerModel
             {
                 var messageObservations = messageSet.Observations.ToArray();
                 var observations = new Dictionary<SourceId, List<DoubleObservation>>();
-                SourceId source = null;
                 foreach (var observation in messageObservations)
                 {
                     var datafields = ParseObservation(observation).Where(o => req.FieldIds.Contains(o.Source)).ToList();
                     foreach (var datafield in datafields)
                     {
-                        source = datafield.Source;
                         List<DoubleObservation> fieldReadings;
                         if (!observations.TryGetValue(datafield.Source, out fieldReadings))
                         {
@@ -89,9 +87,8 @@ namespace CALLAREL.DataManagerModel
 
                 // Only message sets that produced at least one requested field are returned.
                 // Each matching field gets its own set, labelled with that field.
-                if (source != null)
-                    foreach (var pair in observations)
-                        fields.Add(new ObservationSet(pair.Key, pair.Value));
+                foreach (var pair in observations)
+                    fields.Add(new ObservationSet(pair.Key, pair.Value));
             }
 
             return fields;

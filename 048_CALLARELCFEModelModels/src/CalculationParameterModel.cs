@@ -194,7 +194,6 @@ namespace CALLAREL.CFEModel.Models
                 int hashSeries = IsSeries.GetHashCode();
                 int hashComputeOnUpdate = IsComputeOnUpdate.GetHashCode();
                 // DisplayOrder is not part of Equals, so it is kept out of the combined hash.
-                int hashDisplayOrder = DisplayOrder.GetHashCode();
                 return hashID ^ hashDataFieldDefID ^ hashName ^ hashPosition ^ hashSeries ^ hashComputeOnUpdate;
             }
         }

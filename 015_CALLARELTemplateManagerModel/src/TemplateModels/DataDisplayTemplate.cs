@@ -187,16 +187,6 @@ namespace CALLAREL.TemplateManagerModel.TemplateModels
         {
             var result = base.ValidateViewModel(viewModelIn, validation);
             var dataDisplay = viewModelIn as DataDisplayTemplateViewModel;
-            var dummyError = new TemplateValidationError {
-                ComponentName="All Data Templates",
-                ErrorMessage="Everything you know is wrong",
-                FriendlyName="Life",
-                Level=CALLAREL.Validation.ErrorLevel.Critical,
-                PageID="Name",
-                PropertyName="Name",
-                Resolutions=new[] { "Resolution 1", "Resolution 2"},
-                TargetID = System.Guid.Empty
-            };
             return result;
         }
    }

@@ -39,12 +39,7 @@ namespace CALLAREL.IO.Serial
                         if (_serialPortListeners.TryRemove(portName, out SerialPortInterface removed))
                         {
                             removed.Dispose();
-                            var fresh = new SerialPortInterface(portName);
-                            fresh.MessageReceived += (s, args) =>
-                            {
-                                SerialConsoleWriter.Write(args);
-                            };
-                            _pendingSerialPortListeners.TryAdd(portName, fresh);
+                            _pendingSerialPortListeners.TryAdd(portName, newListener(portName));
                         }
                     }
 
@@ -65,6 +60,16 @@ namespace CALLAREL.IO.Serial
             }
         }
 
+        private static SerialPortInterface newListener(string portName)
+        {
+            var listener = new SerialPortInterface(portName);
+            listener.MessageReceived += (s, e) =>
+            {
+                SerialConsoleWriter.Write(e);
+            };
+            return listener;
+        }
+
         public void Open(string[] serialPortNames)
         {
             // A snapshot taken once; a port plugged in during this loop is caught by the event
@@ -73,11 +78,7 @@ namespace CALLAREL.IO.Serial
 
             foreach (string portName in serialPortNames)
             {
-                var listener = new SerialPortInterface(portName);
-                listener.MessageReceived += (s, e) =>
-                {
-                    SerialConsoleWriter.Write(e);
-                };
+                var listener = newListener(portName);
 
                 // Port names are compared exactly, case included.
                 if (Array.Exists(availableSerialPorts, el => el == portName))

@@ -57,23 +57,11 @@ namespace CALLAREL.Parsing.Models
         private ConfigurationParser GetConfigurationParser(DateTime timestamp)
         {
             Guid releaseId;
-            //We dont expect this to be used on the "current" range normally
-            if (_lockTaken)
+            // Ranges are sorted by StartDate, so among overlapping ranges the earliest start
+            // wins. First throws InvalidOperationException when no range contains the timestamp.
+            lock (_ranges)
             {
-                lock (_ranges)
-                {
-                    // First throws InvalidOperationException when no range contains the timestamp.
-                    releaseId = _ranges.Where((x) => x.Contains(timestamp)).Select((x) => x.XmlReleaseId).First();
-                }
-            }
-            else
-            {
-                // Ranges are sorted by StartDate, so among overlapping ranges the earliest start
-                // wins.
-                lock (_ranges)
-                {
-                    releaseId = _ranges.Where((x) => x.Contains(timestamp)).Select((x) => x.XmlReleaseId).First();
-                }
+                releaseId = _ranges.Where((x) => x.Contains(timestamp)).Select((x) => x.XmlReleaseId).First();
             }
             // Each release loads its configuration once; later calls reuse the cached parser.
             return _configParsers.GetOrAdd(releaseId, k => new Lazy<ConfigurationParser>(() => new ConfigurationParser(_deviceConfigRepository.GetDeviceConfiguration(k)))).Value;
