@@ -13,6 +13,7 @@ using CALLAREL.Tests.Acq;
 using CALLAREL.Tests.Cfe;
 using CALLAREL.Validation;
 using CALLAREL.Web.Areas.CFE.Controllers;
+using CALLAREL.Web.Areas.CFE.Infrastructure;
 using Kendo.Mvc.UI;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -57,6 +58,25 @@ namespace CALLAREL.Tests.Web
                 Assert.Equal(9, working.ComPort);
                 Assert.Equal(9600, working.BaudRate);
                 Assert.Equal("GPS port", working.DisplayName);
+            }
+        }
+
+        /// <summary>
+        /// The installed COM port, whose receiver has no type, is moved among the top-level
+        /// interfaces while a Calculated interface (not installable) is one of them.
+        /// </summary>
+        [Fact]
+        public void InstalledPortMovesBesideCalculatedInterface()
+        {
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                var port = (ComInterfaceModel)repo.GetWorkingConfigModel(WorkingConfigurationTests.BuildConfiguration(repo, out _).ID);
+                ((PhysicalDeviceModel)port.CurrentlyInstalledModel).Type.SelectedRefModel = null;
+                repo.AddWorkingConfigModel(new DerivedInterfaceModel { ID = Guid.NewGuid(), ShipID = 1, DisplayName = "Wind", DisplayOrder = 1, IsEnabled = true });
+
+                new CollectionUtilities(repo).MoveTopLevelConfigModel(port, 2);
+
+                Assert.Equal(2, repo.GetWorkingConfigModel(port.ID).DisplayOrder);
             }
         }
 

@@ -337,7 +337,7 @@ namespace CALLAREL.Web.Areas.CFE.Infrastructure
             else if ((((sensorInterface as IInstallableConfigModel).CurrentlyInstalledModel as PhysicalDeviceModel)?.Type.SelectedRefModel) == null)
             {
                 // next, check other sensor interfaces that are installed and the underlying physical device has no selected ref model:
-                collection = _configRepository.WorkingDeviceConfiguration.TopLevelModels.Where(m => m is SensorInterfaceModel && (m as IInstallableConfigModel).IsInstalled && ((((m as IInstallableConfigModel).CurrentlyInstalledModel as PhysicalDeviceModel)?.Type.SelectedRefModel) == null)).Cast<IDisplayOrderedObject>().ToList();
+                collection = _configRepository.WorkingDeviceConfiguration.TopLevelModels.Where(m => m is SensorInterfaceModel && m is IInstallableConfigModel && (m as IInstallableConfigModel).IsInstalled && ((((m as IInstallableConfigModel).CurrentlyInstalledModel as PhysicalDeviceModel)?.Type.SelectedRefModel) == null)).Cast<IDisplayOrderedObject>().ToList();
             }
 			else
 			{
