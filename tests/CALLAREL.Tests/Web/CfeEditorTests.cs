@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.Claims;
+using System.Text;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -77,6 +78,43 @@ namespace CALLAREL.Tests.Web
                 new CollectionUtilities(repo).MoveTopLevelConfigModel(port, 2);
 
                 Assert.Equal(2, repo.GetWorkingConfigModel(port.ID).DisplayOrder);
+            }
+        }
+
+        /// <summary>An uploaded file as the browser posts it.</summary>
+        private class PostedFile : HttpPostedFileBase
+        {
+            private readonly MemoryStream _data;
+
+            public PostedFile(string name, string type, string data) { FileName = name; ContentType = type; _data = new MemoryStream(Encoding.ASCII.GetBytes(data)); }
+
+            public override string FileName { get; }
+
+            public override string ContentType { get; }
+
+            public override int ContentLength => (int)_data.Length;
+
+            public override Stream InputStream => _data;
+
+            public override void SaveAs(string filename) => File.WriteAllBytes(filename, _data.ToArray());
+        }
+
+        /// <summary>
+        /// A device's calibration upload (as _PhysicalDevice posts it) of a Windows program, which
+        /// a Debian browser declares as application/x-msdos-program, is refused; a text file is taken.
+        /// </summary>
+        [Fact]
+        public void CalibrationUploadOfAProgramIsRefused()
+        {
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                WorkingConfigurationTests.BuildConfiguration(repo, out _);
+                var controller = new CallarelFileController(repo);
+                Func<PostedFile, ActionResult> upload = f => controller.UploadFile(new[] { f }, false, false, Guid.NewGuid(), FileProperty.CalibrationFile);
+
+                Assert.Equal("An error was encountered:  Executable files cannot be uploaded.",
+                    (upload(new PostedFile("setup.exe", "application/x-msdos-program", "MZ\x90\0\x03\0")) as ContentResult)?.Content);
+                Assert.IsType<JsonResult>(upload(new PostedFile("cal.txt", "text/plain", "offset 0.5 " + Guid.NewGuid())));
             }
         }
 

@@ -352,14 +352,19 @@ namespace CALLAREL.Web.Areas.CFE.Controllers
 
         private void validateUploadedFile(HttpPostedFileBase uploadedFile, bool isImageOnly)
         {
-            // For security, don't accept executable files.
-            if (uploadedFile.ContentType == "application/x-msdownload")
+            // For security, don't accept executable files. They are known by their "MZ" start,
+            // not by the type the client declares.
+            var start = new byte[2];
+            uploadedFile.InputStream.Read(start, 0, 2);
+            uploadedFile.InputStream.Position = 0;
+            if (start[0] == 'M' && start[1] == 'Z')
             {
                 throw new CallarelFileException("Executable files cannot be uploaded.");
             }
 
-            // Also check here that it is an allowable file.
-            if (isImageOnly && !uploadedFile.ContentType.StartsWith("image/"))
+            // Also check here that it is an allowable file, by its name as the image is later
+            // stored and served.
+            if (isImageOnly && !MimeMapping.GetMimeMapping(uploadedFile.FileName).StartsWith("image/"))
             {
                 throw new CallarelFileException("File must be an image file.");
             }

@@ -756,8 +756,12 @@ namespace CALLAREL.Web.Areas.Config.Controllers
 
         private void validateUploadedFile(HttpPostedFileBase uploadedFile, VesselFileType vtype)
         {
-            // Both checks use the content type the client sent with the upload.
-            if (uploadedFile.ContentType == "application/x-msdownload")
+            // Executables are known by their "MZ" start and images by their name, not by the
+            // type the client declares.
+            var start = new byte[2];
+            uploadedFile.InputStream.Read(start, 0, 2);
+            uploadedFile.InputStream.Position = 0;
+            if (start[0] == 'M' && start[1] == 'Z')
             {
                 throw new CallarelFileException("Executable files cannot be uploaded.");
             }
@@ -767,7 +771,7 @@ namespace CALLAREL.Web.Areas.Config.Controllers
             if (vtype == VesselFileType.MastInstrumentPhotoSetDisplay ||
                 vtype == VesselFileType.SideViewPhotoFile)
             {
-                if (uploadedFile.ContentType.StartsWith("image/") == false)
+                if (MimeMapping.GetMimeMapping(uploadedFile.FileName).StartsWith("image/") == false)
                 {
                     throw new CallarelFileException("File must be an image file.");
                 }
