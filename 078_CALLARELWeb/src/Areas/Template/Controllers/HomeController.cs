@@ -413,6 +413,8 @@ namespace CALLAREL.Web.Areas.Template.Controllers
         #region Template Editor
 
         [Authorize]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public JsonResult DeleteTemplate(Guid id, bool deleteGisTriggerActions = false)
         {
             var message = _editableTemplates.DeleteById(id, deleteGisTriggerActions);
