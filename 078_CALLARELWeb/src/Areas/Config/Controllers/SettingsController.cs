@@ -294,9 +294,9 @@ namespace CALLAREL.Web.Areas.Config.Controllers
         [HttpPost]
         public async Task<JsonResult> TestEmail(string to)
         {
-            // Starts as true, so an exception from the send still reports success to the caller;
-            // only a false return value reports failure.
-            bool result = true;
+            // Starts as false, so an exception from the send reports failure to the caller, as a
+            // false return value does.
+            bool result = false;
 
             try
             {
