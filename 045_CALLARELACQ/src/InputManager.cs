@@ -498,7 +498,10 @@ namespace CALLAREL.ACQ {
                         if (!_quickFinder.ContainsKey(messageDef.ID)) {
                             //  discover parent sensor interface of message def
                             var parentSInt = (SensorInterfaceModel)messageDef.Relationships.First(rm => rm.Type == RelationshipType.OwnedBy).RelatedConfigModel;
-                            FindByID(parentSInt.ID, false).DetailedConfiguration = parentSInt;
+                            // A disabled parent interface is not built, so it is not in the quick finder.
+                            var parentConfigurable = FindByID(parentSInt.ID, false);
+                            if (parentConfigurable != null)
+                                parentConfigurable.DetailedConfiguration = parentSInt;
 
                             //  update the message in the parent interface
                             ISensorInterface foundInterface;

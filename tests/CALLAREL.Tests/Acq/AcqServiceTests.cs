@@ -153,7 +153,8 @@ namespace CALLAREL.Tests.Acq
 
         /// <summary>
         /// A VTG published onto a UDP interface ACQ already reads a GLL from: after that release one
-        /// datagram holding both sentences reaches each message.
+        /// datagram holding both sentences reaches each message. The same release adds a disabled
+        /// interface with a message of its own, which ACQ leaves out and applies the rest.
         /// </summary>
         [Fact]
         public void MessageAddedToARunningInterfaceIsReceivedAfterTheRelease()
@@ -171,12 +172,21 @@ namespace CALLAREL.Tests.Acq
                 Assert.True(acq.StartLoggingAsync().Result);
                 var vtg = AcqModels.Message(port, new NmeaMessageDefModel(), "$GPVTG");
                 vtg.DisplayName = "VTG";
+                var disabled = AcqModels.Port(FreeUdpPort());
+                disabled.IsEnabled = false;
+                var zda = AcqModels.Message(disabled, new NmeaMessageDefModel(), "$GPZDA");
+                zda.DisplayName = "ZDA";
+                var derivedCalculations = inputs.CalculationManager;
                 using (var repo = WorkingConfigurationTests.NewRepository())
                 {
                     repo.AddWorkingConfigModel(vtg);
+                    repo.AddWorkingConfigModel(disabled);
+                    repo.AddWorkingConfigModel(zda);
                     WorkingConfigurationTests.Publish(repo, "GLL and VTG");
                     Assert.True(acq.NewSensorConfigurationPublished(CALLAREL.WCF.Helpers.WcfClientUtils.GetArgsFromDelta(repo.CurrentDeviceConfiguration.ConfigurationDelta)));
                 }
+                // The derived calculations, rebuilt last, show the whole release was applied.
+                Assert.NotSame(derivedCalculations, inputs.CalculationManager);
                 var received = new[] { gll.ID, vtg.ID }.Select(id => inputs.Devices[port.ID].Messages[id])
                     .Select(m => { var got = new ManualResetEventSlim(); m.MessageUpdated += (s, o) => got.Set(); return got; }).ToList();
                 string data = "$GPGLL,4916.45,N,12311.12,W,225444,A*31\n$GPVTG,054.7,T,034.4,M,005.5,N,010.2,K*48\n";
