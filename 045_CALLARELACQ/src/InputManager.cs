@@ -696,9 +696,10 @@ namespace CALLAREL.ACQ {
                     List<Guid> sourceIds = cvtMsg.SourceDF_IDs.ToList();
                     cvtMsg.SourceDataFields = new List<ACQModel.DataFields.IDataField>();
                     foreach (var sourceId in sourceIds) {
-                        // A source ID that resolved to nothing adds a null entry to
-                        // SourceDataFields.
-                        cvtMsg.SourceDataFields.Add(FindByID(sourceId, false) as ACQModel.DataFields.IDataField);
+                        // A source ID that resolved to nothing (its message is not built, e.g. on a
+                        // disabled interface) is left out of SourceDataFields.
+                        if (FindByID(sourceId, false) is ACQModel.DataFields.IDataField sourceField)
+                            cvtMsg.SourceDataFields.Add(sourceField);
                     }
 
                 foreach (var sourceItem in cvtMsg.SourceDataFields) {
