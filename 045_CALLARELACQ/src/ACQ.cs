@@ -483,7 +483,7 @@ namespace CALLAREL.ACQ
 				{
 					WebRequest webRequest = WebRequest.Create(ConfigurationManager.AppSettings["ACQ.HubBaseUrl"]);
 					webRequest.Timeout = 5000;
-					webRequest.GetResponse();
+					webRequest.GetResponse().Dispose();
 				}
 				catch (WebException)
 				{
