@@ -460,62 +460,69 @@ namespace CALLAREL.ACQ
 		{
 			// Monitoring is stopped while the alert is handled so the same threshold does not
 			// raise again mid-handling; every path below restarts it, either directly before
-			// returning or after the 2000 ms pause at the end.
+			// returning or in the finally, after the 2000 ms pause at the end or when an exception
+			// escapes.
 			_resourceManager.Stop();
-			if (args.Resource == ResourceManager.SystemResource.CPU)
+			try
 			{
-				// The first two minutes after process start count as an initialization window:
-				// high CPU then is handled by resetting SignalR (15000 passed to ResetSignalR) and
-				// resuming monitoring, without picking a message to warn about or disable.
-				TimeSpan timeSpan = DateTime.Now - Process.GetCurrentProcess().StartTime;
-				if (timeSpan.TotalMinutes < 2.0)
+				if (args.Resource == ResourceManager.SystemResource.CPU)
 				{
-					_logger.Warn("Attempting to resolve CPU usage by resetting SignalR output (within initialization deadline)");
-					_outputManager.ResetSignalR(15000);
-					_resourceManager.Start();
-					return;
+					// The first two minutes after process start count as an initialization window:
+					// high CPU then is handled by resetting SignalR (15000 passed to ResetSignalR) and
+					// resuming monitoring, without picking a message to warn about or disable.
+					TimeSpan timeSpan = DateTime.Now - Process.GetCurrentProcess().StartTime;
+					if (timeSpan.TotalMinutes < 2.0)
+					{
+						_logger.Warn("Attempting to resolve CPU usage by resetting SignalR output (within initialization deadline)");
+						_outputManager.ResetSignalR(15000);
+						_resourceManager.Start();
+						return;
+					}
+					// If the hub base URL cannot be reached within 5000 ms, the CPU load is treated as
+					// a SignalR problem and the output is reset instead of disabling a message. Only a
+					// WebException takes this path; other errors from the request propagate out of the
+					// handler.
+					try
+					{
+						WebRequest webRequest = WebRequest.Create(ConfigurationManager.AppSettings["ACQ.HubBaseUrl"]);
+						webRequest.Timeout = 5000;
+						webRequest.GetResponse().Dispose();
+					}
+					catch (WebException)
+					{
+						_logger.Warn("Attempting to resolve CPU usage by resetting SignalR output (unable to reach hub base URL)");
+						_outputManager.ResetSignalR(15000);
+						_resourceManager.Start();
+						return;
+					}
+					IMessageDefinition mostVerboseMessage = GetMostVerboseMessage();
+					string message = "Recommend turning off logging for message to reduce CPU load.";
+					// A warning-level alert only recommends action; a non-warning alert sets IsEnabled
+					// to false on the busiest message, and it stays disabled until someone re-enables
+					// it.
+					if (!args.IsWarning)
+					{
+						(((IConfigurable)mostVerboseMessage).DetailedConfiguration as MessageDefinitionModel).IsEnabled = false;
+						_autoTerminatedMessages[((IConfigurable)mostVerboseMessage).DetailedConfiguration.ID] = true;
+						message = "** ACQ is actively attempting to reduce CPU load by automatically DISABLING LOGGING for message.  It will not resume logging this data until you manually re-enable it! **";
+					}
+					string text = "  Message Name: " + ((IConfigurable)mostVerboseMessage).DetailedConfiguration.Name + $"  -  ID: {((IConfigurable)mostVerboseMessage).DetailedConfiguration.ID}" + $"  -  Verbosity Rating: {mostVerboseMessage.Metrics.VerbosityRating}" + $"  -  Data Received: {mostVerboseMessage.Metrics.AmountOfDataReceived} bytes";
+					message += text;
+					_logger.Warn(message);
+					_resourceManager.SendResourceIssueNotifications(message, !args.IsWarning);
 				}
-				// If the hub base URL cannot be reached within 5000 ms, the CPU load is treated as
-				// a SignalR problem and the output is reset instead of disabling a message. Only a
-				// WebException takes this path; other errors from the request propagate out of the
-				// handler.
-				try
+				else if (args.Resource == ResourceManager.SystemResource.RAM)
 				{
-					WebRequest webRequest = WebRequest.Create(ConfigurationManager.AppSettings["ACQ.HubBaseUrl"]);
-					webRequest.Timeout = 5000;
-					webRequest.GetResponse().Dispose();
+					string text2 = "System memory is getting low!";
+					_resourceManager.SendResourceIssueNotifications(text2, emailShip: true);
+					_logger.Warn(text2);
 				}
-				catch (WebException)
-				{
-					_logger.Warn("Attempting to resolve CPU usage by resetting SignalR output (unable to reach hub base URL)");
-					_outputManager.ResetSignalR(15000);
-					_resourceManager.Start();
-					return;
-				}
-				IMessageDefinition mostVerboseMessage = GetMostVerboseMessage();
-				string message = "Recommend turning off logging for message to reduce CPU load.";
-				// A warning-level alert only recommends action; a non-warning alert sets IsEnabled
-				// to false on the busiest message, and it stays disabled until someone re-enables
-				// it.
-				if (!args.IsWarning)
-				{
-					(((IConfigurable)mostVerboseMessage).DetailedConfiguration as MessageDefinitionModel).IsEnabled = false;
-					_autoTerminatedMessages[((IConfigurable)mostVerboseMessage).DetailedConfiguration.ID] = true;
-					message = "** ACQ is actively attempting to reduce CPU load by automatically DISABLING LOGGING for message.  It will not resume logging this data until you manually re-enable it! **";
-				}
-				string text = "  Message Name: " + ((IConfigurable)mostVerboseMessage).DetailedConfiguration.Name + $"  -  ID: {((IConfigurable)mostVerboseMessage).DetailedConfiguration.ID}" + $"  -  Verbosity Rating: {mostVerboseMessage.Metrics.VerbosityRating}" + $"  -  Data Received: {mostVerboseMessage.Metrics.AmountOfDataReceived} bytes";
-				message += text;
-				_logger.Warn(message);
-				_resourceManager.SendResourceIssueNotifications(message, !args.IsWarning);
+				Thread.Sleep(2000);
 			}
-			else if (args.Resource == ResourceManager.SystemResource.RAM)
+			finally
 			{
-				string text2 = "System memory is getting low!";
-				_resourceManager.SendResourceIssueNotifications(text2, emailShip: true);
-				_logger.Warn(text2);
+				_resourceManager.Start();
 			}
-			Thread.Sleep(2000);
-			_resourceManager.Start();
 		}
 
 		private IMessageDefinition GetMostVerboseMessage()
