@@ -498,7 +498,10 @@ namespace CALLAREL.ACQ {
                         if (!_quickFinder.ContainsKey(messageDef.ID)) {
                             //  discover parent sensor interface of message def
                             var parentSInt = (SensorInterfaceModel)messageDef.Relationships.First(rm => rm.Type == RelationshipType.OwnedBy).RelatedConfigModel;
-                            FindByID(parentSInt.ID, false).DetailedConfiguration = parentSInt;
+                            // A disabled parent interface is not built, so it is not in the quick finder.
+                            var parentConfigurable = FindByID(parentSInt.ID, false);
+                            if (parentConfigurable != null)
+                                parentConfigurable.DetailedConfiguration = parentSInt;
 
                             //  update the message in the parent interface
                             ISensorInterface foundInterface;
@@ -693,9 +696,10 @@ namespace CALLAREL.ACQ {
                     List<Guid> sourceIds = cvtMsg.SourceDF_IDs.ToList();
                     cvtMsg.SourceDataFields = new List<ACQModel.DataFields.IDataField>();
                     foreach (var sourceId in sourceIds) {
-                        // A source ID that resolved to nothing adds a null entry to
-                        // SourceDataFields.
-                        cvtMsg.SourceDataFields.Add(FindByID(sourceId, false) as ACQModel.DataFields.IDataField);
+                        // A source ID that resolved to nothing (its message is not built, e.g. on a
+                        // disabled interface) is left out of SourceDataFields.
+                        if (FindByID(sourceId, false) is ACQModel.DataFields.IDataField sourceField)
+                            cvtMsg.SourceDataFields.Add(sourceField);
                     }
 
                 foreach (var sourceItem in cvtMsg.SourceDataFields) {
