@@ -442,7 +442,7 @@ namespace CALLAREL.ACQModel.Outputs
                             _logger.Trace("Connected to Data Dissemination Hub and sending database write failure alert email.");
                             await provider.SendEmailToShip(subject, body);
                         }
-                    });
+                    }).Unwrap();
             }
             _dbWriteFailEmailNotificationSent = DateTime.Now;
             _dbWriteFailCountSinceLastEmailNotification = 0;
