@@ -23,10 +23,10 @@ namespace CALLAREL.ACQModel.DataSinks
             // returns after the first item.
             foreach (var data in this._dataBuffer.GetConsumingEnumerable(cancellationToken != null ? cancellationToken.Token : System.Threading.CancellationToken.None))
             {
+                this.DataSunk?.Invoke(this, data);
+
                 if (cancellationToken == null || cancellationToken.IsCancellationRequested)
                     return;
-
-                this.DataSunk?.Invoke(this, data);
             }
         }
     }

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using CALLAREL.ACQModel;
+using CALLAREL.ACQModel.DataSinks;
 using CALLAREL.ACQModel.Outputs;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.CFEModel.Models;
@@ -56,6 +57,18 @@ namespace CALLAREL.Tests.Acq
             {
                 Assert.Equal("512.5,301.25", context.message.Single(m => m.message_definition_id == model.ID).message_value);
             }
+        }
+
+        /// <summary>The item ListenForData takes without a token is raised before it returns.</summary>
+        [Fact]
+        public void EventSinkRaisesTheItemItTakes()
+        {
+            var sink = new EventInterfaceDataSink<string>();
+            string sunk = null;
+            sink.DataSunk += (s, data) => sunk = data;
+            sink.Add("512.5,301.25");
+            sink.ListenForData();
+            Assert.Equal("512.5,301.25", sunk);
         }
 
         [Fact]
