@@ -69,7 +69,15 @@ namespace CALLAREL.DataManager.Client.Provider
                     // down (and connects again) the hub refuses calls, so those readings are dropped.
                     foreach (Observation observation in _invokesPendingParsing.GetConsumingEnumerable(CancellationToken.Token))
                     {
-                        if (IsConnected()) InvokeObservation(observation);
+                        // A reading that fails to parse or send is logged and the loop goes on.
+                        try
+                        {
+                            if (IsConnected()) InvokeObservation(observation);
+                        }
+                        catch (Exception ex)
+                        {
+                            DataClient.Logger.Error(ex, _instanceIdentifier + " An error was encountered invoking an Observation on the data hub from the invoke pending queue.");
+                        }
                     }
                 }
                 catch (OperationCanceledException)
@@ -78,8 +86,8 @@ namespace CALLAREL.DataManager.Client.Provider
                 }
                 catch (Exception ex)
                 {
-                    // Any other exception ends the loop for good: the thread exits and later
-                    // readings stay in the collection until the maintenance timer clears them.
+                    // Any other exception of the collection ends the loop for good: the thread exits
+                    // and later readings stay in the collection until the maintenance timer clears them.
                     DataClient.Logger.Error(ex, _instanceIdentifier + " An error was encountered invoking an Observation on the data hub from the invoke pending queue.");
                 }
             };

@@ -2,10 +2,13 @@ using System;
 using System.Threading.Tasks;
 using CALLAREL.DataManager.Client.Consumer;
 using CALLAREL.DataManager.Client.Provider;
+using CALLAREL.DataManagerModel;
 using CALLAREL.Parsing;
 using CALLAREL.Parsing.Observations;
 using CALLAREL.Spatial;
+using CALLAREL.Tests.Cfe;
 using CALLAREL.Tests.Events;
+using Unity;
 using Xunit;
 
 namespace CALLAREL.Tests.Web
@@ -45,6 +48,33 @@ namespace CALLAREL.Tests.Web
             }
         }
 
+
+        /// <summary>
+        /// A publisher as ACQ's container builds it goes on sending after a reading it cannot parse
+        /// (its message is in no release, as one arriving late after a publish).
+        /// </summary>
+        [Fact]
+        public async Task APublisherGoesOnAfterAReadingItCannotParse()
+        {
+            const string url = "http://127.0.0.1:8748/";
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                WorkingConfigurationTests.BuildConfiguration(repo, out _);
+                WorkingConfigurationTests.Publish(repo, "data hub readings");
+            }
+            using (var hub = new HubStandIn(url))
+            using (var container = new UnityContainer())
+            {
+                CALLAREL.ACQ.Service.UnityConfig.RegisterTypes(container);
+                using (var provider = new DataProvider(container.Resolve<IDataManager>(), container.Resolve<IReferenceDataSources>(), "DataHubTests.Provider", url))
+                {
+                    await provider.Connect();
+                    provider.InvokeObservationQueued(new MessageObservation(SourceIdFactory.Message(Guid.NewGuid()), DateTime.UtcNow, "512.5"));
+                    provider.InvokeObservationQueued(new GeographicPointObservation(SourceIdFactory.Unknown(Guid.NewGuid(), "position"), DateTime.UtcNow, new GeographicPoint(49.27, -123.18)));
+                    EventLoggerService.WaitFor(() => hub.WasCalled("MessageObservationMade"));
+                }
+            }
+        }
 
         /// <summary>
         /// A position published by a DataProvider reaches a DataConsumer registered for its source,
