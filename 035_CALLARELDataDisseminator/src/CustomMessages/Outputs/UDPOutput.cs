@@ -11,8 +11,8 @@ using System.Text;
 namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
 {
     /// <summary>
-    /// UDP output with three modes, chosen by OutputRef.Protocol: direct to one address, broadcast,
-    /// or multicast.
+    /// UDP output with three modes, chosen by OutputRef.Protocol: direct to one address (broadcast
+    /// on its port when none is set), broadcast, or multicast.
     /// </summary>
     public class UDPOutput : BaseOutput
     {
@@ -41,12 +41,13 @@ namespace CALLAREL.DataDisseminator.CustomMessages.Outputs
                         }
                         else
                         {
-                            _ip = new IPEndPoint(IPAddress.Any, 0); // allow for new ports to be opened up
+                            _ip = new IPEndPoint(IPAddress.Broadcast, OutputRef.Port); // no specific IP: to any address on the port
                         }
 
                         // Binds locally to the configured port, so only one output can use that
                         // port at a time.
                         _udpClient = new UdpClient(OutputRef.Port);
+                        _udpClient.EnableBroadcast = !OutputRef.EnabledUdpIP;
                         break;
 
 
