@@ -81,13 +81,14 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 }
 
                 // Only reached when AddOrGet did not add a new archive row, so archivedFile is the
-                // existing match. The tracked callarel_file row and the in-memory model are both
-                // repointed at it, so the working package refers to the archived id and name.
+                // existing match. A tracked row keeps its key, so the working package takes the
+                // callarel_file row under the archived id (added with the same data if there is
+                // none), and the in-memory model is repointed at the archived id and name.
                 if (callarelFile.callarel_file_id != archivedFile.archive_file_id)
                 {
-                    callarelFile.callarel_file_id = archivedFile.archive_file_id;
+                    callarelFile = _cfeContext.callarel_file.Find(archivedFile.archive_file_id) ?? _cfeContext.callarel_file.Add(new callarel_file { callarel_file_id = archivedFile.archive_file_id, file_name = archivedFile.archive_file_name, file_data = callarelFile.file_data, file_data1 = callarelFile.file_data1 });
                     file.CallarelFileID = archivedFile.archive_file_id;
-                    callarelFileModified = true;
+                    file.FileName = archivedFile.archive_file_name;
                 }
                 if (callarelFile.file_name != archivedFile.archive_file_name)
                 {
@@ -108,7 +109,7 @@ namespace CALLAREL.ElroDor.Repositories_EF
                     }
                 }
 
-                // The entity is marked Modified only when the id or name changed; a thumbnail-only
+                // The entity is marked Modified only when the name changed; a thumbnail-only
                 // change relies on the context's own change tracking.
                 if (callarelFileModified)
                     _cfeContext.Entry(callarelFile).State = System.Data.Entity.EntityState.Modified;

@@ -28,14 +28,15 @@ namespace CALLAREL.Tests.Cfe
         }
 
         /// <summary>
-        /// Clears the working configuration, then adds a GPS receiver with a calibration file, a
-        /// COM port with a GLL definition and the installation of one on the other.
+        /// Clears the working configuration, then adds a GPS receiver with a calibration file (of the
+        /// given text, else of a new one), a COM port with a GLL definition and the installation of
+        /// one on the other.
         /// </summary>
-        internal static ComInterfaceModel BuildConfiguration(WorkingConfigurationRepository repo, out NmeaMessageDefModel gll)
+        internal static ComInterfaceModel BuildConfiguration(WorkingConfigurationRepository repo, out NmeaMessageDefModel gll, string calibration = null)
         {
             repo.ClearWorkingConfiguration();
             var reference = ReferenceModel.Instance;
-            var data = Encoding.ASCII.GetBytes("offset 0.25 " + Guid.NewGuid());
+            var data = Encoding.ASCII.GetBytes(calibration ?? "offset 0.25 " + Guid.NewGuid());
             var file = new CallarelFileModel { CallarelFileID = Guid.NewGuid(), FileName = "cal.txt", FileData = data, FileSize = data.Length, Sha1Hash = ReferenceModel.GetSha1Hash(data), FileStore = CallarelFileStore.None };
             repo.AddOrGetCallarelFile(file, out _);
 
@@ -81,6 +82,29 @@ namespace CALLAREL.Tests.Cfe
                 var device = (PhysicalDeviceModel)readPort.CurrentlyInstalledModel;
                 Assert.Equal("cal.txt", device.PhysicalDeviceCalibrations.Single().CalibrationFile.FileName);
                 Assert.Equal(4, readPort.MessageDefinitions.Single().DataFieldDefinitions.Count());
+            }
+        }
+
+        /// <summary>
+        /// A published calibration file removed and then added again gets a new id while the
+        /// archive holds its content under the first one: the second publish takes the archived file.
+        /// </summary>
+        [Fact]
+        public void RepublishAFileArchivedUnderAnotherId()
+        {
+            using (var repo = NewRepository())
+            {
+                string calibration = "offset 0.25 " + Guid.NewGuid();
+                var first = ((ConfigModel)BuildConfiguration(repo, out _, calibration).CurrentlyInstalledModel).ID;
+                Publish(repo, "first release");
+                var device = (PhysicalDeviceModel)repo.GetWorkingConfigModel(first);
+                device.PhysicalDeviceCalibrations = new List<PhysicalDeviceCalibrationModel>();
+                repo.EditWorkingConfigModel(device);
+                Assert.True(repo.SaveWorkingConfiguration());
+                var port = BuildConfiguration(repo, out _, calibration);
+                Publish(repo, "second release");
+                device = (PhysicalDeviceModel)((ComInterfaceModel)repo.GetCurrentDeviceConfigurationForShip(1).ConfigModels[port.ID]).CurrentlyInstalledModel;
+                Assert.Equal("cal.txt", device.PhysicalDeviceCalibrations.Single().CalibrationFile.FileName);
             }
         }
 
