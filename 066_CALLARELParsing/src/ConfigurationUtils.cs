@@ -24,11 +24,12 @@ namespace CALLAREL.Parsing
             }
 
             var lastRelease = releases.First();
+            DateTime? end = null;
             foreach (var r in releases)
             {
                 var currentTimestamp = r.ReleaseTimestamp;
-                DateTime? end = null;
-                // The newest release, and consecutive ones sharing its ID, keep an open end.
+                // The newest release, and consecutive ones sharing its ID, keep an open end; an
+                // older one sharing the ID of the release before it keeps that release's end.
                 if (r.XmlReleaseID != lastRelease.XmlReleaseID)
                 {
                     end = lastRelease.ReleaseTimestamp.AddMilliseconds(-1);

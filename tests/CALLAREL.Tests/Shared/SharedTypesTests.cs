@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using CALLAREL.Extensions;
 using CALLAREL.Spatial;
 using CALLAREL.Units;
@@ -30,6 +31,16 @@ namespace CALLAREL.Tests.Shared
         {
             Assert.Equal(12.9833, CALLAREL.Parsing.Observations.CoordinateHelper.ConvertToDecimalDegrees("1259.00N"), 4);
             Assert.Equal(-123.9833, CALLAREL.Parsing.Observations.CoordinateHelper.ConvertToDecimalDegrees("12359.00W"), 4);
+        }
+
+        [Fact]
+        public void OlderReleasesSharingAnIdEndBeforeTheNextNewerRelease()
+        {
+            Guid x = Guid.NewGuid(), y = Guid.NewGuid();
+            var releases = new[] { new DateTime(2020, 1, 3), new DateTime(2020, 1, 2), new DateTime(2020, 1, 1) }.Select((t, i) =>
+                new CALLAREL.CFEModel.Models.ConfigurationReleaseModel { XmlReleaseID = i == 0 ? x : y, ReleaseTimestamp = t });
+            var ranges = CALLAREL.Parsing.ConfigurationUtils.GetConfigRanges(releases);
+            Assert.Equal(new DateTime?[] { null, new DateTime(2020, 1, 3).AddMilliseconds(-1), new DateTime(2020, 1, 3).AddMilliseconds(-1) }, ranges.Select(r => r.EndDate));
         }
 
         [Fact]
