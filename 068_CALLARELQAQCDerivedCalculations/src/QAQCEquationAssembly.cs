@@ -1346,10 +1346,10 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
             foreach (var qmp in qaqcModelParameters)
             {
-                cnt = cnt + 1;
                 var tempString = " _data_" + qmp.BaseModel.BaseModelId.ToString().Replace("-", string.Empty) + ".Value";
                 if (qmp.BaseModel.BaseModelType == QualityInputCategories.DataField)
                 {
+                    cnt = cnt + 1;
                     if (qmp.BaseModel.NumericPrecision == null)
                         writeArray[cnt] = tempString;
                     else
