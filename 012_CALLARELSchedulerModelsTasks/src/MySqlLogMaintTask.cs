@@ -75,13 +75,12 @@ namespace CALLAREL.Scheduler.Models.Tasks
 
             try
             {
-                createBatFile();  //Required to avoid password on command line
+                createBatFile();
                 runMaintenance();
             }
             finally
             {
-                // Deleting the batch file in finally keeps the plain-text password from lingering
-                // after a failure.
+                // Deleting the batch file in finally keeps it from lingering after a failure.
                 File.Delete(_batFileName);
             }
         }
@@ -92,7 +91,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
         //    IF EXIST C:\CALLAREL_Data\MySqlData\Data\MACHINE.err.old (del C:\CALLAREL_Data\MySqlData\Data\MACHINE.err.old)
         //    rename C:\CALLAREL_Data\MySqlData\Data\MACHINE-slow.log MACHINE-slow.log.old
         //    rename C:\CALLAREL_Data\MySqlData\Data\MACHINE.err MACHINE.err.old
-        //    "C:\Program Files\MySQL\MySQL Server 8.0\bin\mysqladmin.exe" --user=USER --password=PASSWORD flush-logs
+        //    "C:\Program Files\MySQL\MySQL Server 8.0\bin\mysqladmin.exe" --user=USER flush-logs
         //    IF NOT EXIST C:\CALLAREL_Data\MySqlData\Data\MACHINE-slow.log (rename C:\CALLAREL_Data\MySqlData\Data\MACHINE-slow.log.old MACHINE-slow.log)
         //    IF NOT EXIST C:\CALLAREL_Data\MySqlData\Data\MACHINE.err (rename C:\CALLAREL_Data\MySqlData\Data\MACHINE.err.old MACHINE.err)
         private void createBatFile()
@@ -118,7 +117,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
                 return "rm -f " + dir + logOldSlow + " " + dir + logOldErr + Environment.NewLine
                      + "mv " + dir + host + "-slow.log " + dir + logOldSlow + Environment.NewLine
                      + "mv " + dir + host + ".err " + dir + logOldErr + Environment.NewLine
-                     + "\"" + _mysqlAdmin + "\" --user=" + connection.UserID + " --password=" + connection.Password + " flush-logs" + Environment.NewLine
+                     + "\"" + _mysqlAdmin + "\" --user=" + connection.UserID + " flush-logs" + Environment.NewLine
                      + "[ -e " + dir + host + "-slow.log ] || mv " + dir + logOldSlow + " " + dir + host + "-slow.log" + Environment.NewLine
                      + "[ -e " + dir + host + ".err ] || mv " + dir + logOldErr + " " + dir + host + ".err" + Environment.NewLine;
 
@@ -129,7 +128,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
                  + "IF EXIST " + _mysqlDataFolder + "\\" + logOldErr + " (del " + _mysqlDataFolder + "\\" + logOldErr + ")" + Environment.NewLine
                  + "rename " + _mysqlDataFolder + "\\" + Environment.MachineName + "-slow.log " + logOldSlow + Environment.NewLine
                  + "rename " + _mysqlDataFolder + "\\" + Environment.MachineName + ".err " + logOldErr + Environment.NewLine
-                 + "\"" + _mysqlAdmin + "\" --user=" + connection.UserID + " --password=" + connection.Password + " flush-logs" + Environment.NewLine
+                 + "\"" + _mysqlAdmin + "\" --user=" + connection.UserID + " flush-logs" + Environment.NewLine
                  + "IF NOT EXIST " + _mysqlDataFolder + "\\" + Environment.MachineName + "-slow.log (rename " + _mysqlDataFolder + "\\" + logOldSlow + " " + Environment.MachineName + "-slow.log)" + Environment.NewLine
                  + "IF NOT EXIST " + _mysqlDataFolder + "\\" + Environment.MachineName + ".err (rename " + _mysqlDataFolder + "\\" + logOldErr + " " + Environment.MachineName + ".err)" + Environment.NewLine;
         }
@@ -142,7 +141,9 @@ namespace CALLAREL.Scheduler.Models.Tasks
                 CreateNoWindow = true,
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
-                ErrorDialog = false
+                ErrorDialog = false,
+                // mysqladmin reads the password from MYSQL_PWD, so it is on no command line and in no file.
+                EnvironmentVariables = { ["MYSQL_PWD"] = new MySqlConnectionStringBuilder(new EntityConnectionStringBuilder(ConnectionStringManager.Get("callarelEntities")).ProviderConnectionString).Password }
             };
 
             _logger.Info("Starting MySql log maintenance...");

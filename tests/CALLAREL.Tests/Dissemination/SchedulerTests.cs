@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -28,6 +29,25 @@ namespace CALLAREL.Tests.Dissemination
                     Assert.Single(zip.Entries, e => e.Name.EndsWith("_2_ignored_tbl_struct_only.sql"));
                 }
             }
+        }
+
+        [Fact]
+        public void MySqlLogMaintTaskGivesMysqladminThePasswordOffItsCommandLine()
+        {
+            const string mysqladmin = "/tmp/callarel-tests-mysqladmin"; // as App.config names it
+            File.WriteAllText(mysqladmin, $"#!/bin/sh\necho \"$* $MYSQL_PWD\" > {mysqladmin}.out\n");
+            Process.Start("chmod", "+x " + mysqladmin).WaitForExit();
+            using (new TestSettings("ServerSetupType", "SingleMachine"))
+            {
+                var container = new UnityContainer();
+                CALLAREL.Scheduler.Service.UnityConfig.RegisterTypes(container);
+                using (var scheduler = container.Resolve<CALLAREL.Scheduler.Scheduler>())
+                {
+                    scheduler.Initialize();
+                    scheduler.RunTask("MySqlLogMaint");
+                }
+            }
+            Assert.Equal("--user=callarel flush-logs callarel", File.ReadAllText(mysqladmin + ".out").Trim());
         }
     }
 }
