@@ -147,9 +147,8 @@ namespace CALLAREL.LogRepositories
                 {
                     using (var context = new callarelEntities())
                     {
-                        // The process name is logged but not passed on, so every stored log is
-                        // purged whatever name is given.
-                        context.app_logs_cleanup(null, null);
+                        // Without a process name every stored log is purged.
+                        context.app_logs_cleanup(null, processName);
                     }
                 }
                 catch (Exception ex)
