@@ -136,5 +136,19 @@ namespace CALLAREL.Tests.Web
 
             Assert.Contains(result.details, e => e.PropertyName == "Name" && e.ErrorMessage == "2 elements found with label/name 'Count'");
         }
+
+        /// <summary>
+        /// An automatic trigger of rule groups switched to start/stop keeps its own icon, and with
+        /// two groups the switch leaves no rule.
+        /// </summary>
+        [Fact]
+        public void AutoTriggerOfRuleGroupsSwitchedToStartStop()
+        {
+            var trigger = new CALLAREL.TemplateManagerModel.ViewModels.Events.AutoTriggerItemViewModel { IsStartStopTrigger = true };
+            Assert.Equal("fa fa-magic", trigger.FontAwesomeIcon);
+            trigger.TriggerRules.Add(new CALLAREL.TemplateManagerModel.ViewModels.Events.AutoTriggerItemViewModel.TriggerRuleGroup());
+            trigger.IsStartStopTrigger = true;
+            Assert.Empty(trigger.TriggerRules);
+        }
     }
 }

@@ -43,12 +43,11 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
                         TriggerRules = TriggerRules.Where(r => (r.RuleType == TriggerRule.RuleTypes.EventStart || r.RuleType == TriggerRule.RuleTypes.EventStop)).ToList();
                     }
 
-                    // First() throws when the list is empty, for example when no EventStart or
-                    // EventStop rule survived the filter above. The icon follows only the first
-                    // remaining rule.
-                    if (TriggerRules.First().RuleType == TriggerRule.RuleTypes.EventStart)
+                    // The icon follows only the first remaining rule; with no EventStart or
+                    // EventStop rule first (or none left) the icon is left as it is.
+                    if (TriggerRules.FirstOrDefault()?.RuleType == TriggerRule.RuleTypes.EventStart)
                         _fontAwesomeIcon = "text-success fa fa-lg fa-play-circle";//green
-                    else
+                    else if (TriggerRules.FirstOrDefault()?.RuleType == TriggerRule.RuleTypes.EventStop)
                         _fontAwesomeIcon = "text-danger fa fa-lg fa-stop-circle";//red
                 }
             }
@@ -739,8 +738,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
         {
             base.ValidateEventItem(container);
 
-            // First() throws if a start/stop trigger has no rules.
-            if (IsStartStopTrigger && TriggerRules.First().RuleType == TriggerRule.RuleTypes.EventStop)
+            if (IsStartStopTrigger && TriggerRules.FirstOrDefault()?.RuleType == TriggerRule.RuleTypes.EventStop)
             {   //If we're defined as a Stop Event trigger, the event is already being stopped, so warn about any of our TriggeredActions that call the "Stop Event" action again.
                 foreach (var curSeqID in TriggeredActions)
                 {
