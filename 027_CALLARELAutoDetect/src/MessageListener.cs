@@ -129,7 +129,7 @@ namespace CALLAREL.AutoDetect
 
         /// <summary>
         /// Rejects data without a newline when one is required, and rejects data containing "??".
-        /// Otherwise the data is accepted if any character matches _validAsciiRegex. For example,
+        /// Otherwise the data is accepted if every character matches _validAsciiRegex. For example,
         /// "ab??\n" is rejected and "ab\n" is accepted.
         /// </summary>
         protected bool isValidData(string strToCheck, bool requireNewLine)
@@ -154,8 +154,8 @@ namespace CALLAREL.AutoDetect
                 return false;
             }
 
-            // Accept the data if it contains characters in the valid ascii range
-            if (_validAsciiRegex.IsMatch(strToCheck))
+            // Accept the data if all its characters are in the valid ascii range
+            if (_validAsciiRegex.Matches(strToCheck).Count == strToCheck.Length)
             {
                 return true;
             }

@@ -17,8 +17,8 @@ namespace CALLAREL.Tests.Infra
     /// <summary>
     /// Sensor auto-detection as the console wires it (its Unity registrations, its WCF command
     /// handler behind a basic HTTP endpoint, called through the client the other programs use), on
-    /// two pseudo-terminals that Mono lists as serial ports: /dev/ttyS40 (COM41) carries NMEA
-    /// sentences, /dev/ttyS41 (COM42) stays silent.
+    /// three pseudo-terminals that Mono lists as serial ports: /dev/ttyS40 (COM41) carries NMEA
+    /// sentences, /dev/ttyS41 (COM42) stays silent, /dev/ttyS42 (COM43) carries control bytes.
     /// </summary>
     public class AutoDetectTests : IClassFixture<AutoDetectTests.Ports>
     {
@@ -38,9 +38,9 @@ namespace CALLAREL.Tests.Infra
                 // Mono 6.8 fails opening a pseudo-terminal: since Linux 4.16 it lacks the modem-line
                 // ioctl (ENOTTY) behind set_signal, which a function that never returns -1 answers here.
                 mono_dllmap_insert(IntPtr.Zero, "MonoPosixHelper", "set_signal", "libMonoPosixHelper.so", "is_baud_rate_legal");
-                _sensors = new[] { Socat("/dev/ttyS40"), Socat("/dev/ttyS41") };
-                while (!File.Exists("/dev/ttyS40") || !File.Exists("/dev/ttyS41")) Thread.Sleep(50);
-                _talker = new Timer(_ => _sensors[0].StandardInput.Write("$GPGLL,4916.45,N,12311.12,W,225444,A*31\r\n"), null, 0, 200);
+                _sensors = new[] { Socat("/dev/ttyS40"), Socat("/dev/ttyS41"), Socat("/dev/ttyS42") };
+                while (!File.Exists("/dev/ttyS40") || !File.Exists("/dev/ttyS41") || !File.Exists("/dev/ttyS42")) Thread.Sleep(50);
+                _talker = new Timer(_ => { _sensors[0].StandardInput.Write("$GPGLL,4916.45,N,12311.12,W,225444,A*31\r\n"); _sensors[2].StandardInput.Write("\x01\x02\x03\x04A\r\n"); }, null, 0, 200);
 
                 var container = UnityConfig.GetConfiguredContainer();
                 Repository = container.Resolve<IDetectedMessageRepository>();
@@ -74,6 +74,7 @@ namespace CALLAREL.Tests.Infra
                 foreach (var sensor in _sensors) { sensor.Kill(); sensor.WaitForExit(); }
                 File.Delete("/dev/ttyS40");
                 File.Delete("/dev/ttyS41");
+                File.Delete("/dev/ttyS42");
             }
         }
 
@@ -90,6 +91,14 @@ namespace CALLAREL.Tests.Infra
             var found = _ports.Repository.GetDetectedMessages(true).Where(m => m.ComPort == 41).ToList();
             Assert.Contains(found, m => m.SentenceLabel?.Name == "$GPGLL");
             Assert.All(found, m => Assert.Equal(4800, m.BaudRate));
+        }
+
+        [Fact]
+        public void DetectionOnAPortOfControlBytesFindsNoMessage()
+        {
+            _ports.Client.DetectOnInterfaceAsync("COM43", true).Wait();
+
+            Assert.Equal("CommonSettingsExhausted", _ports.WaitForCompletion("COM43").detection_complete_reason);
         }
 
         [Fact]
