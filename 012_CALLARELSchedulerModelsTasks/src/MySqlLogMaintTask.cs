@@ -85,7 +85,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
             }
         }
 
-        //When running the batch fil via the app, need to use the raw password.  (Cannot have XML encoding chars.)
+        //The raw password reaches mysqladmin in MYSQL_PWD (see runMaintenance), never in the batch file.
         //Bat file:
         //    IF EXIST C:\CALLAREL_Data\MySqlData\Data\MACHINE-slow.log.old (del C:\CALLAREL_Data\MySqlData\Data\MACHINE-slow.log.old)
         //    IF EXIST C:\CALLAREL_Data\MySqlData\Data\MACHINE.err.old (del C:\CALLAREL_Data\MySqlData\Data\MACHINE.err.old)
@@ -104,7 +104,7 @@ namespace CALLAREL.Scheduler.Models.Tasks
 
         private string getBatFileContents()
         {
-            //Get the connection from selected xml file.  Retrieve user name and password.
+            //Get the connection from selected xml file.  Retrieve the user name.
             string connectioNString = ConnectionStringManager.Get("callarelEntities");
             EntityConnectionStringBuilder entities = new EntityConnectionStringBuilder(connectioNString);
             MySqlConnectionStringBuilder connection = new MySqlConnectionStringBuilder(entities.ProviderConnectionString);
