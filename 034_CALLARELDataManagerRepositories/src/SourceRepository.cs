@@ -255,15 +255,16 @@ namespace CALLAREL.DataManagerRepositories
                     // The repository's current configuration, the one the reference data sources
                     // were just refreshed from (the CurrentDevCfg cache may still hold an earlier
                     // release after a publish).
-                    var dfConfModel = currentDevCfg.ConfigModels[newOriginatingDataFieldSourceId.Value];
+                    currentDevCfg.ConfigModels.TryGetValue(newOriginatingDataFieldSourceId.Value, out ConfigModel dfConfModel);
                     var msgDefModel =
-                        dfConfModel.Relationships
+                        dfConfModel?.Relationships
                                    .Where(x => x.Type == RelationshipType.OwnedBy)
                                    .Select(y => y.RelatedConfigModel)
-                                   .First();
+                                   .FirstOrDefault();
 
-                    // First throws if the data field has no Composite parent.
-                    parentMessageDefID = msgDefModel.ID;
+                    // A data field missing from the configuration or with no Composite parent
+                    // leaves the message def id null; the record is still written.
+                    parentMessageDefID = msgDefModel?.ID;
                 }
 
                 using (var dbContext = new callarelEntities())

@@ -12,6 +12,8 @@ using CALLAREL.ACQModel.Outputs;
 using CALLAREL.CFEModel.Models;
 using CALLAREL.ConfigMonitoring.Client;
 using CALLAREL.DataManagerModel;
+using CALLAREL.DataManagerRepositories;
+using CALLAREL.ElroDor.Interfaces;
 using CALLAREL.IO;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.Tests.Cfe;
@@ -88,6 +90,29 @@ namespace CALLAREL.Tests.Acq
             }
             using (var context = new callarelEntities())
                 Assert.Equal(gll.ID, context.ref_data_source_history.Where(h => h.data_field_cat_id == 6).OrderByDescending(h => h.as_of_timestamp).First().ref_message_def_id);
+        }
+
+        /// <summary>
+        /// A category's new source that the current configuration does not hold is still logged,
+        /// with no message definition.
+        /// </summary>
+        [Fact]
+        public void ReferenceSourceMissingFromTheConfigurationIsStillLogged()
+        {
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                WorkingConfigurationTests.BuildConfiguration(repo, out _);
+                WorkingConfigurationTests.Publish(repo, "missing reference source");
+            }
+            var field = Guid.NewGuid();
+            using (var container = new UnityContainer())
+            {
+                CALLAREL.ACQ.Service.UnityConfig.RegisterTypes(container);
+                var reason = container.Resolve<IDeviceConfigurationRepository>().Reference.RefDataSourceChangedReasons[1];
+                container.Resolve<ISourceRepository>().LogCatRefDataSourceChange(6, field, reason, "missing reference source");
+            }
+            using (var context = new callarelEntities())
+                Assert.Null(context.ref_data_source_history.Single(h => h.ref_data_field_def_id == field).ref_message_def_id);
         }
 
         private static int FreeUdpPort()
