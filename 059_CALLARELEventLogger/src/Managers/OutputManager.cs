@@ -411,10 +411,9 @@ namespace CALLAREL.EventLogger.Managers
                         // "A" and sensor "5" give "T,A,5," before the trim.
                         toWrite += curSensorObs + ",";
                     }
-                    // TrimEnd removes every trailing comma, not just the last one. Trailing empty
-                    // fields are therefore dropped as well.
+                    // Only the last comma is removed, so trailing empty fields keep their columns.
                     if (!string.IsNullOrWhiteSpace(toWrite))
-                        toWrite = toWrite.TrimEnd(',');
+                        toWrite = toWrite.Remove(toWrite.Length - 1);
 
                     // RowCount only grows when the repository reports success. Growing it goes
                     // through the base property, so no client update is sent from here.

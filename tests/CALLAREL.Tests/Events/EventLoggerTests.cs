@@ -180,6 +180,33 @@ namespace CALLAREL.Tests.Events
             Assert.False(File.Exists(Path.Combine(_service.EventDataFolder, evt.EventID + ".xml")));
         }
 
+        /// <summary>
+        /// A sensor listed last in an output, with no observation yet, keeps its empty column in
+        /// the row written.
+        /// </summary>
+        [Fact]
+        public void OutputRowKeepsTheEmptyColumnOfAnUnobservedLastSensor()
+        {
+            var note = EventLoggerService.Item("Note", 1, new ManualMetaItemViewModel<string> { DefaultValue = "a" });
+            var output = EventLoggerService.Item("Notes", 1, new OutputItemViewModel { IsSnapshot = true });
+            output.MetaItemsToLog.Add(new SelectionOption<Guid> { Item = note.ID });
+            output.SensorsToLog.Add(new SelectionOption<Guid> { Item = Guid.NewGuid(), DisplayOrder = 1 });
+            var sequence = Sequence("Write", Step(ActionType.Output, output.ID));
+            var write = Button("Write", 1, true, null, sequence.ID);
+            var evt = Client.StartTemplate(_service.AddTemplate(note, output, sequence, write));
+            var user = Guid.NewGuid().ToString();
+            Assert.True(Client.JoinEvent(new JoinEventMessage(evt.EventID, "127.0.0.1", user, "admin")));
+
+            Assert.True(Client.FireTrigger(Press(evt.EventID, user, write.ID)));
+            EventLoggerService.WaitFor(() => Client.GetOutputStates(evt.EventID).Single().RowCount == 1);
+            using (var ctx = new callarelEntities())
+                Assert.Equal("Write,a,", ctx.event_output_value.Single(o => o.event_id == evt.EventID).value);
+
+            Assert.True(Client.EndEvent(evt.EventID));
+            EventLoggerService.WaitFor(() => _service.Hub.Calls.Any(c => (string)c["M"] == "EventDataFilesCreated" && (string)c["A"][1] == evt.EventID.ToString()));
+            Assert.True(Client.DeleteEventData(evt.EventID, false));
+        }
+
         [Fact]
         public void SensorRuleFiresItsAutoTrigger()
         {
