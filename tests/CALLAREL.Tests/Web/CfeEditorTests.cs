@@ -81,6 +81,25 @@ namespace CALLAREL.Tests.Web
             }
         }
 
+        /// <summary>A child owned by two models and released by the second keeps its back-link to the first.</summary>
+        [Fact]
+        public void ChildReleasedByOneOfTwoOwnersKeepsTheOther()
+        {
+            using (var repo = WorkingConfigurationTests.NewRepository())
+            {
+                var child = new DerivedInterfaceModel { ID = Guid.NewGuid() };
+                var first = new DerivedInterfaceModel { ID = Guid.NewGuid() };
+                var second = new DerivedInterfaceModel { ID = Guid.NewGuid() };
+                var utilities = new CollectionUtilities(repo);
+                utilities.AddOwnerRelationship(child, first);
+                utilities.AddOwnerRelationship(child, second);
+
+                utilities.RemoveOwnerRelationship(child, second);
+
+                Assert.Equal(first.ID, child.Relationships.Single(r => r.Type == RelationshipType.OwnedBy).RelatedConfigModel.ID);
+            }
+        }
+
         /// <summary>An uploaded file as the browser posts it.</summary>
         private class PostedFile : HttpPostedFileBase
         {

@@ -236,8 +236,8 @@ namespace CALLAREL.Web.Areas.CFE.Infrastructure
 			// update their display orders accordingly
 			returnIDs = reorderForRemoval(orderedOwnerChildRelationships, ownerChildRelationship);
 
-			// get the owner relationship that the "child" descendent key has
-			var childOwnerRelationship = childBeingDeleted.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy);
+			// get the child's back-link to this owner
+			var childOwnerRelationship = childBeingDeleted.Relationships.FirstOrDefault(r => r.Type == RelationshipType.OwnedBy && r.RelatedConfigModel.ID == owner.ID);
 
 			// remove it from the child table
 			childBeingDeleted.Relationships.Remove(childOwnerRelationship);
