@@ -150,5 +150,20 @@ namespace CALLAREL.Tests.Web
             trigger.IsStartStopTrigger = true;
             Assert.Empty(trigger.TriggerRules);
         }
+
+        /// <summary>A sensor rule's limit written under a comma decimal separator loads the same under a dot one.</summary>
+        [Fact]
+        public void SensorRuleLimitSurvivesCultureChange()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            try
+            {
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                var xml = new CALLAREL.TemplateManagerModel.ViewModels.Events.AutoTriggerItemViewModel.TriggerRuleSensor { ID = Guid.NewGuid(), Operator = ">", Limit = 1.5 }.ToXML();
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+                Assert.Equal(1.5, new CALLAREL.TemplateManagerModel.ViewModels.Events.AutoTriggerItemViewModel.TriggerRuleSensor(xml).Limit);
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        }
     }
 }

@@ -7,6 +7,7 @@ using CALLAREL.TemplateManagerModel.TemplateModels;
 using CALLAREL.TemplateManagerModel.Validation;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -463,9 +464,9 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
                 // during validation.
                 DataFieldID = (xmlToLoad.Attribute("source-id") != null ? Guid.Parse(xmlToLoad.Attribute("source-id").Value) : Guid.Empty);
                 Operator = xmlToLoad.Attribute("operator").Value;
-                // double.Parse and Limit.ToString use the current culture, so a file written under
-                // one decimal separator may not load under another.
-                Limit = double.Parse(xmlToLoad.Attribute("limit").Value);
+                // The limit is written and read in the invariant culture, so a file loads the same
+                // whatever the machine's decimal separator.
+                Limit = double.Parse(xmlToLoad.Attribute("limit").Value, CultureInfo.InvariantCulture);
 
                 _logger.Trace("Done loading auto trigger sensor value rule from XML");
             }
@@ -478,7 +479,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
                 retElement.Add(
                     new XAttribute("source-id", DataFieldID.ToString()),
                     new XAttribute("operator", Operator),
-                    new XAttribute("limit", Limit.ToString())
+                    new XAttribute("limit", Limit.ToString(CultureInfo.InvariantCulture))
                     );
                 _logger.Trace("Done serializing auto trigger sensor value rule item {0}", ID.ToString());
 
@@ -568,7 +569,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
             {
                 MetaItemID = (xmlToLoad.Attribute("source-id") != null ? Guid.Parse(xmlToLoad.Attribute("source-id").Value) : Guid.Empty);
                 Operator = xmlToLoad.Attribute("operator").Value;
-                Limit = double.Parse(xmlToLoad.Attribute("limit").Value);
+                Limit = double.Parse(xmlToLoad.Attribute("limit").Value, CultureInfo.InvariantCulture);
 
                 _logger.Trace("Done loading auto trigger metaitem value rule from XML");
             }
@@ -581,7 +582,7 @@ namespace CALLAREL.TemplateManagerModel.ViewModels.Events
                 retElement.Add(
                     new XAttribute("source-id", MetaItemID.ToString()),
                     new XAttribute("operator", Operator),
-                    new XAttribute("limit", Limit.ToString())
+                    new XAttribute("limit", Limit.ToString(CultureInfo.InvariantCulture))
                     );
                 _logger.Trace("Done serializing auto trigger metaitem value rule item {0}", ID.ToString());
 
