@@ -332,8 +332,8 @@ namespace CALLAREL.ElroDor.Repositories_EF
             {
                 // The display-name unique indexes are dropped before committing and rebuilt in the
                 // finally block whether the commit succeeds or fails. Duplicate names found while
-                // rebuilding are appended to errMsg rather than thrown, so they are handled after
-                // the try block.
+                // rebuilding are appended to errMsg rather than thrown, so they are reported only
+                // after the post-commit bookkeeping below.
                 dropDisplayNameUniqueIndexes(_cfeContext);
                 _cfeContext.SaveChanges();
             }
@@ -374,19 +374,6 @@ namespace CALLAREL.ElroDor.Repositories_EF
                 addDisplayNameUniqueIndexes(_cfeContext, ref errMsg);
             }
 
-            // Display name collision check in case the unique index creation failed
-            if (!string.IsNullOrEmpty(errMsg))
-            {
-                // errMsg ends in a two-character separator, which Substring trims off. For
-                // example, "a, b, " becomes "a, b".
-                errMsg = $"Duplicate display names found in {errMsg.Substring(0, errMsg.Length - 2)}";
-                errMsg += ".  If you have trouble resolving this issue, contact support.";
-                _logger.Error(errMsg);
-                // This is raised after the data has already been committed, so the saved status
-                // stays Saved even though the caller sees a failure.
-                throw(new System.Data.Entity.Infrastructure.DbUpdateException(errMsg));
-            }
-
             // Set the state of all the models to None.
             // All others have been handled in the MasterModel Repository.
             foreach (ConfigModel cm in WorkingDeviceConfiguration.ConfigModels.Values.Where(m => m.State != CallarelModelState.None))
@@ -415,6 +402,20 @@ namespace CALLAREL.ElroDor.Repositories_EF
             // Discarding the model and reading the property rebuilds it from the database. It also
             // re-runs validation and saves any Edit-state models through the master repository.
             _ = WorkingDeviceConfiguration;
+
+            // Display name collision check in case the unique index creation failed
+            if (!string.IsNullOrEmpty(errMsg))
+            {
+                // errMsg ends in a two-character separator, which Substring trims off. For
+                // example, "a, b, " becomes "a, b".
+                errMsg = $"Duplicate display names found in {errMsg.Substring(0, errMsg.Length - 2)}";
+                errMsg += ".  If you have trouble resolving this issue, contact support.";
+                _logger.Error(errMsg);
+                // This is raised after the data has already been committed and the models' states,
+                // delete lists and working configuration reset to match, so the saved status stays
+                // Saved even though the caller sees a failure.
+                throw(new System.Data.Entity.Infrastructure.DbUpdateException(errMsg));
+            }
 
             return true;
         }

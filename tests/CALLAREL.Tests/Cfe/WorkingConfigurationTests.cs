@@ -127,6 +127,29 @@ namespace CALLAREL.Tests.Cfe
             }
         }
 
+        /// <summary>
+        /// A save that commits two devices of one display name reports the collision, yet its
+        /// models count as saved: the twin is then deleted and the next save succeeds.
+        /// </summary>
+        [Fact]
+        public void SaveReportingDuplicateDisplayNamesStillCommits()
+        {
+            using (var repo = NewRepository())
+            {
+                var reference = ReferenceModel.Instance;
+                BuildConfiguration(repo, out _);
+                var twin = new StandardPhysicalDeviceModel { ID = Guid.NewGuid(), ShipID = 1, DisplayName = "GPS receiver", SerialNo = "B34", DisplayOrder = 2 };
+                twin.Type.SelectedRefModel = reference.PhysicalDeviceTypes[1];
+                twin.Manufacturer.SelectedRefModel = reference.Manufacturers[1];
+                twin.ModelNo.SelectedRefModel = reference.ModelNos[1];
+                repo.AddWorkingConfigModel(twin);
+                Assert.Throws<System.Data.Entity.Infrastructure.DbUpdateException>(() => repo.SaveWorkingConfiguration());
+
+                repo.DeleteWorkingConfigModel(repo.GetWorkingConfigModel(twin.ID));
+                Assert.True(repo.SaveWorkingConfiguration());
+            }
+        }
+
         [Fact]
         public void MissingRequiredSettingIsACriticalError()
         {
