@@ -688,7 +688,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
         {
             var codeProvider = new CSharpCodeProvider();
             // Level 2: the generated checks declare helper variables that not every check uses (level-3
-            // warnings), which would otherwise fail every compilation below.
+            // warnings), which would otherwise be listed with any compiler errors below.
             var cp = new CompilerParameters { GenerateExecutable = false, GenerateInMemory = true, WarningLevel = 2 };
 
             var location = Assembly.GetExecutingAssembly().Location;
@@ -716,7 +716,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
             var res = codeProvider.CompileAssemblyFromSource(cp, new[] { code });
 
 
-            if (res.Errors.HasErrors || res.Errors.HasWarnings)
+            if (res.Errors.HasErrors)
             {
                 CompilerErrors = new List<string>();
                 foreach (var compilerError in res.Errors)

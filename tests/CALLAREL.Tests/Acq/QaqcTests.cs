@@ -80,6 +80,29 @@ namespace CALLAREL.Tests.Acq
                 Assert.Equal(3, context.quality_log.Single(l => l.quality_definition_id == id).quality_severity_id);
         }
 
+        /// <summary>A time source check, which no input message drives, is compiled and connected to its quality message.</summary>
+        [Fact]
+        public void ATimeSourceCheckIsCompiled()
+        {
+            var server = new TimeServerModel { ID = Guid.NewGuid(), ShipID = 1, IpAddress = "127.0.0.1" };
+            var config = new DeviceConfigurationModel();
+            config.ConfigModels[server.ID] = server;
+            Guid id = Guid.NewGuid();
+            using (var context = new callarelEntities())
+                context.Database.ExecuteSqlCommand(@"INSERT INTO quality_definition VALUES (@p0, 7, '', 'TIME SOURCE', 1, 0, 1, 1, 0, NULL, NULL, NULL);
+                    INSERT INTO quality_parameter VALUES (UUID(), 15, @p0, 'timesource', @p1, 8);
+                    INSERT INTO quality_function_argument VALUES (UUID(), @p0, 16, '1', 74, NULL), (UUID(), @p0, 17, '5', 73, 3);
+                    INSERT INTO quality_data_field_def (quality_data_field_def_id, ship_id, quality_definition_id, data_field_cat_id, data_field_position, display_name, calc_result_name, units_id, is_eligible_base_field, display_order)
+                      VALUES (UUID(), 1, @p0, 19, 1, 'SEVERITY', 'SEVERITY', 2, 1, 0), (UUID(), 1, @p0, 20, 2, 'OFFSET', 'OFFSET', 2, 1, 1);", id.ToString(), server.ID.ToString());
+
+            var devices = (IDeviceConfigurationRepository)new Configuration(config).GetTransparentProxy();
+            var inputs = new QAQC.InputManager(new QAQCDefinitionRepository(new AppSettingsRepository(), devices), devices);
+            inputs.Open();
+            inputs.Initialize(null);
+            Assert.Contains(inputs.QualityMessages, q => q.ID == id);
+            inputs.Dispose();
+        }
+
         /// <summary>
         /// The QAQC monitor's summary lists a live finding (message_id 0, as QAQC logs it) under the
         /// message of its definition's data field, and a timeout's under the message it watches.
