@@ -444,6 +444,7 @@ namespace CALLAREL.QAQC.DerivedCalculations
                 if (baseField is QualityDefinition)
                 {
                     _code.Add($"                     ((QualityMessage)baseMessage).MessageUpdated += OnChanged{messageId};");
+                    _code.Add($"                     {parserId} = MessageParser.Create(baseMessage.DetailedConfiguration as MessageDefinitionModel);");
                 }
                 else
                 {
@@ -1072,14 +1073,8 @@ namespace CALLAREL.QAQC.DerivedCalculations
 
                         if (baseField is QualityDatafield)
                         {
-                            WriteLine("if (dfObs != null)", 6);
-                            WriteLine(dataField + " = (QualityMessageObservation)dfObs;", 7);
-                            WriteLine();
-                            WriteLine("if (!int.TryParse(CurrentValue.AsValueString, out qualityDataValue))", 6);
-                            OpenSection(6);
-                            CloseSection(6);
-                            WriteLine();
-                            WriteLine(dataIdentifier + " = new IntegerObservation(SourceIdFactory.Unknown(), dataField.Timestamp, dataValue);", 6);
+                            WriteLine("if (dfObs != null && int.TryParse(dfObs.AsValueString, out qualityDataValue))", 6);
+                            WriteLine(dataIdentifier + " = new IntegerObservation(SourceIdFactory.Unknown(), dfObs.Timestamp, qualityDataValue);", 7);
                             WriteLine();
                         }
                         else
