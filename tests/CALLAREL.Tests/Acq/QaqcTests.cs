@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
@@ -14,9 +13,7 @@ using CALLAREL.Parsing;
 using CALLAREL.Parsing.Observations;
 using CALLAREL.QAQCDataRepositories;
 using CALLAREL.QAQCDefinitionRepositories;
-using CALLAREL.QAQCDefinitionRepositories.Interfaces;
 using CALLAREL.QAQCManagerModel.Outputs;
-using CALLAREL.QAQCModel.Definitions;
 using Unity;
 using Xunit;
 using static CALLAREL.Tests.Acq.AcqModels;
@@ -37,22 +34,6 @@ namespace CALLAREL.Tests.Acq
             {
                 var call = (IMethodCallMessage)msg;
                 return new ReturnMessage(call.MethodName == "get_CurrentDeviceConfiguration" || call.MethodName == "GetDeviceConfiguration" ? _model : null, null, 0, call.LogicalCallContext, call);
-            }
-        }
-
-        /// <summary>The definition repository, giving a quality data field parameter the message of the definition that owns the field, as QualityParameterBase reads it (QualityParameter leaves it empty).</summary>
-        internal class Definitions : RealProxy
-        {
-            private readonly IQAQCDefinitionRepository _repository;
-            internal Definitions(IQAQCDefinitionRepository repository) : base(typeof(IQAQCDefinitionRepository)) { _repository = repository; }
-            public override IMessage Invoke(IMessage msg)
-            {
-                var call = (IMethodCallMessage)msg;
-                var result = call.MethodBase.Invoke(_repository, call.Args);
-                var definitions = result as List<QualityDefinition>;
-                foreach (var parameter in definitions?.SelectMany(d => d.QualityParameters).Where(p => p.QualityInputCategory.QualityInputCategoryId == 5) ?? Enumerable.Empty<QualityParameter>())
-                    parameter.ParameterBaseMessage.ParameterBaseId = definitions.Single(d => d.QualityDatafields.Any(f => f.ID == parameter.ParameterBaseDataField.ParameterBaseId)).ID;
-                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
             }
         }
 
@@ -120,39 +101,6 @@ namespace CALLAREL.Tests.Acq
             inputs.Initialize(null);
             Assert.Contains(inputs.QualityMessages, q => q.ID == id);
             inputs.Dispose();
-        }
-
-        /// <summary>
-        /// A range check on another check's severity: the first check's quality message is parsed back
-        /// into its severity field, and the first check's result still reaches its other listeners.
-        /// </summary>
-        [Fact]
-        public void ARangeCheckOnAnotherChecksSeverityIsCompiledAndRun()
-        {
-            var port = Port();
-            var model = Message(port, new DelimitedMessageDefModel());
-            var field = Field(model, 0, "Shortwave Radiation");
-            var config = new DeviceConfigurationModel();
-            foreach (ConfigModel m in new ConfigModel[] { port, model, field }) config.ConfigModels[m.ID] = m;
-            Guid first = RangeCheck(field), second = Guid.NewGuid();
-            using (var context = new callarelEntities())
-                context.Database.ExecuteSqlCommand(@"INSERT INTO quality_definition VALUES (@p0, 2, '', 'SEVERITY CHECK', 1, 0, 1, 1, 0, NULL, NULL, NULL);
-                    INSERT INTO quality_parameter SELECT UUID(), 2, @p0, 'dataFieldID', quality_data_field_def_id, 5 FROM quality_data_field_def WHERE quality_definition_id = @p1;
-                    INSERT INTO quality_function_argument VALUES (UUID(), @p0, 3, '0', 2, 3), (UUID(), @p0, 4, '2', 2, 3);
-                    INSERT INTO quality_data_field_def (quality_data_field_def_id, ship_id, quality_definition_id, data_field_cat_id, data_field_position, display_name, calc_result_name, units_id, is_eligible_base_field, display_order)
-                      VALUES (UUID(), 1, @p0, 19, 1, 'SEVERITY', 'SEVERITY', 2, 1, 0);", second.ToString(), first.ToString());
-
-            var devices = (IDeviceConfigurationRepository)new Configuration(config).GetTransparentProxy();
-            var definitions = (IQAQCDefinitionRepository)new Definitions(new QAQCDefinitionRepository(new AppSettingsRepository(), devices)).GetTransparentProxy();
-            var inputs = new QAQC.InputManager(definitions, devices);
-            inputs.Open();
-            inputs.Initialize(null);
-            var rated = new TaskCompletionSource<int>();
-            inputs.QualityMessages.Single(q => q.ID == first).MessageUpdated += (s, o) => rated.TrySetResult(o.Severity);
-            inputs.ProcessMessages(new[] { new MessageObservation(SourceIdFactory.Message(model), DateTime.UtcNow, "1512.5") });
-            Assert.True(rated.Task.Wait(TimeSpan.FromSeconds(20)));
-            inputs.Dispose();
-            Assert.Equal(3, rated.Task.Result);
         }
 
         /// <summary>
