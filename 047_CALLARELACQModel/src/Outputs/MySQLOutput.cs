@@ -282,7 +282,16 @@ namespace CALLAREL.ACQModel.Outputs
 
             using (MySqlConnection conn = new MySqlConnection(_dbConnStr))//create and automatically dispose of the connection
             {
-                conn.Open();
+                try
+                {
+                    conn.Open();
+                }
+                catch (MySqlException e)
+                {
+                    //nothing has been dequeued yet, so there is nothing to requeue
+                    throw new WriteToOutputException($"Error connecting to the database.  Unsaved message buffer count is {_bulkLoadBuffer.Count}.  " +
+                                                     $"See inner exception for details.", e);
+                }
                 using (MySqlCommand cmd = getBulkLoadPreparedStatement(conn, messageCount))//create and automatically dispose of the command
                 {
                     for (int i = 0; i < messageCount; i++)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using CALLAREL.ACQModel;
@@ -10,6 +11,7 @@ using CALLAREL.ACQModel.DataSinks;
 using CALLAREL.ACQModel.Outputs;
 using CALLAREL.AppSettingsRepositories;
 using CALLAREL.CFEModel.Models;
+using CALLAREL.Exceptions;
 using CALLAREL.LORRAZO.DAL;
 using CALLAREL.Parsing;
 using CALLAREL.Parsing.Observations;
@@ -57,6 +59,23 @@ namespace CALLAREL.Tests.Acq
             {
                 Assert.Equal("512.5,301.25", context.message.Single(m => m.message_definition_id == model.ID).message_value);
             }
+        }
+
+        /// <summary>
+        /// A full batch that cannot reach the database leaves Write as a write failure, which Write
+        /// counts and alerts on.
+        /// </summary>
+        [Fact]
+        public void UnreachableDatabaseFailsAFullBatchAsAWriteFailure()
+        {
+            var model = Message(Port(), new DelimitedMessageDefModel());
+            model.IsLogged = true;
+            var output = new MySQLOutput();
+            output.Open();
+            typeof(MySQLOutput).GetField("_dbConnStr", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(output, "server=127.0.0.1;port=9;user id=callarel;password=callarel");
+            var observation = new MessageObservation(SourceIdFactory.Message(model), DateTime.UtcNow, "512.5,301.25");
+            for (int i = 1; i < 10; i++) output.Write(observation, Create(model));
+            Assert.Throws<WriteToOutputException>(() => output.Write(observation, Create(model)));
         }
 
         /// <summary>The item ListenForData takes without a token is raised before it returns.</summary>
