@@ -480,9 +480,16 @@ namespace CALLAREL.ACQModel.Outputs
                         else
                         {
                             _logger.Trace("Connected to Notification Hub and sending database write failure notification.");
-                            await provider.SendNewNotificationAsync(title, message, NotificationDisplayStyle.POPUPBOX);
+                            try
+                            {
+                                await provider.SendNewNotificationAsync(title, message, NotificationDisplayStyle.POPUPBOX);
+                            }
+                            catch (Exception e)
+                            {
+                                _logger.Error(e, "There was an error sending the database write failure notification to the Notification Hub.");
+                            }
                         }
-                    });
+                    }).Unwrap();
             }
             _dbWriteFailHubNotificationSent = DateTime.Now;
             _dbWriteFailCountSinceLastHubNotification = 0;
