@@ -138,10 +138,10 @@ namespace CALLAREL.DataManager.Client
 
         public void QueueCalls()
         {
-            foreach(var item in _invokeQueue.GetConsumingEnumerable())
+            for (int count = _invokeQueue.Count; count > 0 && _invokeQueue.TryTake(out var item); count--)
             {
-                // Adding items back into the same collection while consuming it means this loop
-                // can never run out of items.
+                // Only the calls queued when this was called are taken and added back behind the
+                // rest, so the pass ends and they keep their order among themselves.
                 _invokeQueue.Add(item);
             }
         }

@@ -77,6 +77,21 @@ namespace CALLAREL.Tests.Web
         }
 
         /// <summary>
+        /// A pass of QueueCalls over a consumer's invoke queue ends (here with the hub not up, so
+        /// the queue holds no call).
+        /// </summary>
+        [Fact]
+        public async Task QueueCallsReturns()
+        {
+            using (var consumer = new DataConsumer("DataHubTests.Consumer", "http://127.0.0.1:9/"))
+            {
+                await Assert.ThrowsAnyAsync<Exception>(consumer.Connect);
+                var pass = Task.Run(() => consumer.InvokeQueues[0].QueueCalls());
+                Assert.Same(pass, await Task.WhenAny(pass, Task.Delay(TimeSpan.FromSeconds(5))));
+            }
+        }
+
+        /// <summary>
         /// A position published by a DataProvider reaches a DataConsumer registered for its source,
         /// through the DataHub the web app serves.
         /// </summary>
