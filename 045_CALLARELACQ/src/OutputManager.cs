@@ -83,8 +83,8 @@ namespace CALLAREL.ACQ
         /// </summary>
         public async void Open()
         {
-            // Each openOutput call blocks until its output reports open or processing is
-            // cancelled, so opening in parallel keeps one slow output from delaying the rest.
+            // Each openOutput call blocks until its output reports open, processing is cancelled
+            // or 30 s pass, so opening in parallel keeps one slow output from delaying the rest.
             Parallel.ForEach(Outputs, (currentOutput) => { openOutput(currentOutput); });
             // Flags are set only after every output is opened so the reopen loop below sees IsOpen
             // true and keeps running.
