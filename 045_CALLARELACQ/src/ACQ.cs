@@ -459,9 +459,8 @@ namespace CALLAREL.ACQ
 		private void OnResourceThresholdAlert(object sender, ResourceManager.ResourceThresholdAlertArgs args)
 		{
 			// Monitoring is stopped while the alert is handled so the same threshold does not
-			// raise again mid-handling; every path below restarts it, either directly before
-			// returning or in the finally, after the 2000 ms pause at the end or when an exception
-			// escapes.
+			// raise again mid-handling; the finally restarts it on every path, the early returns
+			// and an escaping exception included, and otherwise after the 2000 ms pause at the end.
 			_resourceManager.Stop();
 			try
 			{
@@ -475,7 +474,6 @@ namespace CALLAREL.ACQ
 					{
 						_logger.Warn("Attempting to resolve CPU usage by resetting SignalR output (within initialization deadline)");
 						_outputManager.ResetSignalR(15000);
-						_resourceManager.Start();
 						return;
 					}
 					// If the hub base URL cannot be reached within 5000 ms, the CPU load is treated as
@@ -492,7 +490,6 @@ namespace CALLAREL.ACQ
 					{
 						_logger.Warn("Attempting to resolve CPU usage by resetting SignalR output (unable to reach hub base URL)");
 						_outputManager.ResetSignalR(15000);
-						_resourceManager.Start();
 						return;
 					}
 					IMessageDefinition mostVerboseMessage = GetMostVerboseMessage();
